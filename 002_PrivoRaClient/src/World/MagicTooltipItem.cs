@@ -1,0 +1,5 @@
+using PrivoRa.Shared;
+
+namespace PrivoRa.Client.World;
+
+internal readonly record struct MagicTooltipItem(MagicDefinition Definition, int Level, string Shortcut);

@@ -1,0 +1,13 @@
+namespace PrivoRa.Shared;
+
+/// <summary>
+/// Grades rise with value; None is zero.
+/// </summary>
+public enum KnowledgeGrade : byte
+{
+    None,
+    Basic,
+    Advanced,
+    Expert,
+    Master
+}
