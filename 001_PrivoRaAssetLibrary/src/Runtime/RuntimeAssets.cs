@@ -345,7 +345,7 @@ namespace PrivoRa.AssetLibrary.Runtime
                 path,
                 RuntimeImageFormat.Magic,
                 RuntimeImageFormat.ImageHeaderLength,
-                importedHasOffsets: true,
+                allowsSparseEntries: true,
                 "image",
                 (handle, index) => new RuntimeImageLibrary(handle, index.Entries, index.Names, index.IsNamed));
 
@@ -511,7 +511,7 @@ namespace PrivoRa.AssetLibrary.Runtime
                 path,
                 RuntimeAudioFormat.Magic,
                 RuntimeAudioFormat.AudioHeaderLength,
-                importedHasOffsets: false,
+                allowsSparseEntries: false,
                 "audio",
                 (handle, index) => new RuntimeAudioLibrary(handle, index.Entries, index.Names, index.IsNamed));
 
