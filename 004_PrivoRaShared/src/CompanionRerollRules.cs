@@ -48,11 +48,11 @@ public static class CompanionRerollRules
 
     public static bool IsValid(CompanionRerollProgress progress, int companionLevel)
     {
-        // Automatic mode past None needs a target to aim at, and Minimum is limited to 1..300.
+        // Automatic mode past Ready needs a target to aim at, and Minimum is limited to 1..300.
         if (progress.Revision < 0 || !IsMilestone(progress.Level) || progress.Used < 0
             || progress.Minimum is < 1 or > 300
             || !Enum.IsDefined(progress.Status)
-            || (progress.Automatic && progress.Status != CompanionRerollStatus.None && progress.Target == StatType.Unknown))
+            || (progress.Automatic && progress.Status != CompanionRerollStatus.Ready && progress.Target == StatType.Unknown))
         {
             return false;
         }

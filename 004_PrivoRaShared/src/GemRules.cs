@@ -15,7 +15,7 @@ public static class GemRules
 
     public static bool CanUpgrade(ItemDefinition gem, ItemDefinition target) =>
         IsGem(gem) && target.Profile == ItemProfile.Standard && target.StackSize == 1
-        && Targets(gem.Shape).AsSpan().Contains(target.Type)
+        && Targets(gem.Shape).Contains(target.Type)
         && (gem.Shape != 7 || target.BaseDurability > 0);
 
     /// <summary>

@@ -108,6 +108,12 @@ public static partial class HermitRules
             return target.Minimum >= range.Minimum && target.Minimum <= range.Maximum;
         });
 
+    /// <summary>
+    /// A plan spends one point per entry, each on a defined category, and no more than maximum.
+    /// </summary>
+    public static bool ValidPlan(List<HermitAllocationType>? plan, int maximum)
+        => plan is not null && plan.Count <= maximum && plan.All(category => Enum.IsDefined(category));
+
     public static List<HermitAllocationType>? BuildPlan(int total, List<HermitTarget> targets)
     {
         if (total <= 0 || !ValidTargetInput(targets) || targets.Count == 0) return null;
@@ -364,7 +370,7 @@ public static partial class HermitRules
                     progress.BaseSpent >= 0 && progress.NextRollUtcTicks >= 0 &&
                     Enum.IsDefined(progress.Status) && ValidPlan(progress.Plan, int.MaxValue) &&
                     ValidTargetInput(progress.Targets) &&
-                    progress.Potion is ItemSubType.HermitPolishingPotion or ItemSubType.HermitBagPolishingPotion &&
+                    progress.Potion is ItemSubType.ForgetfulnessPotion or ItemSubType.OblivionPotion &&
                     progress.Message is not null && progress.Message.Length <= 512 && progress.BaseStats is not null;
         try
         {

@@ -1,6 +1,3 @@
-using PrivoRa.Shared.Enums;
-using PrivoRa.Shared.Structs;
-
 namespace PrivoRa.Shared;
 
 /// <summary>

@@ -30,7 +30,9 @@ public enum ItemRestrictions : ushort
     CannotRemove = 1 << 5,
     CannotMarket = 1 << 6,
     BreaksOnDeath = 1 << 7,
-    CannotRefine = 1 << 8
+    CannotRefine = 1 << 8,
+    All = CannotSell | CannotRepair | CannotStore | CannotTrade | CannotDrop | CannotRemove | CannotMarket
+        | BreaksOnDeath | CannotRefine
 }
 
 /// <summary>

@@ -7,12 +7,12 @@ public static class ItemRepairRules
     public const decimal RepairCostRate = 0.5M;
 
     /// <summary>
-    /// An item is repairable only with positive base durability, a type other than torch, lantern
-    /// or dark stone, and no CannotRepair restriction.
+    /// An item is repairable only with positive base durability, a type other than a light (torch,
+    /// lantern) or dark stone, and no CannotRepair restriction.
     /// </summary>
     public static bool IsRepairable(ItemDefinition definition) =>
         definition.BaseDurability > 0
-        && definition.Type is not (ItemType.Torch or ItemType.Lantern or ItemType.DarkStone)
+        && definition.Type is not (ItemType.Light or ItemType.DarkStone)
         && (definition.Restrictions & ItemRestrictions.CannotRepair) == 0;
 
     public static bool CanRepair(

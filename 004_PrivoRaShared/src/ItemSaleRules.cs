@@ -11,7 +11,7 @@ public static class ItemSaleRules
     {
         decimal value = definition.Price;
         if (definition.BaseDurability > 0
-            && definition.Type is not (ItemType.Torch or ItemType.Lantern))
+            && definition.Type is not ItemType.Light)
         {
             // Durability only moves value between 75 and 100 percent of price; at zero durability
             // a 1000 item keeps 750.

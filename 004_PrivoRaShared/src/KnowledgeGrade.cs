@@ -9,5 +9,9 @@ public enum KnowledgeGrade : byte
     Basic,
     Advanced,
     Expert,
-    Master
+    Master,
+    /// <summary>
+    /// Public knowledge of every detail, whatever the bestiary holds (observers).
+    /// </summary>
+    Details
 }

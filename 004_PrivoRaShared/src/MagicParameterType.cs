@@ -106,5 +106,12 @@ public enum MagicParameterType : byte
     MaximumPetLevelOffset = 91,
     LifetimeMilliseconds = 92,
     ImpactDelayMilliseconds = 93,
-    MaterialDurabilityCost = 94
+    MaterialDurabilityCost = 94,
+    LevelRangeAbove = 95,
+    LevelRangeBelow = 96,
+    /// <summary>
+    /// The pet percentages form a range; MagicParameters caps every member in it at 100.
+    /// </summary>
+    PetAttackPercent = 97,
+    PetDefencePercent = 98
 }

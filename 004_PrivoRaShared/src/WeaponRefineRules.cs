@@ -168,7 +168,7 @@ public static class TownWorkRules
     /// <summary>
     /// True only for buy services offering at least one missing item; an empty set gives false.
     /// </summary>
-    public static bool CanQuickBuyAny(KnownNpcPlacement placement, IReadOnlySet<long> missingItemIds)
+    public static bool CanQuickBuyAny(KnownNpcPlacement placement, ISet<long> missingItemIds)
         => placement.Service == NpcService.Buy
            && placement.QuickBuyItemIds.Any(missingItemIds.Contains);
 }

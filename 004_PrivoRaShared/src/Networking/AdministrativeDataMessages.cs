@@ -95,7 +95,7 @@ public readonly record struct AdministrativeDeltaMessage(
         // The pairing of the base and target revisions is checked here. The snapshot header only
         // requires that its revision be non-negative.
         AdministrativeRevisionRules.ValidateDelta(baseRevision, revision);
-        AdministrativeDataSets.Validate(requestedDataSets, allowEmpty: true);
+        AdministrativeDataSets.Validate(requestedDataSets, allowNone: true);
 
         SystemSnapshotMessage systemUpserts = SystemSnapshotMessage.Read(ref reader);
         UserSnapshotMessage userUpserts = UserSnapshotMessage.Read(ref reader);

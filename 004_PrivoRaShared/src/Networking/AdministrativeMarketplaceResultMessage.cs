@@ -52,10 +52,10 @@ public readonly record struct AdministrativeMarketplaceResultMessage(string Requ
 
         var activityCount = reader.ReadInt32();
         // TotalEntries counts across all pages and so can never be smaller than this page's
-        // entries. For example, 40 listings with 0 activities needs a total of at least 40. An
-        // Item view carries no activities, and an Activity view carries no listings.
+        // entries. For example, 40 listings with 0 activities needs a total of at least 40. A
+        // listings view carries no activities, and an Activity view carries no listings.
         if (activityCount is < 0 or > AdministrativeMarketplaceRequestMessage.PageSize || total < listingCount + activityCount ||
-            (view == AdministrativeMarketplaceView.Item && activityCount != 0) ||
+            (view == AdministrativeMarketplaceView.ActiveListings && activityCount != 0) ||
             (view == AdministrativeMarketplaceView.Activity && listingCount != 0))
         {
             throw new InvalidDataException("The administrative marketplace result is inconsistent.");

@@ -76,7 +76,7 @@ public readonly record struct CompanionRerollStateMessage(
             || (progress.Level <= companionLevel && !CompanionBonusRules.IsValid(progress.Level, current))
             || (current.Entries.Count > 1
                 || (current.Entries.Count == 0
-                    && (progress.Status != CompanionRerollStatus.Available || runningByte != 0)))
+                    && (progress.Status != CompanionRerollStatus.Ready || runningByte != 0)))
             || elixirs < 0
             || automaticByte > 1
             || runningByte > 1

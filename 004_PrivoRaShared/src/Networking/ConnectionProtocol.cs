@@ -18,14 +18,20 @@ public enum DisconnectReason : byte
     SignedInElsewhere = 3,
     CredentialsChanged = 4,
     TransportFailure = 5,
-    CharacterTakenOver = 6
+    CharacterTakenOver = 6,
+    Timeout = 7,
+    ServerShutdown = 8,
+    ConnectionLimitExceeded = 9,
+    CharacterDisabled = 10
 }
 
 public enum SignInProvider : byte
 {
     Password = 0,
     Google = 1,
-    Discord = 2
+    Discord = 2,
+    Email = 3,
+    Steam = 4
 }
 
 /// <summary>

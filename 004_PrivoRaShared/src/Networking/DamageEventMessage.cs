@@ -1,4 +1,3 @@
-using PrivoRa.Shared.Genders;
 using PrivoRa.Shared.World;
 using System.IO;
 

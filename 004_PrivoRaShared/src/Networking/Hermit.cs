@@ -112,7 +112,7 @@ public readonly record struct HermitRerollRequestMessage(HermitRerollAction Acti
         reader.Complete();
         if (!Enum.IsDefined(typeof(HermitRerollAction), action)
             || revision < 0
-            || potion is not (ItemSubType.Potion or ItemSubType.Elixir)
+            || potion is not (ItemSubType.ForgetfulnessPotion or ItemSubType.OblivionPotion)
             || !HermitRules.ValidTargetInput(targets)
             || !HermitRules.ValidPlan(plan, int.MaxValue))
         {

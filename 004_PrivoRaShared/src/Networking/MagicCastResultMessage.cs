@@ -66,7 +66,7 @@ public readonly record struct MagicCastResultMessage(int Sequence, MagicCastResu
             || !Enum.IsDefined(message.Direction)
             || message.PresentationTargetObjectId < 0
             || (message.PresentationTargetObjectId > 0
-                && (message.Result != MagicCastResult.Success || message.Magic != MagicType.Mir2FlashDash))
+                && (message.Result != MagicCastResult.Accepted || message.Magic != MagicType.Mir2FlashDash))
             || message.CooldownRemainingMilliseconds < 0
             || (message.Result == MagicCastResult.OnCooldown && message.CooldownRemainingMilliseconds <= 0)
             || (message.Result != MagicCastResult.OnCooldown && message.CooldownRemainingMilliseconds != 0))

@@ -58,7 +58,7 @@ public readonly record struct MagicChargeResultMessage(
             || !Enum.IsDefined(message.Magic)
             || message.CooldownMilliseconds < 0
             || (message.Result == MagicChargeResult.OnCooldown && message.CooldownMilliseconds == 0)
-            || ((message.Result is not (MagicChargeResult.Granted or MagicChargeResult.OnCooldown))
+            || ((message.Result is not (MagicChargeResult.Accepted or MagicChargeResult.OnCooldown))
                 && message.CooldownMilliseconds != 0))
         {
             throw new InvalidDataException("The Magic charge result is invalid.");

@@ -1,5 +1,3 @@
-using PrivoRa.Shared.Data;
-
 namespace PrivoRa.Shared.Networking;
 
 /// <summary>

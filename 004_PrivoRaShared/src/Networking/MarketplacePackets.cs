@@ -11,7 +11,7 @@ public static class MarketplaceAccessRules
     /// </summary>
     public static bool RequiresSafeZone(MarketplaceMutationKind kind) => kind switch
     {
-        MarketplaceMutationKind.Purchase or MarketplaceMutationKind.CancelListing => false,
+        MarketplaceMutationKind.Buy or MarketplaceMutationKind.CancelListing => false,
         _ => throw new ArgumentOutOfRangeException(nameof(kind))
     };
 

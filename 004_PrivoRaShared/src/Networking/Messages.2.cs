@@ -116,7 +116,9 @@ public enum DamageEventKind : byte
 {
     Damage = 0,
     Miss = 1,
-    Block = 2
+    Block = 2,
+    KnockBack = 3,
+    ForcedMovement = 4
 }
 
 public enum ObjectCombatAction : byte
@@ -142,7 +144,9 @@ public enum ChatChannel : byte
     Whisper = 2,
     Guild = 3,
     Group = 4,
-    Global = 5
+    Global = 5,
+    Shout = 6,
+    Announcement = 7
 }
 
 public enum ChatMessageType : byte

@@ -12,7 +12,8 @@ public static class NetworkProtocol
     public const int Version = 291;
     public const string CoreVersion = "0.1.0";
     /// <summary>
-    /// The frame header is a 16-bit field followed by a 32-bit field, 2 + 4 = 6 bytes.
+    /// The frame header is the 32-bit payload length followed by the 16-bit message id, 4 + 2 = 6
+    /// bytes.
     /// </summary>
     public const int FrameHeaderLength = sizeof(short) + sizeof(int);
     /// <summary>

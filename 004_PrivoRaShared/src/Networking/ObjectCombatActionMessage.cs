@@ -1,4 +1,3 @@
-using PrivoRa.Shared.Genders;
 using PrivoRa.Shared.World;
 using System.IO;
 
@@ -81,7 +80,7 @@ public readonly record struct ObjectCombatActionMessage(
             !Enum.IsDefined(message.Element) ||
             !Enum.IsDefined(message.Magic) ||
             (message.Element != CombatElement.None &&
-             (message.Action is ObjectCombatAction.None or ObjectCombatAction.Struck)) ||
+             message.Action == ObjectCombatAction.Struck) ||
             (message.Action == ObjectCombatAction.Cast &&
              message.Magic == MagicType.None) ||
             (message.Magic != MagicType.None &&

@@ -16,11 +16,12 @@ public static class ObservationProtocol
     public static InventorySnapshotMessage CreatePublicInventorySnapshot(
         InventorySnapshotMessage snapshot)
     {
-        var publicSnapshot = snapshot;
-        publicSnapshot.StorageCapacity = 0;
-        publicSnapshot.Storage = Array.Empty<StorageItemSnapshot>();
-        publicSnapshot.CompanionBag = Array.Empty<CompanionBagItemSnapshot>();
-        publicSnapshot.CompanionEquipment = Array.Empty<CompanionBagItemSnapshot>();
-        return publicSnapshot;
+        return snapshot with
+        {
+            StorageCapacity = 0,
+            Storage = Array.Empty<StorageItemSnapshot>(),
+            CompanionBag = Array.Empty<CompanionBagItemSnapshot>(),
+            CompanionEquipment = Array.Empty<CompanionBagItemSnapshot>()
+        };
     }
 }

@@ -53,7 +53,7 @@ public readonly record struct NpcRepairStateMessage(long Gold, IReadOnlyList<Npc
             // Item ids must be unique within one message; a repeated id fails the whole message
             // rather than being merged or dropped.
             if (itemId <= 0
-                || ownerType is not (ItemOwnerType.Inventory or ItemOwnerType.Equipment or ItemOwnerType.CompanionBag)
+                || ownerType is not (ItemOwnerType.CharacterInventory or ItemOwnerType.CharacterEquipment or ItemOwnerType.CompanionBag)
                 || currentDurability < 0
                 || cost < 0
                 || !seen.Add(itemId))
@@ -102,7 +102,7 @@ public readonly record struct NpcRepairItemsMessage(IReadOnlyList<NpcRepairSelec
         {
             NpcRepairSelection item = new(reader.ReadInt64(), (ItemOwnerType)reader.ReadByte());
             if (item.ItemId <= 0
-                || item.OwnerType is not (ItemOwnerType.Inventory or ItemOwnerType.Equipment or ItemOwnerType.CompanionBag)
+                || item.OwnerType is not (ItemOwnerType.CharacterInventory or ItemOwnerType.CharacterEquipment or ItemOwnerType.CompanionBag)
                 || !seen.Add(item.ItemId))
             {
                 throw new InvalidDataException("The NPC repair request contains an invalid item.");

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using PrivoRa.Shared.Definitions;
 
 namespace PrivoRa.Shared.Networking;
 

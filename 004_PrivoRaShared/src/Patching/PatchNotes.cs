@@ -12,8 +12,8 @@ public static class PatchNotes
     {
         var file = language switch
         {
-            ContentLanguage.EnUs => FileName,
-            ContentLanguage.EsEs or ContentLanguage.PtBr or ContentLanguage.ZhTw or ContentLanguage.ZhCn => $"PATCH_NOTES.{language}.md",
+            ContentLanguage.English => FileName,
+            ContentLanguage.Japanese or ContentLanguage.SimplifiedChinese or ContentLanguage.Arabic or ContentLanguage.Greek => $"PATCH_NOTES.{language}.md",
             _ => throw new ArgumentOutOfRangeException(nameof(language))
         };
         return file;

@@ -1,29 +1,29 @@
 using System.IO;
 
-namespace PrivoRa.Patcher;
+namespace PrivoRa.Shared.Patching;
 
-internal readonly record struct PatchStateRecord(string FileName, byte[] Checksum);
+public readonly record struct PatchStateEntry(string FileName, byte[] Checksum);
 
 /// <summary>
 /// Per-file checksums of the installed files, keyed case-insensitively. On disk: an Int32 count,
 /// then for each entry a length-prefixed name and 16 checksum bytes.
 /// </summary>
-internal sealed class PatchStateFile
+public sealed class PatchState
 {
     public const int ChecksumLength = 16;
     private readonly string _path;
     private readonly Dictionary<string, byte[]> _checksums = new(StringComparer.OrdinalIgnoreCase);
 
-    private PatchStateFile(string path)
+    private PatchState(string path)
     {
         _path = path;
     }
 
-    public static PatchStateFile Create(string path) => new(path);
+    public static PatchState Create(string path) => new(path);
 
-    public static PatchStateFile Load(string path, bool required = false)
+    public static PatchState Load(string path, bool required = false)
     {
-        var file = new PatchStateFile(path);
+        var file = new PatchState(path);
         if (!File.Exists(path))
         {
             if (required)
@@ -57,10 +57,20 @@ internal sealed class PatchStateFile
         return file;
     }
 
-    public PatchStateRecord[] Snapshot() => [.. _checksums
-        .Select(pair => new PatchStateRecord(pair.Key, pair.Value))];
+    public int Count => _checksums.Count;
 
-    public void Record(PatchStateRecord entry) => _checksums[entry.FileName] = entry.Checksum;
+    public PatchStateEntry[] Snapshot() => [.. _checksums
+        .Select(pair => new PatchStateEntry(pair.Key, pair.Value))];
+
+    public void Record(PatchStateEntry entry) => _checksums[entry.FileName] = entry.Checksum;
+
+    public void Record(PatchEntry entry) => _checksums[entry.FileName] = entry.Checksum;
+
+    /// <summary>
+    /// True when the state holds the entry's file with the same checksum.
+    /// </summary>
+    public bool Matches(PatchEntry entry) =>
+        _checksums.TryGetValue(entry.FileName, out var checksum) && checksum.AsSpan().SequenceEqual(entry.Checksum);
 
     public void Remove(string fileName) => _checksums.Remove(fileName);
 

@@ -1,0 +1,8 @@
+namespace PrivoRa.Shared;
+
+/// <summary>
+/// Base of the class-shaped client packets.
+/// </summary>
+public abstract class PacketBase
+{
+}
