@@ -1,0 +1,56 @@
+// Stand-in for the PrivoRa game server: chat. A local line reaches everyone on the map and comes
+// back to its sender; a whisper reaches only the named player; the rest is answered by a notice.
+using PrivoRa.Shared.Networking;
+
+namespace PrivoRa.GameServer;
+
+internal sealed partial class GameServer
+{
+    private void Chat(Session session, ChatSendMessage message)
+    {
+        var name = session.Character!.Name;
+        var text = message.Text.Trim();
+        if (text.Length == 0 || text.Length > NetworkProtocol.MaximumChatLength)
+        {
+            Notice(session, $"Chat must contain 1 to {NetworkProtocol.MaximumChatLength} visible characters.");
+            return;
+        }
+        switch (message.Channel)
+        {
+            case ChatChannel.Whisper:
+                var recipient = Playing().FirstOrDefault(other =>
+                    string.Equals(other.Character!.Name, message.Recipient.Trim(), StringComparison.OrdinalIgnoreCase));
+                if (recipient is null)
+                {
+                    Notice(session, $"{message.Recipient.Trim()} is not online.");
+                    return;
+                }
+                recipient.Send(NetworkMessageId.ChatReceived, new ChatReceivedMessage(session.ObjectId, ChatMessageType.WhisperIncoming, name, text).Write);
+                session.Send(NetworkMessageId.ChatReceived, new ChatReceivedMessage(recipient.ObjectId, ChatMessageType.WhisperOutgoing, recipient.Character!.Name, text).Write);
+                break;
+            case ChatChannel.Local or ChatChannel.Map or ChatChannel.Shout or ChatChannel.Global:
+                // Every player is on map 0, so the map and the server reach the same players.
+                var type = message.Channel switch
+                {
+                    ChatChannel.Local => ChatMessageType.Local,
+                    ChatChannel.Global => ChatMessageType.Global,
+                    _ => ChatMessageType.Map
+                };
+                foreach (var listener in Playing())
+                    listener.Send(NetworkMessageId.ChatReceived, new ChatReceivedMessage(session.ObjectId, type, name, text).Write);
+                break;
+            case ChatChannel.Guild:
+                Notice(session, "You are not in a guild.");
+                break;
+            case ChatChannel.Group:
+                Notice(session, "You are not in a group.");
+                break;
+            default:
+                Notice(session, "Only game masters may make announcements.");
+                break;
+        }
+    }
+
+    private static void Notice(Session session, string text) =>
+        session.Send(NetworkMessageId.ChatReceived, new ChatReceivedMessage(0, ChatMessageType.System, string.Empty, text).Write);
+}
