@@ -1,4 +1,4 @@
-using PrivoRa.Patcher.Coordination;
+using PrivoRa.Shared.Patching;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -264,9 +264,15 @@ internal static class Program
         try
         {
             using var process = Process.GetProcessById(processId);
-            if (!process.WaitForExit(120000))
-                throw new TimeoutException(
-                    $"The client process {processId} did not exit within two minutes.");
+            // Polled, because Mono's WaitForExit returns at once for a process it did not start.
+            var waited = Stopwatch.StartNew();
+            while (!process.HasExited)
+            {
+                if (waited.ElapsedMilliseconds >= 120000)
+                    throw new TimeoutException(
+                        $"The client process {processId} did not exit within two minutes.");
+                Thread.Sleep(50);
+            }
         }
         catch (ArgumentException)
         {

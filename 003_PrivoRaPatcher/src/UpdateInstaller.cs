@@ -1,3 +1,4 @@
+using PrivoRa.Shared.Patching;
 using System.IO;
 using System.Security.Cryptography;
 
@@ -25,12 +26,12 @@ internal static class UpdateInstaller
         // ReadyState.bin wins whenever it exists; the staged state is read only when the caller
         // allows the fallback, otherwise loading the missing ready file fails before anything is
         // moved.
-        PatchStateFile stagedState = PatchStateFile.Load(readyPresent
+        PatchState stagedState = PatchState.Load(readyPresent
             ? readyStatePath
             : allowStagedStateFallback
                 ? stagedStatePath
                 : readyStatePath, true);
-        PatchStateRecord[] entries = stagedState.Snapshot();
+        PatchStateEntry[] entries = stagedState.Snapshot();
         if (entries.Length == 0)
         {
             throw new InvalidDataException("The staged update contains no program files.");
@@ -48,8 +49,8 @@ internal static class UpdateInstaller
         byte[]? originalInstallState = ReadOptionalFile(installStatePath);
         byte[]? originalStagedState = ReadOptionalFile(stagedStatePath);
         byte[]? originalReadyState = ReadOptionalFile(readyStatePath);
-        PatchStateFile installState = LoadOrEmpty(installStatePath);
-        PatchStateFile pendingState = LoadOrEmpty(stagedStatePath);
+        PatchState installState = LoadOrEmpty(installStatePath);
+        PatchState pendingState = LoadOrEmpty(stagedStatePath);
         List<InstalledFile> operations = new(files.Length);
         try
         {
@@ -142,11 +143,11 @@ internal static class UpdateInstaller
             string stagedDirectory = Path.Combine(workDirectory, StagedDirectoryName);
             string stagedStatePath = Path.Combine(workDirectory, StagedStateFileName);
             string readyStatePath = Path.Combine(workDirectory, ReadyStateFileName);
-            PatchStateFile pendingState = LoadOrEmpty(stagedStatePath);
-            IEnumerable<PatchStateRecord> entries = File.Exists(readyStatePath)
-                ? PatchStateFile.Load(readyStatePath, false).Snapshot()
+            PatchState pendingState = LoadOrEmpty(stagedStatePath);
+            IEnumerable<PatchStateEntry> entries = File.Exists(readyStatePath)
+                ? PatchState.Load(readyStatePath, false).Snapshot()
                 : pendingState.Snapshot();
-            foreach (PatchStateRecord entry in entries)
+            foreach (PatchStateEntry entry in entries)
             {
                 pendingState.Remove(entry.FileName);
                 // Names that could point outside the staged folder are still removed from the
@@ -171,12 +172,12 @@ internal static class UpdateInstaller
     /// Throws on the first unsafe name or on an entry where neither the target nor the staged file
     /// matches the expected hash.
     /// </summary>
-    private static ValidatedFile[] Validate(string root, string stagedDirectory, PatchStateRecord[] entries)
+    private static ValidatedFile[] Validate(string root, string stagedDirectory, PatchStateEntry[] entries)
     {
         ValidatedFile[] files = new ValidatedFile[entries.Length];
         for (int i = 0; i < entries.Length; i++)
         {
-            PatchStateRecord entry = entries[i];
+            PatchStateEntry entry = entries[i];
             if (!IsSafeProgramFileName(entry.FileName))
             {
                 throw new InvalidDataException($"Invalid staged program name '{entry.FileName}'.");
@@ -204,15 +205,15 @@ internal static class UpdateInstaller
     /// An unreadable or missing state file is treated as empty so a damaged record cannot block an
     /// install.
     /// </summary>
-    private static PatchStateFile LoadOrEmpty(string path)
+    private static PatchState LoadOrEmpty(string path)
     {
         try
         {
-            return PatchStateFile.Load(path, false);
+            return PatchState.Load(path, false);
         }
         catch (Exception)
         {
-            return PatchStateFile.Create(path);
+            return PatchState.Create(path);
         }
     }
 
@@ -230,7 +231,7 @@ internal static class UpdateInstaller
     }
 
     private sealed record ValidatedFile(
-        PatchStateRecord Entry,
+        PatchStateEntry Entry,
         string Source,
         string Target,
         bool TargetCurrent);

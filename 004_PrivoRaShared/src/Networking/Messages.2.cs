@@ -159,7 +159,8 @@ public enum ChatMessageType : byte
     Announcement = 5,
     Guild = 6,
     Group = 7,
-    Global = 8
+    Global = 8,
+    TimeSync = 9
 }
 
 public enum BeltShortcutConfigureResult : byte

@@ -21,11 +21,11 @@ public static class ApplicationUpdate {
     const string PatcherName = "PrivoRa.Patcher";
     const string StagedDirectoryName = "Staged";
     const string TrashDirectoryName = "Trash";
+    // The updater is a .NET Framework program: its exe and the config holding its binding
+    // redirects.
     static readonly string[] RequiredPatcherFiles = {
         "PrivoRa.Patcher.exe",
-        "PrivoRa.Patcher.dll",
-        "PrivoRa.Patcher.deps.json",
-        "PrivoRa.Patcher.runtimeconfig.json",
+        "PrivoRa.Patcher.exe.config",
     };
 
     sealed record ProgramFileMove(string Source, string Target, string? Backup);

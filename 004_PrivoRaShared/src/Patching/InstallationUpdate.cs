@@ -1,6 +1,8 @@
 namespace PrivoRa.Shared.Patching;
 
 using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Text.Json;
 
 public static class InstallationUpdate {
@@ -16,18 +18,41 @@ public static class InstallationUpdate {
         public string? Failure { get; set; }
     }
 
+    /// <summary>
+    /// Returns null only when the lock file is held elsewhere (sharing or lock violation); any
+    /// other IO error propagates.
+    /// </summary>
     public static IDisposable? TryEnter(string root) {
         string directory = Path.Combine(Path.GetFullPath(root),
             ApplicationUpdate.WorkDirectoryName);
         Directory.CreateDirectory(directory);
+        FileStream? installationLock = null;
         try {
-            return new FileStream(Path.Combine(directory, "Installation.lock"),
+            installationLock = new FileStream(Path.Combine(directory, "Installation.lock"),
                 FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+            // Under Mono outside Windows the share mode binds only this process, so other
+            // processes are held off by an exclusive flock on the open file; its EWOULDBLOCK (11 on
+            // Linux, 35 on macOS) is reported as Windows' lock violation.
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT &&
+                flock((int)installationLock.SafeFileHandle.DangerousGetHandle(), 6) != 0) {
+                int error = Marshal.GetLastWin32Error();
+                throw new IOException("The installation lock is not free (errno " + error + ").",
+                    error is 11 or 35 ? 33 : error);
+            }
+            return installationLock;
         } catch (IOException exception) when ((exception.HResult & 0xFFFF) is
             32 or 33) {
+            installationLock?.Dispose();
             return null;
+        } catch {
+            installationLock?.Dispose();
+            throw;
         }
     }
+
+    // LOCK_EX | LOCK_NB = 6.
+    [DllImport("libc", SetLastError = true)]
+    static extern int flock(int descriptor, int operation);
 
     /// <summary>
     /// Waits without limit, polling every 50 ms, until the lock is free.
@@ -71,6 +96,9 @@ public static class InstallationUpdate {
             // The first completed result is kept; later saves with the same id do not overwrite
             // it.
             if (!File.Exists(resultPath)) {
+                // The active transaction file is replaced by the next update.
+                // Keep one small immutable result so a restarted client can
+                // surface validation failures without exposing program files.
                 File.WriteAllText(resultPath + ".tmp",
                     JsonSerializer.Serialize(transaction));
                 File.Move(resultPath + ".tmp", resultPath);
@@ -103,9 +131,10 @@ public static class InstallationUpdate {
         try {
             using Process process = Process.GetProcessById(id);
             // Matching the start time keeps a process that took over the same id from counting as
-            // the updater.
-            return !process.HasExited &&
-                process.StartTime.ToUniversalTime().Ticks == startedUtcTicks;
+            // the updater. Under Mono each process derives start times from the boot time with
+            // some milliseconds of jitter, so they match within a second.
+            return !process.HasExited && Math.Abs(
+                process.StartTime.ToUniversalTime().Ticks - startedUtcTicks) < TimeSpan.TicksPerSecond;
         } catch (ArgumentException) {
             return false;
         } catch (InvalidOperationException) {
@@ -124,14 +153,43 @@ public static class InstallationUpdate {
                         clientPath, StringComparison.OrdinalIgnoreCase))
                         return true;
                 } catch (InvalidOperationException) {
+                    // The process exited while enumerating. It no longer occupies
+                    // the installation being updated.
                     continue;
                 } catch (System.ComponentModel.Win32Exception) {
+                    // A client whose module path cannot be read is assumed to belong to this
+                    // installation, so the update waits rather than replacing files in use.
                     return true;
                 }
             }
         }
-        return false;
+        // Under Mono a client is the runtime's process with the client's path, taken from its
+        // working folder, as an argument.
+        return Environment.OSVersion.Platform != PlatformID.Win32NT && Directory.Exists("/proc") &&
+            Directory.EnumerateDirectories("/proc").Any(process => RunsClient(process, clientPath));
     }
+
+    static bool RunsClient(string process, string clientPath) {
+        if (!int.TryParse(Path.GetFileName(process), out int id) || id == Environment.ProcessId)
+            return false;
+        try {
+            string[] command = File.ReadAllText(Path.Combine(process, "cmdline")).Split('\0');
+            if (!Path.GetFileName(command[0]).StartsWith("mono", StringComparison.Ordinal))
+                return false;
+            var link = new byte[4096];
+            int length = (int)readlink(Path.Combine(process, "cwd"), link, (IntPtr)link.Length);
+            string workingFolder = length > 0 ? Encoding.UTF8.GetString(link, 0, length) : "/";
+            return command.Skip(1).Any(argument => argument.Length > 0 && string.Equals(
+                Path.GetFullPath(Path.Combine(workingFolder, argument)), clientPath,
+                StringComparison.OrdinalIgnoreCase));
+        } catch (Exception exception) when (
+            exception is IOException or UnauthorizedAccessException or ArgumentException) {
+            return false;
+        }
+    }
+
+    [DllImport("libc", SetLastError = true)]
+    static extern IntPtr readlink(string path, byte[] buffer, IntPtr size);
 
     public static string? FailureFor(string root, string? transactionId) {
         if (transactionId is null) return null;

@@ -94,7 +94,19 @@ public static class MirImageLibraries
             [MirImageLibrary.ProgUse] = "ProgUse.maim",
             [MirImageLibrary.StateItem] = "Stateitem.maim",
             [MirImageLibrary.StoreItem] = "Storeitem.maim",
-            [MirImageLibrary.World] = "World.maim"
+            [MirImageLibrary.World] = "World.maim",
+            [MirImageLibrary.Effect] = "Effect.maim",
+            [MirImageLibrary.Magic5] = "Magic5.maim",
+            [MirImageLibrary.Magic6] = "Magic6.maim",
+            [MirImageLibrary.Magic7] = "Magic7.maim",
+            [MirImageLibrary.Mon26] = "Mon26.maim",
+            [MirImageLibrary.Mon_24] = "Mon-24.maim",
+            [MirImageLibrary.Mon_25] = "Mon-25.maim",
+            [MirImageLibrary.MonMagicEx13] = "MonMagicEx13.maim",
+            [MirImageLibrary.Objects] = "Objects.maim",
+            [MirImageLibrary.Prguse2] = "Prguse2.maim",
+            [MirImageLibrary.SmTiles] = "SmTiles.maim",
+            [MirImageLibrary.Tiles] = "Tiles.maim"
         };
 
     /// <summary>

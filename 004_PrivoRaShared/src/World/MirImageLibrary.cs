@@ -96,5 +96,17 @@ public enum MirImageLibrary
     ProgUse,
     StateItem,
     StoreItem,
-    World
+    World,
+    Effect,
+    Magic5,
+    Magic6,
+    Magic7,
+    Mon26,
+    Mon_24,
+    Mon_25,
+    MonMagicEx13,
+    Objects,
+    Prguse2,
+    SmTiles,
+    Tiles
 }
