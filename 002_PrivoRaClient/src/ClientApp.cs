@@ -1,10 +1,6 @@
 using System.Drawing.Drawing2D;
 using System.Diagnostics;
 using PrivoRa.Client.Audio;
-using PrivoRa.Client.GameData;
-using PrivoRa.Client.Interface;
-using PrivoRa.Client.Rendering;
-using PrivoRa.Client.Properties;
 using PrivoRa.Shared;
 
 namespace PrivoRa.Client;

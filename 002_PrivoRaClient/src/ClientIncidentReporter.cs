@@ -42,6 +42,21 @@ internal sealed class ClientIncidentReporter : IDisposable
     public Func<string> RecentTrace { get; set; }
     public string WorldContext { get; set; } = "No world";
 
+    /// <summary>
+    /// A null path keeps the reports in the diagnostics folder, and a null clock reads UTC now.
+    /// Saved reports are loaded in the background.
+    /// </summary>
+    public ClientIncidentReporter(bool enabled, string? path, Func<DateTime>? utcNow)
+    {
+        _enabled = enabled;
+        _path = path ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "PrivoRa", "Diagnostics", "Incidents.json");
+        _utcNow = utcNow ?? (static () => DateTime.UtcNow);
+        _sessionId = Guid.NewGuid().ToString("N");
+        _build = Limit("PrivoRa.Client " + typeof(ClientIncidentReporter).Assembly.GetName().Version, 160);
+        _worker = Task.Run(WorkAsync);
+    }
+
     public void SetEnabled(bool enabled)
     {
         lock (_sync)
@@ -164,7 +179,7 @@ internal sealed class ClientIncidentReporter : IDisposable
                 return;
             }
             _inFlight = null;
-            if (receipt.Result == ClientIncidentReceipt.Throttle)
+            if (receipt.Result == ClientIncidentReceipt.RetryLater)
             {
                 return;
             }
@@ -175,7 +190,7 @@ internal sealed class ClientIncidentReporter : IDisposable
             {
                 _pending.Remove(inFlight.Id);
             }
-            if (receipt.Result == ClientIncidentReceipt.Accepted)
+            if (receipt.Result == ClientIncidentReceipt.Stored)
             {
                 _attempts.Remove(inFlight.Id);
             }

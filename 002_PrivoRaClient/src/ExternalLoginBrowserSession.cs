@@ -49,14 +49,14 @@ internal sealed class ExternalLoginBrowserSession : IDisposable
         {
             while (!_cancel.IsCancellationRequested)
             {
-                using var client = await _listener.AcceptTcpClientAsync(_cancel.Token);
+                using var client = await _listener.AcceptTcpClientAsync().WaitAsync(_cancel.Token);
                 using var requestTimeout = CancellationTokenSource.CreateLinkedTokenSource(_cancel.Token);
                 // Each connection gets three seconds, so a silent client cannot stall the single
                 // accept loop.
                 requestTimeout.CancelAfter(TimeSpan.FromSeconds(3));
                 try
                 {
-                    await using var stream = client.GetStream();
+                    using var stream = client.GetStream();
                     var header = new byte[8192];
                     var used = 0;
                     var request = "";

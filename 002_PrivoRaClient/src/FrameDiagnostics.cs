@@ -59,6 +59,32 @@ internal sealed class FrameDiagnostics : IDisposable
         try { _writerTask.GetAwaiter().GetResult(); } catch { }
     }
 
+    /// <summary>
+    /// Logs a frame that took 10 ms or more, with the collections and allocations since the
+    /// previous frame, and each completed one-second sample with the collections since the last
+    /// sample.
+    /// </summary>
+    public void RecordFrame(string scene, FrameRateMode frameRate, double frameMilliseconds, FrameSample? sample)
+    {
+        if (Volatile.Read(ref _enabled) == 0)
+            return;
+
+        int gen0 = GC.CollectionCount(0), gen1 = GC.CollectionCount(1), gen2 = GC.CollectionCount(2);
+        long allocatedBytes = _allocations.AllocatedBytes;
+        if (frameMilliseconds >= SpikeThresholdMilliseconds)
+        {
+            Record("frame.spike", FormattableString.Invariant(
+                $"scene={scene} rate={frameRate} frameMs={frameMilliseconds:F3} gen0={gen0 - _gen0} gen1={gen1 - _gen1} gen2={gen2 - _gen2} allocatedBytes={(allocatedBytes < 0 ? -1 : allocatedBytes - _allocatedBytes)}"));
+        }
+        (_gen0, _gen1, _gen2, _allocatedBytes) = (gen0, gen1, gen2, allocatedBytes);
+        if (sample is { } value)
+        {
+            Record("frame.sample", FormattableString.Invariant(
+                $"scene={scene} rate={frameRate} fps={value.FramesPerSecond:F1} averageMs={value.AverageFrameMilliseconds:F3} maximumMs={value.MaximumFrameMilliseconds:F3} gen0={gen0 - _sampleGen0} gen1={gen1 - _sampleGen1} gen2={gen2 - _sampleGen2}"));
+            (_sampleGen0, _sampleGen1, _sampleGen2) = (gen0, gen1, gen2);
+        }
+    }
+
     private void Record(string eventName, string details)
     {
         var elapsed = Stopwatch.GetElapsedTime(_startedAt).TotalMilliseconds;
@@ -72,7 +98,7 @@ internal sealed class FrameDiagnostics : IDisposable
     {
         try
         {
-            await using var writer = new StreamWriter(FilePath, append: false);
+            using var writer = new StreamWriter(FilePath, append: false);
             await foreach (var entry in _entries.Reader.ReadAllAsync())
             {
                 await writer.WriteLineAsync(entry);

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Input;
 using PrivoRa.Client.Networking;
 using PrivoRa.Client.Patching;
 using PrivoRa.Client.Scenes;
@@ -116,7 +115,7 @@ internal sealed partial class MainForm : Form
     /// </summary>
     private void ProcessCreateCharacterResponse(CharacterCreateResult result)
     {
-        if (result == CharacterCreateResult.Created)
+        if (result == CharacterCreateResult.Success)
         {
             CancelImeComposition();
             _selectScene.CloseCharacterCreation();
@@ -213,8 +212,8 @@ internal sealed partial class MainForm : Form
     private void PrepareRememberedAccount(RememberedSignIn remembered)
     {
         _loginScene.CloseSavedAccounts();
-        _loginScene.RestoreCredentials(remembered.Email, remembered.Provider == SignInProvider.Normal ? remembered.Secret : string.Empty, true);
-        _externalCredential = remembered.Provider == SignInProvider.Normal ? null : new(remembered.Provider, remembered.Email, remembered.Secret);
+        _loginScene.RestoreCredentials(remembered.Email, remembered.Provider == SignInProvider.Password ? remembered.Secret : string.Empty, true);
+        _externalCredential = remembered.Provider == SignInProvider.Password ? null : new(remembered.Provider, remembered.Email, remembered.Secret);
         _automaticSignInPending = true;
         _loginScene.OpenAutomaticSignIn(remembered.Provider, remembered.Email);
     }
@@ -291,7 +290,7 @@ internal sealed partial class MainForm : Form
     {
         _authenticationPending = false;
         _externalProvider = message.Provider;
-        if (message.Result == ExternalLoginResult.BrowserChallenge)
+        if (message.Result == ExternalLoginResult.OpenBrowser)
         {
             if (!Uri.TryCreate(message.Detail, UriKind.Absolute, out Uri? challenge) || challenge.Scheme != Uri.UriSchemeHttps || challenge.UserInfo.Length != 0)
                 throw new InvalidDataException("The sign-in address is invalid.");
@@ -378,7 +377,7 @@ internal sealed partial class MainForm : Form
     private void PersistLoginCredentials()
     {
         RememberedSignIn remembered = _externalCredential is null
-            ? new(SignInProvider.Normal, _loginScene.Account, _loginScene.Password)
+            ? new(SignInProvider.Password, _loginScene.Account, _loginScene.Password)
             : new(_externalCredential.Provider, _externalCredential.Email, _externalCredential.Token);
         if (_loginScene.RememberDetails) SavedAccountStore.Save(CredentialServer, _settings.ServerPort, remembered);
         else SavedAccountStore.Forget(CredentialServer, _settings.ServerPort, remembered.Provider, remembered.Email);
@@ -431,7 +430,7 @@ internal sealed partial class MainForm : Form
             string path = Path.Combine(directory, $"PrivoRa-{DateTime.Now:yyyyMMdd-HHmmss-fff}-" +
                 $"{Environment.ProcessId}-{++_screenshotSequence}.png");
             _graphicsDevice.SaveFrame(path);
-            _gameScene.Apply(new ChatReceivedMessage(0, ChatMessageType.Notice, string.Empty, language.ScreenshotSaved(path)));
+            _gameScene.Apply(new ChatReceivedMessage(0, ChatMessageType.System, string.Empty, language.ScreenshotSaved(path)));
         }
         catch (Exception exception)
         {

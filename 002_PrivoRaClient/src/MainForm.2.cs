@@ -3,10 +3,8 @@ using System.IO.Compression;
 using System.Runtime.InteropServices;
 using PrivoRa.AssetLibrary.Runtime;
 using PrivoRa.Client.Audio;
-using PrivoRa.Client.Diagnostics;
 using PrivoRa.Client.Networking;
 using PrivoRa.Client.Scenes;
-using PrivoRa.Client.User;
 using PrivoRa.Client.UserInterface;
 using PrivoRa.Client.World;
 using PrivoRa.Shared.Networking;
@@ -92,14 +90,14 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			var recovery = _startupRecovery.Value;
 			_loginScene.RestoreCredentials(
 				recovery.Account,
-				recovery.Recovery.Provider == SignInProvider.Password ? recovery.SessionToken : string.Empty,
+				recovery.Recovery.Provider == SignInProvider.Password ? recovery.Password : string.Empty,
 				recovery.Recovery.RememberDetails);
 			if (recovery.Recovery.Provider != SignInProvider.Password)
 			{
 				_externalCredential = new ExternalLoginCredential(
 					recovery.Recovery.Provider,
 					recovery.Account,
-					recovery.SessionToken);
+					recovery.Password);
 			}
 			if (_startupRecoveryFailure == null)
 			{
@@ -184,7 +182,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			// completed connection or recovery cannot strand a Start/Enter request until another UI event arrives.
 			SendPendingAuthentication();
 		}
-		if (_networkClient.Stage is ConnectionStage.Established or ConnectionStage.Connected)
+		if (_networkClient.Stage is ConnectionStage.CharacterSelection or ConnectionStage.GameLoading or ConnectionStage.Game)
 		{
 			_incidents.Pump(_networkClient.Send);
 		}
@@ -293,13 +291,13 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 				// during a logout.
 				var gameAction = _gameScene.Update(
 					frameTime,
-					_networkReady && _networkClient.Stage == ConnectionStage.Connected
+					_networkReady && _networkClient.Stage == ConnectionStage.Game
 					    && _activeScene == SceneKind.Game && !_gameLogoutPending,
 					_settings.SmoothMovement,
 					HeldModifiers.HasFlag(Keys.Shift),
 					HeldModifiers.HasFlag(Keys.Alt));
 				ProcessGameAction(gameAction);
-				if (_networkReady && _networkClient.Stage == ConnectionStage.Connected
+				if (_networkReady && _networkClient.Stage == ConnectionStage.Game
 				    && !_gameLogoutPending)
 				{
 					_gameScene.PumpTicketLogs(_networkClient.Send);
@@ -469,7 +467,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 		// session.
 		if (!_closeAfterLogout && _reconnectCountdown is null && !_programUpdatesStopped
 		    && !ClientAssetPaths.UsesDevelopmentRoot
-		    && !(_networkReady && _networkClient.Stage is ConnectionStage.Authenticated or ConnectionStage.Connected))
+		    && !(_networkReady && _networkClient.Stage is ConnectionStage.CharacterSelection or ConnectionStage.GameLoading or ConnectionStage.Game))
 		{
 			var now = Stopwatch.GetTimestamp();
 			if (now >= _nextUpdateProbe)
@@ -509,7 +507,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 							// The same pending recovery is written back unchanged, so an
 							// interrupted startup can resume after the restart.
 							snapshot = pendingRecovery.Recovery.Save(ClientAssetPaths.Root,
-								pendingRecovery.Account, pendingRecovery.SessionToken);
+								pendingRecovery.Account, pendingRecovery.Password);
 							break;
 						case var _ when _resumeSession && _resumeCharacterId is { } characterId:
 							snapshot = new SessionRecovery(characterId, _resumeStartGame,
@@ -626,12 +624,12 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 		{
 			// Masking with 0xFFF0 drops the low four bits of SC_* codes that the system uses
 			// internally. LParam zero marks keyboard activation.
-			case 0x112 when (message.WParam & 0xfff0) == 0xf100 && message.LParam == 0:
+			case 0x112 when (message.WParam.ToInt64() & 0xfff0) == 0xf100 && message.LParam == IntPtr.Zero:
 				// Alt+Space (SC_KEYMENU, WParam 0xF100) would otherwise open this small
 				// window's modal system menu during an Alt key repeat and break the
 				// game-owned timestep. Eating exactly that keyboard activation protects UI
 				// scale plus every fullscreen mode; a positive point is the mouse menu path.
-				message.Result = 0;
+				message.Result = IntPtr.Zero;
 				return;
 			// WM_INPUTLANGCHANGE: a keyboard layout switch drops any in-progress composition and
 			// refreshes the IME context on the next frame.
@@ -646,7 +644,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 				_handlesImeComposition = true;
 				PositionImeCandidate();
 				// Eating Start is what delivers End. Its return value is consequently a reliable DefWindowProc signal.
-				message.Result = 0;
+				message.Result = IntPtr.Zero;
 				return;
 			case 0x10f:
 				// Only consume IME messages while the client already owns a Start; Alt chording remains native.
@@ -669,7 +667,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 						UpdateActiveComposition(composition.Composition!, composition.Cursor);
 					}
 					PositionImeCandidate();
-					message.Result = 0;
+					message.Result = IntPtr.Zero;
 					return;
 				}
 				break;
@@ -677,7 +675,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			case 0x10e when _handlesImeComposition:
 				CancelActiveComposition();
 				_handlesImeComposition = false;
-				message.Result = 0;
+				message.Result = IntPtr.Zero;
 				return;
 			// WM_ENTERSIZEMOVE and WM_EXITSIZEMOVE bracket a move or resize loop. WM_DPICHANGED
 			// uses the flag to choose between the suggested rectangle and the configured
@@ -699,7 +697,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 			{
 				// This toolkit's WM_GETDPISCALEDSIZE point conversion truncates fractions; DPIUNAWARE then
 				// emits a 1px void beside the client. DPI_AWARENESS_V2's ceiling makes it exact.
-				var dpi = (int)(message.WParam & 0xffff);
+				var dpi = (int)(message.WParam.ToInt64() & 0xffff);
 				var logical = ScaleForDpi(WindowResolutionExtensions.ToLogicalSize(_settings.Resolution), dpi);
 				var createParameters = CreateParams;
 				var frame = new NativeRectangle { Left = 0, Top = 0, Right = logical.Width, Bottom = logical.Height };
@@ -707,14 +705,14 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 					(uint)createParameters.ExStyle, (uint)dpi);
 				Marshal.WriteInt32(message.LParam, 0, frame.Right - frame.Left);
 				Marshal.WriteInt32(message.LParam, 4, frame.Bottom - frame.Top);
-				message.Result = 1;
+				message.Result = (IntPtr)1;
 				return;
 			}
 			case 0x2e0:
 			{
 				// MessageBox.Show or the resolution selector can move this form to a monitor with another
 				// scale. Resize the form, then keep the client target exact through the modal move loop.
-				var dpi = (int)(message.WParam & 0xffff);
+				var dpi = (int)(message.WParam.ToInt64() & 0xffff);
 				var suggested = Marshal.PtrToStructure<NativeRectangle>(message.LParam);
 				// The base handler runs first so DeviceDpi and scaling are updated before the
 				// sizing below.
@@ -748,7 +746,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 		// Closing with an active account session first leaves the session and waits for
 		// the disconnect response, bounded by the close deadline.
 		if (!_updateHandoff && !_closingFinal && _clientInitialized && _networkReady
-		    && _networkClient.Stage is ConnectionStage.Authenticated or ConnectionStage.Connected)
+		    && _networkClient.Stage is ConnectionStage.GameLoading or ConnectionStage.Game)
 		{
 			// Close is cancelled once per logout. ProcessFrame calls Close again with
 			// _closingFinal after the deadline, which passes this check.

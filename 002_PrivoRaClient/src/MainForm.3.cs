@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Windows.Forms;
-using PrivoRa.Client.Diagnostics;
 using PrivoRa.Client.Graphics;
 using PrivoRa.Client.Networking;
 using PrivoRa.Client.Scenes;
@@ -87,7 +86,7 @@ internal sealed partial class MainForm : Form
 
         // The Control state is passed on before any early return, so the magic bar reflects the
         // modifier even when a dialog later consumes the key.
-        if (_activeScene is SceneKind.Game or SceneKind.Observation)
+        if (_activeScene == SceneKind.Game || _observationSession is not null)
         {
             _gameScene?.SetMagicBarControlModifier(e.Control);
         }
@@ -127,7 +126,7 @@ internal sealed partial class MainForm : Form
             {
                 StopObservation();
             }
-            else if (observation.Stage == ConnectionStage.Connected)
+            else if (observation.Stage == ConnectionStage.Observing)
             {
                 TryActivateObservationShortcut(e, observation.Scene);
             }
@@ -195,10 +194,10 @@ internal sealed partial class MainForm : Form
 
         if (e.Alt && e.KeyCode == Keys.Enter)
         {
-            // Alt+Enter toggles between the two borderless modes. A form without a border is
-            // treated as Borderless and switches to BorderlessWindow; any other border style
-            // switches to Borderless.
-            var mode = FormBorderStyle == FormBorderStyle.None ? ClientWindowMode.Borderless : ClientWindowMode.BorderlessWindow;
+            // Alt+Enter toggles between the two window modes. A form without a border is the
+            // borderless fullscreen mode and switches to Windowed; any other border style
+            // switches to BorderlessFullscreen.
+            var mode = FormBorderStyle == FormBorderStyle.None ? ClientWindowMode.Windowed : ClientWindowMode.BorderlessFullscreen;
             ApplySettings(_settings with { WindowMode = mode });
             Suppress(e);
             return;
@@ -510,7 +509,7 @@ internal sealed partial class MainForm : Form
         }
 
         // Game and observation keys that reach this point are left unhandled.
-        if (_activeScene is SceneKind.Game or SceneKind.Observation)
+        if (_activeScene == SceneKind.Game || _observationSession is not null)
         {
             return;
         }
@@ -716,7 +715,7 @@ internal sealed partial class MainForm : Form
     {
         // Release is deliberately unconditional: otherwise a chat, window, or dialog
         // transition could leave a magic hold in a latched state after the key came up.
-        if (_activeScene is SceneKind.Game or SceneKind.Observation)
+        if (_activeScene == SceneKind.Game || _observationSession is not null)
         {
             _gameScene?.SetMagicBarControlModifier(e.Control && e.KeyCode is not (Keys.ControlKey or Keys.LControlKey or Keys.RControlKey));
         }
@@ -761,7 +760,7 @@ internal sealed partial class MainForm : Form
         switch (e.KeyCode)
         {
             case Keys.A:
-                _loginScene.Handle(_graphicsDevice, TextCommand.SelectAll);
+                _loginScene.Handle(_graphicsDevice, TextCommand.SelectAll, false);
                 return true;
             case Keys.C:
                 if (_loginScene.Copy() is { } copied)

@@ -46,7 +46,7 @@ internal sealed partial class MainForm : Form
                     return;
             }
 
-            if (observation.Stage == ConnectionStage.InGame
+            if (observation.Stage == ConnectionStage.Observing
                 && e.Button is MouseButtons.Left or MouseButtons.Right or MouseButtons.Middle)
             {
                 Capture = true;
@@ -194,7 +194,7 @@ internal sealed partial class MainForm : Form
         {
             var observationPoint = CurrentViewport.Scale.ToLogical(e.Location);
             var observationControlHover = _observationControls.PointerMove(observationPoint);
-            if (observation.Stage == ConnectionStage.InGame)
+            if (observation.Stage == ConnectionStage.Observing)
             {
                 observation.Scene.PointerMove(e.Location);
                 if (!observationControlHover)
@@ -266,7 +266,7 @@ internal sealed partial class MainForm : Form
             return;
         if (_observationSession is { } observation)
         {
-            if (observation.Stage == ConnectionStage.InGame)
+            if (observation.Stage == ConnectionStage.Observing)
                 observation.Scene.Scroll(e.Location, e.Delta);
             return;
         }
@@ -310,7 +310,7 @@ internal sealed partial class MainForm : Form
         if (_observationSession is { } observation)
         {
             Capture = false;
-            if (observation.Stage == ConnectionStage.InGame)
+            if (observation.Stage == ConnectionStage.Observing)
                 observation.Scene.PointerUp(e.Button);
             return;
         }
@@ -600,7 +600,7 @@ internal sealed partial class MainForm : Form
         get
         {
             // An observation that is in game replaces the local scene for palette and viewport.
-            if (_observationSession is { Stage: ConnectionStage.InGame } observation)
+            if (_observationSession is { Stage: ConnectionStage.Observing } observation)
                 return observation.Scene.Palette;
             return _activeScene switch
             {
@@ -617,7 +617,7 @@ internal sealed partial class MainForm : Form
     {
         get
         {
-            if (_observationSession is { Stage: ConnectionStage.InGame } observation)
+            if (_observationSession is { Stage: ConnectionStage.Observing } observation)
                 return observation.Scene.Viewport;
             return _activeScene switch
             {
@@ -786,7 +786,7 @@ internal sealed partial class MainForm : Form
         // Each observation gets its own caches and scene, so watching never mixes with the
         // player's own world knowledge.
         var knowledge = new WorldKnowledgeCache();
-        var monsters = new MonsterKnowledgeCache(KnowledgeGrade.Active);
+        var monsters = new MonsterKnowledgeCache(KnowledgeGrade.Details);
         var scene = CreateGameScene(knowledge, monsters, false);
         _observationSession = new ObservationSession(
             _settings.ResolveServerAddress(ClientAssetPaths.UsesDevelopmentRoot),

@@ -2,7 +2,6 @@ using System.Drawing.Drawing2D;
 using System.IO.Compression;
 using System.Text.RegularExpressions;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Managers;
 using PrivoRa.Client.Networking;
 using PrivoRa.Client.Patching;
 using PrivoRa.Client.Scenes;
@@ -58,7 +57,7 @@ internal sealed partial class MainForm : Form
 
             case NetworkMessageId.ObservationStartResult:
                 var startResult = ObservationStartResultMessage.Read(frame.Payload);
-                if (startResult.Result == ObservationStartResult.Accepted)
+                if (startResult.Result == ObservationStartResult.Success)
                 {
                     observation.AcceptStart();
                     break;
@@ -111,15 +110,15 @@ internal sealed partial class MainForm : Form
                 var ended = ObservationEndedMessage.Read(frame.Payload);
                 var endMessage = ended.Reason switch
                 {
-                    ObservationEndReason.Offline =>
+                    ObservationEndReason.TargetOffline =>
                         "The observed character went Offline.",
-                    ObservationEndReason.NotObservable =>
+                    ObservationEndReason.PermissionRevoked =>
                         "The character is no longer Observable.",
-                    ObservationEndReason.Disabled =>
+                    ObservationEndReason.FeatureDisabled =>
                         "Observation has been disabled.",
                     ObservationEndReason.ServerShutdown =>
                         "The server is shutting down.",
-                    ObservationEndReason.Backpressure =>
+                    ObservationEndReason.ObserverBackpressure =>
                         "The observation connection could not keep up.",
                     _ => "The observation session ended."
                 };

@@ -2,22 +2,14 @@ using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Security.Cryptography;
 using PrivoRa.Client.Audio;
-using PrivoRa.Client.Assets;
-using PrivoRa.Client.Content;
-using PrivoRa.Client.Gameplay;
 using PrivoRa.Client.Graphics;
 using PrivoRa.Client.Networking;
 using PrivoRa.Client.Scenes;
 using PrivoRa.Client.UserInterface;
 using PrivoRa.AssetLibrary;
 using PrivoRa.Shared;
-using PrivoRa.Shared.Items;
 using PrivoRa.Shared.Networking;
-using WinFormsKeys = System.Windows.Forms.Keys;
 using WinFormsKeyEventArgs = System.Windows.Forms.KeyEventArgs;
-using WinFormsMouseButtons = System.Windows.Forms.MouseButtons;
-using WinFormsMouseEventArgs = System.Windows.Forms.MouseEventArgs;
-using WinFormsPaintEventArgs = System.Windows.Forms.PaintEventArgs;
 
 namespace PrivoRa.Client;
 
@@ -130,7 +122,7 @@ internal sealed partial class MainForm : Form
                 OpenPatchNotes();
                 break;
             case LoginAction.Rankings:
-                OpenRankings(MirProfile.Mir4);
+                OpenRankings(MirProfile.Mir2);
                 break;
             case LoginAction.Exit:
                 Close();
@@ -299,7 +291,7 @@ internal sealed partial class MainForm : Form
                 ReturnToLogin();
                 // Login stays unavailable until the reconnect finishes.
                 _loginScene.SetLoginAvailable(false);
-                _networkClient.Disconnect(reconnect: false);
+                _networkClient.Disconnect(discardPendingEvents: false);
                 _loginScene.SetStatus(LoginStatus.Connecting);
                 break;
             case SelectionAction.Settings:
@@ -336,7 +328,7 @@ internal sealed partial class MainForm : Form
                 // The index is taken from the scene before sending, because confirming may change
                 // the selection.
                 var deletedIndex = _selectScene!.ConfirmDeleteCharacter();
-                SendCharacter(NetworkMessageId.DeleteCharacter, deletedIndex);
+                SendCharacter(NetworkMessageId.DeleteCharacterRequest, deletedIndex);
                 break;
             case SelectionAction.CancelDeleteCharacter:
                 _selectScene!.CloseDeleteConfirmation();
@@ -443,8 +435,8 @@ internal sealed partial class MainForm : Form
         var messageId = ShowMessage(
             "Disconnected",
             FormatReconnectMessage(disconnectMessage, seconds),
-            acknowledge: false,
-            callback: ReconnectNow);
+            pausesClient: false,
+            acknowledged: ReconnectNow);
         _recoveryMessageId = messageId;
         _reconnectCountdown = new ReconnectCountdown(
             messageId,

@@ -1,4 +1,3 @@
-using PrivoRa.Client.Chat;
 using PrivoRa.Client.Graphics;
 using PrivoRa.Client.Audio;
 using PrivoRa.Client.Patching;
@@ -27,10 +26,10 @@ internal sealed partial class MainForm : Form
             _loginScene!.CloseAccountDialog();
         }
         _authenticationPending = false;
-        // An AlreadyLoggedIn reply during session resume is treated as the old connection still
+        // A Busy reply during session resume is treated as the old connection still
         // being held, so the login is queued and the socket dropped instead of showing the Busy
         // status below.
-        if (result == LoginResult.AlreadyLoggedIn && _resumeSession)
+        if (result == LoginResult.Busy && _resumeSession)
         {
             // The original session may still be disconnecting; queue the login
             // so it is attempted again after reconnecting.
@@ -60,7 +59,7 @@ internal sealed partial class MainForm : Form
             case LoginResult.Success:
                 // Persist only successful credentials to keep retries predictable.
                 PersistLoginCredentials();
-                _networkClient.SetStage(ConnectionStage.Login);
+                _networkClient.SetStage(ConnectionStage.CharacterSelection);
                 // Selection entry stays pending until both this flag and the character list are
                 // present; TryCompleteSelectionEntry is called from both arrival points, so either
                 // order completes it.
@@ -74,7 +73,7 @@ internal sealed partial class MainForm : Form
             case LoginResult.IncorrectPassword:
                 _loginScene!.SetStatus(LoginStatus.IncorrectPassword);
                 break;
-            case LoginResult.AlreadyLoggedIn:
+            case LoginResult.Busy:
                 _loginScene!.SetStatus(LoginStatus.Busy);
                 break;
             case LoginResult.AccountNotVerified:
@@ -87,7 +86,7 @@ internal sealed partial class MainForm : Form
             case LoginResult.Disabled:
                 _loginScene!.SetStatus(LoginStatus.Disabled);
                 break;
-            case LoginResult.ProviderLinkRequired:
+            case LoginResult.SavedLoginExpired:
                 ForgetExpiredExternalLogin();
                 _loginScene!.SetStatus(LoginStatus.SavedLoginExpired);
                 break;
@@ -101,12 +100,12 @@ internal sealed partial class MainForm : Form
     private void ProcessCreateAccountResponse(CreateAccountResult result)
     {
         _authenticationPending = false;
-        if (result is CreateAccountResult.Success or CreateAccountResult.SuccessVerificationRequired)
+        if (result is CreateAccountResult.Success or CreateAccountResult.VerificationRequired)
         {
             _loginScene!.CompleteAccountCreation();
             // A verified-by-email account is not reported as created yet; a verification email
             // request is sent straight away and its reply sets the status.
-            if (result == CreateAccountResult.SuccessVerificationRequired)
+            if (result == CreateAccountResult.VerificationRequired)
             {
                 _loginScene!.OpenAccountDialog(AccountDialogKind.RequestVerification);
                 BeginAuthentication(PendingAuthentication.RequestVerification);
@@ -160,7 +159,7 @@ internal sealed partial class MainForm : Form
                 : LoginStatus.PasswordResetSent,
             EmailRequestResult.AccountNotFound => LoginStatus.AccountNotFound,
             EmailRequestResult.AlreadyVerified => LoginStatus.AccountVerified,
-            EmailRequestResult.TooSoon => LoginStatus.RequestDelay,
+            EmailRequestResult.RequestDelay => LoginStatus.RequestDelay,
             EmailRequestResult.EmailUnavailable => LoginStatus.EmailUnavailable,
             EmailRequestResult.Busy => LoginStatus.Busy,
             EmailRequestResult.Disabled => LoginStatus.Disabled,
@@ -269,12 +268,12 @@ internal sealed partial class MainForm : Form
     {
         // Each failure maps to its own status; every other result, including success, clears the
         // status to None.
-        if (result == CharacterDeleteResult.CharacterUnavailable)
+        if (result == CharacterDeleteResult.CharacterNotFound)
         {
             _selectScene!.SetStatus(SelectionStatus.CharacterUnavailable);
             return;
         }
-        if (result == CharacterDeleteResult.ActionsDisabled)
+        if (result == CharacterDeleteResult.Disabled)
         {
             _selectScene!.SetStatus(SelectionStatus.ActionsDisabled);
             return;
@@ -294,7 +293,7 @@ internal sealed partial class MainForm : Form
         // Cleared first so that every rejection below leaves no entry in progress; only the
         // accepted path sets it again.
         _gameEntryPending = false;
-        if (result == StartGameResult.CharacterUnavailable)
+        if (result == StartGameResult.CharacterNotFound)
         {
             _pendingStartCharacterId = null;
             _selectScene!.SetStatus(SelectionStatus.CharacterUnavailable);
@@ -303,7 +302,7 @@ internal sealed partial class MainForm : Form
         }
         // The pending character id is kept for the takeover confirmation, so the user can
         // force-start the same character; every other rejection clears it.
-        if (result == StartGameResult.AlreadyInGame)
+        if (result == StartGameResult.CharacterInUse)
         {
             long characterId = _pendingStartCharacterId
                 ?? throw new InvalidOperationException("The occupied character response has no pending character.");
@@ -312,7 +311,7 @@ internal sealed partial class MainForm : Form
             StopSessionResume();
             return;
         }
-        if (result == StartGameResult.ActionsDisabled)
+        if (result == StartGameResult.Disabled)
         {
             _pendingStartCharacterId = null;
             _selectScene!.SetStatus(SelectionStatus.ActionsDisabled);
@@ -347,7 +346,7 @@ internal sealed partial class MainForm : Form
             _settings.BeltLayout, _settings.MagicBarLayout, _settings.InventoryLayout,
             _settings.EquipmentLayout, _settings.StorageLayout, _settings.ChatOverlayLayout,
             _settings.BestiaryLayout, _settings.MapWindowLayout, _settings.MagicWindowLayout,
-            _settings.DoorReentryProtection, _settings.WorldNames, redirected: !primary, worldKnowledge,
+            _settings.DoorReentryProtection, _settings.WorldNames, observation: !primary, worldKnowledge,
             monsterKnowledge);
         scene.SetShortcutBindings(_settings.KeyBindings);
         scene.SetMagicBarVisible(_settings.ShowMagicBar);
@@ -553,7 +552,7 @@ internal sealed partial class MainForm : Form
             return;
         }
         _gameLogoutPending = false;
-        _networkClient.SetStage(ConnectionStage.Login);
+        _networkClient.SetStage(ConnectionStage.CharacterSelection);
         ReturnToCharacterSelection();
     }
 

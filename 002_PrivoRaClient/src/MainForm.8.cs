@@ -13,7 +13,7 @@ internal sealed partial class MainForm : Form
     /// </summary>
     private bool SendStartGame(long characterId, bool force)
     {
-        if (_gameEntryPending || _networkClient.Stage != ConnectionStage.CharacterSelect)
+        if (_gameEntryPending || _networkClient.Stage != ConnectionStage.CharacterSelection)
         {
             return false;
         }

@@ -4,16 +4,12 @@ using System.Numerics;
 using System.Windows.Forms;
 using PrivoRa.AssetLibrary.Runtime;
 using PrivoRa.Client.Audio;
-using PrivoRa.Client.Content;
-using PrivoRa.Shared.Controllers;
 using PrivoRa.Shared.Networking;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Input;
 using PrivoRa.Client.Networking;
 using PrivoRa.Client.Scenes;
 using PrivoRa.Client.UserInterface;
 using PrivoRa.Client.World;
-using UiViewport = PrivoRa.Client.UserInterface.UiViewport;
 using PrivoRa.Shared;
 using PrivoRa.Client.Patching;
 
@@ -148,7 +144,7 @@ internal sealed partial class MainForm : Form
     private readonly GameplayNetworkDiagnostics _networkDiagnostics = new();
     private readonly FrameLimiter _frameLimiter = new();
     private readonly WorldKnowledgeCache _worldKnowledge = new();
-    private readonly MonsterKnowledgeCache _monsterKnowledge = new(KnowledgeGrade.Required);
+    private readonly MonsterKnowledgeCache _monsterKnowledge = new(KnowledgeGrade.Details);
     private readonly Dictionary<Keys, ClientShortcutAction> _activeClientShortcuts = [];
     private readonly Dictionary<Keys, bool> _activeMagicShortcutKeys = [];
     private bool _clientInitialized;

@@ -2,11 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO.Compression;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Interface;
-using PrivoRa.Client.Memory;
+using PrivoRa.Client.Networking;
 using PrivoRa.Client.UserInterface;
 using PrivoRa.Client.World;
-using PrivoRa.Shared.Data;
 using PrivoRa.Shared.Networking;
 using PrivoRa.Shared.World;
 
@@ -14,6 +12,190 @@ namespace PrivoRa.Client
 {
     internal sealed partial class MainForm
     {
+        private const int MaximumNetworkEventsPerFrame = 64;
+
+        /// <summary>
+        /// Drains the connection's events in bounded batches: at most 64 events or about 5 ms of
+        /// work (Frequency / 200) per frame, so a burst of frames spreads over several frames
+        /// instead of stalling one. Frames stay queued while a parked GameReady waits for its map.
+        /// </summary>
+        private void ProcessNetwork()
+        {
+            var startedAt = Stopwatch.GetTimestamp();
+            var deadline = startedAt + Stopwatch.Frequency / 200;
+            var queuedBefore = _networkClient.QueuedEventCount;
+            var processed = 0;
+            while (processed < MaximumNetworkEventsPerFrame
+                && Stopwatch.GetTimestamp() < deadline
+                && _networkClient.TryDequeue(out var networkEvent, deferFrames: _pendingGameReady is not null))
+            {
+                processed++;
+                switch (networkEvent)
+                {
+                    // Each new transport starts from empty knowledge caches, so revisions restart
+                    // at 1, and the hello is the first frame of the handshake.
+                    case TransportConnected:
+                        _worldKnowledge.Reset();
+                        _monsterKnowledge.Reset();
+                        _networkClient.SetStage(ConnectionStage.Handshake);
+                        var hello = new ClientHelloMessage(NetworkProtocol.Version, NetworkProtocol.CoreVersion, ToContentLanguage(_settings.Language));
+                        if (!_networkClient.Send(ProtocolFrame.Encode(NetworkMessageId.ClientHello, hello.Write))) LogSendFailure("client hello");
+                        break;
+                    case ServerFrameReceived received:
+                        var dispatchedAt = Stopwatch.GetTimestamp();
+                        _networkClient.RecordLoginFrameDispatched(received.Frame.MessageId, received.ReceivedAt, dispatchedAt);
+                        _networkDiagnostics.RecordInboundDispatched(
+                            received.Generation,
+                            received.PacketNumber,
+                            received.Frame.MessageId,
+                            6 + received.Frame.Payload.Length,
+                            _networkClient.Stage,
+                            received.ReceivedAt,
+                            dispatchedAt,
+                            _networkClient.QueuedEventCount);
+                        try
+                        {
+                            ProcessServerFrame(received.PacketNumber, received.Frame, received.ReceivedAt, dispatchedAt);
+                        }
+                        catch (System.IO.InvalidDataException exception)
+                        {
+                            // A frame that breaks the protocol ends the connection; the disconnect
+                            // event that follows runs the usual recovery.
+                            ReportRecoverableError(exception, $"Processing the server message {received.Frame.MessageId}.");
+                            _networkClient.Disconnect(discardPendingEvents: true);
+                        }
+                        break;
+                    case TransportDisconnected disconnected:
+                        ProcessTransportDisconnected(disconnected);
+                        break;
+                    default:
+                        throw new ArgumentOutOfRangeException(nameof(networkEvent));
+                }
+            }
+            var completedAt = Stopwatch.GetTimestamp();
+            _networkDiagnostics.RecordDispatchBatch(
+                startedAt,
+                completedAt,
+                queuedBefore,
+                processed,
+                _networkClient.QueuedEventCount,
+                processed >= MaximumNetworkEventsPerFrame,
+                completedAt >= deadline);
+        }
+
+        /// <summary>
+        /// Ends the session state of a closed connection and decides what comes next: a connection
+        /// lost in the world resumes the same character after a countdown, a logout reconnects at
+        /// once, and anything else shows its status and retries with back-off. The disconnect
+        /// fields set by the frames of this connection are read once and cleared.
+        /// </summary>
+        private void ProcessTransportDisconnected(TransportDisconnected disconnected)
+        {
+            var reconnect = _reconnectAfterDisconnect;
+            var reason = _serverDisconnectReason;
+            var serverMessage = _serverDisconnectMessage;
+            var status = reason == DisconnectReason.SignedInElsewhere
+                ? LoginStatus.SignedInElsewhere
+                : _disconnectStatus ?? LoginStatus.ConnectionFailed;
+            _disconnectStatus = null;
+            _serverDisconnectMessage = null;
+            _serverDisconnectReason = null;
+            _reconnectAfterDisconnect = false;
+
+            // Only a loss the server did not explain, or one of the unexpected reasons, resumes
+            // the character; a logout, a close or a deliberate server decision does not.
+            var resumeNow = !_resumeSession && _activeScene == SceneKind.Game && !_gameLogoutPending
+                && !_closeAfterLogout && !_recoveryCancelled && _connectionRetryEnabled
+                && (reason is null or DisconnectReason.Timeout or DisconnectReason.ServerShutdown or DisconnectReason.ConnectionLimitExceeded)
+                && _gameScene?.CharacterId is not null;
+            if (resumeNow)
+            {
+                _resumeSession = true;
+                _resumeStartGame = true;
+                _resumeCharacterId = _gameScene!.CharacterId;
+                _resumeAutoPlay = _gameScene.CaptureAutoPlayRecovery();
+                _pendingAuthentication = PendingAuthentication.Login;
+            }
+
+            _networkReady = false;
+            _authenticationPending = false;
+            _gameEntryPending = false;
+            _gameEntryFailed = false;
+            _gameLogoutPending = false;
+            _pendingStartCharacterId = null;
+            _networkClient.CancelLoginDiagnostics();
+            if (_browserSignInPending) CancelProviderLogin();
+            _loginScene.SetLoginAvailable(false);
+            if (_activeScene != SceneKind.Login) ReturnToLogin();
+            _loginScene.SetStatus(status);
+
+            // A recovery the player cancelled while the socket was still open reconnects only now
+            // that it has stopped, after the same 3 seconds CancelRecovery uses.
+            if (_recoveryCancelled)
+            {
+                if (_connectAfterRecoveryCancel)
+                {
+                    _recoveryCancelled = false;
+                    _connectionRetryEnabled = true;
+                    _nextConnectionAttempt = Stopwatch.GetTimestamp() + 3 * Stopwatch.Frequency;
+                }
+                return;
+            }
+
+            if (_resumeSession && (resumeNow || serverMessage is not null))
+            {
+                BeginReconnectCountdown(serverMessage ?? (string.IsNullOrWhiteSpace(disconnected.Error)
+                    ? "The connection to the server was lost."
+                    : $"The connection to the server was lost.\n\n{disconnected.Error}"));
+                return;
+            }
+
+            if (serverMessage is not null) ShowMessage("Disconnected", serverMessage, false);
+            ContinueAfterDisconnect(reconnect, retry: true);
+        }
+
+        /// <summary>
+        /// Turns the pending account command into its request. It is sent only on a ready
+        /// connection with nothing else in flight; a failed send keeps it pending for a retry.
+        /// </summary>
+        private void SendPendingAuthentication()
+        {
+            if (_pendingAuthentication is not { } authentication || !_networkReady || _authenticationPending) return;
+            var frame = authentication switch
+            {
+                // A saved or browser sign-in carries its token instead of a password.
+                PendingAuthentication.Login => _externalCredential is { } credential
+                    ? ProtocolFrame.Encode(NetworkMessageId.SavedLoginRequest, new SavedLoginRequestMessage(credential.Token).Write)
+                    : ProtocolFrame.Encode(NetworkMessageId.LoginRequest, new LoginRequestMessage(_loginScene.Account, _loginScene.Password).Write),
+                PendingAuthentication.ExternalLogin => ProtocolFrame.Encode(NetworkMessageId.ExternalLoginRequest,
+                    new ExternalLoginRequestMessage(_externalProvider, BrowserCallbackUri()).Write),
+                PendingAuthentication.CreateAccount => ProtocolFrame.Encode(NetworkMessageId.CreateAccountRequest,
+                    new CreateAccountRequestMessage(_loginScene.AccountCreationAccount, _loginScene.AccountCreationPassword).Write),
+                // The change-password dialog holds email, current, new and confirmation; the
+                // confirmation was already compared with the new password.
+                PendingAuthentication.ChangePassword => ProtocolFrame.Encode(NetworkMessageId.ChangePasswordRequest,
+                    new ChangePasswordRequestMessage(_loginScene.AccountDialogValue(0), _loginScene.AccountDialogValue(1), _loginScene.AccountDialogValue(2)).Write),
+                PendingAuthentication.RequestPasswordReset => ProtocolFrame.Encode(NetworkMessageId.RequestPasswordResetRequest,
+                    new EmailRequestMessage(_loginScene.AccountDialogValue(0)).Write),
+                PendingAuthentication.ResetPassword => ProtocolFrame.Encode(NetworkMessageId.ResetPasswordRequest,
+                    new ResetPasswordRequestMessage(_loginScene.AccountDialogValue(0), _loginScene.AccountDialogValue(1)).Write),
+                PendingAuthentication.VerifyAccount => ProtocolFrame.Encode(NetworkMessageId.VerifyAccountRequest,
+                    new TokenRequestMessage(_loginScene.AccountDialogValue(0)).Write),
+                PendingAuthentication.RequestVerification => ProtocolFrame.Encode(NetworkMessageId.RequestVerificationRequest,
+                    new EmailRequestMessage(_loginScene.AccountDialogValue(0)).Write),
+                _ => throw new ArgumentOutOfRangeException(nameof(authentication))
+            };
+            if (!_networkClient.Send(frame))
+            {
+                LogSendFailure("account request");
+                return;
+            }
+            _authenticationPending = true;
+            _pendingAuthentication = null;
+            _loginScene.SetStatus(LoginStatus.Authenticating);
+            if (authentication == PendingAuthentication.Login) _networkClient.BeginLoginDiagnostics(frame.Length);
+        }
+
         /// <summary>
         /// Handles one decoded server frame on the client side. packetNumber, receivedAt and
         /// dispatchedAt are used only by the movement diagnostics. receivedAt and dispatchedAt are
@@ -26,10 +208,10 @@ namespace PrivoRa.Client
             // The registry says in which connection stages each message id may arrive. This check
             // runs before the payload is decoded, so a message sent at the wrong stage is rejected
             // without reading its bytes.
-            ProtocolMessageDirections directions = ProtocolMessageRegistry.Get(frame.MessageId);
+            MessageDescriptor directions = ProtocolMessageRegistry.Get(frame.MessageId);
             // A message outside its permitted stage is a protocol violation, not something to
             // ignore. For example, a world message arriving while the connection is still
-            // Anonymous throws here instead of touching a game scene that may not exist yet.
+            // in the Login stage throws here instead of touching a game scene that may not exist yet.
             if (!directions.Allows(_networkClient.Stage)) throw new System.IO.InvalidDataException("The server message is invalid for the current connection stage.");
             // Once entering the game has failed, every later frame is dropped unread except
             // Disconnect. Disconnect must still get through so the reason and status text can be
@@ -51,7 +233,7 @@ namespace PrivoRa.Client
                     ServerHelloMessage serverHello = ServerHelloMessage.Read(frame.Payload);
                     // The client accepts exactly protocol version 291. Any other value, older or
                     // newer, is treated as needing a client update, and the connection stays in
-                    // its pre-Anonymous stage.
+                    // its Handshake stage.
                     if (serverHello.ProtocolVersion != 291)
                     {
                         // The status must be set before Disconnect so the disconnect handling can
@@ -63,13 +245,13 @@ namespace PrivoRa.Client
                     // The stage must advance before login is enabled and pending credentials are
                     // sent. Otherwise the login exchange would be rejected by the stage check,
                     // both here and for the replies.
-                    _networkClient.SetStage(ConnectionStage.Anonymous);
+                    _networkClient.SetStage(ConnectionStage.Login);
                     _networkReady = true;
                     _connectionRetryEnabled = true;
                     _loginScene.SetLoginAvailable(true);
                     _loginScene.SetStatus(LoginStatus.None);
                     // Credentials entered before the handshake finished are held until now and
-                    // sent only after the stage is Anonymous.
+                    // sent only after the stage is Login.
                     if (_pendingAuthentication != null) SendPendingAuthentication();
                     break;
                 // Here the server states outright that the client is out of date. The payload is
@@ -104,7 +286,7 @@ namespace PrivoRa.Client
                     break;
                 // SignedOut must carry an empty payload. Any bytes at all are a protocol error,
                 // not something to ignore.
-                case NetworkMessageId.SignedOut:
+                case NetworkMessageId.SavedLoginRevoked:
                     if (frame.Payload.Length != 0) throw new System.IO.InvalidDataException("Unexpected sign-out payload.");
                     _networkClient.Disconnect(false);
                     break;
@@ -117,16 +299,16 @@ namespace PrivoRa.Client
                 // The email and token replies for password reset and for email verification share
                 // a payload format. The boolean picks the flow: false is password reset, true is
                 // email verification.
-                case NetworkMessageId.PasswordResetEmailResponse:
+                case NetworkMessageId.RequestPasswordResetResponse:
                     ProcessEmailResponse(EmailRequestResponseMessage.Read(frame.Payload).Result, false);
                     break;
-                case NetworkMessageId.PasswordResetTokenResponse:
+                case NetworkMessageId.ResetPasswordResponse:
                     ProcessTokenResponse(TokenResponseMessage.Read(frame.Payload).Result, false);
                     break;
-                case NetworkMessageId.EmailVerificationRequestResponse:
+                case NetworkMessageId.RequestVerificationResponse:
                     ProcessEmailResponse(EmailRequestResponseMessage.Read(frame.Payload).Result, true);
                     break;
-                case NetworkMessageId.EmailVerificationTokenResponse:
+                case NetworkMessageId.VerifyAccountResponse:
                     ProcessTokenResponse(TokenResponseMessage.Read(frame.Payload).Result, true);
                     break;
                 case NetworkMessageId.CharacterList:
@@ -146,7 +328,7 @@ namespace PrivoRa.Client
                     // instead of wrapping to a time in the past.
                     _nextRankingRefresh = Stopwatch.GetTimestamp() + checked(rankings.RefreshSeconds * Stopwatch.Frequency);
                     break;
-                case NetworkMessageId.PluginHubState:
+                case NetworkMessageId.ObservableState:
                     ObservableStateMessage pluginHubState = ObservableStateMessage.Read(frame.Payload);
                     _rankingWindow.Apply(pluginHubState);
                     break;
@@ -235,13 +417,13 @@ namespace PrivoRa.Client
                 case NetworkMessageId.MountState:
                     _gameScene.Apply(MountStateMessage.Read(frame.Payload));
                     break;
-                case NetworkMessageId.MountPurchased:
+                case NetworkMessageId.MountPurchaseResult:
                     _gameScene.Apply(MountPurchaseResultMessage.Read(frame.Payload).Result);
                     break;
-                case NetworkMessageId.MountUpgraded:
+                case NetworkMessageId.MountUpgradeResult:
                     _gameScene.Apply(MountUpgradeResultMessage.Read(frame.Payload).Result);
                     break;
-                case NetworkMessageId.MountEquipped:
+                case NetworkMessageId.MountEquipResult:
                     _gameScene.Apply(MountEquipResultMessage.Read(frame.Payload).Result);
                     break;
                 case NetworkMessageId.MountToggleResult:
@@ -284,7 +466,7 @@ namespace PrivoRa.Client
                 case NetworkMessageId.LearnedMagicChanged:
                     _gameScene.Apply(LearnedMagicChangedMessage.Read(frame.Payload));
                     break;
-                case NetworkMessageId.ItemMovementResult:
+                case NetworkMessageId.ItemMoveResult:
                     _gameScene.Apply(ItemMoveResultMessage.Read(frame.Payload));
                     break;
                 case NetworkMessageId.ItemDropResult:
@@ -312,7 +494,7 @@ namespace PrivoRa.Client
                 case NetworkMessageId.BeltShortcutConfigureResult:
                     _gameScene.Apply(BeltShortcutConfigureResultMessage.Read(frame.Payload));
                     break;
-                case NetworkMessageId.FloorItemUseResult:
+                case NetworkMessageId.FloorItemPickupResult:
                     _gameScene.Apply(FloorItemPickupResultMessage.Read(frame.Payload));
                     break;
                 case NetworkMessageId.PlayerAppearance:
@@ -452,7 +634,7 @@ namespace PrivoRa.Client
                     break;
                 // The content language message is only decoded and checked; the client keeps no
                 // state from it.
-                case NetworkMessageId.ContentLanguage:
+                case NetworkMessageId.ContentLanguageChanged:
                     ContentLanguageMessage.Read(frame.Payload);
                     break;
                 case NetworkMessageId.MovementResult:
@@ -463,7 +645,7 @@ namespace PrivoRa.Client
                     _networkDiagnostics.RecordMovementResult(packetNumber, movementResult, _gameScene.CaptureUserMovementDiagnosticState(dispatchedAt), receivedAt, dispatchedAt);
                     _gameScene.Apply(movementResult);
                     break;
-                case NetworkMessageId.UserAttackResult:
+                case NetworkMessageId.AttackResult:
                     _gameScene.Apply(AttackResultMessage.Read(frame.Payload));
                     break;
                 case NetworkMessageId.MagicCastResult:
@@ -523,7 +705,7 @@ namespace PrivoRa.Client
                 case NetworkMessageId.MonsterHealth:
                     _gameScene.Apply(MonsterHealthMessage.Read(frame.Payload));
                     break;
-                case NetworkMessageId.MonsterStatus:
+                case NetworkMessageId.MonsterStatusSnapshot:
                     MonsterStatusSnapshotMessage monsterStatus = MonsterStatusSnapshotMessage.Read(frame.Payload);
                     _networkDiagnostics.RecordGameplayEvent($"MonsterStatus object={monsterStatus.ObjectId} statuses={monsterStatus.Statuses.Count}", false);
                     _gameScene.Apply(monsterStatus);
@@ -593,7 +775,7 @@ namespace PrivoRa.Client
                     _gameScene.CloseNpcSell();
                     _gameScene.CloseNpcRepair();
                     break;
-                case NetworkMessageId.OpenNpcShop:
+                case NetworkMessageId.NpcShopState:
                     _gameScene.Apply(NpcShopStateMessage.Read(frame.Payload));
                     break;
                 case NetworkMessageId.NpcQuickBuyPreview:
@@ -603,7 +785,7 @@ namespace PrivoRa.Client
                     NpcShopClosedMessage.Read(frame.Payload);
                     _gameScene.CloseNpcShop();
                     break;
-                case NetworkMessageId.OpenNpcSell:
+                case NetworkMessageId.NpcSellState:
                     _gameScene.Apply(NpcSellStateMessage.Read(frame.Payload));
                     break;
                 case NetworkMessageId.NpcBuyBackState:
@@ -613,7 +795,7 @@ namespace PrivoRa.Client
                     NpcSellClosedMessage.Read(frame.Payload);
                     _gameScene.CloseNpcSell();
                     break;
-                case NetworkMessageId.OpenNpcRepair:
+                case NetworkMessageId.NpcRepairState:
                     _gameScene.Apply(NpcRepairStateMessage.Read(frame.Payload));
                     break;
                 case NetworkMessageId.NpcTownWorkActionResult:
@@ -661,7 +843,7 @@ namespace PrivoRa.Client
                 case NetworkMessageId.HermitRerollState:
                     _gameScene.Apply(HermitRerollStateMessage.Read(frame.Payload));
                     break;
-                case NetworkMessageId.HermitProgressionState:
+                case NetworkMessageId.HermitProgression:
                     _gameScene.Apply(HermitProgressionMessage.Read(frame.Payload));
                     break;
                 case NetworkMessageId.HermitAllocationResult:
@@ -690,7 +872,7 @@ namespace PrivoRa.Client
                     // Only a timeout, a server shutdown or the connection limit being exceeded is
                     // recorded as an unexpected-disconnect incident. Other reasons, such as a
                     // disabled character, are normal outcomes and are not recorded.
-                    if (disconnect.Reason is DisconnectReason.Timeout or DisconnectReason.ServerShutdown or DisconnectReason.ConnectionLimitExceeded) _incidents.Capture(ClientIncidentKind.UnexpectedDisconnect, $"Server disconnect: {disconnect.Reason}", null);
+                    if (disconnect.Reason is DisconnectReason.Timeout or DisconnectReason.ServerShutdown or DisconnectReason.ConnectionLimitExceeded) _incidents.Capture(ClientIncidentKind.Disconnect, $"Server disconnect: {disconnect.Reason}", null);
                     // A disabled character gets its own login status. Every other reason maps to
                     // the generic server-disconnected status.
                     _disconnectStatus = disconnect.Reason == DisconnectReason.CharacterDisabled ? LoginStatus.CharacterDisabled : LoginStatus.ServerDisconnected;

@@ -4,18 +4,6 @@ namespace PrivoRa.Client;
 
 internal enum ControllerCommand { Attack, Interact, SecondaryClick, PreviousTarget, NextTarget, Shortcut, Spell }
 
-/// <summary>
-/// Bits 10 and 11 are left unused; values are combinable masks, so a state holds several buttons at
-/// once.
-/// </summary>
-[Flags]
-internal enum ControllerButtons : uint
-{
-    None = 0, Up = 1 << 0, Down = 1 << 1, Left = 1 << 2, Right = 1 << 3, Start = 1 << 4, Back = 1 << 5,
-    LeftStick = 1 << 6, RightStick = 1 << 7, LeftShoulder = 1 << 8, RightShoulder = 1 << 9, A = 1 << 12,
-    B = 1 << 13, X = 1 << 14, Y = 1 << 15, LeftTrigger = 1 << 16, RightTrigger = 1 << 17
-}
-
 internal enum ClientWindowMode { Windowed, BorderlessFullscreen }
 internal enum SceneScaling { PreserveAspectRatio, Stretch }
 

@@ -19,6 +19,11 @@ public static class MagicTypeRules
             MagicType.Mir3WhiteLotus or MagicType.Mir3RedLotus or MagicType.Mir3SweetBrier or
             MagicType.Mir3Karma or MagicType.Mir3FlameSplash;
 
+    /// <summary>
+    /// A magic that is cast rather than always in effect.
+    /// </summary>
+    public static bool IsActiveMagic(MagicType type) => !IsPassive(type);
+
     public static bool IsPassive(MagicType type)
     {
         Validate(type);

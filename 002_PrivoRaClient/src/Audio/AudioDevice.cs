@@ -11,7 +11,7 @@ internal sealed class AudioDevice : IDisposable
     private readonly IXAudio2MasteringVoice _masteringVoice;
     private readonly List<AudioPlayback> _monsterEffects = [];
     private readonly List<AudioPlayback> _playerEffects = [];
-    private readonly ConditionalWeakTable<RuntimeAudio, byte[]> _pcmBuffers = [];
+    private readonly ConditionalWeakTable<RuntimeAudio, byte[]> _pcmBuffers = new();
     private const int MaximumMonsterEffects = 24;
     private const int MaximumPlayerEffects = 16;
     private const int MaximumTotalEffects = 32;

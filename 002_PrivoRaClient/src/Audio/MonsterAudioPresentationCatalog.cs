@@ -520,7 +520,7 @@ internal static class MonsterAudioPresentationCatalog
 			MonsterAudioPresentation presentation = presentations[key];
 			// The entries map is copied before Swing is added, so the original dictionary is left
 			// unchanged. The indexer sets Swing even if it already existed.
-			presentations[key] = presentation with { Entries = new Dictionary<MonsterAudioAction, string>(presentation.Entries) { [MonsterAudioAction.Swing] = "Swing" } };
+			presentations[key] = presentation with { Entries = new Dictionary<MonsterAudioAction, string>(presentation.Entries.ToDictionary(entry => entry.Key, entry => entry.Value)) { [MonsterAudioAction.Swing] = "Swing" } };
 		}
 		return presentations;
 	}

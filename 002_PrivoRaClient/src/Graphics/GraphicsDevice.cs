@@ -14,6 +14,12 @@ namespace PrivoRa.Client.Graphics;
 
 internal sealed class GraphicsDevice : IDisposable
 {
+    /// <summary>The world is laid out on a 1280x720 virtual screen of 48x32 map cells.</summary>
+    public const int VirtualWidth = 1280;
+    public const int VirtualHeight = 720;
+    public const int CellWidth = 48;
+    public const int CellHeight = 32;
+
     private readonly ID3D11Device _device;
     private readonly ID3D11DeviceContext _context;
     private readonly IDXGISwapChain _swapChain;
@@ -193,7 +199,7 @@ internal sealed class GraphicsDevice : IDisposable
     }
 
     public void DrawTexture(GraphicsTexture texture, RectangleF logicalBounds, UiViewport viewport,
-        TextureBlend blend, float opacity = 1, TextureLight light = default,
+        TextureBlend blend = TextureBlend.Alpha, float opacity = 1, TextureLight light = default,
         TextureEffect effect = TextureEffect.None)
     {
         DrawTextureCore(texture, logicalBounds, viewport, null, blend, new Color(1, 1, 1, opacity), light,

@@ -6,5 +6,7 @@ namespace PrivoRa.Client.Graphics;
 /// </summary>
 internal readonly record struct TextureLight(Color4 Colour, float Position, float Width, float Strength)
 {
+    public static TextureLight None => default;
+
     public bool Enabled => Strength is not 0F;
 }

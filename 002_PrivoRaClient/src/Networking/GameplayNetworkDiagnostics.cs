@@ -237,10 +237,10 @@ internal sealed class GameplayNetworkDiagnostics : IDisposable {
 		if (pending.HasValue)
 			_movementRequest = null;
 
-		// An ApplyAuthoritativePosition result counts as a mismatch even when position and
+		// A Corrected result counts as a mismatch even when position and
 		// direction agree with the prediction.
 		var mismatch =
-			result.Result == MovementResult.ApplyAuthoritativePosition ||
+			result.Result == MovementResult.Corrected ||
 			result.X != prediction.X ||
 			result.Y != prediction.Y ||
 			result.Direction != prediction.Direction;
@@ -336,7 +336,7 @@ internal sealed class GameplayNetworkDiagnostics : IDisposable {
 		try {
 			// The file is overwritten rather than appended, and UTF-8 is written without a BOM so
 			// byte counting matches the file content.
-			await using var writer = new StreamWriter(FilePath, append: false, new UTF8Encoding(false), bufferSize: 64 * 1024);
+			using var writer = new StreamWriter(FilePath, append: false, new UTF8Encoding(false), bufferSize: 64 * 1024);
 			long writtenBytes = 0L;
 			var header = $"PrivoRa gameplay network diagnostics | startedUtc={_startedUtc:O}";
 			await writer.WriteLineAsync(header);

@@ -94,7 +94,7 @@ internal sealed class LoginNetworkClient : IDisposable
             _outbound = null;
             Volatile.Write(ref _connectedAt, 0);
             Volatile.Write(ref _queuedOutboundFrameCount, 0);
-            Volatile.Write(ref _stage, (int)ConnectionStage.Offline);
+            Volatile.Write(ref _stage, (int)ConnectionStage.Handshake);
             Volatile.Write(ref _running, 1);
             // The generation is bumped inside the lock before the session task starts, so every
             // event and frame of this session is tagged with a value newer than anything still
@@ -103,7 +103,7 @@ internal sealed class LoginNetworkClient : IDisposable
             _networkDiagnostics?.RecordTransport(
                 "connection.begin",
                 generation,
-                ConnectionStage.Offline,
+                ConnectionStage.Handshake,
                 System.Diagnostics.Stopwatch.GetTimestamp());
             stop = _stop.Token;
             // The session runs off the caller's thread; Connect returns at once and progress
@@ -219,11 +219,8 @@ internal sealed class LoginNetworkClient : IDisposable
                 leaveInnerStreamOpen: false,
                 userCertificateValidationCallback: (_, certificate, _, errors)
                     => NetworkProtocol.IsServerCertificateAllowed(_host, certificate, errors));
-            await stream.AuthenticateAsClientAsync(new SslClientAuthenticationOptions
-            {
-                TargetHost = _host,
-                EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13
-            }, sessionToken).WaitAsync(ConnectTimeout, sessionToken);
+            await stream.AuthenticateAsClientAsync(_host, null, SslProtocols.Tls12 | SslProtocols.Tls13, false)
+                .WaitAsync(ConnectTimeout, sessionToken);
             var tlsAuthenticatedAt = System.Diagnostics.Stopwatch.GetTimestamp();
             Volatile.Write(ref _connectedAt, tlsAuthenticatedAt);
             _networkDiagnostics?.RecordTransport(
@@ -358,7 +355,7 @@ internal sealed class LoginNetworkClient : IDisposable
                 Volatile.Read(ref _connectedAt),
                 receivedAt,
                 queuedEventCount);
-            if (frame.MessageId == NetworkMessageId.ServerHeartbeat)
+            if (frame.MessageId == NetworkMessageId.ServerPing)
             {
                 var request = HeartbeatMessage.Read(frame.Payload);
                 var response = new HeartbeatMessage(request.Nonce);
@@ -366,11 +363,11 @@ internal sealed class LoginNetworkClient : IDisposable
                 // queued the session is ended instead of letting the server time the client out.
                 if (!TryQueueOutbound(
                     outbound,
-                    ProtocolFrame.Encode(NetworkMessageId.ServerHeartbeatAcknowledgement, response.Write),
+                    ProtocolFrame.Encode(NetworkMessageId.ClientPong, response.Write),
                     generation))
                     throw new IOException("The client heartbeat response queue is full.");
             }
-            else if (frame.MessageId == NetworkMessageId.ClientHeartbeatAcknowledgement)
+            else if (frame.MessageId == NetworkMessageId.ServerPong)
             {
                 heartbeatState.Acknowledge(HeartbeatMessage.Read(frame.Payload).Nonce);
                 Volatile.Write(ref _latencyMilliseconds, heartbeatState.LatencyMilliseconds);
@@ -414,7 +411,7 @@ internal sealed class LoginNetworkClient : IDisposable
             if (state.TryBegin(out var heartbeat)
                 && !TryQueueOutbound(
                     outbound,
-                    ProtocolFrame.Encode(NetworkMessageId.ClientHeartbeat, heartbeat.Write),
+                    ProtocolFrame.Encode(NetworkMessageId.ClientPing, heartbeat.Write),
                     generation))
                 throw new IOException("The client heartbeat queue is full.");
         }

@@ -116,7 +116,7 @@ internal sealed class PatchClient : IDisposable
 	/// <summary>
 	/// Monotonic counter bumped on every successful install.
 	/// </summary>
-	public static long InstalledRevision => Volatile.Read(in _installedRevision);
+	public static long InstalledRevision => Volatile.Read(ref _installedRevision);
 
 	public static long GetAssetRevision(string path) => AssetRevisions.GetValueOrDefault(path);
 

@@ -11,7 +11,7 @@ internal sealed record SessionRecovery(
     AutoPlayRecovery? AutoPlay,
     string ServerAddress,
     int ServerPort,
-    SignInProvider Provider = SignInProvider.Email)
+    SignInProvider Provider = SignInProvider.Password)
 {
     public string Save(string root, string email, string password)
     {

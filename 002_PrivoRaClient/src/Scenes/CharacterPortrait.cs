@@ -6,7 +6,7 @@ using Vortice.Mathematics;
 namespace PrivoRa.Client.Scenes;
 
 internal readonly record struct CharacterPortraitPlacement(
-    RectangleF Bounds, float Fill)
+    RectangleF Bounds, float Fill = 1f)
 {
     public CharacterPortraitTransform Fit(GraphicsTexture texture, float scaleMultiplier)
     {

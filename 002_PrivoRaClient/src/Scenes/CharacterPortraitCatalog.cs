@@ -49,10 +49,7 @@ internal sealed class CharacterPortraitCatalog : IDisposable
                 definition.Class,
                 definition.Gender),
             definition => new CharacterPortrait(
-                graphicsDevice.CreateTexture(
-                    images[definition.Index],
-                    premultipliedAlpha: false,
-                    sharedOwnership: false),
+                graphicsDevice.CreateTexture(images[definition.Index]),
                 GetLightColour(definition.Profile)));
     }
 
@@ -85,8 +82,8 @@ internal sealed class CharacterPortraitCatalog : IDisposable
     {
         return profile switch
         {
-            MirProfile.Oceania => new Color4(0.12f, 0.62f, 1.0f, 1.0f),
-            MirProfile.Dalania => new Color4(1.0f, 0.38f, 0.08f, 1.0f),
+            MirProfile.Mir2 => new Color4(0.12f, 0.62f, 1.0f, 1.0f),
+            MirProfile.Mir3 => new Color4(1.0f, 0.38f, 0.08f, 1.0f),
             _ => throw new ArgumentOutOfRangeException(nameof(profile))
         };
     }
@@ -109,37 +106,37 @@ internal sealed class CharacterPortraitCatalog : IDisposable
     /// </summary>
     private static readonly PortraitDefinition[] Definitions =
     [
-        new(MirProfile.Oceania, CharacterClass.Warrior,
+        new(MirProfile.Mir2, CharacterClass.Warrior,
             CharacterGender.Male, 0),
-        new(MirProfile.Oceania, CharacterClass.Warrior,
+        new(MirProfile.Mir2, CharacterClass.Warrior,
             CharacterGender.Female, 1),
-        new(MirProfile.Oceania, CharacterClass.WarMage,
+        new(MirProfile.Mir2, CharacterClass.Wizard,
             CharacterGender.Male, 2),
-        new(MirProfile.Oceania, CharacterClass.WarMage,
+        new(MirProfile.Mir2, CharacterClass.Wizard,
             CharacterGender.Female, 3),
-        new(MirProfile.Oceania, CharacterClass.RiteMaster,
+        new(MirProfile.Mir2, CharacterClass.Taoist,
             CharacterGender.Male, 4),
-        new(MirProfile.Oceania, CharacterClass.RiteMaster,
+        new(MirProfile.Mir2, CharacterClass.Taoist,
             CharacterGender.Female, 5),
-        new(MirProfile.Oceania, CharacterClass.Cleric,
+        new(MirProfile.Mir2, CharacterClass.Assassin,
             CharacterGender.Male, 6),
-        new(MirProfile.Oceania, CharacterClass.Cleric,
+        new(MirProfile.Mir2, CharacterClass.Assassin,
             CharacterGender.Female, 7),
-        new(MirProfile.Dalania, CharacterClass.Warrior,
+        new(MirProfile.Mir3, CharacterClass.Warrior,
             CharacterGender.Male, 8),
-        new(MirProfile.Dalania, CharacterClass.Warrior,
+        new(MirProfile.Mir3, CharacterClass.Warrior,
             CharacterGender.Female, 9),
-        new(MirProfile.Dalania, CharacterClass.WarMage,
+        new(MirProfile.Mir3, CharacterClass.Wizard,
             CharacterGender.Male, 10),
-        new(MirProfile.Dalania, CharacterClass.WarMage,
+        new(MirProfile.Mir3, CharacterClass.Wizard,
             CharacterGender.Female, 11),
-        new(MirProfile.Dalania, CharacterClass.RiteMaster,
+        new(MirProfile.Mir3, CharacterClass.Taoist,
             CharacterGender.Male, 12),
-        new(MirProfile.Dalania, CharacterClass.RiteMaster,
+        new(MirProfile.Mir3, CharacterClass.Taoist,
             CharacterGender.Female, 13),
-        new(MirProfile.Dalania, CharacterClass.Cleric,
+        new(MirProfile.Mir3, CharacterClass.Assassin,
             CharacterGender.Male, 14),
-        new(MirProfile.Dalania, CharacterClass.Cleric,
+        new(MirProfile.Mir3, CharacterClass.Assassin,
             CharacterGender.Female, 15)
     ];
 }

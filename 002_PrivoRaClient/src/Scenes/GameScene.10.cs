@@ -4,13 +4,10 @@ using System.IO.Compression;
 using System.Numerics;
 using System.Windows.Forms;
 using PrivoRa.AssetLibrary;
-using PrivoRa.Client.Services;
-using PrivoRa.Client.Sound;
 using PrivoRa.Client.UserInterface;
 using PrivoRa.Client.World;
 using PrivoRa.Shared.Networking;
 using PrivoRa.Shared.World;
-using Resources = PrivoRa.Client.Properties.Resources;
 
 namespace PrivoRa.Client.Scenes;
 

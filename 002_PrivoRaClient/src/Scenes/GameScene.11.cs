@@ -182,15 +182,15 @@ internal sealed partial class GameScene : IDisposable
         // turned the player differently from the local state. Checked before _user.Apply, which
         // overwrites that state.
         bool corrected = result.Result ==
-                AttackResult.InvalidTarget ||
+                AttackResult.Corrected ||
             result.X != _user.Location.X || result.Y != _user.Location.Y ||
             result.Direction != _user.Direction;
         _user.Apply(result, completedAt);
         _submittedAttackPresentation = null;
         // The Slaying flag maps to a class-dependent magic: Entrapment for wizards and
-        // TwinDrakeBlade for every other profile.
-        MagicType assassinAttack = _user.Appearance.Profile ==
-            MirProfile.Wizard ? MagicType.Entrapment : MagicType.TwinDrakeBlade;
+        // TwinDrakeBlade for every other class.
+        MagicType assassinAttack = _user.Appearance.Class ==
+            CharacterClass.Wizard ? MagicType.Mir3Slaying : MagicType.Mir2Slaying;
         // The window is updated only when Add or Remove actually changed the set, which avoids
         // repeated toggles on identical results.
         if (result.SlayingReady
@@ -217,7 +217,7 @@ internal sealed partial class GameScene : IDisposable
             _renderer?.ConfirmPredictedMagicAttack();
         }
 
-        if (result.Result == AttackResult.Applied)
+        if (result.Result == AttackResult.Accepted)
         {
             // A one-shot assassin magic is used up when it is applied. For lotus attacks this
             // happens only if the server ran the exact stage that was submitted, so a substituted
@@ -264,7 +264,7 @@ internal sealed partial class GameScene : IDisposable
 
         long completedAt = Stopwatch.GetTimestamp();
         _user.Apply(result, completedAt);
-        if (result.Result == MagicChargeResult.Applied)
+        if (result.Result == MagicChargeResult.Accepted)
         {
             if (_magicState?.Entries.Cast<MagicWindowEntry?>()
                     .SingleOrDefault(entry =>
@@ -340,16 +340,16 @@ internal sealed partial class GameScene : IDisposable
         MagicCastRequestMessage submitted = pending.Request;
         // A rejected poison cast means no poison is coming, so the poison that was expected is
         // forgotten.
-        if ((result.Magic == MagicType.DarkConversion ||
-            result.Magic == MagicType.Plague) &&
-            result.Result != MagicCastResult.Applied)
+        if ((result.Magic == MagicType.Mir2Poisoning ||
+            result.Magic == MagicType.Mir3PoisonDust) &&
+            result.Result != MagicCastResult.Accepted)
         {
             _pendingPlayerPoison = null;
         }
         // A failed automatic Cloak sets a timed back-off and shows nothing. A manual failure still
         // shows the combat message. Any applied Cloak clears the back-off.
         bool automaticCloakUnavailable = pending.Automatic &&
-            result.Magic == MagicType.Cloak &&
+            result.Magic == MagicType.Mir3Cloak &&
             result.Result == MagicCastResult.Unavailable;
         if (automaticCloakUnavailable)
         {
@@ -360,18 +360,18 @@ internal sealed partial class GameScene : IDisposable
                 "assassin.cloak-rejected",
                 $"retryMilliseconds={AutoPlayCloakUnavailableRetryMilliseconds}");
         }
-        else if (result.Magic == MagicType.Cloak &&
-            result.Result == MagicCastResult.Applied)
+        else if (result.Magic == MagicType.Mir3Cloak &&
+            result.Result == MagicCastResult.Accepted)
         {
             _automaticCloakUnavailableUntil = 0;
         }
         // An accepted magic must be known locally, because its definition drives the presentation
         // and the Fury values below.
-        var appliedMagic = result.Result == MagicCastResult.Applied
+        var appliedMagic = result.Result == MagicCastResult.Accepted
             ? _magicState?.Entries.Cast<MagicWindowEntry?>().SingleOrDefault(
                 entry => entry?.Definition.Type == result.Magic)
             : null;
-        if (result.Result == MagicCastResult.Applied && appliedMagic is null)
+        if (result.Result == MagicCastResult.Accepted && appliedMagic is null)
         {
             throw new InvalidDataException(
                 "Accepted Magic is not present in the client Magic state.");
@@ -380,7 +380,7 @@ internal sealed partial class GameScene : IDisposable
         // user can be detected.
         Point previousLocation = _user.Location;
         _user.Apply(result, completedAt);
-        if (result.Result == MagicCastResult.Applied &&
+        if (result.Result == MagicCastResult.Accepted &&
             (IsMonsterTargetMagic(result.Magic) ||
              IsScarecrowTargetMagic(result.Magic)))
         {
@@ -394,7 +394,7 @@ internal sealed partial class GameScene : IDisposable
         }
         if (appliedMagic is not null)
         {
-            if (result.Magic == MagicType.LightningFlash)
+            if (result.Magic == MagicType.Mir3DanceOfSwallow)
             {
                 if (result.PresentationTargetObjectId > 0)
                 {
@@ -420,8 +420,8 @@ internal sealed partial class GameScene : IDisposable
             }
         }
 
-        if (result.Result == MagicCastResult.Applied &&
-            result.Magic == MagicType.Fury)
+        if (result.Result == MagicCastResult.Accepted &&
+            result.Magic == MagicType.Mir2Fury)
         {
             // Safe to dereference: appliedMagic is non-null whenever the result is Applied, as
             // checked above.
@@ -441,13 +441,13 @@ internal sealed partial class GameScene : IDisposable
         {
             MagicCastResult.Unavailable => automaticCloakUnavailable
                 ? null
-                : result.Magic == MagicType.Cloak
+                : result.Magic == MagicType.Mir3Cloak
                     ? _language.MagicCloakCombatUnavailable
                     : _language.MagicUnavailable,
             MagicCastResult.InvalidTarget => _language.MagicInvalidTarget,
             MagicCastResult.InsufficientMana => _language.MagicInsufficientMana,
             MagicCastResult.InsufficientHealth => _language.MagicInsufficientHealth,
-            MagicCastResult.CooldownActive => _language.MagicOnCooldown(
+            MagicCastResult.OnCooldown => _language.MagicOnCooldown(
                 result.CooldownRemainingMilliseconds),
             MagicCastResult.MissingMaterial => _language.MagicMissingMaterial,
             _ => null
@@ -480,7 +480,7 @@ internal sealed partial class GameScene : IDisposable
         }
 
         _submittedAutoHarvestObjectId = null;
-        if (result.Result == HarvestResult.Applied)
+        if (result.Result == HarvestResult.Accepted)
         {
             _acceptedAutoHarvestObjectId = submittedObjectId;
         }
@@ -491,7 +491,7 @@ internal sealed partial class GameScene : IDisposable
 
         // Only an unavailable target ends the intent. Other failures leave the harvest to be
         // retried.
-        if (result.Result == HarvestResult.TargetUnavailable)
+        if (result.Result == HarvestResult.Corrected)
         {
             ClearAutoHarvestIntent();
         }

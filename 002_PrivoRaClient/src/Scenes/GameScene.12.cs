@@ -1,9 +1,6 @@
 using System.Diagnostics;
 using System.Drawing;
-using PrivoRa.Client.Native;
-using PrivoRa.Client.Sound;
 using PrivoRa.Client.UserInterface;
-using PrivoRa.Client.Visuals;
 using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
@@ -63,7 +60,7 @@ internal sealed partial class GameScene : IDisposable
 
         var previousTarget = _autoCombatTarget as MonsterObject;
         var previousMode = previousTarget is null
-            ? MonsterAutoTargetMode.Inherit
+            ? MonsterAutoTargetMode.Normal
             : GetMonsterAutoTargetMode(previousTarget.MonsterId);
         // Capture the previous target's mode before clearing the preference table, so a change of
         // mode for the current target can be detected after the snapshot is applied.
@@ -73,12 +70,12 @@ internal sealed partial class GameScene : IDisposable
         _bestiaryWindow?.ApplyMonsterTargetPreferences();
 
         var currentMode = previousTarget is null
-            ? MonsterAutoTargetMode.Inherit
+            ? MonsterAutoTargetMode.Normal
             : GetMonsterAutoTargetMode(previousTarget.MonsterId);
         // Intent is dropped only when the snapshot gives the current target an explicit mode that
         // differs from before; falling back to Inherit, or keeping the same mode, leaves the
         // target in place.
-        if (previousTarget is not null && currentMode != MonsterAutoTargetMode.Inherit
+        if (previousTarget is not null && currentMode != MonsterAutoTargetMode.Normal
             && currentMode != previousMode)
             ClearAutoCombatIntent();
     }
@@ -208,8 +205,8 @@ internal sealed partial class GameScene : IDisposable
     {
         // A Volcano cast whose source object is not in the scene is dropped before the map bounds
         // check, so it neither throws nor draws.
-        if (message.Magic == MagicType.Volcano
-            && message.Kind == MagicEffectEventKind.Cast
+        if (message.Magic == MagicType.Mir2FlashDash
+            && message.Kind == MagicEffectEventKind.OneShot
             && !_objects.Any(value => value.ObjectId == message.SourceObjectId))
         {
             return;
@@ -219,7 +216,7 @@ internal sealed partial class GameScene : IDisposable
         if (message.X >= _map.Width || message.Y >= _map.Height)
             throw new InvalidDataException("The Magic effect location is outside the current map.");
         long now = Stopwatch.GetTimestamp();
-        if (message.Presentation == MagicEffectPresentation.FixedSelfImpact)
+        if (message.Presentation == MagicEffectPresentation.Impact)
         {
             _renderer.BeginMagicImpact(message.Magic, message.ObjectId, new Point(message.X, message.Y), now);
             return;
@@ -227,14 +224,14 @@ internal sealed partial class GameScene : IDisposable
         // Ground effects carry ObjectId 0. Tempest Strike tiles and Fire Wall or Teleport tiles
         // are tracked in separate expiry tables keyed by tile.
         bool usesGroundEffect = message.ObjectId == 0
-            && message.Magic is MagicType.FireWall or MagicType.Teleport or MagicType.TempestStrike;
+            && message.Magic is MagicType.Mir2FireWall or MagicType.Mir3FireWall or MagicType.Mir3Tempest;
         if (usesGroundEffect)
         {
             var tile = new Point(message.X, message.Y);
-            var tiles = message.Magic == MagicType.TempestStrike
+            var tiles = message.Magic == MagicType.Mir3Tempest
                 ? _activeTempestExpiries
                 : _activeFireWallExpiries;
-            if (message.Kind == MagicEffectEventKind.Start)
+            if (message.Kind == MagicEffectEventKind.Loop)
             {
                 // Expiry is stored in Stopwatch ticks so it compares directly with
                 // Stopwatch.GetTimestamp values.
@@ -243,7 +240,7 @@ internal sealed partial class GameScene : IDisposable
                 // Only fire walls cast by the user are also tracked as owned; Stop removes the
                 // tile from the owned table whatever the source, since the tile key alone
                 // identifies it.
-                if (message.Magic == MagicType.FireWall && message.SourceObjectId == _user.ObjectId)
+                if (message.Magic == MagicType.Mir2FireWall && message.SourceObjectId == _user.ObjectId)
                     _ownedFireWallExpiries[tile] = expires;
             }
             else if (message.Kind == MagicEffectEventKind.Stop)
@@ -252,11 +249,11 @@ internal sealed partial class GameScene : IDisposable
                 _ownedFireWallExpiries.Remove(tile);
             }
         }
-        bool usesCustomPoisonCloud = message.Magic is MagicType.PoisonCloud or MagicType.VampireDust;
+        bool usesCustomPoisonCloud = message.Magic is MagicType.Mir2PoisonCloud or MagicType.Mir3PoisonousCloud;
         if (usesCustomPoisonCloud && message.ObjectId == 0)
         {
             var tile = new Point(message.X, message.Y);
-            if (message.Kind == MagicEffectEventKind.Start)
+            if (message.Kind == MagicEffectEventKind.Loop)
                 _activePoisonCloudExpiries[tile] = now + ToStopwatchTicks(message.DurationMilliseconds);
             else if (message.Kind == MagicEffectEventKind.Stop)
                 _activePoisonCloudExpiries.Remove(tile);
@@ -267,27 +264,27 @@ internal sealed partial class GameScene : IDisposable
             // Relocation is applied first so the effect state and presentation below use the
             // user's updated position.
             ApplyUserMagicRelocation(message, now);
-            bool usesDirectionalStart = message.Magic is MagicType.Thrusting or MagicType.HalfMoon
-                or MagicType.Fury or MagicType.DragonRise or MagicType.Concentration or MagicType.SlashingBurst
-                or MagicType.FlameDisruptor or MagicType.CelestialLight or MagicType.FlameSplash
-                or MagicType.GeoManipulation or MagicType.BigHealth or MagicType.Resilience
-                or MagicType.MagicBooster or MagicType.MoonLight or MagicType.SwiftFeet;
+            bool usesDirectionalStart = message.Magic is MagicType.Mir2ProtectionField or MagicType.Mir2Rage
+                or MagicType.Mir2Fury or MagicType.Mir2MagicShield or MagicType.Mir2Mirroring or MagicType.Mir2MagicBooster
+                or MagicType.Mir2SoulShield or MagicType.Mir2BlessedArmour or MagicType.Mir2UltimateEnchancer
+                or MagicType.Mir2EnergyShield or MagicType.Mir2CounterAttack or MagicType.Mir2Haste
+                or MagicType.Mir2LightBody or MagicType.Mir2MoonLight or MagicType.Mir2SwiftFeet;
             if (usesDirectionalStart)
             {
-                if (message.Kind == MagicEffectEventKind.Start)
+                if (message.Kind == MagicEffectEventKind.Loop)
                 {
                     _activeMagicEffectExpiries[message.Magic] = now + ToStopwatchTicks(message.DurationMilliseconds);
-                    if (message.Magic == MagicType.Fury)
+                    if (message.Magic == MagicType.Mir2Fury)
                     {
                         // An active Fury needs the learned level to compute its power, so a Fury
                         // start without learned Fury in the magic state is treated as corrupt
                         // data.
                         if (_magicState is not { } magicState)
                             throw new InvalidDataException("Active Fury is outside the client Magic state.");
-                        MagicWindowEntry fury = magicState.Entries.Single(entry => entry.Definition.Type == MagicType.Fury);
+                        MagicWindowEntry fury = magicState.Entries.Single(entry => entry.Definition.Type == MagicType.Mir2Fury);
                         LearnedMagic learned = fury.Learned
                             ?? throw new InvalidDataException("Active Fury has not been learned in the client Magic state.");
-                        _user.ActivateFury(now, message.DurationMilliseconds, fury.Definition.GetPowerRange(learned.Level).Max);
+                        _user.ActivateFury(now, message.DurationMilliseconds, fury.Definition.GetPowerRange(learned.Level).Maximum);
                     }
                 }
                 else if (message.Kind == MagicEffectEventKind.Stop)
@@ -296,34 +293,34 @@ internal sealed partial class GameScene : IDisposable
             // Moon Light appears in both the directional and concealment lists, so its start both
             // records an expiry and turns on concealment.
             bool usesConcealment = message.Magic is
-                MagicType.Invisibility or MagicType.PreservationOfLife or MagicType.MoonLight
-                or MagicType.StormEscape or MagicType.ElementalBarrier or MagicType.MistPerfume or MagicType.CloakOfDarkness;
+                MagicType.Mir2Hiding or MagicType.Mir2MassHiding or MagicType.Mir2MoonLight
+                or MagicType.Mir3Invisibility or MagicType.Mir3MassInvisibility or MagicType.Mir3Transparency or MagicType.Mir3Cloak;
             if (usesConcealment)
             {
                 // Any kind other than Stop, including Cast, counts as turning the effect on.
                 _user.ApplyConcealment(message.Magic, message.Kind != MagicEffectEventKind.Stop);
-                if (message.Magic == MagicType.CloakOfDarkness)
+                if (message.Magic == MagicType.Mir3Cloak)
                     _user.SetCloakPresentation(message.Kind != MagicEffectEventKind.Stop);
-                else if (message.Magic == MagicType.MoonLight)
+                else if (message.Magic == MagicType.Mir2MoonLight)
                     _user.SetMoonLightPresentation(message.Kind != MagicEffectEventKind.Stop);
                 _renderer.InvalidateObjects();
             }
-            else if (message.Magic == MagicType.GhostWalk)
+            else if (message.Magic == MagicType.Mir3GhostWalk)
             {
                 _user.SetGhostWalkPresentation(message.Kind != MagicEffectEventKind.Stop);
                 _renderer.InvalidateObjects();
             }
-            else if (message.Magic == MagicType.DragonRepulse)
+            else if (message.Magic == MagicType.Mir3DragonRepulse)
             {
                 _user.SetDragonRepulsePresentation(message.Kind != MagicEffectEventKind.Stop, now);
                 _renderer.InvalidateObjects();
             }
-            else if (message.Magic == MagicType.SwiftFeet)
+            else if (message.Magic == MagicType.Mir2SwiftFeet)
                 _user.SetSwiftFeet(message.Kind != MagicEffectEventKind.Stop);
         }
         // The fixed cast animation is oriented by the user's current direction, whatever object
         // the effect belongs to.
-        if (message.Presentation == MagicEffectPresentation.FixedCast)
+        if (message.Presentation == MagicEffectPresentation.CastAndEffect)
             _renderer.BeginMagicCast(message.Magic, message.ObjectId, new Point(message.X, message.Y),
                 _user.Direction, now);
         _renderer.ApplyMagicEffectEvent(message, now);
@@ -438,7 +435,7 @@ internal sealed partial class GameScene : IDisposable
         return _objects.OfType<RemotePlayerObject>()
             .Where(player => !player.IsDead
                 && !IsHostilePlayer(player)
-                && _friendlyPlayerHealth.TryGetValue(player.ObjectId, out FriendlyPlayerHealthMessage? health)
+                && _friendlyPlayerHealth.TryGetValue(player.ObjectId, out FriendlyPlayerHealthMessage health)
                 && health.Health > 0
                 && GetCellDistance(_user.Location, player.FinalLocation) <= 10);
     }
@@ -456,19 +453,19 @@ internal sealed partial class GameScene : IDisposable
         // Wrath is sampled before and after the snapshot so the Dark Flame effect starts only when
         // the user first gains it, not on each refresh.
         bool userWasWrathful = ReferenceEquals(player, _user)
-            && player.GetStatuses(now).Any(status => status.Kind == MonsterStatusKind.Hermit82Wrath);
+            && player.GetStatuses(now).Any(status => status.Kind == MonsterStatusKind.MagicEffect);
         player.Apply(message, now);
         MonsterStatusState? wrathApplication = ReferenceEquals(player, _user)
             ? player.GetStatuses(now)
-                .Where(status => status.Kind == MonsterStatusKind.Hermit82Wrath)
+                .Where(status => status.Kind == MonsterStatusKind.MagicEffect)
                 .Select(status => new MonsterStatusState?(status))
                 .SingleOrDefault()
             : null;
         if (!userWasWrathful && wrathApplication is { } wrath)
             _renderer?.ApplyMagicEffectEvent(new MagicEffectEventMessage(
-                MagicEffectEventKind.Start, MagicType.DarkFlame,
+                MagicEffectEventKind.Loop, MagicType.DarkFlame,
                 player.ObjectId, player.Location.X, player.Location.Y,
-                wrath.RemainingMilliseconds, sourceObjectId: wrath.SourceObjectId), now);
+                wrath.RemainingMilliseconds, SourceObjectId: wrath.SourceObjectId), now);
         if (ReferenceEquals(player, _user))
             _renderer?.InvalidateLighting();
     }
@@ -519,7 +516,7 @@ internal sealed partial class GameScene : IDisposable
         _autoHarvestSuppressions.Clear();
         _autoLootSuppressions.Clear();
         _ignoredAutoLootObjectIds.Clear();
-        if (_townWorkPhase != TownWorkPhase.Idle)
+        if (_townWorkPhase != TownWorkPhase.None)
             EndTownWork();
         _manualTravelIntent = null;
         ClearMapTravel();

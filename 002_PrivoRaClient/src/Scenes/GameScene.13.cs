@@ -32,11 +32,11 @@ internal sealed partial class GameScene : IDisposable
             return image switch
             {
                 Mir2MonsterImage.MedusaQueen or Mir2MonsterImage.MedusaLord or Mir2MonsterImage.DungeonWall or Mir2MonsterImage.TeranBoss1 or Mir2MonsterImage.SwineTenderizer => action.Action == ObjectCombatAction.Attack,
-                Mir2MonsterImage.DualBladesoulSummoner => action.Action is ObjectCombatAction.Attack or ObjectCombatAction.Spell or ObjectCombatAction.RangeAttack,
+                Mir2MonsterImage.DualBladesoulSummoner => action.Action is ObjectCombatAction.Attack or ObjectCombatAction.Cast or ObjectCombatAction.RangeAttack,
                 Mir2MonsterImage.DreadSpider or Mir2MonsterImage.KeratixAssassin or Mir2MonsterImage.HellBringer or Mir2MonsterImage.TempleSoldier or Mir2MonsterImage.KillerPlantCactus or
                     Mir2MonsterImage.PincerAnt or Mir2MonsterImage.MutatedManworm or Mir2MonsterImage.BlackPincerAnt or Mir2MonsterImage.EvilSnake or Mir2MonsterImage.BlueSnake =>
-                    action.Action is ObjectCombatAction.Spell or ObjectCombatAction.RangeAttack,
-                _ when MagicEffectCatalog.Mir2ProjectileMonsters.Contains(image) || MagicEffectCatalog.Mir2CastingMonsters.Contains(image) => action.Action is ObjectCombatAction.Spell or ObjectCombatAction.RangeAttack,
+                    action.Action is ObjectCombatAction.Cast or ObjectCombatAction.RangeAttack,
+                _ when MagicEffectCatalog.Mir2ProjectileMonsters.Contains(image) || MagicEffectCatalog.Mir2CastingMonsters.Contains(image) => action.Action is ObjectCombatAction.Cast or ObjectCombatAction.RangeAttack,
                 _ => false
             };
         }
@@ -86,17 +86,17 @@ internal sealed partial class GameScene : IDisposable
                     _renderer!.BeginArchLichRangeAttack(monster.ObjectId, monster.Location, archLichTarget.ObjectId, archLichTarget.Location, timestamp);
                 }
 
-                if (message.Action == ObjectCombatAction.MagicCast && monster.Definition is { Profile: MirProfile.Mir3, Image: (ushort)Mir3MonsterImage.ArchLichBalder })
+                if (message.Action == ObjectCombatAction.Cast && monster.Definition is { Profile: MirProfile.Mir3, Image: (ushort)Mir3MonsterImage.ArchLichBalder })
                 {
                     _renderer!.BeginArchLichSummon(monster.ObjectId, monster.Location, message.Direction, timestamp);
                 }
 
-                if (message.Action == ObjectCombatAction.MagicCast && monster.Definition is { Profile: MirProfile.Mir3, Image: (ushort)Mir3MonsterImage.DejectedDemon1 })
+                if (message.Action == ObjectCombatAction.Cast && monster.Definition is { Profile: MirProfile.Mir3, Image: (ushort)Mir3MonsterImage.DejectedDemon1 })
                 {
                     _renderer!.BeginMir3MonsterAppear(Mir3MonsterImage.DejectedDemon1, monster.Location, timestamp);
                 }
 
-                if (message.Action == ObjectCombatAction.MagicCast && monster.Definition is { Profile: MirProfile.Mir2, Image: 206 or 258 })
+                if (message.Action == ObjectCombatAction.Cast && monster.Definition is { Profile: MirProfile.Mir2, Image: 206 or 258 })
                 {
                     _renderer!.BeginMir2MonsterAppear((Mir2MonsterImage)monster.Definition.Image, monster.Location, timestamp);
                 }
@@ -125,19 +125,19 @@ internal sealed partial class GameScene : IDisposable
                     _renderer!.BeginFrostHolyPalaceDancerAttack((Mir3MonsterImage)monster.Definition.Image, monster.ObjectId, monster.Location, message.Action, message.Direction, timestamp);
                 }
 
-                if (message.Action == ObjectCombatAction.IcePrison && monster.Definition is { Profile: MirProfile.Mir3, Image: (ushort)Mir3MonsterImage.SternanFrozenCmdr }
+                if (message.Action == ObjectCombatAction.TargetEffect && monster.Definition is { Profile: MirProfile.Mir3, Image: (ushort)Mir3MonsterImage.SternanFrozenCmdr }
                     && _objects.SingleOrDefault(value => value.ObjectId == message.TargetObjectId) is { } icePrisonTarget)
                 {
                     _renderer!.BeginMir3MonsterSpecialAttack(Mir3MonsterImage.SternanFrozenCmdr, monster.ObjectId, monster.Location, icePrisonTarget.ObjectId, icePrisonTarget.Location, message.Direction, timestamp);
                 }
 
-                if (message.Action == ObjectCombatAction.IcePrison && monster.Definition is { Profile: MirProfile.Mir2, Image: 254 } &&
+                if (message.Action == ObjectCombatAction.TargetEffect && monster.Definition is { Profile: MirProfile.Mir2, Image: 254 } &&
                     _objects.SingleOrDefault(value => value.ObjectId == message.TargetObjectId) is { } bloodTarget)
                 {
                     _renderer!.BeginMir2MonsterTargetEffect(Mir2MonsterImage.BloodEvilAxeman, bloodTarget.ObjectId, bloodTarget.Location, timestamp);
                 }
 
-                if (message.Action == ObjectCombatAction.Spell && message.Magic == MagicType.UmeiKillingElement && monster.Definition is { Profile: MirProfile.Mir3, Image: (ushort)Mir3MonsterImage.WhiteWolfWarrior })
+                if (message.Action == ObjectCombatAction.Cast && message.Magic == MagicType.Mir3FrozenEarth && monster.Definition is { Profile: MirProfile.Mir3, Image: (ushort)Mir3MonsterImage.WhiteWolfWarrior })
                 {
                     _renderer!.BeginWerewolfFrozenEarth(monster.ObjectId, monster.Location, message.Direction, timestamp);
                 }
@@ -150,7 +150,7 @@ internal sealed partial class GameScene : IDisposable
                 // BanyaGuard2 reacts to BalefulPolearm or GeneralRangeAttack, and BanyaGuard1 only
                 // to SwiftMovement. The && binds tighter than ||, so each image pairs only with
                 // its own magic types.
-                if (message.Action == ObjectCombatAction.Spell && monster.Definition is { Profile: MirProfile.Mir3, Image: (ushort)Mir3MonsterImage.BanyaGuard1 or (ushort)Mir3MonsterImage.BanyaGuard2 } guard &&
+                if (message.Action == ObjectCombatAction.Cast && monster.Definition is { Profile: MirProfile.Mir3, Image: (ushort)Mir3MonsterImage.BanyaGuard1 or (ushort)Mir3MonsterImage.BanyaGuard2 } guard &&
                     (guard.Image == (ushort)Mir3MonsterImage.BanyaGuard2 && message.Magic is MagicType.BalefulPolearm or MagicType.GeneralRangeAttack ||
                     guard.Image == (ushort)Mir3MonsterImage.BanyaGuard1 && message.Magic == MagicType.SwiftMovement))
                 {
@@ -176,19 +176,19 @@ internal sealed partial class GameScene : IDisposable
                     _renderer!.BeginBanyaTempleGuardAttack((Mir3MonsterImage)mirageGuard.Image, false, monster.ObjectId, monster.Location, message.Direction, timestamp);
                 }
 
-                if (message.Action == ObjectCombatAction.Spell && message.Magic == MagicType.SwiftMovement && monster.Definition is { Profile: MirProfile.Mir3, Image: (ushort)Mir3MonsterImage.SkeletonWarrior or (ushort)Mir3MonsterImage.BanyaGuard4 })
+                if (message.Action == ObjectCombatAction.Cast && message.Magic == MagicType.SwiftMovement && monster.Definition is { Profile: MirProfile.Mir3, Image: (ushort)Mir3MonsterImage.SkeletonWarrior or (ushort)Mir3MonsterImage.BanyaGuard4 })
                 {
                     var guardTarget = _objects.SingleOrDefault(value => value.ObjectId == message.TargetObjectId);
                     _renderer!.BeginRemoteMagicCast(message.Magic, monster.ObjectId, guardTarget?.ObjectId ?? 0, guardTarget?.Location ?? default, timestamp, true);
                 }
 
-                if (message.Action == ObjectCombatAction.Spell && message.Magic is MagicType.SwiftMovement or MagicType.CormorantDive && monster.Definition is { Mir3AI: Mir3MonsterAI.MalgaSniperLeader })
+                if (message.Action == ObjectCombatAction.Cast && message.Magic is MagicType.SwiftMovement or MagicType.CormorantDive && monster.Definition is { Mir3AI: Mir3MonsterAI.MalgaSniperLeader })
                 {
                     var malgaTarget = _objects.SingleOrDefault(value => value.ObjectId == message.TargetObjectId);
                     _renderer!.BeginRemoteMagicCast(message.Magic, monster.ObjectId, malgaTarget?.ObjectId ?? 0, malgaTarget?.Location ?? default, timestamp, true);
                 }
 
-                if (message.Action == ObjectCombatAction.Spell && message.Magic == MagicType.Charge && monster.Definition is { Profile: MirProfile.Mir3, Image: (ushort)Mir3MonsterImage.PalaceCaptain or (ushort)Mir3MonsterImage.DeluxePalaceCaptain })
+                if (message.Action == ObjectCombatAction.Cast && message.Magic == MagicType.Charge && monster.Definition is { Profile: MirProfile.Mir3, Image: (ushort)Mir3MonsterImage.PalaceCaptain or (ushort)Mir3MonsterImage.DeluxePalaceCaptain })
                 {
                     var banyaCaptainTarget = _objects.SingleOrDefault(value => value.ObjectId == message.TargetObjectId);
                     _renderer!.BeginRemoteMagicCast(message.Magic, monster.ObjectId, banyaCaptainTarget?.ObjectId ?? 0, banyaCaptainTarget?.Location ?? default, timestamp, true);
@@ -203,12 +203,12 @@ internal sealed partial class GameScene : IDisposable
                 // On death, every client-side reference to this monster is dropped: the plain
                 // target, the target window, the auto-combat target and the magic target. Each
                 // check is independent, so one monster may be in several of them at once.
-                if (message.Action == ObjectCombatAction.Death && ReferenceEquals(_targetedMonster, monster))
+                if (message.Action == ObjectCombatAction.Die && ReferenceEquals(_targetedMonster, monster))
                 {
                     _targetedMonster = null;
                 }
 
-                if (message.Action == ObjectCombatAction.Death && _monsterTargetWindow?.IsTarget(monster) == true)
+                if (message.Action == ObjectCombatAction.Die && _monsterTargetWindow?.IsTarget(monster) == true)
                 {
                     _monsterTargetWindow.SetTarget(null);
                 }
@@ -216,7 +216,7 @@ internal sealed partial class GameScene : IDisposable
                 // A dead auto-combat target that qualifies for auto-harvest has its id stored
                 // before the intent is cleared. ClearAutoCombatIntent drops the reference to the
                 // monster, so the id must be captured first.
-                if (message.Action == ObjectCombatAction.Death && ReferenceEquals(_autoCombatTarget, monster))
+                if (message.Action == ObjectCombatAction.Die && ReferenceEquals(_autoCombatTarget, monster))
                 {
                     if (IsAutoHarvestMonster(monster))
                     {
@@ -226,7 +226,7 @@ internal sealed partial class GameScene : IDisposable
                     ClearAutoCombatIntent();
                 }
 
-                if (message.Action == ObjectCombatAction.Death && ReferenceEquals(_magicTargetedMonster, monster))
+                if (message.Action == ObjectCombatAction.Die && ReferenceEquals(_magicTargetedMonster, monster))
                 {
                     _magicTargetedMonster = null;
                 }
@@ -279,7 +279,7 @@ internal sealed partial class GameScene : IDisposable
 
         // Only Attack and Spell get a presentation. Any other action returns after the attack
         // check.
-        if (message.Action != ObjectCombatAction.Spell)
+        if (message.Action != ObjectCombatAction.Cast)
         {
             return;
         }
@@ -355,7 +355,7 @@ internal sealed partial class GameScene : IDisposable
 
         // A negative CheckItem stat is clamped to 0, so the pickup radius then covers only the
         // user's own tile.
-        var radius = Math.Max(0, user.Stats[StatType.CheckItem]);
+        var radius = Math.Max(0, user.Stats[StatType.PickupRadius]);
         // Distance is Chebyshev (the larger of the X and Y offsets), so the radius is a square.
         // With radius 2 and the user at (10,10), an item at (12,9) is in range and one at (13,10)
         // is not.

@@ -1,8 +1,6 @@
-using PrivoRa.Client.Core;
 using PrivoRa.Client.Networking;
 using PrivoRa.Client.UserInterface;
 using PrivoRa.Client.World;
-using PrivoRa.Client.World.Assets;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.AssetLibrary;
 using PrivoRa.Shared;

@@ -25,7 +25,7 @@ internal sealed partial class GameScene
                 && mailboxWindow.TakeSourceWindowRequest() is { } sourceWindow
             )
             {
-                if (sourceWindow == ItemOwnerType.Inventory)
+                if (sourceWindow == ItemOwnerType.CharacterInventory)
                 {
                     EnsureInventoryOpen();
                 }
@@ -140,7 +140,7 @@ internal sealed partial class GameScene
                 && _inventoryWindow?.TakeItemClick() is { } slot
             )
             {
-                clickedPlacement = new ItemPlacement(ItemOwnerType.Inventory, slot);
+                clickedPlacement = new ItemPlacement(ItemOwnerType.CharacterInventory, slot);
             }
             else if (
                 window == FloatingWindow.Equipment
@@ -148,7 +148,7 @@ internal sealed partial class GameScene
             )
             {
                 clickedPlacement = new ItemPlacement(
-                    ItemOwnerType.Equipment,
+                    ItemOwnerType.CharacterEquipment,
                     (int)equipmentSlot
                 );
             }
@@ -157,7 +157,7 @@ internal sealed partial class GameScene
                 && _storageWindow?.TakeItemClick() is { } storageSlot
             )
             {
-                clickedPlacement = new ItemPlacement(ItemOwnerType.Storage, storageSlot);
+                clickedPlacement = new ItemPlacement(ItemOwnerType.AccountStorage, storageSlot);
             }
             else if (
                 window == FloatingWindow.Guild
@@ -249,14 +249,7 @@ internal sealed partial class GameScene
                 {
                     // Queued unsent with zero times; the actual send and confirmation tracking
                     // happen elsewhere.
-                    _pendingItemUse = new PendingItemUse(
-                        itemUse,
-                        unlock: false,
-                        applyAsAppearance: false,
-                        queuedAt: 0,
-                        sentAt: 0,
-                        confirmed: false
-                    );
+                    _pendingItemUse = new PendingItemUse(itemUse, false, false, 0, 0, false);
                 }
 
                 SyncItemInteraction();
@@ -329,7 +322,7 @@ internal sealed partial class GameScene
         if (
             !_inventory.TryGetCarriedItem(itemId, out var item)
             || !_inventory.TryGetDefinition(item.ItemDefinitionId, out var definition)
-            || (definition.Restrictions & ItemRestrictions.Bound) != 0
+            || (definition.Restrictions & ItemRestrictions.CannotTrade) != 0
         )
         {
             return;
@@ -416,7 +409,7 @@ internal sealed partial class GameScene
         }
 
         var destinationOwner = isStorage
-            ? ItemOwnerType.Storage
+            ? ItemOwnerType.AccountStorage
             : ItemOwnerType.CompanionBag;
         // When no free or stackable destination slot is found, nothing is sent but the click is
         // still consumed.
@@ -497,8 +490,8 @@ internal sealed partial class GameScene
 
         var sourceIsGuildStorage = held.Source.OwnerType == ItemOwnerType.GuildStorage;
         var destinationIsGuildStorage = placement.OwnerType == ItemOwnerType.GuildStorage;
-        var ownerCanWithdraw = _guildState.SelfHas(GuildPermissions.Withdraw);
-        var ownerCanStore = _guildState.SelfHas(GuildPermissions.Store);
+        var ownerCanWithdraw = _guildState.SelfHas(GuildPermissions.TakeItem);
+        var ownerCanStore = _guildState.SelfHas(GuildPermissions.StoreItem);
         // A move inside guild storage needs either withdraw or store permission; a move out needs
         // withdraw; a move in needs store.
         if (sourceIsGuildStorage && destinationIsGuildStorage && !ownerCanWithdraw && !ownerCanStore)
@@ -525,7 +518,7 @@ internal sealed partial class GameScene
 
         // Equipment only accepts items from carried owners that the current appearance profile can
         // wear in that slot.
-        if (placement.OwnerType == ItemOwnerType.Equipment)
+        if (placement.OwnerType == ItemOwnerType.CharacterEquipment)
         {
             if (!ItemOwnerRules.IsCarried(held.Source.OwnerType))
             {
@@ -549,7 +542,7 @@ internal sealed partial class GameScene
             return;
         }
         else if (
-            placement.OwnerType == ItemOwnerType.Inventory
+            placement.OwnerType == ItemOwnerType.CharacterInventory
             && placement.Slot >= _inventory.Capacity
             && !TryGetItemAt(placement, out _)
         )
@@ -557,7 +550,7 @@ internal sealed partial class GameScene
             return;
         }
         else if (
-            placement.OwnerType == ItemOwnerType.Storage
+            placement.OwnerType == ItemOwnerType.AccountStorage
             && placement.Slot >= _inventory.StorageCapacity
         )
         {
@@ -622,7 +615,7 @@ internal sealed partial class GameScene
             return;
         }
 
-        if ((definition.Restrictions & ItemRestrictions.Undroppable) != 0)
+        if ((definition.Restrictions & ItemRestrictions.CannotDrop) != 0)
         {
             return;
         }

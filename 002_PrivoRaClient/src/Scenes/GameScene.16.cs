@@ -1,16 +1,13 @@
 using System.Drawing;
 using System.Numerics;
-using PrivoRa.Client.AssetPackages;
 using PrivoRa.Client.Audio;
 using PrivoRa.Client.Graphics;
 using PrivoRa.Client.Networking;
 using PrivoRa.Client.UserInterface;
 using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
-using PrivoRa.Client.World.Objects.Effects;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
-using Keys = Vortice.Win32.VirtualKey;
 
 namespace PrivoRa.Client.Scenes;
 
@@ -34,7 +31,7 @@ internal sealed partial class GameScene : IDisposable
             || _pendingBeltConfiguration is not null
             || _inventory.Revision < _autoPotionInventoryRevisionRequired
             || _vitalsRevision < _autoPotionVitalsRevisionRequired
-            || IsMagicEffectActive(MagicType.BlessedArmour, timestamp))
+            || IsMagicEffectActive(MagicType.Mir3DarkConversion, timestamp))
         {
             return;
         }
@@ -93,16 +90,16 @@ internal sealed partial class GameScene : IDisposable
         // same choice.
         var choice = style switch
         {
-            AutoPotionStyle.Smart => candidates
+            AutoPotionStyle.BestFit => candidates
                 .Where(candidate => candidate.Recovery <= missing)
                 .OrderByDescending(candidate => candidate.Recovery)
                 .ThenBy(candidate => candidate.Item.Id)
                 .FirstOrDefault(),
-            AutoPotionStyle.Timid => candidates
+            AutoPotionStyle.SmallestFirst => candidates
                 .OrderBy(candidate => candidate.Recovery)
                 .ThenBy(candidate => candidate.Item.Id)
                 .FirstOrDefault(),
-            AutoPotionStyle.Greedy => candidates
+            AutoPotionStyle.LargestFirst => candidates
                 .OrderByDescending(candidate => candidate.Recovery)
                 .ThenBy(candidate => candidate.Item.Id)
                 .FirstOrDefault(),
@@ -111,7 +108,7 @@ internal sealed partial class GameScene : IDisposable
         // Smart first wants the largest potion that does not overshoot the missing amount; when
         // every candidate would overshoot it falls back to the smallest one that does, so some
         // potion is still drunk. E.g. 150 missing with potions of 200 and 500 picks the 200.
-        if (style == AutoPotionStyle.Smart && choice.Item.Id == 0)
+        if (style == AutoPotionStyle.BestFit && choice.Item.Id == 0)
         {
             choice = candidates
                 .Where(candidate => candidate.Recovery > missing)
@@ -126,8 +123,8 @@ internal sealed partial class GameScene : IDisposable
 
         _pendingItemUse = new PendingItemUse(
             new ItemUseRequestMessage(choice.Item.Id, string.Empty),
-            IsReconnect: false,
-            IsAutomatic: true,
+            RequestSent: false,
+            Automatic: true,
             InventoryRevision: _inventory.Revision,
             VitalsRevision: _vitalsRevision);
         return true;
@@ -138,7 +135,7 @@ internal sealed partial class GameScene : IDisposable
         // SingleOrDefault throws if the magic list holds more than one PotionMastery entry. When
         // it is absent or not learned, mastery adds nothing.
         var entry = _magicState!.Value.Entries.Cast<MagicWindowEntry?>()
-            .SingleOrDefault(candidate => candidate!.Value.Definition.Type == MagicType.PotionMastery);
+            .SingleOrDefault(candidate => candidate!.Value.Definition.Type == MagicType.Mir3PotionMastery);
         if (entry is not { Learned: { } learned })
             return 0;
 
@@ -162,7 +159,7 @@ internal sealed partial class GameScene : IDisposable
         // The held item is released before the move is pending so the cursor icon and the pending
         // slot marker never show at once.
         _heldItem = null;
-        _pendingItemMove = new PendingItemMove(message, IsReconnect: false, IsDeposit: false);
+        _pendingItemMove = new PendingItemMove(message, RequestSent: false, Accepted: false);
         SyncItemInteraction();
     }
 
@@ -196,7 +193,7 @@ internal sealed partial class GameScene : IDisposable
         if (light is not { } selected)
             return;
 
-        QueueItemMove(new ItemMoveRequestMessage(selected.Id, ItemOwnerType.Equipment,
+        QueueItemMove(new ItemMoveRequestMessage(selected.Id, ItemOwnerType.CharacterEquipment,
             (byte)EquipmentSlot.Light));
     }
 
@@ -216,7 +213,7 @@ internal sealed partial class GameScene : IDisposable
         _heldItem = null;
         _pendingItemDrop = new PendingItemDrop(
             new ItemDropRequestMessage(held.ItemId, amount),
-            held.Source, IsReconnect: false, IsDelete: false);
+            held.Source, RequestSent: false, Accepted: false);
         SyncItemInteraction();
     }
 
@@ -226,18 +223,18 @@ internal sealed partial class GameScene : IDisposable
         {
             // Each container case returns the item found at the slot; the grouped case below
             // covers known containers with an empty slot, and only an unknown owner type throws.
-            case ItemOwnerType.Inventory when _inventory.TryGetItem(placement.Slot, out var inventoryItem):
+            case ItemOwnerType.CharacterInventory when _inventory.TryGetItem(placement.Slot, out var inventoryItem):
                 itemId = inventoryItem.Id;
                 return true;
             case ItemOwnerType.GuildStorage when _inventory.TryGetGuildStorage(placement.Slot, out var guildItem):
                 itemId = guildItem.Id;
                 return true;
-            case ItemOwnerType.Equipment when _inventory.TryGetEquipment(
+            case ItemOwnerType.CharacterEquipment when _inventory.TryGetEquipment(
                 (EquipmentSlot)(byte)placement.Slot,
                 out var equipmentItem):
                 itemId = equipmentItem.Id;
                 return true;
-            case ItemOwnerType.Storage when _inventory.TryGetStorage(placement.Slot, out var storageItem):
+            case ItemOwnerType.AccountStorage when _inventory.TryGetStorage(placement.Slot, out var storageItem):
                 itemId = storageItem.Id;
                 return true;
             case ItemOwnerType.CompanionEquipment when _inventory.TryGetCompanionEquipment(
@@ -250,10 +247,10 @@ internal sealed partial class GameScene : IDisposable
                 out var companionBagItem):
                 itemId = companionBagItem.Id;
                 return true;
-            case ItemOwnerType.Inventory
+            case ItemOwnerType.CharacterInventory
                 or ItemOwnerType.GuildStorage
-                or ItemOwnerType.Equipment
-                or ItemOwnerType.Storage
+                or ItemOwnerType.CharacterEquipment
+                or ItemOwnerType.AccountStorage
                 or ItemOwnerType.CompanionEquipment
                 or ItemOwnerType.CompanionBag:
                 itemId = 0;
@@ -306,7 +303,7 @@ internal sealed partial class GameScene : IDisposable
             if (_pendingTradeOfferSlot < 0 || _pendingTradeOfferItemId <= 0 || _tradeWindow?.Active != true
                 || !_inventory.TryGetCarriedItem(_pendingTradeOfferItemId, out var offeredItem)
                 || !_inventory.TryGetDefinition(offeredItem.ItemDefinitionId, out var offeredDefinition)
-                || (offeredDefinition.Restrictions & ItemRestrictions.TradingDisabled) != 0)
+                || (offeredDefinition.Restrictions & ItemRestrictions.CannotTrade) != 0)
             {
                 _itemDropDialog.Close();
                 _pendingTradeOfferSlot = -1;
@@ -337,7 +334,7 @@ internal sealed partial class GameScene : IDisposable
             return;
         }
 
-        if ((definition.Restrictions & ItemRestrictions.DroppingDisabled) != 0)
+        if ((definition.Restrictions & ItemRestrictions.CannotDrop) != 0)
         {
             _itemDropDialog.Close();
             return;
@@ -378,10 +375,10 @@ internal sealed partial class GameScene : IDisposable
         {
             switch (gemTargetOwner)
             {
-                case ItemOwnerType.Inventory:
+                case ItemOwnerType.CharacterInventory:
                     pendingInventorySlot = gemTargetSlot;
                     break;
-                case ItemOwnerType.Storage:
+                case ItemOwnerType.AccountStorage:
                     pendingStorageSlot = gemTargetSlot;
                     break;
                 case ItemOwnerType.CompanionBag:
@@ -394,13 +391,13 @@ internal sealed partial class GameScene : IDisposable
         {
             switch (pending.Message.DestinationOwnerType)
             {
-                case ItemOwnerType.Inventory:
+                case ItemOwnerType.CharacterInventory:
                     pendingInventorySlot = pending.Message.DestinationSlot;
                     break;
-                case ItemOwnerType.Equipment:
+                case ItemOwnerType.CharacterEquipment:
                     pendingEquipmentSlot = (EquipmentSlot)(byte)pending.Message.DestinationSlot;
                     break;
-                case ItemOwnerType.Storage:
+                case ItemOwnerType.AccountStorage:
                     pendingStorageSlot = pending.Message.DestinationSlot;
                     break;
                 case ItemOwnerType.GuildStorage:

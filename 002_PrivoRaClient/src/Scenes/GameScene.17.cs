@@ -1,20 +1,12 @@
 using System.Diagnostics;
 using System.Drawing;
 using PrivoRa.AssetLibrary;
-using PrivoRa.Client.Diagnostics;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Network;
-using PrivoRa.Client.Replay;
 using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Client.UserInterface;
-using PrivoRa.Client.Input;
 using PrivoRa.Shared;
-using PrivoRa.Shared.Configuration;
-using PrivoRa.Shared.Localization;
 using PrivoRa.Shared.Networking;
-using PrivoRa.Shared.Services;
-using Keys = System.Windows.Forms.Keys;
 using Vortice.Mathematics;
 
 namespace PrivoRa.Client.Scenes;
@@ -81,8 +73,8 @@ sealed partial class GameScene
             }
             // Fallback when the spell is not in the magic list or has a blank name. The enum name
             // has "Mir2" and "Mir3" removed and is then split at case changes.
-            return SplitPascalCase(status.SourceMagic.ToString().Replace("Mir2", string.Empty, StringComparison.Ordinal)
-                .Replace("Mir3", string.Empty, StringComparison.Ordinal));
+            return SplitPascalCase(status.SourceMagic.ToString().Replace("Mir2", string.Empty)
+                .Replace("Mir3", string.Empty));
         }
         return status.Kind switch
         {
@@ -95,8 +87,8 @@ sealed partial class GameScene
             MonsterStatusKind.BlessedArmour => "Blessed Armour",
             MonsterStatusKind.UltimateEnhancer => "Ultimate Enhancer",
             MonsterStatusKind.EnergyShield => "Energy Shield",
-            MonsterStatusKind.Mir2Reward => "Mir 2 Reward Bonus",
-            MonsterStatusKind.Mir3Reward => "Mir 3 Reward Bonus",
+            MonsterStatusKind.Mir2RewardBonus => "Mir 2 Reward Bonus",
+            MonsterStatusKind.Mir3RewardBonus => "Mir 3 Reward Bonus",
             _ => SplitPascalCase(status.Kind.ToString())
         };
     }

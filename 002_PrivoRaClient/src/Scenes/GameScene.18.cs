@@ -3,17 +3,12 @@ using System.Collections.Frozen;
 using System.Linq;
 using System.Net.Sockets;
 using System.Numerics;
-using PrivoRa.AssetLibrary.MirFiles;
 using Vortice.Mathematics;
 using PrivoRa.Client.Audio;
 using PrivoRa.Client.Graphics;
 using PrivoRa.Client.World;
-using PrivoRa.Client.World.Effects;
 using PrivoRa.Client.World.Objects;
-using PrivoRa.Client.UI;
 using PrivoRa.Shared;
-using PrivoRa.Shared.Framing;
-using PrivoRa.Shared.MirFiles;
 using PrivoRa.Shared.Networking;
 using WinForms = global::System.Windows.Forms;
 
@@ -212,7 +207,7 @@ internal sealed partial class GameScene : IDisposable
             return actionRequest;
         }
 
-        if (_townWorkPhase != TownWorkVisitPhase.None)
+        if (_townWorkPhase != TownWorkPhase.None)
             return CreateTownWorkAction(_user, timestamp);
 
         // Mining runs only when automatic play is off. When it is on, mining is reached from
@@ -270,7 +265,7 @@ internal sealed partial class GameScene : IDisposable
                 return CreateAutoReturnAction(user, timestamp);
             }
 
-            if (_townWorkPhase != TownWorkVisitPhase.None)
+            if (_townWorkPhase != TownWorkPhase.None)
                 return CreateTownWorkAction(user, timestamp);
 
             var activeTownTriggers = GetActiveTownTriggers();

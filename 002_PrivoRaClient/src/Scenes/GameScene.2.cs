@@ -14,7 +14,7 @@ namespace PrivoRa.Client.Scenes;
 
 internal sealed partial class GameScene : IDisposable
 {
-    public IReadOnlyList<(MagicType Type, string Name)> ControllerSpells => _magicState?.Entries.Where(entry => entry.ControllerInvocation.IsValid && (entry.Flags & MagicEntryFlags.ControllerAssigned) != 0).Select(entry => (entry.Type, entry.Name)).ToArray() ?? Array.Empty<(MagicType, string)>();
+    public IReadOnlyList<(MagicType Type, string Name)> ControllerSpells => _magicState?.Entries.Where(entry => entry.Learned is not null).Select(entry => (entry.Definition.Type, entry.Definition.Name)).ToArray() ?? Array.Empty<(MagicType, string)>();
     public void SetControllerPresentation(ControllerBinding[]? bindings, ControllerButtons modifiers) { if (ReferenceEquals(bindings, _controllerDisplayBindings) && modifiers == _controllerDisplayModifiers) return; _controllerDisplayBindings = bindings; _controllerDisplayModifiers = modifiers; _magicBar?.SetControllerBindings(bindings, modifiers); _beltWindow?.SetShortcutLabels(GetDisplayedBeltLabels()); }
     /// <summary>
     /// Belt slot n is labelled from the binding for shortcut action 23 + n, or shows a dash when
@@ -54,7 +54,7 @@ internal sealed partial class GameScene : IDisposable
     {
         if (_controllerDirection is { } direction)
         {
-            if (!_user!.TryMove(_map!, IsMovementOccupiedOrProtectedDoor, direction, run: _controllerRun, timestamp, out var movement)) return null; return new MovementGameActionRequest(movement);
+            if (!_user!.TryMove(_map!, IsMovementOccupiedOrProtectedDoor, direction, wantsToRun: _controllerRun, timestamp, out var movement)) return null; return new MovementGameActionRequest(movement);
         }
         var target = _magicTargetedMonster;
         if (target is not null && IsEligiblePhysicalAttackTarget(target)) return CreateMonsterTargetAction(timestamp, target);
@@ -90,12 +90,12 @@ internal sealed partial class GameScene : IDisposable
         finally { _autoAmuletPreview = null; }
         // Swapping in a better amulet uses the whole turn; the spell is chosen again on a later
         // tick once the move completes.
-        if (selectedAmulet is { } replacement) { QueueItemMove(new(replacement.Id, ItemOwnerType.Player, (int)EquipmentSlot.Relief)); return true; }
+        if (selectedAmulet is { } replacement) { QueueItemMove(new(replacement.Id, ItemOwnerType.CharacterEquipment, (int)EquipmentSlot.Amulet)); return true; }
         return candidate is { } chosen && TryCreateAutoMagicCast(chosen.Entry, chosen.TargetObjectId, chosen.Target, chosen.Direction, timestamp, out request, false);
     }
     private bool TryQueueAutoDarkStone(MonsterObject target, long timestamp)
     {
-        if (_user!.Appearance.Class is not (CharacterClass.Wizard or CharacterClass.Archer)) return false;
+        if (_user!.Appearance.Class is not (CharacterClass.Wizard or CharacterClass.Assassin)) return false;
         // An in-flight item move counts as handled so a second swap is not queued on top of it.
         if (_pendingItemMove != null) return true;
         if (!CanSelectAutoAmulet || !_user.CanAct(timestamp)) return false;
@@ -114,20 +114,20 @@ internal sealed partial class GameScene : IDisposable
         }
         finally { _autoAmuletPreview = null; }
         if (selectedStone is not { } replacement) return false;
-        QueueItemMove(new(replacement.Id, ItemOwnerType.Player, (int)EquipmentSlot.Relief));
+        QueueItemMove(new(replacement.Id, ItemOwnerType.CharacterEquipment, (int)EquipmentSlot.Amulet));
         return true;
     }
     private double ScoreAutoDarkStone(MonsterObject target) => AutoPlayElementalDamage.EstimatePhysical(0, default(CombatElement), GetAutoPlayStatsAffinity(), GetAutoPlayStats(), target.Definition.Basic?.Stats);
     private Stats GetAutoAmuletStats(EquipmentItemSnapshot replacement)
     {
         Stats Contribution(EquipmentItemSnapshot item) => EquipmentRules.IsBroken(_inventory.GetDefinition(item.ItemDefinitionId), item.CurrentDurability) ? new() : Stats.Combine(_inventory.GetDefinition(item.ItemDefinitionId).Stats, item.AddedStats, item.EnhancementStats);
-        var existing = _inventory.TryGetEquipment(EquipmentSlot.Relief, out var item) ? Contribution(item) : new();
+        var existing = _inventory.TryGetEquipment(EquipmentSlot.Amulet, out var item) ? Contribution(item) : new();
         // Preview stats are the current stats plus the replacement minus the equipped relief item;
         // broken items contribute nothing on either side.
         return Stats.Combine(_user!.Stats, Contribution(replacement), new(existing.Entries.Select(stat => new ItemStat(stat.Type, -stat.Amount))));
     }
     private void ApplyAutoMountEquipment(long mountId) { if (_equippedOwnedMountId != mountId) _autoMountDenied = null; _equippedOwnedMountId = mountId; }
-    private MapTravelGoal? GetAutoMountJourney() => _manualTravelIntent is { } manual ? manual.Goal : _returningToHuntingMap && _autoHuntingMapId is { } homeMapId ? new(homeMapId, default, Source: MapTravelGoalSource.AutoReturn) : _mapTravelGoal is { Source: var source } goal && IsDestinationTravelSource(source) ? source is MapTravelGoalSource.CameraFollow or MapTravelGoalSource.SpectatorFollow ? goal with { Source = MapTravelGoalSource.AutoFollow, RequestedLocation = default } : goal : null;
+    private MapTravelGoal? GetAutoMountJourney() => _manualTravelIntent is { } manual ? manual.Goal : _returningToHuntingMap && _autoHuntingMapId is { } homeMapId ? new(homeMapId, default, false, MapTravelGoalSource.AutoReturn) : _mapTravelGoal is { Source: var source } goal && IsDestinationTravelSource(source) ? source is MapTravelGoalSource.CameraFollow or MapTravelGoalSource.SpectatorFollow ? goal with { Source = MapTravelGoalSource.AutoFollow, RequestedLocation = default } : goal : null;
     private bool TryCreateTravelMount(long timestamp, out GameActionRequest? request)
     {
         request = null;
@@ -161,12 +161,12 @@ internal sealed partial class GameScene : IDisposable
         // Applied only completes the transition when the appearance change was already seen and
         // matches the result; otherwise it stays pending as confirmed, so a later appearance
         // update clears it.
-        if (result.Result == MountToggleResult.Applied) { _automaticMountTransition = !transition.AppearanceObserved || _user!.IsMounted != result.Mounted ? transition with { Confirmed = true } : null; return; }
+        if (result.Result == MountToggleResult.Success) { _automaticMountTransition = !transition.AppearanceObserved || _user!.IsMounted != result.Mounted ? transition with { Confirmed = true } : null; return; }
         _automaticMountTransition = null;
         // Only a denied mount attempt blocks further tries, and only for this map and this mount;
         // a failed dismount just backs off. ApplyAutoMountEquipment clears the block when a
         // different mount is equipped.
-        if (transition.Mounted && result.Result is MountToggleResult.ConditionDenied or MountToggleResult.NoOwnedMount) _autoMountDenied = (_mapId, _equippedOwnedMountId);
+        if (transition.Mounted && result.Result is MountToggleResult.MapRestricted or MountToggleResult.NoMountEquipped) _autoMountDenied = (_mapId, _equippedOwnedMountId);
         // Any non-applied result waits one second before the next automatic toggle, since
         // Stopwatch.Frequency is ticks per second.
         _autoMountRetryAt = timestamp + Stopwatch.Frequency;

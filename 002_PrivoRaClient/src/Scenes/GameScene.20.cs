@@ -2,9 +2,7 @@
 
 using PrivoRa.AssetLibrary;
 using PrivoRa.Client.Audio;
-using PrivoRa.Client.Rendering;
 using PrivoRa.Client.UserInterface;
-using PrivoRa.Client.UserInterface.Components;
 using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
@@ -45,7 +43,7 @@ internal sealed unsafe partial class GameScene : IDisposable
                 {
                     var teleportItem = _inventory.Items
                         .OrderBy(item => item.Slot)
-                        .FirstOrDefault(item => _inventory.GetDefinition(item.ItemDefinitionId).SubType == ItemSubType.Teleport);
+                        .FirstOrDefault(item => _inventory.GetDefinition(item.ItemDefinitionId).SubType == ItemSubType.TownTeleport);
                     // Dismounting comes first and is returned as its own action; the attempt flag
                     // stays unset so the teleport is retried on the next call.
                     if (teleportItem.Id != 0 && TryDismountForAction(timestamp, out var dismount))
@@ -58,7 +56,7 @@ internal sealed unsafe partial class GameScene : IDisposable
                     _townTeleportAttempted = true;
                     if (teleportItem.Id != 0)
                     {
-                        _pendingItemUse = new PendingItemUse(new ItemUseRequestMessage(teleportItem.Id, DesktopItemUsageContext.Inventory, 0, 0, 0), false, false, 0, 0, false);
+                        _pendingItemUse = new PendingItemUse(new ItemUseRequestMessage(teleportItem.Id), false, false, 0, 0, false);
                         _townTeleportPending = true;
                         // Any walking route is dropped while the teleport is in flight so the
                         // character does not start moving toward town at the same time.
@@ -264,10 +262,10 @@ internal sealed unsafe partial class GameScene : IDisposable
                 {
                     TownWorkPhase.Sell => NpcService.Sell,
                     TownWorkPhase.Repair => NpcService.Repair,
-                    TownWorkPhase.Buy => NpcService.QuickBuy,
+                    TownWorkPhase.Buy => NpcService.Buy,
                     _ => throw new InvalidOperationException("The town-work service phase is invalid.")
                 };
-                var missingQuickBuyItemIds = service == NpcService.QuickBuy ? GetMissingQuickBuyItemIds() : null;
+                var missingQuickBuyItemIds = service == NpcService.Buy ? GetMissingQuickBuyItemIds() : null;
                 var town = _lastRecognizedTown ?? throw new InvalidOperationException("Town work has no recognized town.");
                 var townSafeZoneId = town.SafeZoneId;
                 var placements = _worldKnowledge.NpcPlacements
@@ -277,7 +275,7 @@ internal sealed unsafe partial class GameScene : IDisposable
                     .OrderBy(value => value.PlacementId);
                 // Sell and Repair use only the lowest-numbered matching merchant; Buy keeps all
                 // merchants that stock a missing item, in placement order.
-                _townNpcPlacements = (service == NpcService.QuickBuy ? placements : placements.Take(1)).ToArray();
+                _townNpcPlacements = (service == NpcService.Buy ? placements : placements.Take(1)).ToArray();
                 _townWorkPhase = phase;
                 // The placement list just built is kept; only the index and pending flag are
                 // reset.
@@ -325,10 +323,10 @@ internal sealed unsafe partial class GameScene : IDisposable
             _inventory.Items.OrderBy(item => item.Id).Select(item =>
             {
                 var definition = _inventory.GetDefinition(item.ItemDefinitionId);
-                // A stack counts as sellable only if its mode allows it, the Sellable restriction
+                // A stack counts as sellable only if its mode allows it, the CannotSell restriction
                 // bit is clear, and it would fetch a price above zero.
                 var unrestricted = LootPreferenceRules.QuickSells(modes.GetValueOrDefault(definition.Id), item.AddedStats) &&
-                    (definition.Restrictions & ItemRestrictions.Sellable) == 0 &&
+                    (definition.Restrictions & ItemRestrictions.CannotSell) == 0 &&
                     ItemSaleRules.GetUnitPrice(definition, item.CurrentDurability, Stats.Combine(item.AddedStats, item.EnhancementStats)) > 0;
                 return new QuickSellStack(item.Id, item.ItemDefinitionId, item.Amount, unrestricted);
             }).ToArray(),
@@ -368,7 +366,7 @@ internal sealed unsafe partial class GameScene : IDisposable
     {
         TownWorkPhase.Sell => NpcTownWorkAction.Sell,
         TownWorkPhase.Repair => NpcTownWorkAction.Repair,
-        TownWorkPhase.Buy => NpcTownWorkAction.QuickBuy,
+        TownWorkPhase.Buy => NpcTownWorkAction.Buy,
         _ => throw new InvalidOperationException("The town-work phase has no NPC action.")
     };
 
@@ -429,7 +427,7 @@ internal sealed unsafe partial class GameScene : IDisposable
 
         var settings = _autoTownSettings ?? AutoTownSettings.Default;
         var triggers = TownTrigger.None;
-        if (settings.ReturnWhenNoHealthPotions && !HasPotion(ItemSubType.Potion))
+        if (settings.ReturnWhenNoHealthPotions && !HasPotion(ItemSubType.HealthPotion))
         {
             triggers |= TownTrigger.NoHealthPotions;
         }

@@ -2,10 +2,7 @@
 namespace PrivoRa.Client.Scenes;
 
 using Vortice.Direct2D1;
-using PrivoRa.AssetLibrary.Values;
 using PrivoRa.Client.Audio;
-using PrivoRa.Client.Devices.Input;
-using PrivoRa.Client.Dialogue;
 using PrivoRa.Client.Networking;
 using PrivoRa.Client.UserInterface;
 using PrivoRa.Client.World;
@@ -23,13 +20,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Concurrent;
 using System.Threading.Channels;
-using PrivoRa.Client.UniTopia;
-using PrivoRa.Client.Chat;
-using PrivoRa.Shared.Logging;
-using PrivoRa.Client.Devices.Display;
-using PrivoRa.Client.Rendering;
 using System.Drawing.Drawing2D;
-using PrivoRa.AssetLibrary.ClientResources;
 
 /// <summary>
 /// The in-game world scene - the main gameplay scene.
@@ -306,7 +297,7 @@ internal sealed partial class GameScene : IDisposable
         if (blocker?.Definition.Basic is
                 { Level: var blockerLevel } &&
             blockerLevel < user.Level &&
-            TryGetAutoUseMagic(MagicType.FlameKick, out MagicWindowEntry flameKickEntry) &&
+            TryGetAutoUseMagic(MagicType.Mir3TaoistCombatKick, out MagicWindowEntry flameKickEntry) &&
             CanAffordAndCast(flameKickEntry, timestamp))
         {
             // The kick pushes the blocker one more cell in the same direction, so that landing
@@ -338,7 +329,7 @@ internal sealed partial class GameScene : IDisposable
         }
 
         if (!TryGetAutoUseMagic(
-                MagicType.Transparency,
+                MagicType.Mir3Transparency,
                 out MagicWindowEntry transparencyEntry) ||
             !CanAffordAndCast(transparencyEntry, timestamp))
             return false;
@@ -382,8 +373,8 @@ internal sealed partial class GameScene : IDisposable
     {
         request = null;
         MagicType skillType = user.Appearance.Profile == MirProfile.Mir3
-            ? MagicType.ShoulderDash
-            : MagicType.Bisang;
+            ? MagicType.Mir3ShoulderDash
+            : MagicType.Mir2ShoulderDash;
         if (!TryGetAutoUseMagic(skillType, out MagicWindowEntry entry) ||
             !CanAffordAndCast(entry, timestamp) ||
             !CanShoulderDashCreateAutomaticEgress(user, entry, direction))
@@ -411,7 +402,7 @@ internal sealed partial class GameScene : IDisposable
         LearnedMagic learned = entry.Learned!.Value;
         MagicDefinition definition = entry.Definition;
         int dashDistance;
-        if (definition.Type == MagicType.ShoulderDash)
+        if (definition.Type == MagicType.Mir3ShoulderDash)
         {
             (int, int) xPwrRange = definition.GetPowerRange(learned.Level);
             int maximumPower = xPwrRange.Item2;
@@ -421,10 +412,10 @@ internal sealed partial class GameScene : IDisposable
         else
         {
             int range = definition.GetParameter(
-                MagicParameterType.Range,
+                MagicParameterType.MaximumDistance,
                 learned.Level);
             int enhancedRange = definition.GetParameter(
-                MagicParameterType.ExtraRange,
+                MagicParameterType.DistanceVariance,
                 learned.Level);
             // checked makes a malformed definition throw rather than wrap; e.g. Range 3 and
             // ExtraRange 2 give a distance of 4 cells.
@@ -460,7 +451,7 @@ internal sealed partial class GameScene : IDisposable
             return false;
         // ShoulderDash may push more than one monster only from level 3 and needs every one
         // pushable; the other dash needs an allowed count and only the first blocker checked.
-        return blockers.Count != 0 && (definition.Type == MagicType.ShoulderDash
+        return blockers.Count != 0 && (definition.Type == MagicType.Mir3ShoulderDash
             ? (blockers.Count <= 1 || learned.Level >= 3) &&
               !blockers.Any(blocker => !CanShoulderDashPush(
                   user,
@@ -490,15 +481,15 @@ internal sealed partial class GameScene : IDisposable
         long timestamp)
     {
         MagicType skillType = user.Appearance.Profile == MirProfile.Mir3
-            ? MagicType.ShoulderDash
-            : MagicType.Bisang;
+            ? MagicType.Mir3ShoulderDash
+            : MagicType.Mir2ShoulderDash;
         if (!TryGetAutoUseMagic(skillType, out MagicWindowEntry entry) ||
             !CanAffordAndCast(entry, timestamp) ||
             !CanShoulderDashCreateAutomaticEgress(user, entry, direction))
             return 0;
 
         LearnedMagic learned = entry.Learned!.Value;
-        if (skillType == MagicType.ShoulderDash)
+        if (skillType == MagicType.Mir3ShoulderDash)
         {
             (int minimum, int maximum) =
                 entry.Definition.GetPowerRange(learned.Level);
@@ -507,10 +498,10 @@ internal sealed partial class GameScene : IDisposable
         }
 
         int range = entry.Definition.GetParameter(
-            MagicParameterType.Range,
+            MagicParameterType.MaximumDistance,
             learned.Level);
         int enhanced = entry.Definition.GetParameter(
-            MagicParameterType.ExtraRange,
+            MagicParameterType.DistanceVariance,
             learned.Level);
         // e.g. Range 3 and ExtraRange 4 give 3 + 1 = 4; the integer division rounds down.
         return range + (enhanced - 1) / 2;
@@ -524,7 +515,7 @@ internal sealed partial class GameScene : IDisposable
         out MagicWindowEntry entry)
     {
         UserObject user = _user;
-        if (!TryGetAutoUseMagic(MagicType.Interchange, out entry) ||
+        if (!TryGetAutoUseMagic(MagicType.Mir3Interchange, out entry) ||
             !CanAffordAndCast(entry, timestamp))
         {
             selected = null;
@@ -579,10 +570,10 @@ internal sealed partial class GameScene : IDisposable
         // The order sets the priority: PushBlast first and MagicShield last.
         foreach (MagicType skillType in new[]
         {
-            MagicType.PushBlast,
-            MagicType.FireStorm,
-            MagicType.ThunderStrike,
-            MagicType.MagicShield
+            MagicType.Mir3Repulsion,
+            MagicType.Mir2EnergyRepulsor,
+            MagicType.Mir2FireBurst,
+            MagicType.Mir2Repulsion
         })
         {
             if (!TryGetAutoUseMagic(skillType, out MagicWindowEntry entry) ||
@@ -607,7 +598,7 @@ internal sealed partial class GameScene : IDisposable
         MagicDefinition definition = entry.Definition;
         // MagicShield is skipped when the adjacent combat target could itself be pushed away, so
         // the current fight is not broken up.
-        if (definition.Type == MagicType.MagicShield &&
+        if (definition.Type == MagicType.Mir2Repulsion &&
             _autoCombatTarget is MonsterObject immediateTarget &&
             GetCellDistance(user.Location, immediateTarget.FinalLocation) == 1 &&
             CanAutomaticRepulsionPush(
@@ -660,11 +651,11 @@ internal sealed partial class GameScene : IDisposable
         // PushBlast strength is 6 + 3 per level against the level gap; e.g. level 2 gives 12, and
         // a blocker 4 levels below gives 12 - (-4) = 16 > 0. Other skills use their Power
         // parameter the same way.
-        return definition.Type == MagicType.PushBlast
+        return definition.Type == MagicType.Mir3Repulsion
             ? blockerLevel < user.Level &&
               (6 + magicLevel * 3) - (blockerLevel - user.Level) > 0
             : (definition.GetParameter(
-                  MagicParameterType.Power,
+                  MagicParameterType.SuccessChanceNumerator,
                   magicLevel) - (blockerLevel - user.Level) > 0);
     }
 }

@@ -1,15 +1,7 @@
-using PrivoRa.Client.Input;
-using PrivoRa.Client.Music;
-using PrivoRa.Client.Performance;
-using PrivoRa.Client.Rendering;
-using PrivoRa.Client.Timeline;
-using PrivoRa.Client.Timing;
-using PrivoRa.Client.Transport;
 using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
-using PrivoRa.Shared.Storage;
 using PrivoRa.Shared.World;
 using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
@@ -24,14 +16,14 @@ internal sealed partial class GameScene : IDisposable
     /// </summary>
     private static bool CanShoulderDashPush(UserObject user, MonsterObject monster, MagicDefinition definition, int magicLevel)
     {
-        if (monster.OwnerObjectId != 0 || monster.Definition.Basic is not { } basic || basic.Level > user.Level || basic.Flags.HasFlag(MonsterFlags.NeverMove))
+        if (monster.OwnerObjectId != 0 || monster.Definition.Basic is not { } basic || basic.Level > user.Level || basic.Flags.HasFlag(MonsterFlags.CannotPush))
         {
             return false;
         }
 
         // The push succeeds only when parameter A plus the level gap stays positive. With A = 2,
         // user level 30 and monster level 33, the total is -1, so no push.
-        return definition.GetParameter(MagicParameterType.A, magicLevel) + user.Level - basic.Level > 0;
+        return definition.GetParameter(MagicParameterType.SuccessChanceNumerator, magicLevel) + user.Level - basic.Level > 0;
     }
 
     /// <summary>
@@ -236,7 +228,7 @@ internal sealed partial class GameScene : IDisposable
         MirProfile profile = appearance.Profile;
         // The precedence is `is (A or B) && isWizard`, so the spell-range check applies only to
         // wizards on these two profiles. Everyone else uses a flat 10-cell range.
-        bool preserveSpellRange = profile is MirProfile.DarkAge or MirProfile.LegacyMirBridge && appearance.Class == CharacterClass.Wizard;
+        bool preserveSpellRange = profile is MirProfile.Mir2 or MirProfile.Mir3 && appearance.Class == CharacterClass.Wizard;
         return preserveSpellRange
             ? CanAutoWizardDamageTargetFrom((MonsterObject)target, origin)
             : GetCellDistance(origin, target.FinalLocation) <= 10;
@@ -260,7 +252,7 @@ internal sealed partial class GameScene : IDisposable
 
             // The booster only counts against monsters whose move delay lies between 1 and 899 ms.
             // Their level must also be below parameter F at the learned level.
-            if (entry.Definition.Type == MagicType.MagicBooster)
+            if (entry.Definition.Type == MagicType.Mir2FrostCrunch)
             {
                 if (target.Definition.Basic is not { } basic)
                 {
@@ -269,7 +261,7 @@ internal sealed partial class GameScene : IDisposable
 
                 int moveDelay = basic.MoveDelayMilliseconds;
                 if (moveDelay is <= 0 or >= 900
-                    || basic.Level >= entry.Definition.GetParameter(MagicParameterType.F, entry.Learned!.Value.Level)
+                    || basic.Level >= entry.Definition.GetParameter(MagicParameterType.TargetLevelCap, entry.Learned!.Value.Level)
                     || GetCellDistance(origin, target.FinalLocation) > 10)
                 {
                     continue;
@@ -289,7 +281,7 @@ internal sealed partial class GameScene : IDisposable
     private bool TryCreateAutomaticTravelDance(UserObject user, MapTravelPlan staticPlan, long timestamp, out GameActionRequest? request)
     {
         request = null;
-        if (!TryGetAutoUseMagic(MagicType.Dance, out MagicWindowEntry danceEntry) || !CanAffordAndCast(danceEntry, timestamp))
+        if (!TryGetAutoUseMagic(MagicType.Mir2DanceOfSwallows, out MagicWindowEntry danceEntry) || !CanAffordAndCast(danceEntry, timestamp))
         {
             return false;
         }
@@ -472,12 +464,12 @@ internal sealed partial class GameScene : IDisposable
             return CreateMapTravel(timestamp);
         }
         ClearAutoCombatTravel();
-        if (decision.Entry.Definition.Type == MagicType.Blink && IsMagicEffectActive(MagicType.Blink, timestamp)
+        if (decision.Entry.Definition.Type == MagicType.Mir3DragonRepulse && IsMagicEffectActive(MagicType.Mir3DragonRepulse, timestamp)
             || user.IsMagicOnCooldown(decision.Entry.Definition.Type, timestamp, true))
         {
             return null;
         }
-        if (decision.Entry.Definition.Type == MagicType.Blink)
+        if (decision.Entry.Definition.Type == MagicType.Mir3DragonRepulse)
         {
             AssassinAutoPlaySelector selector = CreateAutoAssassinSelector(timestamp);
             // Blink costs health in thousandths of max HP. For example, 5000 max HP at cost 50

@@ -1,5 +1,4 @@
 using PrivoRa.AssetLibrary;
-using PrivoRa.Client.Content;
 using PrivoRa.Client.Graphics;
 using PrivoRa.Client.Networking;
 using PrivoRa.Client.UserInterface;
@@ -15,7 +14,6 @@ using Vortice.Mathematics;
 
 namespace PrivoRa.Client.Scenes;
 
-using Color = System.Drawing.Color;
 using Point = System.Drawing.Point;
 
 internal sealed partial class GameScene : IDisposable
@@ -40,10 +38,10 @@ internal sealed partial class GameScene : IDisposable
         // Upkeep and counter checks run before any targeted attack, and the order is the priority:
         // the first one that builds a request wins. TwinHit and SwiftBlade are skipped when
         // automatic melee is turned off.
-        if (TryCreateAutoWarriorUpkeep(MagicType.ThunderStrike, timestamp, out request) ||
-            (autoMeleeAttackEnabled && TryCreateAutoWarriorUpkeep(MagicType.TwinHit, timestamp, out request)) ||
+        if (TryCreateAutoWarriorUpkeep(MagicType.Mir2ProtectionField, timestamp, out request) ||
+            (autoMeleeAttackEnabled && TryCreateAutoWarriorUpkeep(MagicType.Mir2Rage, timestamp, out request)) ||
             TryCreateAutoCounterAttack(timestamp, out request) ||
-            (autoMeleeAttackEnabled && TryCreateAutoWarriorUpkeep(MagicType.SwiftBlade, timestamp, out request)))
+            (autoMeleeAttackEnabled && TryCreateAutoWarriorUpkeep(MagicType.Mir2Fury, timestamp, out request)))
             return true;
 
         var targetLocation = target.FinalLocation;
@@ -60,7 +58,7 @@ internal sealed partial class GameScene : IDisposable
         // The area evaluation is throttled to at most once per 100 ms. Between evaluations the
         // decision stays null and BladeAvalanche is not cast.
         if (timestamp >= _nextAutoWarriorBladeAvalancheEvaluationAt &&
-            TryGetAutoUseMagic(MagicType.BladeAvalanche, out var bladeAvalancheEntry) &&
+            TryGetAutoUseMagic(MagicType.Mir2BladeAvalanche, out var bladeAvalancheEntry) &&
             CanAffordAndCast(bladeAvalancheEntry, timestamp))
         {
             // The next evaluation time is moved forward before evaluating, so a slow evaluation
@@ -96,7 +94,7 @@ internal sealed partial class GameScene : IDisposable
         // the target.
         if (bladeAvalanche is { ShouldCast: true } &&
             TryCreateAutoMagicCast(
-                MagicType.BladeAvalanche,
+                MagicType.Mir2BladeAvalanche,
                 0,
                 user.Location,
                 direction,
@@ -104,7 +102,7 @@ internal sealed partial class GameScene : IDisposable
                 out request))
             return true;
 
-        if (TryGetAutoUseMagic(MagicType.LionRoar, out var lionRoarEntry) &&
+        if (TryGetAutoUseMagic(MagicType.Mir2LionRoar, out var lionRoarEntry) &&
             CanAffordAndCast(lionRoarEntry, timestamp) &&
             CanAutoUseLionRoar(target, lionRoarEntry, timestamp))
             return TryCreateAutoMagicCast(
@@ -118,7 +116,7 @@ internal sealed partial class GameScene : IDisposable
         // Entrapment is tried last, and only when automatic melee is enabled. It is aimed at the
         // target's id and cell.
         return autoMeleeAttackEnabled &&
-            TryGetAutoUseMagic(MagicType.Entrapment, out var entrapmentEntry) &&
+            TryGetAutoUseMagic(MagicType.Mir2Entrapment, out var entrapmentEntry) &&
             CanAffordAndCast(entrapmentEntry, timestamp) &&
             CanAutoUseEntrapment(target, timestamp, entrapmentEntry) &&
             TryCreateAutoMagicCast(
@@ -148,25 +146,25 @@ internal sealed partial class GameScene : IDisposable
             return true;
         }
 
-        if (TryCreateAutoWarriorUpkeep(MagicType.StanceSwitch, timestamp, out request) ||
+        if (TryCreateAutoWarriorUpkeep(MagicType.Mir3Defiance, timestamp, out request) ||
             (autoMeleeAttackEnabled &&
-                TryCreateAutoWarriorUpkeep(MagicType.IntimidatingPresence, timestamp, out request)))
+                TryCreateAutoWarriorUpkeep(MagicType.Mir3Might, timestamp, out request)))
             return true;
 
         var threats = GetFocusedPositiveDamageThreats(user);
         // The sum is taken in long so that several high maximum-damage threats cannot overflow
         // int.
-        var incomingDamage = threats.Sum(static monster => (long)monster.Definition.MaximumDamage);
+        var incomingDamage = threats.Sum(monster => (long)GetExpectedIncomingMaximumDamage(monster));
         // Reflect is worth casting when two or more attackers are focused on the user, or when
         // their combined maximum hit could take all of the user's current health.
         if ((threats.Length >= 2 || incomingDamage >= user.Health) &&
-            TryCreateAutoWarriorUpkeep(MagicType.DirRefApplie, timestamp, out request))
+            TryCreateAutoWarriorUpkeep(MagicType.Mir3ReflectDamage, timestamp, out request))
         {
             _autoPlayDiagnostics.Record("warrior.mir3-reflect", $"attackers={threats.Length} incoming={incomingDamage} " + DescribeAutoPlayTarget(user, target));
             return true;
         }
 
-        if (TryGetAutoUseMagic(MagicType.Groundshaker, out var fetter) &&
+        if (TryGetAutoUseMagic(MagicType.Mir3Fetter, out var fetter) &&
             CanAffordAndCast(fetter, timestamp) &&
             CountMeaningfulFetterThreats(fetter, timestamp) >= 2)
             return TryCreateAutoMagicCast(fetter, user.ObjectId, user.Location, user.Direction, timestamp, out request);
@@ -219,7 +217,7 @@ internal sealed partial class GameScene : IDisposable
                 $"physicalAttacks={swiftSelection.PhysicalAttack.PrimaryExpectedAttacks:F3} " +
                 DescribeAutoPlayTarget(user, target));
         return swiftDecision is { ShouldCast: true } &&
-            TryCreateAutoMagicCast(MagicType.MirThreeSwiftBlade, 0, targetLocation, direction, timestamp, out request);
+            TryCreateAutoMagicCast(MagicType.Mir3SwiftBlade, 0, targetLocation, direction, timestamp, out request);
     }
 
     private bool TryCreateAutoWarriorCharge(MonsterObject target, MapDirection direction, long timestamp)
@@ -272,7 +270,7 @@ internal sealed partial class GameScene : IDisposable
                 Class: CharacterClass.Warrior
             } ||
             !HasPlayerMovementControl(timestamp) ||
-            !TryCreateAutoWarriorUpkeep(MagicType.FireSpirits, timestamp, out request))
+            !TryCreateAutoWarriorUpkeep(MagicType.Mir3Endurance, timestamp, out request))
             return false;
 
         _autoPlayDiagnostics.Record(
@@ -286,9 +284,9 @@ internal sealed partial class GameScene : IDisposable
     /// given timestamp.
     /// </summary>
     private bool HasPlayerMovementControl(long timestamp) =>
-        _user.TryGetStatus(MonsterStatusKind.Immobilize, timestamp, out _) ||
-        _user.TryGetStatus(MonsterStatusKind.MuscleRing, timestamp, out _) ||
-        _user.TryGetStatus(MonsterStatusKind.HideMode, timestamp, out _);
+        _user.TryGetStatus(MonsterStatusKind.Slow, timestamp, out _) ||
+        _user.TryGetStatus(MonsterStatusKind.Frozen, timestamp, out _) ||
+        _user.TryGetStatus(MonsterStatusKind.Paralysis, timestamp, out _);
 
     /// <summary>
     /// Counts engaged aggressive monsters that Groundshaker could usefully fetter. A monster is
@@ -302,8 +300,8 @@ internal sealed partial class GameScene : IDisposable
         var user = _user;
         // The entry comes from an auto-use lookup, and Learned is assumed set for it.
         var learned = entry.Learned!.Value;
-        var radius = entry.Definition.GetParameter(MagicParameterType.MagicDistance, learned.Level);
-        var levelTolerance = entry.Definition.GetParameter(MagicParameterType.RankLevel, learned.Level);
+        var radius = entry.Definition.GetParameter(MagicParameterType.EffectRadius, learned.Level);
+        var levelTolerance = entry.Definition.GetParameter(MagicParameterType.LevelTolerance, learned.Level);
         var selector = CreateAutoWarriorAttackSelector(timestamp);
         var threats = _objects
             .OfType<MonsterObject>()
@@ -312,8 +310,8 @@ internal sealed partial class GameScene : IDisposable
                 monster.Definition.Basic is { Level: var level } &&
                 level <= user.Level + levelTolerance &&
                 GetCellDistance(user.Location, monster.FinalLocation) <= radius &&
-                (!monster.TryGetStatus(MonsterStatusKind.Immobilize, timestamp, out var status) ||
-                status.SourceMagic != MagicType.Groundshaker) &&
+                (!monster.TryGetStatus(MonsterStatusKind.Slow, timestamp, out var status) ||
+                status.SourceMagic != MagicType.Mir3Fetter) &&
                 !selector.CanGuaranteePrimaryKill(monster));
         if (_autoPlayDiagnostics.ShouldRecordSample("warrior.mir3-fetter", timestamp))
             _autoPlayDiagnostics.Record("warrior.mir3-fetter", $"meaningfulThreats={threats} radius={radius}");
@@ -324,13 +322,13 @@ internal sealed partial class GameScene : IDisposable
     private bool CanAutoUseBeckon(MonsterObject target, long timestamp, out MagicWindowEntry entry)
     {
         var user = _user;
-        // Beckon is refused for targets beyond 10 cells and for monsters flagged CanNotMove or
-        // SteelBody, since those are not pulled.
-        if (!TryGetAutoUseMagic(MagicType.Beckon, out entry) ||
+        // Beckon is refused for targets beyond 10 cells and for monsters flagged CannotMove or
+        // CannotPush, since those are not pulled.
+        if (!TryGetAutoUseMagic(MagicType.Mir3Beckon, out entry) ||
             !CanAffordAndCast(entry, timestamp) ||
             GetCellDistance(user.Location, target.FinalLocation) > 10 ||
             target.Definition.Basic is not { Flags: var flags } ||
-            (flags & (MonsterBasicFlags.CanNotMove | MonsterBasicFlags.SteelBody)) != 0)
+            (flags & (MonsterFlags.CannotMove | MonsterFlags.CannotPush)) != 0)
             return false;
 
         // The pulled monster lands on the cell next to the user in the target's direction. That
@@ -361,7 +359,7 @@ internal sealed partial class GameScene : IDisposable
         out MagicWindowEntry entry)
     {
         var user = _user;
-        if (!TryGetAutoUseMagic(MagicType.QuickInterchange, out entry) ||
+        if (!TryGetAutoUseMagic(MagicType.Mir3Interchange, out entry) ||
             !CanAffordAndCast(entry, timestamp))
         {
             selected = null!;
@@ -377,7 +375,7 @@ internal sealed partial class GameScene : IDisposable
                 IsEligibleAutoCombatAcquisitionTarget(monster) &&
                 monster.Definition.Basic is { Level: var level, Flags: var flags } &&
                 level < user.Level &&
-                (flags & MonsterBasicFlags.CanNotMove) == 0 &&
+                (flags & MonsterFlags.CannotMove) == 0 &&
                 GetCellDistance(user.Location, monster.FinalLocation) <= 10 &&
                 !IsPortalCell(monster.FinalLocation.X, monster.FinalLocation.Y))
             .Select(monster => new

@@ -8,39 +8,14 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using PrivoRa.AssetLibrary;
 using PrivoRa.Client.Audio;
-using PrivoRa.Client.Input;
 using PrivoRa.Client.Networking;
-using PrivoRa.Client.Rendering.Effects;
-using PrivoRa.Client.Rendering.Entities;
-using PrivoRa.Client.Rendering.Npcs;
-using PrivoRa.Client.Rendering.Sprites;
-using PrivoRa.Client.Rendering.Tiles;
-using PrivoRa.Client.Rendering.World;
-using PrivoRa.Client.Security;
-using PrivoRa.Client.Services;
-using PrivoRa.Client.Settings;
-using PrivoRa.Client.UI;
-using RenderChatMessage = PrivoRa.Client.Rendering.World.ChatMessage;
-using PrivoRa.Client.UI.Inventory;
 using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
-using PrivoRa.Shared.Constants;
 using PrivoRa.Shared.World;
 using PrivoRa.Shared.Networking;
-using ProtocolMonsterType = PrivoRa.Shared.MonsterRace;
-using ProtocolShort = PrivoRa.Shared.ProtocolShort;
-using ProtocolUShort = PrivoRa.Shared.ProtocolUShort;
-using ProtocolInt = PrivoRa.Shared.ProtocolInt;
-using ProtocolUInt = PrivoRa.Shared.ProtocolUInt;
 using ProtocolDirection = PrivoRa.Shared.MapDirection;
-using ProtocolWarriorSkillType = PrivoRa.Shared.WarriorSkillType;
 using ProtocolMagicType = PrivoRa.Shared.MagicType;
-using ProtocolMonsterEffectType = PrivoRa.Shared.Networking.MonsterEffectType;
-using ProtocolSpellObjectType = PrivoRa.Shared.Networking.SpellObjectType;
-using ProtocolTemporaryPlayerEffectType = PrivoRa.Shared.Networking.TemporaryPlayerEffectType;
-using TileAnimationFramesResources = PrivoRa.Client.Rendering.Tiles.TileAnimationFrames;
-using Widget = PrivoRa.Client.Rendering.Sprites.WorldWidget;
 
 namespace PrivoRa.Client.Scenes;
 
@@ -127,8 +102,8 @@ internal sealed partial class GameScene : IDisposable
             return taoistRequest;
         }
 
-        // Geomancy is allowed only when a threat is within two cells, Repulsion only at exactly
-        // three; beyond that neither escape spell is offered.
+        // With a threat within three cells only close-area magic is cast; damage magic is aimed
+        // only at targets within 8 cells.
         bool adjacentThreat = closestDistance < 3;
         bool closeThreat = !adjacentThreat && closestDistance < 4;
         if (account115Wizard &&
@@ -136,9 +111,8 @@ internal sealed partial class GameScene : IDisposable
                 target,
                 timestamp,
                 out GameActionRequest wizardRequest,
-                allowGeoManipulation: adjacentThreat,
-                allowRepulsion: closeThreat,
-                8))
+                closeAreaOnly: adjacentThreat || closeThreat,
+                maximumDamageTargetDistance: 8))
         {
             return wizardRequest;
         }
@@ -281,7 +255,7 @@ internal sealed partial class GameScene : IDisposable
         // Combat Kick is tried first against adjacent threats, lowest ObjectId first, but only
         // when the cell the monster would be pushed into is on the map, open, not a portal and
         // unoccupied.
-        if (TryGetAutoUseMagic(ProtocolMagicType.CombatKick, out MagicWindowEntry kickEntry) &&
+        if (TryGetAutoUseMagic(ProtocolMagicType.Mir3TaoistCombatKick, out MagicWindowEntry kickEntry) &&
             CanAffordAndCast(kickEntry, timestamp))
         {
             foreach (MonsterObject adjacent in threats
@@ -306,16 +280,15 @@ internal sealed partial class GameScene : IDisposable
                     return TryCreateAutoMagicCast(
                         kickEntry,
                         targetObjectId: 0,
-                        mapLocation: user.Location,
+                        target: user.Location,
                         direction: adjacentDirection,
                         timestamp,
-                        out request,
-                        doubleCast: false);
+                        out request);
                 }
             }
         }
 
-        if (!TryGetAutoUseMagic(ProtocolMagicType.Transparency, out MagicWindowEntry transparency) ||
+        if (!TryGetAutoUseMagic(ProtocolMagicType.Mir3Transparency, out MagicWindowEntry transparency) ||
             !CanAffordAndCast(transparency, timestamp))
         {
             return false;
@@ -351,11 +324,10 @@ internal sealed partial class GameScene : IDisposable
         return TryCreateAutoMagicCast(
             transparency,
             targetObjectId: 0,
-            mapLocation: destination,
+            target: destination,
             direction: GetTaoistDirection(user, destination),
             timestamp,
-            out request,
-            doubleCast: false);
+            out request);
     }
 
     private bool TryCreateAutoWizardKitingRecovery(
@@ -373,7 +345,7 @@ internal sealed partial class GameScene : IDisposable
             return false;
         }
 
-        if (TryGetAutoUseMagic(ProtocolMagicType.Geomancy, out MagicWindowEntry geoEntry) &&
+        if (TryGetAutoUseMagic(ProtocolMagicType.Mir3GeoManipulation, out MagicWindowEntry geoEntry) &&
             CanAffordAndCast(geoEntry, timestamp) &&
             TrySelectGeoManipulationCell(user, retainedTarget, threats, retreating, out Point geoDestination))
         {
@@ -389,11 +361,10 @@ internal sealed partial class GameScene : IDisposable
             return TryCreateAutoMagicCast(
                 geoEntry,
                 targetObjectId: 0,
-                mapLocation: geoDestination,
+                target: geoDestination,
                 direction: geoDirection,
                 timestamp,
-                out request,
-                doubleCast: false);
+                out request);
         }
 
         // Repulsion is the last wizard escape; it creates its own request, so only the log is
@@ -496,7 +467,7 @@ internal sealed partial class GameScene : IDisposable
 
     private GameActionRequest CreateAutoCombatTravelAction(Point desired, long timestamp)
     {
-        MapTravelGoal goal = new(_mapId, desired, RequiresExactLocation: false, MapTravelGoalSource.AutoCombat);
+        MapTravelGoal goal = new(_mapId, desired, UseApproach: false, MapTravelGoalSource.AutoCombat);
         // A new goal only resets the cached route when it differs, so repeating the same
         // destination each tick keeps the existing route.
         if (_mapTravelGoal != goal)
@@ -618,10 +589,10 @@ internal sealed partial class GameScene : IDisposable
 
     private static bool IsProjectedEnergyRepulsorTarget(MonsterObject monster, UserObject user)
     {
-        // Qualifies only monsters at or below the user's level with flag bit 2 clear.
+        // Qualifies only monsters at or below the user's level that can be pushed.
         return monster.Definition.Basic is { } basic &&
                basic.Level <= user.Level &&
-               (basic.Flags & 2u) == 0;
+               (basic.Flags & MonsterFlags.CannotPush) == 0;
     }
 
     private bool IsEffectiveAreaControlSecondaryThreat(MonsterObject monster, long timestamp)
@@ -675,8 +646,8 @@ internal sealed partial class GameScene : IDisposable
         return _ownedPets.Values.Any(pet =>
             pet.MapId == _mapId &&
             (monster.CanSeeHidden ||
-             (!HasStatus(pet.Statuses, MonsterStatusKind.Transparency) &&
-              !HasStatus(pet.Statuses, MonsterStatusKind.VisibleTransparency))) &&
+             (!HasStatus(pet.Statuses, MonsterStatusKind.Hiding) &&
+              !HasStatus(pet.Statuses, MonsterStatusKind.MassHiding))) &&
             GetCellDistance(monster.FinalLocation, new Point(pet.X, pet.Y)) <= monster.AttackRange);
     }
 
@@ -689,8 +660,8 @@ internal sealed partial class GameScene : IDisposable
 
         if (_ownedPets.Values.Any(pet => pet.MapId == _mapId &&
                                          (monster.CanSeeHidden ||
-                                          (!HasStatus(pet.Statuses, MonsterStatusKind.Transparency) &&
-                                           !HasStatus(pet.Statuses, MonsterStatusKind.VisibleTransparency)))))
+                                          (!HasStatus(pet.Statuses, MonsterStatusKind.Hiding) &&
+                                           !HasStatus(pet.Statuses, MonsterStatusKind.MassHiding)))))
         {
             return true;
         }

@@ -2,14 +2,10 @@ using System.Drawing;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using PrivoRa.Client.Core;
-using PrivoRa.Client.Rendering;
-using PrivoRa.Client.UI;
 using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
-using Nest = PrivoRa.Shared.Networking.NestResourceState;
 
 namespace PrivoRa.Client.Scenes;
 
@@ -22,7 +18,7 @@ sealed partial class GameScene : IDisposable
 
         // A monster under ShadowHunt counts as a threat only if it is active, can see the user,
         // and the user is already inside its attack range. Its current target is ignored.
-        if (monster.TryGetStatus(MonsterStatusKind.ShadowHunt, timestamp, out _))
+        if (monster.TryGetStatus(MonsterStatusKind.Hallucination, timestamp, out _))
         {
             var user = _user;
             return !IsPassiveAutoCombatMonster(monster.Definition) &&
@@ -45,14 +41,14 @@ sealed partial class GameScene : IDisposable
         // above still applies.
         if (observer.CanSeeHidden) return false;
         if (_ownedPets.TryGetValue(objectId, out var ownedPet))
-            return HasStatus(ownedPet.Statuses, MonsterStatusKind.Invisibility) ||
-                   HasStatus(ownedPet.Statuses, MonsterStatusKind.ReviveInvisibility);
+            return HasStatus(ownedPet.Statuses, MonsterStatusKind.Hiding) ||
+                   HasStatus(ownedPet.Statuses, MonsterStatusKind.MassHiding);
         // SingleOrDefault throws if two owned objects share the id.
         var remote = _objects.OfType<MonsterObject>().SingleOrDefault(monster =>
             monster.ObjectId == objectId && IsLocalCombatantOwner(monster.OwnerObjectId));
-        return remote?.TryGetStatus(MonsterStatusKind.Invisibility, timestamp, out _) == true ||
+        return remote?.TryGetStatus(MonsterStatusKind.Hiding, timestamp, out _) == true ||
                remote?.TryGetStatus(
-                   MonsterStatusKind.ReviveInvisibility, timestamp, out _) == true;
+                   MonsterStatusKind.MassHiding, timestamp, out _) == true;
     }
 
     private static string DescribeAutoPlayTarget(
@@ -75,7 +71,7 @@ sealed partial class GameScene : IDisposable
         var user = _user;
         // Only Taoists on the PrivoRa or Mir3 profile use this path. Every other class or
         // profile yields no request.
-        if (user.Appearance.Profile is not (MirProfile.PrivoRa or MirProfile.Mir3) ||
+        if (user.Appearance.Profile is not (MirProfile.Mir2 or MirProfile.Mir3) ||
             user.Appearance.Class != CharacterClass.Taoist) return false;
         if (!user.CanAct(timestamp)) return false;
         return TryCreateAutoTaoistAction(
@@ -91,17 +87,15 @@ sealed partial class GameScene : IDisposable
         var rejected = new List<string>();
         // A magic is available only if learned above level 0, off cooldown, and affordable by both
         // current and maximum MP. It is ordered by type so candidate order is stable.
+        bool IsUsable(MagicWindowEntry entry) => entry.Learned is { Level: > 0 } learned &&
+            user.MaxMana >= entry.Definition.GetManaCost(learned.Level) &&
+            user.Mana >= entry.Definition.GetManaCost(learned.Level) &&
+            !user.IsMagicOnCooldown(entry.Definition.Type, timestamp);
         var available = _magicState?.Entries
-            .Where(entry => user.MaximumMp >= entry.Definition.MagicMp &&
-                user.Mp >= entry.Definition.MagicMp && entry.Learned is not null &&
-                entry.Learned.Value.CurrentLevel > 0 && !entry.IsOnCooldown)
+            .Where(IsUsable)
             .OrderBy(entry => entry.Definition.Type).ToArray() ?? [];
-        // This filter is the exact complement of the one above, so every entry is either available
-        // or rejected.
-        foreach (var entry in _magicState?.Entries.Where(entry =>
-                     user.MaximumMp < entry.Definition.MagicMp ||
-                     user.Mp < entry.Definition.MagicMp || entry.Learned is null ||
-                     entry.Learned.Value.CurrentLevel <= 0 || entry.IsOnCooldown) ?? [])
+        // Every entry is either available or rejected.
+        foreach (var entry in _magicState?.Entries.Where(entry => !IsUsable(entry)) ?? [])
             rejected.Add($"{entry.Definition.Type}:cooldown-or-resources");
         var myPressure = GetEffectiveTaoistPressure(
             user.ObjectId, user.Location, user.IsHidden, timestamp);
@@ -113,19 +107,19 @@ sealed partial class GameScene : IDisposable
             AddMir3TaoistCandidates(retainedTarget, available, myPressure, timestamp, candidates, rejected);
         else
         {
-        if (TryGetTaoistEntry(available, MagicType.Purification, out var purification))
-            foreach (var recipient in healingRecipients.Select(Status))
+        if (TryGetTaoistEntry(available, MagicType.Mir2Purification, out var purification))
+            foreach (var recipient in healingRecipients.Select(value => (value, GetTaoistRecipientStatuses(value, timestamp))))
             {
                 var (recipients, statuses) = recipient;
                 // Recipients more than 10 cells away are not cleansed.
                 if (GetCellDistance(user.Location, recipients.Location) > 10) continue;
-                var removable = statuses.Where(status => status.Kind is MonsterStatusKind.Cursed or
-                    MonsterStatusKind.Blue or MonsterStatusKind.DarkBody or MonsterStatusKind.Slaved).ToArray();
+                var removable = statuses.Where(status => status.Kind is MonsterStatusKind.Curse or
+                    MonsterStatusKind.Slow or MonsterStatusKind.MagicWeakness or MonsterStatusKind.Paralysis).ToArray();
                 if (removable.Length == 0) continue;
                 // Slaved status is weighted by the recipient's pressure times potency. Other
                 // statuses are weighted by potency times remaining ticks. Each factor is floored
                 // at 1, so a zero potency or zero ticks still counts.
-                var pressure = removable.Sum(status => status.Kind == MonsterStatusKind.Slaved
+                var pressure = removable.Sum(status => status.Kind == MonsterStatusKind.Paralysis
                     ? Math.Max(1, recipients.Pressure) * Math.Max(1, status.Potency)
                     : (double)Math.Max(1, status.Potency) * Math.Max(1, status.RemainingTicks));
                 // Adds a health-deficit tiebreak of at most 0.1, so status weight dominates.
@@ -188,10 +182,10 @@ sealed partial class GameScene : IDisposable
             { new(user.ObjectId, user.Location, user.Health, user.MaxHealth, true,
                 HasLocalHealingRegeneration(timestamp), selfPressure) };
         foreach (var pet in _ownedPets.Values.Where(pet =>
-                     pet.CurrentHealth > 0 && pet.MonsterType != MonsterType.Tamed))
+                     pet.CurrentHealth > 0 && pet.SourceMagic is not (MagicType.Mir2ElectricShock or MagicType.Mir3ElectricShock)))
         {
-            var petConcealed = HasStatus(pet.Statuses, MonsterStatusKind.Invisibility) ||
-                HasStatus(pet.Statuses, MonsterStatusKind.ReviveInvisibility);
+            var petConcealed = HasStatus(pet.Statuses, MonsterStatusKind.Hiding) ||
+                HasStatus(pet.Statuses, MonsterStatusKind.MassHiding);
             recipients.Add(new(pet.ObjectId, new Point(pet.X, pet.Y), pet.CurrentHealth,
                 pet.MaxHealth, false, HasHealingRegeneration(pet.Statuses),
                 GetEffectiveTaoistPressure(
@@ -208,7 +202,7 @@ sealed partial class GameScene : IDisposable
                     player.ObjectId, player.FinalLocation, false, timestamp)));
         }
         var magicProfile = user.Appearance.Profile == MirProfile.Mir3
-            ? MagicType.HealingMir3 : MagicType.Healing;
+            ? MagicType.Mir3Heal : MagicType.Mir2Healing;
         if (TryGetTaoistEntry(available, magicProfile, out var healing))
         {
             var trigger = healing.Learned!.Value.AutoUseTriggerPercent;
@@ -238,7 +232,7 @@ sealed partial class GameScene : IDisposable
             else rejected.Add("Healing:no-eligible-recipient");
         }
         var massHealingProfile = user.Appearance.Profile == MirProfile.Mir3
-            ? MagicType.MassHealingMir3 : MagicType.MassHealing;
+            ? MagicType.Mir3MassHeal : MagicType.Mir2MassHealing;
         if (TryGetTaoistEntry(available, massHealingProfile, out var massHealing))
         {
             var trigger = massHealing.Learned!.Value.AutoUseTriggerPercent;

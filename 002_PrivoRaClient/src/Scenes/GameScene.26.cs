@@ -2,13 +2,7 @@ using System.Buffers;
 using System.Drawing;
 using System.Drawing.Imaging;
 using PrivoRa.AssetLibrary;
-using PrivoRa.AssetLibrary.Data;
-using PrivoRa.AssetLibrary.Sounds;
 using PrivoRa.Client.Audio;
-using PrivoRa.Client.Configuration;
-using PrivoRa.Client.Enums;
-using PrivoRa.Client.Extensions;
-using PrivoRa.Client.Network;
 using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
@@ -38,7 +32,7 @@ internal sealed partial class GameScene : IDisposable
         // One snapshot of eligible hostiles is shared by the direct-spell loop and by the trap and
         // explosion scorers, so they all judge the same set.
         var monsters = _objects.OfType<MonsterObject>().Where(IsEligibleHostileMagicTarget).ToArray();
-        foreach (var type in new[] { MagicType.GreatAmulet, MagicType.GreatCharm, MagicType.ExorcismCharm, MagicType.ManaShield })
+        foreach (var type in new[] { MagicType.Mir3ExplosiveTalisman, MagicType.Mir3ImprovedExplosiveTalisman, MagicType.Mir3EvilSlayer, MagicType.Mir3GreaterEvilSlayer })
         {
             var entry = available.SingleOrDefault(candidate => candidate.Definition.Type == type);
             // A default entry (Id 0) means the spell is not in the available list.
@@ -47,9 +41,9 @@ internal sealed partial class GameScene : IDisposable
             // The amulet and charm spells read the GreatAmuletAugment target cap. Every other
             // spell in the loop reads the GreatCharmAugment cap.
             var nextMagicType = type
-                is MagicType.GreatAmulet or MagicType.GreatCharm
-                ? MagicType.GreatAmuletAugment
-                : MagicType.GreatCharmAugment;
+                is MagicType.Mir3ExplosiveTalisman or MagicType.Mir3ImprovedExplosiveTalisman
+                ? MagicType.Mir3AugmentExplosiveTalisman
+                : MagicType.Mir3AugmentEvilSlayer;
             var maximumTargets = GetReadyMir3AugmentMaximumTargets(nextMagicType, timestamp);
             // Ordering puts the retained target first, then the lowest object ids, so Take keeps
             // the same set from call to call and the main target survives the cap.
@@ -62,7 +56,7 @@ internal sealed partial class GameScene : IDisposable
                 .Take(maximumTargets)
                 .ToArray();
             var affinity = GetEquippedAmuletAffinity();
-            if (type is MagicType.GreatAmulet or MagicType.GreatCharm)
+            if (type is MagicType.Mir3ExplosiveTalisman or MagicType.Mir3ImprovedExplosiveTalisman)
             {
                 // Drops the last extra target until materials cover the count, never below one.
                 // With 3 targets and materials for only 2, the third is removed and the cast is
@@ -72,7 +66,7 @@ internal sealed partial class GameScene : IDisposable
                     emphasizedTargets.Length,
                     affinity))
                 {
-                    emphasizedTargets = emphasizedTargets[..^1];
+                    emphasizedTargets = emphasizedTargets.AsSpan(0, emphasizedTargets.Length - 1).ToArray();
                 }
             }
             // An empty target list is still charged as one target, because the spell is cast on
@@ -97,11 +91,11 @@ internal sealed partial class GameScene : IDisposable
                 retainedTarget.ObjectId,
                 target,
                 targetDirection,
-                damageDelta: 0,
-                healthDelta: 0,
-                pushDistance: 0,
-                experienceDelta: 0,
-                mpDelta: 0,
+                0,
+                0,
+                0,
+                0,
+                0,
                 primary,
                 secondary,
                 $"mir3-direct:primary={primary:F1}:collateral={secondary:F1}:" +
@@ -133,7 +127,7 @@ internal sealed partial class GameScene : IDisposable
     }
 
     /// <summary>
-    /// Offers poison only while a poison status kind is equipped. A Stunned kind is scored as
+    /// Offers poison only while a poison status kind is equipped. Green poison is scored as
     /// stored damage over its ticks. Any other kind is scored as the extra damage ordinary attacks
     /// gain while it lasts.
     /// </summary>
@@ -154,12 +148,12 @@ internal sealed partial class GameScene : IDisposable
             learned.Level,
             user.Level,
             checked((int)Math.Round(GetExpectedTaoistPower(entry))),
-            GetAutoPlayStats()[StatType.CurseFix]);
+            GetAutoPlayStats()[StatType.DarkAttack]);
         var potency = planned.Potency;
         var ticks = planned.TickCount;
         var activeExistingStatus = target.TryGetStatus(kind, timestamp, out var existing);
         var maximumTargets = GetReadyMir3AugmentMaximumTargets(
-            MagicType.Mir3PoisonDustAugment,
+            MagicType.Mir3GreaterPoisonDust,
             timestamp);
         var inRangeTargets = _objects.OfType<MonsterObject>()
             .Where(monster =>
@@ -184,12 +178,12 @@ internal sealed partial class GameScene : IDisposable
         }
         double reasoningValue;
         string reasoning;
-        if (kind == MonsterStatusKind.Stunned)
+        if (kind == MonsterStatusKind.GreenPoison)
         {
             // Any mass-poisoned monster nearby rejects this branch; the rejection reason records
             // the conflict with the trap.
             if (candidateTargets.Any(monster => monster.TryGetStatus(
-                MonsterStatusKind.MassPoisoned,
+                MonsterStatusKind.Trap,
                 timestamp,
                 out _)))
             {
@@ -253,11 +247,11 @@ internal sealed partial class GameScene : IDisposable
             target.ObjectId,
             target.FinalLocation,
             GetTaoistDirection(user, target.FinalLocation),
-            damageDelta: 0,
-            healthDelta: 0,
-            pushDistance: 0,
-            experienceDelta: 0,
-            mpDelta: 0,
+            0,
+            0,
+            0,
+            0,
+            0,
             Math.Max(0, reasoningValue),
             Math.Max(0, targetCount - 1) * Math.Max(1, reasoningValue),
             $"mir3-poison:{reasoning}:targets={targetCount}",
@@ -276,7 +270,7 @@ internal sealed partial class GameScene : IDisposable
         ICollection<TaoistActionCandidate> candidates,
         ICollection<string> rejected)
     {
-        var trap = available.SingleOrDefault(entry => entry.Definition.Type == MagicType.MassTrap);
+        var trap = available.SingleOrDefault(entry => entry.Definition.Type == MagicType.Mir3TrapOctagon);
         if (trap.Definition.Id == 0) return;
         var user = _user;
         TaoistActionCandidate? best = null;
@@ -292,7 +286,7 @@ internal sealed partial class GameScene : IDisposable
                 .ToArray();
             // A mass-poisoned monster in the area rules out this centre; the rejection reason
             // records the poison conflict.
-            if (treated.Any(monster => monster.TryGetStatus(MonsterStatusKind.MassPoisoned, timestamp, out _)))
+            if (treated.Any(monster => monster.TryGetStatus(MonsterStatusKind.Trap, timestamp, out _)))
             {
                 rejected.Add("Mir3TrapOctagon:green-poison-conflict");
                 continue;
@@ -306,11 +300,11 @@ internal sealed partial class GameScene : IDisposable
                 0,
                 centre,
                 GetTaoistDirection(user, centre),
-                damageDelta: (user.Health * 5 <= user.MaxHealth ? 1 : 0),
-                healthDelta: 0,
-                pushDistance: expectedSoulDamage * user.MaxHealth,
-                experienceDelta: 0,
-                mpDelta: 0,
+                (user.Health * 5 <= user.MaxHealth ? 1 : 0),
+                0,
+                expectedSoulDamage * user.MaxHealth,
+                0,
+                0,
                 treated.Contains(retainedTarget) ? GetMir3TrapSuccessProbability(trap, retainedTarget) : 0,
                 useful.Sum(GetTaoistBackgroundTargetPriority),
                 $"mir3-trap:secondaries={useful.Length}:expected={expectedSoulDamage:F3}");
@@ -332,7 +326,7 @@ internal sealed partial class GameScene : IDisposable
         ICollection<TaoistActionCandidate> candidates,
         ICollection<string> rejected)
     {
-        var entry = available.SingleOrDefault(candidate => candidate.Definition.Type == MagicType.Mir3CombatKick);
+        var entry = available.SingleOrDefault(candidate => candidate.Definition.Type == MagicType.Mir3TaoistCombatKick);
         var user = _user;
         if (entry.Definition.Id == 0 ||
             GetCellDistance(user.Location, target.FinalLocation) != 1)
@@ -349,10 +343,10 @@ internal sealed partial class GameScene : IDisposable
         var evaluationLevel =
             AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, user.Level);
         var delta = entry.Definition.GetParameter(
-            MagicParameterType.SuccessLevelDelta,
+            MagicParameterType.SuccessChanceNumerator,
             evaluationLevel) + user.Level - basic.Level;
         var divisor = entry.Definition.GetParameter(
-            MagicParameterType.SuccessLevelDivisor,
+            MagicParameterType.SuccessChanceDenominator,
             evaluationLevel);
         // Chance is the level delta over the divisor, clamped to 0..1. For example, a delta of 3
         // over 10 gives 0.3.
@@ -416,9 +410,9 @@ internal sealed partial class GameScene : IDisposable
         ICollection<TaoistActionCandidate> candidates,
         ICollection<string> rejected)
     {
-        var entry = available.SingleOrDefault(candidate => candidate.Definition.Type == MagicType.StrengthOfFaith);
+        var entry = available.SingleOrDefault(candidate => candidate.Definition.Type == MagicType.Mir3StrengthOfFaith);
         if (entry.Definition.Id == 0 ||
-            IsMagicEffectActive(MagicType.StrengthOfFaith, timestamp))
+            IsMagicEffectActive(MagicType.Mir3StrengthOfFaith, timestamp))
         {
             return;
         }
@@ -436,10 +430,10 @@ internal sealed partial class GameScene : IDisposable
         var autoMeleeEnabled = _autoReturnSettings?.AutoMeleeAttackEnabled ?? true;
         var learned = entry.Learned!.Value;
         var petGainPercent = entry.Definition.GetParameter(
-            MagicParameterType.PetDamagePercent,
+            MagicParameterType.StatPercent,
             learned.Level) / 100d;
         var ownerLossPercent = entry.Definition.GetParameter(
-            MagicParameterType.OwnerReducedDamagePercent,
+            MagicParameterType.DamageReductionPercent,
             learned.Level) / 100d;
         var hasRedPoison = retainedTarget.TryGetStatus(
             MonsterStatusKind.Frozen,
@@ -468,11 +462,11 @@ internal sealed partial class GameScene : IDisposable
             0,
             _user.Location,
             _user.Direction,
-            damageDelta: 0,
-            healthDelta: 0,
-            pushDistance: 0,
-            experienceDelta: 0,
-            mpDelta: 1,
+            0,
+            0,
+            0,
+            0,
+            1,
             Math.Max(0.001, petGain - ownerLoss),
             pets.Length - 1,
             $"mir3-strength:pets={pets.Length}:autoMelee={autoMeleeEnabled}:" +

@@ -29,12 +29,12 @@ internal sealed partial class GameScene : IDisposable
 
         UserObject user = _user!;
         OwnedPetState? existing = _ownedPets.Values
-            .Where(pet => pet.SourceMagic == MagicType.SummonDemon && pet.MapId == _mapId)
+            .Where(pet => pet.SourceMagic == MagicType.Mir3SummonDemonicCreature && pet.MapId == _mapId)
             .OrderBy(pet => pet.ObjectId)
             .Cast<OwnedPetState?>()
             .FirstOrDefault();
         MagicWindowEntry summon = available.SingleOrDefault(entry =>
-            entry.Definition.Type == MagicType.SummonDemon);
+            entry.Definition.Type == MagicType.Mir3SummonDemonicCreature);
         MagicDefinition demonSummon = summon.Definition;
         // Without a demon already on this map, the plan depends on summoning one first. That needs
         // a learned summon and fewer than two owned pets of any kind.
@@ -79,7 +79,7 @@ internal sealed partial class GameScene : IDisposable
             }
             // The MinimumHP stat of the Mir3 "Infernal Soldier" stands in for the health of a pet
             // not yet summoned, so the pet is assumed to start at full health.
-            maximumHealth = infernal.Stats[StatType.MinimumHP];
+            maximumHealth = infernal.Stats[StatType.Health];
             currentHealth = maximumHealth;
             // The planned centre is the cell on the far side of the user from the target. If that
             // cell is off the map, blocked or occupied, the user's own cell is used instead.
@@ -98,7 +98,7 @@ internal sealed partial class GameScene : IDisposable
         int evaluation = AutoPlayMagicTrainingRules.GetEvaluationLevel(explosion, user.Level);
         LearnedMagic learnedExplosion = explosion.Learned!.Value;
         int payment = demonExplosion.GetParameter(
-            MagicParameterType.ArgumentSix,
+            MagicParameterType.SelfDamage,
             learnedExplosion.Level);
         // The explosion costs a percentage of the pet's maximum health. For example, 1000 maximum
         // health at 20% pays 200. The checked cast throws if the result leaves the int range.
@@ -136,7 +136,7 @@ internal sealed partial class GameScene : IDisposable
         }
 
         int radius = demonExplosion.GetParameter(
-            MagicParameterType.ArgumentOne,
+            MagicParameterType.EffectRadius,
             learnedExplosion.Level);
         MonsterObject[] footprint = hostiles
             .Where(monster => IsEligibleAutomaticReasoningTarget(monster) &&
@@ -157,14 +157,14 @@ internal sealed partial class GameScene : IDisposable
         double summonedHits = maximumHealth * ((minimum + maximum) / 2.0) / 100.0;
         // Authority is the mean of Faith and Knowledge. It is multiplied by ArgumentFive at the
         // evaluation level.
-        double authority = (GetAutoPlayStats()[StatType.Faith] + GetAutoPlayStats()[StatType.Knowledge]) / 2.0;
+        double authority = (GetAutoPlayStats()[StatType.MinSC] + GetAutoPlayStats()[StatType.MaxSC]) / 2.0;
         double power = summonedHits +
-            authority * demonExplosion.GetParameter(MagicParameterType.ArgumentFive, evaluation);
+            authority * demonExplosion.GetParameter(MagicParameterType.DamageMultiplier, evaluation);
         // Phantom damage is added only with a Phantom amulet. A negative stat contributes nothing.
         if (pieceAffinity == CombatElement.Phantom)
         {
-            power += Math.Max(0, GetAutoPlayStats()[StatType.MinimumPhantom]) *
-                demonExplosion.GetParameter(MagicParameterType.ArgumentTwo, evaluation);
+            power += Math.Max(0, GetAutoPlayStats()[StatType.PhantomAttack]) *
+                demonExplosion.GetParameter(MagicParameterType.ElementStatMultiplier, evaluation);
         }
         // Red poison is considered only when it is the equipped poison, the target lacks it now
         // and Purple Cloud is available to apply it.
@@ -175,7 +175,7 @@ internal sealed partial class GameScene : IDisposable
                              timestamp,
                              out _) &&
                          available.Any(entry =>
-                             entry.Definition.Type == MagicType.Mir3PurpleCloud);
+                             entry.Definition.Type == MagicType.Mir3PoisonDust);
         double explosionDamage = footprint.Sum(monster =>
             GetExpectedMir3MagicDamage(power, monster, demonExplosion.Affinity));
         // Red poison multiplies the blast by 1.5.
@@ -186,7 +186,7 @@ internal sealed partial class GameScene : IDisposable
             GetBestMir3OrdinaryDamage(retainedTarget, available))
         {
             foundationEntry = available.Single(entry =>
-                entry.Definition.Type == MagicType.Mir3PurpleCloud);
+                entry.Definition.Type == MagicType.Mir3PoisonDust);
             summonCost += 1;
             description = "red->" + description;
             explosionDamage = explosionDpi;
@@ -231,10 +231,10 @@ internal sealed partial class GameScene : IDisposable
         // Every hostile in the footprint beyond the target counts as an extra hit.
         candidates.Add(CreateTaoistCandidate(
             foundationEntry,
-            foundationEntry.Definition.Type == MagicType.Mir3PurpleCloud
+            foundationEntry.Definition.Type == MagicType.Mir3PoisonDust
                 ? retainedTarget.ObjectId
                 : 0,
-            foundationEntry.Definition.Type == MagicType.Mir3PurpleCloud
+            foundationEntry.Definition.Type == MagicType.Mir3PoisonDust
                 ? retainedTarget.FinalLocation
                 : user.Location,
             GetTaoistDirection(user, retainedTarget.FinalLocation), 0, 0, 0, 0, 0,
@@ -252,7 +252,7 @@ internal sealed partial class GameScene : IDisposable
     private CombatElement GetEquippedAmuletAffinity()
     {
         // An empty slot or a zero amount counts as having no affinity.
-        if (!TryGetAutoMagicEquipment(EquipmentSlot.NecklaceOrAmulet, out EquipmentItemSnapshot equipment) ||
+        if (!TryGetAutoMagicEquipment(EquipmentSlot.Amulet, out EquipmentItemSnapshot equipment) ||
             equipment.Amount <= 0)
         {
             return CombatElement.None;
@@ -295,13 +295,13 @@ internal sealed partial class GameScene : IDisposable
 
     private static StatType GetElementAttackStat(CombatElement element) => element switch
     {
-        CombatElement.Fire => StatType.MinimumFire,
-        CombatElement.Ice => StatType.MinimumIce,
-        CombatElement.Lightning => StatType.MinimumLightning,
-        CombatElement.Wind => StatType.MinimumWind,
-        CombatElement.Holy => StatType.MinimumHoly,
-        CombatElement.Dark => StatType.MinimumDarkness,
-        CombatElement.Phantom => StatType.MinimumPhantom,
+        CombatElement.Fire => StatType.FireAttack,
+        CombatElement.Ice => StatType.IceAttack,
+        CombatElement.Lightning => StatType.LightningAttack,
+        CombatElement.Wind => StatType.WindAttack,
+        CombatElement.Holy => StatType.HolyAttack,
+        CombatElement.Dark => StatType.DarkAttack,
+        CombatElement.Phantom => StatType.PhantomAttack,
         _ => StatType.Unknown
     };
 
@@ -311,8 +311,8 @@ internal sealed partial class GameScene : IDisposable
     private int GetExpectedIncomingMaximumDamage(MonsterObject monster) =>
         GetExpectedIncomingMaximumDamage(
             monster,
-            GetAutoPlayStats()[StatType.MinimumAC],
-            GetAutoPlayStats()[StatType.MinimumAMC]);
+            GetAutoPlayStats()[StatType.MinAC],
+            GetAutoPlayStats()[StatType.MinAMC]);
 
     private static int GetExpectedIncomingMaximumDamage(
         MonsterObject monster,
@@ -325,10 +325,10 @@ internal sealed partial class GameScene : IDisposable
         int expected = 0;
         // Both physical and magic attacks are bounded by MaximumDC, reduced by the matching
         // defence. The result is never negative.
-        if (defences.HasFlag(AttackDefence.Physical))
-            expected = Math.Max(expected, basic.Stats[StatType.MaximumDC] - minimumAC);
-        if (defences.HasFlag(AttackDefence.Magic))
-            expected = Math.Max(expected, basic.Stats[StatType.MaximumDC] - minimumAMC);
+        if (defences.HasFlag(MonsterAttackDefences.AC))
+            expected = Math.Max(expected, basic.Stats[StatType.MaxDC] - minimumAC);
+        if (defences.HasFlag(MonsterAttackDefences.AMC))
+            expected = Math.Max(expected, basic.Stats[StatType.MaxDC] - minimumAMC);
         return Math.Max(0, expected);
     }
 
@@ -341,8 +341,8 @@ internal sealed partial class GameScene : IDisposable
         CombatElement materialAffinity)
     {
         double power = GetExpectedTaoistPower(entry);
-        bool darkSpell = entry.Definition.Type == MagicType.Mir3Lightning ||
-                         entry.Definition.Type == MagicType.Mir3LightBody;
+        bool darkSpell = entry.Definition.Type == MagicType.Mir3ExplosiveTalisman ||
+                         entry.Definition.Type == MagicType.Mir3ImprovedExplosiveTalisman;
         // Lightning and LightBody gain the bonus from a Dark amulet. Every other spell gains it
         // from a Holy amulet.
         if (darkSpell
@@ -350,7 +350,7 @@ internal sealed partial class GameScene : IDisposable
                 : materialAffinity == CombatElement.Holy)
         {
             power *= 1.0 + entry.Definition.GetParameter(
-                MagicParameterType.AmuletAffinityBonus,
+                MagicParameterType.DamagePercent,
                 entry.Learned!.Value.Level) / 100.0;
         }
         return GetExpectedMir3MagicDamage(power, target, entry.Definition.Affinity);
@@ -372,7 +372,7 @@ internal sealed partial class GameScene : IDisposable
         }
 
         // The defence used is the mean of the species' minimum and maximum AMC.
-        double defence = (basic.Stats[StatType.MinimumAMC] + basic.Stats[StatType.MaximumAMC]) / 2.0;
+        double defence = (basic.Stats[StatType.MinAMC] + basic.Stats[StatType.MaxAMC]) / 2.0;
         return AutoPlayElementalDamage.EstimateMagic(
             power, defence, affinity,
             GetAutoPlayStatsAffinity(), GetAutoPlayStats(), basic.Stats);
@@ -386,8 +386,8 @@ internal sealed partial class GameScene : IDisposable
         CombatElement affinity = GetEquippedAmuletAffinity();
         double best = available
             .Where(entry => entry.Definition.Type is
-                MagicType.Mir3Lightning or MagicType.Mir3FireBall or MagicType.Mir3RedChant or
-                MagicType.Mir3LightBody)
+                MagicType.Mir3ExplosiveTalisman or MagicType.Mir3EvilSlayer or MagicType.Mir3GreaterEvilSlayer or
+                MagicType.Mir3ImprovedExplosiveTalisman)
             .Select(entry => GetExpectedMir3TaoistDirectDamage(entry, target, affinity))
             .DefaultIfEmpty(0)
             .Max();
@@ -413,8 +413,8 @@ internal sealed partial class GameScene : IDisposable
     {
         MagicWindowEntry? magicEntry = available
             .Where(entry => entry.Definition.Type is
-                MagicType.Mir3Lightning or MagicType.Mir3FireBall or MagicType.Mir3RedChant or
-                MagicType.Mir3LightBody)
+                MagicType.Mir3ExplosiveTalisman or MagicType.Mir3EvilSlayer or MagicType.Mir3GreaterEvilSlayer or
+                MagicType.Mir3ImprovedExplosiveTalisman)
             .OrderByDescending(entry => GetExpectedMir3TaoistDirectDamage(
                 entry, target, GetEquippedAmuletAffinity()))
             .Cast<MagicWindowEntry?>()

@@ -2,20 +2,11 @@ using System.Drawing;
 using System.Drawing.Text;
 using System.Runtime.InteropServices;
 using PrivoRa.Client.Audio;
-using PrivoRa.Client.Rendering;
-using PrivoRa.Client.Ui;
 using PrivoRa.Client.World;
-using PrivoRa.Client.World.Loading;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.AssetLibrary;
 using PrivoRa.Shared;
-using PrivoRa.Shared.Chat;
-using PrivoRa.Shared.CombatModes;
-using PrivoRa.Shared.DragonRepository;
-using PrivoRa.Shared.Items;
 using PrivoRa.Shared.Networking;
-using PrivoRa.Shared.Npcs;
-using PrivoRa.Shared.Quests;
 using PrivoRa.Shared.World;
 
 namespace PrivoRa.Client.Scenes;
@@ -34,8 +25,8 @@ internal sealed partial class GameScene : IDisposable
         var chance = evade == 0 ? pet.Accuracy > 0 ? 1d : 0d : Math.Clamp((double)pet.Accuracy / evade, 0, 1);
         // Without basic stats the sum is null, so defence falls back to half of the pet's average
         // hit.
-        var targetDefence = (target.Definition.Basic?.Stats[StatType.MinimumAc]
-                             + target.Definition.Basic?.Stats[StatType.MaximumAc]) / 2d
+        var targetDefence = (target.Definition.Basic?.Stats[StatType.MinAC]
+                             + target.Definition.Basic?.Stats[StatType.MaxAC]) / 2d
                             ?? playerHit * 0.5;
         // Luck is clamped to -10..10 and scaled by the DC spread over 20. Luck 10 with DC 10 to 30
         // adds 10 * 20 / 20 = 10.
@@ -52,8 +43,8 @@ internal sealed partial class GameScene : IDisposable
     private double GetMir3TrapSuccessProbability(MagicWindowEntry trap, MonsterObject target)
     {
         var learned = trap.Learned!.Value;
-        var tolerance = trap.Definition.GetParameter(MagicParameterType.BasicTrapTargetToleranceBase, learned.Level);
-        var range = trap.Definition.GetParameter(MagicParameterType.BasicTrapSuccessRandomRange, learned.Level);
+        var tolerance = trap.Definition.GetParameter(MagicParameterType.LevelTolerance, learned.Level);
+        var range = trap.Definition.GetParameter(MagicParameterType.DistanceVariance, learned.Level);
         if (target.Definition.Basic is not { } basic)
         {
             // A target without basic stats is treated as untrappable.
@@ -103,14 +94,14 @@ internal sealed partial class GameScene : IDisposable
 
     private bool HasLocalHealingRegeneration(long timestamp)
     {
-        return _user.TryGetStatus(MonsterStatusKind.RegenerationRing, timestamp, out _)
-               || _user.TryGetStatus(MonsterStatusKind.NamedRespawnRegeneration, timestamp, out _);
+        return _user.TryGetStatus(MonsterStatusKind.Healing, timestamp, out _)
+               || _user.TryGetStatus(MonsterStatusKind.MassHealing, timestamp, out _);
     }
 
     private static bool HasHealingRegeneration(IReadOnlyList<MonsterStatusState> statuses)
     {
-        return HasStatus(statuses, MonsterStatusKind.RegenerationRing)
-               || HasStatus(statuses, MonsterStatusKind.NamedRespawnRegeneration);
+        return HasStatus(statuses, MonsterStatusKind.Healing)
+               || HasStatus(statuses, MonsterStatusKind.MassHealing);
     }
 
     private static bool HasStatus(IReadOnlyList<MonsterStatusState> statuses, MonsterStatusKind kind)
@@ -130,7 +121,7 @@ internal sealed partial class GameScene : IDisposable
             || IsIncapableAutoCombatMonster(monster) || (objectId == _user.ObjectId && _user.IsTransparent || hidden && !monster.CanSeeHidden)) return false;
         // A monster without Faint counts only if it targets this object. A fainted one instead
         // counts by range from its final location, unless it is passive.
-        if (!monster.TryGetStatus(MonsterStatusKind.Faint, timestamp, out _)) return monster.TargetObjectId == objectId;
+        if (!monster.TryGetStatus(MonsterStatusKind.Hallucination, timestamp, out _)) return monster.TargetObjectId == objectId;
         return !IsPassiveAutoCombatMonster(monster.Definition) && monster.AttackRange > 0 && GetCellDistance(location, monster.FinalLocation) <= monster.AttackRange;
     }
     private TaoistActionCandidate CreateTaoistCandidate(MagicWindowEntry entry, long targetObjectId, Point target, MapDirection direction,
@@ -161,7 +152,7 @@ internal sealed partial class GameScene : IDisposable
         // others.
         var focusedThreats = _objects.OfType<MonsterObject>().Count(monster => monster.TargetObjectId == user.ObjectId
             && IsEffectiveTaoistThreatTo(monster, user.ObjectId, user.Location, false, timestamp) && !monster.CanSeeHidden);
-        var hiding = available.SingleOrDefault(entry => entry.Definition.Type == MagicType.Hiding);
+        var hiding = available.SingleOrDefault(entry => entry.Definition.Type == MagicType.Mir2Hiding);
         // An Id of 0 is the default entry, meaning the spell is not available. SingleOrDefault
         // throws if two entries share the type.
         if (hiding.Definition.Id != 0 && !user.IsHidden)
@@ -174,7 +165,7 @@ internal sealed partial class GameScene : IDisposable
             else rejected.Add($"Hiding:focused={focusedThreats}:" +
                               $"requires={3}");
         }
-        var massHiding = available.SingleOrDefault(entry => entry.Definition.Type == MagicType.MassHiding);
+        var massHiding = available.SingleOrDefault(entry => entry.Definition.Type == MagicType.Mir2MassHiding);
         if (massHiding.Definition.Id == 0) return;
         // Only pets within one cell of the owner count toward mass hiding.
         var petsNearOwner = recipients.Where(recipient => !recipient.IsPlayer && GetCellDistance(recipient.Location, user.Location) <= 1).ToArray();
@@ -216,7 +207,7 @@ internal sealed partial class GameScene : IDisposable
         var user = _user;
         var priority = new[]
         {
-            (MagicType.SpiritSword, 3), (MagicType.SkeletonAssist, 2), (MagicType.SummonSkeleton, 1)
+            (MagicType.Mir2SummonHolyDeva, 3), (MagicType.Mir2SummonShinsu, 2), (MagicType.Mir2SummonSkeleton, 1)
         };
         // Spells are taken in priority order: spirit sword, then skeleton assist, then summon
         // skeleton.
@@ -224,7 +215,7 @@ internal sealed partial class GameScene : IDisposable
         if (spells.Length == 0) return;
         // The pet cap is the highest one among the learned summon spells and applies to all owned
         // pets together.
-        var maximumPetCount = spells.Max(entry => entry.Definition.GetParameter(MagicParameterType.MaximumPetCount, entry.Learned!.Value.Level));
+        var maximumPetCount = spells.Max(entry => entry.Definition.GetParameter(MagicParameterType.TargetCount, entry.Learned!.Value.Level));
         var currentPetCount = _ownedPets.Count;
         foreach (var (magic, basePriority) in priority)
         {
@@ -259,12 +250,12 @@ internal sealed partial class GameScene : IDisposable
         var user = _user;
         var combatThreats = GetTaoistUpkeepThreats(retainedTarget, timestamp);
         AddTaoistChannelUpkeepCandidates(combatThreats, available, timestamp, candidates, rejected, "combat-upkeep");
-        var shield = available.SingleOrDefault(candidate => candidate.Definition.Type == MagicType.ProtectionField);
+        var shield = available.SingleOrDefault(candidate => candidate.Definition.Type == MagicType.Mir2UltimateEnchancer);
         // The protection field is offered whenever it is inactive, with no health condition.
-        if (shield.Definition.Id != 0 && !IsMagicEffectActive(MagicType.ProtectionField, timestamp))
+        if (shield.Definition.Id != 0 && !IsMagicEffectActive(MagicType.Mir2UltimateEnchancer, timestamp))
             candidates.Add(CreateTaoistCandidate(shield, user.ObjectId, user.Location, user.Direction, 0, 0, 0, 0, 1, 0, 0, "combat-upkeep"));
-        var guard = available.SingleOrDefault(candidate => candidate.Definition.Type == MagicType.EnergyShield);
-        if (guard.Definition.Id == 0 || IsMagicEffectActive(MagicType.EnergyShield, timestamp)) return;
+        var guard = available.SingleOrDefault(candidate => candidate.Definition.Type == MagicType.Mir2EnergyShield);
+        if (guard.Definition.Id == 0 || IsMagicEffectActive(MagicType.Mir2EnergyShield, timestamp)) return;
         var trigger = guard.Learned!.Value.AutoUseTriggerPercent;
         var attackers = combatThreats.Where(monster => IsEffectiveTaoistThreatTo(monster, user.ObjectId, user.Location, user.IsHidden, timestamp)).ToArray();
         // The energy shield needs health at or below the trigger percent and at least one monster

@@ -27,7 +27,7 @@ internal sealed partial class GameScene : IDisposable
 				&& (IsEffectiveTaoistThreatTo(monster, user.ObjectId,
 					user.Location, user.IsHidden, timestamp)
 					|| (retainedTarget is not null
-						&& !monster.TryGetStatus(MonsterStatusKind.Paralysed, timestamp, out _)
+						&& !monster.TryGetStatus(MonsterStatusKind.Paralysis, timestamp, out _)
 						&& ReferenceEquals(monster, retainedTarget)
 						&& monster.TargetObjectId == 0
 						&& !IsPassiveAutoCombatMonster(monster.Definition))))
@@ -54,19 +54,8 @@ internal sealed partial class GameScene : IDisposable
 			if ((threatChannels & channel) == 0) return;
 			var cached = available.SingleOrDefault(entry => entry.Definition.Type == magic);
 			// A default entry has Id 0, which means the spell is not in the available list.
-			if (cached.Definition.Id == 0) return;
-			var evaluationLevel = AutoPlayMagicTrainingRules.GetEvaluationLevel(cached, user.Level);
-			if (!user.TryGetMagicEntry(cached.Definition.Type, out var learned)
-				|| !learned.Value.IsEquipped) return;
-			var activeKind = learned.Value.ActiveStatus switch
-			{
-				UserSpellStatus.Shield => MonsterStatusKind.Shield,
-				UserSpellStatus.Armour => MonsterStatusKind.Armour,
-				_ => MonsterStatusKind.None
-			};
-			var active = activeKind != MonsterStatusKind.None
-				&& IsMagicEffectActive(magic, timestamp);
-			if (active)
+			if (cached.Definition.Id == 0 || cached.Learned is null) return;
+			if (IsMagicEffectActive(magic, timestamp))
 			{
 				rejected.Add($"Spiritualism:{magic}:identified-channel-already-active:threats={threatIds}");
 				return;
@@ -84,20 +73,14 @@ internal sealed partial class GameScene : IDisposable
 			if (!CanAffordCast(cached)) { rejected.Add($"Spiritualism:{magic}:cost"); return; }
 			var materialBudget = GetAutoMagicBagSpace(cached);
 			if (materialBudget < 0) { rejected.Add($"Spiritualism:{magic}:{materialBudget}"); return; }
-			// The cast is only trial-built here to check it is possible. The outcome text must
-			// name a TaoistActionOutcome value, or no candidate is added.
-			if (!TryCreateAutoMagicCast(cached, user.ObjectId, user.Location, user.Direction, timestamp, out _) || !Enum.TryParse(outcome, out TaoistActionOutcome parsedOutcome)) return;
-			candidates.Add(new TaoistActionCandidate(_next, cached.Definition.Type, user.ObjectId, user.Location, user.Direction, EffectTarget.Self, parsedOutcome,
-				emergency: true, targetId: cached.Definition.MagicTarget == MagicTargetKind.Any ? user.ObjectId : 0,
-				materialBudget: materialBudget,
-				manaCost: GetAutoMagicResourceCost(cached, materialAffinity: user.MagicElement),
-				evaluationLevel: evaluationLevel,
-				reason: $"threatened-{learned.Value.ActiveStatus.ToString().ToLowerInvariant()}:{threatIds}"));
+			// The buff is offered as an upkeep candidate; the selector decides whether it is cast.
+			candidates.Add(CreateTaoistCandidate(cached, user.ObjectId, user.Location, user.Direction,
+				0, 0, 0, 0, 1, 0, 0, $"{outcome}:threatened-{magic.ToString().ToLowerInvariant()}:{threatIds}"));
 		}
-		// Blessed Armour answers ranged threats and Soul Shield answers magical ones. Other
+		// Blessed Armour answers physical (AC) threats and Soul Shield magical (AMC) ones. Other
 		// channels get no buff.
-		AddChannel(MagicType.BlessedArmour, MonsterAttackDefences.Ranged);
-		AddChannel(MagicType.SoulShield, MonsterAttackDefences.Magical);
+		AddChannel(MagicType.Mir2BlessedArmour, MonsterAttackDefences.AC);
+		AddChannel(MagicType.Mir2SoulShield, MonsterAttackDefences.AMC);
 	}
 	private void AddTaoistOffensiveCandidates(
 		MonsterObject retainedTarget,
@@ -119,7 +102,7 @@ internal sealed partial class GameScene : IDisposable
 		var monsterTargets = _objects.OfType<MonsterObject>()
 			.Where(IsEligibleHostileMagicTarget).ToArray();
 		var soulFireBall = available.SingleOrDefault(entry =>
-			entry.Definition.Type == MagicType.SoulFireBall);
+			entry.Definition.Type == MagicType.Mir2SoulFireBall);
 		if (soulFireBall.Definition.Id != 0 && distance <= 10)
 		{
 			candidates.Add(CreateTaoistCandidate(
@@ -129,10 +112,10 @@ internal sealed partial class GameScene : IDisposable
 				direction,
 				0, 0, 0, 0, 0,
 				GetExpectedTaoistDamage(soulFireBall, retainedTarget), 0,
-				reason: "direct-damage-baseline"));
+				"direct-damage-baseline"));
 		}
 		var poison = available.SingleOrDefault(entry =>
-			entry.Definition.Type == MagicType.Poisoning);
+			entry.Definition.Type == MagicType.Mir2Poisoning);
 		if (poison.Definition.Id != 0 && distance <= 10
 			&& TryGetEquippedPoisonStatusKind(out var candidateKind))
 		{
@@ -141,7 +124,7 @@ internal sealed partial class GameScene : IDisposable
 			var identity = TaoistPoisonRules.Calculate(poison.Definition, evaluationLevel,
 				user.Level,
 				(int)Math.Round(GetExpectedTaoistPower(poison)),
-				GetAutoPlayStats()[StatType.KnowPoison]);
+				GetAutoPlayStats()[StatType.DarkAttack]);
 			var potency = identity.Potency;
 			var ticks = identity.TickCount;
 			var greenValue = potency * (double)ticks;
@@ -152,14 +135,14 @@ internal sealed partial class GameScene : IDisposable
 			if (CanTaoistKillWithoutPoisonWithinThreshold(retainedTarget,
 				soulFireBall, distance, timestamp, out var killOutcome))
 				rejected.Add("Poisoning:direct-kill-within-threshold:" + killOutcome);
-			else if (candidateKind == MonsterStatusKind.Green
+			else if (candidateKind == MonsterStatusKind.GreenPoison
 				&& hasActive && active.Potency >= potency)
 				rejected.Add("Poisoning:green-active-potency="
 					+ $"{active.Potency}:new-potency={potency}:remainingTicks={active.RemainingTicks}");
-			else if (candidateKind == MonsterStatusKind.Red && hasActive)
+			else if (candidateKind == MonsterStatusKind.RedPoison && hasActive)
 				rejected.Add("Poisoning:red-active:"
 					+ $"remainingMs={active.RemainingMilliseconds}");
-			else if (candidateKind == MonsterStatusKind.Red
+			else if (candidateKind == MonsterStatusKind.RedPoison
 				&& !TryGetRedPoisonOutcome(retainedTarget, available,
 					identity.StatusDurationMilliseconds,
 					timestamp, out redValue, out redOutcome))
@@ -173,12 +156,12 @@ internal sealed partial class GameScene : IDisposable
 					: 0d;
 				// A weaker green already active is only worth the potency gain, with at least 1
 				// per tick, so recasting over it scores low but not zero.
-				var threatCost = candidateKind == MonsterStatusKind.Red
+				var threatCost = candidateKind == MonsterStatusKind.RedPoison
 					? redValue : hasActive
 					? (double)Math.Max(1, potency - active.Potency) * ticks
 					: greenValue;
 				var redDetails = redOutcome;
-				var details = candidateKind == MonsterStatusKind.Red ? redDetails
+				var details = candidateKind == MonsterStatusKind.RedPoison ? redDetails
 					: $"green:new={greenValue:F1}:active={activeValue:F1}:"
 						+ $"potency={potency}/{active.Potency}";
 				candidates.Add(CreateTaoistCandidate(poison,
@@ -260,7 +243,7 @@ internal sealed partial class GameScene : IDisposable
 	{
 		var direct = 0.0;
 		var soulFireBall = available.SingleOrDefault(entry =>
-			entry.Definition.Type == MagicType.SoulFireBall);
+			entry.Definition.Type == MagicType.Mir2SoulFireBall);
 		if (soulFireBall.Definition.Id != 0)
 			direct = GetExpectedTaoistDamage(soulFireBall, target);
 		if (_autoReturnSettings?.AutoMeleeAttackEnabled ?? true)
@@ -293,7 +276,7 @@ internal sealed partial class GameScene : IDisposable
 		// Green already on the target is only credited for ticks that land before the direct route
 		// would finish, counting the next tick plus every full interval after it, capped by the
 		// ticks left.
-		if (target.TryGetStatus(MonsterStatusKind.Green,
+		if (target.TryGetStatus(MonsterStatusKind.GreenPoison,
 			timestamp, out var active)
 			&& active.Potency > 0 && active.RemainingTicks > 0
 			&& active.TickIntervalMilliseconds > 0
@@ -347,8 +330,8 @@ internal sealed partial class GameScene : IDisposable
 			AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, _user.Level);
 		var (minimum, maximum) = entry.Definition.GetPowerRange(evaluationLevel);
 		var stats = GetAutoPlayStats();
-		var selected = (stats[StatType.MaximumMagicPower]
-			+ stats[StatType.MinimumMagicPower]) / 2.0;
+		var selected = (stats[StatType.MaxSC]
+			+ stats[StatType.MinSC]) / 2.0;
 		return (minimum + maximum) / 2.0 + selected;
 	}
 
@@ -363,10 +346,10 @@ internal sealed partial class GameScene : IDisposable
 			return AutoPlayElementalDamage.EstimateMagic(ignoreMagicArmour
 				? power : power * 0.5, 0, entry.Definition.Affinity,
 				GetAutoPlayStatsAffinity(),
-				GetAutoPlayStats());
+				GetAutoPlayStats(), new Stats());
 		var magicDefence = ignoreMagicArmour ? 0.0
-			: (basic.Stats[StatType.MaximumMagicDefence]
-				+ basic.Stats[StatType.MinimumMagicDefence]) / 2.0;
+			: (basic.Stats[StatType.MaxAMC]
+				+ basic.Stats[StatType.MinAMC]) / 2.0;
 		return AutoPlayElementalDamage.EstimateMagic(power, magicDefence,
 			entry.Definition.Affinity, GetAutoPlayStatsAffinity(),
 			GetAutoPlayStats(), basic.Stats);
@@ -374,14 +357,14 @@ internal sealed partial class GameScene : IDisposable
 	private double GetExpectedTaoistMeleeDamage(MonsterObject target)
 	{
 		if (target.RequiresPushDamage) return 0;
-		var attack = (GetAutoPlayStats()[StatType.MaximumDamage]
-			+ GetAutoPlayStats()[StatType.MinimumDamage]) / 2.0;
+		var attack = (GetAutoPlayStats()[StatType.MaxDC]
+			+ GetAutoPlayStats()[StatType.MinDC]) / 2.0;
 		if (target.Definition.Basic is not { } basic)
 			return AutoPlayElementalDamage.EstimatePhysical(attack * 0.5,
 				CombatElement.None, GetAutoPlayStatsAffinity(),
 				GetAutoPlayStats());
-		var defence = (basic.Stats[StatType.MaximumDefence]
-			+ basic.Stats[StatType.MinimumDefence]) / 2.0;
+		var defence = (basic.Stats[StatType.MaxAC]
+			+ basic.Stats[StatType.MinAC]) / 2.0;
 		var damage = AutoPlayElementalDamage.EstimatePhysical(
 			Math.Max(0, attack - defence), CombatElement.None,
 			GetAutoPlayStatsAffinity(), GetAutoPlayStats(), basic.Stats);
@@ -400,13 +383,13 @@ internal sealed partial class GameScene : IDisposable
 	private bool TryGetEquippedPoisonStatusKind(
 		out MonsterStatusKind kind)
 	{
-		if (_inventory.TryGetEquipment(EquipmentSlot.RightHand, out var hand)
+		if (_inventory.TryGetEquipment(EquipmentSlot.Poison, out var hand)
 			&& hand.Amount > 0)
 		{
-			// Shape 0 in the right-hand slot means green poison, and any other shape means red. An
+			// Shape 0 in the poison slot means green poison, and any other shape means red. An
 			// empty stack means no poison is equipped.
 			kind = _inventory.GetDefinition(hand.ItemDefinitionId).Shape == 0
-				? MonsterStatusKind.Green : MonsterStatusKind.Red;
+				? MonsterStatusKind.GreenPoison : MonsterStatusKind.RedPoison;
 			return true;
 		}
 		kind = default;
@@ -438,7 +421,7 @@ internal sealed partial class GameScene : IDisposable
 				+ $"{trapCandidate.ExpectedDamagePerHit:F3} "
 				+ $"expectedDps={trapCandidate.ExpectedDamagePerSecond:F3} "
 				+ DescribeAutoPlayTarget(user, target));
-			return TryCreateAutoMagicCast(MagicType.Trap,
+			return TryCreateAutoMagicCast(MagicType.Mir2Trap,
 				trapCandidate.Target.ObjectId,
 				trapCandidate.Target.FinalLocation, direction,
 				timestamp, out request);
@@ -448,28 +431,25 @@ internal sealed partial class GameScene : IDisposable
 			IsEligibleAutoCombatTarget(monster)
 				&& monster.TargetObjectId == user.ObjectId
 				&& (monster.AttackDefences
-					& MonsterAttackDefences.Magical) != 0)
-				&& TryGetAutoUseMagic(MagicType.Shield, out var shield)
+					& MonsterAttackDefences.AMC) != 0)
+				&& TryGetAutoUseMagic(MagicType.Mir2LightBody, out var shield)
 				&& CanAffordAndCast(shield, timestamp)
-				&& !IsMagicEffectActive(MagicType.Shield, timestamp))
+				&& !IsMagicEffectActive(MagicType.Mir2LightBody, timestamp))
 			return TryCreateAutoMagicCast(shield, user.ObjectId,
-				user.Location, user.Direction, timestamp, out request,
-				allowSecondaryInput: false);
+				user.Location, user.Direction, timestamp, out request);
 		if ((_autoReturnSettings?.AutoMeleeAttackEnabled ?? true)
-			&& TryGetAutoUseMagic(MagicType.Armour, out var armour)
+			&& TryGetAutoUseMagic(MagicType.Mir2Haste, out var armour)
 			&& CanAffordAndCast(armour, timestamp)
-			&& !IsMagicEffectActive(MagicType.Armour, timestamp))
+			&& !IsMagicEffectActive(MagicType.Mir2Haste, timestamp))
 			return TryCreateAutoMagicCast(armour, user.ObjectId,
-				user.Location, user.Direction, timestamp, out request,
-				allowSecondaryInput: false);
+				user.Location, user.Direction, timestamp, out request);
 		if ((_autoReturnSettings?.AutoMeleeAttackEnabled ?? true)
 			&& selector.CanUseFlashDash(target, cell =>
 			IsSafeAutomaticDashCell(cell)
 				&& !IsMovementOccupied(cell.X, cell.Y), out var dash,
 			out var dashDirection))
 			return TryCreateAutoMagicCast(dash, 0, user.Location,
-				dashDirection, timestamp, out request,
-				allowSecondaryInput: false);
+				dashDirection, timestamp, out request);
 		var supplementalDirection = MovementRules.GetDirection(
 			target.FinalLocation.X - user.Location.X,
 			target.FinalLocation.Y - user.Location.Y);
@@ -482,8 +462,7 @@ internal sealed partial class GameScene : IDisposable
 			+ $"{supplemental.UsefulTargets} "
 			+ DescribeAutoPlayTarget(user, target));
 		return TryCreateAutoMagicCast(supplemental.Entry, 0,
-			user.Location, supplementalDirection, timestamp, out request,
-			allowSecondaryInput: false);
+			user.Location, supplementalDirection, timestamp, out request);
 	}
 
 	private int GetAutoMagicResourceCost(

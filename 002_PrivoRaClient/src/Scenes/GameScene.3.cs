@@ -9,10 +9,8 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using PrivoRa.Client.Audio;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Input;
 using PrivoRa.Client.Networking;
 using PrivoRa.Client.UserInterface;
-using PrivoRa.Client.UserInterface.Guilds;
 using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
@@ -30,7 +28,7 @@ internal sealed partial class GameScene : IDisposable
         UiWindowLayout? inventoryLayout, UiWindowLayout? equipmentLayout, UiWindowLayout? storageLayout,
         UiWindowLayout? chatLayout, UiWindowLayout? bestiaryLayout, UiWindowLayout? mapWindowLayout = null,
         UiWindowLayout? magicLayout = null, bool doorReentryProtection = true,
-        WorldNameDisplay worldNameDisplay = WorldNameDisplay.Title, bool observation = false,
+        WorldNameDisplay worldNameDisplay = default, bool observation = false,
         WorldKnowledgeCache? worldKnowledge = null, MonsterKnowledgeCache? monsterKnowledge = null)
     {
         // Monster presentation catalogs are prepared on a worker thread, so the constructor does
@@ -362,17 +360,17 @@ internal sealed partial class GameScene : IDisposable
         // slot is never retried automatically. The checked cast throws on overflow instead of
         // wrapping.
         if (_pendingBeltUse is { } belt &&
-            message.Result is ItemUseResult.Success or ItemUseResult.BusyRetryable)
+            message.Result is ItemUseResult.Success or ItemUseResult.OnCooldown)
             _beltRetryAt[belt.Message.Slot] =
                 message.Result == ItemUseResult.Success && message.CooldownType == ItemSubType.None &&
                 _inventory.TryGetBeltDefinition(belt.Message.Slot, out ItemDefinition beltDefinition) &&
-                beltDefinition.Type == ItemType.Transform
+                beltDefinition.Type == ItemType.System
                     ? long.MaxValue
                     : now + checked((long)Math.Ceiling(
                         message.CooldownRemainingMilliseconds / 1000d * Stopwatch.Frequency));
-        // BusyRetryable also records the cooldown, so a potion the server reported as busy is not
+        // OnCooldown also records the cooldown, so a potion the server reported as busy is not
         // requested again before the given time.
-        if (message.Result is ItemUseResult.Success or ItemUseResult.BusyRetryable &&
+        if (message.Result is ItemUseResult.Success or ItemUseResult.OnCooldown &&
             ItemUseRules.UsesCooldown(message.CooldownType))
             _potionAvailableAt[message.CooldownType] =
                 now + checked((long)Math.Ceiling(

@@ -1,22 +1,12 @@
-using PrivoRa.Client.App;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Graphics.Animations;
-using PrivoRa.Client.Graphics.Animations.Effects;
-using PrivoRa.Client.Graphics.Layers;
-using PrivoRa.Client.Graphics.Renderers;
-using PrivoRa.Client.Media.Audio;
-using PrivoRa.Client.User;
 using PrivoRa.Client.Networking;
 using PrivoRa.Client.World;
-using PrivoRa.Client.World.Characters;
-using PrivoRa.Client.World.Effects;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 using PrivoRa.Shared.World;
 using System.Diagnostics;
 using System.Windows.Forms;
-using static PrivoRa.Client.Controls.Form.FormType;
 
 namespace PrivoRa.Client.Scenes
 {
@@ -97,8 +87,8 @@ namespace PrivoRa.Client.Scenes
                 }
 
                 if (user.Appearance.Profile == MirProfile.Mir3 && (
-                    TryCreateAutoWizardUpkeep(MagicType.MagicShield, timestamp, out request)
-                    || TryCreateAutoWizardUpkeep(MagicType.TurnUndead, timestamp, out request)
+                    TryCreateAutoWizardUpkeep(MagicType.Mir3MagicShield, timestamp, out request)
+                    || TryCreateAutoWizardUpkeep(MagicType.Mir3JudgementOfHeaven, timestamp, out request)
                     || TryCreateAutoRenounce(target, availableDamage, bestDamage, timestamp, out request)
                     || TryCreateAutoMirrorImage(timestamp, out request)))
                 {
@@ -106,7 +96,7 @@ namespace PrivoRa.Client.Scenes
                 }
 
                 if (user.Appearance.Profile == MirProfile.Mir2 && (
-                    TryCreateAutoWizardUpkeep(MagicType.Invisibility, timestamp, out request)
+                    TryCreateAutoWizardUpkeep(MagicType.Mir2MagicShield, timestamp, out request)
                     || TryCreateAutoMagicBooster(timestamp, out request)
                     || TryCreateAutoMirroring(timestamp, out request)))
                 {
@@ -121,7 +111,7 @@ namespace PrivoRa.Client.Scenes
                 return false;
             }
 
-            if (!closeAreaOnly && distance <= 10 && TryGetAutoUseMagic(MagicType.DejaVu, out MagicWindowEntry dejaVu) && CanAffordAndCast(dejaVu, timestamp)
+            if (!closeAreaOnly && distance <= 10 && TryGetAutoUseMagic(MagicType.Mir2Vampirism, out MagicWindowEntry dejaVu) && CanAffordAndCast(dejaVu, timestamp)
                 && user.Health * 100L <= (long)user.MaxHealth * dejaVu.Learned!.Value.AutoUseTriggerPercent)
             {
                 return TryCreateAutoMagicCast(dejaVu, target.ObjectId, location, direction, timestamp, out request);
@@ -132,8 +122,8 @@ namespace PrivoRa.Client.Scenes
             if (!closeAreaOnly && !target.IsTrainer && distance <= 10
                 && target.Definition.Basic is { MoveDelayMilliseconds: > 0 and < 900 } basic
                 && !target.IsCold(timestamp)
-                && TryGetAutoUseMagic(MagicType.Cold, out MagicWindowEntry cold)
-                && basic.Level < cold.Definition.GetParameter(MagicParameterType.Mod, cold.Learned!.Value.Level)
+                && TryGetAutoUseMagic(MagicType.Mir2FrostCrunch, out MagicWindowEntry cold)
+                && basic.Level < cold.Definition.GetParameter(MagicParameterType.TargetLevelCap, cold.Learned!.Value.Level)
                 && CanAffordAndCast(cold, timestamp))
             {
                 SelectBestDamage();
@@ -175,7 +165,7 @@ namespace PrivoRa.Client.Scenes
                 }
 
                 bool closeAreaIsGuaranteed = closeAreaDamage.PrimaryOneCastKillChance >= 1;
-                bool closeAreaSpellIsNeeded = closeAreaDamage.Entry.Definition.Type is MagicType.Thunderstorm or MagicType.IceStorm;
+                bool closeAreaSpellIsNeeded = closeAreaDamage.Entry.Definition.Type is MagicType.Mir2ThunderStorm or MagicType.Mir2FlameField;
                 if (!closeAreaIsGuaranteed && !closeAreaSpellIsNeeded)
                 {
                     // When neither a certain kill nor a storm spell is available, a swarm-clearing
@@ -192,8 +182,8 @@ namespace PrivoRa.Client.Scenes
             WizardCastDecision? hazard = null;
             // Mir3 compares FlameWall and BlizzardField. Mir2 has only FireWall.
             foreach (var type in user.Appearance.Profile == MirProfile.Mir3
-                ? (IEnumerable<MagicType>)[MagicType.FlameWall, MagicType.BlizzardField]
-                : [MagicType.FireWall])
+                ? (IEnumerable<MagicType>)[MagicType.Mir3FireWall, MagicType.Mir3Tempest]
+                : [MagicType.Mir2FireWall])
             {
                 if (!TryGetAutoUseMagic(type, out MagicWindowEntry candidateHazard) || !CanAffordAndCast(candidateHazard, timestamp))
                 {
@@ -205,8 +195,8 @@ namespace PrivoRa.Client.Scenes
                     availableDamage,
                     bestImmediateDamage,
                     target,
-                    type == MagicType.FireWall ? GetActiveOwnedFireWalls(timestamp) : [],
-                    coveringFireWall => GetWizardCastFacing(_user!.Appearance.Profile, _user.Location, coveringFireWall) is not null);
+                    type == MagicType.Mir2FireWall ? GetActiveOwnedFireWalls(timestamp) : [],
+                    coveringFireWall => IsWizardHazardActive(coveringFireWall, timestamp));
                 if (candidate is null)
                 {
                     continue;
@@ -321,8 +311,8 @@ namespace PrivoRa.Client.Scenes
         {
             request = null;
             var user = _user!;
-            if (IsMagicEffectActive(MagicType.Renounce, timestamp)
-                || !TryGetAutoUseMagic(MagicType.Renounce, out MagicWindowEntry entry)
+            if (IsMagicEffectActive(MagicType.Mir3Renounce, timestamp)
+                || !TryGetAutoUseMagic(MagicType.Mir3Renounce, out MagicWindowEntry entry)
                 || !CanAffordAndCast(entry, timestamp)
                 || baselineDamage is not { IncludesRetainedTarget: true } baseline)
             {
@@ -419,14 +409,14 @@ namespace PrivoRa.Client.Scenes
         private bool TryCreateAutoMagicBooster(long timestamp, out GameActionRequest? request)
         {
             request = null;
-            if (IsMagicEffectActive(MagicType.MagicBooster, timestamp) || !TryGetAutoUseMagic(MagicType.MagicBooster, out MagicWindowEntry entry)
-                || _user!.IsMagicOnCooldown(MagicType.MagicBooster, timestamp, includeRecast: true))
+            if (IsMagicEffectActive(MagicType.Mir2MagicBooster, timestamp) || !TryGetAutoUseMagic(MagicType.Mir2MagicBooster, out MagicWindowEntry entry)
+                || _user!.IsMagicOnCooldown(MagicType.Mir2MagicBooster, timestamp, targetsSelf: true))
             {
                 return false;
             }
 
             var learned = entry.Learned!.Value;
-            int percent = entry.Definition.GetParameter(MagicParameterType.Power, learned.Level);
+            int percent = entry.Definition.GetParameter(MagicParameterType.HealthCostPercent, learned.Level);
             int threshold = checked((int)((long)_user.MaxHealth * percent / 100));
             // Health at or below the Power-percent threshold blocks the booster. For example,
             // MaxHealth 1000 at 40% gives a threshold of 400, so casting needs more than 400
@@ -443,7 +433,7 @@ namespace PrivoRa.Client.Scenes
         {
             request = null;
             // Mirroring is not recast while an owned summon exists.
-            if (_hasActiveOwnedSummon || !TryGetAutoUseMagic(MagicType.Mirroring, out MagicWindowEntry entry) || !CanAffordAndCast(entry, timestamp))
+            if (_hasActiveOwnedSummon || !TryGetAutoUseMagic(MagicType.Mir2Mirroring, out MagicWindowEntry entry) || !CanAffordAndCast(entry, timestamp))
             {
                 return false;
             }

@@ -1,20 +1,14 @@
 using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
-using PrivoRa.Client.Assets;
 using PrivoRa.Client.Audio;
-using PrivoRa.Client.Diagnostics;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Input;
-using PrivoRa.Client.Interface;
 using PrivoRa.Client.Networking;
 using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
-using PrivoRa.Shared.Assets;
 using PrivoRa.Shared.Networking;
 using PrivoRa.Shared.World;
-using GameSoundId = PrivoRa.Client.Audio.SoundId;
 namespace PrivoRa.Client.Scenes;
 
 internal sealed partial class GameScene : IDisposable
@@ -24,8 +18,8 @@ internal sealed partial class GameScene : IDisposable
         request = null;
         var user = _user!;
         var threats = selector.FocusedThreats.ToArray();
-        var baseActive = IsMagicEffectActive(MagicType.DarkBody, timestamp);
-        if (baseActive && TryGetLearnedMagic(MagicType.DarkBody, out var activeBase))
+        var baseActive = IsMagicEffectActive(MagicType.Mir3DarkConversion, timestamp);
+        if (baseActive && TryGetLearnedMagic(MagicType.Mir3DarkConversion, out var activeBase))
         {
             var (minimumBasePower, maximumBasePower) = activeBase.Definition.GetPowerRange(activeBase.Learned!.Value.Level);
             // The tick cost is the midpoint of the power range, floored at 1. For example, a range
@@ -64,7 +58,7 @@ internal sealed partial class GameScene : IDisposable
                 directionDeltaX,
                 directionDeltaY);
             var controlName = control.Entry.Definition.Type ==
-                MagicType.AssassinWraithGrip
+                MagicType.Mir3WraithGrip
                     ? "wraith-grip"
                     : "abyss";
             _autoPlayDiagnostics.Record(
@@ -82,13 +76,13 @@ internal sealed partial class GameScene : IDisposable
         // Evasion is considered only while at least one focused threat attacks through the magic
         // channel and the effect is not already active.
         if (!IsMagicEffectActive(MagicType.Mir3Evasion, timestamp) &&
-            selector.HasFocusedAttackChannel(MonsterAttackDefences.Magic) &&
+            selector.HasFocusedAttackChannel(MonsterAttackDefences.AMC) &&
             TryGetAutoUseMagic(MagicType.Mir3Evasion, out var evasion) &&
             CanAffordAndCast(evasion, timestamp))
         {
             _autoPlayDiagnostics.Record(
                 "assassin.evasion",
-                $"amcThreats={threats.Count(monster => (monster.AttackDefences & MonsterAttackDefences.Magic) != 0)}");
+                $"amcThreats={threats.Count(monster => (monster.AttackDefences & MonsterAttackDefences.AMC) != 0)}");
             return TryCreateAutoMagicCast(
                 evasion,
                 user.ObjectId,
@@ -98,7 +92,7 @@ internal sealed partial class GameScene : IDisposable
                 out request);
         }
         var acThreats = threats.Count(
-            monster => (monster.AttackDefences & MonsterAttackDefences.Weapon) != 0);
+            monster => (monster.AttackDefences & MonsterAttackDefences.AC) != 0);
         var poisonousCloudActive = IsPoisonousCloudActiveAt(
             user.Location,
             timestamp);
@@ -108,7 +102,7 @@ internal sealed partial class GameScene : IDisposable
             acThreats,
             poisonousCloudActive) &&
             TryGetAutoUseMagic(
-                MagicType.AssassinPoisonousCloud,
+                MagicType.Mir3PoisonousCloud,
                 out var poisonousCloud) &&
             CanAffordAndCast(poisonousCloud, timestamp))
         {
@@ -128,20 +122,20 @@ internal sealed partial class GameScene : IDisposable
         // to deal more than a negligible amount per hit.
         var hasArmourThreat = threats.Any(
             monster => (monster.AttackDefences &
-                (MonsterAttackDefences.Weapon |
-                    MonsterAttackDefences.Magic)) != 0 &&
+                (MonsterAttackDefences.AC |
+                    MonsterAttackDefences.AMC)) != 0 &&
                 selector.GetExpectedIncomingDamagePerHit(monster) > 0.001);
         var ragingWindActive = IsMagicEffectActive(
-            MagicType.AssassinWindup,
+            MagicType.Mir3RagingWind,
             timestamp);
         if (TryGetAutoUseMagic(
-            MagicType.AssassinWindup,
+            MagicType.Mir3RagingWind,
             out var ragingWind))
         {
             var projectedDamagePrevention = selector
                 .GetExpectedRagingWindPrevention(
                     ragingWind.Definition.GetParameter(
-                        MagicParameterType.MinimumDamage,
+                        MagicParameterType.StatBonus,
                         ragingWind.Learned!.Value.Level));
             // The armour threat and inactive checks repeat conditions that ShouldUseRagingWind
             // also tests. The cast also needs a projected prevention above the 0.001 threshold.
@@ -249,7 +243,7 @@ internal sealed partial class GameScene : IDisposable
         // The baseActive value is read once at the top. If conversion was active and not stopped,
         // it is never restarted here.
         if (!baseActive &&
-            TryGetAutoUseMagic(MagicType.DarkBody, out var darkBody))
+            TryGetAutoUseMagic(MagicType.Mir3DarkConversion, out var darkBody))
         {
             var learnedBase = darkBody.Learned!.Value;
             var definition = darkBody.Definition;
@@ -325,8 +319,8 @@ internal sealed partial class GameScene : IDisposable
         var followUpCosts = _magicState.Value.Entries
             .Where(entry =>
                 entry.Learned?.AutoUse == true &&
-                entry.Definition.Type != MagicType.DarkBody &&
-                MagicTypeRules.GetProfile(entry.Definition.Type) == MirProfile.Assassin &&
+                entry.Definition.Type != MagicType.Mir3DarkConversion &&
+                MagicTypeRules.GetClass(entry.Definition.Type) == CharacterClass.Assassin &&
                 MagicAutoUseRules.SupportsAutoUse(entry.Definition.Type) &&
                 !IsMagicEffectActive(entry.Definition.Type, timestamp))
             .Select(entry => entry.Definition.GetManaCost(entry.Learned!.Value.Level))
@@ -406,16 +400,16 @@ internal sealed partial class GameScene : IDisposable
         // No new image is cast while a living mirror image owned by the user already exists.
         if (_objects.OfType<TemporaryPlayerObject>().Any(temporary =>
                 temporary.OwnerObjectId == _user!.ObjectId &&
-                temporary.SourceMagic == MagicType.MirrorImage &&
+                temporary.SourceMagic == MagicType.Mir3MirrorImage &&
                 !temporary.IsDead) ||
-            !TryGetAutoUseMagic(MagicType.MirrorImage, out var mirrorImage) ||
+            !TryGetAutoUseMagic(MagicType.Mir3MirrorImage, out var mirrorImage) ||
             !CanAffordAndCast(mirrorImage, timestamp))
         {
             return false;
         }
         _autoPlayDiagnostics.Record(
             "wizard.upkeep",
-            $"selected={MagicType.MirrorImage} profile={_user!.Appearance.Profile}");
+            $"selected={MagicType.Mir3MirrorImage} profile={_user!.Appearance.Profile}");
         // The object id passed as the target is 0.
         return TryCreateAutoMagicCast(
             mirrorImage,
@@ -544,9 +538,9 @@ internal sealed partial class GameScene : IDisposable
         // positive damage.
         if (attackers.Length == 0)
             return false;
-        var prevented = attackers.Sum(bjb);
+        var prevented = attackers.Sum(monster => (long)GetExpectedIncomingMaximumDamage(monster));
         var percent = counterAttack.Definition.GetParameter(
-            MagicParameterType.MinimumMagic,
+            MagicParameterType.DamagePercent,
             counterAttack.Learned!.Value.Level);
         _autoPlayDiagnostics.Record(
             "warrior.mir2-counter-attack",

@@ -4,10 +4,6 @@ using System.Media;
 using System.Numerics;
 using PrivoRa.AssetLibrary;
 using PrivoRa.Client.Networking;
-using PrivoRa.Client.Networking.Packets;
-using PrivoRa.Client.Rendering;
-using PrivoRa.Client.State;
-using PrivoRa.Client.UI;
 using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
@@ -43,9 +39,7 @@ internal sealed partial class GameScene : IDisposable
             try
             {
                 var started = Stopwatch.GetTimestamp();
-                // This sum runs inside the task, so the "histories" timing measures only the queue
-                // wait up to start, not this enumeration.
-                var portalCount = histories.Sum(history => history.RelevantPortals.Count());
+                var portalCount = portals.Length;
                 _mapTravelDiagnostics.Record(operationId, "warm.started", $"maps={mapIds.Count} portals={portalCount} " + $"waited={Stopwatch.GetElapsedTime(queuedAt).TotalMilliseconds:F1}ms " + $"histories={Stopwatch.GetElapsedTime(queuedAt, started).TotalMilliseconds:F1}ms");
                 for (var index = 0; index < histories.Length; index++)
                 {
@@ -53,11 +47,14 @@ internal sealed partial class GameScene : IDisposable
                     // the current distance-field computation returns.
                     cancellationToken.ThrowIfCancellationRequested();
                     var mapStarted = Stopwatch.GetTimestamp();
-                    // The result is discarded; the call is made only for the caching it performs,
-                    // warming the per-cell distance fields for later route planning.
-                    _ = WorldMovement.GetExactDistanceFieldsByCell(
-                        histories[index],
-                        portals);
+                    // Builds this map's portal routes ahead of time for later route planning.
+                    _mapTravelPlanner.WarmPortalRouteCache(
+                        operationId,
+                        worldRevision,
+                        histories,
+                        portals,
+                        new HashSet<long> { histories[index].MapId },
+                        cancellationToken);
                     _mapTravelDiagnostics.Record(
                         operationId,
                         "warm.map",
@@ -472,7 +469,7 @@ internal sealed partial class GameScene : IDisposable
         out GameActionRequest? request)
     {
         request = null;
-        if (!TryGetAutoUseMagic(MagicType.MoonLight, out var entry) ||
+        if (!TryGetAutoUseMagic(MagicType.Mir2MoonLight, out var entry) ||
             !CanAffordAndCast(entry, timestamp))
             return false;
 
@@ -493,10 +490,10 @@ internal sealed partial class GameScene : IDisposable
         var expectedHit = interceptors.Max(selector.GetExpectedIncomingDamagePerHit);
         var learned = entry.Learned!.Value;
         var drainPerSecond = entry.Definition.GetParameter(
-            MagicParameterType.MoonLightHealthDrainA,
+            MagicParameterType.ResourceDrain,
             learned.Level);
         var addPerTick = entry.Definition.GetParameter(
-            MagicParameterType.MoonLightHealthDrainB,
+            MagicParameterType.ResourceIntervalMilliseconds,
             learned.Level);
         // Each step is assumed to take 600 ms. For example, 10 steps give 6000 ms; with addPerTick
         // 1000, ticks = ceil(6000/1000) = 6.

@@ -26,16 +26,16 @@ internal sealed partial class GameScene : IDisposable
         out GameActionRequest? request)
     {
         request = null;
-        var active = IsMagicEffectActive(MagicType.Cloak, timestamp);
+        var active = IsMagicEffectActive(MagicType.Mir3Cloak, timestamp);
         // An active cloak only has to be learned, since it is being stopped; starting needs it
         // enabled for auto use, off cooldown and past the automatic back-off time. A pending
         // action blocks both.
         if ((active
-                ? !TryGetLearnedMagic(MagicType.Cloak, out var availableCloak)
-                : !TryGetAutoUseMagic(MagicType.Cloak, out availableCloak))
+                ? !TryGetLearnedMagic(MagicType.Mir3Cloak, out var availableCloak)
+                : !TryGetAutoUseMagic(MagicType.Mir3Cloak, out availableCloak))
             || user.HasOutstandingAction
             || (!active
-                && (user.IsMagicOnCooldown(MagicType.Cloak, timestamp, true)
+                && (user.IsMagicOnCooldown(MagicType.Mir3Cloak, timestamp, true)
                     || timestamp < _automaticCloakUnavailableUntil)))
         {
             return false;
@@ -68,14 +68,14 @@ internal sealed partial class GameScene : IDisposable
         // state or the spell is not learned; SingleOrDefault throws if the catalogue holds more
         // than one such entry.
         var magic = _magicState?.Entries
-            .Where(entry => entry.Definition.Type == MagicType.AdvancedFireball && entry.Learned is not null)
+            .Where(entry => entry.Definition.Type == MagicType.Mir3PledgeOfBlood && entry.Learned is not null)
             .Select(entry => Math.Max(0, entry.Definition.GetPowerRange(entry.Learned!.Value.Level).Minimum
                 + entry.Definition.GetPowerRange(entry.Learned.Value.Level).Maximum) / 2)
             .SingleOrDefault() ?? 0;
         // The advanced fireball mean power is subtracted from the accuracy-or-rate parameter and
         // floored at zero, so a large fireball power drives the drain cost to zero.
         var ordinaryAttackPower = Math.Max(0, availableCloak.Definition.GetParameter(
-            MagicParameterType.AccuracyOrRate,
+            MagicParameterType.ResourceDrain,
             availableCloak.Learned!.Value.Level)
             - magic);
         // Per mille of maximum health: with 2000 maximum health and a power of 15 the cost is 2000
@@ -83,7 +83,7 @@ internal sealed partial class GameScene : IDisposable
         // to int.MaxValue.
         var ordinaryAttackEquipmentCost = (int)Math.Min(int.MaxValue, (long)user.MaxHealth * ordinaryAttackPower / 1000L);
         var drainPerSecond = availableCloak.Definition.GetParameter(
-            MagicParameterType.LevelOrDuration,
+            MagicParameterType.ResourceIntervalMilliseconds,
             availableCloak.Learned!.Value.Level);
         var routeDrainSeconds = drainPerSecond <= 0
             ? 0L
@@ -318,7 +318,7 @@ internal sealed partial class GameScene : IDisposable
             ? direction
             : user.Direction;
         // Recasting an active Cloak or Meditation is sent as a continuation.
-        var continuesCloak = magic is MagicType.Cloak or MagicType.Meditation
+        var continuesCloak = magic is MagicType.Mir3Cloak or MagicType.Mir2MoonLight
             && IsMagicEffectActive(magic, timestamp);
         if (!user.TryCastMagic(
             magic,
@@ -380,14 +380,14 @@ internal sealed partial class GameScene : IDisposable
         {
             var hoveredPlayer = _hoveredObject as PlayerObject;
             var deadTargetMagic = IsDeadPlayerTargetMagic(magic);
-            var helperTargetMagic = magic is MagicType.Heal or MagicType.SpiritSword or MagicType.PowerOfHealing or MagicType.TemptationOfBlood;
+            var helperTargetMagic = magic is MagicType.Mir2Healing or MagicType.Mir2EnergyShield or MagicType.Mir3Heal or MagicType.Mir2UltimateEnchancer;
             // Healing-type spells go to a summoned monster the user owns; SpiritSword also takes a
             // monster with any owner.
             if (helperTargetMagic && selectedMonster is not null)
             {
                 var ownerObjectId = selectedMonster.OwnerObjectId;
                 if (ownerObjectId == user.ObjectId
-                    || magic == MagicType.SpiritSword && ownerObjectId > 0)
+                    || magic == MagicType.Mir2EnergyShield && ownerObjectId > 0)
                 {
                     targetObjectId = selectedMonster.ObjectId;
                     target = selectedMonster.FinalLocation;
@@ -460,11 +460,11 @@ internal sealed partial class GameScene : IDisposable
 
     private static bool IsRepeatableCastMagic(MagicType magic)
         => !MagicChargeRules.IsChargeMagic(magic)
-            && magic is not (MagicType.Healing or MagicType.SpellShield
-                or MagicType.ElementalHurricane or MagicType.EyeOfHorus
-                or MagicType.Purification or MagicType.Woodlife or MagicType.ProminenceOfFire
-                or MagicType.Innocence or MagicType.CircleOfDarkness or MagicType.SamadiCast
-                or MagicType.SiegeCast or MagicType.TamingCast or MagicType.Searchlight);
+            && magic is not (MagicType.Mir2SummonSkeleton or MagicType.Mir2SummonShinsu
+                or MagicType.Mir2SummonHolyDeva or MagicType.Mir3SummonSkeleton
+                or MagicType.Mir3SummonJinSkeleton or MagicType.Mir3SummonShinsu or MagicType.Mir3SummonDemonicCreature
+                or MagicType.Mir2MassHiding or MagicType.Mir2TrapOctagon or MagicType.Mir3TrapOctagon
+                or MagicType.Mir2MassHealing or MagicType.Mir3SummonPuppet or MagicType.Mir2DanceOfSwallows);
 
     private Point GetPointerTarget(UserObject user)
     {
@@ -482,47 +482,47 @@ internal sealed partial class GameScene : IDisposable
     }
 
     private static bool IsSelfTargetMagic(MagicType magic)
-        => magic is MagicType.Defence or MagicType.MagicResistance or MagicType.Concentration
-            or MagicType.Meditation or MagicType.MagicShield
-            or MagicType.Blink or MagicType.Cloak or MagicType.Teleport
-            or MagicType.Eruption
-            or MagicType.LionRoar
-            or MagicType.Siege or MagicType.Taming or MagicType.Tackle or MagicType.MirrorImage
-            or MagicType.Wonderswing or MagicType.MutualCollapse or MagicType.Samadhi
-            or MagicType.Berserk or MagicType.Stealth or MagicType.FatalSword
-            or MagicType.GreatFoxSpirit or MagicType.CreatureSummon or MagicType.TeleportRing or MagicType.WarriorRush
-            or MagicType.MoodGo or MagicType.SteelPunch or MagicType.AssassinSword;
+        => magic is MagicType.Mir2ProtectionField or MagicType.Mir2Rage or MagicType.Mir2CounterAttack
+            or MagicType.Mir2MoonLight or MagicType.Mir2MagicShield
+            or MagicType.Mir2Teleport or MagicType.Mir3Cloak or MagicType.Mir3Teleportation
+            or MagicType.Mir2Fury
+            or MagicType.Mir2LionRoar
+            or MagicType.Mir2MagicBooster or MagicType.Mir2Mirroring or MagicType.Mir2Hiding or MagicType.Mir3MirrorImage
+            or MagicType.Mir2Haste or MagicType.Mir2LightBody or MagicType.Mir2SwiftFeet
+            or MagicType.Mir3Might or MagicType.Mir3Stealth or MagicType.Mir3Defiance
+            or MagicType.Mir3Endurance or MagicType.Mir3ReflectDamage or MagicType.Mir3MagicShield or MagicType.Mir3Renounce
+            or MagicType.Mir3Transparency or MagicType.Mir3DarkConversion or MagicType.Mir3Evasion;
 
     private static bool IsPlayerTargetMagic(MagicType magic)
-        => magic is MagicType.Resurrection or MagicType.SpiritSword or MagicType.Heal
-            or MagicType.TemptationOfBlood or MagicType.PowerOfHealing
-            or MagicType.FullMoon or MagicType.RedFullMoon or MagicType.ShiningSoul;
+        => magic is MagicType.Mir2Reincarnation or MagicType.Mir2EnergyShield or MagicType.Mir2Healing
+            or MagicType.Mir2UltimateEnchancer or MagicType.Mir3Heal
+            or MagicType.Mir3Resurrection or MagicType.Mir2Purification or MagicType.Mir3Invisibility;
 
     private static bool IsDeadPlayerTargetMagic(MagicType magic)
-        => magic is MagicType.Resurrection or MagicType.FullMoon;
+        => magic is MagicType.Mir2Reincarnation or MagicType.Mir3Resurrection;
 
     private static bool IsScarecrowTargetMagic(MagicType magic)
-        => magic is MagicType.ScarecrowAttract;
+        => magic is MagicType.Mir3Scarecrow;
 
     private static bool IsDeadPlayer(PlayerObject player) => player is UserObject userPlayer
         ? userPlayer.IsDead
-        : player.Action is MapObjectAction.Dead or MapObjectAction.DieFinished;
+        : player.Action is MapObjectAction.Dead;
 
     private static bool IsMonsterTargetMagic(MagicType magic)
-        => magic is MagicType.ShoulderDash or MagicType.ArcherMagic or MagicType.BearPaw
-            or MagicType.TigerHunt or MagicType.MassPull or MagicType.HellFire
-            or MagicType.IceStrike or MagicType.ElectricShock or MagicType.MagicMissile
-            or MagicType.Poison or MagicType.MagicSling or MagicType.Agony or MagicType.Banzal
-            or MagicType.Revelation or MagicType.ShadowOfLeaves or MagicType.MeteorStrike
-            or MagicType.Hallucination or MagicType.LightningStun or MagicType.Bind
-            or MagicType.ExorcismalLight or MagicType.PoisonDagger or MagicType.MultipleFireball
-            or MagicType.ChargedLightning or MagicType.PowerOfFaith
-            or MagicType.SnowStorm or MagicType.SoulShield or MagicType.BloodyScarlet
-            or MagicType.FlashFire
-            or MagicType.LightningShock or MagicType.Entrapment
-            or MagicType.Slashing
-            or MagicType.FlameSplash or MagicType.Pulverize
-            or MagicType.TameMonster or MagicType.TurnUndead or MagicType.Snail;
+        => magic is MagicType.Mir2Entrapment or MagicType.Mir2FireBall or MagicType.Mir2ElectricShock
+            or MagicType.Mir2GreatFireBall or MagicType.Mir2ThunderBolt or MagicType.Mir2FrostCrunch
+            or MagicType.Mir2TurnUndead or MagicType.Mir2Vampirism or MagicType.Mir2FlameDisruptor
+            or MagicType.Mir2Poisoning or MagicType.Mir2SoulFireBall or MagicType.Mir2Revelation or MagicType.Mir2Hallucination
+            or MagicType.Mir2Curse or MagicType.Mir2Plague or MagicType.Mir2Trap
+            or MagicType.Mir3Interchange or MagicType.Mir3Beckon or MagicType.Mir3FireBall
+            or MagicType.Mir3LightningBall or MagicType.Mir3IceBolt or MagicType.Mir3GustBlast
+            or MagicType.Mir3ElectricShock or MagicType.Mir3AdamantineFireBall
+            or MagicType.Mir3ThunderBolt or MagicType.Mir3IceBlades or MagicType.Mir3Cyclone
+            or MagicType.Mir3ExpelUndead
+            or MagicType.Mir3GeoManipulation or MagicType.Mir3ChainLightning
+            or MagicType.Mir3MeteorShower
+            or MagicType.Mir3PoisonDust or MagicType.Mir3EvilSlayer
+            or MagicType.Mir3WraithGrip or MagicType.Mir3HellFire or MagicType.Mir3Abyss;
 
     private PrivoRa.Shared.MapDirection GetInitialMouseMovementDirection(
         int deltaX, int deltaY)

@@ -3,11 +3,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO.Compression;
 using System.Runtime.InteropServices;
-using AssetLibraryReader;
 using PrivoRa.Client.Audio;
-using PrivoRa.Client.Diagnostics;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Input;
 using PrivoRa.Client.Networking;
 using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
@@ -22,10 +19,6 @@ using Vortice.D3DCompiler;
 using Vortice.Direct3D11;
 using Vortice.DXGI;
 using Vortice.Mathematics;
-using Buffer9 = Assets.Buffer9;
-using D3D11 = Vortice.Direct3D11.D3D11;
-using DxgiFormat = Vortice.DXGI.Format;
-using Texture9 = Assets.Texture9;
 
 namespace PrivoRa.Client.Scenes;
 
@@ -78,16 +71,16 @@ internal sealed partial class GameScene : IDisposable
         {
             GemResult.Success => "The upgrade succeeded.",
             GemResult.Failed => "The upgrade failed. The gem was consumed; your item is safe.",
-            GemResult.CriticalFail => "Critical failure. Your item is safe, but it can never receive another gem or orb. The gem was consumed.",
-            GemResult.OnlyOnce => "This item cannot receive any more gems or orbs after a critical failure. The gem was not used.",
-            GemResult.MirItemOnly => "This item has reached its limit of ten upgrades. The gem was not used.",
-            GemResult.NotUpgradable => "Gems can only upgrade compatible Mir2 items. The gem was not used.",
-            GemResult.SafeZoneOnly => "Stand in a safe zone to use storage items. The gem was not used.",
+            GemResult.CriticalFailure => "Critical failure. Your item is safe, but it can never receive another gem or orb. The gem was consumed.",
+            GemResult.GemmingBlocked => "This item cannot receive any more gems or orbs after a critical failure. The gem was not used.",
+            GemResult.MaximumUpgrades => "This item has reached its limit of ten upgrades. The gem was not used.",
+            GemResult.Incompatible => "Gems can only upgrade compatible Mir2 items. The gem was not used.",
+            GemResult.SafeZoneRequired => "Stand in a safe zone to use storage items. The gem was not used.",
             _ => "The gem or target item is unavailable. The gem was not used.",
         };
         ChatMessageType type = message.Result == GemResult.Success
             ? ChatMessageType.System
-            : ChatMessageType.Error;
+            : ChatMessageType.System;
         // Only success and plain failure carry an effect colour. All other results post plain chat
         // text.
         Color4? gemEffectColor = message.Result switch
@@ -212,8 +205,8 @@ internal sealed partial class GameScene : IDisposable
             // If both windows ask to sort at once, inventory wins and the storage request is
             // consumed and lost.
             _sortingOwner = sortInventory
-                ? ItemOwnerType.Inventory
-                : ItemOwnerType.Storage;
+                ? ItemOwnerType.CharacterInventory
+                : ItemOwnerType.AccountStorage;
         }
 
         if (_sortingOwner is not { } owner)
@@ -224,7 +217,7 @@ internal sealed partial class GameScene : IDisposable
         // closes.
         if (_user.IsDead || _heldItem is not null
             || _tradeWindow?.IsOpen == true
-            || (owner == ItemOwnerType.Inventory
+            || (owner == ItemOwnerType.CharacterInventory
                 ? _inventoryWindow?.IsOpen != true
                 : _storageWindow?.IsOpen != true))
         {
@@ -241,13 +234,13 @@ internal sealed partial class GameScene : IDisposable
         }
 
         ItemMoveRequestMessage? move = ItemSortPlanner.NextMove(
-            owner == ItemOwnerType.Inventory
+            owner == ItemOwnerType.CharacterInventory
                 ? _inventory.Items.Select(item => new CarriedItemSnapshot(
                     item.Id, item.ItemDefinitionId, item.Slot, item.Amount))
                 : _inventory.Storage.Select(item => new CarriedItemSnapshot(
                     item.Id, item.ItemDefinitionId, item.Slot, item.Amount)),
             owner,
-            owner == ItemOwnerType.Inventory
+            owner == ItemOwnerType.CharacterInventory
                 ? _inventory.Capacity
                 : _inventory.StorageCapacity,
             _inventory.GetDefinition);
@@ -283,7 +276,7 @@ internal sealed partial class GameScene : IDisposable
         definition = default;
         return _inventory.TryGetEquipment(EquipmentSlot.Weapon, out EquipmentItemSnapshot tool)
             && _inventory.TryGetDefinition(tool.ItemDefinitionId, out definition)
-            && definition.Type == ItemType.Mining
+            && definition.Type == ItemType.Pickaxe
             && (definition.BaseDurability == 0 || tool.CurrentDurability > 0);
     }
 
@@ -381,18 +374,18 @@ internal sealed partial class GameScene : IDisposable
         }
 
         _user.Apply(result, Stopwatch.GetTimestamp());
-        if (result.Result == MiningResult.Success)
+        if (result.Result == MiningResult.Accepted)
         {
             _renderer?.BeginMiningEffects(_user.Appearance.Profile,
                 new Point(result.X, result.Y), result.Direction,
                 Stopwatch.GetTimestamp());
         }
 
-        if (result.Result == MiningResult.NotTool)
+        if (result.Result == MiningResult.Unavailable)
         {
             CancelMining("Mining stopped. This wall cannot be mined, or the pickaxe is unavailable.");
         }
-        else if (result.Result == MiningResult.InventoryFull)
+        else if (result.Result == MiningResult.BagFull)
         {
             CancelMining("Mining stopped because your bag is full.");
         }
@@ -563,8 +556,8 @@ internal sealed partial class GameScene : IDisposable
         AttackMode mode = _attackMode.GetValueOrDefault();
         bool group = _groupMemberObjectIds.Contains(player.ObjectId);
         bool guild = _guildMemberObjectIds.Contains(player.ObjectId);
-        bool illegal = player.Criminality is PlayerCriminality.IllegalAttacker
-            or PlayerCriminality.Murderer;
+        bool illegal = player.Criminality is PlayerCriminality.Brown
+            or PlayerCriminality.Red;
         return CombatRules.CanAttackPlayerTarget(mode, group, guild, illegal);
     }
 
@@ -619,8 +612,8 @@ internal sealed partial class GameScene : IDisposable
             entry.Learned?.AutoUse == true
             && (PlayerAutoPlaySelector.IsSupportedDamageMagic(entry.Definition.Type)
                 || entry.Definition.Type is
-                    MagicType.HellFire or MagicType.ThunderStorm
-                    or MagicType.ReflectionArrow)
+                    MagicType.Mir2Poisoning or MagicType.Mir3PoisonDust
+                    or MagicType.Mir2Curse)
             && PlayerAutoPlaySelector.CanReach(origin, target, entry));
     }
 }

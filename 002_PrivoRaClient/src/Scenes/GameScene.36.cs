@@ -1,19 +1,11 @@
 using System.Text.Json;
-using PrivoRa.Assets;
-using PrivoRa.Assets.DependencyInjection;
-using PrivoRa.Assets.Resources;
 using PrivoRa.Client.Audio;
-using PrivoRa.Client.Game;
-using PrivoRa.Client.IO.Input;
 using PrivoRa.Client.Networking;
-using PrivoRa.Client.UI;
-using PrivoRa.Client.UI.Elements;
 using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 using PrivoRa.Shared.World;
-using Types = PrivoRa.Shared.PrivoRaMessageReader.PrivoRaMessageType;
 using Vortice.Mathematics;
 using System.Drawing;
 using System.Security.Cryptography;
@@ -59,7 +51,7 @@ internal sealed partial class GameScene : IDisposable
         }
         if (user.Appearance.Class == CharacterClass.Wizard
             && distance <= 10
-            && TryGetAutoUseMagic(MagicType.FireBang, out MagicWindowEntry fireBang)
+            && TryGetAutoUseMagic(MagicType.Mir2Vampirism, out MagicWindowEntry fireBang)
             && user.Health * 100L <= user.MaxHealth * fireBang.Learned!.Value.AutoUseTriggerPercent
             && CanAffordAndCast(fireBang, timestamp))
         {
@@ -70,8 +62,7 @@ internal sealed partial class GameScene : IDisposable
                 target.FinalLocation,
                 direction,
                 timestamp,
-                out GameActionRequest? fireBangAction,
-                consumeAutoQueueOnSuccess: false);
+                out GameActionRequest? fireBangAction);
             return fireBangAction;
         }
         // The "or" pattern applies only to the class, so this requires melee, adjacency, and a
@@ -86,7 +77,7 @@ internal sealed partial class GameScene : IDisposable
         }
         if (kiting)
         {
-            MapPoint[] safetyCells = _objects
+            Point[] safetyCells = _objects
                 .OfType<RemoteMapObject>()
                 .Where(value => value is RemotePlayerObject
                     ? IsEligibleAutoCombatTarget(value)
@@ -208,14 +199,14 @@ internal sealed partial class GameScene : IDisposable
         // effect is already on the target.
         return entry.Definition.Type switch
         {
-            MagicType.FireBall or MagicType.Hellfire =>
+            MagicType.Mir2FireWall or MagicType.Mir3FireWall =>
                 (_playerPvpState?.OwnedFireWallCasts ?? 0) < 3
                     && !IsWizardHazardActive(target.FinalLocation, timestamp),
-            MagicType.FireBomb => !IsWizardHazardActive(target.FinalLocation, timestamp),
-            MagicType.Poison => !target.GetStatuses(timestamp)
-                .Any(status => status.Kind == MonsterStatusKind.PoisonDot),
-            MagicType.Archery => !target.GetStatuses(timestamp)
-                .Any(status => status.SourceMagic == MagicType.Archery),
+            MagicType.Mir3Tempest => !IsWizardHazardActive(target.FinalLocation, timestamp),
+            MagicType.Mir2Poisoning => !target.GetStatuses(timestamp)
+                .Any(status => status.Kind == MonsterStatusKind.GreenPoison),
+            MagicType.Mir2Curse => !target.GetStatuses(timestamp)
+                .Any(status => status.SourceMagic == MagicType.Mir2Curse),
             _ => true,
         };
     }

@@ -1,10 +1,7 @@
 using PrivoRa.Client.World;
 using PrivoRa.AssetLibrary;
-using PrivoRa.Client.UI;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
-using PrivoRa.Shared.Learning;
-using PrivoRa.Shared.Character;
 using PrivoRa.Shared.Networking;
 using PrivoRa.Shared.World;
 
@@ -37,31 +34,31 @@ internal sealed partial class GameScene : IDisposable
         MagicType[] candidates = (appearance.Profile, appearance.Class) switch
         {
             (MirProfile.Mir2, CharacterClass.Warrior) => directCombatNeeded
-                ? [MagicType.StraightFist, MagicType.HwanDevilMir2, MagicType.StraightKick]
-                : [MagicType.StraightKick],
+                ? [MagicType.Mir2Rage, MagicType.Mir2Fury, MagicType.Mir2ProtectionField]
+                : [MagicType.Mir2ProtectionField],
             (MirProfile.Mir3, CharacterClass.Warrior) => directCombatNeeded
                 ?
                 [
-                    MagicType.AutoCombatMir3StraightFist,
-                    MagicType.AutoCombatMir3StraightKick,
-                    MagicType.AutoCombatMir3HwanDevil
+                    MagicType.Mir3Defiance,
+                    MagicType.Mir3Might,
+                    MagicType.Mir3ReflectDamage
                 ]
-                : [MagicType.AutoCombatMir3StraightFist, MagicType.AutoCombatMir3HwanDevil],
+                : [MagicType.Mir3Defiance, MagicType.Mir3ReflectDamage],
             (MirProfile.Mir2, CharacterClass.Taoist) =>
-                [MagicType.SummonSkeyMir2, MagicType.SummonShinsuMir2, MagicType.YedoMir2Phase2],
+                [MagicType.Mir2SummonSkeleton, MagicType.Mir2SummonShinsu, MagicType.Mir2SummonHolyDeva],
             (MirProfile.Mir3, CharacterClass.Taoist) => directCombatNeeded
                 ?
                 [
-                    MagicType.SummonSkeyMir3,
-                    MagicType.SummonShinsuMir3,
-                    MagicType.SoulShieldMir3,
-                    MagicType.BlessedArmourMir3
+                    MagicType.Mir3SummonSkeleton,
+                    MagicType.Mir3SummonShinsu,
+                    MagicType.Mir3MagicResistance,
+                    MagicType.Mir3Resilience
                 ]
-                : [MagicType.SummonSkeyMir3, MagicType.SummonShinsuMir3, MagicType.SoulShieldMir3],
+                : [MagicType.Mir3SummonSkeleton, MagicType.Mir3SummonShinsu, MagicType.Mir3MagicResistance],
             (MirProfile.Mir2, CharacterClass.Assassin) => directCombatNeeded
-                ? [MagicType.MirrorImageMir2, MagicType.FatalSwordMir2]
-                : [MagicType.MirrorImageMir2],
-            (MirProfile.Mir3, CharacterClass.Assassin) => [MagicType.FatalSwordMir3, MagicType.RagingWindMir3],
+                ? [MagicType.Mir2LightBody, MagicType.Mir2Haste]
+                : [MagicType.Mir2LightBody],
+            (MirProfile.Mir3, CharacterClass.Assassin) => [MagicType.Mir3Evasion, MagicType.Mir3RagingWind],
             _ => []
         };
 
@@ -75,9 +72,9 @@ internal sealed partial class GameScene : IDisposable
             }
         }
 
-        if (TryGetAutoUseMagic(MagicType.TwinDrakeKick, out MagicWindowEntry twinDrakeKick)
+        if (TryGetAutoUseMagic(MagicType.Mir2EnergyShield, out MagicWindowEntry twinDrakeKick)
             && user.Health * 100L <= user.MaxHealth * twinDrakeKick.Learned!.Value.AutoUseTriggerPercent
-            && TryCreateAutoWarriorUpkeep(MagicType.TwinDrakeKick, timestamp, out request))
+            && TryCreateAutoWarriorUpkeep(MagicType.Mir2EnergyShield, timestamp, out request))
         {
             return true;
         }
@@ -92,8 +89,8 @@ internal sealed partial class GameScene : IDisposable
                     || TryCreateAutoMirroring(timestamp, out request);
             }
 
-            if (TryGetAutoUseMagic(MagicType.AutoCombatMir3MagicShield, out MagicWindowEntry magicShield)
-                && user.Stats[StatType.MagicResistanceIncrease] > 0
+            if (TryGetAutoUseMagic(MagicType.Mir3MagicShield, out MagicWindowEntry magicShield)
+                && user.Stats[StatType.MagicResistance] > 0
                 && user.Health > user.MaxHealth / 2)
             {
                 MagicDefinition definition = magicShield.Definition;
@@ -103,7 +100,7 @@ internal sealed partial class GameScene : IDisposable
                 // under 50.
                 if (magicShieldMaximumPower < 50
                     && TryCreateAutoWarriorUpkeep(
-                        MagicType.AutoCombatMir3MagicShield, timestamp, out request))
+                        MagicType.Mir3MagicShield, timestamp, out request))
                 {
                     return true;
                 }
@@ -115,10 +112,10 @@ internal sealed partial class GameScene : IDisposable
         // fallen to the skill's trigger percentage.
         if (directCombatNeeded
             && GetCellDistance(user.Location, target.FinalLocation) == 1
-            && TryGetAutoUseMagic(MagicType.ShoulderDashMir2, out MagicWindowEntry shoulderDash)
+            && TryGetAutoUseMagic(MagicType.Mir2ShoulderDash, out MagicWindowEntry shoulderDash)
             && user.Health * 100L <= user.MaxHealth * shoulderDash.Learned!.Value.AutoUseTriggerPercent)
         {
-            return TryCreateAutoWarriorUpkeep(MagicType.ShoulderDashMir2, timestamp, out request);
+            return TryCreateAutoWarriorUpkeep(MagicType.Mir2ShoulderDash, timestamp, out request);
         }
 
         return false;
@@ -128,7 +125,7 @@ internal sealed partial class GameScene : IDisposable
         UserObject user, long timestamp, out GameActionRequest? request)
     {
         request = null;
-        if (!TryGetLearnedMagic(MagicType.AssassinDarkConversionMir3, out MagicWindowEntry entry))
+        if (!TryGetLearnedMagic(MagicType.Mir3DarkConversion, out MagicWindowEntry entry))
         {
             return false;
         }
@@ -140,7 +137,7 @@ internal sealed partial class GameScene : IDisposable
         int reserve = Math.Max(1, (minimumPower + maximumPower) / 2);
         int showdownReserve = GetMir3AssassinFollowUpManaReserve(timestamp);
         bool active = IsMagicEffectActive(
-            MagicType.AssassinDarkConversionMir3, timestamp);
+            MagicType.Mir3DarkConversion, timestamp);
         // While the effect is active the cast toggles it off, so the stop check decides. Otherwise
         // every start condition must hold before it is cast.
         bool shouldUse = active
@@ -168,8 +165,8 @@ internal sealed partial class GameScene : IDisposable
 
         MagicType poisonistMagic =
             user.Appearance.Profile == MirProfile.Mir2
-                ? MagicType.PoisonousCloudMir2
-                : MagicType.PoisonousCloudMir3;
+                ? MagicType.Mir2Poisoning
+                : MagicType.Mir3PoisonDust;
         // While a poison cast is still unconfirmed, no new poison is attempted until the expected
         // status appears on that player or the window runs out. If the player is no longer in the
         // object list, the pending state is dropped.
@@ -187,7 +184,7 @@ internal sealed partial class GameScene : IDisposable
         }
         _pendingPlayerPoison = null;
         if (TryGetAutoUseMagic(poisonistMagic, out MagicWindowEntry poisonous)
-            && !user.IsMagicOnCooldown(poisonistMagic, timestamp, explicitUse: true)
+            && !user.IsMagicOnCooldown(poisonistMagic, timestamp, targetsSelf: false)
             && user.Mana >= poisonous.Definition.GetManaCost(poisonous.Learned!.Value.Level))
         {
             // An amulet swap is already in flight. Returning true holds this tick without queuing
@@ -199,7 +196,7 @@ internal sealed partial class GameScene : IDisposable
 
             // Gold comes before green. A status the target already has is skipped, so the next
             // kind is tried.
-            MonsterStatusKind[] preferred = [MonsterStatusKind.GoldStuck, MonsterStatusKind.GreenPoisoning];
+            MonsterStatusKind[] preferred = [MonsterStatusKind.RedPoison, MonsterStatusKind.GreenPoison];
             foreach (MonsterStatusKind kind in preferred)
             {
                 if (target.GetStatuses(timestamp).Any(status => status.Kind == kind))
@@ -239,8 +236,8 @@ internal sealed partial class GameScene : IDisposable
             // The name reads inverted: true means Flint Stone was not queued, because the target
             // is already stuck or the cast could not be built.
             bool queuedFlint = target.GetStatuses(timestamp)
-                .Any(status => status.Kind == MonsterStatusKind.FlintStuck)
-                || !TryGetAutoUseMagic(MagicType.FlintStone, out MagicWindowEntry flintStone)
+                .Any(status => status.Kind == MonsterStatusKind.Curse)
+                || !TryGetAutoUseMagic(MagicType.Mir2Curse, out MagicWindowEntry flintStone)
                 || !CanAffordAndCast(flintStone, timestamp)
                 || !TryCreateAutoMagicCast(
                     flintStone, target.ObjectId, target.FinalLocation,
@@ -250,7 +247,7 @@ internal sealed partial class GameScene : IDisposable
                 if (request is MagicCastGameActionRequest)
                 {
                     _pendingPlayerPoison = (
-                        target.ObjectId, MonsterStatusKind.FlintStuck,
+                        target.ObjectId, MonsterStatusKind.Curse,
                         timestamp + ToStopwatchTicks(3000));
                 }
                 return true;
@@ -260,7 +257,7 @@ internal sealed partial class GameScene : IDisposable
         // Poison Cloud is ground-targeted, so it uses object id 0 and the target's cell. It is
         // skipped when that centre is already occupied by a cloud.
         return !IsPoisonCloudCentreOccupied(target.FinalLocation, timestamp)
-            && TryGetAutoUseMagic(MagicType.PoisonCloud, out MagicWindowEntry poisonCloud)
+            && TryGetAutoUseMagic(MagicType.Mir2PoisonCloud, out MagicWindowEntry poisonCloud)
             && CanAffordAndCast(poisonCloud, timestamp)
             && TryCreateAutoMagicCast(
                 poisonCloud, 0, target.FinalLocation,
@@ -270,13 +267,12 @@ internal sealed partial class GameScene : IDisposable
     private bool TryQueuePlayerPoisonEquipment(MonsterStatusKind kind)
     {
         // Equipment is not swapped while an item is held, dropped or used, or while trade is open.
-        // It is also not swapped when the current amulet carries the NoTwoHandedWeapon
-        // restriction.
+        // It is also not swapped when the current amulet cannot be removed.
         if (_heldItem != null || _pendingItemDrop != null || _pendingItemUse != null
             || (_tradeWindow?.IsOpen ?? false)
             || (_inventory.TryGetEquipment(EquipmentSlot.Amulet, out EquipmentItemSnapshot equipped)
                 && (_inventory.GetDefinition(equipped.ItemDefinitionId).Restrictions
-                    & ItemUseRestrictions.NoTwoHandedWeapon) != 0))
+                    & ItemRestrictions.CannotRemove) != 0))
         {
             return false;
         }
@@ -290,8 +286,8 @@ internal sealed partial class GameScene : IDisposable
             ItemDefinition definition = _inventory.GetDefinition(item.ItemDefinitionId);
             // Shape 0 is treated as the gold-stuck amulet and any other shape as green. The
             // XOR-style comparison rejects the mismatched kind.
-            if (definition.Type is not ItemType.PotionAndScroll || item.Amount <= 0
-                || (definition.Shape == 0) != (kind == MonsterStatusKind.GoldStuck))
+            if (definition.Type is not ItemType.Poison || item.Amount <= 0
+                || (definition.Shape == 0) != (kind == MonsterStatusKind.RedPoison))
             {
                 continue;
             }
@@ -303,7 +299,7 @@ internal sealed partial class GameScene : IDisposable
                 continue;
             }
             QueueItemMove(
-                new ItemMoveRequestMessage(item.Id, ItemOwnerType.Equipment, (int)EquipmentSlot.Amulet));
+                new ItemMoveRequestMessage(item.Id, ItemOwnerType.CharacterEquipment, (int)EquipmentSlot.Amulet));
             return true;
         }
         return false;
@@ -320,7 +316,7 @@ internal sealed partial class GameScene : IDisposable
             target.FinalLocation.Y - user.Location.Y);
         // Fei Yan is used only in melee mode and at a range of 2 to 10 cells.
         if (melee && distance > 1 && distance <= 10
-            && TryGetAutoUseMagic(MagicType.FeiYanMir3, out MagicWindowEntry feiYan)
+            && TryGetAutoUseMagic(MagicType.Mir3DanceOfSwallow, out MagicWindowEntry feiYan)
             && CanAffordAndCast(feiYan, timestamp))
         {
             // Only the first free cell around the target, starting from the approach direction and
@@ -413,7 +409,7 @@ internal sealed partial class GameScene : IDisposable
             return false;
         }
         if (target is MonsterObject rangedMonster
-            && TryCreateAutoTaoistMagic(rangedMonster, timestamp, out action, usePlayerRuns: true))
+            && TryCreateAutoTaoistMagic(rangedMonster, timestamp, out action))
         {
             return true;
         }
@@ -421,8 +417,8 @@ internal sealed partial class GameScene : IDisposable
             && user.Appearance.Class is CharacterClass.Taoist)
         {
             MagicType emergencyMagic = user.Appearance.Profile is MirProfile.Mir2
-                ? MagicType.TwinDrakeKick
-                : MagicType.PowerfulHitMir3;
+                ? MagicType.Mir2EnergyShield
+                : MagicType.Mir3CelestialLight;
             if (TryGetAutoUseMagic(emergencyMagic, out MagicWindowEntry emergency)
                 && user.Health * 100L <= user.MaxHealth * emergency.Learned!.Value.AutoUseTriggerPercent
                 && TryCreateAutoWarriorUpkeep(
@@ -439,8 +435,7 @@ internal sealed partial class GameScene : IDisposable
                 GetAutoCombatRouteDistances(),
                 cell => IsAutoPlayerCombatPositionAvailable(cell)
                     && CanAutoRangedTargetFrom(target, cell),
-                out Point rangedRetreatCell, requiredClearance: 4,
-                allowBlockedFallback: true))
+                out Point rangedRetreatCell, releaseDistance: 4))
         {
             action = CreateAutoCombatTravelAction(
                 rangedRetreatCell, timestamp);
@@ -487,8 +482,8 @@ internal sealed partial class GameScene : IDisposable
             Mir2MonsterImage.BlackWidow
                 => action.Action
                     is ObjectCombatAction.Attack
-                        or ObjectCombatAction.Fire1
-                        or ObjectCombatAction.Fire2,
+                        or ObjectCombatAction.RangeAttack
+                        or ObjectCombatAction.Cast,
             Mir2MonsterImage.RedBoar
                 or Mir2MonsterImage.BlackBoar
                 or Mir2MonsterImage.BoneSpearman
@@ -500,13 +495,13 @@ internal sealed partial class GameScene : IDisposable
                 or Mir2MonsterImage.ScytheMantis
                 or Mir2MonsterImage.ScytheGuardian
                 => action.Action
-                    is ObjectCombatAction.Fire1
-                        or ObjectCombatAction.Fire2,
+                    is ObjectCombatAction.RangeAttack
+                        or ObjectCombatAction.Cast,
             _ when MagicEffectCatalog.Mir2ProjectileMonsters.Contains(image)
                 || MagicEffectCatalog.Mir2CastingMonsters.Contains(image)
                 => action.Action
-                    is ObjectCombatAction.Fire1
-                        or ObjectCombatAction.Fire2,
+                    is ObjectCombatAction.RangeAttack
+                        or ObjectCombatAction.Cast,
             _ => false
         };
 

@@ -2,14 +2,7 @@ using System.Drawing;
 using System.Numerics;
 using System.Windows.Forms;
 using PrivoRa.AssetLibrary;
-using PrivoRa.AssetLibrary.Clients;
-using PrivoRa.AssetLibrary.Graphics;
-using PrivoRa.Client.Effects;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Network;
-using PrivoRa.Client.Scenes.Controls;
-using PrivoRa.Client.Support;
-using PrivoRa.Client.Visuals;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 
@@ -17,8 +10,6 @@ namespace PrivoRa.Client.Scenes;
 
 internal sealed partial class GameScene : IDisposable
 {
-    private readonly partial record struct AutoAmuletPreview(EquipmentItemSnapshot Item, Stats Stats);
-
     /// <summary>
     /// A new transition starts unconfirmed and with no appearance change seen, so callers only need
     /// to give the sequence and the target mounted state. Use `with` to set each flag as it

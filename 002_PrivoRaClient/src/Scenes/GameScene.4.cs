@@ -15,7 +15,7 @@ internal sealed partial class GameScene : IDisposable
             throw new InvalidDataException("A belt-shortcut result arrived without a pending request.");
         // Any outcome other than Applied drops the pending change entirely; Applied keeps it,
         // marked accepted.
-        if (message.Result != BeltShortcutConfigureResult.Applied) _pendingBeltConfiguration = null;
+        if (message.Result != BeltShortcutConfigureResult.Success) _pendingBeltConfiguration = null;
         else _pendingBeltConfiguration = _pendingBeltConfiguration.Value with { Accepted = true };
         SyncItemInteraction();
     }

@@ -1,9 +1,3 @@
-using PrivoRa.Client.Assets;
-using PrivoRa.Client.Game;
-using PrivoRa.Client.Input;
-using PrivoRa.Client.Net;
-using PrivoRa.Client.Rendering;
-using PrivoRa.Client.UI;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 using Vortice.Direct3D11;

@@ -1,12 +1,10 @@
 using Vortice.Mathematics;
 using PrivoRa.AssetLibrary;
-using PrivoRa.AssetLibrary.Wemade;
 using PrivoRa.Client.Audio;
 using PrivoRa.Client.Graphics;
 using PrivoRa.Client.Networking;
 using PrivoRa.Client.UserInterface;
 using PrivoRa.Client.World;
-using PrivoRa.Client.World.Actions;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
@@ -29,9 +27,9 @@ internal sealed partial class GameScene : IDisposable
         _inventory.Replace(new(
             characterId,
             Gold: 0L,
-            StorageGold: 0,
-            TradeSecurityAttempts: 0,
-            TradeSecurityLockSeconds: 0,
+            Capacity: 0,
+            StorageCapacity: 0,
+            CompanionBagCapacity: 0,
             Array.Empty<InventoryItemSnapshot>(),
             Array.Empty<EquipmentItemSnapshot>(),
             Array.Empty<StorageItemSnapshot>(),

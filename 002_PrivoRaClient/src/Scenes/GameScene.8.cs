@@ -10,18 +10,11 @@ using System.Text.Json;
 using System.Windows.Forms;
 using PrivoRa.Client.Audio;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Graphics.Effects;
-using PrivoRa.Client.Input;
-using PrivoRa.Client.Network;
 using PrivoRa.Client.UserInterface;
 using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
-using PrivoRa.Shared.Content;
-using PrivoRa.Shared.Gameplay;
-using PrivoRa.Shared.Maps;
 using PrivoRa.Shared.Networking;
-using PrivoRa.Shared.Time;
 using PrivoRa.Shared.World;
 
 namespace PrivoRa.Client.Scenes;
@@ -184,8 +177,8 @@ internal sealed partial class GameScene : IDisposable
         
         switch (entry.Definition.Type)
         {
-            case MagicType.BladeFlash or MagicType.SheathedSlash or MagicType.BladeArc
-                or MagicType.FlashingBlade or MagicType.CruciferHeavenLock:
+            case MagicType.Mir3FullBloom or MagicType.Mir3WhiteLotus or MagicType.Mir3RedLotus
+                or MagicType.Mir3SweetBrier or MagicType.Mir3Karma:
                 var type = entry.Definition.Type;
                 // Precedence is (repeat && lotus) || not active. A lotus attack held down stays
                 // on, and a fresh press on an active one-shot attack turns it off. Enabling one
@@ -199,12 +192,12 @@ internal sealed partial class GameScene : IDisposable
                     _activeAttackMagics.Add(type);
                 _magicWindow?.SetAttackMagicEnabled(type, togglesAfterRepeat);
                 return true;
-            case MagicType.MagicShield or MagicType.Companion:
+            case MagicType.Mir2Slaying or MagicType.Mir2SlashingBurst:
                 if (!repeat) _magicWindow?.QueueAutoUseToggle(entry.Definition.Type);
                 return true;
-            case MagicType.HeavenHealing or MagicType.Healing or MagicType.ThunderHammer
+            case MagicType.HeavenHealing or MagicType.Mir2Fencing or MagicType.ThunderHammer
                 or MagicType.ExtremeJudgement or MagicType.MentalStrength
-                or MagicType.BladeStorm or MagicType.FirestormEdge or MagicType.FatalDestiny
+                or MagicType.Mir3BladeStorm or MagicType.FirestormEdge or MagicType.FatalDestiny
                 or MagicType.FirestormBake or MagicType.FirestormTempest or MagicType.MeditationWay
                 or MagicType.AntiWeapon or MagicType.HeavenArmor or MagicType.MirrorShield
                 or MagicType.MagicShieldPractice
@@ -215,27 +208,27 @@ internal sealed partial class GameScene : IDisposable
             // Every type not listed here and not matched above falls through to a manual cast.
             // ReturnToHome ignores cooldown. An existing pending cast is kept rather than
             // replaced, so a second press does not retarget it.
-            case not MagicType.SlashingBlade and not MagicType.DefiantFatedKill
-                and not MagicType.InfusedWeaponMastery and not MagicType.TornadoStrike
-                and not MagicType.FierceWrath and not MagicType.Dash and not MagicType.LeftSlash
-                and not MagicType.RightSlash and not MagicType.UpSlash and not MagicType.DownSlash
-                and not MagicType.RightUpSlash and not MagicType.LeftFlash and not MagicType.RightFlash
-                and not MagicType.Beating and not MagicType.ContinuousPursuit and not MagicType.CriticalHit
-                and not MagicType.CriticalSpeed and not MagicType.ErosionMace and not MagicType.BackStab
-                and not MagicType.SwordRep and not MagicType.WillTraining and not MagicType.Feedback
-                and not MagicType.Slaughter and not MagicType.RisingCut and not MagicType.WizardHand
-                and not MagicType.InfuseWeapon and not MagicType.VitalBoost and not MagicType.WrathStrength
-                and not MagicType.Endurance and not MagicType.StrengthBoost and not MagicType.Resilience
-                and not MagicType.BladeFlash and not MagicType.SheathedSlash and not MagicType.BladeArc
-                and not MagicType.FlashingBlade and not MagicType.ConcealedHeart
-                and not MagicType.AvagardaShadow and not MagicType.NightWolfKill and not MagicType.ShadowKill
-                and not MagicType.DraconicAwakening and not MagicType.NullityNight
-                and not MagicType.CurseOfSanHoney and not MagicType.CurseOfLoach
-                and not MagicType.CurseOfRoshaan and not MagicType.Taoism and not MagicType.ThreeDivineBladeTechnique
-                and not MagicType.BladeDomination and not MagicType.CometSword and not MagicType.CruciferFire
-                and not MagicType.CruciferArcana and not MagicType.CruciferSoulFlash
-                and not MagicType.AzureFlatSword and not MagicType.Bravery and not MagicType.WindWall
-                and not MagicType.PowerWord and not MagicType.EarthShield and not MagicType.CruelCut
+            case not MagicType.Mir2SpiritSword and not MagicType.Mir2PetEnhancer
+                and not MagicType.Mir2FatalSword and not MagicType.Mir2MPEater
+                and not MagicType.Mir2DarkBody and not MagicType.Mir2Hemorrhage and not MagicType.Mir3Swordsmanship
+                and not MagicType.Mir3PotionMastery and not MagicType.Mir3Slaying and not MagicType.Mir3Assault
+                and not MagicType.Mir3SpiritSword and not MagicType.Mir3EmpoweredHealing and not MagicType.Mir3GreaterPoisonDust
+                and not MagicType.Mir3AugmentExplosiveTalisman and not MagicType.Mir3AugmentEvilSlayer and not MagicType.Mir3AugmentPurification
+                and not MagicType.Mir3OathOfThePerished and not MagicType.Mir3WillowDance and not MagicType.Mir3VineTreeDance
+                and not MagicType.Mir3Discipline and not MagicType.Mir3CalamityOfFullMoon and not MagicType.Mir3PledgeOfBlood
+                and not MagicType.Mir3TouchOfTheDeparted and not MagicType.Mir3WaningMoon and not MagicType.Mir3GhostWalk
+                and not MagicType.Mir3ElementalPuppet and not MagicType.Mir3Rejuvenation and not MagicType.Mir3BloodyFlower
+                and not MagicType.Mir3AdventOfDemon and not MagicType.Mir3AdventOfDevil and not MagicType.Mir3SwirlingBlade
+                and not MagicType.Mir3FullBloom and not MagicType.Mir3WhiteLotus and not MagicType.Mir3RedLotus
+                and not MagicType.Mir3SweetBrier and not MagicType.Mir3ThunderKick
+                and not MagicType.Mir3DragonBreath and not MagicType.Mir3MassTransparency and not MagicType.Mir3GreaterHolyStrike
+                and not MagicType.Mir3Resolution and not MagicType.Mir3Release
+                and not MagicType.Mir3TheNewBeginning and not MagicType.Mir3Stealth
+                and not MagicType.Mir2Thrusting and not MagicType.Mir2HalfMoon and not MagicType.Mir2CrossHalfMoon
+                and not MagicType.Mir2DoubleSlash and not MagicType.Mir3Thrusting and not MagicType.Mir3HalfMoon
+                and not MagicType.Mir3DestructiveSurge and not MagicType.Mir3FlameSplash
+                and not MagicType.Mir3DragonRise and not MagicType.Mir3FlamingSword and not MagicType.Mir2FlamingSword
+                and not MagicType.Mir2TwinDrakeBlade and not MagicType.EarthShield and not MagicType.CruelCut
                 and not MagicType.FateInduction and not MagicType.MinorFate and not MagicType.LogicalFate
                 and not MagicType.TransientCobra and not MagicType.SerpentTransitions
                 and not MagicType.BalancedSerpent and not MagicType.SoulCharm
@@ -243,7 +236,7 @@ internal sealed partial class GameScene : IDisposable
                 and not MagicType.Shackle and not MagicType.RunningShackle and not MagicType.DarkVenom
                 and not MagicType.HeavenAntidote and not MagicType.AutoMantap
                 and not MagicType.AutoHealing and not MagicType.IntermediateHealing:
-                if (entry.Definition.Type == MagicType.ReturnToHome ||
+                if (entry.Definition.Type == MagicType.Mir2Teleport ||
                     !_user.IsMagicOnCooldown(entry.Definition.Type, Stopwatch.GetTimestamp(), true))
                 {
                     var request = _pendingMagicCast ?? CaptureManualMagicCast(entry.Definition.Type);

@@ -4,25 +4,12 @@ using System.Drawing;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Channels;
-using PrivoRa.Client.Assets;
-using PrivoRa.Client.Characters;
-using PrivoRa.Client.Diagnostics;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Graphics.Sprites;
-using PrivoRa.Client.Input;
-using PrivoRa.Client.Interface;
-using PrivoRa.Client.Localization;
-using PrivoRa.Client.Network;
 using PrivoRa.Client.UserInterface;
-using PrivoRa.Client.UserInterface.Widgets;
-using PrivoRa.Client.Windowing;
 using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
-using PrivoRa.Shared.Magic;
 using PrivoRa.Shared.Networking;
-using Rectangle = System.Drawing.Rectangle;
-using Serialization = PrivoRa.Shared.Serialization;
 
 namespace PrivoRa.Client.Scenes;
 

@@ -5,12 +5,10 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Input;
 using PrivoRa.Client.UserInterface;
 using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
-using PrivoRa.Shared.Native;
 using PrivoRa.Shared.Networking;
 using PrivoRa.Shared.World;
 
@@ -125,7 +123,7 @@ internal sealed partial class GameScene
     {
         // Assassins on either M2 profile go through the scoring selector; other classes or
         // profiles fall through to the warrior check below.
-        if (_user.Appearance.Profile is MirProfile.M2 or MirProfile.M2e2 &&
+        if (_user.Appearance.Profile is MirProfile.Mir3 or MirProfile.Mir2 &&
             _user.Appearance.Class == CharacterClass.Assassin)
         {
             var diagnosticStopwatch = Stopwatch.GetTimestamp();
@@ -153,7 +151,7 @@ internal sealed partial class GameScene
         // Only warriors on M2 or M2e2 use the scoring selector; every other combination uses the
         // fixed priority in SelectAttackMagic.
         if (_user.Appearance.Class != CharacterClass.Warrior ||
-            _user.Appearance.Profile is not (MirProfile.M2 or MirProfile.M2e2))
+            _user.Appearance.Profile is not (MirProfile.Mir3 or MirProfile.Mir2))
         {
             return SelectAttackMagic(direction, timestamp, true);
         }
@@ -266,7 +264,7 @@ internal sealed partial class GameScene
 
         // Only the M2 assassin uses this branch; an M2e2 assassin continues into the sword logic
         // below.
-        if (_user.Appearance.Profile is MirProfile.M2 &&
+        if (_user.Appearance.Profile is MirProfile.Mir3 &&
             _user.Appearance.Class == CharacterClass.Assassin)
         {
             var cooldownReadyOneShot = AssassinOneShotAttackMagics.FirstOrDefault(_activeAttackMagics.Contains);
@@ -280,27 +278,27 @@ internal sealed partial class GameScene
                     : cooldownReadyOneShot;
             }
 
-            return _activeAttackMagics.Contains(MagicType.PhantomHound) ? MagicType.PhantomHound : MagicType.None;
+            return _activeAttackMagics.Contains(MagicType.Mir3FlameSplash) ? MagicType.Mir3FlameSplash : MagicType.None;
         }
 
         // The M2 profile swaps each sword magic for its own counterpart; the selection rules below
         // are the same for both.
-        var isM2 = _user.Appearance.Profile == MirProfile.M2;
-        var flamingSword = isM2 ? MagicType.SpiritSword : MagicType.FlamingSword;
-        var blackShield = isM2 ? MagicType.SpiritShield : MagicType.BlackShield;
-        var doubleFlamingSword = isM2 ? MagicType.FlamingFlurry : MagicType.DoubleFlamingSword;
+        var isM2 = _user.Appearance.Profile == MirProfile.Mir3;
+        var flamingSword = isM2 ? MagicType.Mir3Thrusting : MagicType.Mir2Thrusting;
+        var blackShield = isM2 ? MagicType.Mir3DestructiveSurge : MagicType.Mir2CrossHalfMoon;
+        var doubleFlamingSword = isM2 ? MagicType.Mir3HalfMoon : MagicType.Mir2HalfMoon;
         var offset = MovementRules.GetOffset(direction);
         var hasFrontTarget = HasLivingMonsterAtOffset(offset);
-        var slayingMagic = isM2 ? MagicType.ShiningSword : MagicType.Slaying;
+        var slayingMagic = isM2 ? MagicType.Mir3Slaying : MagicType.Mir2Slaying;
         // Readied slaying is considered only with a retained target and a monster directly ahead;
         // each later check may override it.
         var magic = CanSelectReadiedSlaying(
             slayingMagic,
             canSelectSlaying && hasRetainedTarget && hasFrontTarget) ? slayingMagic : MagicType.None;
         // Twisting is not available on M2, so it is only preferred on the other profiles.
-        if (!isM2 && _activeAttackMagics.Contains(MagicType.Twisting))
+        if (!isM2 && _activeAttackMagics.Contains(MagicType.Mir2DoubleSlash))
         {
-            magic = MagicType.Twisting;
+            magic = MagicType.Mir2DoubleSlash;
         }
         // The flaming sword is chosen only when a monster stands two cells ahead, at double the
         // direction offset.
@@ -551,8 +549,8 @@ internal sealed partial class GameScene
         // held.
         _heldItem = null;
         SyncItemInteraction();
-        if (!ItemOwnerRules.IsCarried(gem.Source.OwnerType) && gem.Source.OwnerType != ItemOwnerType.Storage ||
-            (!ItemOwnerRules.IsCarried(placement.OwnerType) && placement.OwnerType != ItemOwnerType.Storage) ||
+        if (!ItemOwnerRules.IsCarried(gem.Source.OwnerType) && gem.Source.OwnerType != ItemOwnerType.AccountStorage ||
+            (!ItemOwnerRules.IsCarried(placement.OwnerType) && placement.OwnerType != ItemOwnerType.AccountStorage) ||
             !GemRules.CanUpgrade(gemDefinition, target))
         {
             ShowTravelMessage("This gem cannot upgrade that item. Use a compatible Mir2 item in your bag or storage.");
@@ -561,7 +559,7 @@ internal sealed partial class GameScene
         }
 
         if (!_canUseSafeZoneServices &&
-            (gem.Source.OwnerType == ItemOwnerType.Storage || placement.OwnerType == ItemOwnerType.Storage))
+            (gem.Source.OwnerType == ItemOwnerType.AccountStorage || placement.OwnerType == ItemOwnerType.AccountStorage))
         {
             ShowTravelMessage("Stand in a safe zone to use gems from or on storage items.");
             return true;
@@ -591,7 +589,7 @@ internal sealed partial class GameScene
             {
                 ShowTravelMessage(_language.GemDurabilityHint);
             }
-            else if (gem.Source.OwnerType != ItemOwnerType.Bag || placement.OwnerType != ItemOwnerType.Bag)
+            else if (gem.Source.OwnerType != ItemOwnerType.CharacterInventory || placement.OwnerType != ItemOwnerType.CharacterInventory)
             {
                 ShowTravelMessage(_language.GemShortcutBagOnly);
             }
@@ -606,7 +604,7 @@ internal sealed partial class GameScene
         _gemUseConfirmation = new PrivoRa.Shared.Networking.GemUseRequestMessage(gem.ItemId, targetItemId);
         // Gems with a zero DcRate stat carry the critical failure warning; others are described as
         // orbs with a safe failure.
-        var consequence = gemDefinition.Stats[StatType.DcRate] == 0
+        var consequence = gemDefinition.Stats[StatType.GemDown] == 0
             ? "A critical failure keeps the item but permanently prevents further gems or orbs. The gem will be consumed."
             : "The orb will be consumed. Failure keeps the item and allows further gems or orbs.";
         _confirmationDialog.OpenGemUse($"Use {gemDefinition.Name} on {target.Name}?\n{consequence}", Viewport);

@@ -4,8 +4,6 @@ using PrivoRa.AssetLibrary.Runtime;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 using PrivoRa.Client.Audio;
-using PrivoRa.Client.Input;
-using PrivoRa.Client.UI;
 using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
 
@@ -113,7 +111,7 @@ internal sealed partial class GameScene
         }
 
         // Waits for the monster presentation preparation if it has not completed yet.
-        if (!_monsterPresentationPreparation.IsCompletedSuccessfully)
+        if (_monsterPresentationPreparation.Status != TaskStatus.RanToCompletion)
         {
             // Blocks the message thread until texture preparation finishes; a failed preparation
             // rethrows here and the spawn is not added.
@@ -136,7 +134,7 @@ internal sealed partial class GameScene
         // Only these specific images have an entrance animation, and only when the server spawns
         // them in the Entering pose.
         var beginMir3Entrance =
-            spawn.Pose == MonsterPose.Entering &&
+            spawn.Pose == MonsterPose.Appearing &&
             definition.Profile == MirProfile.Mir3 &&
             definition.Image is
                 (ushort)Mir3MonsterImage.BoneLord or
@@ -149,7 +147,7 @@ internal sealed partial class GameScene
                 Stopwatch.GetTimestamp());
         }
         var beginMir2Entrance =
-            spawn.Pose == MonsterPose.Entering &&
+            spawn.Pose == MonsterPose.Appearing &&
             definition.Profile == MirProfile.Mir2 &&
             definition.Image is
                 (ushort)Mir2MonsterImage.SandCrawler or
@@ -236,7 +234,7 @@ internal sealed partial class GameScene
     public void Apply(PlayerRankingChangedMessage message)
     {
         var player = message.ObjectId == _user.ObjectId
-            ? _user
+            ? (PlayerObject)_user
             : _objects.OfType<RemotePlayerObject>()
                 .SingleOrDefault(value => value.ObjectId == message.ObjectId)
                 ?? throw new InvalidDataException("The ranking-marker change names an absent player.");
@@ -336,7 +334,7 @@ internal sealed partial class GameScene
         _submittedAutoLootObjectId = null;
         switch (message.Result)
         {
-            case FloorItemPickupResult.ReservationConflict:
+            case FloorItemPickupResult.ItemUnavailable:
                 // A reservation conflict puts the item on the ignore list only if it is still on
                 // the floor, so auto-loot stops retrying it; the entry is cleared when the item is
                 // removed.
@@ -469,7 +467,7 @@ internal sealed partial class GameScene
     {
         // A late result that arrives after town work has gone idle, with nothing pending, is
         // ignored rather than treated as a desync.
-        if (_townWorkPhase == TownWorkPhase.Idle && !_townActionPending)
+        if (_townWorkPhase == TownWorkPhase.None && !_townActionPending)
         {
             return;
         }

@@ -1,22 +1,15 @@
 using System.Drawing;
 using System.Runtime.InteropServices;
 using PrivoRa.Client.Audio;
-using PrivoRa.Client.Billing;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Interface;
-using PrivoRa.Client.Interface.Controls;
 using PrivoRa.Client.Networking;
-using PrivoRa.Client.Updates;
 using PrivoRa.Client.World;
-using PrivoRa.Client.World.Audio;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.AssetLibrary;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 using PrivoRa.Shared.World;
-using PrivoRa.Shared.Billing;
 using Vortice.Direct3D11;
-using Device = Vortice.Direct3D11.ID3D11Device;
 
 namespace PrivoRa.Client.Scenes;
 
@@ -51,7 +44,7 @@ internal sealed partial class GameScene
 					<= (warriorDecision.Value.PhysicalAttack.PrimaryExpectedDamage
 						+ warriorDecision.Value.PhysicalAttack.CollateralExpectedReturn)
 						/ user.GetCurrentAttackIntervalMilliseconds(timestamp)) return false;
-			return TryGetAutoUseMagic(user.Appearance.Profile == MirProfile.Mir2 ? MagicType.BladeAvalanche : MagicType.SwiftBlade, out var fallback)
+			return TryGetAutoUseMagic(user.Appearance.Profile == MirProfile.Mir2 ? MagicType.Mir2BladeAvalanche : MagicType.Mir3SwiftBlade, out var fallback)
 				&& CanAffordAndCast(fallback, timestamp)
 				&& TryCreateAutoMagicCast(fallback, target.ObjectId, target.FinalLocation, direction, timestamp, out request);
 		}
@@ -82,13 +75,13 @@ internal sealed partial class GameScene
 		}
 		var finalMagic = selected; var cell = target.FinalLocation; var objectId = target.ObjectId;
 
-		if (TryGetAutoUseMagic(MagicType.Darklight, out var darklight) && CanAffordAndCast(darklight, timestamp)
+		if (TryGetAutoUseMagic(MagicType.Mir3SummonPuppet, out var darklight) && CanAffordAndCast(darklight, timestamp)
 			&& !_objects.OfType<TemporaryPlayerObject>().Any(value => value.OwnerObjectId == user.ObjectId
-				&& value.SourceMagic == MagicType.Darklight && !value.IsDead))
+				&& value.SourceMagic == MagicType.Mir3SummonPuppet && !value.IsDead))
 		{
 			var level = darklight.Learned!.Value.Level;
-			var puppetRadius = darklight.Definition.GetParameter(MagicParameterType.Detection, level);
-			var spawnBudget = darklight.Definition.GetParameter(MagicParameterType.TotalMagicValue, level);
+			var puppetRadius = darklight.Definition.GetParameter(MagicParameterType.EffectRadius, level);
+			var spawnBudget = darklight.Definition.GetParameter(MagicParameterType.TargetCount, level);
 			// Candidate spawn cells are the 3x3 block centred on the user, including the user's
 			// own cell, filtered by availability.
 			var spawns = Enumerable.Range(user.Location.Y - 1, 3)
@@ -98,9 +91,9 @@ internal sealed partial class GameScene
 			var coveredVictims = players.Sum(player =>
 				spawns.Count(spawn => GetCellDistance(spawn, player.FinalLocation) <= puppetRadius));
 			var power = darklight.Definition.GetPowerRange(level);
-			var spellDamage = (user.Stats[StatType.MinMagicAttack] + user.Stats[StatType.MaxMagicAttack])
-				/ 2d * (power.Min + power.Max) / 200d;
-			var stoneElement = TryGetLearnedMagic(MagicType.Hellfire, out _)
+			var spellDamage = (user.Stats[StatType.MinMC] + user.Stats[StatType.MaxMC])
+				/ 2d * (power.Minimum + power.Maximum) / 200d;
+			var stoneElement = TryGetLearnedMagic(MagicType.Mir3ElementalPuppet, out _)
 				&& GetAutoPlayDarkStoneAffinity() is var stone && stone != CombatElement.None
 				? stone : CombatElement.Fire;
 			var perPuppet = AutoPlayElementalDamage.EstimateMagic(spellDamage,
@@ -117,29 +110,29 @@ internal sealed partial class GameScene
 				cell = user.Location; objectId = 0;
 			}
 		}
-		if (TryGetAutoUseMagic(MagicType.SkeletonExplosion, out var explosion)
+		if (TryGetAutoUseMagic(MagicType.Mir3DemonExplosion, out var explosion)
 			&& CanAffordAndCast(explosion, timestamp))
 		{
 			// Ordering by ObjectId makes the chosen skeleton stable when several are owned on this
 			// map.
 			var puppet = _ownedPets.Values
-				.Where(pet => pet.SourceMagic == MagicType.SummonSkeleton && pet.MapId == _mapId)
+				.Where(pet => pet.SourceMagic == MagicType.Mir3SummonDemonicCreature && pet.MapId == _mapId)
 					.OrderBy(pet => pet.ObjectId).Cast<OwnedPetState?>().FirstOrDefault();
 			if (puppet is { } owned)
 			{
 				var level = explosion.Learned!.Value.Level;
-				var trigger = explosion.Definition.GetParameter(MagicParameterType.TriggerPercent, level);
+				var trigger = explosion.Definition.GetParameter(MagicParameterType.SelfDamage, level);
 				var petCell = new Point(owned.X, owned.Y);
 				var victims = players.Count(player =>
-					GetCellDistance(petCell, player.FinalLocation) <= explosion.Definition.GetParameter(MagicParameterType.Detection, level));
+					GetCellDistance(petCell, player.FinalLocation) <= explosion.Definition.GetParameter(MagicParameterType.EffectRadius, level));
 				var power = explosion.Definition.GetPowerRange(level);
-				var spell = owned.MaxHealth * ((double)power.Min + power.Max) / 200d
-					+ ((user.Stats[StatType.MinSpiritAttack] + user.Stats[StatType.MaxSpiritAttack]) / 2d)
-					* explosion.Definition.GetParameter(MagicParameterType.AdditionalTotalDamage, level);
+				var spell = owned.MaxHealth * ((double)power.Minimum + power.Maximum) / 200d
+					+ ((user.Stats[StatType.MinSC] + user.Stats[StatType.MaxSC]) / 2d)
+					* explosion.Definition.GetParameter(MagicParameterType.DamageMultiplier, level);
 				var equipped = GetEquippedAmuletAffinity();
-				if (equipped == CombatElement.Divine)
+				if (equipped == CombatElement.Holy)
 					spell += user.Stats[StatType.MaxTaoEnergy] * explosion.Definition.GetParameter(
-						MagicParameterType.DivineAmuletExtraPercent, level);
+						MagicParameterType.ElementStatMultiplier, level);
 				// The per-victim estimate is capped at 500 before it is multiplied by the number
 				// of victims.
 				var estimate = Math.Min(500, AutoPlayElementalDamage.EstimateMagic(spell, 0, equipped,
@@ -155,24 +148,24 @@ internal sealed partial class GameScene
 			}
 		}
 		if (user.Appearance.Class == CharacterClass.Assassin
-			&& TryGetAutoUseMagic(MagicType.BloodEclipse, out var lfsEntry)
-			&& !IsMagicEffectActive(MagicType.BloodEclipse, timestamp) && CanAffordAndCast(lfsEntry, timestamp)
+			&& TryGetAutoUseMagic(MagicType.Mir3DragonRepulse, out var lfsEntry)
+			&& !IsMagicEffectActive(MagicType.Mir3DragonRepulse, timestamp) && CanAffordAndCast(lfsEntry, timestamp)
 			&& user.Health - user.MaxHealth * lfsEntry.Definition.GetManaCost(lfsEntry.Learned!.Value.Level) / 1000L
 				> user.MaxHealth / 2)
 		{
 			var level = lfsEntry.Learned!.Value.Level;
 			var nearby = players.Count(player =>
 				Math.Abs(player.FinalLocation.X - user.Location.X) + Math.Abs(player.FinalLocation.Y - user.Location.Y) <= 5);
-			var targets = lfsEntry.Definition.GetParameter(MagicParameterType.Additional, level);
+			var targets = lfsEntry.Definition.GetParameter(MagicParameterType.TickIntervalMilliseconds, level);
 			// For example, an interval of 7 with 2 targets gives (7-1)/2 = 3 retaliations under
 			// integer division.
-			var retaliations = (lfsEntry.Definition.GetParameter(MagicParameterType.Interval, level) - 1) / targets;
+			var retaliations = (lfsEntry.Definition.GetParameter(MagicParameterType.StatusDurationMilliseconds, level) - 1) / targets;
 			var power = lfsEntry.Definition.GetPowerRange(level);
-			var spell = (user.Stats[StatType.MinMagicAttack] + user.Stats[StatType.MaxMagicAttack])
-				/ 2d * (power.Min + power.Max) / 200d + user.Level;
+			var spell = (user.Stats[StatType.MinMC] + user.Stats[StatType.MaxMC])
+				/ 2d * (power.Minimum + power.Maximum) / 200d + user.Level;
 			var estimate = AutoPlayElementalDamage.EstimateMagic(spell, 0, lfsEntry.Definition.Affinity,
 				GetAutoPlayStatsAffinity(), user.Stats) * nearby * retaliations
-				/ MagicTimingRules.GetActionMilliseconds(MagicType.BloodEclipse, level);
+				/ MagicTimingRules.GetActionMilliseconds(MagicType.Mir3DragonRepulse, level);
 			// selectedDps is not updated because this is the last candidate.
 			if (estimate > selectedDps) { finalMagic = lfsEntry; cell = user.Location; objectId = 0; }
 		}
@@ -208,7 +201,7 @@ internal sealed partial class GameScene
 	bool TryCreateAutoPlayerEscape(UserObject user, long timestamp, out GameActionRequest request)
 	{
 		request = null;
-		var method = user.Appearance.Class == CharacterClass.Wizard ? MagicType.Teleport : MagicType.InvisibleBody;
+		var method = user.Appearance.Class == CharacterClass.Wizard ? MagicType.Mir3GeoManipulation : MagicType.Mir3Transparency;
 		if (user.Appearance.Profile != MirProfile.Mir3
 			|| user.Appearance.Class is not (CharacterClass.Wizard or CharacterClass.Taoist)
 			|| !TryGetAutoUseMagic(method, out var entry)

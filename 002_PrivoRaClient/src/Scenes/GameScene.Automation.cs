@@ -112,7 +112,7 @@ internal sealed partial class GameScene
     /// Both profile branches compare against the same image value.
     /// </summary>
     private static bool IsScarecrow(SubscribedMonsterDefinition definition) =>
-        definition.Image == (definition.Profile == MirProfile.Female ? 7 : 7);
+        definition.Image == (definition.Profile == MirProfile.Mir2 ? 7 : 7);
 
     private bool IsEligiblePhysicalAttackTarget(MonsterObject monster) =>
         MonsterAttackRules.IsEligiblePhysicalTarget(
@@ -126,7 +126,7 @@ internal sealed partial class GameScene
     private bool IsOwnerRedBrown(long ownerObjectId) =>
         ownerObjectId != 0 && _objects.OfType<RemotePlayerObject>().Any(player =>
             player.ObjectId == ownerObjectId &&
-            player.Criminality is PlayerCriminality.LightRed or PlayerCriminality.Red);
+            player.Criminality is PlayerCriminality.Brown or PlayerCriminality.Red);
 
     private static bool IsGuardMonster(MonsterObject monster) =>
         MonsterAIRules.IsGuard(monster.Definition.Profile, monster.Definition.AI);
@@ -229,7 +229,7 @@ internal sealed partial class GameScene
 
         // The cast is remembered as autonomous so its server reply can be told apart from a manual
         // cast.
-        _submittedMagicCast = new(message, timestamp, Autonomous: true);
+        _submittedMagicCast = new(message, timestamp, Automatic: true);
         request = new MagicCastGameActionRequest(message);
         _autoPlayDiagnostics.Record(
             "action.magic",
@@ -323,19 +323,19 @@ internal sealed partial class GameScene
         // The roar's reach comes from the PowerRate parameter, and its level margin comes from
         // PetLevel. A monster passes only when its level is below the user's level plus that
         // margin and it lacks the CanFreeze flag.
-        var range = entry.Definition.GetParameter(MagicParameterType.PowerRate, level);
-        var effectRange = entry.Definition.GetParameter(MagicParameterType.PetLevel, level);
+        var range = entry.Definition.GetParameter(MagicParameterType.EffectRadius, level);
+        var effectRange = entry.Definition.GetParameter(MagicParameterType.LevelTolerance, level);
         return IsEligibleHostileMagicTarget(monster) &&
                monster.Definition.Basic is { } basic &&
                basic.Level < user.Level + effectRange &&
-               (basic.Flags & MonsterFlags.CanFreeze) == 0 &&
+               (basic.Flags & MonsterFlags.CannotStun) == 0 &&
                GetCellDistance(user.Location, monster.FinalLocation) <= range;
     }
 
     private bool CanAutoUseEntrapment(MonsterObject target, long timestamp, MagicWindowEntry entry)
     {
         if (!IsEligibleHostileMagicTarget(target) || target.Definition.Basic is not { } basic ||
-            (basic.Flags & MonsterFlags.CanPush) != 0)
+            (basic.Flags & MonsterFlags.CannotPush) != 0)
             return false;
 
         var learned = entry.Learned!.Value;
@@ -345,14 +345,14 @@ internal sealed partial class GameScene
         // Targets within three cells are rejected even if the spell's minimum distance is lower,
         // and the reach is capped at ten cells whatever the spell level allows.
         if (distance <= 3 || distance < definition.GetParameter(MagicParameterType.MinimumDistance, learned.Level) ||
-            distance > maximumDistance || basic.Level > definition.GetParameter(MagicParameterType.MaximumMonsterlevel, learned.Level))
+            distance > maximumDistance || basic.Level > definition.GetParameter(MagicParameterType.TargetLevelCap, learned.Level))
             return false;
 
         // The target must be strictly below the user's level plus both level bonuses, and the user
         // must out-level it once the experience bonus is added, or the pull is refused.
-        var actorLevel = _user.Level + definition.GetParameter(MagicParameterType.PetLevel, learned.Level) +
-            definition.GetParameter(MagicParameterType.SkillPower, learned.Level);
-        var monsterPower = _user.Level - basic.Level + definition.GetParameter(MagicParameterType.Experience, learned.Level);
+        var actorLevel = _user.Level + definition.GetParameter(MagicParameterType.LevelTolerance, learned.Level) +
+            definition.GetParameter(MagicParameterType.DistanceVariance, learned.Level);
+        var monsterPower = _user.Level - basic.Level + definition.GetParameter(MagicParameterType.SuccessChanceNumerator, learned.Level);
         if (basic.Level >= actorLevel || monsterPower <= 0)
             return false;
 
@@ -452,7 +452,7 @@ internal sealed partial class GameScene
         _objects.OfType<MonsterObject>()
             .Where(monster =>
                 IsEligibleAutoHarvestTarget(monster) &&
-                CanCollectOnHuntingJourney(monster.FinalLocation, requiredTools: 1) &&
+                CanCollectOnHuntingJourney(monster.FinalLocation, reach: 1) &&
                 !IsAutoPickupSuppressed(_autoHarvestSuppressions, monster.ObjectId, timestamp) &&
                 CanAttemptAutoHarvest(monster) &&
                 (!leaderLocation.HasValue ||
@@ -498,12 +498,12 @@ internal sealed partial class GameScene
             return null;
         }
 
-        // The travel goal is the chosen adjacent cell, not the resource itself, and harvestable
-        // targets are not allowed as the destination.
+        // The travel goal is the chosen adjacent cell, not the resource itself, so no approach is
+        // used.
         var travelCandidate = new MapTravelGoal(
             _mapId,
             destination,
-            AllowHarvestableTarget: false,
+            UseApproach: false,
             MapTravelGoalSource.AutoHarvest);
         if (_mapTravelGoal != travelCandidate)
         {

@@ -1,6 +1,4 @@
-using PrivoRa.Client.Models;
 using PrivoRa.Client.Networking;
-using PrivoRa.Shared.Models;
 using PrivoRa.Shared.Networking;
 
 namespace PrivoRa.Client.Scenes;

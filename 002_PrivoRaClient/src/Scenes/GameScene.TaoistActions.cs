@@ -5,8 +5,8 @@ using System.Linq;
 using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
-using PrivoRa.Shared.Interface;
 using PrivoRa.Shared.Networking;
+using PrivoRa.Shared.World;
 
 namespace PrivoRa.Client.Scenes;
 
@@ -22,14 +22,14 @@ internal sealed partial class GameScene
         foreach (OwnedPetState pet in _ownedPets.Values
             .Where(pet => pet.MapId == _mapId && pet.CurrentHealth > 0 && GetCellDistance(_user.Location, new Point(pet.X, pet.Y)) <= 10))
         {
-            foreach (MagicWindowEntry entry in available.Where(entry => entry.Definition.Type is MagicType.FireCharm or MagicType.LightenCharm or MagicType.GroupLightenCharm))
+            foreach (MagicWindowEntry entry in available.Where(entry => entry.Definition.Type is MagicType.Mir2SoulShield or MagicType.Mir2BlessedArmour or MagicType.Mir2UltimateEnchancer))
             {
                 if (pet.Statuses.Any(status => status.SourceMagic == entry.Definition.Type))
                 {
                     continue;
                 }
 
-                bool group = entry.Definition.Type == MagicType.GroupLightenCharm;
+                bool group = entry.Definition.Type == MagicType.Mir2UltimateEnchancer;
                 // The group charm is cast on the user, centred on the user, rather than on the
                 // pet.
                 Point targetLocation = group ? _user.Location : new Point(pet.X, pet.Y);
@@ -63,11 +63,11 @@ internal sealed partial class GameScene
                 MagicType magic = entry.Definition.Type;
                 bool allowed = magic switch
                 {
-                    MagicType.FireCharm or MagicType.LightenCharm or MagicType.GroupLightenCharm
-                        or MagicType.AmuletCharge or MagicType.Meditation => true,
-                    MagicType.SpellCraft => !supportsBasicMagic,
-                    MagicType.AutoMeleeAttack => supportsBasicMagic,
-                    MagicType.LifeSteal =>
+                    MagicType.Mir2SoulShield or MagicType.Mir2BlessedArmour or MagicType.Mir2UltimateEnchancer
+                        or MagicType.Mir3MagicResistance or MagicType.Mir3Resilience => true,
+                    MagicType.Mir3ElementalSuperiority => !supportsBasicMagic,
+                    MagicType.Mir3BloodLust => supportsBasicMagic,
+                    MagicType.Mir3LifeSteal =>
                         supportsBasicMagic &&
                         health.Health < health.MaxHealth &&
                         health.Health * 100L <= (long)health.MaxHealth * entry.Learned!.Value.AutoUseTriggerPercent,
@@ -81,7 +81,7 @@ internal sealed partial class GameScene
 
                 candidates.Add(CreateTaoistCandidate(
                     entry,
-                    magic == MagicType.GroupLightenCharm ? support.ObjectId : 0,
+                    magic == MagicType.Mir2UltimateEnchancer ? support.ObjectId : 0,
                     support.FinalLocation,
                     GetTaoistDirection(_user, support.FinalLocation),
                     0,
@@ -111,11 +111,11 @@ internal sealed partial class GameScene
             return available.SingleOrDefault(candidate => candidate.Definition.Type == type);
         }
 
-        MagicWindowEntry purification = Learned(MagicType.Purification);
+        MagicWindowEntry purification = Learned(MagicType.Mir3Purification);
         if (purification.Definition.Id != 0)
         {
             MonsterStatusState[] removable = _user.GetStatuses(timestamp)
-                .Where(status => status.Kind is MonsterStatusKind.Stun or MonsterStatusKind.Silence or MonsterStatusKind.DecreaseMovement)
+                .Where(status => status.Kind is MonsterStatusKind.Paralysis or MonsterStatusKind.Curse or MonsterStatusKind.Slow)
                 .ToArray();
             if (removable.Length > 0)
             {
@@ -124,9 +124,9 @@ internal sealed partial class GameScene
                 // RequiredExperience parameter at the learned level. For example, 30 over 120
                 // gives 0.250. It appears only in the reason text, formatted to three decimals,
                 // and does not change the candidate's weights.
-                double chance = (double)purification.Definition.GetParameter(MagicParameterType.Experience, learned.Level) /
-                    purification.Definition.GetParameter(MagicParameterType.RequiredExperience, learned.Level);
-                _ = removable.Sum(status => status.Kind == MonsterStatusKind.DecreaseMovement ? 0.5 : 1);
+                double chance = (double)purification.Definition.GetParameter(MagicParameterType.SuccessChanceNumerator, learned.Level) /
+                    purification.Definition.GetParameter(MagicParameterType.SuccessChanceDenominator, learned.Level);
+                _ = removable.Sum(status => status.Kind == MonsterStatusKind.Slow ? 0.5 : 1);
                 candidates.Add(CreateTaoistCandidate(
                     purification,
                     _user.ObjectId,
@@ -179,12 +179,12 @@ internal sealed partial class GameScene
         bool followUpPreserved =
             retainedTarget is not null && GetCellDistance(user.Location, retainedTarget.FinalLocation) <= 10 &&
             available.Any(entry => entry.Definition.Type is
-                MagicType.FireBang or MagicType.Fury or MagicType.ElementalHurricane
-                or MagicType.AmuletCharge or MagicType.ElementalShot or MagicType.Meditation
-                or MagicType.Curse or MagicType.SpellCraft or MagicType.CelestialLight
-                or MagicType.StrengthOfFaith);
+                MagicType.Mir3PoisonDust or MagicType.Mir3ExplosiveTalisman or MagicType.Mir3EvilSlayer
+                or MagicType.Mir3MagicResistance or MagicType.Mir3GreaterEvilSlayer or MagicType.Mir3Resilience
+                or MagicType.Mir3TrapOctagon or MagicType.Mir3ElementalSuperiority or MagicType.Mir3CelestialLight
+                or MagicType.Mir3ImprovedExplosiveTalisman);
 
-        foreach (MagicType type in new[] { MagicType.MassHiding, MagicType.Hiding })
+        foreach (MagicType type in new[] { MagicType.Mir3Invisibility, MagicType.Mir3MassInvisibility })
         {
             MagicWindowEntry entry = available.SingleOrDefault(candidate => candidate.Definition.Type == type);
             if (entry.Definition.Id == 0)
@@ -204,7 +204,7 @@ internal sealed partial class GameScene
 
             candidates.Add(CreateTaoistCandidate(
                 entry,
-                type == MagicType.MassHiding ? user.ObjectId : 0,
+                type == MagicType.Mir3Invisibility ? user.ObjectId : 0,
                 user.Location,
                 user.Direction,
                 user.Health * 5 <= user.MaxHealth ? 1 : 0,
@@ -227,10 +227,10 @@ internal sealed partial class GameScene
         UserObject user = _user;
         (MagicType Magic, int Priority)[] ownershipOrder =
         {
-            (MagicType.SummonBloodBeast, 4),
-            (MagicType.Puppet, 3),
-            (MagicType.CowardCanon, 2),
-            (MagicType.SummonVampire, 1)
+            (MagicType.Mir3SummonDemonicCreature, 4),
+            (MagicType.Mir3SummonShinsu, 3),
+            (MagicType.Mir3SummonJinSkeleton, 2),
+            (MagicType.Mir3SummonSkeleton, 1)
         };
         MagicWindowEntry[] known = ownershipOrder
             .Select(item => available.SingleOrDefault(entry => entry.Definition.Type == item.Magic))
@@ -333,7 +333,7 @@ internal sealed partial class GameScene
         }
 
         UserObject user = _user;
-        AmuletEffectType amuletAffinity = GetEquippedAmuletAffinity();
+        CombatElement amuletAffinity = GetEquippedAmuletAffinity();
         MonsterObject[] effectiveThreats = _objects.OfType<MonsterObject>()
             .Where(threat => IsEffectiveTaoistThreatTo(threat, user.ObjectId, user.Location, false, timestamp))
             .ToArray();
@@ -341,40 +341,40 @@ internal sealed partial class GameScene
         // counts as enabled.
         bool spellcraftCombat = retainedTarget is not null && _autoReturnSettings?.AutoMeleeAttackEnabled != false;
         bool meaningfulSpell = available.Any(entry => entry.Definition.Type is
-            MagicType.FireBang or MagicType.Fury or MagicType.ElementalHurricane or
-            MagicType.ElementalShot or MagicType.StrengthOfFaith or MagicType.MeteorStrike);
+            MagicType.Mir3PoisonDust or MagicType.Mir3ExplosiveTalisman or MagicType.Mir3EvilSlayer or
+            MagicType.Mir3GreaterEvilSlayer or MagicType.Mir3ImprovedExplosiveTalisman or MagicType.Mir3DemonExplosion);
         // SpellCraft is worth channelling under an affinity only when the matching elemental
         // amulet spell is castable.
-        bool amuletSpellWouldTriggerChannel = amuletAffinity != AmuletEffectType.None &&
+        bool amuletSpellWouldTriggerChannel = amuletAffinity != CombatElement.None &&
             available.Any(entry => amuletAffinity switch {
-                AmuletEffectType.Ice => entry.Definition.Type == MagicType.IceThunder,
-                AmuletEffectType.Lightning => entry.Definition.Type == MagicType.Thunderstorm,
-                AmuletEffectType.Flame => entry.Definition.Type == MagicType.LavaStream,
+                CombatElement.Ice => entry.Definition.Type == MagicType.Mir3GreaterHolyStrike,
+                CombatElement.Lightning => entry.Definition.Type == MagicType.Mir3ThunderKick,
+                CombatElement.Fire => entry.Definition.Type == MagicType.Mir3DragonBreath,
                 _ => false });
         // With no amulet affinity, any threat with magic defence justifies a charge. With an
         // affinity, only threats that counter that element count.
-        bool amcNeeded = amuletAffinity == AmuletEffectType.None
-            ? effectiveThreats.Any(threat => (threat.AttackDefences & PrivoRa.Shared.Networking.AttackDefence.Magic) != 0)
+        bool amcNeeded = amuletAffinity == CombatElement.None
+            ? effectiveThreats.Any(threat => (threat.AttackDefences & MonsterAttackDefences.AMC) != 0)
             : effectiveThreats.Any(threat => threat.IsAmuletCounterThreatTo(amuletAffinity));
-        AddIf(MagicType.AmuletCharge, amcNeeded, amuletAffinity == AmuletEffectType.None ? "amc-threat" : $"{amuletAffinity}-threat");
-        AddIf(MagicType.Meditation,
-            effectiveThreats.Any(threat => (threat.AttackDefences & PrivoRa.Shared.Networking.AttackDefence.Physics) != 0),
+        AddIf(MagicType.Mir3MagicResistance, amcNeeded, amuletAffinity == CombatElement.None ? "amc-threat" : $"{amuletAffinity}-threat");
+        AddIf(MagicType.Mir3Resilience,
+            effectiveThreats.Any(threat => (threat.AttackDefences & MonsterAttackDefences.AC) != 0),
             "physical-or-unaffiliated-threat");
-        AddIf(MagicType.SpellCraft,
-            amuletAffinity == AmuletEffectType.None
+        AddIf(MagicType.Mir3ElementalSuperiority,
+            amuletAffinity == CombatElement.None
                 ? meaningfulSpell
                 : amuletSpellWouldTriggerChannel,
-            amuletAffinity == AmuletEffectType.None
+            amuletAffinity == CombatElement.None
                 ? "sc-action-planned"
                 : $"{amuletAffinity}-channel");
-        AddIf(MagicType.AutoMeleeAttack,
+        AddIf(MagicType.Mir3BloodLust,
             spellcraftCombat,
             "auto-melee");
 
-        MagicWindowEntry lifeSteal = available.SingleOrDefault(entry => entry.Definition.Type == MagicType.LifeSteal);
+        MagicWindowEntry lifeSteal = available.SingleOrDefault(entry => entry.Definition.Type == MagicType.Mir3LifeSteal);
         // Skipped entirely while the effect is already running, so nothing is recorded as rejected
         // in that case.
-        if (lifeSteal.Definition.Id != 0 && !IsMagicEffectActive(MagicType.LifeSteal, timestamp))
+        if (lifeSteal.Definition.Id != 0 && !IsMagicEffectActive(MagicType.Mir3LifeSteal, timestamp))
         {
             int trigger = lifeSteal.Learned!.Value.AutoUseTriggerPercent;
             // Same widened percentage test as the friendly LifeSteal check. With a trigger of 0 it
@@ -399,10 +399,10 @@ internal sealed partial class GameScene
             }
         }
 
-        MagicWindowEntry shield = available.SingleOrDefault(entry => entry.Definition.Type == MagicType.CelestialLight);
+        MagicWindowEntry shield = available.SingleOrDefault(entry => entry.Definition.Type == MagicType.Mir3CelestialLight);
         // Shield candidates carry the maximum urgency flag and the full max health as the weight.
         // The rejection text records the cooldown only for diagnosis.
-        if (shield.Definition.Id != 0 && !IsMagicEffectActive(MagicType.CelestialLight, timestamp))
+        if (shield.Definition.Id != 0 && !IsMagicEffectActive(MagicType.Mir3CelestialLight, timestamp))
         {
             int trigger = shield.Learned!.Value.AutoUseTriggerPercent;
             bool atOrBelowTrigger = user.Health * 100L <= (long)user.MaxHealth * trigger;
@@ -416,7 +416,7 @@ internal sealed partial class GameScene
             else
             {
                 rejected.Add($"Mir3CelestialLight:below={atOrBelowTrigger}:" +
-                    $"cooldown={user.IsMagicOnCooldown(MagicType.CelestialLight, timestamp, true)}");
+                    $"cooldown={user.IsMagicOnCooldown(MagicType.Mir3CelestialLight, timestamp, true)}");
             }
         }
 

@@ -1,6 +1,5 @@
 using PrivoRa.Client;
 using PrivoRa.Client.Audio;
-using PrivoRa.Client.Camera;
 using PrivoRa.Client.Graphics;
 using PrivoRa.Client.Networking;
 using PrivoRa.Client.UserInterface;
@@ -54,7 +53,7 @@ internal sealed partial class GameScene : IDisposable
     private const int TaoistConcealmentMinimumFocusedThreats = 3;
     private const int TaoistPoisonDirectKillThresholdMilliseconds = 5000;
     private const int Mir3DemonExplosionImpactDelayMilliseconds = 800;
-    private readonly CharacterInventory _inventory;
+    private readonly CharacterInventory _inventory = new();
     private readonly InspectedPlayer _inspectedPlayer;
     private UiWindowLayout? _miniMapLayout;
     private UiWindowLayout? _mainViewLayout;
@@ -72,7 +71,7 @@ internal sealed partial class GameScene : IDisposable
     private readonly AudioDevice _audioDevice;
     private readonly MapTextureCache _mapTextureCache;
     private readonly Task _monsterPresentationPreparation;
-    private readonly UiTextInputScope _textInput;
+    private readonly UiTextInputScope _textInput = new();
     private readonly MonsterKnowledgeCache _monsterKnowledge;
     private readonly WorldKnowledgeCache _worldKnowledge;
     private readonly bool _observation;
@@ -80,11 +79,11 @@ internal sealed partial class GameScene : IDisposable
     private readonly AutoPlayDiagnostics _autoPlayDiagnostics;
     private readonly MapTravelDiagnostics _mapTravelDiagnostics;
     private readonly MapTravelPlanner _mapTravelPlanner;
-    private readonly Dictionary<MirProfile, NpcTextureCatalog> _npcTextureCatalogs;
-    private readonly Dictionary<(MirProfile, CharacterClass, CharacterGender), PlayerAudioSet> _playerAudioSets;
-    private readonly Dictionary<CharacterGender, MagicAudioSet> _magicAudioSets;
-    private readonly ICombatPositionPolicy _combatPositionPolicy;
-    private readonly WizardKitingPositionPolicy _wizardKitingPositionPolicy;
+    private readonly Dictionary<MirProfile, NpcTextureCatalog> _npcTextureCatalogs = [];
+    private readonly Dictionary<(MirProfile profile, CharacterClass characterClass, CharacterGender gender), PlayerAudioSet> _playerAudioSets = [];
+    private readonly Dictionary<CharacterGender, MagicAudioSet> _magicAudioSets = [];
+    private readonly ICombatPositionPolicy _combatPositionPolicy = new MeleeCombatPositionPolicy();
+    private readonly WizardKitingPositionPolicy _wizardKitingPositionPolicy = new();
     private InterfaceLanguage _language;
     private MapTextureCatalog _textures;
     private MirProfile? _mapProfile;
@@ -113,13 +112,13 @@ internal sealed partial class GameScene : IDisposable
     private GuildMemberDialog _guildMemberDialog;
     private PlayerContextMenu _playerContextMenu;
     private PlayerInspectWindow _playerInspectWindow;
-    private readonly GuildClientState _guildState;
-    private readonly HashSet<long> _guildMemberObjectIds;
+    private readonly GuildClientState _guildState = new();
+    private readonly HashSet<long> _guildMemberObjectIds = [];
     private GroupWindow _groupWindow;
     private GroupInviteDialog _groupInviteDialog;
     private CharacterPortraitCatalog _groupPortraits;
-    private readonly GroupClientState _groupState;
-    private readonly HashSet<long> _groupMemberObjectIds;
+    private readonly GroupClientState _groupState = new();
+    private readonly HashSet<long> _groupMemberObjectIds = [];
     private DamageNumberOverlay _damageNumbers;
     private MonsterHealthOverlay _monsterHealth;
     private WorldNameOverlay _worldNames;
@@ -156,7 +155,7 @@ internal sealed partial class GameScene : IDisposable
     private IMapCellSource _map;
     private long _mapId;
     private UserObject _user;
-    private readonly List<MapObject> _objects;
+    private readonly List<MapObject> _objects = [];
     private MapObject _hoveredObject;
     private MonsterObject _targetedMonster;
     private RemotePlayerObject _targetedPlayer;
@@ -170,16 +169,16 @@ internal sealed partial class GameScene : IDisposable
     private FloorItemObject _autoLootTarget;
     private long? _submittedAutoLootObjectId;
     private Point? _autoRoamDestination;
-    private readonly Dictionary<Point, long> _autoRoamRegionObservations;
-    private readonly Queue<Point> _autoRoamRecentDestinationRegions;
+    private readonly Dictionary<Point, long> _autoRoamRegionObservations = [];
+    private readonly Queue<Point> _autoRoamRecentDestinationRegions = new();
     private Point? _autoRoamLastObservedLocation;
     private long _autoRoamObservationSequence;
-    private readonly HashSet<long> _ignoredAutoLootObjectIds;
-    private readonly Dictionary<long, long> _autoHarvestSuppressions;
-    private readonly Dictionary<long, long> _autoLootSuppressions;
-    private readonly Dictionary<long, long> _autoCombatTargetSuppressions;
+    private readonly HashSet<long> _ignoredAutoLootObjectIds = [];
+    private readonly Dictionary<long, long> _autoHarvestSuppressions = [];
+    private readonly Dictionary<long, long> _autoLootSuppressions = [];
+    private readonly Dictionary<long, long> _autoCombatTargetSuppressions = [];
     private Dictionary<Point, int> _autoCombatRouteDistances;
-    private readonly Dictionary<long, (Point, int, int)> _autoCombatEngagementRoutes;
+    private readonly Dictionary<long, (Point Destination, int Level, int Steps)> _autoCombatEngagementRoutes = [];
     private Point _autoCombatRouteOrigin;
     private long _autoCombatRouteMapId;
     private long _autoCombatRouteNavigationRevision;
@@ -201,7 +200,7 @@ internal sealed partial class GameScene : IDisposable
     private bool _mapTravelAwaitingTransition;
     private MovementPortalKey? _mapTravelPortal;
     private MovementPortalKey? _pendingDoorTransitionPortal;
-    private readonly HashSet<Point> _protectedDoorCells;
+    private readonly HashSet<Point> _protectedDoorCells = [];
     private bool _doorReentryProtectionEnabled;
     private int _doorReentryStepsRemaining;
     private long _doorReentryProtectionExpiresAt;
@@ -218,7 +217,7 @@ internal sealed partial class GameScene : IDisposable
     private Task<Exception> _portalRouteCacheRefreshTask;
     private CancellationTokenSource _portalRouteCacheRefreshCancellation;
     private bool _autoPlayEnabled;
-    private readonly AutoFollowTravelFallbackPolicy _autoFollowTravelFallback;
+    private readonly AutoFollowTravelFallbackPolicy _autoFollowTravelFallback = new();
     private bool _autoFollowCatchingUp;
     private AutoFollowPortalBreadcrumb? _autoFollowPortalBreadcrumb;
     private bool _autoKitingRetreating;
@@ -247,8 +246,8 @@ internal sealed partial class GameScene : IDisposable
     private PendingBeltConfiguration? _pendingBeltConfiguration;
     private PendingBeltUse? _pendingBeltUse;
     private long _manualItemUseAvailableAt;
-    private readonly bool[] _heldBeltKeys;
-    private readonly long[] _beltRetryAt;
+    private readonly bool[] _heldBeltKeys = new bool[BeltShortcutRules.SlotCount];
+    private readonly long[] _beltRetryAt = new long[BeltShortcutRules.SlotCount];
     private PendingFloorItemPickup? _pendingFloorItemPickup;
     private GameConfirmationDialog _confirmationDialog;
     private ItemDropDialog _itemDropDialog;
@@ -269,7 +268,7 @@ internal sealed partial class GameScene : IDisposable
     private AutoPotionSettings? _autoPotionSettings;
     private AutoPotionSettingsChangeMessage? _pendingAutoPotionSettingsChange;
     private bool _autoPotionSettingsChangeAwaitingSnapshot;
-    private readonly Dictionary<ItemSubType, long> _potionAvailableAt;
+    private readonly Dictionary<ItemSubType, long> _potionAvailableAt = [];
     private long _vitalsRevision;
     private long _autoPotionInventoryRevisionRequired;
     private long _autoPotionVitalsRevisionRequired;
@@ -279,7 +278,7 @@ internal sealed partial class GameScene : IDisposable
     private AutoTownSettings? _autoTownSettings;
     private AutoTownSettingsChangeMessage? _pendingAutoTownSettingsChange;
     private bool _autoTownSettingsChangeAwaitingSnapshot;
-    private readonly Dictionary<long, MonsterAutoTargetMode> _monsterTargetPreferences;
+    private readonly Dictionary<long, MonsterAutoTargetMode> _monsterTargetPreferences = [];
     private IReadOnlyDictionary<long, int> _quickBuyTargets;
     private IReadOnlyDictionary<long, QuickSellMode> _quickSellModes;
     private RecognizedTown? _lastRecognizedTown;
@@ -292,16 +291,16 @@ internal sealed partial class GameScene : IDisposable
     private int _townNpcIndex;
     private bool _townActionPending;
     private TownTrigger _suppressedTownStartupTriggers;
-    private readonly HashSet<MagicType> _activeAttackMagics;
-    private readonly Queue<MagicAttackToggleMessage> _attackToggleRequests;
-    private readonly Dictionary<MagicType, long> _chargedAttackExpiries;
-    private readonly Dictionary<MagicType, long> _activeMagicEffectExpiries;
-    private readonly Dictionary<Point, long> _activeFireWallExpiries;
-    private readonly Dictionary<Point, long> _ownedFireWallExpiries;
-    private readonly Dictionary<Point, long> _activePoisonCloudExpiries;
+    private readonly HashSet<MagicType> _activeAttackMagics = [];
+    private readonly Queue<MagicAttackToggleMessage> _attackToggleRequests = new();
+    private readonly Dictionary<MagicType, long> _chargedAttackExpiries = [];
+    private readonly Dictionary<MagicType, long> _activeMagicEffectExpiries = [];
+    private readonly Dictionary<Point, long> _activeFireWallExpiries = [];
+    private readonly Dictionary<Point, long> _ownedFireWallExpiries = [];
+    private readonly Dictionary<Point, long> _activePoisonCloudExpiries = [];
     private bool _hasActiveOwnedSummon;
-    private readonly Dictionary<long, OwnedPetState> _ownedPets;
-    private readonly Dictionary<long, FriendlyPlayerHealthMessage> _friendlyPlayerHealth;
+    private readonly Dictionary<long, OwnedPetState> _ownedPets = [];
+    private readonly Dictionary<long, FriendlyPlayerHealthMessage> _friendlyPlayerHealth = [];
     private PetMode? _petMode;
     private PetModeChangeMessage? _pendingPetModeChange;
     private bool _petModeChangeAwaitingState;
@@ -312,12 +311,12 @@ internal sealed partial class GameScene : IDisposable
     private PendingManualMagicCast? _pendingMagicCast;
     private SubmittedMagicCast? _submittedMagicCast;
     private long _automaticCloakUnavailableUntil;
-    private readonly Queue<MagicChargeRequestMessage> _pendingMagicCharges;
-    private readonly Dictionary<int, MagicType> _submittedMagicCharges;
+    private readonly Queue<MagicChargeRequestMessage> _pendingMagicCharges = new();
+    private readonly Dictionary<int, MagicType> _submittedMagicCharges = [];
     private int _nextMagicChargeRequestId;
     private long _nextAutoWarriorBladeAvalancheEvaluationAt;
     private long _nextAutoWizardSelectionEvaluationAt;
-    private readonly Dictionary<int, (WizardAutoPlaySelector, long)> _autoWizardSelectors;
+    private readonly Dictionary<int, (WizardAutoPlaySelector Selector, long ValidUntil)> _autoWizardSelectors = [];
     private long _reincarnationOfferId;
     private long _reincarnationOfferExpiresAt;
     private static readonly MagicType[] AssassinLotusAttackMagics;
@@ -339,7 +338,7 @@ internal sealed partial class GameScene : IDisposable
     private PlayerPvpStateMessage? _playerPvpState;
     private bool _contestRoomRecovery;
     private (long, MonsterStatusKind, long)? _pendingPlayerPoison;
-    private readonly Dictionary<Point, long> _activeTempestExpiries;
+    private readonly Dictionary<Point, long> _activeTempestExpiries = [];
     private const int RangedRetreatTriggerDistance = 2;
     private const int RangedRetreatReleaseDistance = 4;
 
@@ -369,7 +368,7 @@ internal sealed partial class GameScene : IDisposable
 
             // An amulet flagged CannotUnequip blocks selection entirely, since swapping it out
             // could not succeed; any other restriction bit is ignored here.
-            return (_inventory.GetDefinition(equipped.ItemDefinitionId).Restrictions & ItemRestrictions.CannotUnequip) == 0;
+            return (_inventory.GetDefinition(equipped.ItemDefinitionId).Restrictions & ItemRestrictions.CannotRemove) == 0;
         }
     }
 

@@ -1,4 +1,8 @@
 using System.Diagnostics;
+using System.Drawing;
+using PrivoRa.Client.World;
+using PrivoRa.Shared;
+using PrivoRa.Shared.Networking;
 
 namespace PrivoRa.Client.Scenes;
 
@@ -17,11 +21,11 @@ sealed partial class GameScene
         }
         bool queued = user.Appearance.Profile switch
         {
-            Shared.MirProfile.PrivoRa when user.Appearance.Class == Shared.CharacterClass.Warrior => TryCreateAutoWarriorUpkeep(Shared.MagicType.Shield, timestamp, out request),
-            Shared.MirProfile.PrivoRa when user.Appearance.Class == Shared.CharacterClass.Wizard => TryCreateAutoWizardUpkeep(Shared.MagicType.Fireball, timestamp, out request),
-            Shared.MirProfile.Mir3 when user.Appearance.Class == Shared.CharacterClass.Wizard => TryCreateAutoWizardUpkeep(Shared.MagicType.MagicShield, timestamp, out request)
-                || TryCreateAutoWizardUpkeep(Shared.MagicType.FrostBlades, timestamp, out request),
-            Shared.MirProfile.PrivoRa or Shared.MirProfile.Mir3 when user.Appearance.Class == Shared.CharacterClass.Taoist => TryCreateAutoTaoistSupport(timestamp, out request),
+            Shared.MirProfile.Mir2 when user.Appearance.Class == Shared.CharacterClass.Warrior => TryCreateAutoWarriorUpkeep(Shared.MagicType.Mir2ProtectionField, timestamp, out request),
+            Shared.MirProfile.Mir2 when user.Appearance.Class == Shared.CharacterClass.Wizard => TryCreateAutoWizardUpkeep(Shared.MagicType.Mir2MagicShield, timestamp, out request),
+            Shared.MirProfile.Mir3 when user.Appearance.Class == Shared.CharacterClass.Wizard => TryCreateAutoWizardUpkeep(Shared.MagicType.Mir3MagicShield, timestamp, out request)
+                || TryCreateAutoWizardUpkeep(Shared.MagicType.Mir3JudgementOfHeaven, timestamp, out request),
+            Shared.MirProfile.Mir2 or Shared.MirProfile.Mir3 when user.Appearance.Class == Shared.CharacterClass.Taoist => TryCreateAutoTaoistSupport(timestamp, out request),
             _ => false
         };
         if (request is MagicCastGameActionRequest castRequest)
@@ -57,17 +61,17 @@ sealed partial class GameScene
         MagicWindowEntry[] knownMagic = _magicState?.Entries
             .Where(entry =>
                 ((playerCombat &&
-                    entry.Definition.Type is Shared.MagicType.ShoulderDash or
-                        Shared.MagicType.Purification or Shared.MagicType.Invisibility or
-                        Shared.MagicType.PoisonSword or Shared.MagicType.Entrapment or
-                        Shared.MagicType.FlameDivine or Shared.MagicType.FlameFire) ||
+                    entry.Definition.Type is Shared.MagicType.Mir2SummonSkeleton or
+                        Shared.MagicType.Mir2SummonShinsu or Shared.MagicType.Mir2SummonHolyDeva or
+                        Shared.MagicType.Mir3SummonSkeleton or Shared.MagicType.Mir3SummonJinSkeleton or
+                        Shared.MagicType.Mir3SummonShinsu or Shared.MagicType.Mir3SummonDemonicCreature) ||
                 entry.Definition.Type is
-                    Shared.MagicType.Healing or Shared.MagicType.Haste or Shared.MagicType.BattleCry or
-                    Shared.MagicType.ProtectionField or Shared.MagicType.SpiritStrong or
-                    Shared.MagicType.Resilience or Shared.MagicType.QuintupleShot or
-                    Shared.MagicType.JudgementOfHeaven or Shared.MagicType.Renounce or
-                    Shared.MagicType.MindCalm or Shared.MagicType.FrenzyPhysiqueWeaponry or
-                    Shared.MagicType.SoulShield or Shared.MagicType.BlessedArmour)
+                    Shared.MagicType.Mir2Healing or Shared.MagicType.Mir2SoulShield or Shared.MagicType.Mir2BlessedArmour or
+                    Shared.MagicType.Mir2MassHealing or Shared.MagicType.Mir2UltimateEnchancer or
+                    Shared.MagicType.Mir2EnergyShield or Shared.MagicType.Mir3Heal or
+                    Shared.MagicType.Mir3MagicResistance or Shared.MagicType.Mir3Resilience or
+                    Shared.MagicType.Mir3ElementalSuperiority or Shared.MagicType.Mir3MassHeal or
+                    Shared.MagicType.Mir3BloodLust or Shared.MagicType.Mir3CelestialLight)
                 && entry.Learned is { AutoUse: true } && CanAffordAndCast(entry, timestamp))
             .OrderBy(entry => (int)entry.Definition.Type)
             .ToArray() ?? [];
@@ -95,7 +99,7 @@ sealed partial class GameScene
         if (_user.Appearance.Profile == Shared.MirProfile.Mir3)
         {
             AddMir3TaoistUpkeepCandidates(
-                threats: null,
+                retainedTarget: null,
                 knownMagic,
                 pressure,
                 timestamp,
@@ -105,7 +109,7 @@ sealed partial class GameScene
         else
         {
             AddTaoistChannelUpkeepCandidates(
-                GetTaoistUpkeepThreats(threats: null, timestamp),
+                GetTaoistUpkeepThreats(retainedTarget: null, timestamp),
                 knownMagic,
                 timestamp,
                 candidates,
@@ -303,12 +307,12 @@ sealed partial class GameScene
         {
             if (segment.MapId == mapId)
             {
-                return new MapTravelPathSnapshot(mapId, segment.Points, pointIndex: 0, destination);
+                return new MapTravelPathSnapshot(mapId, segment.Points, CurrentIndex: 0, destination);
             }
         }
 
         return destination.HasValue
-            ? new MapTravelPathSnapshot(mapId, [], pointIndex: 0, destination)
+            ? new MapTravelPathSnapshot(mapId, [], CurrentIndex: 0, destination)
             : null;
     }
     private MapTravelDestinationSnapshot? GetFinalTravelDestination()
@@ -332,7 +336,7 @@ sealed partial class GameScene
             return null;
         }
 
-        string cachedName = _worldKnowledge.TryGetHistory(mapId, out Shared.AccountMapHistory? history)
+        string cachedName = _worldKnowledge.TryGetHistory(mapId, out Shared.AccountMapHistory history)
             ? history.Name
             : _language.Unknown;
         string text = _language.MapDestination + ": " + cachedName;
@@ -536,56 +540,17 @@ sealed partial class GameScene
         _mapTravelPlanRequest = request;
         _mapTravelPlanCancellation = cancellation;
         _mapTravelNavigationRevision = request.WorldRevision;
-        // The worker sees only the captured request and token, never scene fields, so the game
-        // thread can keep mutating state while planning runs.
-        _mapTravelPlanTask = Task.Run(() =>
+        // The worker sees only the captured request and token, besides the planner and the
+        // diagnostics, so the game thread can keep mutating state while planning runs.
+        _mapTravelPlanTask = Task.Run(new MapTravelPlanWork
         {
-            DateTimeOffset operationStarted = DateTimeOffset.UtcNow;
-            long started = Stopwatch.GetTimestamp();
-            try
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-                MapTravelPlan? plan = _mapTravelPlanner.Plan(
-                    request.SourceMapId,
-                    request.Origin,
-                    request.Goal,
-                    request.Histories,
-                    passability: null,
-                    request.Portals,
-                    request.Level,
-                    useStaticRecoveryPlan,
-                    request.OccupiedCells,
-                    cancellationToken);
-                long finished = Stopwatch.GetTimestamp();
-                // Checked again after planning so a cancel that arrives during a successful plan
-                // still discards the result.
-                cancellationToken.ThrowIfCancellationRequested();
-                return new MapTravelPlanResult(
-                    request,
-                    operationId,
-                    plan,
-                    operationStarted,
-                    (finished - started) * 1000d / Stopwatch.Frequency,
-                    (started - queuedAt) * 1000d / Stopwatch.Frequency,
-                    useStaticRecoveryPlan);
-            }
-            catch (OperationCanceledException)
-            {
-                throw;
-            }
-            catch (Exception exception)
-            {
-                return new MapTravelPlanResult(
-                    request,
-                    operationId,
-                    null,
-                    operationStarted,
-                    (Stopwatch.GetTimestamp() - started) * 1000d / Stopwatch.Frequency,
-                    (started - queuedAt) * 1000d / Stopwatch.Frequency,
-                    useStaticRecoveryPlan,
-                    exception);
-            }
-        });
+            owner = this,
+            operationId = operationId,
+            queuedAt = queuedAt,
+            useStaticRecoveryPlan = useStaticRecoveryPlan,
+            request = request,
+            cancellationToken = cancellationToken
+        }.Run);
     }
     /// <summary>
     /// True only when the user is boxed in: at least one neighbouring cell is in bounds, open and

@@ -47,13 +47,13 @@ internal sealed class LoginScene : IDisposable
             Path.Combine(ClientAssetPaths.SoundDirectory, "Shared", "Interface.maau"));
         var atmosphereLibraryPath = MapAssetPaths.GetSharedLibraryPath(
             ClientAssetPaths.DataDirectory,
-            MirImageLibraries.GetFileName(MirImageLibrary.Interface2));
+            MirImageLibraries.GetFileName(MirImageLibrary.Interface));
         using var atmosphereLibrary = RuntimeImageLibrary.Open(atmosphereLibraryPath);
         // The atmosphere atlas is image 4 of the shared library; the scene cannot run without it,
         // so a missing image fails construction.
         if (!atmosphereLibrary.TryRead(4, out var atmosphereImage))
             throw new InvalidDataException($"Required atmosphere atlas is missing from {atmosphereLibraryPath}.");
-        _atmosphereAtlas = graphicsDevice.CreateTexture(atmosphereImage, useMonochromeMask: false);
+        _atmosphereAtlas = graphicsDevice.CreateTexture(atmosphereImage);
         // The background comes from image 1 of the same library; this theme has no animation
         // layers.
         _selectedTheme = LoadTheme(
@@ -344,7 +344,7 @@ internal sealed class LoginScene : IDisposable
             Viewport,
             Account,
             detail,
-            SignInProvider.None);
+            SignInProvider.Password);
 
     /// <summary>
     /// Automatic sign-in passes an empty account and puts the email in the detail slot, unlike
@@ -384,7 +384,7 @@ internal sealed class LoginScene : IDisposable
     {
         // The route scope is disposed when this method returns, including on the early exit-button
         // return.
-        using var route = _textInput.RoutePointerDown(pressButtons: true);
+        using var route = _textInput.RoutePointerDown();
         var point = Viewport.Scale.ToLogical(clientPoint);
         if (_exitButton.Contains(point))
         {
@@ -568,7 +568,7 @@ internal sealed class LoginScene : IDisposable
         // The 140-wide exit button sits 18 in from the trailing edge: the right edge for
         // left-to-right text, the left edge otherwise. With an 800-wide footer, left-to-right
         // gives 800 - 18 - 140 = 642.
-        var left = _selectedLanguage.FlowDirection == FlowDirection.LeftToRight
+        var left = _selectedLanguage.FlowDirection == UiFlowDirection.LeftToRight
             ? _footerBounds.Right - 18F - 140F
             : _footerBounds.Left + 18F;
         // Vertically centred in the 54-high footer: (54 - 30) / 2 = 12 below the footer top.

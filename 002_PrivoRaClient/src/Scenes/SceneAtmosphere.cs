@@ -99,7 +99,7 @@ internal static class SceneAtmosphere
             // Phase also offsets the pulse, so glows that share a pulse duration still pulse out
             // of step. A zero PulseDuration divides to infinity, Sin returns NaN and the alpha
             // becomes NaN. Example: Pulse .36 scales brightness between .64 and 1.36.
-            var pulse = 1F + MathF.Sin((animationSeconds / element.PulseDuration + element.Phase) * MathF.Tau) * element.Pulse;
+            var pulse = 1F + MathF.Sin((animationSeconds / element.PulseDuration + element.Phase) * (2F * MathF.PI)) * element.Pulse;
             // Sin over half a turn rises from 0 to 1 at mid-drift and back to 0, so a mote fades
             // in and out instead of popping when progress wraps from 1 to 0.
             var fade = element.FadeEnds ? MathF.Sin(progress * MathF.PI) : 1F;

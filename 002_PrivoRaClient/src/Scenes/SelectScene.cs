@@ -46,7 +46,7 @@ internal sealed class SelectScene : IDisposable
         var dataRoot = ClientAssetPaths.DataDirectory;
         var audioPath = Path.Combine(ClientAssetPaths.SoundDirectory, "Shared", "Interface.maau");
         using var audioLibrary = RuntimeAudioLibrary.Open(audioPath);
-        var interfacePath = MapAssetPaths.GetSharedLibraryPath(dataRoot, MirImageLibraries.GetFileName(MirImageLibrary.Inter));
+        var interfacePath = MapAssetPaths.GetSharedLibraryPath(dataRoot, MirImageLibraries.GetFileName(MirImageLibrary.Interface));
         using var interfaceLibrary = RuntimeImageLibrary.Open(interfacePath);
         var iconsPath = MapAssetPaths.GetSharedLibraryPath(dataRoot, "Selection.Icons.maim");
         using var iconsLibrary = RuntimeImageLibrary.Open(iconsPath);

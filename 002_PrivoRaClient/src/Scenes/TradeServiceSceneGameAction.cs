@@ -1,4 +1,3 @@
-using PrivoRa.Shared.Abstractions.Networking;
 using PrivoRa.Shared.Networking;
 
 namespace PrivoRa.Client.Scenes;

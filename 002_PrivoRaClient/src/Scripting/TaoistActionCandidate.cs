@@ -3,7 +3,7 @@ using Vortice.Mathematics;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 
-namespace PrivoRa.Client.Scripting;
+namespace PrivoRa.Client.World;
 
 /// <summary>
 /// One scored option for an automated support spell, with its target and the factors its ranking is

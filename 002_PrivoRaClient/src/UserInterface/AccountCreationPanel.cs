@@ -47,9 +47,9 @@ internal sealed class AccountCreationPanel : UiWindow, IDisposable
     {
         _language = language;
         (_titleStyle, _labelStyle, _inputStyle, _buttonStyle, _statusStyle) = LoginFormTemplate.CreateTextStyles(renderer, language);
-        _accountInput = new UiTextBox(240, 30, _credentials.Account, _inputStyle, false, textInput, onChanged: _cache.Invalidate);
-        _passwordInput = new UiTextBox(240, 30, _credentials.Password, _inputStyle, true, textInput, onChanged: _cache.Invalidate);
-        _confirmationInput = new UiTextBox(240, 30, _confirmation, _inputStyle, true, textInput, onChanged: _cache.Invalidate);
+        _accountInput = new UiTextBox(240, 30, _credentials.Account, _inputStyle, false, textInput, invalidated: _cache.Invalidate);
+        _passwordInput = new UiTextBox(240, 30, _credentials.Password, _inputStyle, true, textInput, invalidated: _cache.Invalidate);
+        _confirmationInput = new UiTextBox(240, 30, _confirmation, _inputStyle, true, textInput, invalidated: _cache.Invalidate);
         _createButton = new UiButton<LoginAction>(240, 30, language.CreateAccount, LoginAction.ConfirmCreateAccount) { IsPrimary = true };
         _focusOrder = [
             _accountInput, _passwordInput, _confirmationInput,

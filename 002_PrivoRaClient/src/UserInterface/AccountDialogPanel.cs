@@ -60,17 +60,17 @@ internal sealed class AccountDialogPanel : UiWindow, IDisposable
     /// room for the introduction text.
     /// </summary>
     public AccountDialogPanel(UiRasterizer renderer, InterfaceLanguage language, UiTextInputScope textInput)
-        : base(Width, PanelHeight(4) + 240, 34, Width, PanelHeight(1), Width, PanelHeight(4) + 240, anchoring: UiWindowAnchor.Center, closeButtonSize: 24, padding: Padding)
+        : base(Width, PanelHeight(4) + 240, 34, Width, PanelHeight(1), Width, PanelHeight(4) + 240, defaultAnchor: UiWindowAnchor.Center)
     {
         _renderer = renderer;
         _language = language;
         (_titleStyle, _labelStyle, _inputStyle, _buttonStyle, _statusStyle) = CreateTextStyles(renderer, language);
         _inputs =
         [
-            new UiTextBox(240, 30, _editors[0], _inputStyle, false, textInput, onChanged: _cache.Invalidate),
-            new UiTextBox(240, 30, _editors[1], _inputStyle, true, textInput, onChanged: _cache.Invalidate),
-            new UiTextBox(240, 30, _editors[2], _inputStyle, true, textInput, onChanged: _cache.Invalidate),
-            new UiTextBox(240, 30, _editors[3], _inputStyle, true, textInput, onChanged: _cache.Invalidate)
+            new UiTextBox(240, 30, _editors[0], _inputStyle, false, textInput, invalidated: _cache.Invalidate),
+            new UiTextBox(240, 30, _editors[1], _inputStyle, true, textInput, invalidated: _cache.Invalidate),
+            new UiTextBox(240, 30, _editors[2], _inputStyle, true, textInput, invalidated: _cache.Invalidate),
+            new UiTextBox(240, 30, _editors[3], _inputStyle, true, textInput, invalidated: _cache.Invalidate)
         ];
         // One label slot per editor, so label text arrays longer than four would index past these
         // arrays.
@@ -322,7 +322,7 @@ internal sealed class AccountDialogPanel : UiWindow, IDisposable
     {
         UiWindowChrome.DrawArtworkHeading(renderer, Bounds, palette);
         renderer.Text(_titleText, _title.Bounds, _titleStyle, palette.Text);
-        DrawCloseButton(renderer, _language.FlowDirection, _titleStyle, palette, drawTitle: true);
+        DrawCloseButton(renderer, _language.FlowDirection, _titleStyle, palette, insetFrame: true);
         if (_introduction.Length > 0) renderer.Text(_introduction, _introductionBounds, _labelStyle, palette.Text);
         for (int index = 0; index < _fieldCount; index++)
         {
@@ -364,10 +364,10 @@ internal sealed class AccountDialogPanel : UiWindow, IDisposable
 
     private static (UiTextStyle Title, UiTextStyle Label, UiTextStyle Input, UiTextStyle Button, UiTextStyle Status) CreateTextStyles(UiRasterizer renderer, InterfaceLanguage language) =>
     (
-        UiWindowChrome.CreateTitleStyle(renderer, language, embedded: false),
-        renderer.CreateTextStyle(language.Locale, 14, alignment: TextAlignment.Leading, readingDirection: language.ReadingDirection, verticalAlignment: ParagraphAlignment.Center),
-        renderer.CreateTextStyle(language.Locale, 16, alignment: TextAlignment.Leading, readingDirection: language.ReadingDirection, verticalAlignment: ParagraphAlignment.Center),
-        renderer.CreateTextStyle(language.Locale, 15, alignment: TextAlignment.Center, readingDirection: language.ReadingDirection, verticalAlignment: ParagraphAlignment.Center),
-        renderer.CreateTextStyle(language.Locale, 13, alignment: TextAlignment.Leading, readingDirection: language.ReadingDirection, verticalAlignment: ParagraphAlignment.Center)
+        UiWindowChrome.CreateTitleStyle(renderer, language, trimWithEllipsis: false),
+        renderer.CreateTextStyle(language.Locale, 14, alignment: TextAlignment.Leading, readingDirection: language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center),
+        renderer.CreateTextStyle(language.Locale, 16, alignment: TextAlignment.Leading, readingDirection: language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center),
+        renderer.CreateTextStyle(language.Locale, 15, alignment: TextAlignment.Center, readingDirection: language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center),
+        renderer.CreateTextStyle(language.Locale, 13, alignment: TextAlignment.Leading, readingDirection: language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center)
     );
 }

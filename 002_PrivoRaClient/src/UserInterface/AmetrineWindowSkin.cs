@@ -6,6 +6,15 @@ namespace PrivoRa.Client.UserInterface;
 
 internal sealed class AmetrineWindowSkin(GraphicsDevice graphics)
 {
+    /// <summary>
+    /// Without a corner size the corners keep the artwork's own border width.
+    /// </summary>
+    public void Draw(UiViewport viewport, RectangleF bounds, bool drawShadow = true)
+    {
+        GraphicsTexture? texture = graphics.InterfaceArtwork.Get(5);
+        Draw(viewport, bounds, texture is null ? 0 : Math.Min(texture.Width, texture.Height) * 0.2F, drawShadow);
+    }
+
     public void Draw(UiViewport viewport, RectangleF bounds, float cornerSize, bool drawShadow = true)
     {
         if (drawShadow)
@@ -36,6 +45,6 @@ internal sealed class AmetrineWindowSkin(GraphicsDevice graphics)
             for (int column = 0; column < 3; column++)
                 graphics.DrawTextureRegion(texture,
                     RectangleF.FromLTRB(sourceX[column], sourceY[row], sourceX[column + 1], sourceY[row + 1]),
-                    RectangleF.FromLTRB(targetX[column], targetY[row], targetX[column + 1], targetY[row + 1]), viewport);
+                    RectangleF.FromLTRB(targetX[column], targetY[row], targetX[column + 1], targetY[row + 1]), viewport, TextureBlend.Alpha);
     }
 }

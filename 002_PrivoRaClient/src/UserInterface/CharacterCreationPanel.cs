@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using PrivoRa.Client.Graphics;
+using PrivoRa.Shared;
 
 namespace PrivoRa.Client.UserInterface;
 
@@ -68,7 +69,7 @@ internal sealed class CharacterCreationPanel : UiWindow, IDisposable
             CreateTextStyles(renderer, language);
         _nameInput = new UiTextBox(
             360, ControlHeight, _name, _inputStyle, false, textInput,
-            onTextChanged: _cache.Invalidate);
+            invalidated: _cache.Invalidate);
         _genderChoices =
         [
             new(SelectionIcon.Male, CharacterGender.Male),
@@ -192,7 +193,7 @@ internal sealed class CharacterCreationPanel : UiWindow, IDisposable
     public void DrawBase(GraphicsDevice graphicsDevice, InterfacePalette palette)
     {
         graphicsDevice.WindowSkin.Draw(WindowViewport, Bounds,
-            50, background: false);
+            50, drawShadow: false);
         // Text and chrome are drawn into a cached layer. Any state change that alters the look
         // must call _cache.Invalidate, or the stale image keeps being shown.
         graphicsDevice.DrawUiCache(_cache, _bounds, _scale.Factor,
@@ -202,7 +203,7 @@ internal sealed class CharacterCreationPanel : UiWindow, IDisposable
                 renderer.Text(text.Title, UiWindowChrome.GetArtworkTitleBounds(Bounds, 52),
                     _titleStyle, palette.Text);
                 DrawCloseButton(renderer, _language.FlowDirection, _titleStyle,
-                    palette, drawBorder: true);
+                    palette, insetFrame: true);
                 UiWindowChrome.DrawInset(renderer, PreviewBounds, palette, false, false);
                 renderer.Text(text.Name, _nameLabelBounds, _sectionStyle, palette.Text);
                 renderer.Text(text.Gender, _genderLabelBounds, _sectionStyle, palette.Text);

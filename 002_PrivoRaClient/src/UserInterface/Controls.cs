@@ -64,7 +64,7 @@ internal sealed class ItemDropDialog : UiWindow, IDisposable
         Height,
         Width,
         Height,
-        anchor: UiWindowAnchor.Center)
+        defaultAnchor: UiWindowAnchor.Center)
     {
         _language = language;
         (_titleStyle, _bodyStyle, _buttonStyle) = CreateTextStyles(renderer, language);
@@ -79,8 +79,8 @@ internal sealed class ItemDropDialog : UiWindow, IDisposable
             new UiButton<ItemDropDialogAction>(150f, 36f, language.ItemDropAction, ItemDropDialogAction.Confirm),
             new UiButton<ItemDropDialogAction>(150f, 36f, language.Cancel, ItemDropDialogAction.Cancel)
         ];
-        _quantityControls = new UiStackLayout(UiStackOrientation.Horizontal, 6f, _buttons[..6]);
-        _actions = new UiStackLayout(UiStackOrientation.Horizontal, 12f, _buttons[6..]);
+        _quantityControls = new UiStackLayout(UiStackOrientation.Horizontal, 6f, _buttons.AsSpan(0, 6).ToArray());
+        _actions = new UiStackLayout(UiStackOrientation.Horizontal, 12f, _buttons.AsSpan(6).ToArray());
     }
 
     public int Amount { get; private set; }
@@ -339,8 +339,8 @@ internal sealed class ItemDropDialog : UiWindow, IDisposable
                 break;
             case ItemDropDialogAction.Confirm:
                 return _purpose == Purpose.Drop
-                    ? GameConfirmationAction.Drop
-                    : GameConfirmationAction.Trade;
+                    ? GameConfirmationAction.ConfirmItemDrop
+                    : GameConfirmationAction.ConfirmTradeAmount;
             case ItemDropDialogAction.Cancel:
                 return GameConfirmationAction.Cancel;
             default:

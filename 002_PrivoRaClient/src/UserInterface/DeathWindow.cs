@@ -30,7 +30,7 @@ internal sealed class DeathWindow : UiWindow, IDisposable
     private int _displayedSeconds = -1;
 
     public DeathWindow(UiRasterizer renderer, InterfaceLanguage language)
-        : base(Width, Height, 34F, Width, Height, Width, Height, null, UiWindowAnchor.Center, 0F, false, true)
+        : base(Width, Height, 34F, Width, Height, Width, Height, null, UiWindowAnchor.Center, 0F, false, true, initiallyOpen: false)
     {
         _language = language;
         _titleStyle = UiWindowChrome.CreateTitleStyle(renderer, language);

@@ -290,7 +290,7 @@ internal sealed class GameConfirmationDialog : UiWindow, IDisposable
     }
 
     private static (UiTextStyle Title, UiTextStyle Body, UiTextStyle Button) CreateTextStyles(UiRasterizer renderer, InterfaceLanguage language) => (
-        UiWindowChrome.CreateTitleStyle(renderer, language, artworkHeading: false),
+        UiWindowChrome.CreateTitleStyle(renderer, language, trimWithEllipsis: false),
         renderer.CreateTextStyle(language.Locale, 16.0f, TextAlignment.Leading, language.ReadingDirection, ParagraphAlignment.Center, FontWeight.Normal),
         renderer.CreateTextStyle(language.Locale, 15.0f, TextAlignment.Center, language.ReadingDirection, ParagraphAlignment.Center, FontWeight.Normal));
 }

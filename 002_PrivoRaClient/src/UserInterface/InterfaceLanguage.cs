@@ -84,12 +84,12 @@ internal sealed partial record InterfaceLanguage
     /// </summary>
     public string GuildPermissionName(GuildPermissions permission) => permission switch
     {
-        GuildPermissions.EditBulletin => Translate("Edit notice", "お知らせ編集", "编辑公告", "تعديل الإعلان", "Επεξεργασία ανακοίνωσης"),
-        GuildPermissions.Invite => Translate("Invite members", "メンバー招待", "邀请成员", "دعوة الأعضاء", "Πρόσκληση μελών"),
-        GuildPermissions.Kick => Translate("Kick members", "メンバー除名", "踢出成员", "طرد الأعضاء", "Αποβολή μελών"),
-        GuildPermissions.EditMembers => Translate("Edit members", "メンバー編集", "编辑成员", "تعديل الأعضاء", "Επεξεργασία μελών"),
-        GuildPermissions.StoreItems => Translate("Store items", "アイテム預入", "存入物品", "تخزين العناصر", "Αποθήκευση αντικειμένων"),
-        GuildPermissions.TakeItems => Translate("Take items", "アイテム引出", "取出物品", "أخذ العناصر", "Λήψη αντικειμένων"),
+        GuildPermissions.EditNotice => Translate("Edit notice", "お知らせ編集", "编辑公告", "تعديل الإعلان", "Επεξεργασία ανακοίνωσης"),
+        GuildPermissions.AddMember => Translate("Invite members", "メンバー招待", "邀请成员", "دعوة الأعضاء", "Πρόσκληση μελών"),
+        GuildPermissions.RemoveMember => Translate("Kick members", "メンバー除名", "踢出成员", "طرد الأعضاء", "Αποβολή μελών"),
+        GuildPermissions.EditMember => Translate("Edit members", "メンバー編集", "编辑成员", "تعديل الأعضاء", "Επεξεργασία μελών"),
+        GuildPermissions.StoreItem => Translate("Store items", "アイテム預入", "存入物品", "تخزين العناصر", "Αποθήκευση αντικειμένων"),
+        GuildPermissions.TakeItem => Translate("Take items", "アイテム引出", "取出物品", "أخذ العناصر", "Λήψη αντικειμένων"),
         _ => throw new ArgumentOutOfRangeException(nameof(permission)),
     };
 
@@ -135,7 +135,7 @@ internal sealed partial record InterfaceLanguage
     public string TicketStatusName(TicketStatus status) => status switch
     {
         TicketStatus.Open => Translate("Open", "受付中", "开启", "مفتوحة", "Ανοικτό"),
-        TicketStatus.GmReplied => Translate("GM Replied", "GM返信済み", "GM已回复", "رد مدير اللعبة", "Απάντησε GM"),
+        TicketStatus.GMReplied => Translate("GM Replied", "GM返信済み", "GM已回复", "رد مدير اللعبة", "Απάντησε GM"),
         TicketStatus.PlayerReplied => Translate("Player Replied", "プレイヤー返信済み", "玩家已回复", "رد اللاعب", "Απάντησε παίκτης"),
         TicketStatus.InProgress => Translate("In Progress", "対応中", "处理中", "قيد المعالجة", "Σε εξέλιξη"),
         TicketStatus.Resolved => Translate("Resolved", "解決済み", "已解决", "محلولة", "Επιλύθηκε"),
@@ -179,11 +179,11 @@ internal sealed partial record InterfaceLanguage
         TradeCloseReason.Cancelled => Translate("The trade was cancelled.", "取引はキャンセルされました。", "交易已取消。", "تم إلغاء التجارة.", "Η ανταλλαγή ακυρώθηκε."),
         TradeCloseReason.Declined => Translate("The trade invitation was declined.", "取引の招待は拒否されました。", "交易邀请已被拒绝。", "تم رفض دعوة التجارة.", "Η πρόσκληση ανταλλαγής απορρίφθηκε."),
         TradeCloseReason.Expired => Translate("The trade invitation expired.", "取引の招待は期限切れです。", "交易邀请已过期。", "انتهت صلاحية دعوة التجارة.", "Η πρόσκληση ανταλλαγής έληξε."),
-        TradeCloseReason.PlayerUnavailable => Translate("The other player is unavailable.", "相手のプレイヤーは利用できません。", "对方玩家不可用。", "اللاعب الآخر غير متاح.", "Ο άλλος παίκτης δεν είναι διαθέσιμος."),
+        TradeCloseReason.PartnerUnavailable => Translate("The other player is unavailable.", "相手のプレイヤーは利用できません。", "对方玩家不可用。", "اللاعب الآخر غير متاح.", "Ο άλλος παίκτης δεν είναι διαθέσιμος."),
         TradeCloseReason.OutOfRange => Translate("Trade ended because you can no longer see each other.", "お互いが見えなくなったため、取引が終了しました。", "由于双方已不在彼此视野内，交易已结束。", "انتهت التجارة لأنكما لم تعودا تريان بعضكما.", "Η ανταλλαγή έληξε επειδή δεν βλέπετε πλέον ο ένας τον άλλον."),
         TradeCloseReason.InventoryFull => Translate("The trade could not fit in an inventory.", "取引アイテムを持ち物に収められません。", "交易物品无法放入物品栏。", "تعذر استيعاب عناصر التجارة في الحقيبة.", "Τα αντικείμενα δεν χωρούν σε μία αποθήκη."),
         TradeCloseReason.GoldUnavailable => Translate("The offered Gold is no longer available.", "提示したGoldが不足しています。", "提供的金币已不足。", "الذهب المعروض لم يعد متاحًا.", "Το προσφερόμενο Gold δεν είναι πλέον διαθέσιμο."),
-        TradeCloseReason.InvalidTrade => Translate("The trade offer is no longer valid.", "取引の提示が無効になりました。", "交易报价已失效。", "عرض التجارة لم يعد صالحًا.", "Η προσφορά ανταλλαγής δεν είναι πλέον έγκυρη."),
+        TradeCloseReason.OfferInvalid => Translate("The trade offer is no longer valid.", "取引の提示が無効になりました。", "交易报价已失效。", "عرض التجارة لم يعد صالحًا.", "Η προσφορά ανταλλαγής δεν είναι πλέον έγκυρη."),
         TradeCloseReason.Completed => Translate("Trade completed.", "取引が完了しました。", "交易完成。", "اكتملت التجارة.", "Η ανταλλαγή ολοκληρώθηκε."),
         _ => throw new ArgumentOutOfRangeException(nameof(reason)),
     };
@@ -223,10 +223,10 @@ internal sealed partial record InterfaceLanguage
     /// </summary>
     public string HermitNextReward(HermitAllocationType type, int amount) => type switch
     {
-        HermitAllocationType.AC or HermitAllocationType.MAC => Translate($"+{amount:N0} minimum and maximum {HermitAllocationName(type)}", $"{HermitAllocationName(type)} 最小・最大 +{amount:N0}", $"{HermitAllocationName(type)} 最小值和最大值 +{amount:N0}", $"+{amount:N0} للحدين الأدنى والأقصى لـ {HermitAllocationName(type)}", $"+{amount:N0} ελάχιστο και μέγιστο {HermitAllocationName(type)}"),
+        HermitAllocationType.AC or HermitAllocationType.AMC => Translate($"+{amount:N0} minimum and maximum {HermitAllocationName(type)}", $"{HermitAllocationName(type)} 最小・最大 +{amount:N0}", $"{HermitAllocationName(type)} 最小值和最大值 +{amount:N0}", $"+{amount:N0} للحدين الأدنى والأقصى لـ {HermitAllocationName(type)}", $"+{amount:N0} ελάχιστο και μέγιστο {HermitAllocationName(type)}"),
         HermitAllocationType.DC or HermitAllocationType.MC or HermitAllocationType.SC => Translate($"+{amount:N0} maximum {HermitAllocationName(type)}", $"{HermitAllocationName(type)} 最大 +{amount:N0}", $"{HermitAllocationName(type)} 最大值 +{amount:N0}", $"+{amount:N0} للحد الأقصى لـ {HermitAllocationName(type)}", $"+{amount:N0} μέγιστο {HermitAllocationName(type)}"),
         HermitAllocationType.Health or HermitAllocationType.Mana => $"+{amount:N0} {HermitAllocationName(type)}",
-        HermitAllocationType.Elements => Translate($"{amount:N0} × random +1 (all 7)", $"{amount:N0} × ランダム +1（全7属性）", $"{amount:N0} × 随机 +1（全部7种）", $"{amount:N0} × \u200F+1 عشوائي (كل العناصر السبعة)", $"{amount:N0} × τυχαίο +1 (και στα 7)"),
+        HermitAllocationType.Element => Translate($"{amount:N0} × random +1 (all 7)", $"{amount:N0} × ランダム +1（全7属性）", $"{amount:N0} × 随机 +1（全部7种）", $"{amount:N0} × \u200F+1 عشوائي (كل العناصر السبعة)", $"{amount:N0} × τυχαίο +1 (και στα 7)"),
         _ => throw new ArgumentOutOfRangeException(nameof(type)),
     };
     /// <summary>
@@ -236,13 +236,13 @@ internal sealed partial record InterfaceLanguage
     private string HermitAllocationName(HermitAllocationType type) => type switch
     {
         HermitAllocationType.AC => "AC",
-        HermitAllocationType.MAC => "AMC",
+        HermitAllocationType.AMC => "AMC",
         HermitAllocationType.Health => "HP",
         HermitAllocationType.Mana => "MP",
         HermitAllocationType.DC => "DC",
         HermitAllocationType.MC => "MC",
         HermitAllocationType.SC => "SC",
-        HermitAllocationType.Elements => HermitElement,
+        HermitAllocationType.Element => HermitElement,
         _ => throw new ArgumentOutOfRangeException(nameof(type)),
     };
     public string BestiaryTitle => Translate("Bestiary", "モンスター図鑑", "怪物图鉴", "دليل الوحوش", "Θηριολογία");

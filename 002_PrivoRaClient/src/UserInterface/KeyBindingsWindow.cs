@@ -61,6 +61,7 @@ internal sealed partial class KeyBindingsWindow : UiWindow, IDisposable
     }
 
     public long CacheRebuildCount => _cache.RebuildCount;
+    public bool IsCapturing => _capturing is not null;
     public bool IsCapturingController => IsCapturing && _model.Controller;
 
     /// <summary>
@@ -298,26 +299,26 @@ internal sealed partial class KeyBindingsWindow : UiWindow, IDisposable
     {
         // In right-to-left layout, logical x counts from the right edge, so the button's own width
         // is subtracted as well.
-        var x = _language.FlowDirection == System.Windows.Forms.FlowDirection.LeftToRight ? row.Left + logicalX : row.Right - logicalX - button.DesiredSize.Width;
+        var x = _language.FlowDirection == UiFlowDirection.LeftToRight ? row.Left + logicalX : row.Right - logicalX - button.DesiredSize.Width;
         button.Arrange(new RectangleF(x, y, button.DesiredSize.Width, button.DesiredSize.Height), _language.FlowDirection);
     }
 
     private void ArrangeFooter()
     {
         var y = _listBounds.Bottom + 18;
-        var left = _language.FlowDirection == System.Windows.Forms.FlowDirection.LeftToRight ? Bounds.Left + Inset : Bounds.Right - Inset - _resetAllButton.DesiredSize.Width;
+        var left = _language.FlowDirection == UiFlowDirection.LeftToRight ? Bounds.Left + Inset : Bounds.Right - Inset - _resetAllButton.DesiredSize.Width;
         _resetAllButton.Arrange(new RectangleF(left, y, _resetAllButton.DesiredSize.Width, _resetAllButton.DesiredSize.Height), _language.FlowDirection);
-        var right = _language.FlowDirection == System.Windows.Forms.FlowDirection.LeftToRight ? Bounds.Right - Inset - _cancelButton.DesiredSize.Width : Bounds.Left + Inset;
+        var right = _language.FlowDirection == UiFlowDirection.LeftToRight ? Bounds.Right - Inset - _cancelButton.DesiredSize.Width : Bounds.Left + Inset;
         _cancelButton.Arrange(new RectangleF(right, y, _cancelButton.DesiredSize.Width, _cancelButton.DesiredSize.Height), _language.FlowDirection);
         // Save sits next to Cancel on the inner side: to the left of it in left-to-right layout,
         // and to the right of it in right-to-left layout.
-        var save = _language.FlowDirection == System.Windows.Forms.FlowDirection.LeftToRight ? right - ButtonGap - _saveButton.DesiredSize.Width : right + _cancelButton.DesiredSize.Width + ButtonGap;
+        var save = _language.FlowDirection == UiFlowDirection.LeftToRight ? right - ButtonGap - _saveButton.DesiredSize.Width : right + _cancelButton.DesiredSize.Width + ButtonGap;
         _saveButton.Arrange(new RectangleF(save, y, _saveButton.DesiredSize.Width, _saveButton.DesiredSize.Height), _language.FlowDirection);
     }
 
     private RectangleF GetActionLabelBounds(RectangleF row)
     {
-        var x = _language.FlowDirection == System.Windows.Forms.FlowDirection.LeftToRight ? row.Left + 12 : row.Right - 12 - 245;
+        var x = _language.FlowDirection == UiFlowDirection.LeftToRight ? row.Left + 12 : row.Right - 12 - 245;
         return new RectangleF(x, row.Top, 245, row.Height);
     }
 

@@ -8,17 +8,16 @@ internal sealed partial record InterfaceLanguage
 {
     /// <summary>
     /// Several item kinds reuse the label of their equipment slot, so renaming a slot also renames
-    /// the item kind. Robe is shown with the Armour slot label. Enum values not listed here throw
-    /// ArgumentOutOfRangeException, so each new ItemType needs a case.
+    /// the item kind. Both armour kinds are shown with the Armour slot label. Enum values not
+    /// listed here throw ArgumentOutOfRangeException, so each new ItemType needs a case.
     /// </summary>
     public string ItemTypeName(ItemType type) => type switch
     {
         ItemType.None => Translate("None", "なし", "无", "لا شيء", "Κανένα"),
         ItemType.Weapon => EquipmentSlotName(EquipmentSlot.Weapon),
-        ItemType.Armour => EquipmentSlotName(EquipmentSlot.Armour),
-        ItemType.Robe => EquipmentSlotName(EquipmentSlot.Armour),
+        ItemType.MaleArmour => EquipmentSlotName(EquipmentSlot.Armour),
+        ItemType.FemaleArmour => EquipmentSlotName(EquipmentSlot.Armour),
         ItemType.Helmet => EquipmentSlotName(EquipmentSlot.Helmet),
-        ItemType.Shoes => EquipmentSlotName(EquipmentSlot.Shoes),
         ItemType.Necklace => EquipmentSlotName(EquipmentSlot.Necklace),
         ItemType.Bracelet => Translate("Bracelet", "腕輪", "手镯", "سوار", "Βραχιόλι"),
         ItemType.Ring => Translate("Ring", "指輪", "戒指", "خاتم", "Δαχτυλίδι"),
@@ -26,8 +25,9 @@ internal sealed partial record InterfaceLanguage
         ItemType.Belt => EquipmentSlotName(EquipmentSlot.Belt),
         ItemType.Boots => EquipmentSlotName(EquipmentSlot.Boots),
         ItemType.Trinket => Translate("Trinket", "小物", "饰物", "حلية", "Μπιχλιμπίδι"),
-        ItemType.Torch => EquipmentSlotName(EquipmentSlot.Torch),
-        ItemType.Mount => EquipmentSlotName(EquipmentSlot.Mount),
+        ItemType.Light => EquipmentSlotName(EquipmentSlot.Light),
+        ItemType.Stone => EquipmentSlotName(EquipmentSlot.Stone),
+        ItemType.Poison => EquipmentSlotName(EquipmentSlot.Poison),
         ItemType.Artifact => Translate("Artifact", "遺物", "神器", "أثر", "Τεχνούργημα"),
         ItemType.Soul => Translate("Soul", "魂", "灵魂", "روح", "Ψυχή"),
         ItemType.Consumable => Translate("Consumable", "消耗品", "消耗品", "مستهلك", "Αναλώσιμο"),
@@ -41,13 +41,13 @@ internal sealed partial record InterfaceLanguage
         ItemType.DarkStone => Translate("Dark Stone", "暗黒石", "暗黑石", "حجر الظلام", "Σκοτεινός λίθος"),
         ItemType.HorseArmour => Translate("Horse Armour", "馬鎧", "马甲", "درع الحصان", "Πανοπλία αλόγου"),
         ItemType.Flower => Translate("Flower", "花", "花", "زهرة", "Λουλούδι"),
-        ItemType.Fragment => EquipmentSlotName(EquipmentSlot.Fragment),
+        ItemType.Emblem => EquipmentSlotName(EquipmentSlot.Emblem),
         ItemType.Pickaxe => "Pickaxe",
         ItemType.CompanionBag => CompanionBag,
-        ItemType.CompanionArmour => CompanionEquipmentSlotName(CompanionEquipmentSlot.Armour),
-        ItemType.CompanionHelmet => CompanionEquipmentSlotName(CompanionEquipmentSlot.Helmet),
+        ItemType.CompanionHead => CompanionEquipmentSlotName(CompanionEquipmentSlot.Head),
+        ItemType.CompanionBack => CompanionEquipmentSlotName(CompanionEquipmentSlot.Back),
         ItemType.Shield => Translate("Shield", "盾", "盾牌", "درع", "Ασπίδα"),
-        ItemType.SystemItem => Translate("System Item", "システム品", "系统物品", "عنصر النظام", "Αντικείμενο συστήματος"),
+        ItemType.System => Translate("System Item", "システム品", "系统物品", "عنصر النظام", "Αντικείμενο συστήματος"),
         _ => throw new ArgumentOutOfRangeException(nameof(type)),
     };
 
@@ -80,15 +80,15 @@ internal sealed partial record InterfaceLanguage
     /// </summary>
     public string ItemRestrictionName(ItemRestrictions restriction) => restriction switch
     {
-        ItemRestrictions.Sell => Translate("Cannot be sold", "売却不可", "不可出售", "لا يمكن بيعه", "Δεν πωλείται"),
-        ItemRestrictions.Repair => Translate("Cannot be repaired", "修理不可", "不可修理", "لا يمكن إصلاحه", "Δεν επισκευάζεται"),
-        ItemRestrictions.Store => Translate("Cannot be stored", "保管不可", "不可存放", "لا يمكن تخزينه", "Δεν αποθηκεύεται"),
-        ItemRestrictions.Trade => Translate("Cannot be traded", "取引不可", "不可交易", "لا يمكن تداوله", "Δεν ανταλλάσσεται"),
-        ItemRestrictions.Drop => Translate("Cannot be dropped", "廃棄不可", "不可丢弃", "لا يمكن إسقاطه", "Δεν απορρίπτεται"),
-        ItemRestrictions.Remove => Translate("Cannot be removed", "取り外し不可", "不可卸下", "لا يمكن نزعه", "Δεν αφαιρείται"),
-        ItemRestrictions.Sale => Translate("Cannot be listed", "出品不可", "不可上架", "لا يمكن عرضه", "Δεν καταχωρίζεται"),
-        ItemRestrictions.BreakOnDeath => Translate("Breaks on death", "死亡時に破損", "死亡时损坏", "ينكسر عند الموت", "Σπάει στον θάνατο"),
-        ItemRestrictions.DisableCantRefineOrDismantle => "Cannot be refined or dismantled",
+        ItemRestrictions.CannotSell => Translate("Cannot be sold", "売却不可", "不可出售", "لا يمكن بيعه", "Δεν πωλείται"),
+        ItemRestrictions.CannotRepair => Translate("Cannot be repaired", "修理不可", "不可修理", "لا يمكن إصلاحه", "Δεν επισκευάζεται"),
+        ItemRestrictions.CannotStore => Translate("Cannot be stored", "保管不可", "不可存放", "لا يمكن تخزينه", "Δεν αποθηκεύεται"),
+        ItemRestrictions.CannotTrade => Translate("Cannot be traded", "取引不可", "不可交易", "لا يمكن تداوله", "Δεν ανταλλάσσεται"),
+        ItemRestrictions.CannotDrop => Translate("Cannot be dropped", "廃棄不可", "不可丢弃", "لا يمكن إسقاطه", "Δεν απορρίπτεται"),
+        ItemRestrictions.CannotRemove => Translate("Cannot be removed", "取り外し不可", "不可卸下", "لا يمكن نزعه", "Δεν αφαιρείται"),
+        ItemRestrictions.CannotMarket => Translate("Cannot be listed", "出品不可", "不可上架", "لا يمكن عرضه", "Δεν καταχωρίζεται"),
+        ItemRestrictions.BreaksOnDeath => Translate("Breaks on death", "死亡時に破損", "死亡时损坏", "ينكسر عند الموت", "Σπάει στον θάνατο"),
+        ItemRestrictions.CannotRefine => "Cannot be refined or dismantled",
         _ => throw new ArgumentOutOfRangeException(nameof(restriction)),
     };
 
@@ -98,8 +98,8 @@ internal sealed partial record InterfaceLanguage
     /// </summary>
     public string StatName(StatType type) => type switch
     {
-        StatType.HP => "HP",
-        StatType.MP => "MP",
+        StatType.Health => "HP",
+        StatType.Mana => "MP",
         StatType.MinAC or StatType.MaxAC => "AC",
         StatType.MinAMC or StatType.MaxAMC => "AMC",
         StatType.MinDC or StatType.MaxDC => "DC",
@@ -107,50 +107,50 @@ internal sealed partial record InterfaceLanguage
         StatType.MinSC or StatType.MaxSC => "SC",
         StatType.Accuracy => Translate("Accuracy", "命中", "准确", "الدقة", "Ακρίβεια"),
         StatType.Agility => Translate("Agility", "敏捷", "敏捷", "الرشاقة", "Ευκινησία"),
-        StatType.CompanionInventorySlots => CompanionInventorySlots,
+        StatType.CompanionInventorySize => CompanionInventorySlots,
         StatType.InventorySlots => Translate("Inventory slots", "所持枠", "背包栏位", "خانات الحقيبة", "Θέσεις αποθήκης"),
         StatType.AttackSpeed => Translate("Attack speed", "攻撃速度", "攻击速度", "سرعة الهجوم", "Ταχύτητα επίθεσης"),
-        StatType.MineRate => "Mining speed",
-        StatType.GemSoftness => "Gem durability",
-        StatType.PoisonResist => "Poison resistance",
-        StatType.MagicResist => "Magic resistance",
-        StatType.PoisonSlowRecovery => "Slowing attack",
-        StatType.PoisonDamageAttack => "Poison attack",
+        StatType.MiningSpeed => "Mining speed",
+        StatType.GemDurability => "Gem durability",
+        StatType.PoisonResistance => "Poison resistance",
+        StatType.MagicResistance => "Magic resistance",
+        StatType.SlowAttack => "Slowing attack",
+        StatType.PoisonAttack => "Poison attack",
         StatType.CompanionHunger => CompanionHunger,
         StatType.CompanionExperienceRate => Translate("Companion experience rate", "仲間の経験値速度", "伙伴经验速度", "معدل خبرة الرفيق", "Ρυθμός εμπειρίας συντρόφου"),
-        StatType.ComfortLevel => Translate("Comfort", "快適さ", "舒适度", "الراحة", "Άνεση"),
-        StatType.ExpRate => Translate("Experience rate", "経験値速度", "经验速度", "معدل الخبرة", "Ρυθμός εμπειρίας"),
-        StatType.ItemDrop => Translate("Drop rate", "ドロップ率", "掉落率", "معدل الغنائم", "Πιθανότητα αντικειμένων"),
+        StatType.Comfort => Translate("Comfort", "快適さ", "舒适度", "الراحة", "Άνεση"),
+        StatType.ExperienceRate => Translate("Experience rate", "経験値速度", "经验速度", "معدل الخبرة", "Ρυθμός εμπειρίας"),
+        StatType.DropRate => Translate("Drop rate", "ドロップ率", "掉落率", "معدل الغنائم", "Πιθανότητα αντικειμένων"),
         StatType.SkillExperienceRate => "Skill experience rate",
         StatType.CompanionExperienceRateBonus => "Companion experience bonus",
-        StatType.BestiaryKnowledge => "Bestiary Knowledge rate",
-        StatType.GoldDrop => Translate("Gold rate", "ゴールド率", "金币率", "معدل الذهب", "Ποσοστό χρυσού"),
-        StatType.CriticalRate => Translate("Critical chance", "会心率", "暴击率", "فرصة الضربة الحرجة", "Πιθανότητα κρίσιμου χτυπήματος"),
+        StatType.BestiaryKnowledgeRate => "Bestiary Knowledge rate",
+        StatType.GoldRate => Translate("Gold rate", "ゴールド率", "金币率", "معدل الذهب", "Ποσοστό χρυσού"),
+        StatType.CriticalChance => Translate("Critical chance", "会心率", "暴击率", "فرصة الضربة الحرجة", "Πιθανότητα κρίσιμου χτυπήματος"),
         StatType.Luck => Translate("Luck", "運", "幸运", "الحظ", "Τύχη"),
-        StatType.Comfort => EquipmentSlotName(EquipmentSlot.Shoes),
+        StatType.Light => EquipmentSlotName(EquipmentSlot.Boots),
         StatType.RFChargeRate => Translate("Cooldown", "再使用時間", "冷却时间", "وقت الانتظار", "Χρόνος αναμονής"),
-        StatType.PickUpRadius => Translate("Pickup radius", "取得範囲", "拾取范围", "نطاق الالتقاط", "Ακτίνα συλλογής"),
-        StatType.RuneBuffDurationRateMillis => Translate("Duration", "持続時間", "持续时间", "المدة", "Διάρκεια"),
+        StatType.PickupRadius => Translate("Pickup radius", "取得範囲", "拾取范围", "نطاق الالتقاط", "Ακτίνα συλλογής"),
+        StatType.DurationMilliseconds => Translate("Duration", "持続時間", "持续时间", "المدة", "Διάρκεια"),
         StatType.FragmentStrength => Translate("Strength", "強度", "强度", "القوة", "Αντοχή"),
         StatType.PKPoints => Translate("PK points", "PKポイント", "PK点数", "نقاط PK", "Πόντοι PK"),
-        StatType.RefinedDurabilityPercent => "Refined durability",
+        StatType.RefineDurability => "Refined durability",
         StatType.RefinedCapChanceIncrease => "Maximum refine chance",
         StatType.ItemFragmentDrop => "Fragment chance bonus",
-        StatType.RefinedAttackElement => "Refined element",
-        StatType.AttackFire => ElementalStatName(CombatElement.Fire, true),
-        StatType.AttackIce => ElementalStatName(CombatElement.Ice, true),
-        StatType.AttackLightning => ElementalStatName(CombatElement.Lightning, true),
-        StatType.AttackWind => ElementalStatName(CombatElement.Wind, true),
-        StatType.AttackHoly => ElementalStatName(CombatElement.Holy, true),
-        StatType.AttackDark => ElementalStatName(CombatElement.Dark, true),
-        StatType.AttackPhantom => ElementalStatName(CombatElement.Phantom, true),
-        StatType.ResistFire => ElementalStatName(CombatElement.Fire, false),
-        StatType.ResistIce => ElementalStatName(CombatElement.Ice, false),
-        StatType.ResistLightning => ElementalStatName(CombatElement.Lightning, false),
-        StatType.ResistWind => ElementalStatName(CombatElement.Wind, false),
-        StatType.ResistHoly => ElementalStatName(CombatElement.Holy, false),
-        StatType.ResistDark => ElementalStatName(CombatElement.Dark, false),
-        StatType.ResistPhantom => ElementalStatName(CombatElement.Phantom, false),
+        StatType.RefineAffinity => "Refined element",
+        StatType.FireAttack => ElementalStatName(CombatElement.Fire, true),
+        StatType.IceAttack => ElementalStatName(CombatElement.Ice, true),
+        StatType.LightningAttack => ElementalStatName(CombatElement.Lightning, true),
+        StatType.WindAttack => ElementalStatName(CombatElement.Wind, true),
+        StatType.HolyAttack => ElementalStatName(CombatElement.Holy, true),
+        StatType.DarkAttack => ElementalStatName(CombatElement.Dark, true),
+        StatType.PhantomAttack => ElementalStatName(CombatElement.Phantom, true),
+        StatType.FireResistance => ElementalStatName(CombatElement.Fire, false),
+        StatType.IceResistance => ElementalStatName(CombatElement.Ice, false),
+        StatType.LightningResistance => ElementalStatName(CombatElement.Lightning, false),
+        StatType.WindResistance => ElementalStatName(CombatElement.Wind, false),
+        StatType.HolyResistance => ElementalStatName(CombatElement.Holy, false),
+        StatType.DarkResistance => ElementalStatName(CombatElement.Dark, false),
+        StatType.PhantomResistance => ElementalStatName(CombatElement.Phantom, false),
         _ => throw new ArgumentOutOfRangeException(nameof(type)),
     };
 
@@ -162,9 +162,9 @@ internal sealed partial record InterfaceLanguage
     public static string FormatStatValue(StatType type, int amount) => type switch
     {
         StatType.AttackSpeed => $"{CombatRules.GetPlayerAttackSpeedBonusPercent(amount):N0}%",
-        StatType.ItemDrop or StatType.GoldDrop or StatType.CriticalRate or StatType.ExpRate
-            or StatType.SkillExperienceRate or StatType.CompanionExperienceRateBonus or StatType.BestiaryKnowledge => $"{amount:N0}%",
-        StatType.MineRate => $"{1500d / MiningRules.SwingMilliseconds(amount) - 1d:P0} faster",
+        StatType.DropRate or StatType.GoldRate or StatType.CriticalChance or StatType.ExperienceRate
+            or StatType.SkillExperienceRate or StatType.CompanionExperienceRateBonus or StatType.BestiaryKnowledgeRate => $"{amount:N0}%",
+        StatType.MiningSpeed => $"{1500d / MiningRules.SwingMilliseconds(amount) - 1d:P0} faster",
         _ => amount.ToString("N0"),
     };
 
@@ -175,9 +175,9 @@ internal sealed partial record InterfaceLanguage
     public static string FormatStatModifier(StatType type, int amount) => type switch
     {
         StatType.AttackSpeed => $"{checked(amount * 5):+#;-#;0}%",
-        StatType.ItemDrop or StatType.GoldDrop or StatType.CriticalRate or StatType.ExpRate
-            or StatType.SkillExperienceRate or StatType.CompanionExperienceRateBonus or StatType.BestiaryKnowledge => $"{amount:+#;-#;0}%",
-        StatType.MineRate => FormatStatValue(type, amount),
+        StatType.DropRate or StatType.GoldRate or StatType.CriticalChance or StatType.ExperienceRate
+            or StatType.SkillExperienceRate or StatType.CompanionExperienceRateBonus or StatType.BestiaryKnowledgeRate => $"{amount:+#;-#;0}%",
+        StatType.MiningSpeed => FormatStatValue(type, amount),
         _ => amount.ToString("+#;-#;0"),
     };
 

@@ -26,6 +26,7 @@ internal static partial class LocalTimeText
         });
     }
 
-    [GeneratedRegex(@"\b[0-9]{4}-[0-9]{2}-[0-9]{2} [0-9]{2}:[0-9]{2}:[0-9]{2}Z\b", RegexOptions.CultureInvariant)]
-    private static partial Regex UtcTimestamp();
+    private static readonly Regex UtcTimestampPattern = new(@"\b[0-9]{4}-[0-9]{2}-[0-9]{2} [0-9]{2}:[0-9]{2}:[0-9]{2}Z\b", RegexOptions.CultureInvariant);
+
+    private static Regex UtcTimestamp() => UtcTimestampPattern;
 }

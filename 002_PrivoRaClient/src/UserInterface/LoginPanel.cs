@@ -82,7 +82,7 @@ internal sealed class LoginPanel : UiWindow, IDisposable
             _inputStyle,
             false,
             textInput,
-            onChanged: _panelCache.Invalidate);
+            invalidated: _panelCache.Invalidate);
         _passwordInput = new UiTextBox(
             LoginFormTemplate.InputWidth,
             LoginFormTemplate.ControlHeight,
@@ -90,7 +90,7 @@ internal sealed class LoginPanel : UiWindow, IDisposable
             _inputStyle,
             true,
             textInput,
-            onChanged: _panelCache.Invalidate);
+            invalidated: _panelCache.Invalidate);
         _loginButton = new(LoginFormTemplate.InputWidth, LoginFormTemplate.ControlHeight, language.Login, LoginAction.Login)
         {
             IsPrimary = true

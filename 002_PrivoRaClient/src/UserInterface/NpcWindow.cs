@@ -2,8 +2,8 @@ using System.Drawing;
 using System.Text;
 using Vortice.DirectWrite;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Input;
 using PrivoRa.Client.UserInterface;
+using PrivoRa.Client.World;
 using PrivoRa.Shared.Networking;
 using PrivoRa.Shared.World;
 using Vortice.Mathematics;
@@ -26,7 +26,7 @@ internal sealed class NpcWindow : GameFloatingWindow, IDisposable
     private bool _closeRequested;
     private float _scrollOffset,_contentHeight;
 
-    public NpcWindow(UiRasterizer renderer, InterfaceLanguage language):base(Width,Height,34F,Width,Height,Width,Height)
+    public NpcWindow(UiRasterizer renderer, InterfaceLanguage language):base(Width,Height,34F,Width,Height,Width,Height,null,UiWindowAnchor.TopRight,0f,false,true,true,false)
     {
         _language=language;
         (_titleStyle,_bodyStyle,_closeStyle)=CreateStyles(renderer,language);
@@ -234,9 +234,9 @@ internal sealed class NpcWindow : GameFloatingWindow, IDisposable
         return (
             UiWindowChrome.CreateTitleStyle(renderer,language,false),
             renderer.CreateTextStyle(language.Locale,ContentInset,TextAlignment.Leading,
-                language.ReadingDirection,bold:false),
+                language.ReadingDirection,fontWeight:FontWeight.Normal),
             renderer.CreateTextStyle(language.Locale,ContentInset,TextAlignment.Center,
-                language.ReadingDirection,ParagraphAlignment.Center,bold:false));
+                language.ReadingDirection,ParagraphAlignment.Center,FontWeight.Normal));
     }
 
     private readonly record struct ButtonRange(int Start,int Length,int ButtonId);

@@ -1,6 +1,5 @@
 using System.Drawing;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Input;
 using PrivoRa.Client.UserInterface;
 
 namespace PrivoRa.Client.UserInterface;
@@ -80,5 +79,5 @@ internal sealed class ObservationControls : IDisposable
 
     private static UiTextStyle CreateStyle(UiRasterizer renderer,InterfaceLanguage language)=>
         renderer.CreateTextStyle(language.Locale,Margin,Vortice.DirectWrite.TextAlignment.Center,
-            language.ReadingDirection,Vortice.DirectWrite.ParagraphAlignment.Center,bold:false);
+            language.ReadingDirection,Vortice.DirectWrite.ParagraphAlignment.Center,Vortice.DirectWrite.FontWeight.Normal);
 }

@@ -65,7 +65,7 @@ internal sealed class PatchNotesWindow : UiWindow, IDisposable
 
     public PatchNotesWindow(UiRasterizer renderer, InterfaceLanguage language)
         : base(MaximumWidth, MaximumHeight, 34F, MinimumWidth, MinimumHeight,
-            MaximumWidth, MaximumHeight, null, UiWindowAnchor.Center, 0F, false, true, true)
+            MaximumWidth, MaximumHeight, null, UiWindowAnchor.Center, 0F, false, true, true, false)
     {
         _language = language;
         (_titleStyle, _statusStyle, _buttonStyle) = CreateInterfaceStyles(renderer, language);

@@ -580,8 +580,8 @@ internal sealed class SelectionPanel : IDisposable
             UiTextStyle leadingStyle, UiTextStyle trailingStyle, UiTextStyle locationStyle,
             InterfacePalette palette)
         {
-            UiWindowChrome.DrawButtonSurface(renderer, Bounds, palette, isEnabled: true, isPressed: false,
-                isActive: IsSelected || IsFocused || IsHovered);
+            UiWindowChrome.DrawButtonSurface(renderer, Bounds, palette, enabled: true, pressed: false,
+                highlighted: IsSelected || IsFocused || IsHovered);
             if (IsSelected)
             {
                 // The selection accent sits on the leading edge: 3 in from the left, or 6 from the

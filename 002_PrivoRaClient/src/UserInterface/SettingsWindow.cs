@@ -134,7 +134,7 @@ internal sealed class SettingsWindow : UiWindow, IDisposable
             PanelHeight,
             PanelWidth,
             PanelHeight,
-            anchor: UiWindowAnchor.Center)
+            defaultAnchor: UiWindowAnchor.Center)
     {
         _renderer = renderer;
         _language = language;
@@ -1067,10 +1067,11 @@ internal sealed class SettingsWindow : UiWindow, IDisposable
             RowHeight,
             editor,
             _valueStyle,
-            maximumLength: 3,
+            isPassword: false,
             textInput: _textInput,
-            changed: () => _cache.Invalidate(),
-            commandChanged: () => VolumeTextChanged(editor, field));
+            maximumTextElements: 3,
+            invalidated: () => _cache.Invalidate(),
+            textChanged: () => VolumeTextChanged(editor, field));
     }
 
     private void VolumeTextChanged(TextEditor editor, VolumeField field)

@@ -17,6 +17,15 @@ internal static class UiButtonFeedback
 
 internal sealed class UiButton<TAction> : UiFocusableNode where TAction : struct, Enum
 {
+	//Buttons start enabled; callers disable them through IsEnabled.
+	public UiButton(float width, float height, string text, TAction action)
+	{
+		DesiredSize = new SizeF(width, height);
+		Text = text;
+		Action = action;
+		IsEnabled = true;
+	}
+
 	public override SizeF DesiredSize { get; }
 	public TAction Action { get; set; }
 	public string Text { get; set; }

@@ -12,6 +12,14 @@ internal sealed class UiCheckBox<TAction> : UiFocusableNode where TAction : stru
 	private RectangleF _boxBounds;
 	private RectangleF _labelBounds;
 
+	//The label starts empty, so the box alone is the hit target until a caller sets Text.
+	public UiCheckBox(float width, float height, TAction action)
+	{
+		DesiredSize = new SizeF(width, height);
+		Action = action;
+		Text = string.Empty;
+	}
+
 	public override SizeF DesiredSize { get; }
 	public TAction Action { get; }
 	public string Text { get; set; }

@@ -14,6 +14,14 @@ internal sealed class UiRadioButton<TValue> : UiFocusableNode where TValue : str
 	private RectangleF _selectedMarkerBounds;
 	private RectangleF _labelBounds;
 
+	//The label starts empty, so the marker alone is the hit target until a caller sets Text.
+	public UiRadioButton(float width, float height, TValue value)
+	{
+		DesiredSize = new SizeF(width, height);
+		Value = value;
+		Text = string.Empty;
+	}
+
 	public override SizeF DesiredSize { get; }
 	public TValue Value { get; }
 	public string Text { get; set; }

@@ -1,11 +1,5 @@
-using PrivoRa.Client.Formats;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Input;
-using PrivoRa.Client.Interface;
-using PrivoRa.Client.Interface.Elements;
-using PrivoRa.Client.Settings;
 using PrivoRa.Shared;
-using PrivoRa.Shared.Networking.Packets;
 using System.Buffers;
 using System.Numerics;
 using Vortice.Direct2D1;

@@ -71,7 +71,7 @@ internal sealed class AssassinAutoPlaySelector
 
         // Fencing is swapped for the plain attack only when the plain attack's minimum on-hit
         // damage alone already kills the target, for example 40 minimum against 35 health.
-        if (selected.Magic != MagicType.Fencing
+        if (selected.Magic != MagicType.Mir2DoubleSlash
             || !retainedTarget.TryGetFiniteCombatHealth(out var health, out _))
         {
             return selected;
@@ -91,7 +91,7 @@ internal sealed class AssassinAutoPlaySelector
     /// </summary>
     private WarriorAttackDecision SelectMir3SurvivalImprovement(WarriorAttackDecision selected)
     {
-        if (!_entries.TryGetValue(MagicType.BloodyFlower, out var bloodyFlower) || _user.Health >= _user.MaxHealth)
+        if (!_entries.TryGetValue(MagicType.Mir3BloodyFlower, out var bloodyFlower) || _user.Health >= _user.MaxHealth)
         {
             return selected;
         }
@@ -146,11 +146,11 @@ internal sealed class AssassinAutoPlaySelector
     {
         var level = bloodyFlower.Learned!.Value.Level;
         // These attack types use the magic healing cap; every other type uses the physical cap.
-        var elemental = candidate.Magic is MagicType.Thrusting or MagicType.Halfmoon
-            or MagicType.CrossHalfmoon or MagicType.DoubleSlash;
-        var maximum = bloodyFlower.Definition.GetParameter(elemental ? MagicParameterType.MaximumMagicHealingAmount : MagicParameterType.MaximumPhysicalHealingAmount, level);
+        var elemental = candidate.Magic is MagicType.Mir3FullBloom or MagicType.Mir3WhiteLotus
+            or MagicType.Mir3RedLotus or MagicType.Mir3SweetBrier;
+        var maximum = bloodyFlower.Definition.GetParameter(elemental ? MagicParameterType.SecondaryRecoveryAmount : MagicParameterType.MaximumRecoveryAmount, level);
         var damage = candidate.PrimaryExpectedDamage
-            + (candidate.Magic == MagicType.ProtectionField ? candidate.CollateralExpectedReturn : 0d);
+            + (candidate.Magic == MagicType.Mir3FlameSplash ? candidate.CollateralExpectedReturn : 0d);
         return Math.Min(_user.MaxHealth - _user.Health, Math.Min(maximum, damage * percent / 100d));
     }
 
@@ -161,20 +161,20 @@ internal sealed class AssassinAutoPlaySelector
     public bool CanUseFlashDash(MonsterObject retainedTarget, Func<Point, bool> isSafeLanding, out MagicWindowEntry entry, out MapDirection direction)
     {
         direction = MovementRules.GetDirection(retainedTarget.FinalLocation.X - _user.Location.X, retainedTarget.FinalLocation.Y - _user.Location.Y);
-        if (!TryGetUsable(MagicType.FlashDash, out entry) || retainedTarget.RequiresPushDamage)
+        if (!TryGetUsable(MagicType.Mir2FlashDash, out entry) || retainedTarget.RequiresPushDamage)
         {
             return false;
         }
 
         var distance = GetCellDistance(_user.Location, retainedTarget.FinalLocation);
         var pushable = retainedTarget.Definition.Basic is { } basic
-            && (basic.Flags & (MonsterFlags.Immovable | MonsterFlags.SpecialAffix)) == 0;
+            && (basic.Flags & (MonsterFlags.CannotMove | MonsterFlags.SpecialAffix)) == 0;
         // Adjacent dash needs a target that can be pushed and is not stunned, and it must beat
         // plain attacks on kill time or training output.
         if (distance == 1)
         {
             return pushable
-                && !retainedTarget.TryGetStatus(MonsterStatusKind.Stun, _timestamp, out _)
+                && !retainedTarget.TryGetStatus(MonsterStatusKind.Frozen, _timestamp, out _)
                 && FlashDashImprovesCombat(retainedTarget, entry, direction);
         }
 
@@ -211,15 +211,15 @@ internal sealed class AssassinAutoPlaySelector
         var remainingCooldown = _user.GetRemainingAttackCooldownMilliseconds(_timestamp);
         var attackInterval = _user.GetCurrentAttackIntervalMilliseconds(_timestamp);
         var level = entry.Learned!.Value.Level;
-        var flashActionTime = MagicTimingRules.GetActionMilliseconds(MagicType.FlashDash, level);
-        var damagePercentage = entry.Definition.GetParameter(MagicParameterType.LearnedSkillFlags, level);
+        var flashActionTime = MagicTimingRules.GetActionMilliseconds(MagicType.Mir2FlashDash, level);
+        var damagePercentage = entry.Definition.GetParameter(MagicParameterType.StatusDurationMilliseconds, level);
         // Hit chance is scaled by a ratio of two skill parameters and then halved by the 50/100
         // factor.
         var hitChance = WarriorAutoPlaySelector.GetHitChance(
-            _user.Stats[StatType.AttackAccuracy],
+            _user.Stats[StatType.Accuracy],
             target.Definition.Basic!.Value.Stats[StatType.Agility])
-            * entry.Definition.GetParameter(MagicParameterType.LearnedMinimumSkillLevel, level)
-            / entry.Definition.GetParameter(MagicParameterType.DefaultWeaponSkillRequirement, level)
+            * entry.Definition.GetParameter(MagicParameterType.StatusChanceNumerator, level)
+            / entry.Definition.GetParameter(MagicParameterType.StatusChanceDenominator, level)
             * 50d / 100d;
         // The dash can land no earlier than both the remaining attack cooldown and the dash
         // action.
@@ -227,12 +227,12 @@ internal sealed class AssassinAutoPlaySelector
         var dashDamage = selected.PrimaryExpectedDamage * (1d + hitChance);
         // Number of attacks that fit between the dash window and the parameter read as
         // damagePercentage, never negative.
-        var dashAttacks = Math.Max(0d, Math.Ceiling((damagePercentage - dashWindow) / attackInterval));
+        var dashAttacks = Math.Max(0d, Math.Ceiling((damagePercentage - dashWindow) / (double)attackInterval));
         var primaryDamage = primary.PrimaryExpectedDamage * (1d + hitChance);
 
         if (target.IsTrainer)
         {
-            var primaryTrainingAttacks = Math.Max(0d, Math.Ceiling((damagePercentage - remainingCooldown) / attackInterval));
+            var primaryTrainingAttacks = Math.Max(0d, Math.Ceiling((damagePercentage - remainingCooldown) / (double)attackInterval));
             return primaryDamage + dashAttacks * dashDamage > primaryTrainingAttacks * selected.PrimaryExpectedDamage + Epsilon;
         }
 
@@ -262,7 +262,7 @@ internal sealed class AssassinAutoPlaySelector
     /// </summary>
     public AssassinTrapDecision? SelectTrap(MonsterObject retainedTarget)
     {
-        if (!TryGetUsable(MagicType.ForceField, out var entry)
+        if (!TryGetUsable(MagicType.Mir2Trap, out var entry)
             || _eligibleTargets.Count(target => target.TargetObjectId == _user.ObjectId) < 3)
         {
             return null;
@@ -271,8 +271,8 @@ internal sealed class AssassinAutoPlaySelector
         var learned = entry.Learned!.Value;
         // checked makes an overflowing level limit throw instead of wrapping round.
         var maximumLevel = checked(_user.Level
-            + entry.Definition.GetParameter(MagicParameterType.MaximumSkillLevelBonus, learned.Level)
-            + entry.Definition.GetParameter(MagicParameterType.DefaultWeaponSkill, learned.Level)
+            + entry.Definition.GetParameter(MagicParameterType.LevelTolerance, learned.Level)
+            + entry.Definition.GetParameter(MagicParameterType.DistanceVariance, learned.Level)
             - 1);
         AssassinTrapDecision? selected = null;
         foreach (var target in _eligibleTargets.Where(target =>
@@ -304,13 +304,13 @@ internal sealed class AssassinAutoPlaySelector
     /// </summary>
     public AssassinControlDecision? SelectWraithGrip(MonsterObject retainedTarget)
     {
-        if (!TryGetUsable(MagicType.WraithGrip, out var entry) || GetFocusedThreats().Length < 3)
+        if (!TryGetUsable(MagicType.Mir3WraithGrip, out var entry) || GetFocusedThreats().Length < 3)
         {
             return null;
         }
 
-        var maximumLevel = checked(_user.Level + entry.Definition.GetParameter(MagicParameterType.MaximumSkillLevelBonus, entry.Learned!.Value.Level));
-        var blocksActions = _entries.ContainsKey(MagicType.LightningWave);
+        var maximumLevel = checked(_user.Level + entry.Definition.GetParameter(MagicParameterType.LevelTolerance, entry.Learned!.Value.Level));
+        var blocksActions = _entries.ContainsKey(MagicType.Mir3TouchOfTheDeparted);
         // Ordering is by threat rate, then nearest, then object id, so the same input always gives
         // the same choice.
         return _eligibleTargets.Where(target =>
@@ -319,7 +319,7 @@ internal sealed class AssassinAutoPlaySelector
             && GetCellDistance(_user.Location, target.FinalLocation) is >= 2 and <= 10
             && target.Definition.Basic is { } basic && basic.Level <= maximumLevel
             && (blocksActions || GetCellDistance(_user.Location, target.FinalLocation) > Math.Max(1, target.AttackRange))
-            && !HasOwnedMagicEffect(target, MagicType.WraithGrip))
+            && !HasOwnedMagicEffect(target, MagicType.Mir3WraithGrip))
             .Select(target => new AssassinControlDecision(entry, target, GetExpectedIncomingDamagePerSecond(target)))
             .OrderByDescending(static decision => decision.ExpectedDamagePerSecond)
             .ThenBy(decision => GetCellDistance(_user.Location, decision.Target.FinalLocation))
@@ -334,7 +334,7 @@ internal sealed class AssassinAutoPlaySelector
     /// </summary>
     public AssassinControlDecision? SelectAbyss()
     {
-        if (!TryGetUsable(MagicType.Abyss, out var entry))
+        if (!TryGetUsable(MagicType.Mir3Abyss, out var entry))
         {
             return null;
         }
@@ -349,7 +349,7 @@ internal sealed class AssassinAutoPlaySelector
         return focusedThreats.Where(target =>
             GetCellDistance(_user.Location, target.FinalLocation) <= 10
             && target.Definition.Basic is { } basic && (basic.Flags & MonsterFlags.SpecialAffix) == 0
-            && !HasOwnedMagicEffect(target, MagicType.Abyss))
+            && !HasOwnedMagicEffect(target, MagicType.Mir3Abyss))
             .Select(target => new AssassinControlDecision(entry, target, GetExpectedIncomingDamagePerSecond(target)))
             .OrderByDescending(static decision => decision.ExpectedDamagePerSecond)
             .ThenBy(static decision => decision.Target.ObjectId)
@@ -392,20 +392,20 @@ internal sealed class AssassinAutoPlaySelector
         var primaryWindow = autoMelee ? primary.PrimaryExpectedAttacks * attackInterval : double.PositiveInfinity;
         var targetHasFiniteHealth = retainedTarget.TryGetFiniteCombatHealth(out var retainedHealth, out _);
         AssassinCastDecision? selected = null;
-        foreach (var type in new[] { MagicType.HellFire, MagicType.FireBurst, MagicType.VengefulSpirit, MagicType.DanceOfSwords, MagicType.Earthquake })
+        foreach (var type in new[] { MagicType.Mir3HellFire, MagicType.Mir3Rake, MagicType.Mir3FlashOfLight, MagicType.Mir3DanceOfSwallow, MagicType.Mir3SummonPuppet })
         {
             if (!TryGetUsable(type, out var entry)
-                || autoMelee && type is not MagicType.FireBurst and not MagicType.DanceOfSwords)
+                || autoMelee && type is not MagicType.Mir3Rake and not MagicType.Mir3DanceOfSwallow)
             {
                 continue;
             }
 
             var footprint = GetMir3CastFootprint(type, _user.Location, direction, retainedTarget.FinalLocation);
-            if (type == MagicType.FireBurst && distance != 1
-                || type == MagicType.VengefulSpirit && !footprint.Contains(retainedTarget.FinalLocation)
-                || type == MagicType.Earthquake && !footprint.Contains(retainedTarget.FinalLocation)
-                || type == MagicType.DanceOfSwords && (!TryGetDanceLanding(retainedTarget, isOpenDanceLanding, out var landing) || !isSafeDanceLanding(landing))
-                || type is MagicType.HellFire or MagicType.DanceOfSwords && distance > 10)
+            if (type == MagicType.Mir3Rake && distance != 1
+                || type == MagicType.Mir3FlashOfLight && !footprint.Contains(retainedTarget.FinalLocation)
+                || type == MagicType.Mir3SummonPuppet && !footprint.Contains(retainedTarget.FinalLocation)
+                || type == MagicType.Mir3DanceOfSwallow && (!TryGetDanceLanding(retainedTarget, isOpenDanceLanding, out var landing) || !isSafeDanceLanding(landing))
+                || type is MagicType.Mir3HellFire or MagicType.Mir3DanceOfSwallow && distance > 10)
             {
                 continue;
             }
@@ -414,11 +414,11 @@ internal sealed class AssassinAutoPlaySelector
             var directDamage = EstimateMir3CastDamage(entry, retainedTarget, primaryWindow);
             // Hell Fire is skipped while the user's own curse from it is already at least as
             // strong as a fresh cast.
-            if (type == MagicType.HellFire
+            if (type == MagicType.Mir3HellFire
                 && retainedTarget.GetStatuses(_timestamp).Any(status =>
-                    status.Kind == MonsterStatusKind.DamnedCurse
+                    status.Kind == MonsterStatusKind.MagicEffect
                     && status.SourceObjectId == _user.ObjectId
-                    && status.SourceMagic == MagicType.HellFire
+                    && status.SourceMagic == MagicType.Mir3HellFire
                     && status.Potency >= GetHellFirePotency()))
             {
                 continue;
@@ -458,7 +458,7 @@ internal sealed class AssassinAutoPlaySelector
                 : (1d + attacksAfterCast) * Math.Max(1800, entry.Definition.CooldownMilliseconds) + action;
             var outpacesTraining = retainedTarget.IsTrainer
                 && directDamage / 1800d > primaryDamage / attackInterval + Epsilon;
-            var tactical = type == MagicType.DanceOfSwords && distance > 1;
+            var tactical = type == MagicType.Mir3DanceOfSwallow && distance > 1;
             var collateral = affected.Any(candidate => candidate.ObjectId != retainedTarget.ObjectId) && usefulTotal > directDamage + Epsilon;
             var preventedDamage = GetMir3CastPreventedDamage(entry, retainedTarget);
             // A spell counts as needed for survival only if it prevents damage and the user's
@@ -473,8 +473,8 @@ internal sealed class AssassinAutoPlaySelector
 
             // Only Hell Fire and Dance of Swords carry the target id, and Earthquake is centred on
             // the user.
-            var decision = new AssassinCastDecision(entry, type is MagicType.HellFire or MagicType.DanceOfSwords ? retainedTarget.ObjectId : 0L,
-                type == MagicType.Earthquake ? _user.Location : retainedTarget.FinalLocation,
+            var decision = new AssassinCastDecision(entry, type is MagicType.Mir3HellFire or MagicType.Mir3DanceOfSwallow ? retainedTarget.ObjectId : 0L,
+                type == MagicType.Mir3SummonPuppet ? _user.Location : retainedTarget.FinalLocation,
                 direction, usefulTotal, expectedKills, affected.Length, preventedDamage,
                 finiteKillTime, survivalRequired ? "survival" : tactical ? "route" : collateral ? "collateral" : "kill-time",
                 AutoPlayMagicTrainingRules.CanTrain(entry, _user.Level));
@@ -548,7 +548,7 @@ internal sealed class AssassinAutoPlaySelector
         }
 
         AssassinSupplementalDecision? selected = null;
-        foreach (var type in new[] { MagicType.FireBall, MagicType.FireWall, MagicType.PoisonSword })
+        foreach (var type in new[] { MagicType.Mir2HeavenlySword, MagicType.Mir2CresentSlash, MagicType.Mir2PoisonSword })
         {
             if (!TryGetUsable(type, out var entry))
             {
@@ -561,7 +561,7 @@ internal sealed class AssassinAutoPlaySelector
                 continue;
             }
 
-            var considered = type == MagicType.PoisonSword
+            var considered = type == MagicType.Mir2PoisonSword
                 ? EvaluatePoisonSword(entry, footprint, retainedTarget)
                 : EvaluateAreaMagic(entry, footprint);
             if (considered is not { } candidate)
@@ -622,7 +622,7 @@ internal sealed class AssassinAutoPlaySelector
         var level = AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, _user.Level);
         var powerRange = entry.Definition.GetPowerRange(level);
         var powerPercent = (powerRange.Minimum + powerRange.Maximum) / 2d;
-        var casterStat = (_user.Stats[StatType.MagicAttack] + _user.Stats[StatType.SpiritualPower]) / 2d;
+        var casterStat = (_user.Stats[StatType.MaxMC] + _user.Stats[StatType.MaxSC]) / 2d;
         // Base power is the caster stat times the mean power percent, plus the user level; for
         // example stat 100 at 50% plus level 40 gives 90.
         var basePower = casterStat * powerPercent / 100d + _user.Level;
@@ -633,7 +633,7 @@ internal sealed class AssassinAutoPlaySelector
             var resistance = target.Definition.Basic?.Stats;
             var targetResistance = resistance is null
                 ? 0d
-                : (resistance[StatType.MagicResistance] + resistance[StatType.SpiritualResistance]) / 2d;
+                : (resistance[StatType.MinAMC] + resistance[StatType.MaxAMC]) / 2d;
             var estimate = AutoPlayElementalDamage.EstimateMagic(
                 basePower,
                 targetResistance,
@@ -669,8 +669,8 @@ internal sealed class AssassinAutoPlaySelector
     {
         var requiredTargets = entry.Definition.Type switch
         {
-            MagicType.FireBall => 2,
-            MagicType.FireWall => 3,
+            MagicType.Mir2HeavenlySword => 2,
+            MagicType.Mir2CresentSlash => 3,
             _ => throw new ArgumentOutOfRangeException(nameof(entry)),
         };
         var damage = 0d;
@@ -709,11 +709,11 @@ internal sealed class AssassinAutoPlaySelector
         var level = AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, _user.Level);
         // The potency of the evaluation level is what is estimated, while any existing poison is
         // compared with the potency of the learned level.
-        var potency = entry.Definition.GetParameter(MagicParameterType.RequiredSkillChance, level);
-        var minimumPotency = entry.Definition.GetParameter(MagicParameterType.RequiredSkillChance, entry.Learned!.Value.Level);
-        var interval = entry.Definition.GetParameter(MagicParameterType.MaximumMagicDamage, level);
-        var ticks = entry.Definition.GetParameter(MagicParameterType.StatusTickCount, level);
-        if (retainedTarget.TryGetStatus(MonsterStatusKind.Poison, _timestamp, out var existing)
+        var potency = entry.Definition.GetParameter(MagicParameterType.PoisonStrength, level);
+        var minimumPotency = entry.Definition.GetParameter(MagicParameterType.PoisonStrength, entry.Learned!.Value.Level);
+        var interval = entry.Definition.GetParameter(MagicParameterType.TickIntervalMilliseconds, level);
+        var ticks = entry.Definition.GetParameter(MagicParameterType.PoisonTicks, level);
+        if (retainedTarget.TryGetStatus(MonsterStatusKind.GreenPoison, _timestamp, out var existing)
             && existing.SourceObjectId == _user.ObjectId
             && existing.Potency >= minimumPotency)
         {
@@ -726,7 +726,7 @@ internal sealed class AssassinAutoPlaySelector
         var primary = SelectPhysical(direction, retainedTarget);
         var attackInterval = _user.GetCurrentAttackIntervalMilliseconds(_timestamp);
         var remainingCooldown = _user.GetRemainingAttackCooldownMilliseconds(_timestamp);
-        var actionMilliseconds = MagicTimingRules.GetActionMilliseconds(MagicType.PoisonSword, entry.Learned.Value.Level);
+        var actionMilliseconds = MagicTimingRules.GetActionMilliseconds(MagicType.Mir2PoisonSword, entry.Learned.Value.Level);
         var poisonTotal = (double)potency * ticks;
         // For a trainer, the poison total must exceed the plain hits lost during the cast;
         // otherwise poison must bring the kill forward.
@@ -754,7 +754,7 @@ internal sealed class AssassinAutoPlaySelector
         foreach (var target in _eligibleTargets.Where(target =>
             !target.RequiresPushDamage && footprint.Contains(target.FinalLocation)))
         {
-            if (target.TryGetStatus(MonsterStatusKind.Poison, _timestamp, out var status)
+            if (target.TryGetStatus(MonsterStatusKind.GreenPoison, _timestamp, out var status)
                 && status.SourceObjectId == _user.ObjectId && status.Potency >= minimumPotency)
             {
                 continue;
@@ -781,7 +781,7 @@ internal sealed class AssassinAutoPlaySelector
         var level = AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, _user.Level);
         var powerRange = entry.Definition.GetPowerRange(level);
         var powerPercent = (powerRange.Minimum + powerRange.Maximum) / 2d;
-        var casterStat = (_user.Stats[StatType.MagicAttack] + _user.Stats[StatType.SpiritualPower]) / 2d;
+        var casterStat = (_user.Stats[StatType.MaxMC] + _user.Stats[StatType.MaxSC]) / 2d;
         // This path adds the power percent to the caster stat instead of scaling the stat by it.
         var basePower = powerPercent + casterStat;
         if (target.RequiresPushDamage)
@@ -795,8 +795,8 @@ internal sealed class AssassinAutoPlaySelector
             return AutoPlayElementalDamage.EstimateMagic(basePower * 0.5, 0d, entry.Definition.Affinity, _statsAffinity, _user.Stats, null) * 0.5;
         }
 
-        var hitChance = GetHitChance(_user.Stats[StatType.AttackAccuracy], basic.Stats[StatType.Agility]);
-        var targetResistance = (basic.Stats[StatType.MagicResistance] + basic.Stats[StatType.SpiritualResistance]) / 2d;
+        var hitChance = GetHitChance(_user.Stats[StatType.Accuracy], basic.Stats[StatType.Agility]);
+        var targetResistance = (basic.Stats[StatType.MinAMC] + basic.Stats[StatType.MaxAMC]) / 2d;
         var damage = AutoPlayElementalDamage.EstimateMagic(basePower, targetResistance, entry.Definition.Affinity, _statsAffinity, _user.Stats, basic.Stats) * hitChance;
         // A damaged tree is counted at exactly one point of damage.
         return MonsterAIRules.IsTree(target.Definition.Profile, target.Definition.AI) && damage > 0d ? 1d : damage;
@@ -808,19 +808,19 @@ internal sealed class AssassinAutoPlaySelector
     /// </summary>
     private double GetExpectedIncomingDamage(MonsterObject target, MonsterBasicDefinition basic, int ragingWindBonus = 0)
     {
-        var monsterAttack = (basic.Stats[StatType.MagicAttack] + basic.Stats[StatType.SpiritualPower]) / 2d;
+        var monsterAttack = (basic.Stats[StatType.MaxMC] + basic.Stats[StatType.MaxSC]) / 2d;
         var assassinAgility = _user.Stats[StatType.Agility];
-        var hitChance = GetHitChance(basic.Stats[StatType.AttackAccuracy], assassinAgility);
+        var hitChance = GetHitChance(basic.Stats[StatType.Accuracy], assassinAgility);
         var damage = 0d;
-        if ((target.AttackDefences & MonsterAttackDefences.PhysicalAttack) != 0)
+        if ((target.AttackDefences & MonsterAttackDefences.AC) != 0)
         {
             var defence = (_user.Stats[StatType.MinAC] + _user.Stats[StatType.MaxAC] + ragingWindBonus) / 2d;
             damage = Math.Max(damage, Math.Max(0d, monsterAttack - defence) * hitChance);
         }
 
-        if ((target.AttackDefences & MonsterAttackDefences.MagicAttack) != 0)
+        if ((target.AttackDefences & MonsterAttackDefences.AMC) != 0)
         {
-            var resistance = (_user.Stats[StatType.MagicResistance] + _user.Stats[StatType.SpiritualResistance] + ragingWindBonus) / 2d;
+            var resistance = (_user.Stats[StatType.MinAMC] + _user.Stats[StatType.MaxAMC] + ragingWindBonus) / 2d;
             damage = Math.Max(damage, Math.Max(0d, monsterAttack - resistance) * hitChance);
         }
 
@@ -855,14 +855,14 @@ internal sealed class AssassinAutoPlaySelector
             .ToArray();
 
     private bool HasOwnedMagicEffect(MonsterObject target, MagicType magic)
-        => target.GetStatuses(_timestamp).Any(status => status.Kind == MonsterStatusKind.DamnedCurse
+        => target.GetStatuses(_timestamp).Any(status => status.Kind == MonsterStatusKind.MagicEffect
             && status.SourceObjectId == _user.ObjectId
             && status.SourceMagic == magic);
 
     private int GetHellFirePotency()
     {
-        var minimum = (_user.Stats[StatType.SpiritualMinimum] + _user.Stats[StatType.SpiritualMaximum]) / 2;
-        var maximum = (_user.Stats[StatType.MagicMinimum] + _user.Stats[StatType.MagicMaximum]) / 2;
+        var minimum = (_user.Stats[StatType.MinSC] + _user.Stats[StatType.MaxSC]) / 2;
+        var maximum = (_user.Stats[StatType.MinMC] + _user.Stats[StatType.MaxMC]) / 2;
         // Half the smaller of the two mean stats, never negative; integer division drops
         // fractions. For example means 30 and 50 give 15.
         return Math.Max(0, Math.Min(minimum, maximum) / 2);
@@ -873,9 +873,9 @@ internal sealed class AssassinAutoPlaySelector
         var level = AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, _user.Level);
         var powerRange = entry.Definition.GetPowerRange(level);
         var powerPercent = (powerRange.Minimum + powerRange.Maximum) / 2d;
-        var casterStat = (_user.Stats[StatType.MagicAttack] + _user.Stats[StatType.SpiritualPower]) / 2d;
+        var casterStat = (_user.Stats[StatType.MaxMC] + _user.Stats[StatType.MaxSC]) / 2d;
         // An Earthquake whose delay reaches the horizon deals nothing within it.
-        if (entry.Definition.Type == MagicType.Earthquake
+        if (entry.Definition.Type == MagicType.Mir3SummonPuppet
             && GetMir3CastOutcomeDelayMilliseconds(entry) >= outcomeHorizonMilliseconds)
         {
             return 0d;
@@ -883,19 +883,19 @@ internal sealed class AssassinAutoPlaySelector
 
         var basePower = entry.Definition.Type switch
         {
-            MagicType.HellFire => casterStat + powerPercent,
-            MagicType.FireBurst => casterStat * powerPercent / 100d,
-            MagicType.Earthquake => casterStat * powerPercent / 100d,
-            MagicType.DanceOfSwords => casterStat * powerPercent / 100d,
-            MagicType.VengefulSpirit => casterStat * powerPercent / 100d,
+            MagicType.Mir3HellFire => casterStat + powerPercent,
+            MagicType.Mir3Rake => casterStat * powerPercent / 100d,
+            MagicType.Mir3SummonPuppet => casterStat * powerPercent / 100d,
+            MagicType.Mir3DanceOfSwallow => casterStat * powerPercent / 100d,
+            MagicType.Mir3FlashOfLight => casterStat * powerPercent / 100d,
             _ => 0d,
         };
         var hellFirePotency = 0d;
-        if (entry.Definition.Type == MagicType.HellFire
+        if (entry.Definition.Type == MagicType.Mir3HellFire
             && target.Definition.Basic is { } hellFireTarget
             && (hellFireTarget.Flags & MonsterFlags.SpecialAffix) == 0)
         {
-            var additional = entry.Definition.GetParameter(MagicParameterType.MaximumMagicDamage, level);
+            var additional = entry.Definition.GetParameter(MagicParameterType.TickIntervalMilliseconds, level);
             // Hell Fire ticks are half the power percent, capped by the horizon divided by the
             // tick interval when both are finite and positive.
             var usefulTicks = additional <= 0 || !double.IsFinite(outcomeHorizonMilliseconds)
@@ -910,7 +910,7 @@ internal sealed class AssassinAutoPlaySelector
         }
 
         var stats = target.Definition.Basic?.Stats;
-        if (entry.Definition.Type == MagicType.DanceOfSwords)
+        if (entry.Definition.Type == MagicType.Mir3DanceOfSwallow)
         {
             // With no stats, half the base power stands in for defence.
             var defence = stats is null ? basePower * 0.5 : (stats[StatType.MinAC] + stats[StatType.MaxAC]) / 2d;
@@ -920,18 +920,18 @@ internal sealed class AssassinAutoPlaySelector
 
         var element = entry.Definition.Affinity;
         var multiplier = 1d;
-        if (entry.Definition.Type == MagicType.Earthquake)
+        if (entry.Definition.Type == MagicType.Mir3SummonPuppet)
         {
-            element = CombatElement.Earth;
+            element = CombatElement.Fire;
             // Earthquake is Earth unless Advanced Weapon is learned and a dark stone element is
             // set.
-            if (_entries.ContainsKey(MagicType.AdvancedWeapon) && _darkStoneAffinity != CombatElement.None)
+            if (_entries.ContainsKey(MagicType.Mir3ElementalPuppet) && _darkStoneAffinity != CombatElement.None)
             {
                 element = _darkStoneAffinity;
             }
 
-            var duration = Math.Max(0, entry.Definition.GetParameter(MagicParameterType.StatusDuration, level));
-            var radius = Math.Max(0, entry.Definition.GetParameter(MagicParameterType.AreaRadius, level));
+            var duration = Math.Max(0, entry.Definition.GetParameter(MagicParameterType.TargetCount, level));
+            var radius = Math.Max(0, entry.Definition.GetParameter(MagicParameterType.EffectRadius, level));
             var affected = Enum.GetValues<MapDirection>()
                 .Select(MovementRules.GetOffset)
                 .Count(offset => GetCellDistance(new Point(_user.Location.X + offset.X, _user.Location.Y + offset.Y), target.FinalLocation) <= radius);
@@ -940,7 +940,7 @@ internal sealed class AssassinAutoPlaySelector
             multiplier = Math.Min(8, duration) * affected / 8d;
         }
 
-        var targetResistance = stats is null ? 0d : (stats[StatType.MagicResistance] + stats[StatType.SpiritualResistance]) / 2d;
+        var targetResistance = stats is null ? 0d : (stats[StatType.MinAMC] + stats[StatType.MaxAMC]) / 2d;
         return hellFirePotency + multiplier * AutoPlayElementalDamage.EstimateMagic(basePower, targetResistance, element, _statsAffinity, _user.Stats, stats);
     }
 
@@ -949,10 +949,10 @@ internal sealed class AssassinAutoPlaySelector
     /// waits 400 ms, and other spells have no delay.
     /// </summary>
     private int GetMir3CastOutcomeDelayMilliseconds(MagicWindowEntry entry)
-        => entry.Definition.Type is MagicType.Earthquake
-            ? checked(entry.Definition.GetParameter(MagicParameterType.LearnedMagicDefence, entry.Learned!.Value.Level)
-                + entry.Definition.GetParameter(MagicParameterType.MaximumMagicDefence, entry.Learned.Value.Level))
-            : entry.Definition.Type is MagicType.DanceOfSwords ? 400 : 0;
+        => entry.Definition.Type is MagicType.Mir3SummonPuppet
+            ? checked(entry.Definition.GetParameter(MagicParameterType.LifetimeMilliseconds, entry.Learned!.Value.Level)
+                + entry.Definition.GetParameter(MagicParameterType.ImpactDelayMilliseconds, entry.Learned.Value.Level))
+            : entry.Definition.Type is MagicType.Mir3DanceOfSwallow ? 400 : 0;
 
     private double GetMir3CastPreventedDamage(MagicWindowEntry entry, MonsterObject target)
     {
@@ -963,44 +963,44 @@ internal sealed class AssassinAutoPlaySelector
 
         var level = entry.Learned!.Value.Level;
         var incomingPerSecond = GetExpectedIncomingDamagePerSecond(target);
-        if (entry.Definition.Type == MagicType.FireBurst)
+        if (entry.Definition.Type == MagicType.Mir3Rake)
         {
             if ((basic.Flags & MonsterFlags.SpecialAffix) != 0)
             {
                 return 0d;
             }
 
-            var duration = entry.Definition.GetParameter(MagicParameterType.LearnedSkillFlags, level)
-                + Math.Max(0, entry.Definition.GetParameter(MagicParameterType.VeryHardWeaponSkillRequirement, level) - 1)
-                    * entry.Definition.GetParameter(MagicParameterType.HardWeaponSkillBonus, level) / 2d;
+            var duration = entry.Definition.GetParameter(MagicParameterType.StatusDurationMilliseconds, level)
+                + Math.Max(0, entry.Definition.GetParameter(MagicParameterType.DurationVarianceSteps, level) - 1)
+                    * entry.Definition.GetParameter(MagicParameterType.DurationVarianceMilliseconds, level) / 2d;
             // Prevented damage is the per-second rate times the duration over 2000.
             return incomingPerSecond * duration / 2000d;
         }
 
-        if (entry.Definition.Type == MagicType.DanceOfSwords && basic.Level < _user.Level)
+        if (entry.Definition.Type == MagicType.Mir3DanceOfSwallow && basic.Level < _user.Level)
         {
             var powerRange = entry.Definition.GetPowerRange(level);
             var base100 = Math.Max(
                 1d,
                 (powerRange.Minimum + powerRange.Maximum) / 2d
-                    + entry.Definition.GetParameter(MagicParameterType.MissPenalty, level));
+                    + entry.Definition.GetParameter(MagicParameterType.DamagePercent, level));
             // Only monsters below the user's level count, with the multiplier floored at one.
             return incomingPerSecond * base100;
         }
 
-        if (entry.Definition.Type == MagicType.Earthquake
+        if (entry.Definition.Type == MagicType.Mir3SummonPuppet
             && (basic.Flags & MonsterFlags.SpecialAffix) == 0
-            && _statsAffinity == CombatElement.Lava
-            && _entries.TryGetValue(MagicType.AdvancedWeapon, out var advancedWeapon))
+            && _statsAffinity == CombatElement.Ice
+            && _entries.TryGetValue(MagicType.Mir3ElementalPuppet, out var advancedWeapon))
         {
             var advancedLevel = advancedWeapon.Learned!.Value.Level;
-            var denominator = advancedWeapon.Definition.GetParameter(MagicParameterType.LearnedStatusLevelRequirement, advancedLevel);
+            var denominator = advancedWeapon.Definition.GetParameter(MagicParameterType.ActivationChanceDenominator, advancedLevel);
             var activationChance = denominator <= 0
                 ? 0d
-                : Math.Clamp((double)advancedWeapon.Definition.GetParameter(MagicParameterType.LearnedMagicDamageFlags, advancedLevel) / denominator, 0d, 1d);
-            var duration = advancedWeapon.Definition.GetParameter(MagicParameterType.LearnedSkillFlags, advancedLevel)
-                + Math.Max(0, advancedWeapon.Definition.GetParameter(MagicParameterType.VeryHardWeaponSkillRequirement, advancedLevel) - 1)
-                    * advancedWeapon.Definition.GetParameter(MagicParameterType.HardWeaponSkillBonus, advancedLevel) / 2d;
+                : Math.Clamp((double)advancedWeapon.Definition.GetParameter(MagicParameterType.ActivationChanceNumerator, advancedLevel) / denominator, 0d, 1d);
+            var duration = advancedWeapon.Definition.GetParameter(MagicParameterType.StatusDurationMilliseconds, advancedLevel)
+                + Math.Max(0, advancedWeapon.Definition.GetParameter(MagicParameterType.DurationVarianceSteps, advancedLevel) - 1)
+                    * advancedWeapon.Definition.GetParameter(MagicParameterType.DurationVarianceMilliseconds, advancedLevel) / 2d;
             // Scaled by the activation chance, clamped to 0 to 1, which is zero when the
             // denominator is not positive.
             return incomingPerSecond * duration / 2000d * activationChance;
@@ -1011,13 +1011,13 @@ internal sealed class AssassinAutoPlaySelector
 
     private static StatType GetElementAttackStat(CombatElement element) => element switch
     {
-        CombatElement.Earth => StatType.AttackEarth,
-        CombatElement.Lava => StatType.AttackLava,
-        CombatElement.Storm => StatType.AttackStorm,
-        CombatElement.Ice => StatType.AttackIce,
-        CombatElement.Snow => StatType.AttackSnow,
-        CombatElement.Fog => StatType.AttackFog,
-        CombatElement.Mist => StatType.AttackMist,
+        CombatElement.Fire => StatType.FireAttack,
+        CombatElement.Ice => StatType.IceAttack,
+        CombatElement.Lightning => StatType.LightningAttack,
+        CombatElement.Wind => StatType.WindAttack,
+        CombatElement.Holy => StatType.HolyAttack,
+        CombatElement.Dark => StatType.DarkAttack,
+        CombatElement.Phantom => StatType.PhantomAttack,
         _ => throw new ArgumentOutOfRangeException(nameof(element)),
     };
 
@@ -1049,14 +1049,14 @@ internal sealed class AssassinAutoPlaySelector
         var offset = MovementRules.GetOffset(direction);
         return type switch
         {
-            MagicType.FireBurst => new HashSet<Point> { retainedTarget },
-            MagicType.HellFire or MagicType.DanceOfSwords => new HashSet<Point> { retainedTarget },
-            MagicType.VengefulSpirit => new HashSet<Point>
+            MagicType.Mir3Rake => new HashSet<Point> { retainedTarget },
+            MagicType.Mir3HellFire or MagicType.Mir3DanceOfSwallow => new HashSet<Point> { retainedTarget },
+            MagicType.Mir3FlashOfLight => new HashSet<Point>
             {
                 new(origin.X + offset.X, origin.Y + offset.Y),
                 new(origin.X + offset.X * 2, origin.Y + offset.Y * 2),
             },
-            MagicType.Earthquake => Enumerable.Range(-3, 7)
+            MagicType.Mir3SummonPuppet => Enumerable.Range(-3, 7)
                 .SelectMany(y => Enumerable.Range(-3, 7).Select(x => new Point(origin.X + x, origin.Y + y)))
                 .ToHashSet(),
             _ => new HashSet<Point>(),
@@ -1184,13 +1184,13 @@ internal sealed class AssassinAutoPlaySelector
     {
         var coordinates = type switch
         {
-            MagicType.FireBall => Enumerable.Range(1, 3).Select(distance =>
+            MagicType.Mir2HeavenlySword => Enumerable.Range(1, 3).Select(distance =>
             {
                 var offset = MovementRules.GetOffset(direction);
                 return new Point(offset.X * distance, offset.Y * distance);
             }),
-            MagicType.PoisonSword => Enumerable.Range(-1, 5).Select(shift => MovementRules.GetOffset(Rotate(direction, shift))),
-            MagicType.FireWall => GetCresentSlashOffsets(direction),
+            MagicType.Mir2PoisonSword => Enumerable.Range(-1, 5).Select(shift => MovementRules.GetOffset(Rotate(direction, shift))),
+            MagicType.Mir2CresentSlash => GetCresentSlashOffsets(direction),
             _ => throw new ArgumentOutOfRangeException(nameof(type)),
         };
 

@@ -13,6 +13,9 @@ internal sealed class AutoFollowTravelFallbackPolicy
 
     public bool RequiresOccupancySnapshot => _blockingOccupancy is not null;
 
+    /// <summary>True while a failed travel attempt is remembered, so the follower hunts where it is.</summary>
+    public bool IsHuntingLocally => _unavailableAttempt is not null;
+
     public bool ShouldHuntLocally(
         AutoFollowTravelAttempt attempt,
         IReadOnlySet<Point>? currentOccupancy)

@@ -100,7 +100,7 @@ internal sealed class AutoPlayDiagnostics : IDisposable
     {
         try
         {
-            await using var writer = new StreamWriter(FilePath, append: false);
+            using var writer = new StreamWriter(FilePath, append: false);
             await foreach (var entry in _entries.Reader.ReadAllAsync())
             {
                 await writer.WriteLineAsync(entry);

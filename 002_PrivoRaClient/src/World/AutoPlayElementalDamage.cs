@@ -42,7 +42,7 @@ internal static class AutoPlayElementalDamage
         CombatElement magicAffinity,
         CombatElement statsAffinity,
         Stats attacker,
-        Stats target)
+        Stats? target = null)
     {
         var affinity = ResolveAffinity(magicAffinity, statsAffinity);
         var total = Math.Max(0, physicalDamage);
@@ -86,7 +86,7 @@ internal static class AutoPlayElementalDamage
         CombatElement magicAffinity,
         CombatElement statsAffinity,
         Stats attacker,
-        Stats target)
+        Stats? target = null)
     {
         var affinity = ResolveAffinity(magicAffinity, statsAffinity);
         if (affinity is not CombatElement.None)
@@ -120,7 +120,7 @@ internal static class AutoPlayElementalDamage
         return attack == 0
             ? 0
             : ElementalDamageRules.ApplyResistance(
-                (Int128)attack * multiplier,
+                (long)attack * multiplier,
                 GetResistance(element, target));
     }
 
@@ -128,7 +128,7 @@ internal static class AutoPlayElementalDamage
         CombatElement element,
         int multiplier,
         Stats attacker,
-        Stats target)
+        Stats? target)
     {
         var attack = Math.Max(0, attacker[ElementalDamageRules.GetAttackStat(element)]);
         return attack == 0
@@ -138,7 +138,7 @@ internal static class AutoPlayElementalDamage
                 GetResistance(element, target));
     }
 
-    private static int GetResistance(CombatElement element, Stats target)
+    private static int GetResistance(CombatElement element, Stats? target)
         => target?[ElementalDamageRules.GetResistanceStat(element)] ?? UnknownResistance;
 
     private static int Combine(int first, int second)

@@ -104,10 +104,8 @@ internal sealed class AutoSettingsWindow : GameFloatingWindow, IDisposable
     private AutoTownSettings _townDraft = AutoTownSettings.Default;
 
     public AutoSettingsWindow(UiRasterizer renderer, InterfaceLanguage language, UiTextInputScope textInput)
-        : base(WindowWidth, WindowHeight, titleBarHeight: 34f, minimumWidth: WindowWidth,
-            minimumHeight: WindowHeight, maximumWidth: WindowWidth, maximumHeight: WindowHeight,
-            fixedLayout: null, anchor: UiWindowAnchor.Center, presentationOrder: 0f,
-            closeOnInventoryToggle: false, isMovable: true, supportsTitleBarShading: false)
+        : base(WindowWidth, WindowHeight, 34f, WindowWidth, WindowHeight, WindowWidth, WindowHeight,
+            null, UiWindowAnchor.Center, 0f)
     {
         _renderer = renderer;
         _language = language;
@@ -161,7 +159,7 @@ internal sealed class AutoSettingsWindow : GameFloatingWindow, IDisposable
         // settings arrive.
         _returnAttemptsEditor.SetText(_returnDraft.MaximumAttempts.ToString());
         _returnAttemptsInput = new UiTextBox(120f, SliderHeight, _returnAttemptsEditor, _valueStyle,
-            false, textInput, clipboardLimit: 10, Invalidate, ReturnAttemptsTextChanged);
+            false, textInput, 10, Invalidate, ReturnAttemptsTextChanged);
         SyncCombatStyleControls();
         RefreshText();
     }

@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Globalization;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Sounds;
 using PrivoRa.Client.UserInterface;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
@@ -109,11 +108,7 @@ internal sealed class BestiaryWindow : GameFloatingWindow, IDisposable
             MaximumWindowWidth,
             MaximumWindowHeight,
             layout,
-            UiWindowAnchor.Center,
-            canMaximize: true,
-            canMinimize: true,
-            canResize: true,
-            reverseCloseButtonDirection: false)
+            UiWindowAnchor.Center)
     {
         _renderer = renderer;
         _language = language;
@@ -656,7 +651,7 @@ internal sealed class BestiaryWindow : GameFloatingWindow, IDisposable
     {
         UiWindowChrome.DrawArtworkHeading(renderer, Bounds, palette);
         renderer.Text(_language.BestiaryTitle, UiWindowChrome.GetArtworkTitleBounds(Bounds, 52f), _titleStyle, palette.Text);
-        DrawCloseButton(renderer, _language.FlowDirection, _titleStyle, palette, hovered: true);
+        DrawCloseButton(renderer, _language.FlowDirection, _titleStyle, palette, true);
         renderer.FillRounded(_listPaneBounds, 5f, palette.Field);
         renderer.OutlineRounded(_listPaneBounds, 5f, palette.FieldBorder, 1f);
         renderer.FillRounded(_detailPaneBounds, 5f, palette.Field);
@@ -713,10 +708,10 @@ internal sealed class BestiaryWindow : GameFloatingWindow, IDisposable
             var name = row.IsUnknown ? _language.BestiaryUnknownMonsters(row.UnknownCount) : row.Definition!.Value.Basic!.Value.Name;
             var description = row.IsUnknown ? _language.BestiaryUnknownDescription : FormatTraits(row.Definition!.Value.Basic!.Value.Flags);
             var autoTargetMode = _getAutoTargetMode(row.MonsterId);
-            if (!row.IsUnknown && autoTargetMode != MonsterAutoTargetMode.Automatic)
+            if (!row.IsUnknown && autoTargetMode != MonsterAutoTargetMode.Normal)
                 description = $"{_language.BestiaryAutoTargetMode(autoTargetMode)} • {description}";
             // Statistics is null only on the unknown row, whose badge is not drawn.
-            var grade = row.Statistics?.Knowledge ?? KnowledgeGrade.Unknown;
+            var grade = row.Statistics?.Knowledge ?? KnowledgeGrade.None;
             const float badgeWidth = 74f;
             var leftToRightRow = _language.FlowDirection == UiFlowDirection.LeftToRight;
             var text = leftToRightRow
@@ -1041,7 +1036,7 @@ internal sealed class BestiaryWindow : GameFloatingWindow, IDisposable
         renderer.Text(quantity,
             new RectangleF(bounds.Left + 61f, bounds.Top + 31f, bounds.Width - cellSize - 29f, 19f), _smallStyle, palette.MutedText);
         // Stackable items get no drop-filter or quick-sell buttons.
-        if (HasItemFilterState && drop.Item.SubType != ItemSubType.Stackable)
+        if (HasItemFilterState && drop.Item.SubType != ItemSubType.Gold)
         {
             var rule = GetDropRule(drop.Item.Id);
             DrawDropPreferenceButton(renderer, GetDropPreferenceButtonBounds(bounds, DropPreference.DropFilter),
@@ -1273,7 +1268,7 @@ internal sealed class BestiaryWindow : GameFloatingWindow, IDisposable
         // Only entries above Unknown become named rows. The Basic! dereferences here assume every
         // such entry carries basic data, and later drawing relies on that for all known rows.
         foreach (var entry in known
-                     .Where(entry => entry.Knowledge > KnowledgeGrade.Unknown)
+                     .Where(entry => entry.Knowledge > KnowledgeGrade.None)
                      .Where(entry => MatchesKnowledgeFilter(entry.Knowledge, knowledge))
                      .Where(entry => MatchesTypeFilter(entry.Definition.Basic!.Value.Flags, type))
                      .Where(entry => HasSearchCapability(entry.Definition, mode))
@@ -1286,7 +1281,7 @@ internal sealed class BestiaryWindow : GameFloatingWindow, IDisposable
             _rows.Add(new BestiaryRow(entry.Definition, entry.Bestiary!.Value));
         }
 
-        var unknown = known.Count(entry => entry.Knowledge == KnowledgeGrade.Unknown);
+        var unknown = known.Count(entry => entry.Knowledge == KnowledgeGrade.None);
         var unknownName = _language.BestiaryUnknownMonsters(unknown);
         // The single aggregated unknown row appears only in Monster mode with no grade or type
         // filter. The search is matched against its localised label, and the row is always
@@ -1376,25 +1371,25 @@ internal sealed class BestiaryWindow : GameFloatingWindow, IDisposable
     /// </summary>
     private static int GetDropCategoryRank(ItemDefinition item)
     {
-        if (item.SubType == ItemSubType.Stackable) return 0;
+        if (item.SubType == ItemSubType.Gold) return 0;
         return item.Type switch
         {
-            ItemType.Wings => 1,
+            ItemType.MaleArmour => 1,
             ItemType.Weapon => 2,
-            ItemType.Staff => 3,
-            ItemType.Bow or ItemType.Crossbow => 4,
+            ItemType.FemaleArmour => 3,
+            ItemType.Trinket or ItemType.Poison => 4,
             ItemType.Helmet => 5,
             ItemType.Necklace => 6,
             ItemType.Bracelet => 7,
             ItemType.Ring => 8,
             ItemType.Boots => 9,
             ItemType.Belt => 10,
-            ItemType.Torch => 11,
+            ItemType.Light => 11,
             ItemType.Book => 12,
             ItemType.Amulet => 13,
-            ItemType.Glove => 14,
+            ItemType.Stone => 14,
             ItemType.Shield => 15,
-            ItemType.Robe => 16,
+            ItemType.HorseArmour => 16,
             ItemType.Emblem => 17,
             _ => 18
         };
@@ -1412,11 +1407,11 @@ internal sealed class BestiaryWindow : GameFloatingWindow, IDisposable
 
     private DetailMetric[] BuildStatsMetrics(MonsterBasicDefinition basic) =>
     [
-        CreateRangeMetric(basic.Stats, StatType.MinimumPhysicalAttack, StatType.MaximumPhysicalAttack),
-        CreateRangeMetric(basic.Stats, StatType.MinimumMagicalAttack, StatType.MaximumMagicalAttack),
-        CreateRangeMetric(basic.Stats, StatType.MinimumSpiritualAttack, StatType.MaximumSpiritualAttack),
-        new DetailMetric(_language.StatName(StatType.PhysicalDefence), basic.Stats[StatType.PhysicalDefence].ToString("N0")),
-        new DetailMetric(_language.StatName(StatType.MagicalDefence), basic.Stats[StatType.MagicalDefence].ToString("N0"))
+        CreateRangeMetric(basic.Stats, StatType.MinDC, StatType.MaxDC),
+        CreateRangeMetric(basic.Stats, StatType.MinMC, StatType.MaxMC),
+        CreateRangeMetric(basic.Stats, StatType.MinSC, StatType.MaxSC),
+        new DetailMetric(_language.StatName(StatType.MaxAC), basic.Stats[StatType.MaxAC].ToString("N0")),
+        new DetailMetric(_language.StatName(StatType.MaxAMC), basic.Stats[StatType.MaxAMC].ToString("N0"))
     ];
 
     private DetailMetric CreateRangeMetric(Stats stats, StatType minimum, StatType maximum) =>
@@ -1662,10 +1657,10 @@ internal sealed class BestiaryWindow : GameFloatingWindow, IDisposable
 
     private void SyncAutoTargetMode()
     {
-        // With no selection or the unknown row, the combo shows Automatic.
+        // With no selection or the unknown row, the combo shows Normal.
         var mode = SelectedRow is { IsUnknown: false } selectedRow
             ? _getAutoTargetMode(selectedRow.MonsterId)
-            : MonsterAutoTargetMode.Automatic;
+            : MonsterAutoTargetMode.Normal;
         _autoTargetMode.SetSelected(mode);
     }
 
@@ -1779,14 +1774,14 @@ internal sealed class BestiaryWindow : GameFloatingWindow, IDisposable
     private static UiComboOption<MonsterAutoTargetMode>[] CreateAutoTargetModeOptions(InterfaceLanguage language) =>
     [
         new UiComboOption<MonsterAutoTargetMode>(
-            MonsterAutoTargetMode.Automatic,
-            $"{language.BestiaryAutoTarget}: {language.BestiaryAutoTargetMode(MonsterAutoTargetMode.Automatic)}"),
+            MonsterAutoTargetMode.Normal,
+            $"{language.BestiaryAutoTarget}: {language.BestiaryAutoTargetMode(MonsterAutoTargetMode.Normal)}"),
         new UiComboOption<MonsterAutoTargetMode>(
-            MonsterAutoTargetMode.EnabledFirst,
-            $"{language.BestiaryAutoTarget}: {language.BestiaryAutoTargetMode(MonsterAutoTargetMode.EnabledFirst)}"),
+            MonsterAutoTargetMode.Avoid,
+            $"{language.BestiaryAutoTarget}: {language.BestiaryAutoTargetMode(MonsterAutoTargetMode.Avoid)}"),
         new UiComboOption<MonsterAutoTargetMode>(
-            MonsterAutoTargetMode.Disabled,
-            $"{language.BestiaryAutoTarget}: {language.BestiaryAutoTargetMode(MonsterAutoTargetMode.Disabled)}")
+            MonsterAutoTargetMode.Ignore,
+            $"{language.BestiaryAutoTarget}: {language.BestiaryAutoTargetMode(MonsterAutoTargetMode.Ignore)}")
     ];
 
     /// <summary>

@@ -98,8 +98,9 @@ internal sealed class CharacterCompositeTexture : IDisposable
             _texture,
             GetBounds(location),
             viewport,
+            blend: TextureBlend.Alpha,
             opacity: opacity,
-            tint: tint is { } value ? new Color4(value.R * opacity, value.G * opacity, value.B * opacity, opacity) : null);
+            colour: tint is { } value ? new Color4(value.R * opacity, value.G * opacity, value.B * opacity, opacity) : null);
 
         if (effect is { Behind: false } frontEffect)
         {
@@ -314,8 +315,9 @@ internal sealed class CharacterCompositeTexture : IDisposable
             overlay,
             destination,
             _textureViewport,
+            blend: TextureBlend.Alpha,
             sampling: TextureSampling.Point,
-            tint: new Color4(colour.R / 255f, colour.G / 255f, colour.B / 255f, colour.A / 255f));
+            colour: new Color4(colour.R / 255f, colour.G / 255f, colour.B / 255f, colour.A / 255f));
     }
 
     private readonly record struct CharacterFrame(

@@ -16,6 +16,10 @@ internal interface IEquipmentView
 
     /// <summary>Attempts to retrieve an inventory-bound transfer snapshot by identifier.</summary>
     bool TryGetCarriedInventorySnapshot(long itemId, out InventoryItemSnapshot item);
+
+    ItemDefinition GetDefinition(long definitionId);
+
+    bool TryGetDefinition(long definitionId, out ItemDefinition definition);
 }
 
 internal sealed class CharacterInventory : IEquipmentView
@@ -495,6 +499,22 @@ internal sealed class CharacterInventory : IEquipmentView
     }
 
     /// <summary>
+    /// Finds which container holds an item and at which slot; equipment slots are the EquipmentSlot
+    /// values, as item moves address them.
+    /// </summary>
+    public bool TryGetPlacement(long itemId, out ItemOwnerType owner, out int slot)
+    {
+        (owner, slot) = _items.TryGetValue(itemId, out var carried) ? (ItemOwnerType.CharacterInventory, carried.Slot)
+            : _equipment.TryGetValue(itemId, out var equipped) ? (ItemOwnerType.CharacterEquipment, (int)equipped.Slot)
+            : _storage.TryGetValue(itemId, out var stored) ? (ItemOwnerType.AccountStorage, stored.Slot)
+            : _guildStorage.TryGetValue(itemId, out var guildStored) ? (ItemOwnerType.GuildStorage, guildStored.Slot)
+            : _companionBag.TryGetValue(itemId, out var bagged) ? (ItemOwnerType.CompanionBag, bagged.Slot)
+            : _companionEquipment.TryGetValue(itemId, out var companionEquipped) ? (ItemOwnerType.CompanionEquipment, companionEquipped.Slot)
+            : (ItemOwnerType.None, -1);
+        return owner != ItemOwnerType.None;
+    }
+
+    /// <summary>
     /// The bag's Slot is copied unchanged, so the projected snapshot keeps bag-relative positions.
     /// </summary>
     private static InventoryItemSnapshot ToInventorySnapshot(CompanionBagItemSnapshot item) =>
@@ -512,15 +532,15 @@ internal sealed class CharacterInventory : IEquipmentView
         // other owner type throws.
         var items = destination switch
         {
-            ItemOwnerType.PlayerInventory => (IEnumerable<InventoryItemSnapshot>)_items.Values,
-            ItemOwnerType.Storage => _storage.Values.Select(ToInventorySnapshot),
+            ItemOwnerType.CharacterInventory => (IEnumerable<InventoryItemSnapshot>)_items.Values,
+            ItemOwnerType.AccountStorage => _storage.Values.Select(ToInventorySnapshot),
             ItemOwnerType.CompanionBag => _companionBag.Values.Select(ToInventorySnapshot),
             _ => throw new ArgumentOutOfRangeException(nameof(destination))
         };
         var capacity = destination switch
         {
-            ItemOwnerType.PlayerInventory => Capacity,
-            ItemOwnerType.Storage => StorageCapacity,
+            ItemOwnerType.CharacterInventory => Capacity,
+            ItemOwnerType.AccountStorage => StorageCapacity,
             ItemOwnerType.CompanionBag => CompanionBagCapacity,
             _ => throw new ArgumentOutOfRangeException(nameof(destination))
         };

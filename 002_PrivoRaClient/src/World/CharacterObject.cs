@@ -10,7 +10,7 @@ internal readonly record struct Mir2ArmourEffectPresentation(String Library, Int
     /// </summary>
     public static Mir2ArmourEffectPresentation? Select(CharacterAppearance appearance, Boolean mounted) {
         if (appearance.ArmourShape is not (9 or 10)) return null;
-        Boolean killer = appearance.Class == CharacterClass.Wanderer && !mounted;
+        Boolean killer = appearance.Class == CharacterClass.Assassin && !mounted;
         var frames = killer ? 728 : 1112;
         // Each shape takes a male block and then a female block. For example, shape 10 female
         // non-killer gives 1*1112*2 + 1112 = 3336.
@@ -35,6 +35,6 @@ internal readonly record struct Mir3ArmourEffectPresentation(Int32 StartIndex, I
     /// Animations that face the viewer are drawn behind the body, but never direction-independent
     /// ones.
     /// </summary>
-    public Boolean DrawBehind(MapDirection direction) => DirectionStride != 0 && direction is MapDirection.BottomRight or MapDirection.Bottom or MapDirection.BottomLeft;
-    public static Boolean IsVisible(CharacterSpriteAction action) => action is not (CharacterSpriteAction.Stance2 or CharacterSpriteAction.Stance3);
+    public Boolean DrawBehind(MapDirection direction) => DirectionStride != 0 && direction is MapDirection.DownRight or MapDirection.Down or MapDirection.DownLeft;
+    public static Boolean IsVisible(CharacterSpriteAction action) => action is not (CharacterSpriteAction.CreepStanding or CharacterSpriteAction.CreepWalking);
 }

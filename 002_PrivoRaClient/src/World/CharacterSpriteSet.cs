@@ -11,7 +11,7 @@ internal readonly record struct CharacterSpriteComponent(
     int Colour,
     TextureEffect Effect);
 
-internal readonly record struct CharacterSpriteFrame(
+internal record struct CharacterSpriteFrame(
     CharacterSpriteComponent? BackPrimary,
     CharacterSpriteComponent? BackSecondary,
     CharacterSpriteComponent? Body,

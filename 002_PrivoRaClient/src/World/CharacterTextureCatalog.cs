@@ -47,7 +47,7 @@ internal sealed class CharacterTextureCatalog : IDisposable
     public CharacterSpriteSet Get(CharacterAppearance appearance)
     {
         if (_sets.TryGetValue(appearance, out CharacterSpriteSet? set)) return set;
-        set = (appearance.SpriteGroup.IsMir3()
+        set = (CharacterSpriteLayout.IsMir3(appearance.SpriteGroup)
             ? BuildMir3(appearance)
             : BuildMir2(appearance));
         _sets.Add(appearance, set);
@@ -97,7 +97,7 @@ internal sealed class CharacterTextureCatalog : IDisposable
     public CharacterSpriteSet GetMining(CharacterAppearance appearance)
     {
         if (_miningSets.TryGetValue(appearance, out CharacterSpriteSet? set)) return set;
-        set = (appearance.SpriteGroup.IsMir3()
+        set = (CharacterSpriteLayout.IsMir3(appearance.SpriteGroup)
             ? BuildMir3(appearance, true)
             : BuildMir2(appearance, true));
         _miningSets.Add(appearance, set);
@@ -110,7 +110,7 @@ internal sealed class CharacterTextureCatalog : IDisposable
         bool assassin = appearance.Class == CharacterClass.Assassin;
         // Female images follow the male block within each armour or hair stride, half a stride in:
         // 728 of 1456 for assassins, 1112 of 2224 otherwise.
-        int genderOffset = appearance.Gender == Gender.Male ? 0 : assassin ? 728 : 1112;
+        int genderOffset = appearance.Gender == CharacterGender.Male ? 0 : assassin ? 728 : 1112;
         int bodyCount = assassin ? 13 : 16;
         int bodyStride = assassin ? 1456 : 2224;
         string bodyLibrary = assassin
@@ -129,7 +129,7 @@ internal sealed class CharacterTextureCatalog : IDisposable
         // Weapon strides differ from body strides for non-assassins: 1200 per shape with the
         // female block at 600. Example: female weapon 3 gives 3 * 1200 + 600 = 4200.
         int weaponOffset = appearance.WeaponShape < 0 ? 0 :
-            appearance.WeaponShape * (assassin ? 1456 : 1200) + (appearance.Gender == Gender.Male ? 0 : assassin ? 728 : 600);
+            appearance.WeaponShape * (assassin ? 1456 : 1200) + (appearance.Gender == CharacterGender.Male ? 0 : assassin ? 728 : 600);
         var frames = new CharacterSpriteFrame[CharacterSpriteLayout.GetFramesPerGroup(group)];
         Mir2ArmourEffectPresentation? fixedArmourEffect =
             Mir2ArmourEffectPresentation.Select(appearance, false);
@@ -145,12 +145,12 @@ internal sealed class CharacterTextureCatalog : IDisposable
                     int sourceIndex = GetMir2SourceIndex(assassin, action, direction, frame);
                     // Mounted actions always draw with the non-assassin body and hair libraries
                     // and strides, whatever the class, and never draw weapons.
-                    bool mounted = action is CharacterSpriteAction.MountStanding or
-                        CharacterSpriteAction.MountWalking or CharacterSpriteAction.MountRunning;
+                    bool mounted = action is CharacterSpriteAction.MountedStanding or
+                        CharacterSpriteAction.MountedWalking or CharacterSpriteAction.MountedRunning;
                     string bodyName = mounted ? appearance.ArmourShape > 15 ? "Hum2" : "Hum" : bodyLibrary;
                     string hairName = mounted ? "Hair" : hairLibrary;
                     int mounterGender = mounted
-                        ? appearance.Gender == Gender.Male ? 0 : 1112
+                        ? appearance.Gender == CharacterGender.Male ? 0 : 1112
                         : genderOffset;
                     int mounterBodyOffset = mounted
                         ? appearance.ArmourShape % 16 * 2224 + mounterGender
@@ -200,7 +200,7 @@ internal sealed class CharacterTextureCatalog : IDisposable
         CharacterSpriteGroup group = appearance.SpriteGroup;
         bool assassin = appearance.Class == CharacterClass.Assassin;
         (string bodyName, int bodyStride) = SelectMir3BodyLibrary(appearance);
-        string hairLibrary = (appearance.Gender == Gender.Male ? "M-" : "WM-") +
+        string hairLibrary = (appearance.Gender == CharacterGender.Male ? "M-" : "WM-") +
             (assassin ? "HairA" : "Hair");
         (string? primaryWeaponLibrary, string? secondaryWeaponLibrary) =
             SelectMir3WeaponLibraries(appearance);
@@ -245,8 +245,8 @@ internal sealed class CharacterTextureCatalog : IDisposable
                         body, bodyOverlay, hair, hairOverlay, primaryWeapon, primaryWeaponOverlay,
                         secondaryWeapon, secondaryWeaponOverlay, appearance);
                     if (appearance.MountShape >= 0 &&
-                        action is CharacterSpriteAction.MountStanding or CharacterSpriteAction.MountWalking or
-                            CharacterSpriteAction.MountRunning)
+                        action is CharacterSpriteAction.MountedStanding or CharacterSpriteAction.MountedWalking or
+                            CharacterSpriteAction.MountedRunning)
                     {
                         int bodMotif = appearance.MountShape * 5000 + drawFrame;
                         GraphicsTexture? motif = ReadTexture(MirProfile.Mir3, "Horse", bodMotif);
@@ -316,7 +316,7 @@ internal sealed class CharacterTextureCatalog : IDisposable
     /// </summary>
     private static CharacterSpriteAction[] GetActions(bool mining) =>
         mining ?
-            [CharacterSpriteAction.Standing, CharacterSpriteAction.Attack1] :
+            [CharacterSpriteAction.Standing, CharacterSpriteAction.Attack] :
             Enum.GetValues<CharacterSpriteAction>();
 
     private GraphicsTexture? ReadTexture(MirProfile profile, string libraryName, int imageIndex)
@@ -358,7 +358,7 @@ internal sealed class CharacterTextureCatalog : IDisposable
 
         // The texture is cached only after creation succeeds; an exception here is not caught and
         // leaves no cache entry.
-        texture = _graphicsDevice.CreateTexture(image, srgbPixels: true, mipmapped: false);
+        texture = _graphicsDevice.CreateTexture(image);
         _textures.Add(key, texture);
         return texture;
     }
@@ -407,7 +407,7 @@ internal sealed class CharacterTextureCatalog : IDisposable
         // The overlay keeps the base image's size and X, Y placement so it lines up when drawn
         // over the base.
         texture = _graphicsDevice.CreateTexture(new RuntimeImage(image.Width, image.Height,
-            image.OverlayData) { X = image.X, Y = image.Y }, srgbPixels: true, mipmapped: false);
+            image.OverlayData) { X = image.X, Y = image.Y });
         _overlays.Add(key, texture);
         return texture;
     }
@@ -443,7 +443,7 @@ internal sealed class CharacterTextureCatalog : IDisposable
 
     private (string BodyName, int BodyStride) SelectMir3BodyLibrary(CharacterAppearance appearance)
     {
-        string genderPrefix = appearance.Gender == Gender.Male ? "M-" : "WM-";
+        string genderPrefix = appearance.Gender == CharacterGender.Male ? "M-" : "WM-";
         bool assassin = appearance.Class == CharacterClass.Assassin;
         string baseName = genderPrefix + (assassin ? "HumA" : "Hum");
         // Armour shapes go 11 per library. Example: non-assassin armour 24 gives extension 2 and
@@ -479,7 +479,7 @@ internal sealed class CharacterTextureCatalog : IDisposable
         CharacterAppearance appearance)
     {
         if (appearance.WeaponShape < 0) return (null, null);
-        string genderPrefix = appearance.Gender == Gender.Male ? "M-" : "WM-";
+        string genderPrefix = appearance.Gender == CharacterGender.Male ? "M-" : "WM-";
         // Weapon shapes go 10 per library. Example: shape 1203 gives extension 120; for an
         // assassin that reads WeaponADL1 and WeaponADR1.
         int weaponExtension = appearance.WeaponShape / 10;
@@ -612,29 +612,29 @@ internal sealed class CharacterTextureCatalog : IDisposable
         int colunStyle = action switch
         {
             CharacterSpriteAction.Standing => 0,
-            CharacterSpriteAction.Stance => 192,
+            CharacterSpriteAction.CombatStance => 192,
             CharacterSpriteAction.Walking => 64,
             CharacterSpriteAction.Running => 128,
-            CharacterSpriteAction.SneakStanding => 0,
-            CharacterSpriteAction.Sneaking => assassin ? 664 : 64,
+            CharacterSpriteAction.CreepStanding => 0,
+            CharacterSpriteAction.CreepWalking => assassin ? 664 : 64,
             CharacterSpriteAction.Harvest => 456,
-            CharacterSpriteAction.Attack1 => Mir2AttackStyle1Start,
-            CharacterSpriteAction.Attack2 => assassin ? 264 : 328,
-            CharacterSpriteAction.Attack3 => 600,
-            CharacterSpriteAction.Spell => 392,
+            CharacterSpriteAction.Attack => Mir2AttackStyle1Start,
+            CharacterSpriteAction.HeavyAttack => assassin ? 264 : 328,
+            CharacterSpriteAction.DoubleSlashSecondAttack => 600,
+            CharacterSpriteAction.Magic => 392,
             CharacterSpriteAction.Struck => 472,
             CharacterSpriteAction.Die or CharacterSpriteAction.Dead or
                 CharacterSpriteAction.Revive => 536,
-            CharacterSpriteAction.MountStanding => 600,
-            CharacterSpriteAction.MountWalking => 664,
-            CharacterSpriteAction.MountRunning => 728,
+            CharacterSpriteAction.MountedStanding => 600,
+            CharacterSpriteAction.MountedWalking => 664,
+            CharacterSpriteAction.MountedRunning => 728,
             _ => throw new ArgumentOutOfRangeException(nameof(action))
         };
         // Stance and Harvest images are packed tighter per direction: 1 and 2 images rather than
         // 8. Example: Harvest, direction 3, frame 1: 456 + 6 + 1 = 463.
         int directionStride = action switch
         {
-            CharacterSpriteAction.Stance => 1,
+            CharacterSpriteAction.CombatStance => 1,
             CharacterSpriteAction.Harvest => 2,
             _ => 8
         };
@@ -644,9 +644,9 @@ internal sealed class CharacterTextureCatalog : IDisposable
     private static int GetMir2MountSourceIndex(CharacterSpriteAction action,
         int direction, int frame) => action switch
         {
-            CharacterSpriteAction.MountStanding => direction * 8 + frame,
-            CharacterSpriteAction.MountWalking => 64 + direction * 8 + frame,
-            CharacterSpriteAction.MountRunning => 128 + direction * 8 + frame,
+            CharacterSpriteAction.MountedStanding => direction * 8 + frame,
+            CharacterSpriteAction.MountedWalking => 64 + direction * 8 + frame,
+            CharacterSpriteAction.MountedRunning => 128 + direction * 8 + frame,
             _ => throw new ArgumentOutOfRangeException(nameof(action))
         };
 
@@ -666,23 +666,23 @@ internal sealed class CharacterTextureCatalog : IDisposable
         int colunStyle = action switch
         {
             CharacterSpriteAction.Standing => 0,
-            CharacterSpriteAction.Stance => 400,
+            CharacterSpriteAction.CombatStance => 400,
             CharacterSpriteAction.Walking => 80,
             CharacterSpriteAction.Running => 160,
-            CharacterSpriteAction.SneakStanding => appearance.Class == CharacterClass.Assassin ?
+            CharacterSpriteAction.CreepStanding => appearance.Class == CharacterClass.Assassin ?
                 1680 : 0,
-            CharacterSpriteAction.Sneaking => appearance.Class == CharacterClass.Assassin ?
+            CharacterSpriteAction.CreepWalking => appearance.Class == CharacterClass.Assassin ?
                 1760 : 80,
             CharacterSpriteAction.Harvest => 480,
-            CharacterSpriteAction.Attack1 => GetMir3AttackStart(appearance),
-            CharacterSpriteAction.Attack2 => GetMir3AttackStart(appearance),
-            CharacterSpriteAction.Spell => GetMir3AttackStart(appearance),
+            CharacterSpriteAction.Attack => GetMir3AttackStart(appearance),
+            CharacterSpriteAction.HeavyAttack => GetMir3AttackStart(appearance),
+            CharacterSpriteAction.Magic => GetMir3AttackStart(appearance),
             CharacterSpriteAction.Struck => 1840,
             CharacterSpriteAction.Die or CharacterSpriteAction.Dead or
                 CharacterSpriteAction.Revive => 1920,
-            CharacterSpriteAction.MountStanding => 2240,
-            CharacterSpriteAction.MountWalking => 2320,
-            CharacterSpriteAction.MountRunning => 2400,
+            CharacterSpriteAction.MountedStanding => 2240,
+            CharacterSpriteAction.MountedWalking => 2320,
+            CharacterSpriteAction.MountedRunning => 2400,
             _ => throw new ArgumentOutOfRangeException(nameof(action))
         };
         // Example: Struck, direction 2, frame 4: 1840 + 20 + 4 = 1864.
@@ -713,20 +713,20 @@ internal sealed class CharacterTextureCatalog : IDisposable
         CharacterSpriteAction action)
     {
         if (appearance.Class != CharacterClass.Assassin) return 0;
-        if (action is CharacterSpriteAction.MountStanding or CharacterSpriteAction.MountWalking or
-            CharacterSpriteAction.MountRunning)
+        if (action is CharacterSpriteAction.MountedStanding or CharacterSpriteAction.MountedWalking or
+            CharacterSpriteAction.MountedRunning)
             return 80;
         // Assassin libraries place actions at other positions; these shifts move the shared start
         // positions onto them. The 1200 case comes before the 1100 case so the higher range wins.
         return action switch
         {
-            CharacterSpriteAction.Stance or CharacterSpriteAction.Harvest => 160,
+            CharacterSpriteAction.CombatStance or CharacterSpriteAction.Harvest => 160,
             CharacterSpriteAction.Walking or CharacterSpriteAction.Running => 1600,
-            CharacterSpriteAction.SneakStanding or CharacterSpriteAction.Sneaking => 240,
-            CharacterSpriteAction.Attack1 or CharacterSpriteAction.Attack2 or
-                CharacterSpriteAction.Spell when appearance.WeaponShape >= 1200 => -400,
-            CharacterSpriteAction.Attack1 or CharacterSpriteAction.Attack2 or
-                CharacterSpriteAction.Spell
+            CharacterSpriteAction.CreepStanding or CharacterSpriteAction.CreepWalking => 240,
+            CharacterSpriteAction.Attack or CharacterSpriteAction.HeavyAttack or
+                CharacterSpriteAction.Magic when appearance.WeaponShape >= 1200 => -400,
+            CharacterSpriteAction.Attack or CharacterSpriteAction.HeavyAttack or
+                CharacterSpriteAction.Magic
                 when appearance.WeaponShape >= 1100 => 80,
             CharacterSpriteAction.Struck => -640,
             CharacterSpriteAction.Die or CharacterSpriteAction.Dead or

@@ -93,7 +93,7 @@ internal sealed class ChatWindow:GameFloatingWindow,IDisposable
         // History holds at most MaximumHistory entries; the oldest is dropped first, so the 501st
         // message evicts the first.
         if(_history.Count>MaximumHistory)_history.RemoveAt(0);
-        if(message.Type is ChatMessageType.WhisperReceived or ChatMessageType.WhisperSent)_lastWhisper=message.Sender;
+        if(message.Type is ChatMessageType.WhisperIncoming or ChatMessageType.WhisperOutgoing)_lastWhisper=message.Sender;
         if(!visible)
             foreach(ChatFilterTab tab in Enum.GetValues<ChatFilterTab>())
                 if(tab!=_tabs.Selected&&IsVisible(tab,message.Type))_unread.Add(tab);
@@ -373,7 +373,7 @@ internal sealed class ChatWindow:GameFloatingWindow,IDisposable
     private static bool IsVisible(ChatFilterTab tab,ChatMessageType type)=>tab switch
     {
         ChatFilterTab.All=>true,
-        ChatFilterTab.Chat=>type is <=ChatMessageType.WhisperSent or ChatMessageType.GuildReceived or ChatMessageType.GroupReceived or ChatMessageType.GroupSent,
+        ChatFilterTab.Chat=>type is <=ChatMessageType.WhisperOutgoing or ChatMessageType.Guild or ChatMessageType.Group or ChatMessageType.Global,
         ChatFilterTab.System=>type is ChatMessageType.System or ChatMessageType.Announcement,
         _=>throw new ArgumentOutOfRangeException(nameof(tab))
     };
@@ -392,33 +392,33 @@ internal sealed class ChatWindow:GameFloatingWindow,IDisposable
     private string GetChannelText()=>_language.ChatChannelName(_channel);
     private static string? GetWhisperRecipient(ChatReceivedMessage message)=>message.Type switch
     {
-        ChatMessageType.WhisperReceived or ChatMessageType.WhisperSent or ChatMessageType.Local or ChatMessageType.Shout or ChatMessageType.GuildReceived or ChatMessageType.GroupReceived or ChatMessageType.GroupSent=>message.Sender,
+        ChatMessageType.WhisperIncoming or ChatMessageType.WhisperOutgoing or ChatMessageType.Local or ChatMessageType.Map or ChatMessageType.Guild or ChatMessageType.Group or ChatMessageType.Global=>message.Sender,
         ChatMessageType.System or ChatMessageType.Announcement=>null,
         _=>throw new ArgumentOutOfRangeException(nameof(message))
     };
     private static string Format(ChatReceivedMessage message)=>message.Type switch
     {
         ChatMessageType.Local=>$"{message.Sender}: {message.Text}",
-        ChatMessageType.Shout=>$"(!) {message.Sender}: {message.Text}",
-        ChatMessageType.WhisperReceived=>$"{message.Sender} whispers: {message.Text}",
-        ChatMessageType.WhisperSent=>$"To {message.Sender}: {message.Text}",
+        ChatMessageType.Map=>$"(!) {message.Sender}: {message.Text}",
+        ChatMessageType.WhisperIncoming=>$"{message.Sender} whispers: {message.Text}",
+        ChatMessageType.WhisperOutgoing=>$"To {message.Sender}: {message.Text}",
         ChatMessageType.System=>message.Text,
         ChatMessageType.Announcement=>message.Text,
-        ChatMessageType.GuildReceived=>$"(G) {message.Sender}: {message.Text}",
-        ChatMessageType.GroupReceived=>$"(P) {message.Sender}: {message.Text}",
-        ChatMessageType.GroupSent=>$"(!@) {message.Sender}: {message.Text}",
+        ChatMessageType.Guild=>$"(G) {message.Sender}: {message.Text}",
+        ChatMessageType.Group=>$"(P) {message.Sender}: {message.Text}",
+        ChatMessageType.Global=>$"(!@) {message.Sender}: {message.Text}",
         _=>throw new ArgumentOutOfRangeException()
     };
     private static Color4 GetColour(ChatMessageType type,InterfacePalette palette)=>type switch
     {
         ChatMessageType.Local=>palette.Text,
-        ChatMessageType.Shout=>MapColour,
-        ChatMessageType.WhisperReceived or ChatMessageType.WhisperSent=>WhisperColour,
+        ChatMessageType.Map=>MapColour,
+        ChatMessageType.WhisperIncoming or ChatMessageType.WhisperOutgoing=>WhisperColour,
         ChatMessageType.System=>SystemColour,
         ChatMessageType.Announcement=>AnnouncementColour,
-        ChatMessageType.GuildReceived=>GuildColour,
-        ChatMessageType.GroupReceived=>GroupColour,
-        ChatMessageType.GroupSent=>MapColour,
+        ChatMessageType.Guild=>GuildColour,
+        ChatMessageType.Group=>GroupColour,
+        ChatMessageType.Global=>MapColour,
         _=>throw new ArgumentOutOfRangeException(nameof(type))
     };
     private static (UiTextStyle Tab,UiTextStyle Message,UiTextStyle Input) CreateStyles(UiRasterizer renderer,InterfaceLanguage language)

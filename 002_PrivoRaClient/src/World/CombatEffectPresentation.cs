@@ -33,7 +33,7 @@ internal sealed class CombatEffectCatalog : IDisposable
         FailureRevision = PatchClient.InstalledRevision;
         var library = Path.Combine(
             MapAssetPaths.GetLibraryDirectory(dataDirectory, assetProfile),
-            MirImageLibraries.GetFileName(MirImageLibrary.MagicEx1));
+            MirImageLibraries.GetFileName(MirImageLibrary.MagicEx));
         try
         {
             // The library is only needed while the textures are created, so it is closed when the
@@ -142,7 +142,7 @@ internal sealed class CombatEffectCatalog : IDisposable
                 texture.Height),
             viewport,
             TextureBlend.Additive,
-            lightColour: GetElementLightColour(player.AttackElement));
+            colour: GetElementLightColour(player.AttackElement));
     }
 
     /// <summary>Returns the process-local active-lighting contribution.</summary>

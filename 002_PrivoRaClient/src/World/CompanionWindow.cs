@@ -201,9 +201,9 @@ internal sealed class CompanionWindow : GameFloatingWindow, IDisposable
             (int)(Environment.TickCount64 / animation.FrameMilliseconds % animation.FrameCount);
 
         if (!sprites.TryGetFrame(MonsterSpriteAction.Standing, MapDirection.Down, frameNumber,
-                out MonsterTextureCatalog.MonsterSpriteFrame? sprite))
+                out MonsterTextureCatalog.MonsterSpriteFrame sprite))
             return;
-        GraphicsTexture spriteTexture = sprite!.Body;
+        GraphicsTexture spriteTexture = sprite.Body;
         // Sprites are fitted to 85% of the cell; list thumbnails may enlarge up to 4x while the
         // portrait never enlarges past native size.
         float scale = MathF.Min(portrait ? 1F : 4F,
@@ -352,8 +352,8 @@ internal sealed class CompanionWindow : GameFloatingWindow, IDisposable
     {
         _status = result switch
         {
-            CompanionUnlockResult.Unlocked => null,
-            CompanionUnlockResult.PreviousRequired => _language.CompanionPreviousRequired,
+            CompanionUnlockResult.Success => null,
+            CompanionUnlockResult.PreviousCompanionRequired => _language.CompanionPreviousRequired,
             CompanionUnlockResult.InsufficientGold => _language.CompanionInsufficientGold,
             _ => _language.CompanionUnavailable
         };
@@ -364,7 +364,7 @@ internal sealed class CompanionWindow : GameFloatingWindow, IDisposable
     {
         _status = result switch
         {
-            CompanionSelectResult.Succeeded => null,
+            CompanionSelectResult.Success => null,
             CompanionSelectResult.AlreadyInUse => _language.CompanionAlreadyInUse,
             CompanionSelectResult.BagNotEmpty => _language.CompanionBagNotEmpty,
             _ => _language.CompanionUnavailable
@@ -376,7 +376,7 @@ internal sealed class CompanionWindow : GameFloatingWindow, IDisposable
     {
         _status = result switch
         {
-            CompanionAdoptResult.Adopted => null,
+            CompanionAdoptResult.Success => null,
             CompanionAdoptResult.InsufficientGold => _language.CompanionInsufficientGold,
             CompanionAdoptResult.CollectionFull => _language.CompanionCollectionFull,
             _ => _language.CompanionUnavailable
@@ -388,7 +388,7 @@ internal sealed class CompanionWindow : GameFloatingWindow, IDisposable
     {
         _status = result switch
         {
-            CompanionAppearanceResult.Applied => null,
+            CompanionAppearanceResult.Success => null,
             CompanionAppearanceResult.Locked => _language.CompanionLocked,
             _ => _language.CompanionUnavailable
         };
@@ -474,21 +474,21 @@ internal sealed class CompanionWindow : GameFloatingWindow, IDisposable
         _minimumInput.SetFocused(false);
         _status = state.Result switch
         {
-            CompanionRerollResult.Succeeded when !state.Progress.Automatic &&
+            CompanionRerollResult.Success when !state.Progress.Automatic &&
                                                  state.Outcome ==
                                                  CompanionRerollOutcome.Accepted => _language
                 .CompanionRerollAccepted,
-            CompanionRerollResult.Succeeded when !state.Progress.Automatic &&
+            CompanionRerollResult.Success when !state.Progress.Automatic &&
                                                  state.Outcome ==
-                                                 CompanionRerollOutcome.Declined => _language
+                                                 CompanionRerollOutcome.Discarded => _language
                 .CompanionRerollDiscarded,
-            CompanionRerollResult.Succeeded => null,
+            CompanionRerollResult.Success => null,
             CompanionRerollResult.Stale => _language.CompanionRerollStale,
             CompanionRerollResult.Locked => _language.CompanionRerollLocked,
-            CompanionRerollResult.PendingResult => _language.CompanionRerollPending,
+            CompanionRerollResult.PendingChoice => _language.CompanionRerollPending,
             CompanionRerollResult.NoElixir => _language.CompanionRerollNoElixir,
             CompanionRerollResult.InvalidTarget => _language.CompanionRerollInvalidTarget,
-            CompanionRerollResult.CurrentIsBetter => _language.CompanionRerollCurrentBetter,
+            CompanionRerollResult.CurrentBonusBetter => _language.CompanionRerollCurrentBetter,
             _ => _language.CompanionRerollUnavailable
         };
         Invalidate();
@@ -707,7 +707,7 @@ internal sealed class CompanionWindow : GameFloatingWindow, IDisposable
                 _rerollOpen = true;
                 _bagGrid.ResetHover();
                 _equipmentGrid.ResetHover();
-                QueueReroll(CompanionRerollAction.Open);
+                QueueReroll(CompanionRerollAction.Query);
                 break;
             case CompanionAction.CloseReroll:
                 if (_rerollState is { Running: true })
@@ -722,7 +722,7 @@ internal sealed class CompanionWindow : GameFloatingWindow, IDisposable
                 // options are rebuilt.
                 _minimumEditor.SetText("1");
                 RefreshTargetOptions();
-                QueueReroll(CompanionRerollAction.Open);
+                QueueReroll(CompanionRerollAction.Query);
                 break;
             case CompanionAction.ManualMode:
                 _automatic = false;
@@ -812,7 +812,7 @@ internal sealed class CompanionWindow : GameFloatingWindow, IDisposable
         if (!_inventory.TryGetCompanionBag(slot, out var item))
             return;
         ItemDefinition definition = _inventory.GetDefinition(item.ItemDefinitionId);
-        if (definition.Type == ItemType.ItemPackage ||
+        if (definition.Type == ItemType.Consumable ||
             ItemUseRules.CanActivate(definition.SubType))
         {
             PendingItemUse = new ItemUseRequestMessage(item.Id);
@@ -830,7 +830,7 @@ internal sealed class CompanionWindow : GameFloatingWindow, IDisposable
             EquipmentRules.SelectDestination(definition.Profile, definition.Type,
                 _inventory.Equipment.Select(value => value.Slot));
         if (destinationSlot != EquipmentSlot.None)
-            PendingItemMove = new ItemMoveRequestMessage(item.Id, ItemOwnerType.Equipment,
+            PendingItemMove = new ItemMoveRequestMessage(item.Id, ItemOwnerType.CharacterEquipment,
                 (int)destinationSlot);
     }
 

@@ -123,7 +123,7 @@ internal sealed class DropFilterWindow : GameFloatingWindow, IDisposable
         _rarityFilter = new UiComboBox<ItemRarity?>(145f, ControlHeight, ControlHeight, CreateRarityOptions(language));
         _ruleFilter = new UiComboBox<DropFilterRule?>(145f, ControlHeight, ControlHeight, CreateRuleOptions(language));
         _quickSellModeFilter = new UiComboBox<QuickSellMode?>(145f, ControlHeight, ControlHeight, CreateQuickSellOptions(language));
-        _rowRuleButtons = Enumerable.Range(0, VisibleRows).Select(_ => new UiButton<DropFilterRule>(150f, ControlHeight, language.DropFilterAcceptAll, DropFilterRule.NoPreference)).ToArray();
+        _rowRuleButtons = Enumerable.Range(0, VisibleRows).Select(_ => new UiButton<DropFilterRule>(150f, ControlHeight, language.DropFilterAcceptAll, DropFilterRule.AcceptAll)).ToArray();
         _rowQuickSellButtons = Enumerable.Range(0, VisibleRows).Select(_ => new UiButton<QuickSellMode>(150f, ControlHeight, language.QuickSellNever, QuickSellMode.Never)).ToArray();
         _newButton = CreateButton(86f, language.DropFilterNew, DropFilterWindowAction.New);
         _renameButton = CreateButton(86f, language.DropFilterRename, DropFilterWindowAction.Rename);
@@ -164,7 +164,7 @@ internal sealed class DropFilterWindow : GameFloatingWindow, IDisposable
         _rules.Clear();
         // Only non-default settings are stored, mirroring SetLocalRule; an item with no dictionary
         // entry means NoPreference. Add throws if the server lists the same item twice.
-        foreach (ItemFilterEntry entry in state.Items.Where(item => item.DropRule != DropFilterRule.NoPreference))
+        foreach (ItemFilterEntry entry in state.Items.Where(item => item.DropRule != DropFilterRule.AcceptAll))
             _rules.Add(entry.ItemId, entry.DropRule);
         _quickSellModes.Clear();
         // Same sparse storage as the rules: Never is represented by absence.
@@ -228,8 +228,8 @@ internal sealed class DropFilterWindow : GameFloatingWindow, IDisposable
         _quickSellModeFilter.SetOptions(CreateQuickSellOptions(language));
         // Row buttons are relabelled from their current action, so the rule shown is kept and only
         // the language changes.
-        foreach (UiButton<DropFilterRule> button in _rowRuleButtons) button.Text = RuleText(button.Action);
-        foreach (UiButton<QuickSellMode> button in _rowQuickSellButtons) button.Text = QuickSellText(button.Action);
+        foreach (UiButton<DropFilterRule> ruleButton in _rowRuleButtons) ruleButton.Text = RuleText(ruleButton.Action);
+        foreach (UiButton<QuickSellMode> quickSellButton in _rowQuickSellButtons) quickSellButton.Text = QuickSellText(quickSellButton.Action);
         _newButton.Text = language.DropFilterNew; _renameButton.Text = language.DropFilterRename; _duplicateButton.Text = language.DropFilterDuplicate; _deleteButton.Text = language.DropFilterDelete;
         _quickSellNewButton.Text = language.DropFilterNew; _quickSellRenameButton.Text = language.DropFilterRename; _quickSellDuplicateButton.Text = language.DropFilterDuplicate; _quickSellDeleteButton.Text = language.DropFilterDelete;
         _createButton.Text = language.DropFilterCreate; _saveRenameButton.Text = language.DropFilterRename; _cancelNameEditButton.Text = language.Cancel; _confirmDeleteButton.Text = language.DropFilterConfirmDelete; _cancelDeleteButton.Text = language.Cancel;
@@ -268,7 +268,7 @@ internal sealed class DropFilterWindow : GameFloatingWindow, IDisposable
         ArrangeControls();
         // A focused text box is redrawn every frame, since the caret changes with no input event.
         if (HasTextInputFocus) _cache.Invalidate();
-        graphicsDevice.WindowSkin.Draw(viewport, Bounds, 50f, drawTitleBar: false);
+        graphicsDevice.WindowSkin.Draw(viewport, Bounds, 50f, false);
         // Icons are drawn between the cached body and the dropdown overlay, so open dropdown lists
         // cover the icons.
         graphicsDevice.DrawUiCache(_cache, Bounds, viewport.Scale.Factor, renderer => DrawContents(renderer, palette));
@@ -827,16 +827,16 @@ internal sealed class DropFilterWindow : GameFloatingWindow, IDisposable
     {
         DropFilterItemGroup.All => true,
         DropFilterItemGroup.Weapons => type is ItemType.Weapon,
-        DropFilterItemGroup.Armour => type is ItemType.Armour or ItemType.Helmet or ItemType.Shield or ItemType.Torch or ItemType.Cloak,
+        DropFilterItemGroup.Armour => type is ItemType.MaleArmour or ItemType.FemaleArmour or ItemType.Helmet or ItemType.Shield or ItemType.Light or ItemType.HorseArmour,
         DropFilterItemGroup.Necklaces => type is ItemType.Necklace,
         DropFilterItemGroup.Bracelets => type is ItemType.Bracelet,
         DropFilterItemGroup.Rings => type is ItemType.Ring,
         DropFilterItemGroup.Belts => type is ItemType.Belt,
         DropFilterItemGroup.Boots => type is ItemType.Boots,
         DropFilterItemGroup.Trinkets => type is ItemType.Trinket,
-        DropFilterItemGroup.Consumables => type is ItemType.Potion or ItemType.Food or ItemType.Elixir,
+        DropFilterItemGroup.Consumables => type is ItemType.Consumable or ItemType.Meat or ItemType.Flower,
         DropFilterItemGroup.BooksAndScrolls => type is ItemType.Book or ItemType.Scroll,
-        DropFilterItemGroup.Materials => type is ItemType.Stone or ItemType.Ore or ItemType.Gem or ItemType.Hook or ItemType.Float or ItemType.Bait or ItemType.GuildWallCrest or ItemType.GuildBookPage or ItemType.ShardAffixScroll or ItemType.RerollScroll,
+        DropFilterItemGroup.Materials => type is ItemType.Stone or ItemType.Ore or ItemType.Gem or ItemType.Material or ItemType.Collectable or ItemType.DarkStone or ItemType.Soul or ItemType.Artifact or ItemType.Pickaxe or ItemType.System,
         DropFilterItemGroup.Other => !MatchesType(type, DropFilterItemGroup.Weapons) && !MatchesType(type, DropFilterItemGroup.Armour) && !MatchesType(type, DropFilterItemGroup.Necklaces) && !MatchesType(type, DropFilterItemGroup.Bracelets) && !MatchesType(type, DropFilterItemGroup.Rings) && !MatchesType(type, DropFilterItemGroup.Belts) && !MatchesType(type, DropFilterItemGroup.Boots) && !MatchesType(type, DropFilterItemGroup.Trinkets) && !MatchesType(type, DropFilterItemGroup.Consumables) && !MatchesType(type, DropFilterItemGroup.BooksAndScrolls) && !MatchesType(type, DropFilterItemGroup.Materials),
         _ => throw new ArgumentOutOfRangeException(nameof(group)),
     };
@@ -1023,15 +1023,15 @@ internal sealed class DropFilterWindow : GameFloatingWindow, IDisposable
     private static Color4 WithAlpha(Color4 colour, float alpha) => new(colour.R, colour.G, colour.B, alpha);
     private static UiComboOption<DropFilterItemGroup>[] CreateTypeOptions(InterfaceLanguage language) => [new(DropFilterItemGroup.All, language.DropFilterAllTypes), new(DropFilterItemGroup.Weapons, language.DropFilterWeapons), new(DropFilterItemGroup.Armour, language.DropFilterArmour), new(DropFilterItemGroup.Necklaces, language.ItemTypeName(ItemType.Necklace)), new(DropFilterItemGroup.Bracelets, language.ItemTypeName(ItemType.Bracelet)), new(DropFilterItemGroup.Rings, language.ItemTypeName(ItemType.Ring)), new(DropFilterItemGroup.Belts, language.ItemTypeName(ItemType.Belt)), new(DropFilterItemGroup.Boots, language.ItemTypeName(ItemType.Boots)), new(DropFilterItemGroup.Trinkets, language.ItemTypeName(ItemType.Trinket)), new(DropFilterItemGroup.Consumables, language.DropFilterConsumables), new(DropFilterItemGroup.BooksAndScrolls, language.DropFilterBooksAndScrolls), new(DropFilterItemGroup.Materials, language.DropFilterMaterials), new(DropFilterItemGroup.Other, language.DropFilterOtherTypes)];
     private static UiComboOption<ItemRarity?>[] CreateRarityOptions(InterfaceLanguage language) => [new(null, language.DropFilterAllRarities), .. Enum.GetValues<ItemRarity>().Select(rarity => new UiComboOption<ItemRarity?>(rarity, language.ItemRarityName(rarity)))];
-    private static UiComboOption<DropFilterRule?>[] CreateRuleOptions(InterfaceLanguage language) => [new(null, language.DropFilterAllRules), new(DropFilterRule.NoPreference, language.DropFilterAcceptAll), new(DropFilterRule.SpecialOnly, language.DropFilterSpecialOnly), new(DropFilterRule.Rejected, language.DropFilterReject)];
-    private static UiComboOption<QuickSellMode?>[] CreateQuickSellOptions(InterfaceLanguage language) => [new(null, language.DropFilterAllRules), new(QuickSellMode.Never, language.QuickSellNever), new(QuickSellMode.Normal, language.QuickSellNormalOnly), new(QuickSellMode.Always, language.QuickSellAlways)];
-    private string RuleText(DropFilterRule rule) => rule switch { DropFilterRule.NoPreference => _language.DropFilterAcceptAll, DropFilterRule.SpecialOnly => _language.DropFilterSpecialOnly, DropFilterRule.Rejected => _language.DropFilterReject, _ => throw new ArgumentOutOfRangeException(nameof(rule)) };
-    private string QuickSellText(QuickSellMode mode) => mode switch { QuickSellMode.Never => _language.QuickSellNever, QuickSellMode.Normal => _language.QuickSellNormalOnly, QuickSellMode.Always => _language.QuickSellAlways, _ => throw new ArgumentOutOfRangeException(nameof(mode)) };
+    private static UiComboOption<DropFilterRule?>[] CreateRuleOptions(InterfaceLanguage language) => [new(null, language.DropFilterAllRules), new(DropFilterRule.AcceptAll, language.DropFilterAcceptAll), new(DropFilterRule.SpecialOnly, language.DropFilterSpecialOnly), new(DropFilterRule.Reject, language.DropFilterReject)];
+    private static UiComboOption<QuickSellMode?>[] CreateQuickSellOptions(InterfaceLanguage language) => [new(null, language.DropFilterAllRules), new(QuickSellMode.Never, language.QuickSellNever), new(QuickSellMode.NormalOnly, language.QuickSellNormalOnly), new(QuickSellMode.Always, language.QuickSellAlways)];
+    private string RuleText(DropFilterRule rule) => rule switch { DropFilterRule.AcceptAll => _language.DropFilterAcceptAll, DropFilterRule.SpecialOnly => _language.DropFilterSpecialOnly, DropFilterRule.Reject => _language.DropFilterReject, _ => throw new ArgumentOutOfRangeException(nameof(rule)) };
+    private string QuickSellText(QuickSellMode mode) => mode switch { QuickSellMode.Never => _language.QuickSellNever, QuickSellMode.NormalOnly => _language.QuickSellNormalOnly, QuickSellMode.Always => _language.QuickSellAlways, _ => throw new ArgumentOutOfRangeException(nameof(mode)) };
     private void SetLocalRule(long itemId, DropFilterRule rule)
     {
         // Keeps the dictionary sparse so that absence and NoPreference stay equivalent for lookups
         // and the rule filter.
-        if (rule == DropFilterRule.NoPreference) _rules.Remove(itemId);
+        if (rule == DropFilterRule.AcceptAll) _rules.Remove(itemId);
         else _rules[itemId] = rule;
     }
 
@@ -1046,11 +1046,11 @@ internal sealed class DropFilterWindow : GameFloatingWindow, IDisposable
     /// </summary>
     private static (UiTextStyle Title, UiTextStyle Label, UiTextStyle CenteredLabel, UiTextStyle Body, UiTextStyle Small, UiTextStyle Button) CreateStyles(UiRasterizer renderer, InterfaceLanguage language) => (
         UiWindowChrome.CreateTitleStyle(renderer, language),
-        renderer.CreateTextStyle(language.Locale, 11f, textAlignment: Vortice.DirectWrite.TextAlignment.Leading, readingDirection: language.ReadingDirection),
-        renderer.CreateTextStyle(language.Locale, 11f, textAlignment: Vortice.DirectWrite.TextAlignment.Center, readingDirection: language.ReadingDirection),
-        renderer.CreateTextStyle(language.Locale, 13f, textAlignment: Vortice.DirectWrite.TextAlignment.Leading, readingDirection: language.ReadingDirection),
-        renderer.CreateTextStyle(language.Locale, 11f, textAlignment: Vortice.DirectWrite.TextAlignment.Leading, readingDirection: language.ReadingDirection),
-        renderer.CreateTextStyle(language.Locale, Inset, textAlignment: Vortice.DirectWrite.TextAlignment.Center, readingDirection: language.ReadingDirection));
+        renderer.CreateTextStyle(language.Locale, 11f, alignment: Vortice.DirectWrite.TextAlignment.Leading, readingDirection: language.ReadingDirection),
+        renderer.CreateTextStyle(language.Locale, 11f, alignment: Vortice.DirectWrite.TextAlignment.Center, readingDirection: language.ReadingDirection),
+        renderer.CreateTextStyle(language.Locale, 13f, alignment: Vortice.DirectWrite.TextAlignment.Leading, readingDirection: language.ReadingDirection),
+        renderer.CreateTextStyle(language.Locale, 11f, alignment: Vortice.DirectWrite.TextAlignment.Leading, readingDirection: language.ReadingDirection),
+        renderer.CreateTextStyle(language.Locale, Inset, alignment: Vortice.DirectWrite.TextAlignment.Center, readingDirection: language.ReadingDirection));
     private void DisposeStyles()
     {
         _buttonStyle.Dispose();

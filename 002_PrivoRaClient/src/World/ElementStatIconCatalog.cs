@@ -28,7 +28,7 @@ internal sealed class ElementStatIconCatalog : IDisposable
     public ElementStatIconCatalog(GraphicsDevice graphicsDevice, string dataDirectory)
     {
         _graphicsDevice = graphicsDevice;
-        _path = Path.Combine(MapAssetPaths.GetLibraryDirectory(dataDirectory, MirProfile.Saltoria),
+        _path = Path.Combine(MapAssetPaths.GetLibraryDirectory(dataDirectory, MirProfile.Mir3),
             MirImageLibraries.GetFileName(MirImageLibrary.GameInter));
         Load();
     }

@@ -113,7 +113,7 @@ internal sealed class EquipmentPaperDoll : IDisposable
             equipment = OpenNumericLibrary(Path.Combine(directory, _presentation.EquipmentLibrary));
             imageBase = _presentation.UsesSharedInterfaceBase
                 ? OpenNumericLibrary(MapAssetPaths.GetSharedLibraryPath(_dataDirectory,
-                    MirImageLibraries.GetFileName(MirImageLibrary.Mir2UiImage)))
+                    MirImageLibraries.GetFileName(MirImageLibrary.ProgUse)))
                 : character;
             _baseLibrary = imageBase;
             _equipmentLibrary = equipment;
@@ -162,7 +162,7 @@ internal sealed class EquipmentPaperDoll : IDisposable
         {
             PointF origin = GetOrigin(bounds);
             DrawArmourEffect(viewport, origin, inventory);
-            bool hasAccessory = inventory.TryGetEquipment(EquipmentSlot.Accessory, out var accessory);
+            bool hasAccessory = inventory.TryGetEquipment(EquipmentSlot.Helmet, out var accessory);
             // Back hair and front hair are drawn only when no accessory is equipped; an accessory
             // takes the front-hair position in the layer order.
             if (!hasAccessory && _presentation.BackHairIndex is { } backHairIndex &&
@@ -206,7 +206,7 @@ internal sealed class EquipmentPaperDoll : IDisposable
         IEquipmentView inventory)
     {
         // The aura is presentation-only: it never changes the equipment mask or requires an item slot.
-        _armourEffects.CompleteLoads(prepareFrames: 4, budget: TimeSpan.FromMilliseconds(2));
+        _armourEffects.CompleteLoads(maximumFrames: 4, budget: TimeSpan.FromMilliseconds(2));
         if (!inventory.TryGetEquipment(EquipmentSlot.Armour, out var armour) ||
             _presentation.SelectArmourEffect(inventory.GetDefinition(
                 armour.ItemDefinitionId)) is not { } effect)
@@ -219,14 +219,14 @@ internal sealed class EquipmentPaperDoll : IDisposable
         for (int offset = 0; offset < effect.FrameCount; offset++)
         {
             _armourEffects.GetFrame(_armourEffectLibraryPath,
-                effect.StartIndex + offset, decode: false);
+                effect.StartIndex + offset, false);
         }
 
         // Converts the timestamp to hundredths of a second: for example, 2,500,000 ticks at a 10
         // MHz frequency gives 250 ms, so a value of 2.
         long ticks = (long)(Stopwatch.GetTimestamp() * 1000.0 / Stopwatch.Frequency / 100.0);
         var texture = _armourEffects.GetFrame(_armourEffectLibraryPath,
-            effect.GetImageIndex(ticks), decode: false);
+            effect.GetImageIndex(ticks), false);
         // Frames still loading return null and the aura is simply skipped for this draw.
         if (texture is null)
             return;
@@ -358,8 +358,8 @@ internal sealed class EquipmentPaperDoll : IDisposable
         appearance.Profile switch
         {
             MirProfile.Mir2 => new ProfilePresentation(
-                MirImageLibraries.GetFileName(MirImageLibrary.Mir2CharacterData),
-                MirImageLibraries.GetFileName(MirImageLibrary.Mir2CharacterEquipment),
+                MirImageLibraries.GetFileName(MirImageLibrary.PrgUse),
+                MirImageLibraries.GetFileName(MirImageLibrary.StateItem),
                 Mir2MaleBaseIndex + (byte)appearance.Gender,
                 appearance.Hair == 0 ? null : Mir2MaleHairIndex + appearance.Hair +
                     (appearance.Gender == CharacterGender.Female
@@ -370,8 +370,8 @@ internal sealed class EquipmentPaperDoll : IDisposable
                     item.Shape, appearance.Gender)),
             // Heroclient's Mir3 seat and class/gender hair rules are independent of the cosmetic slot.
             MirProfile.Mir3 => new ProfilePresentation(
-                MirImageLibraries.GetFileName(MirImageLibrary.Mir3Equipment),
-                MirImageLibraries.GetFileName(MirImageLibrary.Mir3InterfaceEffect),
+                MirImageLibraries.GetFileName(MirImageLibrary.Equip),
+                MirImageLibraries.GetFileName(MirImageLibrary.StateItem),
                 (byte)appearance.Gender, GetMir3HairIndex(appearance),
                 appearance.Class == CharacterClass.Wizard &&
                     appearance.Gender == CharacterGender.Female && appearance.Hair == 1

@@ -32,40 +32,40 @@ internal static class EquipmentSlotLayout
     {
         return profile switch
         {
-            MirProfile.WestwardJourney =>
+            MirProfile.Mir2 =>
             [
                 Place(EquipmentSlot.Weapon, 0, 0, 570),
-                Place(EquipmentSlot.Accessory2, 0, 1, -1),
+                Place(EquipmentSlot.Amulet, 0, 1, -1),
                 Place(EquipmentSlot.Helmet, 3, 0, 30),
-                Place(EquipmentSlot.Armor, 4, 0, gender == CharacterGender.Male ? 60 : 80),
-                Place(EquipmentSlot.Weapon2, 5, 0, 100),
+                Place(EquipmentSlot.Armour, 4, 0, gender == CharacterGender.Male ? 60 : 80),
+                Place(EquipmentSlot.Light, 5, 0, 100),
                 Place(EquipmentSlot.Necklace, 5, 1, 131),
-                Place(EquipmentSlot.Bracelet1, 0, 2, 222),
-                Place(EquipmentSlot.Ring1, 0, 3, 180),
-                Place(EquipmentSlot.Ring2, 5, 3, 180),
-                Place(EquipmentSlot.Bracelet2, 0, 4, 145),
-                Place(EquipmentSlot.Bracelet3, 5, 4, 145),
-                Place(EquipmentSlot.Weapon3, 0, 6, 550),
-                Place(EquipmentSlot.HorseArmour, 2, 6, 257),
-                Place(EquipmentSlot.MoonLightStone, 3, 6, 270),
-                Place(EquipmentSlot.Accessory3, 5, 6, 560)
+                Place(EquipmentSlot.BraceletLeft, 0, 2, 222),
+                Place(EquipmentSlot.RingLeft, 0, 3, 180),
+                Place(EquipmentSlot.RingRight, 5, 3, 180),
+                Place(EquipmentSlot.BraceletRight, 0, 4, 145),
+                Place(EquipmentSlot.Poison, 5, 4, 145),
+                Place(EquipmentSlot.Emblem, 0, 6, 550),
+                Place(EquipmentSlot.Belt, 2, 6, 257),
+                Place(EquipmentSlot.Boots, 3, 6, 270),
+                Place(EquipmentSlot.Stone, 5, 6, 560)
             ],
-            MirProfile.Awakening =>
+            MirProfile.Mir3 =>
             [
-                Place(EquipmentSlot.Weapon4, 0, 0, 325),
-                Place(EquipmentSlot.Accessory2, 0, 1, -1),
+                Place(EquipmentSlot.Weapon, 0, 0, 325),
+                Place(EquipmentSlot.Amulet, 0, 1, -1),
                 Place(EquipmentSlot.Helmet, 2, 0, 1042),
-                Place(EquipmentSlot.Armor, 3, 0, gender == CharacterGender.Male ? 941 : 951),
-                Place(EquipmentSlot.Weapon2, 5, 0, 370),
+                Place(EquipmentSlot.Armour, 3, 0, gender == CharacterGender.Male ? 941 : 951),
+                Place(EquipmentSlot.Light, 5, 0, 370),
                 Place(EquipmentSlot.Necklace, 5, 1, 291),
-                Place(EquipmentSlot.Bracelet1, 5, 3, 870),
-                Place(EquipmentSlot.Ring1, 0, 4, 646),
-                Place(EquipmentSlot.Ring2, 5, 4, 646),
-                Place(EquipmentSlot.Bracelet2, 0, 5, 530),
-                Place(EquipmentSlot.Bracelet3, 5, 5, 530),
-                Place(EquipmentSlot.HorseArmour, 2, 6, 132),
-                Place(EquipmentSlot.MoonLightStone, 3, 6, 330),
-                Place(EquipmentSlot.Accessory3, 5, 6, 1361)
+                Place(EquipmentSlot.BraceletLeft, 5, 3, 870),
+                Place(EquipmentSlot.RingLeft, 0, 4, 646),
+                Place(EquipmentSlot.RingRight, 5, 4, 646),
+                Place(EquipmentSlot.BraceletRight, 0, 5, 530),
+                Place(EquipmentSlot.Poison, 5, 5, 530),
+                Place(EquipmentSlot.Belt, 2, 6, 132),
+                Place(EquipmentSlot.Boots, 3, 6, 330),
+                Place(EquipmentSlot.Stone, 5, 6, 1361)
             ],
             _ => throw new ArgumentOutOfRangeException(nameof(profile))
         };

@@ -9,7 +9,6 @@ using Vortice.Mathematics;
 using CombatElement = PrivoRa.Shared.World.CombatElement;
 using Point = System.Drawing.PointF;
 using Rectangle = System.Drawing.RectangleF;
-using Size = System.Drawing.SizeF;
 
 namespace PrivoRa.Client.World;
 
@@ -76,23 +75,23 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
     /// </summary>
     private static readonly CombatElement[] Elements =
     [
-        CombatElement.Physical, CombatElement.Fire, CombatElement.Lightning,
-        CombatElement.Energy, CombatElement.Ice, CombatElement.Poison,
-        CombatElement.Warp
+        CombatElement.Fire, CombatElement.Ice, CombatElement.Lightning,
+        CombatElement.Wind, CombatElement.Holy, CombatElement.Dark,
+        CombatElement.Phantom
     ];
 
     private static readonly StatType[] ElementAttackStats =
     [
-        StatType.PhysicalAttack, StatType.FireAttack, StatType.LightningAttack,
-        StatType.EnergyAttack, StatType.IceAttack, StatType.PoisonAttack,
-        StatType.WarpAttack
+        StatType.FireAttack, StatType.IceAttack, StatType.LightningAttack,
+        StatType.WindAttack, StatType.HolyAttack, StatType.DarkAttack,
+        StatType.PhantomAttack
     ];
 
     private static readonly StatType[] ElementResistanceStats =
     [
-        StatType.PhysicalResistance, StatType.FireResistance, StatType.LightningResistance,
-        StatType.EnergyResistance, StatType.IceResistance, StatType.PoisonResistance,
-        StatType.WarpResistance
+        StatType.FireResistance, StatType.IceResistance, StatType.LightningResistance,
+        StatType.WindResistance, StatType.HolyResistance, StatType.DarkResistance,
+        StatType.PhantomResistance
     ];
 
     private static readonly Color4 EmptySlotImageTint =
@@ -267,9 +266,9 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
         // GetSlot yields None off the Character tab or between cells, and no equipment is looked
         // up for None. A move is queued only when the inventory reports a quick-transfer target.
         if (_inventory.TryGetEquipment(slot, out EquipmentItemSnapshot item)
-            && _inventory.GetQuickTransferSlot(item.Id, ItemOwnerType.Equipment) is int target)
+            && _inventory.GetQuickTransferSlot(item.Id, ItemOwnerType.CharacterInventory) is int target)
         {
-            PendingItemMove = new ItemMoveRequestMessage(item.Id, ItemOwnerType.Equipment, target);
+            PendingItemMove = new ItemMoveRequestMessage(item.Id, ItemOwnerType.CharacterInventory, target);
         }
     }
 
@@ -468,7 +467,7 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
     private void DrawForeground(UiRasterizer renderer, Rectangle bounds, InterfacePalette palette)
     {
         DrawCloseButton(renderer, _language.FlowDirection, _titleStyle,
-            palette, divider: true);
+            palette, true);
         _tabs.Draw(renderer, _tabStyle, palette);
         if ((CharacterWindowTab)_tabs.Selected == CharacterWindowTab.Stats)
         {
@@ -495,9 +494,9 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
                 if (item.Id == _selectedItemId)
                     ItemPresentation.DrawSelection(renderer, cell, palette);
             }
-            else if (placement.Slot == EquipmentSlot.Torch)
+            else if (placement.Slot == EquipmentSlot.Light)
             {
-                renderer.Text(_language.EquipmentSlotName(EquipmentSlot.Torch),
+                renderer.Text(_language.EquipmentSlotName(EquipmentSlot.Light),
                     cell, _tabStyle, palette.Text);
             }
             if (placement.Slot == _hoveredSlot)
@@ -526,17 +525,17 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
         Stats stats = _user.HermitStats;
         float top = content.Top + 48F;
         DrawTwoStatRow(renderer, palette, content, top,
-            CreateRow(stats, StatType.HP), CreateRow(stats, StatType.MP));
+            CreateRow(stats, StatType.Health), CreateRow(stats, StatType.Mana));
         top += 26F;
         DrawTwoStatRow(renderer, palette, content, top,
-            CreateRangeRow(stats, StatType.MinimumDamageDC, StatType.MaximumDamageDC),
-            CreateRangeRow(stats, StatType.MinimumMagicDamage, StatType.MaximumMagicDamage));
+            CreateRangeRow(stats, StatType.MinAC, StatType.MaxAC),
+            CreateRangeRow(stats, StatType.MinAMC, StatType.MaxAMC));
         top += CompactStatRowHeight;
         DrawTwoStatRow(renderer, palette, content, top,
-            CreateRow(stats, StatType.MaximumSpiritualMagicDamage), CreateRow(stats, StatType.MaximumTaoistDamage));
+            CreateRow(stats, StatType.MaxDC), CreateRow(stats, StatType.MaxMC));
         top += CompactStatRowHeight;
         DrawRightStatRow(renderer, palette, content, top,
-            CreateRow(stats, StatType.MaximumSorceryDamage));
+            CreateRow(stats, StatType.MaxSC));
         DrawElementTable(renderer, palette, content, stats, HermitElementTableTop, false);
         if (!_readOnly)
             _hermitRerollButton.Draw(renderer, _tabStyle, palette);
@@ -552,24 +551,24 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
 
         float top = content.Top + 6F;
         DrawTwoStatRow(renderer, palette, content, top,
-            CreateRow(stats, StatType.HP), CreateRow(stats, StatType.MP));
+            CreateRow(stats, StatType.Health), CreateRow(stats, StatType.Mana));
         top += 26F;
         DrawTwoStatRow(renderer, palette, content, top,
-            CreateRangeRow(stats, StatType.MinimumDamageDC, StatType.MaximumDamageDC),
-            CreateRangeRow(stats, StatType.MinimumMagicDamage, StatType.MaximumMagicDamage));
+            CreateRangeRow(stats, StatType.MinAC, StatType.MaxAC),
+            CreateRangeRow(stats, StatType.MinAMC, StatType.MaxAMC));
         top += CompactStatRowHeight;
         DrawTwoStatRow(renderer, palette, content, top,
-            CreateRangeRow(stats, StatType.MinimumSpiritualMagicDamage, StatType.MaximumSpiritualMagicDamage),
-            CreateRangeRow(stats, StatType.MinimumTaoistDamage, StatType.MaximumTaoistDamage));
+            CreateRangeRow(stats, StatType.MinDC, StatType.MaxDC),
+            CreateRangeRow(stats, StatType.MinMC, StatType.MaxMC));
         top += CompactStatRowHeight;
         DrawRightStatRow(renderer, palette, content, top,
-            CreateRangeRow(stats, StatType.MinimumSorceryDamage, StatType.MaximumSorceryDamage));
+            CreateRangeRow(stats, StatType.MinSC, StatType.MaxSC));
         top += 26F;
         DrawTwoStatRow(renderer, palette, content, top,
-            CreateRow(stats, StatType.MagicAttack), CreateRow(stats, StatType.SpiritualMagicAttack));
+            CreateRow(stats, StatType.Accuracy), CreateRow(stats, StatType.Agility));
         top += CompactStatRowHeight;
         DrawTwoStatRow(renderer, palette, content, top,
-            CreateRow(stats, StatType.TaoistAttack), CreateRow(stats, StatType.SorceryAttack));
+            CreateRow(stats, StatType.AttackSpeed), CreateRow(stats, StatType.Luck));
         top += 26F;
         DrawTwoStatRow(renderer, palette, content, top,
             CreateRow(stats, StatType.Carry), CreateRow(stats, StatType.Weight));
@@ -820,7 +819,7 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
     /// </summary>
     private static (UiTextStyle, UiTextStyle, UiTextStyle, UiTextStyle, UiTextStyle)
         CreateStyles(UiRasterizer renderer, InterfaceLanguage language)
-        => (UiWindowChrome.CreateTitleStyle(renderer, language, headerArtwork: false),
+        => (UiWindowChrome.CreateTitleStyle(renderer, language),
             renderer.CreateTextStyle(language.Locale, 17F, TextAlignment.Center,
                 language.ReadingDirection, ParagraphAlignment.Center),
             renderer.CreateTextStyle(language.Locale, 13F, TextAlignment.Center,

@@ -20,6 +20,10 @@ internal abstract class GameFloatingWindow : UiWindow, IGameFloatingWindow
         UiViewport viewport,
         InterfacePalette palette);
 
+    /// <summary>
+    /// A game window starts closed and has a close button unless it says otherwise; the HUD, chat
+    /// and bars pass closable false and initially open.
+    /// </summary>
     protected GameFloatingWindow(
         float width,
         float height,
@@ -28,13 +32,13 @@ internal abstract class GameFloatingWindow : UiWindow, IGameFloatingWindow
         float minimumHeight,
         float maximumWidth,
         float maximumHeight,
-        UiWindowLayout? layout,
+        UiWindowLayout? layout = null,
         UiWindowAnchor defaultAnchor = UiWindowAnchor.TopRight,
         float defaultMargin = 0f,
         bool resizable = true,
         bool draggable = true,
-        bool closable = false,
-        bool initiallyOpen = true)
+        bool closable = true,
+        bool initiallyOpen = false)
         : base(
             width,
             height,

@@ -54,10 +54,10 @@ internal sealed class GameStoreWindow : GameFloatingWindow, IDisposable
         _inventory = inventory;
         _textures = textures;
         (_title, _body, _button) = Styles(renderer, language);
-        _search = new(350, 30, _searchEditor, _body, textInput: textInput, onTextChanged: FilterChanged, onLayoutChanged: InvalidateChrome);
+        _search = new(350, 30, _searchEditor, _body, false, textInput, invalidated: InvalidateChrome, textChanged: FilterChanged);
         _currency = new(170, 30, 30,
-            new UiComboOption<GameStoreCurrency>(GameStoreCurrency.Gold, "Game Gold"),
-            new UiComboOption<GameStoreCurrency>(GameStoreCurrency.GamblingGold, "Hunt Gold"));
+            new UiComboOption<GameStoreCurrency>(GameStoreCurrency.GameGold, "Game Gold"),
+            new UiComboOption<GameStoreCurrency>(GameStoreCurrency.HuntGold, "Hunt Gold"));
     }
     public bool HasTextInputFocus => _search.IsFocused;
     /// <summary>
@@ -68,7 +68,7 @@ internal sealed class GameStoreWindow : GameFloatingWindow, IDisposable
         IsOpen && !_confirmation.HasValue && _hoveredItemId != 0
             ? new(0, _inventory.GetDefinition(_hoveredItemId), 1,
                 _inventory.GetDefinition(_hoveredItemId).BaseDurability, new(), new(), null,
-                new(0, 0, 0, false, _currency.Selected == GameStoreCurrency.GamblingGold, 0))
+                new(0, 0, 0, false, _currency.Selected == GameStoreCurrency.HuntGold, 0))
             : null;
     public void DefocusText() => _search.SetFocused(false);
     public void Open()
@@ -111,7 +111,7 @@ internal sealed class GameStoreWindow : GameFloatingWindow, IDisposable
         // either case.
         if (_pending is null && _request is null)
             _request = new GameStoreRequestMessage(GameStoreAction.Query, Guid.Empty, 0,
-                GameStoreCurrency.Gold, 1, 0, 0, page ?? _state?.Page ?? 0);
+                GameStoreCurrency.GameGold, 1, 0, 0, page ?? _state?.Page ?? 0);
         _nextRefresh = Environment.TickCount64 + 2000;
     }
     private void UpdateCategories()
@@ -262,7 +262,7 @@ internal sealed class GameStoreWindow : GameFloatingWindow, IDisposable
                 case Action.Buy:
                     var purchase = _inventory.GetDefinition(hit.Id);
                     _confirmationName = purchase.Name;
-                    _confirmation = new(GameStoreAction.Purchase, Guid.NewGuid(), purchase.Id,
+                    _confirmation = new(GameStoreAction.Buy, Guid.NewGuid(), purchase.Id,
                         _currency.Selected, _quantities.GetValueOrDefault(purchase.Id, 1),
                         GameStoreRules.Price(purchase, _currency.Selected));
                     break;
@@ -275,8 +275,8 @@ internal sealed class GameStoreWindow : GameFloatingWindow, IDisposable
                     _confirmation = new(GameStoreAction.Refund, Guid.NewGuid(), 0, receipt.Currency,
                         Math.Min(receipt.Refundable, _refundQuantities.GetValueOrDefault(receipt.Id, 1)), receipt.UnitPrice, receipt.Id, _state.Value.Page);
                     break;
-                case Action.TopUp: Queue(new(GameStoreAction.TopUp, Guid.NewGuid(), 0,
-                    GameStoreCurrency.Gold, (int)hit.Id)); break;
+                case Action.TopUp: Queue(new(GameStoreAction.TestTopUp, Guid.NewGuid(), 0,
+                    GameStoreCurrency.GameGold, (int)hit.Id)); break;
                 case Action.Confirm when _confirmation is not null: Queue(_confirmation.Value); break;
                 case Action.Cancel: _confirmation = null; break;
                 case Action.Previous: _historyScroll.Reset(); QueueQuery(_state!.Value.Page - 1); break;
@@ -401,7 +401,7 @@ internal sealed class GameStoreWindow : GameFloatingWindow, IDisposable
         // open. Yes is disabled while a request is pending.
         _hits.Clear();
         UiWindowChrome.DrawArtworkHeading(renderer, dialog, palette);
-        renderer.Text(confirmation.Action == GameStoreAction.Purchase
+        renderer.Text(confirmation.Action == GameStoreAction.Buy
                 ? _language.GameStoreConfirm : _language.GameStoreRefund,
             UiWindowChrome.GetArtworkTitleBounds(dialog, 52), _title, palette.Text);
         // The overflow guard divides long.MaxValue by Amount before multiplying, so a total that
@@ -471,7 +471,7 @@ internal sealed class GameStoreWindow : GameFloatingWindow, IDisposable
             int quantity = _quantities.GetValueOrDefault(item.Id, 1);
             // _state is assumed present here. Filtered returns nothing without a state, so this
             // line is never reached before the first state arrives.
-            long balance = _currency.Selected == GameStoreCurrency.Gold
+            long balance = _currency.Selected == GameStoreCurrency.GameGold
                 ? _state!.Value.GameGold : _state!.Value.HuntGold;
             Text(renderer, palette, price > 0 ? $"{price:N0}\n{CurrencyName(_currency.Selected)}" : "—",
                 new RectangleF(iconBounds.Right + 10, card.Top + 46, card.Right - iconBounds.Right - 20, 50));
@@ -536,7 +536,7 @@ internal sealed class GameStoreWindow : GameFloatingWindow, IDisposable
         Button(renderer, palette, new(area.Right - 30, area.Top, 30, area.Height), "+", Action.Plus, enabled, id);
     }
     private static string CurrencyName(GameStoreCurrency currency) =>
-        currency == GameStoreCurrency.Gold ? "Game Gold" : "Hunt Gold";
+        currency == GameStoreCurrency.GameGold ? "Game Gold" : "Hunt Gold";
     private void Text(UiRasterizer renderer, InterfacePalette palette, string text, RectangleF area) =>
         renderer.Text(text, area, _body, palette.Text);
     private void Button(UiRasterizer renderer, InterfacePalette palette, RectangleF area, string text, Action action,
@@ -558,7 +558,7 @@ internal sealed class GameStoreWindow : GameFloatingWindow, IDisposable
     }
     private static (UiTextStyle Title, UiTextStyle Body, UiTextStyle Button) Styles(UiRasterizer renderer, InterfaceLanguage language) =>
         (UiWindowChrome.CreateTitleStyle(renderer, language),
-            renderer.CreateTextStyle(language.Locale, Gap, textDirection: language.ReadingDirection),
+            renderer.CreateTextStyle(language.Locale, Gap, TextAlignment.Leading, language.ReadingDirection),
             renderer.CreateTextStyle(language.Locale, Gap, TextAlignment.Center, language.ReadingDirection));
     public void SetLanguage(UiRasterizer renderer, InterfaceLanguage language)
     {
@@ -631,16 +631,16 @@ internal sealed class GameStoreWindow : GameFloatingWindow, IDisposable
     }
     private void ServicePointerDown(PointF point)
     {
-        if (_service!.Value.SubType == ItemSubType.Rename && _search.Contains(point))
+        if (_service!.Value.SubType == ItemSubType.NameChange && _search.Contains(point))
         {
             _search.PointerDown(_renderer, point, ExtendPointerSelection); return;
         }
-        if (_service.Value.SubType == ItemSubType.Restyle)
+        if (_service.Value.SubType == ItemSubType.AppearanceChange)
         {
             if (_hair.Contains(point)) { _hair.Click(point); _colour.Collapse(); InvalidateChrome(); return; }
             if (_colour.Contains(point)) { _colour.Click(point); _hair.Collapse(); InvalidateChrome(); return; }
         }
-        if (_service.Value.SubType == ItemSubType.Reforge && _armour.Contains(point))
+        if (_service.Value.SubType == ItemSubType.ArmourGenderChange && _armour.Contains(point))
         { _armour.Click(point); InvalidateChrome(); return; }
         _hair.Collapse(); _colour.Collapse(); _armour.Collapse();
         DefocusText(); _pressed = FindHit(point); _hovered = _pressed;
@@ -661,30 +661,30 @@ internal sealed class GameStoreWindow : GameFloatingWindow, IDisposable
         DrawCloseButton(renderer, _language.FlowDirection, _title, palette, true);
         string instructions = _service.Value.SubType switch
         {
-            ItemSubType.Rename => "Choose a new character name (2–20 letters and digits). After a successful change, you must wait seven days to change it again.",
-            ItemSubType.Restyle => "Choose your hair style and colour. Check the preview before confirming. There is no cooldown.",
+            ItemSubType.NameChange => "Choose a new character name (2–20 letters and digits). After a successful change, you must wait seven days to change it again.",
+            ItemSubType.AppearanceChange => "Choose your hair style and colour. Check the preview before confirming. There is no cooldown.",
             _ => "Select the armour to change. Its upgrades, durability, colour and binding are retained. A Hunt Gold voucher also binds the armour.",
         };
         Text(renderer, palette, instructions, new(Bounds.Left + 36, Bounds.Top + 65, 868, 75));
         switch (_service.Value.SubType)
         {
-            case ItemSubType.Rename:
+            case ItemSubType.NameChange:
                 _search.Draw(renderer, palette); break;
-            case ItemSubType.Restyle:
+            case ItemSubType.AppearanceChange:
                 Text(renderer, palette, "Hair style", new(Bounds.Left + 36, Bounds.Top + 150, 300, 26));
                 Text(renderer, palette, "Hair colour", new(Bounds.Left + 36, Bounds.Top + 212, 300, 26));
                 _hair.Draw(renderer, _button, palette);
                 _colour.Draw(renderer, _button, palette);
                 break;
-            case ItemSubType.Reforge:
+            case ItemSubType.ArmourGenderChange:
                 _armour.Draw(renderer, _button, palette); break;
         }
         Text(renderer, palette, "One voucher is consumed only when the change succeeds.", new(Bounds.Left + 36, Bounds.Bottom - 140, 868, 35));
         string name = _searchEditor.Text.Trim();
         bool confirmEnabled = _service.Value.SubType switch
         {
-            ItemSubType.Rename => name is { Length: >= 2 and <= 20 } && name.All(char.IsLetterOrDigit),
-            ItemSubType.Reforge => _armour.Selected != 0,
+            ItemSubType.NameChange => name is { Length: >= 2 and <= 20 } && name.All(char.IsLetterOrDigit),
+            ItemSubType.ArmourGenderChange => _armour.Selected != 0,
             _ => true,
         };
         Button(renderer, palette, new(Bounds.Left + 240, Bounds.Bottom - 75, 180, 36), "Confirm change",
@@ -696,9 +696,8 @@ internal sealed class GameStoreWindow : GameFloatingWindow, IDisposable
     }
     private void DrawServicePreview(UiViewport viewport)
     {
-        if (_service!.Value.SubType != ItemSubType.Restyle || _createPreview is null) return;
-        var appearance = _serviceAppearance;
-        appearance.Hair = _hair.Selected; appearance.HairColour = _colour.Selected;
+        if (_service!.Value.SubType != ItemSubType.AppearanceChange || _createPreview is null) return;
+        var appearance = _serviceAppearance with { Hair = _hair.Selected, HairColour = _colour.Selected };
         // The paper doll is rebuilt only when the previewed appearance changes. The old one is
         // disposed first so each selection does not leak a preview.
         if (_previewAppearance != appearance)
@@ -717,7 +716,14 @@ internal sealed class GameStoreWindow : GameFloatingWindow, IDisposable
     {
         public ItemDefinition GetDefinition(long id) => inventory.GetDefinition(id);
         public bool TryGetDefinition(long id, out ItemDefinition definition) => inventory.TryGetDefinition(id, out definition);
-        public bool TryGetEquipment(EquipmentSlot slot, out EquipmentItemSnapshot item) =>
-            slot == EquipmentSlot.Helmet ? (item = default, false) : inventory.TryGetEquipment(slot, out item);
+        public bool TryGetEquipment(EquipmentSlot slot, out EquipmentItemSnapshot item)
+        {
+            item = default;
+            return slot != EquipmentSlot.Helmet && inventory.TryGetEquipment(slot, out item);
+        }
+        public bool TryGetEquipment(long itemId, out EquipmentItemSnapshot item) =>
+            inventory.TryGetEquipment(itemId, out item) && item.Slot != EquipmentSlot.Helmet;
+        public bool TryGetCarriedInventorySnapshot(long itemId, out InventoryItemSnapshot item) =>
+            inventory.TryGetCarriedInventorySnapshot(itemId, out item);
     }
 }

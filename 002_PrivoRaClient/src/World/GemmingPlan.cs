@@ -28,7 +28,7 @@ internal sealed class GemmingRun(GemmingPlan plan)
         if (!inventory.TryGetItem(Plan.ItemId, out var item)
             || item.IsLocked
             || !inventory.TryGetDefinition(Plan.GemDefinitionId, out var gem)
-            || gem.Shape == GemShape.Rare
+            || gem.Rarity == ItemRarity.Rare
             || !GemRules.CanUpgrade(gem, inventory.GetDefinition(item.ItemDefinitionId)))
         {
             StopReason = GemmingStopReason.ItemUnavailable;
@@ -80,11 +80,11 @@ internal sealed class GemmingRun(GemmingPlan plan)
         IsAwaitingResult = false;
         // Only Success, Failure and CriticalFailure count against MaximumGems; any other result
         // stops the run as Rejected without consuming the limit.
-        if (result is GemResult.Success or GemResult.Failure or GemResult.CriticalFailure)
+        if (result is GemResult.Success or GemResult.Failed or GemResult.CriticalFailure)
             Used++;
         if (result == GemResult.CriticalFailure)
             StopReason = GemmingStopReason.CriticalFailure;
-        else if (result is not GemResult.Success and not GemResult.Failure)
+        else if (result is not GemResult.Success and not GemResult.Failed)
             StopReason = GemmingStopReason.Rejected;
     }
 

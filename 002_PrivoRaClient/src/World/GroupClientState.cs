@@ -39,9 +39,7 @@ internal sealed class GroupClientState
             {
                 if (!Members[i].IsLeader)
                     continue;
-                var corrected = Members[i];
-                corrected.IsLeader = false;
-                Members[i] = corrected;
+                Members[i] = Members[i] with { IsLeader = false };
             }
         }
         var index = Members.FindIndex(member => member.CharacterId == row.CharacterId);
@@ -60,12 +58,7 @@ internal sealed class GroupClientState
             return;
         // Rows are copied out, changed and written back, as the mutations require for a value-type
         // row.
-        var row = Members[index];
-        row.MapId = message.MapId;
-        row.X = message.X;
-        row.Y = message.Y;
-        row.IsDead = message.IsDead;
-        Members[index] = row;
+        Members[index] = Members[index] with { MapId = message.MapId, X = message.X, Y = message.Y, IsDead = message.IsDead };
     }
 
     public void Remove(long characterId)

@@ -1,6 +1,5 @@
 using System.Drawing;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Rendering;
 using PrivoRa.Client.UserInterface;
 using PrivoRa.Shared.Networking;
 using Vortice.DirectWrite;

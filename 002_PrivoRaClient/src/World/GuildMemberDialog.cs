@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using PrivoRa.Client.Graphics;
 using PrivoRa.Client.UserInterface;
-using PrivoRa.Client.UserInterface.Styles;
 using PrivoRa.Shared.Networking;
 using Vortice.Mathematics;
 
@@ -68,9 +67,7 @@ internal sealed class GuildMemberDialog : GameFloatingWindow, IDisposable
     private GuildMemberEditMessage? _pendingEdit;
 
     public GuildMemberDialog(UiRasterizer renderer, InterfaceLanguage language, UiTextInputScope textInput, GuildClientState state)
-        : base(width: Width, height: Height, closeButtonSize: 34f, minimumWidth: Width, minimumHeight: Height,
-              maximumWidth: Width, maximumHeight: Height, defaultAnchor: UiWindowAnchor.Center, isResizable: false,
-              remembersBounds: true, showsBorder: false)
+        : base(Width, Height, 34f, Width, Height, Width, Height, null, UiWindowAnchor.Center, resizable: false)
     {
         _renderer = renderer;
         _language = language;
@@ -285,7 +282,7 @@ internal sealed class GuildMemberDialog : GameFloatingWindow, IDisposable
     /// <summary>
     /// Editing needs ManageRoles. A leader's row is editable only by the leader themselves.
     /// </summary>
-    private bool CanEdit() => _state.SelfHas(GuildPermissions.ManageRoles) && (!IsLeader() || _characterId == _state.SelfCharacterId);
+    private bool CanEdit() => _state.SelfHas(GuildPermissions.EditMember) && (!IsLeader() || _characterId == _state.SelfCharacterId);
 
     private void Submit(bool transferLeadership)
     {
@@ -369,10 +366,10 @@ internal sealed class GuildMemberDialog : GameFloatingWindow, IDisposable
             right = DrawButton(renderer, palette, right, top, 152f, _confirmingTransfer ? _language.GuildConfirmTransfer : _language.GuildTransferLeadership, MemberAction.TransferLeadership);
         // The kick button is hidden for the leader, for oneself, and without the Kick permission.
         // It sits at the left edge, apart from the right-aligned buttons.
-        if (leader || member.CharacterId == _state.SelfCharacterId || !_state.SelfHas(GuildPermissions.Kick)) return;
+        if (leader || member.CharacterId == _state.SelfCharacterId || !_state.SelfHas(GuildPermissions.RemoveMember)) return;
         var bounds = new RectangleF(content.Left, top, 118f, ButtonHeight);
         var hit = AddHitArea(bounds, MemberAction.Kick);
-        UiWindowChrome.DrawButtonSurface(renderer, bounds, palette, enabled: true, pressed: false, hovered: _hovered == hit);
+        UiWindowChrome.DrawButtonSurface(renderer, bounds, palette, enabled: true, highlighted: _hovered == hit, pressed: false);
         renderer.Text(_confirmingKick ? _language.GuildConfirmKick : _language.GuildKick, bounds, _buttonStyle, palette.Text);
     }
 
@@ -380,7 +377,7 @@ internal sealed class GuildMemberDialog : GameFloatingWindow, IDisposable
     {
         var bounds = new RectangleF(right - width, top, width, ButtonHeight);
         var hit = AddHitArea(bounds, action);
-        UiWindowChrome.DrawButtonSurface(renderer, bounds, palette, enabled: true, pressed: false, hovered: _hovered == hit);
+        UiWindowChrome.DrawButtonSurface(renderer, bounds, palette, enabled: true, highlighted: _hovered == hit, pressed: false);
         renderer.Text(text, bounds, _buttonStyle, palette.Text);
         // Buttons are laid out right to left. The return value is the next right edge, one
         // ButtonGap to the left of this button.

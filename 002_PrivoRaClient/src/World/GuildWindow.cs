@@ -80,7 +80,7 @@ internal sealed class GuildWindow : GameFloatingWindow, IDisposable
         // Depot capacity is fixed at 80 slots, the full 16 by 5 grid. The predicate rejects any
         // slot outside 0..79.
         _storageGrid = new ItemGrid(StorageColumns, 5,
-            showCount: false, () => 80,
+            false, () => 80,
             slot => slot >= 0 && slot < 80, GetStorageGridItem, textures,
             _foregroundCache.Invalidate);
         _nameInput = new UiTextBox(0f, 0f, _nameEditor, _bodyStyle, false, textInput, 20, Invalidate);
@@ -356,14 +356,14 @@ internal sealed class GuildWindow : GameFloatingWindow, IDisposable
         // A right-click withdrawal needs both the server-granted transfer flag and the withdraw
         // permission. Otherwise the click does nothing.
         if (!_state.InGuild || _tabs.Selected != GuildTab.Storage || !_canTransfer
-            || !_state.SelfHas(GuildPermissions.WithdrawStorage)) return;
+            || !_state.SelfHas(GuildPermissions.TakeItem)) return;
         var storageSlot = _storageGrid.GetSlot(point, GetStorageGridBounds());
         // The move is queued only when the slot holds an item and the character inventory has a
         // free quick-transfer slot for it.
         if (_inventory.TryGetGuildStorage(storageSlot, out var item)
-            && _inventory.GetQuickTransferSlot(item.Id, ItemOwnerType.Character) is { } target)
+            && _inventory.GetQuickTransferSlot(item.Id, ItemOwnerType.CharacterInventory) is { } target)
         {
-            PendingItemMove = new ItemMoveRequestMessage(item.Id, ItemOwnerType.Character, target);
+            PendingItemMove = new ItemMoveRequestMessage(item.Id, ItemOwnerType.CharacterInventory, target);
         }
     }
 
@@ -403,7 +403,7 @@ internal sealed class GuildWindow : GameFloatingWindow, IDisposable
         {
             case GuildTab.Notice: if (_editingNotice) yield return _noticeInput; break;
             case GuildTab.Members:
-                if (_state.SelfHas(GuildPermissions.InviteMember)) yield return _inviteInput;
+                if (_state.SelfHas(GuildPermissions.AddMember)) yield return _inviteInput;
                 break;
         }
     }
@@ -543,7 +543,7 @@ internal sealed class GuildWindow : GameFloatingWindow, IDisposable
                     left + width - columns[4], row.Height), _smallStyle, OnlineColour);
             y += MemberRowHeight;
         }
-        var governs = _state.SelfHas(GuildPermissions.InviteMember);
+        var governs = _state.SelfHas(GuildPermissions.AddMember);
         var footer = _inviteInput.Bounds.Top - FooterCaptionHeight;
         // The member count moves right of the invite controls when they are shown, and starts at
         // the left edge when they are not.
@@ -625,7 +625,7 @@ internal sealed class GuildWindow : GameFloatingWindow, IDisposable
             new RectangleF(left, panel.Top + PanelInset - 2f, width, FooterCaptionHeight), _sectionStyle, palette.ButtonBorder);
         // A missing withdraw and deposit permission takes precedence over the transfer flag when
         // picking the caption.
-        var capability = !_state.SelfHas(GuildPermissions.WithdrawStorage) && !_state.SelfHas(GuildPermissions.DepositStorage)
+        var capability = !_state.SelfHas(GuildPermissions.TakeItem) && !_state.SelfHas(GuildPermissions.StoreItem)
             ? _language.GuildStorageNoAccess : _canTransfer
                 ? _language.StorageTransferAvailable : _language.StorageOrganizationOnly;
         renderer.Text(capability, new RectangleF(left, panel.Top + 32f, width, 20f), _smallStyle, palette.MutedText);

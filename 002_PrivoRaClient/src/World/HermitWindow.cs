@@ -81,7 +81,7 @@ internal sealed partial class HermitWindow : GameFloatingWindow, IDisposable
             UiTextBox box = new(70, 22, editor, _bodyStyle, false, textInput, 10, InvalidateChrome, TargetsChanged);
             _targets.Add(stat, (editor, box));
         }
-        _potion = new UiComboBox<ItemSubType>(0, 30, 30, new UiComboOption<ItemSubType>(ItemSubType.OblivionEssence, language.HermitOblivion), new UiComboOption<ItemSubType>(ItemSubType.WingedTigerEssence, language.HermitForgetfulness));
+        _potion = new UiComboBox<ItemSubType>(0, 30, 30, new UiComboOption<ItemSubType>(ItemSubType.OblivionPotion, language.HermitOblivion), new UiComboOption<ItemSubType>(ItemSubType.ForgetfulnessPotion, language.HermitForgetfulness));
     }
 
     /// <summary>
@@ -98,7 +98,7 @@ internal sealed partial class HermitWindow : GameFloatingWindow, IDisposable
     public void Open()
     {
         OpenWindow();
-        Queue(HermitRerollAction.Inspect);
+        Queue(HermitRerollAction.Query);
     }
 
     public void Apply(HermitRerollStateMessage state)
@@ -106,10 +106,10 @@ internal sealed partial class HermitWindow : GameFloatingWindow, IDisposable
         // Keep the player's unsaved edits when they are dirty, or when this reply answers our own
         // non-Inspect request at the same revision. Otherwise the server's targets and potion
         // overwrite the boxes.
-        bool preserveDraft = _dirty || (_waiting && state.Progress.Revision == _requestedRevision && _requestedAction != HermitRerollAction.Inspect);
+        bool preserveDraft = _dirty || (_waiting && state.Progress.Revision == _requestedRevision && _requestedAction != HermitRerollAction.Query);
         // This is read before _waiting is cleared below, because it depends on the request still
         // being pending.
-        bool completedReset = _waiting && _requestedAction == HermitRerollAction.ResetTraining;
+        bool completedReset = _waiting && _requestedAction == HermitRerollAction.Reset;
         // A newer revision means the server state moved on since the request, so the draft is
         // dropped even if it would otherwise be kept.
         if (_waiting && state.Progress.Revision > _requestedRevision)
@@ -292,7 +292,7 @@ internal sealed partial class HermitWindow : GameFloatingWindow, IDisposable
                     if (_confirmTraining is { } category)
                         Train(category);
                     else if (_confirmReset)
-                        Queue(HermitRerollAction.ResetTraining);
+                        Queue(HermitRerollAction.Reset);
                     break;
                 case Action.Roll: Queue(HermitRerollAction.Roll); break;
                 case Action.Start: Queue(HermitRerollAction.Start); break;
@@ -329,18 +329,18 @@ internal sealed partial class HermitWindow : GameFloatingWindow, IDisposable
         // Unsaved targets are saved on close, but only when the window is not busy, running or
         // confirming.
         if (_dirty && CanEdit())
-            Queue(HermitRerollAction.Save);
+            Queue(HermitRerollAction.SaveTargets);
     }
 
     private void Queue(HermitRerollAction action)
     {
         // Only Inspect may be sent before any state exists. While a reply is pending, only Stop
         // gets through, so a running reroll can always be halted.
-        if ((action != HermitRerollAction.Inspect && _state is null) || (_waiting && action != HermitRerollAction.Stop)) return;
+        if ((action != HermitRerollAction.Query && _state is null) || (_waiting && action != HermitRerollAction.Stop)) return;
         List<HermitTarget>? targets = ReadTargets();
         // Unparsable targets block every action except Inspect and Stop, which then send an empty
         // target list.
-        if (targets is null && action is not (HermitRerollAction.Inspect or HermitRerollAction.Stop)) return;
+        if (targets is null && action is not (HermitRerollAction.Query or HermitRerollAction.Stop)) return;
         // Roll and Start need a plan from ValidateTargets. TargetsChanged clears the plan, so
         // these stay blocked until the debounced validation has run.
         if (action is HermitRerollAction.Roll or HermitRerollAction.Start && _plan is null) return;
@@ -352,7 +352,7 @@ internal sealed partial class HermitWindow : GameFloatingWindow, IDisposable
         _waiting = true;
         _requestAt = Environment.TickCount64;
         // This local one-second cooldown greys out rolling until the reply sets the real deadline.
-        if (action is HermitRerollAction.Roll or HermitRerollAction.Start or HermitRerollAction.ResetTraining)
+        if (action is HermitRerollAction.Roll or HermitRerollAction.Start or HermitRerollAction.Reset)
             _rollAvailableAt = Environment.TickCount64 + 1000;
         // The targets are included in this request, so the draft no longer counts as unsaved.
         _dirty = false;
@@ -386,7 +386,7 @@ internal sealed partial class HermitWindow : GameFloatingWindow, IDisposable
     /// <summary>
     /// The count for the selected potion. It is 0 before any state arrives.
     /// </summary>
-    private int SelectedPotions => _potion.Selected == ItemSubType.WingedTigerEssence ? _state?.Forgetfulness ?? 0 : _state?.Oblivion ?? 0;
+    private int SelectedPotions => _potion.Selected == ItemSubType.ForgetfulnessPotion ? _state?.Forgetfulness ?? 0 : _state?.Oblivion ?? 0;
 
     private void TargetsChanged()
     {
@@ -506,6 +506,71 @@ internal sealed partial class HermitWindow : GameFloatingWindow, IDisposable
         }
     }
 
+    /// <summary>
+    /// Training on the left: the point balance, one train button per category with its next
+    /// reward, the confirmation box and reset. Rerolling on the right: each target stat with its
+    /// current value, target box and reachable maximum, then the potion, the reroll buttons and the
+    /// validation or server status line. The hit list is rebuilt here on every redraw.
+    /// </summary>
+    private void DrawForeground(UiRasterizer renderer, InterfacePalette palette, RectangleF content, RectangleF comparison)
+    {
+        _hits.Clear();
+        renderer.Text(_language.HermitTitle, UiWindowChrome.GetArtworkTitleBounds(Bounds), _titleStyle, palette.Text);
+        DrawCloseButton(renderer, _language.FlowDirection, _titleStyle, palette, true);
+        bool canEdit = CanEdit();
+        RectangleF left = new(content.Left, content.Top, LeftWidth, content.Height);
+        renderer.Text(_language.HermitBonusTitle, new RectangleF(left.Left + 12, left.Top + 10, LeftWidth - 24, RowHeight), _sectionStyle, palette.Text);
+        Text(renderer, palette, _user.Level < HermitRules.UnlockLevel ? _language.HermitUnlocksAtLevel40
+            : _user.HermitUnspentPoints > 0 ? _language.HermitPointBalance(_user.HermitSpentPoints, _user.HermitUnspentPoints) : _language.HermitNoPoints,
+            left, 12, 40, LeftWidth - 24);
+        float y = 72;
+        foreach (HermitAllocationType category in HermitRules.Categories)
+        {
+            Text(renderer, palette, _language.HermitNextReward(category, HermitRules.GetNextReward(category, _user.HermitSpentPoints)), left, 12, y, LeftWidth - 130);
+            DrawButton(renderer, palette, new RectangleF(left.Right - 112, left.Top + y - 2, 100, 28), "Train", Action.Train,
+                canEdit && _user.HermitUnspentPoints > 0, category);
+            y += 36;
+        }
+        Text(renderer, palette, _language.HermitElementRandomNotice, left, 12, y, LeftWidth - 24);
+        RectangleF skip = new(left.Left + 12, left.Top + y + 30, 328, 32);
+        _skipConfirmation.Arrange(skip, _language.FlowDirection);
+        _skipConfirmation.Text = "Train without confirmation";
+        _skipConfirmation.Draw(renderer, _bodyStyle, palette);
+        if (canEdit) _hits.Add(new HitArea(new RectangleF(skip.Left - Bounds.Left, skip.Top - Bounds.Top, skip.Width, skip.Height), Action.SkipConfirmation, default));
+        DrawButton(renderer, palette, new RectangleF(left.Left + 12, left.Bottom - 42, LeftWidth - 24, 30), _language.HermitReset, Action.Reset,
+            canEdit && _user.HermitSpentPoints > 0);
+
+        renderer.Text("Target bonuses", new RectangleF(comparison.Left + 12, comparison.Top + 10, 320, RowHeight), _sectionStyle, palette.Text);
+        Text(renderer, palette, "Current", comparison, 250, 22, 80);
+        Text(renderer, palette, "Target", comparison, 342, 22, 74);
+        Text(renderer, palette, "Maximum", comparison, 430, 22, 90);
+        int row = 0;
+        foreach ((StatType stat, (TextEditor _, UiTextBox box)) in _targets)
+        {
+            float top = 47 + row++ * RowHeight;
+            Text(renderer, palette, stat == StatType.None ? _language.HermitElement : _language.StatName(stat), comparison, 12, top, 230);
+            Text(renderer, palette, HermitRules.Result(_user.HermitStats, stat).ToString("N0"), comparison, 250, top, 80);
+            Text(renderer, palette, _maximums.TryGetValue(stat, out int maximum) ? maximum.ToString("N0") : "…", comparison, 430, top, 90);
+            box.Draw(renderer, palette);
+            if (box.TryGetCaret(out RectangleF caret)) renderer.Fill(caret, palette.Text);
+        }
+
+        _potion.Draw(renderer, _bodyStyle, palette);
+        renderer.Text($"× {SelectedPotions:N0}", new RectangleF(comparison.Left, comparison.Bottom + 48, comparison.Width, 22), _bodyStyle, palette.MutedText);
+        bool running = _state is { Running: true };
+        bool canRoll = canEdit && _plan is not null && SelectedPotions > 0 && _rollAvailableAt <= Environment.TickCount64;
+        float width = (comparison.Width - 18) / 4;
+        float buttons = comparison.Bottom + 78;
+        DrawButton(renderer, palette, new RectangleF(comparison.Left, buttons, width, 30), "Roll", Action.Roll, canRoll);
+        DrawButton(renderer, palette, new RectangleF(comparison.Left + (width + 6), buttons, width, 30), "Start auto", Action.Start, canRoll);
+        DrawButton(renderer, palette, new RectangleF(comparison.Left + (width + 6) * 2, buttons, width, 30), "Stop", Action.Stop, running);
+        DrawButton(renderer, palette, new RectangleF(comparison.Left + (width + 6) * 3, buttons, width, 30), "Resume", Action.Resume,
+            canEdit && _state?.Progress.Status == HermitRerollStatus.Paused);
+        renderer.Text(_validation ?? _state?.Progress.Message ?? string.Empty, new RectangleF(comparison.Left, buttons + 40, comparison.Width, 44),
+            _bodyStyle, palette.MutedText);
+        if (_potion.IsExpanded) _potion.DrawDropDown(renderer, _bodyStyle, palette);
+    }
+
     private RectangleF GetConfirmationBounds(RectangleF content)
     {
         // The reset dialog is taller to fit the cost notice.
@@ -567,8 +632,8 @@ internal sealed partial class HermitWindow : GameFloatingWindow, IDisposable
         foreach ((TextEditor _, UiTextBox box) in _targets.Values)
             box.SetTextStyle(_bodyStyle);
         _potion.SetOptions(
-            new UiComboOption<ItemSubType>(ItemSubType.OblivionEssence, language.HermitOblivion),
-            new UiComboOption<ItemSubType>(ItemSubType.WingedTigerEssence, language.HermitForgetfulness));
+            new UiComboOption<ItemSubType>(ItemSubType.OblivionPotion, language.HermitOblivion),
+            new UiComboOption<ItemSubType>(ItemSubType.ForgetfulnessPotion, language.HermitForgetfulness));
         Invalidate();
     }
 

@@ -47,6 +47,27 @@ internal sealed class InspectedPlayer(CharacterInventory definitions) : IEquipme
     public bool TryGetEquipment(EquipmentSlot slot, out EquipmentItemSnapshot item)
         => _equipment.TryGetValue(slot, out item);
 
+    public bool TryGetEquipment(long itemId, out EquipmentItemSnapshot item)
+    {
+        foreach (var equipped in _equipment.Values)
+        {
+            if (equipped.Id == itemId)
+            {
+                item = equipped;
+                return true;
+            }
+        }
+        item = default;
+        return false;
+    }
+
+    /// <summary>An inspection shows equipment only, so no carried item is ever known.</summary>
+    public bool TryGetCarriedInventorySnapshot(long itemId, out InventoryItemSnapshot item)
+    {
+        item = default;
+        return false;
+    }
+
     public ItemDefinition GetDefinition(long definitionId)
         => all.GetDefinition(definitionId);
 

@@ -69,14 +69,13 @@ internal sealed class InventoryWindow : GameFloatingWindow, IDisposable
         _grid = new ItemGrid(
             ColumnCount,
             VisibleRowCount,
-            constrainRowsToContents: true,
-            getSlotCount: GetGridSlotCount,
-            canSelectSlot: _ => true,
-            getItem: GetGridItem,
-            textures: textures,
-            invalidate: _foregroundCache.Invalidate,
-            slotSize: SlotSize,
-            enableMoveDrag: true);
+            true,
+            GetGridSlotCount,
+            _ => true,
+            GetGridItem,
+            textures,
+            _foregroundCache.Invalidate,
+            cellSize: SlotSize);
     }
 
     public ItemTooltipItem? HoveredItem
@@ -106,7 +105,7 @@ internal sealed class InventoryWindow : GameFloatingWindow, IDisposable
         ArrangeWindow(viewport);
 
         var bounds = Bounds;
-        graphicsDevice.WindowSkin.Draw(viewport, bounds, 50, transparent: false);
+        graphicsDevice.WindowSkin.Draw(viewport, bounds, 50, false);
         // Static chrome and the grid background are cached separately from the foreground so
         // hovering or count changes do not redraw the heading.
         graphicsDevice.DrawUiCache(_backgroundCache, bounds, viewport.Scale.Factor,
@@ -239,7 +238,7 @@ internal sealed class InventoryWindow : GameFloatingWindow, IDisposable
         }
 
         var definition = _inventory.GetDefinition(item.ItemDefinitionId);
-        if (definition.Type is ItemType.PotionBundle ||
+        if (definition.Type is ItemType.Consumable ||
             ItemUseRules.CanActivate(definition.SubType))
         {
             PendingItemUse = new ItemUseRequestMessage(item.Id);
@@ -263,7 +262,7 @@ internal sealed class InventoryWindow : GameFloatingWindow, IDisposable
         {
             PendingItemMove = new ItemMoveRequestMessage(
                 item.Id,
-                ItemOwnerType.Character,
+                ItemOwnerType.CharacterEquipment,
                 (int)destination);
         }
     }
@@ -372,7 +371,7 @@ internal sealed class InventoryWindow : GameFloatingWindow, IDisposable
 
     private void DrawForeground(UiRasterizer renderer, RectangleF bounds, InterfacePalette palette)
     {
-        DrawCloseButton(renderer, _language.FlowDirection, _closeStyle, palette, invertContrast: true);
+        DrawCloseButton(renderer, _language.FlowDirection, _closeStyle, palette, true);
         DrawFooter(renderer, bounds, palette);
         if (!_readOnly)
         {
@@ -471,7 +470,7 @@ internal sealed class InventoryWindow : GameFloatingWindow, IDisposable
             UiWindowChrome.CreateTitleStyle(renderer, language),
             renderer.CreateTextStyle(language.Locale, 13, TextAlignment.Leading, language.ReadingDirection, ParagraphAlignment.Center),
             renderer.CreateTextStyle(language.Locale, 13, TextAlignment.Trailing, language.ReadingDirection, ParagraphAlignment.Center),
-            renderer.CreateTextStyle(language.Locale, 11, TextAlignment.Trailing, language.ReadingDirection, ParagraphAlignment.Center, fontFamilyName: "Segoe UI"),
+            renderer.CreateTextStyle(language.Locale, 11, TextAlignment.Trailing, language.ReadingDirection, ParagraphAlignment.Center, fontFamily: "Segoe UI"),
             renderer.CreateTextStyle(language.Locale, 20, TextAlignment.Center, language.ReadingDirection, ParagraphAlignment.Center));
     }
 

@@ -53,7 +53,7 @@ internal static class ItemFilterButtonStyle
     public static InterfacePalette GetDropRulePalette(DropFilterRule rule, InterfacePalette defaultPalette)
         => rule switch
         {
-            DropFilterRule.Default => defaultPalette,
+            DropFilterRule.AcceptAll => defaultPalette,
             DropFilterRule.SpecialOnly => SpecialOnlyRulePalette,
             DropFilterRule.Reject => RejectRulePalette,
             _ => throw new ArgumentOutOfRangeException(nameof(rule))
@@ -65,7 +65,7 @@ internal static class ItemFilterButtonStyle
     public static InterfacePalette GetQuickSellPalette(QuickSellMode mode, InterfacePalette defaultPalette)
         => mode switch
         {
-            QuickSellMode.Off => defaultPalette,
+            QuickSellMode.Never => defaultPalette,
             QuickSellMode.NormalOnly => NormalOnlySellPalette,
             QuickSellMode.Always => AlwaysSellPalette,
             _ => throw new ArgumentOutOfRangeException(nameof(mode))

@@ -1,4 +1,5 @@
 using System.Drawing;
+using PrivoRa.Client.Graphics;
 using PrivoRa.Client.UserInterface;
 
 namespace PrivoRa.Client.World;

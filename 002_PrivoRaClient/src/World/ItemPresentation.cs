@@ -18,8 +18,8 @@ internal static class ItemPresentation
 
     public static int GetGoldIconIndex(MirProfile profile) => profile switch
     {
-        MirProfile.Mir1 => 112,
-        MirProfile.Casino => 120,
+        MirProfile.Mir2 => 112,
+        MirProfile.Mir3 => 120,
         _ => throw new ArgumentOutOfRangeException(nameof(profile))
     };
 
@@ -29,7 +29,7 @@ internal static class ItemPresentation
         ItemRarity.Uncommon => new Color4(0.32f, 0.88f, 0.42f, 1),
         ItemRarity.Rare => new Color4(0.27f, 0.62f, 1, 1),
         ItemRarity.Epic => new Color4(0.64f, 0.39f, 1, 1),
-        ItemRarity.UltraRare => new Color4(0.88f, 0.32f, 0.9f, 1),
+        ItemRarity.Exceptional => new Color4(0.88f, 0.32f, 0.9f, 1),
         ItemRarity.Legendary => new Color4(1, 0.62f, 0.2f, 1),
         ItemRarity.Mythic => new Color4(1, 0.25f, 0.25f, 1),
         _ => throw new ArgumentOutOfRangeException(nameof(rarity))
@@ -135,7 +135,7 @@ internal static class ItemPresentation
         Stats modifications)
     {
         // Items without durability, and weapons and wearables, get no bar.
-        if (definition.BaseDurability == 0 || definition.Type is ItemType.Weapon or ItemType.Wearable)
+        if (definition.BaseDurability == 0 || definition.Type is ItemType.Weapon or ItemType.Trinket)
         {
             return;
         }

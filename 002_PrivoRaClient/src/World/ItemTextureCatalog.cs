@@ -188,10 +188,10 @@ internal sealed class ItemTextureCatalog : IDisposable
 
     private string GetLibraryPath(MirProfile profile, bool ground) => profile switch
     {
-        MirProfile.Mir1 => Path.Combine(MapAssetPaths.GetLibraryDirectory(_dataDirectory, profile),
-            MirImageLibraries.GetFileName(ground ? MirImageLibrary.ItemGround : MirImageLibrary.Items)),
-        MirProfile.Casino => Path.Combine(MapAssetPaths.GetLibraryDirectory(_dataDirectory, profile),
-            MirImageLibraries.GetFileName(ground ? MirImageLibrary.CasinoItemGround : MirImageLibrary.CasinoItems)),
+        MirProfile.Mir2 => Path.Combine(MapAssetPaths.GetLibraryDirectory(_dataDirectory, profile),
+            MirImageLibraries.GetFileName(ground ? MirImageLibrary.DnItems : MirImageLibrary.Items)),
+        MirProfile.Mir3 => Path.Combine(MapAssetPaths.GetLibraryDirectory(_dataDirectory, profile),
+            MirImageLibraries.GetFileName(ground ? MirImageLibrary.Ground : MirImageLibrary.Items)),
         _ => throw new ArgumentOutOfRangeException(nameof(profile))
     };
 

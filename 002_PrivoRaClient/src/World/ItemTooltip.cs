@@ -333,7 +333,7 @@ internal sealed class ItemTooltip : IDisposable
         renderer.Text(row.Label, label, _labelStyle, palette.MutedText);
         // The base value takes at most AttributeValueWidth at the reading start of the value
         // column, and the added value gets the rest. In right-to-left layouts both are mirrored.
-        var valueLanguage = _language.FlowDirection == FlowDirection.LeftToRight
+        var valueLanguage = _language.FlowDirection == UiFlowDirection.LeftToRight
             ? new RectangleF(value.Left, value.Top,
                 Math.Min(AttributeValueWidth, value.Width), value.Height)
             : new RectangleF(Math.Max(value.Left, value.Right - AttributeValueWidth),
@@ -345,7 +345,7 @@ internal sealed class ItemTooltip : IDisposable
             return;
         }
 
-        var addedValue = _language.FlowDirection == FlowDirection.LeftToRight
+        var addedValue = _language.FlowDirection == UiFlowDirection.LeftToRight
             ? new RectangleF(valueLanguage.Right, value.Top, value.Right - valueLanguage.Right,
                 value.Height)
             : new RectangleF(value.Left, value.Top, valueLanguage.Left - value.Left,
@@ -399,7 +399,7 @@ internal sealed class ItemTooltip : IDisposable
 
         var (label, _) = GetRowBounds(bounds, top);
         var valueIcon = GetValueIconBounds(bounds);
-        var valueText = _language.FlowDirection == FlowDirection.LeftToRight
+        var valueText = _language.FlowDirection == UiFlowDirection.LeftToRight
             ? new RectangleF(valueIcon.Right + ValueIconGap, label.Top,
                 bounds.Right - Padding - valueIcon.Right - ValueIconGap, label.Height)
             : new RectangleF(bounds.Left + Padding, label.Top,
@@ -460,7 +460,7 @@ internal sealed class ItemTooltip : IDisposable
                 definition.RequiredLevel.ToString("N0")));
         }
 
-        if (definition.SubType == ItemSubType.Special && definition.Shape != 0)
+        if (definition.SubType == ItemSubType.CompanionFood && definition.Shape != 0)
         {
             details.Add(new TooltipDetailRow(
                 _language.CompanionLevel, "≤ " + definition.Shape.ToString("N0")));
@@ -482,30 +482,30 @@ internal sealed class ItemTooltip : IDisposable
         var extra = new List<TooltipDetailRow>();
         switch (definition.SubType)
         {
-            case ItemSubType.Amulet:
+            case ItemSubType.TemporaryStatBoost:
                 extra.Add(new TooltipDetailRow("Timer", "Online time only"));
                 break;
-            case ItemSubType.GlobalAmulet:
+            case ItemSubType.CalendarStatBoost:
                 extra.Add(new TooltipDetailRow("Timer", "Includes offline time"));
                 break;
-            case ItemSubType.AdditionalBags:
+            case ItemSubType.InventoryExpansion:
                 extra.Add(new TooltipDetailRow("Bag slots", "+8 permanently"));
                 extra.Add(new TooltipDetailRow("Limit", "2 per character"));
                 break;
-            case ItemSubType.AdditionalStorage:
+            case ItemSubType.StorageExpansion:
                 extra.Add(new TooltipDetailRow("Storage slots", "+20 permanently"));
                 extra.Add(new TooltipDetailRow("Limit", "5 per account"));
                 break;
             case ItemSubType.NameChange:
                 extra.Add(new TooltipDetailRow("Name change", "Once every 7 days"));
                 break;
-            case ItemSubType.Hairstyle:
+            case ItemSubType.AppearanceChange:
                 extra.Add(new TooltipDetailRow("Appearance", "Hair style and colour"));
                 break;
-            case ItemSubType.GenderChange:
+            case ItemSubType.ArmourGenderChange:
                 extra.Add(new TooltipDetailRow("Armour", "Swap male / female"));
                 break;
-            case ItemSubType.Repair:
+            case ItemSubType.SuperiorRepairOil:
                 extra.Add(new TooltipDetailRow("Repair", "All worn equipment"));
                 break;
         }
@@ -517,7 +517,7 @@ internal sealed class ItemTooltip : IDisposable
 
         // Gem progress shows only for Ametrine items that are gem targets of shape 7 (the
         // durability gem) or bracelets.
-        if (item.Progress is { } itemProgress && definition.Profile == MirProfile.Ametrine &&
+        if (item.Progress is { } itemProgress && definition.Profile == MirProfile.Mir2 &&
             (GemRules.Targets(7).Contains(definition.Type) ||
              definition.Type == ItemType.Bracelet))
         {
@@ -553,13 +553,13 @@ internal sealed class ItemTooltip : IDisposable
                     : _language.StatName(GemRules.Stat(definition.Shape)) + " +1"));
             // A NewValue of zero means a critical failure blocks further gems; this stat is zeroed
             // in the base stats below so it is not also listed as a stat row.
-            extra.Add(new TooltipDetailRow("Failure", definition.Stats[StatType.NewValue] == 0
+            extra.Add(new TooltipDetailRow("Failure", definition.Stats[StatType.GemDown] == 0
                 ? "Critical failure permanently blocks further gems or orbs"
                 : "Allows further gems or orbs"));
         }
 
         if (definition.Type == ItemType.Weapon &&
-            !definition.Restrictions.HasFlag(ItemRestrictions.InitialiseExcluded))
+            !definition.Restrictions.HasFlag(ItemRestrictions.CannotRefine))
         {
             if (item.Progress is { } progress)
             {
@@ -581,7 +581,7 @@ internal sealed class ItemTooltip : IDisposable
             }
         }
 
-        if (definition.Affinity != ElementAffinity.None)
+        if (definition.Affinity != PrivoRa.Shared.World.CombatElement.None)
         {
             extra.Add(new TooltipDetailRow(_language.ItemAffinityLabel,
                 InterfaceLanguage.ElementName(definition.Affinity)));
@@ -602,7 +602,7 @@ internal sealed class ItemTooltip : IDisposable
                 $"{item.Amount:N0} / {definition.StackSize:N0}"));
         }
 
-        if (definition.Type == ItemType.Medicine)
+        if (definition.Type == ItemType.Consumable)
         {
             // A zero Bless on medicine is shown as "Normal" instead of a zero modifier.
             var endDamage = definition.Stats[StatType.Bless];
@@ -617,7 +617,7 @@ internal sealed class ItemTooltip : IDisposable
         // both go through CombatStats with the enhancement stats.
         var statRows = CreateStatRows(
             WeaponRefineRules.CombatStats(GemRules.IsGem(definition)
-                    ? definition.Stats.With(StatType.NewValue, 0)
+                    ? definition.Stats.With(StatType.GemDown, 0)
                     : definition.Stats,
                 item.EnhancementStats),
             WeaponRefineRules.CombatStats(
@@ -626,7 +626,7 @@ internal sealed class ItemTooltip : IDisposable
         // Note the naming swap: the "extra" list lands in TooltipPresentation.Details, drawn first
         // under the header, while "details" (level, companion level, classes) lands in
         // Requirements under the requirements heading.
-        return new TooltipPresentation(item, definition.Type == ItemType.Magic
+        return new TooltipPresentation(item, definition.Type == ItemType.Book
                 ? _language.MagicDescription((MagicType)definition.Shape) : null, extra,
             statRows, cooldown, details.ToArray(), restrictions);
     }
@@ -650,25 +650,25 @@ internal sealed class ItemTooltip : IDisposable
             combined[type] = combined.GetValueOrDefault(type) + added;
         }
 
-        cooldown = combined.TryGetValue(StatType.Poison, out var poison)
-            ? CreateStatRow(StatType.Poison, poison, addedValues) : null;
+        cooldown = combined.TryGetValue(StatType.UseInterval, out var poison)
+            ? CreateStatRow(StatType.UseInterval, poison, addedValues) : null;
 
         var rows = new List<TooltipStatRow>();
-        AddRange(rows, combined, addedValues, "AC", StatType.MinimumAC, StatType.MaximumAC);
-        AddRange(rows, combined, addedValues, "AMC", StatType.MinimumMAC, StatType.MaximumMAC);
-        AddRange(rows, combined, addedValues, "DC", StatType.MinimumDC, StatType.MaximumDC);
-        AddRange(rows, combined, addedValues, "MC", StatType.MinimumMC, StatType.MaximumMC);
-        AddRange(rows, combined, addedValues, "SC", StatType.MinimumSC, StatType.MaximumSC);
+        AddRange(rows, combined, addedValues, "AC", StatType.MinAC, StatType.MaxAC);
+        AddRange(rows, combined, addedValues, "AMC", StatType.MinAMC, StatType.MaxAMC);
+        AddRange(rows, combined, addedValues, "DC", StatType.MinDC, StatType.MaxDC);
+        AddRange(rows, combined, addedValues, "MC", StatType.MinMC, StatType.MaxMC);
+        AddRange(rows, combined, addedValues, "SC", StatType.MinSC, StatType.MaxSC);
 
         StatType[] singleStats =
         [
-            StatType.Accuracy, StatType.Agility, StatType.HP, StatType.MP, StatType.Strength,
-            StatType.NewValue, StatType.HandWeight, StatType.WearWeight, StatType.BagWeight,
-            StatType.PoisonRecovery, StatType.HPDrain, StatType.MPDrain, StatType.AttackSpeed,
-            StatType.Luck, StatType.MagicResist, StatType.PoisonResist, StatType.HealthRecovery,
-            StatType.SpellRecovery, StatType.CriticalRate, StatType.CriticalDamage,
+            StatType.Accuracy, StatType.Agility, StatType.Health, StatType.Mana, StatType.Strength,
+            StatType.GemDown, StatType.HandWeight, StatType.WearWeight, StatType.BagWeight,
+            StatType.DurationMilliseconds, StatType.HPDrain, StatType.MPDrain, StatType.AttackSpeed,
+            StatType.Luck, StatType.MagicResistance, StatType.PoisonResistance, StatType.HealthRecovery,
+            StatType.SpellRecovery, StatType.CriticalChance, StatType.CriticalDamage,
             StatType.Freezing, StatType.PoisonAttack, StatType.Reflect, StatType.HPRate,
-            StatType.MPRate, StatType.HolyDamage, StatType.SlotLimit, StatType.MineRate,
+            StatType.MPRate, StatType.HolyDamage, StatType.SlotLimit, StatType.MiningSpeed,
             StatType.ExperienceRate, StatType.DropRate, StatType.GoldRate, StatType.SkillRate,
             StatType.MaximumHP, StatType.MaximumMP, StatType.MaximumACRate,
             StatType.MaximumMACRate, StatType.MaximumDCRate, StatType.MaximumMCRate,
@@ -722,10 +722,10 @@ internal sealed class ItemTooltip : IDisposable
     {
         return type switch
         {
-            StatType.Poison when TimeSpan.FromMilliseconds(amount).TotalMinutes >= 1 =>
+            StatType.UseInterval when TimeSpan.FromMilliseconds(amount).TotalMinutes >= 1 =>
                 TimeSpan.FromMilliseconds(amount).TotalMinutes.ToString("N0") + "m",
-            StatType.Poison => TimeSpan.FromMilliseconds(amount).TotalSeconds.ToString("N0") + "s",
-            StatType.PoisonRecovery => _language.FormatDuration(amount),
+            StatType.UseInterval => TimeSpan.FromMilliseconds(amount).TotalSeconds.ToString("N0") + "s",
+            StatType.DurationMilliseconds => _language.FormatDuration(amount),
             _ => InterfaceLanguage.FormatStatModifier(type, amount)
         };
     }
@@ -803,7 +803,7 @@ internal sealed class ItemTooltip : IDisposable
     /// column, so it must follow _labelWidth.
     /// </summary>
     private RectangleF GetValueIconBounds(RectangleF bounds) => new(
-        _language.FlowDirection == FlowDirection.LeftToRight
+        _language.FlowDirection == UiFlowDirection.LeftToRight
             ? bounds.Left + Padding + _labelWidth + ColumnGap
             : bounds.Right - Padding - _labelWidth - ColumnGap - ValueIconWidth,
         MathF.Round(bounds.Bottom - ValueFooterHeight + SectionGap + 2 + 2.5f),
@@ -816,10 +816,10 @@ internal sealed class ItemTooltip : IDisposable
     private (RectangleF Label, RectangleF Value) GetRowBounds(RectangleF bounds, float top)
     {
         var row = new RectangleF(bounds.Left + Padding, top, bounds.Width - 40, RowHeight);
-        var labelBounds = _language.FlowDirection == FlowDirection.LeftToRight
+        var labelBounds = _language.FlowDirection == UiFlowDirection.LeftToRight
             ? new RectangleF(row.Left, row.Top, _labelWidth, row.Height)
             : new RectangleF(row.Right - _labelWidth, row.Top, _labelWidth, row.Height);
-        var valueBounds = _language.FlowDirection == FlowDirection.LeftToRight
+        var valueBounds = _language.FlowDirection == UiFlowDirection.LeftToRight
             ? new RectangleF(labelBounds.Right + ColumnGap, row.Top,
                 row.Right - labelBounds.Right - ColumnGap, row.Height)
             : new RectangleF(row.Left, row.Top, labelBounds.Left - ColumnGap - row.Left,

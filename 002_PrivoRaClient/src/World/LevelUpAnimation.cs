@@ -28,8 +28,8 @@ internal sealed class LevelUpAnimation : IDisposable
         FailureRevision = Patching.PatchClient.InstalledRevision;
         (string libraryName, int firstImageIndex, int imageCount, Color4 lightColour) = profile switch
         {
-            MirProfile.Mir => ("Magic2", 1200, 20, new Color4(72f / 255f, 46f / 255f, 107f / 255f, 1f)),
-            MirProfile.Client4 => ("MagicEx", 2030, 16, new Color4(0f, 191f / 255f, 1f, 1f)),
+            MirProfile.Mir2 => ("Magic2", 1200, 20, new Color4(72f / 255f, 46f / 255f, 107f / 255f, 1f)),
+            MirProfile.Mir3 => ("MagicEx", 2030, 16, new Color4(0f, 191f / 255f, 1f, 1f)),
             _ => throw new ArgumentOutOfRangeException(nameof(profile))
         };
         _lightColour = lightColour;

@@ -53,7 +53,7 @@ internal sealed class MagicBarWindow : GameFloatingWindow, IDisposable
         InterfaceLanguage language,
         UserObject user,
         MagicIconCatalog icons,
-        UiWindowLayout? layout) : base(WindowWidth, WindowHeight, 0F, WindowWidth, WindowHeight, WindowWidth, WindowHeight, layout, UiWindowAnchor.BottomCenter, DefaultBottomMargin, allowPin: false, allowMove: true, showTopBar: false)
+        UiWindowLayout? layout) : base(WindowWidth, WindowHeight, 0F, WindowWidth, WindowHeight, WindowWidth, WindowHeight, layout, UiWindowAnchor.BottomCenter, DefaultBottomMargin, false, true, false, true)
     {
         _user = user;
         _icons = icons;
@@ -187,9 +187,9 @@ internal sealed class MagicBarWindow : GameFloatingWindow, IDisposable
                     // chord whose command is Spell; other commands on the same chord leave the
                     // slot empty.
                     var binding = _controllerBindings.FirstOrDefault(binding => binding.Chord == new ControllerChord(ControllerBindingCatalog.Buttons[slot], _controllerModifiers) && binding.Target.Command == ControllerCommand.Spell);
-                    // SingleOrDefault throws if two learned spells share the bound shortcut, so
-                    // shortcut ids are expected to be unique within the state.
-                    _slots[slot] = binding is null ? null : state.Entries.Cast<MagicWindowEntry?>().SingleOrDefault(entry => entry!.Value.Learned?.ShortcutId == binding.Target.Value);
+                    // The binding names the spell; SingleOrDefault throws if the state lists that
+                    // learned spell twice.
+                    _slots[slot] = binding is null ? null : state.Entries.Cast<MagicWindowEntry?>().SingleOrDefault(entry => entry!.Value.Learned is not null && entry.Value.Definition.Type == binding.Target.Magic);
                 }
             }
             else
@@ -323,9 +323,9 @@ internal sealed class MagicBarWindow : GameFloatingWindow, IDisposable
     }
 
     private static int GetMagicCooldownDurationMilliseconds(MagicDefinition definition) =>
-        definition.Type is MagicType.CatTree or MagicType.DemonExplosion
+        definition.Type is MagicType.Mir3CelestialLight or MagicType.Mir2EnergyShield
             ? 30_000
-            : definition.Type == MagicType.PhantomFire
+            : definition.Type == MagicType.Mir3Transparency
                 ? 45_000
                 : Math.Max(definition.CooldownMilliseconds, MagicChargeRules.GetMinimumCooldownMilliseconds(definition.Type));
 

@@ -1,11 +1,7 @@
-using PrivoRa.Client.Data;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Observability;
-using PrivoRa.Client.Presentation;
 using System.Drawing;
 using System.IO;
 using Vortice.Mathematics;
-using DMap = PrivoRa.Client.Data.Map;
 
 namespace PrivoRa.Client.World;
 
@@ -31,7 +27,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         private int count;
         private bool sparse;
 
-        public AnimationFrameSource(MagicTextureCache cache, string path, int start, int count, bool sparse)
+        public AnimationFrameSource(MagicTextureCache cache, string path, int start, int count, bool sparse = false)
         {
             this.cache = cache;
             this.path = path;

@@ -3,9 +3,7 @@ using Gdi = System.Drawing;
 using Point = System.Drawing.Point;
 using PrivoRa.AssetLibrary.Runtime;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Gameplay;
 using PrivoRa.Shared;
-using PrivoRa.Shared.Protocol;
 using PrivoRa.Shared.World;
 using Vortice.Mathematics;
 
@@ -149,17 +147,6 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         long ObjectId,
         Point Location);
 
-    private sealed partial record ActiveEffect
-    {
-        public bool Loop { get; init; }
-
-        public bool ContinueProjectile { get; init; }
-
-        public EffectKey? Key { get; init; }
-
-        public bool DrawAtWorldRow { get; init; }
-    }
-
     private readonly record struct PendingMir3MeteorTarget(
         long ObjectId,
         Point Location,
@@ -192,8 +179,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                             3,
                             sparse: false),
                         3,
-                        300,
-                        loop: false));
+                        300));
             }
 
             // Rubble has five single-frame stages at consecutive indices, alpha blended so they
@@ -210,8 +196,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                             sparse: false),
                         1,
                         100,
-                        loop: false,
-                        blend: TextureBlend.Alpha))
+                        Blend: TextureBlend.Alpha))
                     .ToArray());
         }
     }

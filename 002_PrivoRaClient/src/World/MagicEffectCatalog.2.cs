@@ -3,7 +3,6 @@ using System.Numerics;
 using Vortice.Mathematics;
 using PrivoRa.Client.Audio;
 using PrivoRa.AssetLibrary.Runtime;
-using PrivoRa.Client.Interface;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
@@ -133,7 +132,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         // A concluded activation clears every trace of the key: visuals, the deferred loop start
         // and any DragonRepulse spike schedule. A stale field would otherwise keep spawning
         // spikes.
-        if (message.Kind == MagicEffectEventKind.ActivationConcluded)
+        if (message.Kind == MagicEffectEventKind.Stop)
         {
             _activeEffects.RemoveAll(effect => effect.Key == key);
             _loopPlaybackStarts.Remove(key);
@@ -143,7 +142,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         // Meteor targets are only recorded here and draw nothing yet. Each entry lapses five
         // seconds after the announcement if no later event consumes it, and Update prunes expired
         // entries.
-        if (message.Kind == MagicEffectEventKind.AttackStarted && message.Magic == MagicType.MassiveExplosion)
+        if (message.Kind == MagicEffectEventKind.OneShot && message.Magic == MagicType.MassiveExplosion)
         {
             // Keep the predetermined targets synchronized during the server-owned delay.
             _pendingMir3MeteorTargets.Add(new PendingMir3MeteorTarget(
@@ -151,26 +150,26 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                 timestamp + ToStopwatchTicks(5_000)));
             return;
         }
-        var effectRole = message.Kind == MagicEffectEventKind.LoopStarted ? EffectRole.World
+        var effectRole = message.Kind == MagicEffectEventKind.Loop ? EffectRole.World
             : message.Magic == MagicType.Blink && message.Variant == 1 ? EffectRole.Return
             : EffectRole.Target;
         bool playsTargetImpact = false;
         // The lookups run in a fixed order: a server-chosen variant, then a random world
         // animation, then a fixed world animation, and only then role- or direction-based effects.
-        // Reordering them would change which visual an AttackStarted event shows.
-        if (message.Kind == MagicEffectEventKind.AttackStarted
+        // Reordering them would change which visual a OneShot event shows.
+        if (message.Kind == MagicEffectEventKind.OneShot
             && _variantEffects.TryGetValue((message.Magic, message.Variant), out var animation))
         {
             // The variant was already selected by the server's predetermined outcome.
         }
-        else if (message.Kind == MagicEffectEventKind.AttackStarted && message.Variant == 0
+        else if (message.Kind == MagicEffectEventKind.OneShot && message.Variant == 0
             && _randomWorldAnimations.TryGetValue(message.Magic, out var worldAnimations))
         {
             // A random pick is made only for variant 0. Any other variant without a registered
             // animation falls through to the role lookup instead.
             animation = worldAnimations[Random.Shared.Next(worldAnimations.Length)];
         }
-        else if (message.Kind == MagicEffectEventKind.AttackStarted && message.Variant == 0
+        else if (message.Kind == MagicEffectEventKind.OneShot && message.Variant == 0
             && _effects.TryGetValue((message.Magic, EffectRole.World), out var worldAnimation))
         {
             animation = worldAnimation;
@@ -179,7 +178,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         {
             // Damage-over-time and through hits announce their own target effects after the attack animation.
             // Their one-shot cast event has no usable target, so it falls back to the ordinary world effect.
-            bool deferredTargetImpact = message.Kind == MagicEffectEventKind.AttackStarted
+            bool deferredTargetImpact = message.Kind == MagicEffectEventKind.OneShot
                 && message.Variant == 0
                 && message.Magic is MagicType.TigerFang or MagicType.FlamingSword;
             if (deferredTargetImpact
@@ -190,7 +189,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                 animation = targetAnimation;
                 playsTargetImpact = true;
             }
-            else if (message.Kind == MagicEffectEventKind.AttackStarted && message.Variant == 0
+            else if (message.Kind == MagicEffectEventKind.OneShot && message.Variant == 0
                 && message.ObjectId > 0 && objectDirection.HasValue
                 && _directionalEffects.ContainsKey((message.Magic, objectDirection.Value)))
             {
@@ -207,7 +206,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         _secondaryEffects.TryGetValue((message.Magic, effectRole), out var secondaryAnimation);
 
         var anchor = message.ObjectId > 0 ? EffectAnchor.Object : EffectAnchor.Location;
-        if (message.Kind == MagicEffectEventKind.LoopStarted)
+        if (message.Kind == MagicEffectEventKind.Loop)
         {
             // Existing effects for this key are removed first so that a repeated loop announcement
             // replaces the field instead of stacking a second copy.

@@ -1,12 +1,8 @@
 using System.Drawing;
 using System.IO;
 using PrivoRa.AssetLibrary;
-using PrivoRa.AssetLibrary.Graphics;
-using PrivoRa.AssetLibrary.Libraries;
 using PrivoRa.AssetLibrary.Runtime;
-using PrivoRa.AssetLibrary.Sounds;
 using PrivoRa.Client.Audio;
-using PrivoRa.Client.Rendering;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 
@@ -120,9 +116,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
             targetLocation,
             attackerLocation,
             releaseTimestamp,
-            travel,
-            track: true,
-            allowCaseColorVariation: false);
+            travel);
 
         // An impact effect is optional; with none registered only the projectile plays.
         if (!_monsterImpactEffects.TryGetValue(image, out var impactAnimation))
@@ -220,10 +214,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                         attackerObjectId,
                         attackerLocation,
                         default,
-                        timestamp,
-                        null,
-                        track: false,
-                        allowCaseColorVariation: false);
+                        timestamp);
                 }
 
                 return;

@@ -1,10 +1,7 @@
 using System.IO.Compression;
 using System.Security.Cryptography;
-using PrivoRa.Client.Assets;
 using PrivoRa.Client.Graphics;
-using PrivoRa.Client.Persistence;
 using PrivoRa.Shared;
-using PrivoRa.Shared.Protocol;
 using PrivoRa.Shared.World;
 using Vortice.Mathematics;
 
@@ -114,7 +111,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
             Light = null
         });
         _monsterTargetEffects.Add(Mir3MonsterImage.CrystalBeast, LoadZirconMonsterEffect(graphicsDevice, monMagicEx, "MonMagicEx", 600, 10, 100,
-            ElementLight(60, 60, CombatElement.Darkness), null, TextureBlend.ScaledAdditive, BlendOpacity));
+            ElementLight(60, 60, CombatElement.Dark), null, TextureBlend.ScaledAdditive, BlendOpacity));
         _monsterSelfEffects.Add(Mir3MonsterImage.Guard, LoadZirconMonsterEffect(graphicsDevice, monMagicEx5, "MonMagicEx5", 570, 10, 100,
             ElementLight(10, 35, CombatElement.Fire), null, TextureBlend.ScaledAdditive, BlendOpacity));
         _monsterCastSelfEffects.Add(Mir3MonsterImage.Guard, LoadZirconMonsterEffect(graphicsDevice, monMagicEx5, "MonMagicEx5", 620, 10, 100,
@@ -135,7 +132,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         _monsterSelfEffects.Add(Mir3MonsterImage.BlackFoxman, LoadZirconMonsterEffect(graphicsDevice, monMagic, "MonMagic", 361, 9, 100, null,
             null, TextureBlend.ScaledAdditive, BlendOpacity));
         _monsterTargetEffects.Add(Mir3MonsterImage.Yob, LoadZirconMonsterEffect(graphicsDevice, monMagicEx, "MonMagicEx", 1890, 6, 100,
-            ElementLight(30, LeftGuardFireBallPerCellMilliseconds, CombatElement.Darkness), null, TextureBlend.ScaledAdditive, BlendOpacity));
+            ElementLight(30, LeftGuardFireBallPerCellMilliseconds, CombatElement.Dark), null, TextureBlend.ScaledAdditive, BlendOpacity));
         _monsterTargetEffects.Add(Mir3MonsterImage.CarnivalBoss, LoadZirconMonsterEffect(graphicsDevice, monMagic, "MonMagic", 2230, 6, 100,
             null, null, TextureBlend.Alpha, 1f));
         LoadZirconMonsterSelfDirectional(graphicsDevice, monMagicEx, "MonMagicEx", Mir3MonsterImage.ZumaArcherFlag, 0, 6, 10, 100,
@@ -145,7 +142,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         LoadZirconMonsterSelfDirectional(graphicsDevice, monMagic, "MonMagic", Mir3MonsterImage.Oma, 720, 8, 10, 100,
             null, null);
         _monsterTargetEffects.Add(Mir3MonsterImage.OmaArcher, LoadZirconMonsterEffect(graphicsDevice, monMagic, "MonMagic", 100, 10, 100,
-            ElementLight(20, 40, CombatElement.Poison), null, TextureBlend.ScaledAdditive, BlendOpacity));
+            ElementLight(20, 40, CombatElement.Phantom), null, TextureBlend.ScaledAdditive, BlendOpacity));
         LoadZirconMonsterSelfDirectional(graphicsDevice, monMagic, "MonMagic", Mir3MonsterImage.OmaMage, 520, 7, 10, 100,
             ElementLight(20, 40, CombatElement.Fire), null);
         LoadZirconMonsterSelfDirectional(graphicsDevice, monMagic, "MonMagic", Mir3MonsterImage.OmaFighter, 440, 6, 10, 100,
@@ -197,7 +194,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                 new AnimationLight(10, 35, colour, colour), colour, TextureBlend.ScaledAdditive, BlendOpacity, true));
         // The darkness colour is applied the same way as the wind colour above: both light colours
         // plus the tint.
-        Color4 darkColour = CombatEffectCatalog.GetElementLightColour(CombatElement.Darkness);
+        Color4 darkColour = CombatEffectCatalog.GetElementLightColour(CombatElement.Dark);
         _monsterTargetEffects.Add(Mir3MonsterImage.WhiteMammoth,
             LoadZirconMonsterEffect(graphicsDevice, monMagic, "MonMagic", 1570, 10, 100,
                 new AnimationLight(20, 60, darkColour, darkColour), darkColour, TextureBlend.ScaledAdditive, BlendOpacity));

@@ -46,7 +46,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         AddSelf(MagicType.SlashingBurst, Mir3MagicPresentationSection.Magic, 106);
         AddSelf(MagicType.ImmortalSkin, Mir3MagicPresentationSection.Magic, 126);
         AddSelf(MagicType.Focus, Mir3MagicPresentationSection.Magic, 130);
-        _effects.Add((MagicType.DreamDevour, EffectRole.World), LoadMir3(graphicsDevice, libraries, Mir3MagicPresentationSection.Magic, 131, loop: true));
+        _effects.Add((MagicType.DreamDevour, EffectRole.World), LoadMir3(graphicsDevice, libraries, Mir3MagicPresentationSection.Magic, 131, sparse: true));
         LoadMir3Directional(graphicsDevice, libraries, MagicType.Fury, Mir3MagicPresentationSection.Spell, 108, 10, _directionalEffects);
         // BladeAvalanche is read straight from MagicEx2 at frame 740: 10 frames per direction, 3
         // frames over 300 ms, stored with the other directional effects.
@@ -122,12 +122,13 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         // Stormwind gets five world variants from the Magic library, ordinals 0 through 4, each 3
         // frames over 150 ms, so a caller can pick one at random. A missing Magic library throws
         // here rather than leaving Stormwind half registered.
-        _randomWorldAnimations.Add(MagicType.Stormwind, Enumerable.Range(0, 5).Select(ordinal => LoadMir3(
+        // The variants follow one another from the first frame of Magic effect 9.
+        int stormwindStart = Mir3MagicPresentationData.Get(Mir3MagicPresentationSection.Magic, 9).StartFrame;
+        _randomWorldAnimations.Add(MagicType.Stormwind, Enumerable.Range(0, 5).Select(ordinal => Load(
             graphicsDevice,
             libraries.Magic ?? throw new InvalidOperationException("Magic is required for Mir 3 Wizard presentation."),
             "Magic",
-            9,
-            ordinal,
+            stormwindStart + ordinal * 3,
             3,
             150)).ToArray());
 
@@ -187,10 +188,10 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         // The 16 here is the direction count of the sprite set, against 10 in AddLine, so these
         // projectiles have finer facing steps.
         void AddDirectionalProjectile16(MagicType magic, int effectId) =>
-            LoadMir3Directional(graphicsDevice, libraries, magic, Mir3MagicPresentationSection.Magic, effectId, 16, _projectiles16, false);
+            LoadMir3Directional(graphicsDevice, libraries, magic, Mir3MagicPresentationSection.Magic, effectId, 16, _projectiles16);
 
         void AddLine(MagicType magic, int effectId) =>
-            LoadMir3Directional(graphicsDevice, libraries, magic, Mir3MagicPresentationSection.Magic, effectId, 10, _lineEffects, false);
+            LoadMir3Directional(graphicsDevice, libraries, magic, Mir3MagicPresentationSection.Magic, effectId, 10, _lineEffects);
 
         // Only the Loop role is loaded as looping; Target, World and Return entries play once. The
         // Taoist helper of the same name follows the same rule.
@@ -278,13 +279,13 @@ internal sealed partial class MagicEffectCatalog : IDisposable
             _projectiles16.Add((magic, 0), LoadMir3(graphicsDevice, libraries, Mir3MagicPresentationSection.Spell, effectId, false));
 
         void AddDirectional(MagicType magic, int effectId) =>
-            LoadMir3Directional(graphicsDevice, libraries, magic, Mir3MagicPresentationSection.Magic, effectId, 10, _directionalEffects, false);
+            LoadMir3Directional(graphicsDevice, libraries, magic, Mir3MagicPresentationSection.Magic, effectId, 10, _directionalEffects);
 
         void AddDirectional16(MagicType magic, int effectId) =>
-            LoadMir3Directional(graphicsDevice, libraries, magic, Mir3MagicPresentationSection.Magic, effectId, 16, _directionalEffects, false);
+            LoadMir3Directional(graphicsDevice, libraries, magic, Mir3MagicPresentationSection.Magic, effectId, 16, _directionalEffects);
 
         void AddDirectionalProjectile16(MagicType magic, int effectId) =>
-            LoadMir3Directional(graphicsDevice, libraries, magic, Mir3MagicPresentationSection.Magic, effectId, 16, _projectiles16, false);
+            LoadMir3Directional(graphicsDevice, libraries, magic, Mir3MagicPresentationSection.Magic, effectId, 16, _projectiles16);
 
         void AddTarget(MagicType magic, Mir3MagicPresentationSection section, int effectId, bool loop) =>
             _effects.Add((magic, EffectRole.Target), LoadMir3(graphicsDevice, libraries, section, effectId, loop));

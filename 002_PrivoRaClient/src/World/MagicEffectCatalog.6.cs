@@ -516,7 +516,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
             // Single throws unless the Stand form declares exactly one Projectile triggered
             // effect. A monster in this list with no such entry, or with two, fails the whole
             // load.
-            var directionCount = MonsterPresentationCatalog.Get(MirProfile.Mir2, (ushort)monster, MonsterForm.Stand)
+            var directionCount = MonsterPresentationCatalog.Get(MirProfile.Mir2, (ushort)monster, MonsterForm.Normal)
                 .TriggeredEffects.Single(candidate => candidate.Role == MonsterTriggeredEffectRole.Projectile)
                 .DirectionCount;
             // The count is stored per monster so the bank keys below can be matched at draw time.
@@ -679,6 +679,54 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                 mon22,
                 mon23,
                 mon24));
+
+        // Both helpers take every library but Magic, which they read from this method.
+        Animation LoadMonsterEffect(
+            Mir2MonsterImage image,
+            MonsterTriggeredEffectRole role,
+            MapDirection direction,
+            int? bank,
+            GraphicsDevice device,
+            EffectImageLibrary mon3Library,
+            EffectImageLibrary magic2Library,
+            EffectImageLibrary mon5Library,
+            EffectImageLibrary mon7Library,
+            EffectImageLibrary mon8Library,
+            EffectImageLibrary mon12Library,
+            EffectImageLibrary mon14Library,
+            EffectImageLibrary mon15Library,
+            EffectImageLibrary mon19Library,
+            EffectImageLibrary mon20Library,
+            EffectImageLibrary mon21Library,
+            EffectImageLibrary mon22Library,
+            EffectImageLibrary mon23Library,
+            EffectImageLibrary mon24Library) =>
+            Load(device, magic, magic2Library, mon3Library, mon5Library, mon7Library, mon8Library,
+                mon12Library, mon14Library, mon15Library, mon19Library, mon20Library, mon21Library,
+                mon22Library, mon23Library, mon24Library, image, role, direction, bank);
+
+        Animation LoadTeleportMonsterEffect(
+            Mir2MonsterImage image,
+            MonsterTriggeredEffectRole role,
+            MagicType magicType,
+            GraphicsDevice device,
+            EffectImageLibrary mon3Library,
+            EffectImageLibrary magic2Library,
+            EffectImageLibrary mon5Library,
+            EffectImageLibrary mon7Library,
+            EffectImageLibrary mon8Library,
+            EffectImageLibrary mon12Library,
+            EffectImageLibrary mon14Library,
+            EffectImageLibrary mon15Library,
+            EffectImageLibrary mon19Library,
+            EffectImageLibrary mon20Library,
+            EffectImageLibrary mon21Library,
+            EffectImageLibrary mon22Library,
+            EffectImageLibrary mon23Library,
+            EffectImageLibrary mon24Library) =>
+            Load(device, magic, magic2Library, mon3Library, mon5Library, mon7Library, mon8Library,
+                mon12Library, mon14Library, mon15Library, mon19Library, mon20Library, mon21Library,
+                mon22Library, mon23Library, mon24Library, image, role, magicType);
     }
 
     /// <summary>

@@ -1,5 +1,4 @@
 using PrivoRa.Client.Audio;
-using PrivoRa.Client.Content;
 using PrivoRa.Client.Graphics;
 using PrivoRa.Client.World;
 using PrivoRa.Shared;
@@ -312,6 +311,13 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         long releaseAt,
         long casterObjectId)
     {
+        CastScope cast = new()
+        {
+            catalog = this,
+            casterObjectId = casterObjectId,
+            releaseAt = releaseAt,
+            userLocation = userLocation
+        };
         if (_selfAnimations.TryGetValue(magic, out Animation? self))
             Add(self, EffectAnchor.User, 0, default, default, timestamp);
         if (_directionalEffects.TryGetValue((magic, direction), out Animation? directional))
@@ -322,7 +328,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
             // then removed from the queue so a later cast cannot fire them again. This spell never
             // reaches the projectile or switch handling below.
             foreach (PendingMir3MeteorTarget pendingTarget in
-                     _pendingMir3MeteorTargets.Where(candidate => candidate.SourceObjectId == casterObjectId))
+                     _pendingMir3MeteorTargets.Where(cast.IsFromCaster))
             {
                 BeginMir3MeteorProjectile(
                     pendingTarget.ObjectId,
@@ -331,7 +337,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                     releaseAt);
             }
 
-            _pendingMir3MeteorTargets.RemoveAll(candidate => candidate.SourceObjectId == casterObjectId);
+            _pendingMir3MeteorTargets.RemoveAll(cast.IsFromCasterForRemoval);
             return;
         }
 
@@ -377,16 +383,16 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         switch (magic)
         {
             case MagicType.TurnUndead:
-                AddMir3WizardTarget(magic, targetObjectId, targetLocation, timestamp, 600);
+                cast.AddObjectTarget(magic, targetObjectId, targetLocation, timestamp, 600);
                 break;
             case MagicType.BatSummonHellse:
-                AddMir3WizardTarget(magic, targetObjectId, targetLocation, timestamp, 600);
+                cast.AddObjectTarget(magic, targetObjectId, targetLocation, timestamp, 600);
                 // Later takes the timestamp plus a delay together with releaseAt, so the cue is
                 // tied to the longer of the cast animation and the release.
                 PlayCue(magic, MagicAudioCue.Impact, Later(timestamp, 600, releaseAt));
                 break;
             case MagicType.SummonBloodBat:
-                AddMir3WizardTarget(magic, targetObjectId, targetLocation, timestamp, 600);
+                cast.AddObjectTarget(magic, targetObjectId, targetLocation, timestamp, 600);
                 // The Return effect plays on the target object 1100 ms after the cast starts,
                 // measured from the timestamp and not from releaseAt.
                 Add(_effects[(magic, EffectRole.Return)], EffectAnchor.Object, targetObjectId, targetLocation,
@@ -394,18 +400,18 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                 PlayCue(magic, MagicAudioCue.Impact, Later(timestamp, 600, releaseAt));
                 break;
             case MagicType.Delayedkill:
-                AddMir3WizardTarget(magic, targetObjectId, targetLocation, timestamp, 500);
+                cast.AddObjectTarget(magic, targetObjectId, targetLocation, timestamp, 500);
                 PlayCue(magic, MagicAudioCue.Impact, Later(timestamp, 500, releaseAt));
                 break;
             case MagicType.Kamikazi:
-                AddMir3WizardDirectional(magic, direction, false, true);
+                cast.AddDirectionalTargets(magic, direction, false, true);
                 break;
             case MagicType.IceThunder:
-                AddMir3WizardDirectional(magic, direction, false, false);
+                cast.AddDirectionalTargets(magic, direction, false, false);
                 PlayCue(magic, MagicAudioCue.Impact, Later(timestamp, 800, releaseAt));
                 break;
             case MagicType.FireSpirit:
-                AddMir3WizardDirectional(magic, direction, true, false);
+                cast.AddDirectionalTargets(magic, direction, true, false);
                 PlayCue(magic, MagicAudioCue.Impact, Later(timestamp, 800, releaseAt));
                 break;
             case MagicType.MagicTeleport:
@@ -415,15 +421,15 @@ internal sealed partial class MagicEffectCatalog : IDisposable
             case MagicType.ChainLightning:
             case MagicType.ThunderStorm:
             case MagicType.FlameField:
-                AddMir3WizardGround(magic, targetLocation, timestamp, 500);
+                cast.AddLocationTarget(magic, targetLocation, timestamp, 500);
                 PlayCue(magic, MagicAudioCue.Impact, Later(timestamp, 500, releaseAt));
                 break;
             case MagicType.ExplosiveBubble:
-                AddMir3WizardGround(magic, targetLocation, timestamp, 1200);
+                cast.AddLocationTarget(magic, targetLocation, timestamp, 1200);
                 PlayCue(magic, MagicAudioCue.Impact, Later(timestamp, 1200, releaseAt));
                 break;
             case MagicType.Blizzard:
-                AddMir3WizardGround(magic, targetLocation, timestamp, 500);
+                cast.AddLocationTarget(magic, targetLocation, timestamp, 500);
                 PlayCue(magic, MagicAudioCue.Impact, Later(timestamp, 500, releaseAt));
                 break;
             case MagicType.MagicShield:

@@ -6,7 +6,6 @@ using PrivoRa.AssetLibrary.Runtime;
 using PrivoRa.Client.Audio;
 using PrivoRa.Client.Graphics;
 using PrivoRa.Client.UserInterface;
-using PrivoRa.Client.World.Monsters;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
 using PrivoRa.Shared.World;
@@ -189,7 +188,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
 
     private ActiveEffect Add(Animation animation, EffectAnchor anchor, long targetObjectId, Point targetLocation, Point originLocation, long timestamp, int? playbackDurationMilliseconds = null, bool loop = false, bool drawAtWorldRow = false, EffectKey? key = null) => Add(animation, anchor, targetObjectId, targetLocation, originLocation, timestamp, playbackDurationMilliseconds, loop, false, drawAtWorldRow, key);
 
-    private ActiveEffect Add(Animation animation, EffectAnchor anchor, long targetObjectId, Point targetLocation, Point originLocation, long timestamp, int? playbackDurationMilliseconds, bool loop, bool stopAtTarget, bool drawAtWorldRow = false, EffectKey? key = null)
+    private ActiveEffect Add(Animation animation, EffectAnchor anchor, long targetObjectId, Point targetLocation, Point originLocation, long timestamp, int? playbackDurationMilliseconds, bool loop, bool stopAtTarget, bool drawAtWorldRow, EffectKey? key = null)
     {
         // A cast replayed for another character has no local user to follow, so user-anchored
         // effects are redirected to the caster object instead.
@@ -262,7 +261,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         var colour = animation.Colour;
         // For scaled additive blending the tint is premultiplied by the opacity.
         if (animation.Blend == TextureBlend.ScaledAdditive && colour is { } source) { colour = new(source.R * animation.Opacity, source.G * animation.Opacity, source.B * animation.Opacity, source.A * animation.Opacity); }
-        graphicsDevice.DrawWorldTexture(texture, new(x, y, texture.Width, texture.Height), viewport, animation.Blend, animation.Opacity, colour: colour, mirrorHorizontal: animation.MirrorHorizontal);
+        graphicsDevice.DrawWorldTexture(texture, new(x, y, texture.Width, texture.Height), viewport, animation.Blend, animation.Opacity, colour: colour, flipHorizontal: animation.MirrorHorizontal);
     }
 
     /// <summary>

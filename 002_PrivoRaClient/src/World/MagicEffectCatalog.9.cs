@@ -125,7 +125,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
 		// Atan2(x, -y) measures clockwise from screen-up, because screen Y grows downward.
 		double facing = Math.Atan2(offsetX, -offsetY);
 		if (facing < 0d)
-			facing += Math.Tau;
+			facing += 2d * Math.PI;
 		// Sixteen sectors of π/8 each. Adding half a sector centres sector 0 on straight up. The %
 		// 16 folds angles just under 2π back to 0. For a target one tile right, facing is π/2,
 		// (π/2 + π/16) / (π/8) = 4.5, so the result is 4.
@@ -147,45 +147,11 @@ internal sealed partial class MagicEffectCatalog : IDisposable
 		checked((long)(milliseconds / 1000d * Stopwatch.Frequency));
 	void LoadMiningPresentation(string dataDirectory)
 	{
-		void loadProfile(
-			MirProfile profile,
-			string file,
-			int impactFirst,
-			int impactLast,
-			string rubbleFile,
-			int rubbleLast)
-		{
-			for (int index = impactFirst; index <= impactLast; index++)
-			{
-				// The offset from impactFirst is used as the direction, so the images must be laid
-				// out in direction order.
-				_miningImpacts[(profile, (MapDirection)(index - impactFirst))] = Load(
-					EffectImageLibrary.Data,
-					self: dataDirectory,
-					"Library",
-					file,
-					index,
-					3,
-					89,
-					Mir2Light: true);
-			}
-			// These are the five images ending at rubbleLast. For 64 that is indices 60 to 64,
-			// with the heaviest rubble last.
-			Animation[] stages = Enumerable.Range(0, 5)
-				.Select(stage => Load(
-					EffectImageLibrary.Data,
-					self: dataDirectory,
-					"Library",
-					rubbleFile,
-					rubbleLast - 4 + stage,
-					1,
-					0,
-					Mir2Light: false))
-				.ToArray();
-			_miningRubbleStages[profile] = stages;
-		}
-		loadProfile(MirProfile.Mir2, "Effect.maim", 0, 8, "Effect.maim", 64);
-		loadProfile(MirProfile.Mir3, "Magic.maim", 3470, 10, "ProgUse.maim", 230);
+		MiningLoadScope scope = new() { catalog = this, dataDirectory = dataDirectory };
+		// Impacts start at the first index and step by the direction stride. The five rubble stages
+		// end at the last index given, so for 64 they are 60 to 64, with the heaviest rubble last.
+		scope.LoadMining(MirProfile.Mir2, "Effect.maim", 0, 8, "Effect.maim", 64 - 4);
+		scope.LoadMining(MirProfile.Mir3, "Magic.maim", 3470, 10, "ProgUse.maim", 230 - 4);
 	}
 	public void BeginMining(
 		MirProfile profile,
@@ -266,7 +232,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
 	];
 	private void Load(
 		GraphicsDevice graphicsDevice,
-		Mir3EffectLibraries libraries,
+		Mir3ImageLibraries libraries,
 		MagicType type,
 		Mir3MagicPresentationSection section,
 		int effectId)
@@ -275,7 +241,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
 	}
 	private void LoadDirectional(
 		GraphicsDevice graphicsDevice,
-		Mir3EffectLibraries libraries,
+		Mir3ImageLibraries libraries,
 		MagicType type,
 		int effectId) =>
 		LoadMir3Directional(
@@ -288,7 +254,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
 			_directionalEffects);
 	private void LoadProjectile(
 		GraphicsDevice graphicsDevice,
-		Mir3EffectLibraries libraries,
+		Mir3ImageLibraries libraries,
 		MagicType type,
 		int effectId) =>
 		LoadMir3Directional(
@@ -301,7 +267,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
 			_projectiles16);
 	private void LoadDirectionalProjectile(
 		GraphicsDevice graphicsDevice,
-		Mir3EffectLibraries libraries,
+		Mir3ImageLibraries libraries,
 		MagicType type,
 		int effectId)
 	{
@@ -317,7 +283,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
 	}
 	private void LoadDirectionalProjectileIndices(
 		GraphicsDevice graphicsDevice,
-		Mir3EffectLibraries libraries,
+		Mir3ImageLibraries libraries,
 		MagicType type,
 		int effectId) =>
 		LoadMir3Directional(
@@ -330,7 +296,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
 			_projectiles);
 	private void LoadEffect(
 		GraphicsDevice graphicsDevice,
-		Mir3EffectLibraries libraries,
+		Mir3ImageLibraries libraries,
 		MagicType type,
 		Mir3MagicPresentationSection section,
 		int effectId,
@@ -346,7 +312,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
 	}
 	private void LoadAuxiliaryEffect(
 		GraphicsDevice graphicsDevice,
-		Mir3EffectLibraries libraries,
+		Mir3ImageLibraries libraries,
 		MagicType type,
 		EffectRole role,
 		Mir3MagicPresentationSection section,

@@ -30,7 +30,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         }
 
         // Only Attack and TormentSpin are accepted; any other action throws.
-        if (action != ObjectCombatAction.TormentSpin)
+        if (action != ObjectCombatAction.RangeAttack)
         {
             throw new ArgumentOutOfRangeException(nameof(action));
         }

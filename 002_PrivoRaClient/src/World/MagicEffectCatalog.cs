@@ -125,7 +125,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
   private readonly Dictionary<EffectKey, DragonRepulseField> _dragonRepulseFields = [];
   private readonly Dictionary<(MirProfile Profile, MapDirection Direction), Animation> _miningImpacts = [];
   private readonly Dictionary<MirProfile, Animation[]> _miningRubbleStages = [];
-  private readonly Dictionary<(MirProfile Profile, Point Cell), (int Remaining, ActiveEffect Effect)>
+  private readonly Dictionary<(MirProfile Profile, Point Cell), (int Swings, ActiveEffect Effect)>
     _miningRubble = [];
   private bool _suppressAudio;
   private long _remoteCastCasterObjectId;

@@ -57,7 +57,7 @@ internal sealed class MagicIconCatalog : IDisposable
                 return false;
             }
 
-            texture = _graphicsDevice.CreateTexture(image, deferUpload: false, repeat: false);
+            texture = _graphicsDevice.CreateTexture(image);
             _textures.Add(key, texture);
             return true;
         }

@@ -122,7 +122,7 @@ internal sealed class MagicTooltip : IDisposable
 
     private static (UiTextStyle Name, UiTextStyle Subtitle, UiTextStyle Description) CreateStyles(UiRasterizer renderer, InterfaceLanguage language)
     {
-        var name = renderer.CreateTextStyle(language.Locale, 17, Vortice.DirectWrite.TextAlignment.Leading, language.ReadingDirection, Vortice.DirectWrite.ParagraphAlignment.Center, family: "Georgia");
+        var name = renderer.CreateTextStyle(language.Locale, 17, Vortice.DirectWrite.TextAlignment.Leading, language.ReadingDirection, Vortice.DirectWrite.ParagraphAlignment.Center, fontFamily: "Georgia");
         var subtitle = renderer.CreateTextStyle(language.Locale, 11, Vortice.DirectWrite.TextAlignment.Leading, language.ReadingDirection, Vortice.DirectWrite.ParagraphAlignment.Center);
         var description = renderer.CreateTextStyle(language.Locale, 12, Vortice.DirectWrite.TextAlignment.Leading, language.ReadingDirection, Vortice.DirectWrite.ParagraphAlignment.Center);
         // The subtitle must stay on one line within its 20 px row.

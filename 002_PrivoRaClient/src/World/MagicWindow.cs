@@ -115,9 +115,7 @@ internal sealed class MagicWindow : GameFloatingWindow, IDisposable
         // The entries are value types, so the changed entry is written back into a copied array
         // and a new state message is built from it.
         var entries = current.Entries.ToArray();
-        var entry = entries[index];
-        entry.Learned = message.Magic;
-        entries[index] = entry;
+        entries[index] = entries[index] with { Learned = message.Magic };
         // The slider is re-read after the update because the trigger percent may have changed. It
         // is not re-read while the user is dragging it.
         _state = new MagicStateMessage(current.CharacterId, entries);
@@ -498,16 +496,16 @@ internal sealed class MagicWindow : GameFloatingWindow, IDisposable
         var trainingNote = definition.Type switch
         {
             _ when MagicChargeRules.IsChargeMagic(definition.Type) => _language.MagicChargeTraining,
-            MagicType.Fencing => _language.MagicFencingTraining,
-            MagicType.Spear => _language.MagicSlayingTraining,
-            MagicType.HealingPotion or MagicType.DefensePotion => _language.MagicPotionTraining,
-            MagicType.Concentration or MagicType.Revelation or MagicType.Hemorrhage
-                or MagicType.Steadfastness or MagicType.Insight => _language.MagicAttackModeTraining,
-            MagicType.StrongConstitution or MagicType.LifeSteal or MagicType.PoisonousCloud
+            MagicType.Mir2Fencing => _language.MagicFencingTraining,
+            MagicType.Mir2Slaying => _language.MagicSlayingTraining,
+            MagicType.Mir3PotionMastery or MagicType.Mir3Rejuvenation => _language.MagicPotionTraining,
+            MagicType.Mir2Rage or MagicType.Mir2Fury or MagicType.Mir3Might
+                or MagicType.Mir2Haste or MagicType.Mir3Assault => _language.MagicAttackModeTraining,
+            MagicType.Mir2SpiritSword or MagicType.Mir3VineTreeDance or MagicType.Mir3Discipline
                 => _language.MagicPassiveAttackTraining,
-            MagicType.Dash => _language.MagicDashTraining,
-            MagicType.SoulArrow => _language.MagicKillTraining,
-            MagicType.BeastTraining => _language.MagicPetTraining,
+            MagicType.Mir2ShoulderDash => _language.MagicDashTraining,
+            MagicType.Mir2DarkBody => _language.MagicKillTraining,
+            MagicType.Mir2PetEnhancer => _language.MagicPetTraining,
             _ => MagicTypeRules.IsActiveMagic(definition.Type)
                 ? _language.MagicCastTraining : _language.MagicTrainingUnavailable
         };
@@ -552,9 +550,9 @@ internal sealed class MagicWindow : GameFloatingWindow, IDisposable
     /// </summary>
     private static bool ShowsAutoUseControl(MagicType type)
         => MagicAutoUseRules.SupportsAutoUse(type)
-           && type is not MagicType.FireBang
-               and not MagicType.IceStorm
-               and not MagicType.ThunderStorm and not MagicType.TornadoClaw;
+           && type is not MagicType.Mir3Swordsmanship
+               and not MagicType.Mir3SpiritSword
+               and not MagicType.Mir3WillowDance and not MagicType.Mir3AdventOfDemon;
 
     private void DrawIcons(GraphicsDevice graphicsDevice, UiViewport viewport)
     {

@@ -305,8 +305,8 @@ internal sealed class MailboxWindow : GameFloatingWindow, IDisposable
             case Action.CollectAll: _pendingCollectAll = new MailCollectAllMessage(_destination.Selected); _requestPending = true; break;
             case Action.Delete: _pendingDelete = new MailIdentityMessage(_selectedMailId); _requestPending = true; break;
             case Action.DeleteAll: _pendingDeleteAll = true; _requestPending = true; break;
-            case Action.OpenInventory: _pendingSourceWindow = ItemOwnerType.Inventory; break;
-            case Action.OpenStorage: _pendingSourceWindow = ItemOwnerType.Storage; break;
+            case Action.OpenInventory: _pendingSourceWindow = ItemOwnerType.CharacterInventory; break;
+            case Action.OpenStorage: _pendingSourceWindow = ItemOwnerType.AccountStorage; break;
             case Action.Send: QueueSend(); break;
             default: throw new ArgumentOutOfRangeException();
         }
@@ -454,8 +454,8 @@ internal sealed class MailboxWindow : GameFloatingWindow, IDisposable
     }
 
     private IEnumerable<SourceItem> GetAllSourceItems() =>
-        _inventory.Items.Select(item => new SourceItem(ItemOwnerType.Inventory, item.Id, item.Amount))
-        .Concat(_inventory.Storage.Select(item => new SourceItem(ItemOwnerType.Storage, item.Id, item.Amount)))
+        _inventory.Items.Select(item => new SourceItem(ItemOwnerType.CharacterInventory, item.Id, item.Amount))
+        .Concat(_inventory.Storage.Select(item => new SourceItem(ItemOwnerType.AccountStorage, item.Id, item.Amount)))
         .Concat(_inventory.CompanionBag.Select(item => new SourceItem(ItemOwnerType.CompanionBag, item.Id, item.Amount)));
 
     private MailSnapshot? GetSelectedMail()
@@ -531,7 +531,7 @@ internal sealed class MailboxWindow : GameFloatingWindow, IDisposable
     /// </summary>
     private static T? Take<T>(ref T? value) where T : struct { var result = value; value = null; return result; }
     private static (UiTextStyle, UiTextStyle, UiTextStyle, UiTextStyle, UiTextStyle) CreateStyles(UiRasterizer renderer, InterfaceLanguage language) =>
-        (UiWindowChrome.CreateTitleStyle(renderer, language), renderer.CreateTextStyle(language.Locale, 14f, TextAlignment.Leading, language.ReadingDirection, fontWeight: FontWeight.SemiBold, fontFamilyName: "Georgia"),
+        (UiWindowChrome.CreateTitleStyle(renderer, language), renderer.CreateTextStyle(language.Locale, 14f, TextAlignment.Leading, language.ReadingDirection, fontWeight: FontWeight.SemiBold, fontFamily: "Georgia"),
          renderer.CreateTextStyle(language.Locale, Inset, TextAlignment.Leading, language.ReadingDirection), renderer.CreateTextStyle(language.Locale, 11f, TextAlignment.Leading, language.ReadingDirection),
          renderer.CreateTextStyle(language.Locale, Inset, TextAlignment.Center, language.ReadingDirection));
     private static UiTextStyle CreateMessageStyle(UiRasterizer renderer, InterfaceLanguage language) => renderer.CreateTextStyle(language.Locale, Inset, TextAlignment.Leading, language.ReadingDirection, ParagraphAlignment.Near);

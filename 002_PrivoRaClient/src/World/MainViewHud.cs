@@ -89,7 +89,7 @@ internal sealed class MainViewHud : GameFloatingWindow, IDisposable
             ItemTextureCatalog itemTextures,
             MirProfile profile,
             UiWindowLayout? layout)
-            : base(WindowWidth, VitalsHeight, VitalsHeight, WindowWidth, VitalsHeight, WindowWidth, MaximumWindowHeight, layout, UiWindowAnchor.TopLeft, 0f)
+            : base(WindowWidth, VitalsHeight, VitalsHeight, WindowWidth, VitalsHeight, WindowWidth, MaximumWindowHeight, layout, UiWindowAnchor.TopLeft, 0f, true, true, false, true)
         {
             _user = user;
             _profile = profile;
@@ -111,8 +111,7 @@ internal sealed class MainViewHud : GameFloatingWindow, IDisposable
             // The window grows while effects are listed, but the saved layout always stores the
             // bare vitals height. That way a restored panel starts compact and grows again only
             // when effects are present.
-            layout.Height = VitalsHeight;
-            return layout;
+            return layout with { Height = VitalsHeight };
         }
 
         public override void Draw(GraphicsDevice graphicsDevice, UiViewport viewport, InterfacePalette palette)

@@ -6,7 +6,6 @@ using PrivoRa.Client.Graphics;
 using PrivoRa.Client.UserInterface;
 using Vortice.DirectWrite;
 using GraphicsDevice = PrivoRa.Client.Graphics.GraphicsDevice;
-using GraphicsTexture = PrivoRa.Client.Graphics.GraphicsTexture;
 namespace PrivoRa.Client.World;
 
 /// <summary>
@@ -107,6 +106,9 @@ internal sealed class MainViewSideButtons : IGameFloatingWindow
     }
 
     public bool IsClosable => false;
+
+    /// <summary>A pressed button keeps the cluster interacting until its release.</summary>
+    public bool IsInteracting => _pressed is not null;
 
     public void Close()
     {
@@ -406,8 +408,8 @@ internal sealed class MainViewSideButtons : IGameFloatingWindow
             bounds,
             palette,
             enabled: true,
-            active: false,
-            hovered: _hovered == button,
+            primary: false,
+            highlighted: _hovered == button,
             pressed: _pressed == button);
     }
 

@@ -1,5 +1,6 @@
 using System.Drawing;
 using PrivoRa.Client.Graphics;
+using PrivoRa.Client.UserInterface;
 using Vortice.Mathematics;
 
 namespace PrivoRa.Client.World;

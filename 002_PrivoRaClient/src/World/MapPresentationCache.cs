@@ -30,6 +30,21 @@ internal sealed class MapPresentationCache
 
     public bool HasAnimatedAdditives { get; private set; }
 
+    /// <summary>
+    /// Cells outside the region loaded by the last Ensure are not available.
+    /// </summary>
+    public bool TryGetCell(int x, int y, out MapRenderCell cell)
+    {
+        if (!_bounds.Contains(x, y))
+        {
+            cell = default;
+            return false;
+        }
+
+        cell = _cells[(y - _bounds.Top) * _bounds.Width + (x - _bounds.Left)];
+        return true;
+    }
+
     public bool Ensure(Rectangle requiredBounds)
     {
         var textureCompletionVersion = _textures.CompletionVersion;

@@ -2,8 +2,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.Numerics;
 using System.Text.Json;
-using PrivoRa.AssetLibrary.Abstractions;
-using PrivoRa.AssetLibrary.Decoding;
 using PrivoRa.AssetLibrary.Runtime;
 using PrivoRa.Client.Audio;
 using PrivoRa.Client.Graphics;
@@ -1038,7 +1036,7 @@ internal sealed partial class MapRenderer : IDisposable
         MagicEffectEventMessage message,
         long timestamp)
     {
-        if (message.Kind == MagicEffectEventKind.MonsterMagic &&
+        if (message.Kind == MagicEffectEventKind.OneShot &&
             message.SourceObjectId > 0 &&
             message.Magic is MagicType.BigHit or MagicType.CrossHit)
         {
@@ -1065,7 +1063,7 @@ internal sealed partial class MapRenderer : IDisposable
 
         // These monster spells need the caster's position. An event whose source object is not on
         // this map is dropped rather than drawn from an unknown origin.
-        if (message.Kind == MagicEffectEventKind.MonsterMagic &&
+        if (message.Kind == MagicEffectEventKind.OneShot &&
             message.SourceObjectId > 0 &&
             message.Magic is MagicType.JinchonFireBall or
                 MagicType.ArchLichFireBall or MagicType.ArchLichElectricShock or
@@ -1442,6 +1440,109 @@ internal sealed partial class MapRenderer : IDisposable
     }
 
     /// <summary>
+    /// Ground tiles span two cells, so the floor bounds start on even cells and each tile is drawn
+    /// from its own origin cell.
+    /// </summary>
+    private void DrawTerrain(
+        GraphicsDevice graphicsDevice,
+        UiViewport viewport,
+        Rectangle floorBounds,
+        long animationFrame)
+    {
+        for (int y = floorBounds.Top; y < floorBounds.Bottom; y++)
+        {
+            for (int x = floorBounds.Left; x < floorBounds.Right; x++)
+            {
+                if (_presentation.TryGetCell(x, y, out MapRenderCell cell) && cell.Floor is { } floor)
+                {
+                    DrawCellLayer(graphicsDevice, viewport, floor, x, y, animationFrame);
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Blended middle and front layers marked to draw on the floor glow on the terrain, under every
+    /// object, placed by their image offsets. Rows run to the extended bottom because tall images
+    /// reach up into view.
+    /// </summary>
+    private void DrawFloorAnimations(
+        GraphicsDevice graphicsDevice,
+        UiViewport viewport,
+        Rectangle floorBounds,
+        Rectangle visible,
+        int extendedBottom,
+        long animationFrame)
+    {
+        for (int y = floorBounds.Top; y < extendedBottom; y++)
+        {
+            for (int x = floorBounds.Left; x < visible.Right; x++)
+            {
+                if (!_presentation.TryGetCell(x, y, out MapRenderCell cell))
+                {
+                    continue;
+                }
+
+                if (cell.Middle is { DrawOnFloor: true } middle)
+                {
+                    DrawCellLayer(graphicsDevice, viewport, middle, x, y, animationFrame);
+                }
+
+                if (cell.Front is { DrawOnFloor: true } front)
+                {
+                    DrawCellLayer(graphicsDevice, viewport, front, x, y, animationFrame);
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Flat middle tiles never overlap an object, so they are drawn with the terrain rather than
+    /// sorted into the object rows.
+    /// </summary>
+    private void DrawFlatMiddleLayers(
+        GraphicsDevice graphicsDevice,
+        UiViewport viewport,
+        Rectangle visible,
+        int extendedBottom,
+        long animationFrame)
+    {
+        for (int y = visible.Top; y < extendedBottom; y++)
+        {
+            for (int x = visible.Left; x < visible.Right; x++)
+            {
+                if (_presentation.TryGetCell(x, y, out MapRenderCell cell) &&
+                    cell.Middle is { Blend: false, DrawOnFloor: false, IsFlatCellTile: true } middle)
+                {
+                    DrawCellLayer(graphicsDevice, viewport, middle, x, y, animationFrame);
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Flat cell tiles sit on their cell; every other map image stands on the row below it.
+    /// </summary>
+    private void DrawMapLayer(
+        GraphicsDevice graphicsDevice,
+        UiViewport viewport,
+        MapRenderLayer layer,
+        int x,
+        int y,
+        long animationFrame,
+        PointF renderOffset = default)
+    {
+        if (layer.IsFlatCellTile)
+        {
+            DrawCellLayer(graphicsDevice, viewport, layer, x, y, animationFrame, renderOffset: renderOffset);
+        }
+        else
+        {
+            DrawTileLayer(graphicsDevice, viewport, layer, x, y, animationFrame, renderOffset: renderOffset);
+        }
+    }
+
+    /// <summary>
     /// The object layer is drawn with no render offset because the layer itself is shifted by
     /// LayerOffset when it is composited.
     /// </summary>
@@ -1526,6 +1627,73 @@ internal sealed partial class MapRenderer : IDisposable
             renderOffset);
     }
 
+    /// <summary>
+    /// One row in painter's order: the row's standing map images, then floor items, then the
+    /// creatures whose draw row this is, then spell effects drawn at this row.
+    /// </summary>
+    private void DrawObjectRow(
+        GraphicsDevice graphicsDevice,
+        UiViewport viewport,
+        int left,
+        int right,
+        int y,
+        long animationFrame,
+        long timestamp,
+        PointF renderOffset)
+    {
+        for (int x = left; x < right; x++)
+        {
+            if (!_presentation.TryGetCell(x, y, out MapRenderCell cell))
+            {
+                continue;
+            }
+
+            if (cell.Middle is { Blend: false, DrawOnFloor: false, IsFlatCellTile: false } middle)
+            {
+                DrawMapLayer(graphicsDevice, viewport, middle, x, y, animationFrame, renderOffset);
+            }
+
+            if (cell.Front is { Blend: false, DrawOnFloor: false } front)
+            {
+                DrawMapLayer(graphicsDevice, viewport, front, x, y, animationFrame, renderOffset);
+            }
+        }
+
+        foreach (FloorItemObject floorItem in _objects.OfType<FloorItemObject>())
+        {
+            if (floorItem.DrawRow == y)
+            {
+                DrawFloorItem(graphicsDevice, viewport, floorItem, renderOffset);
+            }
+        }
+
+        foreach (MapObject worldObject in _objects)
+        {
+            if (worldObject.DrawRow != y)
+            {
+                continue;
+            }
+
+            switch (worldObject)
+            {
+                case MonsterObject monster:
+                    DrawMonster(graphicsDevice, viewport, monster, timestamp, renderOffset);
+                    break;
+                case CompanionObject companion:
+                    DrawCompanion(graphicsDevice, viewport, companion, renderOffset);
+                    break;
+                case NpcObject npc:
+                    DrawNpc(graphicsDevice, viewport, npc, renderOffset);
+                    break;
+                case PlayerObject player:
+                    DrawPlayer(graphicsDevice, viewport, player, timestamp, renderOffset);
+                    break;
+            }
+        }
+
+        _magicEffects.DrawWorldRow(graphicsDevice, viewport, y, GetCellScreenLocation, timestamp);
+    }
+
     private void DrawFloorItem(
         GraphicsDevice graphicsDevice,
         UiViewport viewport,
@@ -1600,9 +1768,9 @@ internal sealed partial class MapRenderer : IDisposable
                 opacity: hidden ? HiddenUserOpacity : 1f,
                 effect: monster.Effect,
                 sampling: TextureSampling.Linear,
-                effectPadding: outlinePadding,
-                tint: GetStatusTint(monster, timestamp, hidden ? HiddenUserOpacity : 1f),
-                effectAnimation: unknownEffect
+                sourcePadding: outlinePadding,
+                colour: GetStatusTint(monster, timestamp, hidden ? HiddenUserOpacity : 1f),
+                effectOffset: unknownEffect
                     ? new Vector2(-(float)Stopwatch.GetElapsedTime(_started, timestamp).TotalSeconds * UnknownMonsterCloudPixelsPerSecond, 0f)
                     : default);
         }
@@ -1627,7 +1795,7 @@ internal sealed partial class MapRenderer : IDisposable
                     viewport,
                     blend: ambientFrame.Blend,
                     opacity: ambientFrame.Opacity * (hidden ? HiddenUserOpacity : 1f),
-                    tint: ambientFrame.Colour);
+                    colour: ambientFrame.Colour);
             }
         }
 
@@ -1651,7 +1819,7 @@ internal sealed partial class MapRenderer : IDisposable
                     viewport,
                     blend: effectFrame.Blend,
                     opacity: effectFrame.Opacity * (hidden ? HiddenUserOpacity : 1f),
-                    tint: effectFrame.Colour);
+                    colour: effectFrame.Colour);
             }
         }
 
@@ -1675,7 +1843,7 @@ internal sealed partial class MapRenderer : IDisposable
                     viewport,
                     blend: secondaryEffectFrame.Blend,
                     opacity: secondaryEffectFrame.Opacity * (hidden ? HiddenUserOpacity : 1f),
-                    tint: secondaryEffectFrame.Colour);
+                    colour: secondaryEffectFrame.Colour);
             }
         }
     }
@@ -1715,7 +1883,7 @@ internal sealed partial class MapRenderer : IDisposable
 
     private static bool IsUnknownMonsterEffect(TextureEffect effect)
     {
-        return effect is TextureEffect.UnknownCloud or TextureEffect.MonsterHatch;
+        return effect is TextureEffect.UnknownMonster or TextureEffect.UnknownMonsterDitheredShadowFill;
     }
 
     private void DrawNpc(
@@ -1809,7 +1977,7 @@ internal sealed partial class MapRenderer : IDisposable
                 blend: effectFrame.Blend,
                 opacity: effectFrame.Opacity,
                 sampling: TextureSampling.Point,
-                tint: effectFrame.Colour);
+                colour: effectFrame.Colour);
         }
     }
 
@@ -1861,6 +2029,7 @@ internal sealed partial class MapRenderer : IDisposable
                     texture,
                     bounds,
                     viewport,
+                    blend: TextureBlend.Alpha,
                     opacity: WorldShadowOpacity * opacityMultiplier);
                 break;
             case WorldShadowProjection.Flat:
@@ -1970,9 +2139,10 @@ internal sealed partial class MapRenderer : IDisposable
             texture,
             textureBounds,
             viewport,
+            blend: TextureBlend.Alpha,
             sampling: TextureSampling.Point,
             effect: TextureEffect.HoverOutline,
-            effectPadding: 1f);
+            sourcePadding: 1f);
     }
 
     private static void DrawCreatureHoverOutline(
@@ -2005,9 +2175,10 @@ internal sealed partial class MapRenderer : IDisposable
             texture,
             textureBounds,
             viewport,
+            blend: TextureBlend.Alpha,
             sampling: TextureSampling.Point,
             effect: TextureEffect.HoverOutline,
-            effectPadding: 1f);
+            sourcePadding: 1f);
     }
 
     private void DrawHoverLabel(
@@ -2262,7 +2433,7 @@ internal sealed partial class MapRenderer : IDisposable
     {
         foreach (RemotePlayerObject player in _objects.OfType<RemotePlayerObject>())
         {
-            if (!_friendlyPlayerHealth.TryGetValue(player.ObjectId, out FriendlyPlayerHealthMessage? health))
+            if (!_friendlyPlayerHealth.TryGetValue(player.ObjectId, out FriendlyPlayerHealthMessage health))
             {
                 continue;
             }
@@ -2452,6 +2623,41 @@ internal sealed partial class MapRenderer : IDisposable
                 ? new Color4(0.58f, 1.00f, 0.58f, opacity)
                 : new Color4(1.00f, 0.58f, 0.58f, opacity);
     }
+
+    /// <summary>
+    /// Safe-zone edges are drawn on all four sides of every exposed run. The fade pulses over
+    /// SafeZonePulseSeconds on the renderer's clock, between a tenth and full strength.
+    /// </summary>
+    private void DrawSafeZoneBoundaries(
+        GraphicsDevice graphicsDevice,
+        UiViewport viewport,
+        Rectangle visible,
+        long timestamp)
+    {
+        if (_safeZones.Count == 0)
+        {
+            return;
+        }
+
+        double seconds = Stopwatch.GetElapsedTime(_started, timestamp).TotalSeconds;
+        float phase = (float)(seconds % SafeZonePulseSeconds / SafeZonePulseSeconds);
+        float fadeOpacity = 0.1f + 0.9f * (0.5f - 0.5f * MathF.Cos(phase * 2f * MathF.PI));
+        DrawHorizontalSafeZoneEdges(graphicsDevice, viewport, visible, true, SafeZoneBoundaryColour, fadeOpacity);
+        DrawHorizontalSafeZoneEdges(graphicsDevice, viewport, visible, false, SafeZoneBoundaryColour, fadeOpacity);
+        DrawVerticalSafeZoneEdges(graphicsDevice, viewport, visible, true, SafeZoneBoundaryColour, fadeOpacity);
+        DrawVerticalSafeZoneEdges(graphicsDevice, viewport, visible, false, SafeZoneBoundaryColour, fadeOpacity);
+    }
+
+    /// <summary>
+    /// Ratio 0 is the band at the edge, at the full fade opacity; ratio 1 is the innermost band,
+    /// fully transparent.
+    /// </summary>
+    private static Color4 CreateSafeZoneFadeColour(float ratio, float fadeOpacity)
+        => new(
+            SafeZoneFadeColour.R,
+            SafeZoneFadeColour.G,
+            SafeZoneFadeColour.B,
+            SafeZoneFadeColour.A * fadeOpacity * (1f - ratio));
 
     /// <summary>
     /// For each row this scans runs of safe cells whose neighbour above or below is not safe. The
@@ -2735,6 +2941,48 @@ internal sealed partial class MapRenderer : IDisposable
         }
     }
 
+    /// <summary>
+    /// Each lit cell gets a radial light sized by its level, capped at the profile's maximum. On
+    /// Mir 2 maps a light on an animated image follows that image's offset.
+    /// </summary>
+    private void DrawMapLights(GraphicsDevice graphicsDevice, UiViewport viewport, Rectangle lightingBounds)
+    {
+        for (int y = lightingBounds.Top; y < lightingBounds.Bottom; y++)
+        {
+            for (int x = lightingBounds.Left; x < lightingBounds.Right; x++)
+            {
+                if (!_presentation.TryGetCell(x, y, out MapRenderCell cell) || cell.Light == 0)
+                {
+                    continue;
+                }
+
+                int level = LightingRules.ClampMapLevel(cell.Light, _maximumMapLightLevel);
+                if (level == 0)
+                {
+                    continue;
+                }
+
+                PointF center = _camera.CellToScreen(x, y);
+                if (_offsetAnimatedMapLights &&
+                    (cell.Front?.AnimationOffset ?? cell.Middle?.AnimationOffset) is { } offset)
+                {
+                    center.X += offset.X;
+                    center.Y += offset.Y;
+                }
+
+                SizeF size = _mapLightScale.GetSize(level);
+                DrawRadialLight(
+                    graphicsDevice,
+                    viewport,
+                    center.X + SafeZoneFadeDepth,
+                    center.Y,
+                    size.Width * _mapLightScaleMultiplier,
+                    size.Height * _mapLightScaleMultiplier,
+                    MapLightColour);
+            }
+        }
+    }
+
     private void RebuildAdditiveLayer(
         GraphicsDevice graphicsDevice,
         UiViewport viewport,
@@ -2756,6 +3004,39 @@ internal sealed partial class MapRenderer : IDisposable
         finally
         {
             graphicsDevice.EndWorldLayer();
+        }
+    }
+
+    /// <summary>
+    /// Blended middle and front images glow over the scene, so they go to the additive layer and
+    /// are placed by their own image offsets.
+    /// </summary>
+    private void DrawAdditiveMapLayers(
+        GraphicsDevice graphicsDevice,
+        UiViewport viewport,
+        Rectangle visible,
+        int extendedBottom,
+        long animationFrame)
+    {
+        for (int y = visible.Top; y < extendedBottom; y++)
+        {
+            for (int x = visible.Left; x < visible.Right; x++)
+            {
+                if (!_presentation.TryGetCell(x, y, out MapRenderCell cell))
+                {
+                    continue;
+                }
+
+                if (cell.Middle is { Blend: true, DrawOnFloor: false } middle)
+                {
+                    DrawCellLayer(graphicsDevice, viewport, middle, x, y, animationFrame);
+                }
+
+                if (cell.Front is { Blend: true, DrawOnFloor: false } front)
+                {
+                    DrawCellLayer(graphicsDevice, viewport, front, x, y, animationFrame);
+                }
+            }
         }
     }
 
@@ -2990,10 +3271,8 @@ internal sealed partial class MapRenderer : IDisposable
             texture,
             bounds,
             viewport,
-            blend ?? (layer.Blend
-                ? TextureBlend.Additive
-                : fillDitheredShadow ? TextureBlend.Multiply : TextureBlend.Alpha),
-            effect: fillDitheredShadow ? TextureEffect.FillDitheredShadow : TextureEffect.None,
+            blend ?? (layer.Blend ? TextureBlend.Additive : TextureBlend.Alpha),
+            effect: fillDitheredShadow ? TextureEffect.DitheredShadowFill : TextureEffect.None,
             sampling: sampling);
     }
 

@@ -41,7 +41,7 @@ internal sealed class MapTextureCache : IDisposable
             {
                 // The key-and-value overload removes the entry only while it still maps to this
                 // loader, so a newer loader that another thread has added in the meantime is kept.
-                _images.TryRemove(new KeyValuePair<MapTextureKey, Lazy<RuntimeImage?>>(key, loader));
+                ((ICollection<KeyValuePair<MapTextureKey, Lazy<RuntimeImage?>>>)_images).Remove(new(key, loader));
                 _imageLastUsed.TryRemove(key, out _);
                 // The library entry is dropped too, so the next read of this library opens its
                 // file again instead of reusing a library that gave no image.
@@ -51,7 +51,7 @@ internal sealed class MapTextureCache : IDisposable
         }
         catch (Exception exception) when (PresentationAssetRecovery.IsRecoverable(exception))
         {
-            _images.TryRemove(new KeyValuePair<MapTextureKey, Lazy<RuntimeImage?>>(key, loader));
+            ((ICollection<KeyValuePair<MapTextureKey, Lazy<RuntimeImage?>>>)_images).Remove(new(key, loader));
             _imageLastUsed.TryRemove(key, out _);
             _libraries.TryRemove((key.Profile, key.LibraryId), out _);
             PresentationAssetRecovery.Log(exception, $"map image {key.LibraryId}:{key.ImageIndex}");
@@ -61,7 +61,7 @@ internal sealed class MapTextureCache : IDisposable
         {
             // Lazy caches the exception, so the loader must be removed or every later read would
             // rethrow it. The library entry is kept on this path.
-            _images.TryRemove(new KeyValuePair<MapTextureKey, Lazy<RuntimeImage?>>(key, loader));
+            ((ICollection<KeyValuePair<MapTextureKey, Lazy<RuntimeImage?>>>)_images).Remove(new(key, loader));
             _imageLastUsed.TryRemove(key, out _);
             throw;
         }

@@ -31,10 +31,10 @@ internal sealed class MapTextureCatalog : IDisposable
     {
         _cache = cache;
         _profile = mapProfile;
-        _resolveAnimationOffsets = mapProfile == MirProfile.ZzzEnglish;
+        _resolveAnimationOffsets = mapProfile == MirProfile.Mir2;
     }
 
-    public int CompletionVersion => Volatile.Read(in _completionVersion);
+    public int CompletionVersion => Volatile.Read(ref _completionVersion);
 
     public bool RefreshRecoverableFailures(long installedRevision)
     {
@@ -61,7 +61,7 @@ internal sealed class MapTextureCatalog : IDisposable
 
     public MapRenderLayer? Resolve(MapLayer layer)
     {
-        ObjectDisposedException.ThrowIf(Volatile.Read(in _disposed) != 0, this);
+        ObjectDisposedException.ThrowIf(Volatile.Read(ref _disposed) != 0, this);
         if (!_layers.TryGetValue(layer, out LayerLoad? load))
         {
             // The installed revision is read before loading starts, so content installed during
@@ -152,7 +152,7 @@ internal sealed class MapTextureCatalog : IDisposable
     {
         cancellationToken.ThrowIfCancellationRequested();
         // A static layer has AnimationFrameCount 0 and still gets one frame.
-        int frameCount = Math.Max(1, layer.AnimationFrameCount);
+        int frameCount = Math.Max(1, (int)layer.AnimationFrameCount);
         PreparedMapTexture?[] frames = new PreparedMapTexture?[frameCount];
         bool complete = true;
 

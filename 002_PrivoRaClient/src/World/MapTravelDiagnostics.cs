@@ -54,10 +54,9 @@ internal sealed class MapTravelDiagnostics : IDisposable
             return;
 
         var elapsedMilliseconds = Stopwatch.GetElapsedTime(_startedAt).TotalMilliseconds;
-        var cultureInfo = CultureInfo.InvariantCulture;
         // Invariant culture keeps elapsed times and timestamps parseable regardless of the user's
         // locale.
-        var entry = string.Create(cultureInfo, $"{DateTimeOffset.UtcNow:O} elapsedMs={elapsedMilliseconds:F3} thread={Environment.CurrentManagedThreadId} operation={operationId} event={eventName} {details}");
+        var entry = FormattableString.Invariant($"{DateTimeOffset.UtcNow:O} elapsedMs={elapsedMilliseconds:F3} thread={Environment.CurrentManagedThreadId} operation={operationId} event={eventName} {details}");
         _entries.Writer.TryWrite(entry);
     }
 
@@ -75,7 +74,7 @@ internal sealed class MapTravelDiagnostics : IDisposable
     {
         try
         {
-            await using var stream = new StreamWriter(FilePath, append: false);
+            using var stream = new StreamWriter(FilePath, append: false);
             await foreach (var entry in _entries.Reader.ReadAllAsync())
             {
                 await stream.WriteLineAsync(entry);

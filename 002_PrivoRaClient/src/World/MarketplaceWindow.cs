@@ -124,13 +124,13 @@ internal sealed class MarketplaceWindow : GameFloatingWindow, IDisposable
         _grid = new ItemGrid(
             GridColumns,
             GridVisibleRows,
-            showEnhancementLevels: true,
+            true,
             GetGridEntryCount,
             slot => slot >= 0 && slot < GetGridEntryCount(),
             GetGridItem,
             textures,
             _foregroundCache.Invalidate,
-            rowHeight: ListRowHeight);
+            cellSize: ListRowHeight);
         _quantityEditor.SetText("1");
         _priceEditor.SetText(((long)1).ToString());
         _itemSearchInput = CreateTextBox(_itemSearchEditor, textInput, 80);
@@ -231,19 +231,19 @@ internal sealed class MarketplaceWindow : GameFloatingWindow, IDisposable
 
     public void Apply(MarketplaceMutationResultMessage message)
     {
-        var success = message.Result == MarketplaceOperationResult.Succeeded;
+        var success = message.Result == MarketplaceOperationResult.Success;
         // Success on a buy or cancel gets a message saying the goods were mailed; every other
         // outcome, failures included, uses the general result text.
         var status = success && message.Kind == MarketplaceMutationKind.Buy
             ? _language.MarketplacePurchaseMailed
-            : success && message.Kind == MarketplaceMutationKind.Cancel
+            : success && message.Kind == MarketplaceMutationKind.CancelListing
                 ? _language.MarketplaceReturnMailed
                 : _language.MarketplaceResult(message.Result);
         // After a successful create, buy or cancel, the current search page is reloaded so the
         // list reflects the change. The queued search sets its own "searching" text, which the
         // result status below then overwrites.
-        if (success && message.Kind is MarketplaceMutationKind.Create or MarketplaceMutationKind.Buy
-            or MarketplaceMutationKind.Cancel)
+        if (success && message.Kind is MarketplaceMutationKind.CreateListing or MarketplaceMutationKind.Buy
+            or MarketplaceMutationKind.CancelListing)
             QueueSearch(_searchPage);
         _status = status;
         Invalidate();
@@ -666,7 +666,7 @@ internal sealed class MarketplaceWindow : GameFloatingWindow, IDisposable
             _rarityFilter.SetSelected(null);
             // Clear restores the defaults: any usability and newest first.
             _usabilityFilter.SetSelected(false);
-            _sortFilter.SetSelected(MarketplaceSortOrder.NewestFirst);
+            _sortFilter.SetSelected(MarketplaceSortOrder.Newest);
             QueueSearch(0);
         }
         else return false;
@@ -872,19 +872,19 @@ internal sealed class MarketplaceWindow : GameFloatingWindow, IDisposable
     {
         SellSource.Inventory => _inventory.Items
             .Where(item => _inventory.TryGetDefinition(item.ItemDefinitionId, out var definition) &&
-                !definition.Restrictions.HasFlag(ItemRestrictions.PreventTrade))
+                !definition.Restrictions.HasFlag(ItemRestrictions.CannotTrade))
             .OrderBy(item => item.Slot)
             .Select(item => ToGridItem(item))
             .ToArray(),
         SellSource.Storage => _inventory.Storage
             .Where(item => _inventory.TryGetDefinition(item.ItemDefinitionId, out var definition) &&
-                !definition.Restrictions.HasFlag(ItemRestrictions.PreventTrade))
+                !definition.Restrictions.HasFlag(ItemRestrictions.CannotTrade))
             .OrderBy(item => item.Slot)
             .Select(item => ToGridItem(item))
             .ToArray(),
         SellSource.CompanionBag => _inventory.CompanionBag
             .Where(item => _inventory.TryGetDefinition(item.ItemDefinitionId, out var definition) &&
-                !definition.Restrictions.HasFlag(ItemRestrictions.PreventTrade))
+                !definition.Restrictions.HasFlag(ItemRestrictions.CannotTrade))
             .OrderBy(item => item.Slot)
             .Select(item => ToGridItem(item))
             .ToArray(),
@@ -893,7 +893,7 @@ internal sealed class MarketplaceWindow : GameFloatingWindow, IDisposable
 
     private ItemOwnerType GetSellSourceOwnerType() => _sellSourceTabs.Selected switch
     {
-        SellSource.Inventory => ItemOwnerType.InventoryBag,
+        SellSource.Inventory => ItemOwnerType.CharacterInventory,
         SellSource.Storage => ItemOwnerType.AccountStorage,
         SellSource.CompanionBag => ItemOwnerType.CompanionBag,
         _ => throw new ArgumentOutOfRangeException(),
@@ -1746,8 +1746,8 @@ internal sealed class MarketplaceWindow : GameFloatingWindow, IDisposable
     private static UiComboOption<MirProfile?>[] CreateProfileOptions(InterfaceLanguage language) =>
     [
         new(null, language.MarketplaceAllProfiles),
-        new(MirProfile.MirLegend, "Mir 2"),
-        new(MirProfile.MirLegendThree, "Mir 3"),
+        new(MirProfile.Mir2, "Mir 2"),
+        new(MirProfile.Mir3, "Mir 3"),
     ];
 
     /// <summary>

@@ -148,7 +148,7 @@ internal sealed class MiniMapRadar : GameFloatingWindow, IDisposable
         UiTextStyle coordinateStyle = graphicsDevice.Ui.CreateTextStyle(
             language.Locale,
             12f,
-            textAlignment: TextAlignment.Center,
+            alignment: TextAlignment.Center,
             readingDirection: language.ReadingDirection);
         MapIndicatorOverlay indicators = new(graphicsDevice.Ui, language);
         var radar = new MiniMapRadar(
@@ -251,8 +251,7 @@ internal sealed class MiniMapRadar : GameFloatingWindow, IDisposable
             {
                 UiWindowChrome.DrawArtworkHeading(renderer, Bounds, palette);
                 renderer.Text(_mapName, GetTitleBounds(windowBounds), _titleStyle, palette.Text);
-            },
-            uiScale: 1f);
+            });
         if (_texture is { } minimap
             && CreateProjection(minimap, mapBounds, viewport.Scale.Factor, GetObjectCellCentre(_user)) is { } projection)
         {
@@ -271,7 +270,9 @@ internal sealed class MiniMapRadar : GameFloatingWindow, IDisposable
                 projection.Source,
                 projection.LogicalDestination,
                 CellWidth,
-                CellHeight);
+                CellHeight,
+                0.5f,
+                0.5f);
             DrawPortalIcons(graphicsDevice, viewport, projection);
             if (_mapId == _currentMapId)
             {
@@ -529,7 +530,7 @@ internal sealed class MiniMapRadar : GameFloatingWindow, IDisposable
         UiTextStyle coordinateStyle = renderer.CreateTextStyle(
             language.Locale,
             12f,
-            textAlignment: TextAlignment.Center,
+            alignment: TextAlignment.Center,
             readingDirection: language.ReadingDirection);
         // The old styles are disposed only after the new ones are in place and the caches are
         // invalidated, so nothing draws with a disposed style.
@@ -711,8 +712,7 @@ internal sealed class MiniMapRadar : GameFloatingWindow, IDisposable
                 renderer.FillRounded(bounds, 5f, new Color4(0f, 0f, 0f, 0.72f));
                 renderer.OutlineRounded(bounds, 5f, palette.FieldBorder, MarkerBorder);
                 renderer.Text($"X: {location.X}, Y: {location.Y}", bounds, _coordinateStyle, palette.Text);
-            },
-            uiScale: 1f);
+            });
     }
 
     private void AddIndicatorHitArea(PointF marker, Rectangle clip, float markerScale, float markerSize, string name, Color4 colour)
@@ -850,7 +850,7 @@ internal sealed class MiniMapRadar : GameFloatingWindow, IDisposable
 
     private static float GetMonsterMarkerSize(MonsterObject monster)
         => monster.Definition.Basic is { } basic
-            && (basic.Flags & MonsterBasicFlags.DisplayTopOfLeader) == MonsterBasicFlags.DisplayTopOfLeader
+            && (basic.Flags & MonsterFlags.Boss) == MonsterFlags.Boss
             ? MarkerSize
             : MonsterMarkerSize;
 

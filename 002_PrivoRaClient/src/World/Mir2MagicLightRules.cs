@@ -116,7 +116,7 @@ internal static class Mir2MagicLightRules
                 => CombatElement.Wind,
             MagicType.FIREBALL or MagicType.FIREBALL2 or MagicType.RIGHTEOUSNESS
                 or MagicType.NEARSTONE or MagicType.NINESTONES or MagicType.STONESTORM
-                => CombatElement.Earth,
+                => CombatElement.Phantom,
             MagicType.ENERGYREPULSOR or MagicType.TRAPHEXAGON
                 or MagicType.MUDSTONE or MagicType.BLINK or MagicType.TAMMING
                 or MagicType.MOONLIGHT or MagicType.HIDE or MagicType.SNAKE
@@ -132,7 +132,7 @@ internal static class Mir2MagicLightRules
                 or MagicType.PHANTOMSTORM or MagicType.FLAMEWING
                 or MagicType.SOULANGEL or MagicType.DIVINEMIGHTSELF
                 or MagicType.REVELATION or MagicType.KILL
-                => CombatElement.Thunder,
+                => CombatElement.Lightning,
             _ => CombatElement.None,
         };
 }

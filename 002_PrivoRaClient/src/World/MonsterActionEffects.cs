@@ -25,9 +25,9 @@ internal readonly record struct MonsterEffectLight(int StartLevel, int EndLevel,
 /// </summary>
 internal readonly record struct MonsterActionEffectLayout(
     MonsterAnimationLayout Animation,
-    TextureBlend Blend,
-    float Opacity,
-    Color4? Colour,
+    TextureBlend Blend = TextureBlend.ScaledAdditive,
+    float Opacity = 0.7f,
+    Color4? Colour = null,
     MonsterEffectLight? Light = null,
     int ActionFrameOffset = 0);
 

@@ -68,7 +68,7 @@ internal sealed class MonsterKnowledgeCache
   /// </summary>
   public SubscribedMonsterDefinition GetDefinition(long monsterId)
   {
-    if (!_definitions.TryGetValue(monsterId, out SubscribedMonsterDefinition? definition))
+    if (!_definitions.TryGetValue(monsterId, out SubscribedMonsterDefinition definition))
       throw new InvalidDataException("The monster definition is not present in the subscription.");
     return definition;
   }
@@ -138,6 +138,19 @@ internal sealed class MonsterKnowledgeCache
       else
         staging.Bestiary[change.Bestiary.MonsterId] = change.Bestiary;
     }
+  }
+
+  /// <summary>
+  /// Commits the open transaction: its post-image replaces the committed maps as a whole and its
+  /// revision becomes the committed one.
+  /// </summary>
+  public void Complete(MonsterKnowledgeReadyMessage message)
+  {
+    StagingUpdate staging = Require(message.Revision);
+    _definitions = staging.Definitions;
+    _bestiary = staging.Bestiary;
+    Revision = staging.Revision;
+    _staging = null;
   }
 
   /// <summary>

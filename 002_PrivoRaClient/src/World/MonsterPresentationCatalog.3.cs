@@ -23,23 +23,23 @@ internal static partial class MonsterPresentationCatalog
         int imageOffset,
         MonsterAnimationLayout? deathEffect = null)
         => Presentation(
-            new MonsterPresentationKey(MirProfile.Mir2, (ushort)image, MonsterForm.Default),
+            new MonsterPresentationKey(MirProfile.Mir2, (ushort)image, MonsterForm.Normal),
             library,
             imageOffset,
-            TextureEffect.Black,
+            TextureEffect.DitheredShadowFill,
             MonsterShadowPresentation.StandStrike,
             new Dictionary<MonsterSpriteAction, MonsterAnimationLayout>
             {
-                [MonsterSpriteAction.Standing] = new(0, 4, 10, 500, HasDirections: true),
-                [MonsterSpriteAction.Walking] = new(80, 6, 10, 100, HasDirections: true),
-                [MonsterSpriteAction.Attack] = new(160, 6, 10, 100, HasDirections: false),
-                [MonsterSpriteAction.RangeAttack] = new(160, 6, 10, 100, HasDirections: false),
-                [MonsterSpriteAction.Struck] = new(240, 2, 2, 100, HasDirections: false),
-                [MonsterSpriteAction.Die] = new(260, 10, 10, 100, HasDirections: false),
-                [MonsterSpriteAction.Dead] = new(269, 1, 10, 500, HasDirections: true),
-                [MonsterSpriteAction.Appear] = new(340, 10, 10, 100, HasDirections: false),
+                [MonsterSpriteAction.Standing] = new(0, 4, 10, 500, Loop: true),
+                [MonsterSpriteAction.Walking] = new(80, 6, 10, 100, Loop: true),
+                [MonsterSpriteAction.Attack] = new(160, 6, 10, 100, Loop: false),
+                [MonsterSpriteAction.RangeAttack] = new(160, 6, 10, 100, Loop: false),
+                [MonsterSpriteAction.Struck] = new(240, 2, 2, 100, Loop: false),
+                [MonsterSpriteAction.Die] = new(260, 10, 10, 100, Loop: false),
+                [MonsterSpriteAction.Dead] = new(269, 1, 10, 500, Loop: true),
+                [MonsterSpriteAction.Appear] = new(340, 10, 10, 100, Loop: false),
             },
-            deathEffect is { } effect ? MonsterDeathEffectsByImage(imageOffset, effect) : null);
+            deathEffect is { } effect ? OffsetDeathEffect(imageOffset, effect) : null);
 
     /// <summary>
     /// Orbs always draw from Effect6, whatever sheet other monsters use. Their layout uses 8 frames
@@ -52,26 +52,26 @@ internal static partial class MonsterPresentationCatalog
     {
         var animations = new Dictionary<MonsterSpriteAction, MonsterAnimationLayout>
         {
-            [MonsterSpriteAction.Standing] = new(0, 4, 8, 500, HasDirections: true),
-            [MonsterSpriteAction.Attack] = new(attackOffset, 6, 8, 100, HasDirections: false),
+            [MonsterSpriteAction.Standing] = new(0, 4, 8, 500, Loop: true),
+            [MonsterSpriteAction.Attack] = new(attackOffset, 6, 8, 100, Loop: false),
         };
         // Only DarkDevilOrb gets a walk cycle; other orbs just stand and attack.
         if (image == Mir2MonsterImage.DarkDevilOrb)
-            animations[MonsterSpriteAction.Walking] = new(64, 6, 8, 100, HasDirections: true);
+            animations[MonsterSpriteAction.Walking] = new(64, 6, 8, 100, Loop: true);
         // Only Mage gets an additive glow on its attack, taken from Effect6 at absolute index 760.
         var orbEffect = image == Mir2MonsterImage.Mage ? new MonsterActionEffectPresentation(
-            Library.Effect6,
+            Library.Mon6,
             new Dictionary<MonsterSpriteAction, MonsterActionEffectLayout>
             {
                 [MonsterSpriteAction.Attack] = new(
-                    new MonsterAnimationLayout(760, 6, 8, 100, HasDirections: false),
+                    new MonsterAnimationLayout(760, 6, 8, 100, Loop: false),
                     TextureBlend.ScaledAdditive,
                     0.7f)
             },
             Enumerable.Range(0, 8).SelectMany(direction => new[] { 764 + direction * 8, 765 + direction * 8 }).ToHashSet()) : null;
         // Built directly rather than through Presentation, so orbs get no ActionEffectPolicy death
         // burst or triggered effects.
-        return new MonsterPresentation(new MonsterPresentationKey(MirProfile.Mir2, (ushort)image, MonsterForm.Default), Library.Effect6, imageOffset, TextureEffect.Black, MonsterShadowPresentation.StandStrike, animations, null, ActionEffects: orbEffect);
+        return new MonsterPresentation(new MonsterPresentationKey(MirProfile.Mir2, (ushort)image, MonsterForm.Normal), Library.Mon6, imageOffset, TextureEffect.DitheredShadowFill, MonsterShadowPresentation.StandStrike, animations, null, actionEffect: orbEffect);
     }
 
     /// <summary>
@@ -84,7 +84,7 @@ internal static partial class MonsterPresentationCatalog
         int offset,
         IReadOnlyDictionary<MonsterSpriteAction, MonsterAnimationLayout> animations,
         Point? drawOffset = null)
-        => Presentation(new MonsterPresentationKey(MirProfile.Mir2, (ushort)image, MonsterForm.Default), library, offset, TextureEffect.Black, MonsterShadowPresentation.StandStrike, animations, drawOffset: drawOffset);
+        => Presentation(new MonsterPresentationKey(MirProfile.Mir2, (ushort)image, MonsterForm.Normal), library, offset, TextureEffect.DitheredShadowFill, MonsterShadowPresentation.StandStrike, animations, drawOffset: drawOffset);
 
     internal static MonsterPresentation Presentation(
         MonsterPresentationKey key,
@@ -107,9 +107,9 @@ internal static partial class MonsterPresentationCatalog
             shadowPresentation,
             animations,
             deathEffect ?? abilityPresentation.DeathEffect,
-            ActionEffects: abilityPresentation.ActionEffects,
-            DrawOffset: drawOffset,
-            TriggeredEffects: abilityPresentation.TriggeredEffects);
+            actionEffect: abilityPresentation.ActionEffects,
+            drawOffset: drawOffset,
+            triggeredEffects: abilityPresentation.TriggeredEffects);
     }
 
     /// <summary>
@@ -125,42 +125,42 @@ internal static partial class MonsterPresentationCatalog
     {
         // Death bursts use fixed indices in shared effect libraries, not offsets from imageOffset.
         // The arguments are start, frame count, direction stride, blend, opacity and ms per frame.
-        var deathEffect = image switch
+        MonsterDeathEffectPresentation? deathEffect = image switch
         {
             Mir2MonsterImage.SkeletonMonument or
             Mir2MonsterImage.BlackRat or
             Mir2MonsterImage.BigRat or
             Mir2MonsterImage.TreeMonster or
             Mir2MonsterImage.EyeofDarkness =>
-                DeathEffect(Library.Effect4, 340, 10, 0, TextureBlend.ScaledAdditive, 0.7f, 100),
+                DeathEffect(Library.Mon4, 340, 10, 0, TextureBlend.ScaledAdditive, 0.7f, 100),
             Mir2MonsterImage.WheelMonster =>
-                DeathEffect(Library.Effect11, 340, 10, 0, TextureBlend.ScaledAdditive, 0.7f, 100),
+                DeathEffect(Library.Mon11, 340, 10, 0, TextureBlend.ScaledAdditive, 0.7f, 100),
             Mir2MonsterImage.DarkCrab or
             Mir2MonsterImage.MineGuard or
             Mir2MonsterImage.MineShell =>
-                DeathEffect(Library.Effect1, 1606, 8, 0, TextureBlend.ScaledAdditive, 0.7f, 100),
+                DeathEffect(Library.Mon1, 1606, 8, 0, TextureBlend.ScaledAdditive, 0.7f, 100),
             Mir2MonsterImage.SpittingSpider =>
-                DeathEffect(Library.Effect9, 1420, 20, 0, TextureBlend.ScaledAdditive, 0.7f, 50),
+                DeathEffect(Library.Mon9, 1420, 20, 0, TextureBlend.ScaledAdditive, 0.7f, 50),
             Mir2MonsterImage.RedBoar =>
-                DeathEffect(Library.Effect1, 350, 10, 0, TextureBlend.ScaledAdditive, 0.7f, 100),
+                DeathEffect(Library.Mon1, 350, 10, 0, TextureBlend.ScaledAdditive, 0.7f, 100),
             Mir2MonsterImage.KingScorpion =>
-                DeathEffect(Library.Effect1, 1160, 10, 10, TextureBlend.ScaledAdditive, 0.7f, 100),
+                DeathEffect(Library.Mon1, 1160, 10, 10, TextureBlend.ScaledAdditive, 0.7f, 100),
             Mir2MonsterImage.EvilCentipede =>
-                DeathEffect(Library.Effect5, 2320, 6, 0, TextureBlend.ScaledAdditive, 0.7f, 100),
+                DeathEffect(Library.Mon5, 2320, 6, 0, TextureBlend.ScaledAdditive, 0.7f, 100),
             Mir2MonsterImage.Yimoogi =>
-                DeathEffect(Library.Effect5, 2870, 6, 10, TextureBlend.ScaledAdditive, 0.7f, 100),
+                DeathEffect(Library.Mon5, 2870, 6, 10, TextureBlend.ScaledAdditive, 0.7f, 100),
             Mir2MonsterImage.LizardArcherRed =>
-                DeathEffect(Library.Effect3, 1470, 10, 0, TextureBlend.ScaledAdditive, 0.7f, 100),
+                DeathEffect(Library.Mon3, 1470, 10, 0, TextureBlend.ScaledAdditive, 0.7f, 100),
             Mir2MonsterImage.FrostTiger or
             Mir2MonsterImage.GiantFrost or
             Mir2MonsterImage.HellCannon =>
-                DeathEffect(Library.Effect8, 340, 10, 0, TextureBlend.ScaledAdditive, 0.7f, 100),
+                DeathEffect(Library.Mon8, 340, 10, 0, TextureBlend.ScaledAdditive, 0.7f, 100),
             Mir2MonsterImage.ZumaTaurus =>
-                DeathEffect(Library.Effect2, 1860, 10, 0, TextureBlend.ScaledAdditive, 0.7f, 100),
+                DeathEffect(Library.Mon2, 1860, 10, 0, TextureBlend.ScaledAdditive, 0.7f, 100),
             Mir2MonsterImage.DarkDevil =>
-                DeathEffect(Library.Effect2, 3420, 10, 10, TextureBlend.ScaledAdditive, 0.7f, 150),
+                DeathEffect(Library.Mon2, 3420, 10, 10, TextureBlend.ScaledAdditive, 0.7f, 150),
             Mir2MonsterImage.DarkDevilStatue =>
-                DeathEffect(Library.Effect7, 2560, 10, 10, TextureBlend.ScaledAdditive, 0.7f, 150),
+                DeathEffect(Library.Mon7, 2560, 10, 10, TextureBlend.ScaledAdditive, 0.7f, 150),
             _ => null,
         };
 
@@ -175,27 +175,27 @@ internal static partial class MonsterPresentationCatalog
             case Mir2MonsterImage.GoldenMage:
                 // Projectiles here use Alpha at full opacity over 16 directions, unlike the
                 // 8-direction additive default in AddTriggered.
-                AddTriggered(MonsterTriggeredEffectRole.Projectile, Library.Effect11, 2609, 1, 10, 50, TextureBlend.Alpha, opacity: 1, directionCount: 16);
+                AddTriggered(MonsterTriggeredEffectRole.Projectile, Library.Mon11, 2609, 1, 10, 50, TextureBlend.Alpha, opacity: 1, directionCount: 16);
                 break;
             case Mir2MonsterImage.HellSlasher:
-                AddTriggered(MonsterTriggeredEffectRole.Projectile, Library.Effect12, 447, 3, 10, 50, TextureBlend.Alpha, opacity: 1, directionCount: 16);
+                AddTriggered(MonsterTriggeredEffectRole.Projectile, Library.Mon12, 447, 3, 10, 50, TextureBlend.Alpha, opacity: 1, directionCount: 16);
                 break;
             case Mir2MonsterImage.BlackRat:
-                AddTriggered(MonsterTriggeredEffectRole.Projectile, Library.Effect4, 447, 3, 10, 50, TextureBlend.Alpha, opacity: 1, directionCount: 16);
+                AddTriggered(MonsterTriggeredEffectRole.Projectile, Library.Mon4, 447, 3, 10, 50, TextureBlend.Alpha, opacity: 1, directionCount: 16);
                 break;
             case Mir2MonsterImage.WhiteBuffaloWoman:
-                AddTriggered(MonsterTriggeredEffectRole.Projectile, Library.Effect4, 2967, 3, 10, 50, TextureBlend.Alpha, opacity: 1, directionCount: 16);
+                AddTriggered(MonsterTriggeredEffectRole.Projectile, Library.Mon4, 2967, 3, 10, 50, TextureBlend.Alpha, opacity: 1, directionCount: 16);
                 break;
             case Mir2MonsterImage.FrostiteCaptain:
-                AddTriggered(MonsterTriggeredEffectRole.Projectile, Library.Effect10, 350, 6, 10, 50, TextureBlend.Alpha, opacity: 1, directionCount: 8);
+                AddTriggered(MonsterTriggeredEffectRole.Projectile, Library.Mon10, 350, 6, 10, 50, TextureBlend.Alpha, opacity: 1, directionCount: 8);
                 break;
             case Mir2MonsterImage.DarkSoulPrison:
                 // Full opacity, unlike the 0.7 default of the shorter overload.
-                AddDynamic(-360, 1f, MonsterSpriteAction.Standing, MonsterSpriteAction.Walking, MonsterSpriteAction.Attack, MonsterSpriteAction.RangeAttack, MonsterSpriteAction.Struck, MonsterSpriteAction.Die);
+                AddDynamicWithOpacity(-360, 1f, MonsterSpriteAction.Standing, MonsterSpriteAction.Walking, MonsterSpriteAction.Attack, MonsterSpriteAction.RangeAttack, MonsterSpriteAction.Struck, MonsterSpriteAction.Die);
                 break;
             case Mir2MonsterImage.BoneMagician:
                 AddDynamic(590, MonsterSpriteAction.Standing, MonsterSpriteAction.Walking, MonsterSpriteAction.Attack, MonsterSpriteAction.RangeAttack, MonsterSpriteAction.Appear, MonsterSpriteAction.Struck, MonsterSpriteAction.Die);
-                AddTriggered(MonsterTriggeredEffectRole.Projectile, Library.Effect1, 3573, 6, 10, 50, TextureBlend.ScaledAdditive, opacity: 0.7f);
+                AddTriggered(MonsterTriggeredEffectRole.Projectile, Library.Mon1, 3573, 6, 10, 50, TextureBlend.ScaledAdditive, opacity: 0.7f);
                 break;
             case Mir2MonsterImage.SoulPrisonGate:
                 AddDynamic(510, MonsterSpriteAction.Standing, MonsterSpriteAction.Walking, MonsterSpriteAction.Attack, MonsterSpriteAction.Struck);
@@ -316,7 +316,7 @@ internal static partial class MonsterPresentationCatalog
                 AddTriggered(MonsterTriggeredEffectRole.TeleportIn, library, imageOffset + 370, 10, 0, 60);
                 break;
             case Mir2MonsterImage.HellCannon:
-                AddTriggered(MonsterTriggeredEffectRole.Projectile, Library.Monster, 1160, 3, 20, 50, TextureBlend.Alpha, opacity: 1);
+                AddTriggered(MonsterTriggeredEffectRole.Projectile, Library.MonMagic, 1160, 3, 20, 50, TextureBlend.Alpha, opacity: 1);
                 // Impact overlays come from the monster's own library, while the projectile above
                 // comes from the shared Monster library at a fixed index.
                 AddTriggered(MonsterTriggeredEffectRole.PrimaryImpact, library, imageOffset + 500, 10, 0, 60);
@@ -331,12 +331,12 @@ internal static partial class MonsterPresentationCatalog
 
         // Default overlay opacity is 0.7, the same as ActionLayout's default.
         void AddDynamic(int indexDelta, params MonsterSpriteAction[] actions)
-            => AddDynamic(indexDelta, 0.7f, actions);
+            => AddDynamicWithOpacity(indexDelta, 0.7f, actions);
 
         // Overlays reuse the body animation's frame count, stride, timing and directions, shifted
         // by indexDelta, so the overlay stays frame-locked to the body. A negative delta such as
         // -360 points before the body's own frames.
-        void AddDynamic(int indexDelta, float opacity, params MonsterSpriteAction[] actions)
+        void AddDynamicWithOpacity(int indexDelta, float opacity, params MonsterSpriteAction[] actions)
         {
             foreach (var action in actions)
             {
@@ -357,7 +357,7 @@ internal static partial class MonsterPresentationCatalog
         // Fixed 100 ms per frame, not directional. Rows are still stepped by directionStride; a
         // stride of 0 makes every facing draw the same frames.
         void AddAction(MonsterSpriteAction action, int startIndex, int frameCount, int directionStride)
-            => actionLayouts.Add(action, ActionLayout(new(startIndex, frameCount, directionStride, 100, HasDirections: false)));
+            => actionLayouts.Add(action, ActionLayout(new(startIndex, frameCount, directionStride, 100, Loop: false)));
 
         void AddTriggered(
             MonsterTriggeredEffectRole role,
@@ -372,7 +372,7 @@ internal static partial class MonsterPresentationCatalog
             => triggeredEffects.Add(new(
                 role,
                 effectLibrary,
-                new(startIndex, frameCount, directionStride, frameMilliseconds, HasDirections: false),
+                new(startIndex, frameCount, directionStride, frameMilliseconds, Loop: false),
                 blend,
                 opacity,
                 DirectionCount: directionCount));

@@ -17,15 +17,15 @@ internal static partial class MonsterPresentationCatalog
             new MonsterAnimationLayout(startIndex, frameCount, directionStride, frameMilliseconds), blend, opacity);
 
     /// <summary>
-    /// Attack1, Spell and Attack2 share the block at 160. Skeleton at 329 is the final Dead frame,
+    /// Attack1, Spell and Attack2 share the block at 160. Dead at 329 is the final Die frame,
     /// 320 + 10 - 1, held for 1000 ms.
     /// </summary>
     internal static MonsterPresentation StandardMir3Monster(Mir3MonsterImage image, MirImageLibrary library, int imageOffset,
         MonsterDeathEffectPresentation? deathEffect = null,
         MonsterActionEffectPresentation? actionEffect = null) =>
         new(new MonsterPresentationKey(MirProfile.Mir3, (ushort)image),
-            library, imageOffset, Shadow: MonsterShadowPresentation.Rectangular,
-            Animations: new Dictionary<MonsterSpriteAction, MonsterAnimationLayout>
+            library, imageOffset, TextureEffect.None, MonsterShadowPresentation.Rectangular,
+            new Dictionary<MonsterSpriteAction, MonsterAnimationLayout>
             {
                 [MonsterSpriteAction.Standing] = new(0, 4, 10, 500, true),
                 [MonsterSpriteAction.Walking] = new(80, 6, 10, 100, true),
@@ -33,26 +33,26 @@ internal static partial class MonsterPresentationCatalog
                 [MonsterSpriteAction.Spell] = new(160, 6, 10, 100),
                 [MonsterSpriteAction.Attack2] = new(160, 6, 10, 100),
                 [MonsterSpriteAction.Struck] = new(240, 2, 10, 100),
-                [MonsterSpriteAction.Dead] = new(320, 10, 10, 100),
-                [MonsterSpriteAction.Skeleton] = new(329, 1, 10, 1000, true)
+                [MonsterSpriteAction.Die] = new(320, 10, 10, 100),
+                [MonsterSpriteAction.Dead] = new(329, 1, 10, 1000, true)
             },
-            DeathEffect: deathEffect, ActionEffect: actionEffect);
+            deathEffect: deathEffect, actionEffect: actionEffect);
 
     private static MonsterActionEffectPresentation OffsetActionEffects(int indexOffset,
         IReadOnlyDictionary<MonsterSpriteAction, MonsterAnimationLayout> animations)
     {
         var layouts = new Dictionary<MonsterSpriteAction, MonsterActionEffectLayout>();
-        // Dead is left out, so the resulting action effects never cover death. Each kept layout is
+        // Die is left out, so the resulting action effects never cover death. Each kept layout is
         // shifted into the MonsterEffect library. For example, Walking at 80 with an offset of
         // 1000 starts at 1080.
         foreach (var (action, animation) in animations)
-            if (action is not MonsterSpriteAction.Dead)
+            if (action is not MonsterSpriteAction.Die)
                 layouts[action] = new MonsterActionEffectLayout(animation with
                 {
                     StartIndex = animation.StartIndex + indexOffset
                 });
         // No action frame indexes are passed in the set, so it starts empty.
-        return new MonsterActionEffectPresentation(MirImageLibrary.MonsterEffect, layouts, new HashSet<int>());
+        return new MonsterActionEffectPresentation(MirImageLibrary.MonMagic, layouts, new HashSet<int>());
     }
 
     internal static MonsterDeathEffectPresentation LitDeathEffect(MirImageLibrary library, int startIndex, int frameCount,

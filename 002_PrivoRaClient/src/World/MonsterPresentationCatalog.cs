@@ -13,7 +13,7 @@ internal static partial class MonsterPresentationCatalog
         _ = Presentations.Count;
     }
 
-    public static MonsterPresentation Get(MirProfile profile, ushort image, MonsterForm form = MonsterForm.Alive)
+    public static MonsterPresentation Get(MirProfile profile, ushort image, MonsterForm form = MonsterForm.Normal)
     {
         MonsterPresentationKey key = new(profile, image, form);
         if (!Presentations.TryGetValue(key, out MonsterPresentation presentation))

@@ -12,7 +12,7 @@ namespace PrivoRa.Client.World;
 internal readonly record struct MonsterPresentationKey(
     MirProfile Profile,
     ushort Image,
-    MonsterForm Form = MonsterForm.Unspecified);
+    MonsterForm Form = MonsterForm.Normal);
 
 /// <summary>
 /// Describes one monster-relative animation subsequence derived from authored action lengths.
@@ -22,7 +22,7 @@ internal readonly record struct MonsterAnimationLayout(
     int FrameCount,
     int DirectionStride,
     int FrameMilliseconds,
-    bool Loop,
+    bool Loop = false,
     int DirectionCount = 8,
     bool Reversed = false)
 {
@@ -63,9 +63,9 @@ internal readonly record struct MonsterDeathEffectPresentation(
     MirImageLibrary? Library,
     int ImageOffset,
     MonsterAnimationLayout Animation,
-    TextureBlend Blend,
-    float Opacity,
-    Color4? Colour,
+    TextureBlend Blend = TextureBlend.ScaledAdditive,
+    float Opacity = 0.7f,
+    Color4? Colour = null,
     MonsterEffectLight? Light = null,
     int? AuthoredFrameCount = null);
 

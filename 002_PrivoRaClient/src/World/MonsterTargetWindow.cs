@@ -66,7 +66,7 @@ internal sealed class MonsterTargetWindow : GameFloatingWindow, IDisposable
         UiWindowLayout? layout)
         : base(WindowWidth, CollapsedHeight, CollapsedHeight, WindowWidth,
             CollapsedHeight, WindowWidth, MaximumWindowHeight, layout,
-            UiWindowAnchor.TopCenter, 50F, showMinimize: false)
+            UiWindowAnchor.TopCenter, 50F, closable: false)
     {
         _elementIcons = elementIcons;
         _statusStrip = new StatusEffectStrip(renderer, language, magicIcons);
@@ -269,7 +269,7 @@ internal sealed class MonsterTargetWindow : GameFloatingWindow, IDisposable
         // the expanded area shows only the requirement message.
         if (basic is not { } authoritative)
             renderer.Text(
-                _language.BestiaryGradeRequired(KnowledgeGrade.Stats),
+                _language.BestiaryGradeRequired(KnowledgeGrade.Basic),
                 new RectangleF(bounds.Left + HeaderInset, top + 1F, bounds.Width - 2F * HeaderInset, 85F),
                 _smallCenterStyle,
                 palette.MutedText);
@@ -324,7 +324,7 @@ internal sealed class MonsterTargetWindow : GameFloatingWindow, IDisposable
         (string Label, string Value)[] defuseRows =
         [
             ("AC", FormatRange(stats, StatType.MinAC, StatType.MaxAC)),
-            ("AMC", FormatRange(stats, StatType.MinMAC, StatType.MaxMAC)),
+            ("AMC", FormatRange(stats, StatType.MinAMC, StatType.MaxAMC)),
             ("DC", FormatRange(stats, StatType.MinDC, StatType.MaxDC))
         ];
         // The three defence ranges share the inner width equally: (264 - 16) / 3 gives about 82.7
@@ -414,8 +414,7 @@ internal sealed class MonsterTargetWindow : GameFloatingWindow, IDisposable
         var layout = base.CaptureLayout();
         // The saved height leaves out the status strip. Otherwise a collapsed window that happened
         // to hold several statuses could be saved at 148 or more, and would reopen expanded.
-        layout.Height = Expanded ? ExpandedHeight : CollapsedHeight;
-        return layout;
+        return layout with { Height = Expanded ? ExpandedHeight : CollapsedHeight };
     }
     private float GetWindowHeight() =>
         (Expanded ? ExpandedHeight : CollapsedHeight) + (_statusHeight > 0F ? 4F + _statusHeight + StatusBottomPadding : 0F);
@@ -423,13 +422,13 @@ internal sealed class MonsterTargetWindow : GameFloatingWindow, IDisposable
         $"{stats[minimum]:N0} - {stats[maximum]:N0}";
     private static StatType GetResistanceStat(CombatElement element) => element switch
     {
-        CombatElement.Fire => StatType.FireResist,
-        CombatElement.Ice => StatType.IceResist,
-        CombatElement.Lightning => StatType.LightningResist,
-        CombatElement.Wind => StatType.WindResist,
-        CombatElement.Holy => StatType.HolyResist,
-        CombatElement.Dark => StatType.DarkResist,
-        CombatElement.Phantom => StatType.PhantomResist,
+        CombatElement.Fire => StatType.FireResistance,
+        CombatElement.Ice => StatType.IceResistance,
+        CombatElement.Lightning => StatType.LightningResistance,
+        CombatElement.Wind => StatType.WindResistance,
+        CombatElement.Holy => StatType.HolyResistance,
+        CombatElement.Dark => StatType.DarkResistance,
+        CombatElement.Phantom => StatType.PhantomResistance,
         _ => throw new ArgumentOutOfRangeException(nameof(element))
     };
     private static Color4 WithAlpha(Color4 colour, float alpha) => new(colour.R, colour.G, colour.B, alpha);

@@ -1,4 +1,3 @@
-using PrivoRa.AssetLibrary.Mir2;
 using PrivoRa.AssetLibrary.Runtime;
 using PrivoRa.Client.Graphics;
 using PrivoRa.Client.Patching;
@@ -103,7 +102,7 @@ internal sealed class MonsterTextureCatalog : IDisposable
     public MonsterSpriteSet Get(
         MirProfile profile,
         ushort image,
-        MonsterForm form = MonsterForm.None)
+        MonsterForm form = MonsterForm.Normal)
     {
         // The disposed flag is read with Volatile because Dispose sets it with
         // Interlocked.Exchange.
@@ -168,11 +167,11 @@ internal sealed class MonsterTextureCatalog : IDisposable
         // imageOffset.
         MonsterSpriteSet created = new(
             new MonsterPresentation(
-                new MonsterPresentationKey(profile, 0, MonsterForm.None),
+                new MonsterPresentationKey(profile, 0, MonsterForm.Normal),
                 image,
                 imageOffset,
-                profile == MirProfile.Ms1 ? TextureEffect.LightenPreserveAlpha : TextureEffect.None,
-                profile == MirProfile.Ms1 ? MonsterShadowPresentation.None : MonsterShadowPresentation.RuntimeMetadata,
+                profile == MirProfile.Mir2 ? TextureEffect.DitheredShadowFill : TextureEffect.None,
+                profile == MirProfile.Mir2 ? MonsterShadowPresentation.None : MonsterShadowPresentation.RuntimeMetadata,
                 CompanionSpriteLayout.Create(profile, imageOffset)),
             GetLibrary(profile, image),
             null,
@@ -732,8 +731,8 @@ internal sealed class MonsterTextureCatalog : IDisposable
             _retirement.ThrowIfCancellationRequested();
             PreparedGraphicsTexture body = GraphicsTexture.Prepare(
                 image,
-                premultiplyAlpha: true,
-                protectedEdges: true);
+                hitTestable: true,
+                createCreatureOuterOutline: true);
             _retirement.ThrowIfCancellationRequested();
             return new PreparedMonsterFrame(image, body);
         }
@@ -830,12 +829,8 @@ internal sealed class MonsterTextureCatalog : IDisposable
                     X = image.ShadowX,
                     Y = image.ShadowY
                 };
-                // Shadow pixels are not premultiplied and have no edge protection, unlike the body
-                // texture.
-                AuthoredShadow = graphicsDevice.CreateTexture(
-                    shadowImage,
-                    premultiplyAlpha: false,
-                    protectedEdges: false);
+                // Shadows are never hit-tested or outlined, unlike the body texture.
+                AuthoredShadow = graphicsDevice.CreateTexture(shadowImage);
             }
         }
 

@@ -102,14 +102,14 @@ internal sealed class MonsterPresentation
         // requires classifying it in this switch.
         return blend switch
         {
-            TextureBlend.Add or
-                TextureBlend.Light or
-                TextureBlend.Internal1 or
-                TextureBlend.Lighting or
-                TextureBlend.WolfLight => true,
-            TextureBlend.Normal or
-                TextureBlend.Tint or
-                TextureBlend.FixedNormal => false,
+            TextureBlend.Additive or
+                TextureBlend.ScaledAdditive or
+                TextureBlend.Subtractive or
+                TextureBlend.LightContribution or
+                TextureBlend.LightMap => true,
+            TextureBlend.Opaque or
+                TextureBlend.Alpha or
+                TextureBlend.PremultipliedAlpha => false,
             _ => throw new ArgumentOutOfRangeException(nameof(blend))
         };
     }

@@ -18,8 +18,8 @@ internal sealed class MountArtwork
     {
         (ImageIndex, _tiles, _portrait) = profile switch
         {
-            MirProfile.Starter => (6, [0, 3, 2, 1], new RectangleF(.65F, .25F, .26F, .39F)),
-            MirProfile.Wanderer => (7, [0, 1, 2, 3], new RectangleF(.65F, .015F, .26F, .39F)),
+            MirProfile.Mir2 => (6, new[] { 0, 3, 2, 1 }, new RectangleF(.65F, .25F, .26F, .39F)),
+            MirProfile.Mir3 => (7, new[] { 0, 1, 2, 3 }, new RectangleF(.65F, .015F, .26F, .39F)),
             _ => throw new ArgumentOutOfRangeException(nameof(profile))
         };
     }

@@ -57,15 +57,15 @@ internal sealed class MountWindow : GameFloatingWindow, IDisposable
         _hovered = null; _cache.Invalidate();
     }
     public void Show() => OpenWindow();
-    public void Apply(MountPurchaseResult result) { _status = result is MountPurchaseResult.Success ? null : result is MountPurchaseResult.InsufficientGold ? _language.MountInsufficientGold : result is MountPurchaseResult.AlreadyUpgraded ? _language.MountStale : result is MountPurchaseResult.CollectionFull ? _language.MountCollectionFull : _language.MountUnavailable; _cache.Invalidate(); }
-    public void Apply(MountUpgradeResult result) { _status = result is MountUpgradeResult.Success ? null : result is MountUpgradeResult.InsufficientGold ? _language.MountInsufficientGold : result is MountUpgradeResult.NotOwned ? _language.MountNotOwned : result is MountUpgradeResult.AlreadyInUse ? _language.MountAlreadyInUse : result is MountUpgradeResult.MustDismount ? _language.MountMustDismount : result is MountUpgradeResult.MaximumGrade ? _language.MountMaximumGrade : result is MountUpgradeResult.AlreadyUpgraded ? _language.MountStale : result is MountUpgradeResult.InventoryNotEmpty ? _language.MountInventoryNotEmpty : _language.MountUnavailable; _cache.Invalidate(); }
-    public void Apply(MountEquipResult result) { _status = result is MountEquipResult.Success ? null : result is MountEquipResult.NotOwned ? _language.MountNotOwned : result is MountEquipResult.AlreadyInUse ? _language.MountAlreadyInUse : result is MountEquipResult.MustDismount ? _language.MountMustDismount : result is MountEquipResult.InventoryNotEmpty ? _language.MountInventoryNotEmpty : _language.MountUnavailable; _cache.Invalidate(); }
+    public void Apply(MountPurchaseResult result) { _status = result is MountPurchaseResult.Success ? null : result is MountPurchaseResult.InsufficientGold ? _language.MountInsufficientGold : result is MountPurchaseResult.Stale ? _language.MountStale : result is MountPurchaseResult.CollectionFull ? _language.MountCollectionFull : _language.MountUnavailable; _cache.Invalidate(); }
+    public void Apply(MountUpgradeResult result) { _status = result is MountUpgradeResult.Success ? null : result is MountUpgradeResult.InsufficientGold ? _language.MountInsufficientGold : result is MountUpgradeResult.NotOwned ? _language.MountNotOwned : result is MountUpgradeResult.AlreadyInUse ? _language.MountAlreadyInUse : result is MountUpgradeResult.Mounted ? _language.MountMustDismount : result is MountUpgradeResult.MaximumGrade ? _language.MountMaximumGrade : result is MountUpgradeResult.Stale ? _language.MountStale : result is MountUpgradeResult.InventoryNotEmpty ? _language.MountInventoryNotEmpty : _language.MountUnavailable; _cache.Invalidate(); }
+    public void Apply(MountEquipResult result) { _status = result is MountEquipResult.Success ? null : result is MountEquipResult.NotOwned ? _language.MountNotOwned : result is MountEquipResult.AlreadyInUse ? _language.MountAlreadyInUse : result is MountEquipResult.Mounted ? _language.MountMustDismount : result is MountEquipResult.InventoryNotEmpty ? _language.MountInventoryNotEmpty : _language.MountUnavailable; _cache.Invalidate(); }
     /// <summary>
     /// Updates only the riding flag locally; the record copy keeps the rest of the state until the
     /// next full Apply.
     /// </summary>
     public void ApplyMounted(bool mounted) { if (_state is { } state) _state = state with { Mounted = mounted }; _hitAreas.Clear(); _cache.Invalidate(); }
-    public void Apply(MountToggleResult result) { _status = result is MountToggleResult.Success ? null : result is MountToggleResult.NoEquippedMount ? _language.MountNoEquipped : result is MountToggleResult.MapRestricted ? _language.MountMapRestricted : result is MountToggleResult.Busy ? _language.MountBusy : _language.MountUnavailable; _cache.Invalidate(); }
+    public void Apply(MountToggleResult result) { _status = result is MountToggleResult.Success ? null : result is MountToggleResult.NoMountEquipped ? _language.MountNoEquipped : result is MountToggleResult.MapRestricted ? _language.MountMapRestricted : result is MountToggleResult.Busy ? _language.MountBusy : _language.MountUnavailable; _cache.Invalidate(); }
     /// <summary>
     /// The Take* methods hand out each pending request once and clear it, so a request is not sent
     /// twice.
@@ -122,7 +122,7 @@ internal sealed class MountWindow : GameFloatingWindow, IDisposable
             // 46×46 slot scales by 0.23 to 46×23 and is centred with 11.5 above and below.
             var scale = Math.Min(target.Width / src.Width, target.Height / src.Height);
             target = new(target.X + (target.Width - src.Width * scale) / 2, target.Y + (target.Height - src.Height * scale) / 2, src.Width * scale, src.Height * scale);
-            graphicsDevice.DrawTextureRegion(texture, src, target, viewport);
+            graphicsDevice.DrawTextureRegion(texture, src, target, viewport, TextureBlend.Alpha);
         }
     }
 
@@ -291,7 +291,7 @@ internal sealed class MountWindow : GameFloatingWindow, IDisposable
         // Lists every stat from the current grade and the shown grade, with Critical sorted first
         // and the rest by enum value.
         var types = grade.EquippedStats.Entries.Concat(presented.EquippedStats.Entries).Select(value => value.Type).Distinct()
-            .OrderBy(type => type == StatType.Critical ? -1 : (byte)type).ToArray();
+            .OrderBy(type => type == StatType.CriticalChance ? -1 : (byte)type).ToArray();
         foreach (var stat in types)
         {
             renderer.Line(new(panel.Left + 10, headerY), new(panel.Right - 10, headerY), palette.FieldBorder);
@@ -380,11 +380,11 @@ internal sealed class MountWindow : GameFloatingWindow, IDisposable
     { renderer.FillRounded(bounds, 1, new(0, 0, 0, .18f)); renderer.OutlineRounded(bounds, 1, palette.FieldBorder); }
 
     private static (UiTextStyle Name, UiTextStyle Section, UiTextStyle Body, UiTextStyle Small, UiTextStyle Button) CreateStyles(UiRasterizer renderer, InterfaceLanguage language) =>
-        (renderer.CreateTextStyle(language.Locale, 20, TextAlignment.Leading, language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center, fontFace: "Georgia"),
-         renderer.CreateTextStyle(language.Locale, 16, TextAlignment.Leading, language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center, fontFace: "Georgia"),
-         renderer.CreateTextStyle(language.Locale, 13, TextAlignment.Leading, language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center, fontFace: "Georgia"),
-         renderer.CreateTextStyle(language.Locale, 11, TextAlignment.Leading, language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center, fontFace: "Segoe UI"),
-         renderer.CreateTextStyle(language.Locale, Inset, TextAlignment.Center, language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center, fontFace: "Georgia"));
+        (renderer.CreateTextStyle(language.Locale, 20, TextAlignment.Leading, language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center, fontFamily: "Georgia"),
+         renderer.CreateTextStyle(language.Locale, 16, TextAlignment.Leading, language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center, fontFamily: "Georgia"),
+         renderer.CreateTextStyle(language.Locale, 13, TextAlignment.Leading, language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center, fontFamily: "Georgia"),
+         renderer.CreateTextStyle(language.Locale, 11, TextAlignment.Leading, language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center, fontFamily: "Segoe UI"),
+         renderer.CreateTextStyle(language.Locale, Inset, TextAlignment.Center, language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center, fontFamily: "Georgia"));
     private void DisposeStyles() { _titleStyle.Dispose(); _buttonStyle.Dispose(); _smallStyle.Dispose(); _bodyStyle.Dispose(); _sectionStyle.Dispose(); _nameStyle.Dispose(); }
     public void Dispose() { CancelInteraction(); DisposeStyles(); _cache.Dispose(); }
 

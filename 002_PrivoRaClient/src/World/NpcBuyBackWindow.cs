@@ -49,7 +49,7 @@ internal sealed class NpcBuyBackWindow : GameFloatingWindow, IDisposable
         ItemTextureCatalog textures)
         : base(
             Width, Height, 34, Width, Height, Width, Height,
-            anchor: UiWindowAnchor.TopRight, margin: 0)
+            null, UiWindowAnchor.TopRight, 0)
     {
         _language = language;
         _inventory = inventory;

@@ -1,11 +1,5 @@
-using PrivoRa.Client.Rendering;
 using PrivoRa.Client.UserInterface;
-using PrivoRa.Shared.Definitions;
-using Rectangle = System.Drawing.Rectangle;
-using RectangleF = System.Drawing.RectangleF;
 using Vortice.Mathematics;
-using Color = System.Drawing.Color;
-using PointF = System.Drawing.PointF;
 
 namespace PrivoRa.Client.World;
 

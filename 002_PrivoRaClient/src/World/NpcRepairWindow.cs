@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.IO;
 using Vortice.DirectWrite;
+using Vortice.Mathematics;
 using PrivoRa.Client.Graphics;
 using PrivoRa.Client.UserInterface;
 using PrivoRa.Shared;
@@ -576,8 +577,8 @@ internal sealed class NpcRepairWindow : GameFloatingWindow, IDisposable
 
         var ownerType = _source switch
         {
-            RepairSource.Equipment => ItemOwnerType.Equipment,
-            RepairSource.Inventory => ItemOwnerType.Inventory,
+            RepairSource.Equipment => ItemOwnerType.CharacterEquipment,
+            RepairSource.Inventory => ItemOwnerType.CharacterInventory,
             RepairSource.CompanionBag => ItemOwnerType.CompanionBag,
             _ => throw new ArgumentOutOfRangeException(),
         };
@@ -687,9 +688,9 @@ internal sealed class NpcRepairWindow : GameFloatingWindow, IDisposable
     {
         return entry.OwnerType switch
         {
-            ItemOwnerType.Inventory when _inventory.TryGetItem(entry.ItemId, out var item)
+            ItemOwnerType.CharacterInventory when _inventory.TryGetItem(entry.ItemId, out var item)
                 => new RepairItem(item.Id, item.ItemDefinitionId, item.Slot, item.Amount, item.CurrentDurability, item.AddedStats, item.EnhancementStats, item.Progress),
-            ItemOwnerType.Equipment when _inventory.TryGetEquipment(entry.ItemId, out var item)
+            ItemOwnerType.CharacterEquipment when _inventory.TryGetEquipment(entry.ItemId, out var item)
                 => new RepairItem(item.Id, item.ItemDefinitionId, (int)item.Slot, item.Amount, item.CurrentDurability, item.AddedStats, item.EnhancementStats, item.Progress),
             ItemOwnerType.CompanionBag when _inventory.TryGetCompanionBag(entry.ItemId, out var item)
                 => new RepairItem(item.Id, item.ItemDefinitionId, item.Slot, item.Amount, item.CurrentDurability, item.AddedStats, item.EnhancementStats, item.Progress),
@@ -717,8 +718,8 @@ internal sealed class NpcRepairWindow : GameFloatingWindow, IDisposable
     {
         return ownerType switch
         {
-            ItemOwnerType.Equipment => _language.EquippedLocation,
-            ItemOwnerType.Inventory => _language.InventoryLocation,
+            ItemOwnerType.CharacterEquipment => _language.EquippedLocation,
+            ItemOwnerType.CharacterInventory => _language.InventoryLocation,
             ItemOwnerType.CompanionBag => _language.CompanionBag,
             _ => throw new ArgumentOutOfRangeException(nameof(ownerType))
         };

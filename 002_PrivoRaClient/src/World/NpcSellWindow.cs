@@ -628,8 +628,7 @@ internal sealed class NpcSellWindow : GameFloatingWindow, IDisposable
         var items = state.Items.Select(value =>
         {
             if (GetItem(value.ItemId).ItemDefinitionId != item.ItemDefinitionId) return value;
-            value.QuickSellMode = next;
-            return value;
+            return value with { QuickSellMode = next };
         }).ToArray();
         var updated = state with { Items = items };
         _state = updated;

@@ -1909,23 +1909,26 @@ internal sealed class NpcShopWindow : GameFloatingWindow, IDisposable
         renderer.CreateTextStyle(
             language.Locale,
             14,
-            direction: language.ReadingDirection,
+            alignment: Vortice.DirectWrite.TextAlignment.Leading,
+            readingDirection: language.ReadingDirection,
             paragraphAlignment: Vortice.DirectWrite.ParagraphAlignment.Center),
         renderer.CreateTextStyle(
             language.Locale,
             13,
-            direction: language.ReadingDirection,
+            alignment: Vortice.DirectWrite.TextAlignment.Leading,
+            readingDirection: language.ReadingDirection,
             paragraphAlignment: Vortice.DirectWrite.ParagraphAlignment.Center),
         renderer.CreateTextStyle(
             language.Locale,
             12,
-            direction: language.ReadingDirection,
+            alignment: Vortice.DirectWrite.TextAlignment.Leading,
+            readingDirection: language.ReadingDirection,
             paragraphAlignment: Vortice.DirectWrite.ParagraphAlignment.Center),
         renderer.CreateTextStyle(
             language.Locale,
             12,
             alignment: Vortice.DirectWrite.TextAlignment.Center,
-            direction: language.ReadingDirection,
+            readingDirection: language.ReadingDirection,
             paragraphAlignment: Vortice.DirectWrite.ParagraphAlignment.Center));
 
     public void Dispose()

@@ -34,7 +34,7 @@ internal sealed class NpcTextureCatalog : IDisposable
     public NpcTextureCatalog(GraphicsDevice graphicsDevice, string dataDirectory, MirProfile profile)
     {
         _graphicsDevice = graphicsDevice; _profile = profile;
-        var library = profile == MirProfile.Mir2 ? MirImageLibrary.Mir2NpcData : MirImageLibrary.Mir3Npc;
+        var library = profile == MirProfile.Mir2 ? MirImageLibrary.Mir2Npc : MirImageLibrary.Mir3Npc;
         _libraryPath = MirImageLibraries.GetPath(dataDirectory, profile, library);
     }
 
@@ -82,7 +82,7 @@ internal sealed class NpcTextureCatalog : IDisposable
                 }
                 frames.Add(new NpcSpriteFrame(_graphicsDevice,runtime!,_profile==MirProfile.Mir3));
             }
-            set=new NpcSpriteSet(frames.ToArray(),_profile==MirProfile.Mir2?TextureEffect.Linear:TextureEffect.Standard);
+            set=new NpcSpriteSet(frames.ToArray(),_profile==MirProfile.Mir2?TextureEffect.DitheredShadowFill:TextureEffect.None);
             _sets.Add(image,set);            return true;
         }
         catch(Exception ex) when(PresentationAssetRecovery.IsRecoverable(ex))

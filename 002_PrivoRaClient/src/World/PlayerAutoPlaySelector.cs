@@ -15,22 +15,22 @@ internal static class PlayerAutoPlaySelector
     /// </summary>
     public static bool IsSupportedDamageMagic(MagicType magic) => magic switch
     {
-        MagicType.FireBall or MagicType.Repulsion or MagicType.StraightHalfMoon
-            or MagicType.ElectricShock or MagicType.GreatFireBall or MagicType.Fireball2
-            or MagicType.SweetBrier or MagicType.Lightning or MagicType.FireWall
-            or MagicType.Fury or MagicType.ChainFire or MagicType.SlaveMagic
-            or MagicType.AshRain or MagicType.Wind or MagicType.ShadowWind
-            or MagicType.GeoManipulation or MagicType.HeavenlySword or MagicType.LightningBeam
-            or MagicType.FireBoom or MagicType.Bludgeon or MagicType.FatalSword
-            or MagicType.ThunderKick or MagicType.Intimidate or MagicType.SummonSkeleton
-            or MagicType.SummonShinsu or MagicType.SummonDarkSoul or MagicType.GreaterRepulsion
-            or MagicType.CrossHalfMoon or MagicType.HalfMoonKill or MagicType.Archery
-            or MagicType.GreaterArcherySpell or MagicType.Thunderstorm or MagicType.Jump
-            or MagicType.BackStep or MagicType.FastMove or MagicType.ElementalBurst
-            or MagicType.Impale or MagicType.ThunderBolt or MagicType.Tempest
-            or MagicType.ChainSpell or MagicType.Cyclone or MagicType.PoisonCloud
-            or MagicType.SoulFireBall or MagicType.HolyStrike or MagicType.SpiritSword
-            or MagicType.ShaTao or MagicType.DDJump => true,
+        MagicType.Mir2FireBall or MagicType.Mir2GreatFireBall or MagicType.Mir2HellFire
+            or MagicType.Mir2ThunderBolt or MagicType.Mir2FireBang or MagicType.Mir2FireWall
+            or MagicType.Mir2Lightning or MagicType.Mir2FrostCrunch or MagicType.Mir2ThunderStorm
+            or MagicType.Mir2Vampirism or MagicType.Mir2IceStorm or MagicType.Mir2FlameDisruptor
+            or MagicType.Mir2FlameField or MagicType.Mir2Blizzard or MagicType.Mir2MeteorStrike
+            or MagicType.Mir2SoulFireBall or MagicType.Mir2HeavenlySword or MagicType.Mir2PoisonSword
+            or MagicType.Mir2CresentSlash or MagicType.Mir3FireBall or MagicType.Mir3LightningBall
+            or MagicType.Mir3IceBolt or MagicType.Mir3GustBlast or MagicType.Mir3AdamantineFireBall
+            or MagicType.Mir3ThunderBolt or MagicType.Mir3IceBlades or MagicType.Mir3Cyclone
+            or MagicType.Mir3ScortchedEarth or MagicType.Mir3LightningBeam or MagicType.Mir3FrozenEarth
+            or MagicType.Mir3BlowEarth or MagicType.Mir3FireWall or MagicType.Mir3FireStorm
+            or MagicType.Mir3LightningWave or MagicType.Mir3IceStorm or MagicType.Mir3DragonTornado
+            or MagicType.Mir3GreaterFrozenEarth or MagicType.Mir3ChainLightning or MagicType.Mir3MeteorShower
+            or MagicType.Mir3Tempest or MagicType.Mir3ThunderStrike or MagicType.Mir3ExplosiveTalisman
+            or MagicType.Mir3EvilSlayer or MagicType.Mir3GreaterEvilSlayer or MagicType.Mir3ImprovedExplosiveTalisman
+            or MagicType.Mir3HellFire or MagicType.Mir3FlashOfLight => true,
         _ => false
     };
 
@@ -80,7 +80,7 @@ internal static class PlayerAutoPlaySelector
         var sharedCastInterval = MagicTimingRules.GetSharedCastIntervalMilliseconds(learned.Type, actionMilliseconds);
         // Wind and ShadowWind are weighted four times higher than every other magic in the
         // ranking.
-        var consecutivePenalty = learned.Type is MagicType.Wind or MagicType.ShadowWind ? 4 : 1;
+        var consecutivePenalty = learned.Type is MagicType.Mir2Blizzard or MagicType.Mir2MeteorStrike ? 4 : 1;
         // Power times hit weight divided by the cast interval, so a faster cast with equal power
         // ranks higher.
         return GetPower(user, entry, statsAffinity)
@@ -113,7 +113,7 @@ internal static class PlayerAutoPlaySelector
         var level = entry.Learned!.Value.Level;
         var direction = MovementRules.GetDirection(target.FinalLocation.X - origin.X, target.FinalLocation.Y - origin.Y);
 
-        if (magic is MagicType.FireBoom or MagicType.LightningBeam or MagicType.HeavenlySword)
+        if (magic is MagicType.Mir2CresentSlash or MagicType.Mir2PoisonSword or MagicType.Mir2HeavenlySword)
         {
             var cells = AssassinAutoPlaySelector.GetFootprint(origin, direction, magic);
             if (!cells.Contains(target.FinalLocation))
@@ -124,17 +124,17 @@ internal static class PlayerAutoPlaySelector
             // With requireMultipleTargets set, LightningBeam does not count opponents that carry
             // an IceStorm status.
             var hits = opponents.Count(opponent => cells.Contains(opponent.FinalLocation)
-                && (!requireMultipleTargets || magic != MagicType.LightningBeam
-                    || !opponent.GetStatuses(timestamp).Any(status => status.Kind == MonsterStatusKind.IceStorm)));
+                && (!requireMultipleTargets || magic != MagicType.Mir2PoisonSword
+                    || !opponent.GetStatuses(timestamp).Any(status => status.Kind == MonsterStatusKind.GreenPoison)));
             // The is-pattern binds before &&, so the hits < 2 check applies only when
             // requireMultipleTargets is set and the magic is FireBoom, or when the magic is
             // HeavenlySword.
-            return requireMultipleTargets && magic is MagicType.FireBoom or MagicType.HeavenlySword && hits < 2
+            return requireMultipleTargets && magic is MagicType.Mir2CresentSlash or MagicType.Mir2HeavenlySword && hits < 2
                 ? 0
                 : hits;
         }
-        if (magic is MagicType.CrossHalfMoon or MagicType.HalfMoonKill or MagicType.Archery or
-            MagicType.GreaterArcherySpell or MagicType.Impale)
+        if (magic is MagicType.Mir3ScortchedEarth or MagicType.Mir3LightningBeam or MagicType.Mir3FrozenEarth or
+            MagicType.Mir3BlowEarth or MagicType.Mir3GreaterFrozenEarth)
         {
             var cells = WizardAutoPlaySelector.GetMir3DirectionalCells(origin, direction, magic).ToArray();
             if (!cells.Any(cell => cell.Location == target.FinalLocation))
@@ -143,19 +143,19 @@ internal static class PlayerAutoPlaySelector
             }
             // Secondary cells count as a fraction of one hit; for example, MagicAttackPercent 60
             // gives 0.6 for each opponent standing on one.
-            var secondaryDamageMultiplier = entry.Definition.GetParameter(MagicParameterType.MagicAttackPercent, level) / 100.0;
+            var secondaryDamageMultiplier = entry.Definition.GetParameter(MagicParameterType.SecondaryTargetDamagePercent, level) / 100.0;
             // An opponent standing on several matching cells is counted once for each cell.
             return opponents.Sum(opponent => cells
                 .Where(cell => cell.Location == opponent.FinalLocation)
                 .Sum(cell => cell.Primary ? 1.0 : secondaryDamageMultiplier));
         }
 
-        if (magic is MagicType.StraightHalfMoon or MagicType.SweetBrier or MagicType.DDJump)
+        if (magic is MagicType.Mir2HellFire or MagicType.Mir2Lightning or MagicType.Mir3FlashOfLight)
         {
             var offset = MovementRules.GetOffset(direction);
             // The line runs from the first cell next to the origin out to this many cells: 4 for
             // StraightHalfMoon, 2 for DDJump, 7 for SweetBrier.
-            var distance = magic == MagicType.StraightHalfMoon ? 4 : magic == MagicType.DDJump ? 2 : 7;
+            var distance = magic == MagicType.Mir2HellFire ? 4 : magic == MagicType.Mir3FlashOfLight ? 2 : 7;
             var cells = Enumerable.Range(1, distance).Select(distance => new Point(
                 origin.X + offset.X * distance,
                 origin.Y + offset.Y * distance)).ToHashSet();
@@ -166,14 +166,14 @@ internal static class PlayerAutoPlaySelector
 
         var radius = magic switch
         {
-            MagicType.GreatFireBall or MagicType.ChainFire or MagicType.Jump or MagicType.BackStep
-                or MagicType.FastMove or MagicType.ElementalBurst => 1,
-            MagicType.FireWall or MagicType.AshRain => 2,
-            MagicType.Wind or MagicType.ShadowWind => 2,
-            MagicType.Tempest => 3,
-            MagicType.ThunderBolt => 4,
-            MagicType.Cyclone => 6,
-            MagicType.Fireball2 or MagicType.Thunderstorm or MagicType.ChainSpell => 1,
+            MagicType.Mir2FireBang or MagicType.Mir2IceStorm or MagicType.Mir3FireStorm or MagicType.Mir3LightningWave
+                or MagicType.Mir3IceStorm or MagicType.Mir3DragonTornado => 1,
+            MagicType.Mir2ThunderStorm or MagicType.Mir2FlameField => 2,
+            MagicType.Mir2Blizzard or MagicType.Mir2MeteorStrike => 2,
+            MagicType.Mir3MeteorShower => 3,
+            MagicType.Mir3ChainLightning => 4,
+            MagicType.Mir3ThunderStrike => 6,
+            MagicType.Mir2FireWall or MagicType.Mir3FireWall or MagicType.Mir3Tempest => 1,
             _ => -1
         };
         // Magic with no area entry counts as a single hit on the target.
@@ -184,26 +184,26 @@ internal static class PlayerAutoPlaySelector
 
         // FireWall, AshRain and Cyclone are centred on the caster, so the target must already be
         // within the radius of the origin.
-        var centre = magic is MagicType.FireWall or MagicType.AshRain or MagicType.Cyclone ? origin : target.FinalLocation;
+        var centre = magic is MagicType.Mir2ThunderStorm or MagicType.Mir2FlameField or MagicType.Mir3ThunderStrike ? origin : target.FinalLocation;
         if (Distance(centre, target.FinalLocation) > radius)
         {
             return 0;
         }
         var opponentsInRadius = opponents.Where(opponent =>
             Distance(centre, opponent.FinalLocation) <= radius
-            && ((magic is not (MagicType.Fireball2 or MagicType.Thunderstorm))
+            && ((magic is not (MagicType.Mir2FireWall or MagicType.Mir3FireWall))
                 || (opponent.FinalLocation.X == centre.X || opponent.FinalLocation.Y == centre.Y))
-            && (magic != MagicType.Tempest || Distance(origin, opponent.FinalLocation) <= 10))
+            && (magic != MagicType.Mir3MeteorShower || Distance(origin, opponent.FinalLocation) <= 10))
             .ToArray();
-        if (magic == MagicType.ThunderBolt)
+        if (magic == MagicType.Mir3ChainLightning)
         {
             // Each hit is weighted Pow/(Pow+d); with Pow 2, an opponent on the centre counts 1.0
             // and one 2 cells away counts 0.5.
-            double falloff = entry.Definition.GetParameter(MagicParameterType.Pow, level);
+            double falloff = entry.Definition.GetParameter(MagicParameterType.DistanceFalloff, level);
             return opponentsInRadius.Sum(opponent => falloff / (falloff + Distance(centre, opponent.FinalLocation)));
         }
-        return magic == MagicType.Tempest
-            ? Math.Min(opponentsInRadius.Length, entry.Definition.GetParameter(MagicParameterType.Range, level))
+        return magic == MagicType.Mir3MeteorShower
+            ? Math.Min(opponentsInRadius.Length, entry.Definition.GetParameter(MagicParameterType.TargetCount, level))
             : opponentsInRadius.Length;
     }
 
@@ -223,53 +223,53 @@ internal static class PlayerAutoPlaySelector
         var (minimum, maximum) = entry.Definition.GetPowerRange(level);
         // Taoist magic uses SC and other magic uses MC; the result is the mean of the spell's
         // range plus the stat range.
-        var distance = (minimum + maximum + user.Stats[entry.Definition.Type.GetClass() == CharacterClass.Taoist
-            ? StatType.MinimumSC : StatType.MinimumMC]
-            + user.Stats[entry.Definition.Type.GetClass() == CharacterClass.Taoist
-                ? StatType.MaximumSC : StatType.MaximumMC]) / 2.0;
-        if (entry.Definition.Type == MagicType.Wind)
+        var distance = (minimum + maximum + user.Stats[entry.Definition.RequiredClass == CharacterClass.Taoist
+            ? StatType.MinSC : StatType.MinMC]
+            + user.Stats[entry.Definition.RequiredClass == CharacterClass.Taoist
+                ? StatType.MaxSC : StatType.MaxMC]) / 2.0;
+        if (entry.Definition.Type == MagicType.Mir2Blizzard)
         {
             // For Wind the stat part is halved: (min+max)/2 + (MinMC+MaxMC)/4.
-            distance = (minimum + maximum) / 2.0 + (user.Stats[StatType.MinimumMC] + user.Stats[StatType.MaximumMC]) / 4.0;
+            distance = (minimum + maximum) / 2.0 + (user.Stats[StatType.MinMC] + user.Stats[StatType.MaxMC]) / 4.0;
         }
         var percent = entry.Definition.Type switch
         {
-            MagicType.SweetBrier or MagicType.SlaveMagic or MagicType.Thunderstorm or MagicType.ChainSpell
-                or MagicType.Cyclone => entry.Definition.GetParameter(MagicParameterType.Section, level),
-            MagicType.FireWall or MagicType.Fury => entry.Definition.GetParameter(MagicParameterType.DamageRate, level),
+            MagicType.Mir2Lightning or MagicType.Mir2FlameDisruptor or MagicType.Mir3FireWall or MagicType.Mir3Tempest
+                or MagicType.Mir3ThunderStrike => entry.Definition.GetParameter(MagicParameterType.DamagePercent, level),
+            MagicType.Mir2ThunderStorm or MagicType.Mir2Vampirism => entry.Definition.GetParameter(MagicParameterType.LivingDamagePercent, level),
             _ => 100
         };
-        if (entry.Definition.Type is MagicType.HeavenlySword or MagicType.DDJump)
+        if (entry.Definition.Type is MagicType.Mir2HeavenlySword or MagicType.Mir3FlashOfLight)
         {
             // HeavenlySword and DDJump scale from DC; for DDJump the spell's average power becomes
             // the percent instead of the base.
-            distance = (user.Stats[StatType.MinimumDC] + user.Stats[StatType.MaximumDC]) / 2.0;
-            percent = entry.Definition.Type == MagicType.HeavenlySword
+            distance = (user.Stats[StatType.MinDC] + user.Stats[StatType.MaxDC]) / 2.0;
+            percent = entry.Definition.Type == MagicType.Mir2HeavenlySword
                 ? PvpMagicRules.GetHeavenlySwordPowerPercent(level)
                 : (minimum + maximum) / 2;
         }
-        if (entry.Definition.Type is MagicType.FireBoom or MagicType.ShaTao)
+        if (entry.Definition.Type is MagicType.Mir2CresentSlash or MagicType.Mir3HellFire)
         {
-            distance = (user.Stats[StatType.MinimumDC] + user.Stats[StatType.MaximumDC] + minimum + maximum) / 2.0;
+            distance = (user.Stats[StatType.MinDC] + user.Stats[StatType.MaxDC] + minimum + maximum) / 2.0;
         }
-        if (entry.Definition.Type == MagicType.ShaTao)
+        if (entry.Definition.Type == MagicType.Mir3HellFire)
         {
             // ShaTao adds the weaker of SC or MC, so SC 20 and MC 40 give 20/4 × (min+max)/4.
-            distance += Math.Min(user.Stats[StatType.MinimumSC] + user.Stats[StatType.MaximumSC],
-                user.Stats[StatType.MinimumMC] + user.Stats[StatType.MaximumMC]) / 4.0 * (minimum + maximum) / 4.0;
+            distance += Math.Min(user.Stats[StatType.MinSC] + user.Stats[StatType.MaxSC],
+                user.Stats[StatType.MinMC] + user.Stats[StatType.MaxMC]) / 4.0 * (minimum + maximum) / 4.0;
         }
-        if (entry.Definition.Type == MagicType.LightningBeam)
+        if (entry.Definition.Type == MagicType.Mir2PoisonSword)
         {
-            distance = (double)entry.Definition.GetParameter(MagicParameterType.Bonus, level)
-                * entry.Definition.GetParameter(MagicParameterType.Accuracy, level);
+            distance = (double)entry.Definition.GetParameter(MagicParameterType.PoisonStrength, level)
+                * entry.Definition.GetParameter(MagicParameterType.PoisonTicks, level);
         }
-        if (entry.Definition.Type == MagicType.AshRain)
+        if (entry.Definition.Type == MagicType.Mir2FlameField)
         {
             // For AshRain the Duration and AttackSpeed parameters act as multipliers on MC; the
             // sum is divided by 10.
-            var bow = (entry.Definition.GetParameter(MagicParameterType.Duration, level) - 1) / 2.0 * user.Stats[StatType.MaximumMC];
-            distance = (bow + (double)entry.Definition.GetParameter(MagicParameterType.AttackSpeed, level)
-                * user.Stats[StatType.MinimumMC]) / 10.0;
+            var bow = (entry.Definition.GetParameter(MagicParameterType.RandomPowerFactor, level) - 1) / 2.0 * user.Stats[StatType.MaxMC];
+            distance = (bow + (double)entry.Definition.GetParameter(MagicParameterType.MinimumPowerFactor, level)
+                * user.Stats[StatType.MinMC]) / 10.0;
         }
         var attackPower = distance * percent / 100;
         // Evasion is not taken into account in this estimate.
@@ -283,8 +283,8 @@ internal static class PlayerAutoPlaySelector
             user.Stats);
         var damage = estimatedDamage * (PvpMagicRules.GetDamagePercent(entry.Definition.Type) / 100.0);
         // Cyclone damage is scaled by the ratio of its Percent parameter to its Success parameter.
-        return entry.Definition.Type == MagicType.Cyclone
-            ? damage * entry.Definition.GetParameter(MagicParameterType.Percent, level)
-                / entry.Definition.GetParameter(MagicParameterType.Success, level) : damage;
+        return entry.Definition.Type == MagicType.Mir3ThunderStrike
+            ? damage * entry.Definition.GetParameter(MagicParameterType.ActivationChanceNumerator, level)
+                / entry.Definition.GetParameter(MagicParameterType.ActivationChanceDenominator, level) : damage;
     }
 }

@@ -72,7 +72,8 @@ internal sealed class PlayerContextMenu : GameFloatingWindow, IDisposable
             MenuHeight,
             MenuWidth,
             MenuHeight,
-            windowAnchor: UiWindowAnchor.TopLeft)
+            null,
+            UiWindowAnchor.TopLeft)
     {
         // MenuHeight is built from EntryCount rather than from Entries, so a table that has grown
         // or shrunk would draw rows past the window or leave empty space.
@@ -292,7 +293,7 @@ internal sealed class PlayerContextMenu : GameFloatingWindow, IDisposable
         11f,
         Vortice.DirectWrite.TextAlignment.Leading,
         language.ReadingDirection,
-        weight: Vortice.DirectWrite.FontWeight.SemiBold),
+        fontWeight: Vortice.DirectWrite.FontWeight.SemiBold),
         renderer.CreateTextStyle(
             language.Locale,
             11f,

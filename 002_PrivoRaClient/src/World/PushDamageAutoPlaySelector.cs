@@ -29,7 +29,7 @@ internal static class PushDamageAutoPlaySelector
     public static bool CanAfford(ClientMap user, MagicWindowEntry entry)
     {
         var cost = entry.Definition.GetManaCost(entry.Learned!.Value.Level);
-        return entry.Definition.Type == MagicType.MirFour
+        return entry.Definition.Type == MagicType.Mir3DragonRepulse
             ? user.Health >= user.MaxHealth / 10 && user.Mana >= user.MaxMana / 10
                 && user.Health > (long)user.MaxHealth * cost / 1_000
                 && user.Mana > (long)user.MaxMana * cost / 1_000
@@ -44,20 +44,20 @@ internal static class PushDamageAutoPlaySelector
     {
         return profile switch
         {
-            MirProfile.MirFour => characterClass switch
+            MirProfile.Mir3 => characterClass switch
             {
-                CharacterClass.Warrior => MagicType.FireWall,
-                CharacterClass.Wizard => MagicType.DragonRepulse,
-                CharacterClass.Taoist => MagicType.Revelation,
-                CharacterClass.Assassin => MagicType.MirFour,
+                CharacterClass.Warrior => MagicType.Mir3ShoulderDash,
+                CharacterClass.Wizard => MagicType.Mir3Repulsion,
+                CharacterClass.Taoist => MagicType.Mir3TaoistCombatKick,
+                CharacterClass.Assassin => MagicType.Mir3DragonRepulse,
                 _ => MagicType.None,
             },
-            MirProfile.MirThree => characterClass switch
+            MirProfile.Mir2 => characterClass switch
             {
-                CharacterClass.Warrior => MagicType.Fire,
-                CharacterClass.Wizard => MagicType.Repulsion,
-                CharacterClass.Taoist => MagicType.RacialGust,
-                CharacterClass.Assassin => MagicType.SwordTraining,
+                CharacterClass.Warrior => MagicType.Mir2ShoulderDash,
+                CharacterClass.Wizard => MagicType.Mir2Repulsion,
+                CharacterClass.Taoist => MagicType.Mir2EnergyRepulsor,
+                CharacterClass.Assassin => MagicType.Mir2FireBurst,
                 _ => MagicType.None,
             },
             _ => MagicType.None,
@@ -85,16 +85,16 @@ internal static class PushDamageAutoPlaySelector
             || target.OwnerObjectId != 0
             || target.IsDead
             || target.Definition.Basic is not { } basic
-            || (basic.Flags & MonsterFlags.DoNotAttack) != 0)
+            || (basic.Flags & MonsterFlags.CannotPush) != 0)
         {
             return null;
         }
 
-        var mirFour = magic.Type == MagicType.MirFour;
+        var mirFour = magic.Type == MagicType.Mir3DragonRepulse;
         // Apart from MirFour, the target may not outrank the user. DragonRepulse and Revelation
         // also reject a target of equal level.
         if (!mirFour
-            && (basic.Level > user.Level || (magic.Type is MagicType.DragonRepulse or MagicType.Revelation && basic.Level == user.Level)))
+            && (basic.Level > user.Level || (magic.Type is MagicType.Mir3Repulsion or MagicType.Mir3TaoistCombatKick && basic.Level == user.Level)))
         {
             return null;
         }
@@ -103,11 +103,11 @@ internal static class PushDamageAutoPlaySelector
         // target 38, it is (6+9+2)/16 = 1.06, clamped to 1.
         var successChance = mirFour
             ? 1
-            : magic.Type == MagicType.DragonRepulse
+            : magic.Type == MagicType.Mir3Repulsion
                 ? Math.Clamp((6 + learned.Level * 3 + user.Level - basic.Level) / 16d, 0, 1)
                 : Math.Clamp(
-                    (magic.GetParameter(MagicParameterType.Hit, learned.Level) + user.Level - basic.Level)
-                    / (double)magic.GetParameter(MagicParameterType.Accuracy, learned.Level),
+                    (magic.GetParameter(MagicParameterType.SuccessChanceNumerator, learned.Level) + user.Level - basic.Level)
+                    / (double)magic.GetParameter(MagicParameterType.SuccessChanceDenominator, learned.Level),
                     0,
                     1);
         if (successChance <= 0)
@@ -115,23 +115,23 @@ internal static class PushDamageAutoPlaySelector
             return null;
         }
 
-        var independentExpansion = magic.Type is MagicType.Fire or MagicType.FireWall;
+        var independentExpansion = magic.Type is MagicType.Mir2ShoulderDash or MagicType.Mir3ShoulderDash;
         // The push distance range is in tiles. For the range-based skills the minimum is the range
         // parameter and the maximum adds Area-1. With range 2 and area 3, that gives 2..4.
         var (minimumPower, maximumPower) = mirFour
             ? (1, 1)
-            : magic.Type is MagicType.FireWall or MagicType.DragonRepulse or MagicType.Revelation
+            : magic.Type is MagicType.Mir3ShoulderDash or MagicType.Mir3Repulsion or MagicType.Mir3TaoistCombatKick
                 ? magic.GetPowerRange(learned.Level)
                 : (minimumPower: magic.GetParameter(
                         independentExpansion
-                            ? MagicParameterType.ModifyRange
-                            : MagicParameterType.MaxRange,
+                            ? MagicParameterType.MaximumDistance
+                            : MagicParameterType.PushDistance,
                         learned.Level),
                     maximumPower: magic.GetParameter(independentExpansion
-                            ? MagicParameterType.ModifyRange
-                            : MagicParameterType.MaxRange,
+                            ? MagicParameterType.MaximumDistance
+                            : MagicParameterType.PushDistance,
                         learned.Level)
-                    + magic.GetParameter(MagicParameterType.Area, learned.Level) - 1);
+                    + magic.GetParameter(MagicParameterType.DistanceVariance, learned.Level) - 1);
 
         PushDamageDecision? best = null;
         // The user stands on the cell opposite each direction and pushes the target away from

@@ -519,11 +519,11 @@ internal sealed class RankingWindow : GameFloatingWindow, IDisposable
         return (
             UiWindowChrome.CreateTitleStyle(renderer, language, false),
             renderer.CreateTextStyle(language.Locale, 14f, alignment: TextAlignment.Leading,
-                direction: language.ReadingDirection, paragraph: ParagraphAlignment.Center),
+                readingDirection: language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center),
             renderer.CreateTextStyle(language.Locale, 12f, alignment: TextAlignment.Leading,
-                direction: language.ReadingDirection, paragraph: ParagraphAlignment.Center),
+                readingDirection: language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center),
             renderer.CreateTextStyle(language.Locale, 14f, alignment: TextAlignment.Center,
-                direction: language.ReadingDirection, paragraph: ParagraphAlignment.Center));
+                readingDirection: language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center));
     }
 
     private static (UiTextStyle Number, UiTextStyle Name, UiTextStyle Heading) CreateTableStyles(
@@ -532,11 +532,11 @@ internal sealed class RankingWindow : GameFloatingWindow, IDisposable
     {
         return (
             renderer.CreateTextStyle(language.Locale, 14f, alignment: TextAlignment.Trailing,
-                direction: language.ReadingDirection, paragraph: ParagraphAlignment.Center),
+                readingDirection: language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center),
             renderer.CreateTextStyle(language.Locale, 16f, alignment: TextAlignment.Leading,
-                direction: language.ReadingDirection, paragraph: ParagraphAlignment.Center, fontFamily: "Georgia"),
+                readingDirection: language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center, fontFamily: "Georgia"),
             renderer.CreateTextStyle(language.Locale, 14f, alignment: TextAlignment.Leading,
-                direction: language.ReadingDirection, paragraph: ParagraphAlignment.Center, fontFamily: "Georgia"));
+                readingDirection: language.ReadingDirection, paragraphAlignment: ParagraphAlignment.Center, fontFamily: "Georgia"));
     }
 
     private void DisposeStyles()

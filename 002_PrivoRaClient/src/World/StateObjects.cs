@@ -28,7 +28,7 @@ internal sealed record CompanionArtwork(int ImageIndex, int Tile, RectangleF Por
                 9000 => new(10, 2, new(0.44f, 0.22f, 0.25f, 0.375f)),
                 _ => null
             }
-            : profile == MirProfile.Legend
+            : profile == MirProfile.Mir2
                 ? offset switch
                 {
                     0 => new(8, 1, new(0.44f, 0.1f, 0.35f, 0.525f)),
@@ -85,7 +85,7 @@ internal static class CompanionSpriteLayout
         // offset not listed, falls back to 4 idle and 6 walk frames.
         var stand = profile switch
         {
-            MirProfile.Legend => imageOffset switch
+            MirProfile.Mir2 => imageOffset switch
             {
                 0 => (6, 6),
                 490 => (4, 6),
@@ -110,8 +110,8 @@ internal static class CompanionSpriteLayout
         // idle frame count and Item2 the walk frame count.
         return new()
         {
-            [MonsterSpriteAction.Idle] = new(0, stand.Item1, 10, 500, true, 8),
-            [MonsterSpriteAction.Walk] = new(80, stand.Item2, 10, 100, true, 8)
+            [MonsterSpriteAction.Standing] = new(0, stand.Item1, 10, 500, true, 8),
+            [MonsterSpriteAction.Walking] = new(80, stand.Item2, 10, 100, true, 8)
         };
     }
 }

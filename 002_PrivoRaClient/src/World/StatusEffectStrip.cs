@@ -152,7 +152,7 @@ internal sealed class StatusEffectStrip : IDisposable
                     : MagicTypeRules.GetProfile(status.State.SourceMagic);
                 // Acidified always uses its letter, even when its source magic has an icon.
                 // Effects with no source magic have no icon and fall back to a letter.
-                GraphicsTexture? icon = status.State.Kind != MonsterStatusKind.Acidified &&
+                GraphicsTexture? icon = status.State.Kind != MonsterStatusKind.YellowPoison &&
                     status.State.SourceMagic != MagicType.None &&
                     _icons.TryGet(
                         owner,
@@ -298,18 +298,18 @@ internal sealed class StatusEffectStrip : IDisposable
     {
         return kind switch
         {
-            MonsterStatusKind.Asleep or
-            MonsterStatusKind.Paralysed or
+            MonsterStatusKind.GreenPoison or
+            MonsterStatusKind.RedPoison or
+            MonsterStatusKind.Curse or
+            MonsterStatusKind.MagicWeakness or
+            MonsterStatusKind.YellowPoison => 0,
+            MonsterStatusKind.Cold or
+            MonsterStatusKind.Trap or
+            MonsterStatusKind.Hallucination or
             MonsterStatusKind.Slow or
-            MonsterStatusKind.VampiricSeal or
-            MonsterStatusKind.Acidified => 0,
-            MonsterStatusKind.Armour or
-            MonsterStatusKind.Cloaked or
-            MonsterStatusKind.Fear or
-            MonsterStatusKind.Stunned or
-            MonsterStatusKind.ShieldArmour or
-            MonsterStatusKind.SpellShield or
-            MonsterStatusKind.ProjectileShield => 1,
+            MonsterStatusKind.Frozen or
+            MonsterStatusKind.Paralysis or
+            MonsterStatusKind.ElectricShock => 1,
             _ => 2
         };
     }
@@ -318,32 +318,32 @@ internal sealed class StatusEffectStrip : IDisposable
     {
         return kind switch
         {
-            MonsterStatusKind.Asleep =>
+            MonsterStatusKind.GreenPoison =>
                 new Color4(0.28f, 0.90f, 0.32f, 1f),
-            MonsterStatusKind.Paralysed =>
+            MonsterStatusKind.RedPoison =>
                 new Color4(0.94f, 0.25f, 0.22f, 1f),
-            MonsterStatusKind.Acidified =>
+            MonsterStatusKind.YellowPoison =>
                 new Color4(1f, 0.90f, 0.25f, 1f),
-            MonsterStatusKind.Slow or
-            MonsterStatusKind.Fear or
-            MonsterStatusKind.VampiricSeal =>
+            MonsterStatusKind.Curse or
+            MonsterStatusKind.Hallucination or
+            MonsterStatusKind.MagicWeakness =>
                 new Color4(0.72f, 0.35f, 0.90f, 1f),
-            MonsterStatusKind.Armour or
-            MonsterStatusKind.Stunned =>
+            MonsterStatusKind.Cold or
+            MonsterStatusKind.Slow =>
                 new Color4(0.32f, 0.72f, 1f, 1f),
-            MonsterStatusKind.ShieldArmour =>
+            MonsterStatusKind.Frozen =>
                 new Color4(0.58f, 0.90f, 1f, 1f),
-            MonsterStatusKind.SpellShield =>
+            MonsterStatusKind.Paralysis =>
                 new Color4(0.84f, 0.44f, 1f, 1f),
-            MonsterStatusKind.ProjectileShield =>
+            MonsterStatusKind.ElectricShock =>
                 new Color4(0.30f, 0.94f, 1f, 1f),
-            MonsterStatusKind.Cloaked =>
+            MonsterStatusKind.Trap =>
                 new Color4(1f, 0.58f, 0.18f, 1f),
-            MonsterStatusKind.Frozen or
-            MonsterStatusKind.Purified =>
+            MonsterStatusKind.Healing or
+            MonsterStatusKind.MassHealing =>
                 new Color4(0.30f, 0.90f, 0.65f, 1f),
-            MonsterStatusKind.AdTrans or
-            MonsterStatusKind.ApTrans =>
+            MonsterStatusKind.Mir2RewardBonus or
+            MonsterStatusKind.Mir3RewardBonus =>
                 new Color4(1f, 0.78f, 0.24f, 1f),
             _ => new Color4(0.95f, 0.76f, 0.28f, 1f)
         };
@@ -353,29 +353,29 @@ internal sealed class StatusEffectStrip : IDisposable
     {
         return kind switch
         {
-            MonsterStatusKind.Asleep => "G",
-            MonsterStatusKind.Paralysed => "R",
-            MonsterStatusKind.Acidified => "Y",
-            MonsterStatusKind.Slow => "C",
-            MonsterStatusKind.VampiricSeal => "W",
-            MonsterStatusKind.Armour => "I",
-            MonsterStatusKind.Stunned => "S",
-            MonsterStatusKind.ShieldArmour => "F",
-            MonsterStatusKind.SpellShield => "P",
-            MonsterStatusKind.ProjectileShield => "E",
-            MonsterStatusKind.Cloaked => "T",
-            MonsterStatusKind.Fear => "H",
-            MonsterStatusKind.Frozen => "+",
-            MonsterStatusKind.Purified => "+",
-            MonsterStatusKind.Reflect => "H",
-            MonsterStatusKind.Defiance => "H",
-            MonsterStatusKind.ContinuousMagicShield => "S",
-            MonsterStatusKind.CounterAttack => "B",
-            MonsterStatusKind.MagicResistance => "U",
-            MonsterStatusKind.Practising => "E",
-            MonsterStatusKind.Channelling => "B",
-            MonsterStatusKind.AdTrans => "2",
-            MonsterStatusKind.ApTrans => "3",
+            MonsterStatusKind.GreenPoison => "G",
+            MonsterStatusKind.RedPoison => "R",
+            MonsterStatusKind.YellowPoison => "Y",
+            MonsterStatusKind.Curse => "C",
+            MonsterStatusKind.MagicWeakness => "W",
+            MonsterStatusKind.Cold => "I",
+            MonsterStatusKind.Slow => "S",
+            MonsterStatusKind.Frozen => "F",
+            MonsterStatusKind.Paralysis => "P",
+            MonsterStatusKind.ElectricShock => "E",
+            MonsterStatusKind.Trap => "T",
+            MonsterStatusKind.Hallucination => "H",
+            MonsterStatusKind.Healing => "+",
+            MonsterStatusKind.MassHealing => "+",
+            MonsterStatusKind.Hiding => "H",
+            MonsterStatusKind.MassHiding => "H",
+            MonsterStatusKind.SoulShield => "S",
+            MonsterStatusKind.BlessedArmour => "B",
+            MonsterStatusKind.UltimateEnhancer => "U",
+            MonsterStatusKind.EnergyShield => "E",
+            MonsterStatusKind.Abyss => "B",
+            MonsterStatusKind.Mir2RewardBonus => "2",
+            MonsterStatusKind.Mir3RewardBonus => "3",
             _ => "?"
         };
     }

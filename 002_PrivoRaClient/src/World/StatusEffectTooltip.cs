@@ -97,7 +97,7 @@ internal sealed class StatusEffectTooltip : IDisposable
             // Experience bonuses have no caster, so the row is labelled "Source" and shows
             // "Character profile" in place of the caster name. Item-granted effects keep the
             // caster text but also use the "Source" label.
-            var indefinite = item.Status.Kind is MonsterStatusKind.Mir2MonsterExperienceBonus or MonsterStatusKind.Mir3MonsterExperienceBonus;
+            var indefinite = item.Status.Kind is MonsterStatusKind.Mir2RewardBonus or MonsterStatusKind.Mir3RewardBonus;
             DrawDetail(renderer, bounds, 49f, indefinite || item.ItemEffect != null ? "Source" : "Caster", indefinite ? "Character profile" : item.Caster, palette);
             DrawDetail(renderer, bounds, 67f, "Remaining", FormatDuration(item.RemainingSeconds), palette);
         });
@@ -142,30 +142,30 @@ internal sealed class StatusEffectTooltip : IDisposable
     {
         return status.Kind switch
         {
-            MonsterStatusKind.Poison => $"{Math.Max(1, status.Potency):N0} damage/tick; no natural recovery",
-            MonsterStatusKind.Red => "Incoming Taoist damage +50%; other damage +20%",
-            MonsterStatusKind.IncomingDamageIncrease => $"Incoming damage +{Math.Max(1, status.Potency):N0}%",
-            MonsterStatusKind.RodeOfWinds => $"Physical attack reduced by {Math.Max(1, status.Potency):N0}%",
-            MonsterStatusKind.Snapped => "Magic defence reduced to zero",
-            MonsterStatusKind.Frozen => "Cold",
-            MonsterStatusKind.SlowMovement => "Movement and actions slowed",
-            MonsterStatusKind.Stun => "Unable to move or act",
-            MonsterStatusKind.Engulf => "Unable to move or act",
-            MonsterStatusKind.Shock => "Cannot move; attacking breaks the shock",
+            MonsterStatusKind.GreenPoison => $"{Math.Max(1, status.Potency):N0} damage/tick; no natural recovery",
+            MonsterStatusKind.RedPoison => "Incoming Taoist damage +50%; other damage +20%",
+            MonsterStatusKind.YellowPoison => $"Incoming damage +{Math.Max(1, status.Potency):N0}%",
+            MonsterStatusKind.Curse => $"Physical attack reduced by {Math.Max(1, status.Potency):N0}%",
+            MonsterStatusKind.MagicWeakness => "Magic defence reduced to zero",
+            MonsterStatusKind.Cold => "Cold",
+            MonsterStatusKind.Slow => "Movement and actions slowed",
+            MonsterStatusKind.Frozen => "Unable to move or act",
+            MonsterStatusKind.Paralysis => "Unable to move or act",
+            MonsterStatusKind.ElectricShock => "Cannot move; attacking breaks the shock",
             MonsterStatusKind.Trap => "Cannot move; being struck or attacking breaks the trap",
-            MonsterStatusKind.HealtBeat => "Attacks nearby hostile monsters",
-            MonsterStatusKind.PameHeal or MonsterStatusKind.BloodStraw => $"Restores {Math.Max(1, status.Potency):N0} health per tick",
-            MonsterStatusKind.TemporaryHide or MonsterStatusKind.FreezingCloud => "Concealed from normal sight",
-            MonsterStatusKind.IncreaseMaximumAmcCap => $"Maximum AMC increased by {Math.Max(1, status.Potency):N0}",
-            MonsterStatusKind.IncreaseMaximumAcCap => $"Maximum AC increased by {Math.Max(1, status.Potency):N0}",
-            MonsterStatusKind.IncreaseMaximumAttackCap => $"Maximum class attack increased by {Math.Max(1, status.Potency):N0}",
-            MonsterStatusKind.ReturnLife => $"Prevents death and restores {Math.Max(1, status.Potency):N0}% health",
-            MonsterStatusKind.Mir2MonsterExperienceBonus => $"EXP and drop rate from Mir 2 monsters +{status.Potency:N0}%",
-            MonsterStatusKind.Mir3MonsterExperienceBonus => $"EXP and drop rate from Mir 3 monsters +{status.Potency:N0}%",
-            _ when status.SourceMagic is MagicType.MuscleSkill or MagicType.ShieldSkill => "Minimum and maximum AC and AMC increased",
-            _ when status.SourceMagic == MagicType.Cloak => $"Minimum and maximum DC increased by {Math.Max(1, status.Potency):N0}",
-            _ when status.SourceMagic is MagicType.FireWall or MagicType.TigerFire => $"Incoming damage reduced by {Math.Clamp(status.Potency, 0, 90):N0}%",
-            _ when status.SourceMagic == MagicType.BattleFire => $"Maximum MC +{Math.Max(1, status.Potency):N0}; minimum MC +{Math.Max(1, status.Potency) / 2:N0}",
+            MonsterStatusKind.Hallucination => "Attacks nearby hostile monsters",
+            MonsterStatusKind.Healing or MonsterStatusKind.MassHealing => $"Restores {Math.Max(1, status.Potency):N0} health per tick",
+            MonsterStatusKind.Hiding or MonsterStatusKind.MassHiding => "Concealed from normal sight",
+            MonsterStatusKind.SoulShield => $"Maximum AMC increased by {Math.Max(1, status.Potency):N0}",
+            MonsterStatusKind.BlessedArmour => $"Maximum AC increased by {Math.Max(1, status.Potency):N0}",
+            MonsterStatusKind.UltimateEnhancer => $"Maximum class attack increased by {Math.Max(1, status.Potency):N0}",
+            MonsterStatusKind.EnergyShield => $"Prevents death and restores {Math.Max(1, status.Potency):N0}% health",
+            MonsterStatusKind.Mir2RewardBonus => $"EXP and drop rate from Mir 2 monsters +{status.Potency:N0}%",
+            MonsterStatusKind.Mir3RewardBonus => $"EXP and drop rate from Mir 3 monsters +{status.Potency:N0}%",
+            _ when status.SourceMagic is MagicType.Mir2ProtectionField or MagicType.Mir3Defiance => "Minimum and maximum AC and AMC increased",
+            _ when status.SourceMagic == MagicType.Mir2Rage => $"Minimum and maximum DC increased by {Math.Max(1, status.Potency):N0}",
+            _ when status.SourceMagic is MagicType.Mir2MagicShield or MagicType.Mir3MagicShield => $"Incoming damage reduced by {Math.Clamp(status.Potency, 0, 90):N0}%",
+            _ when status.SourceMagic == MagicType.Mir2MagicBooster => $"Maximum MC +{Math.Max(1, status.Potency):N0}; minimum MC +{Math.Max(1, status.Potency) / 2:N0}",
             _ when status.Potency > 0 => $"Power {status.Potency:N0}",
             _ => "Timed magic effect"
         };
@@ -190,16 +190,16 @@ internal sealed class StatusEffectTooltip : IDisposable
     {
         return kind switch
         {
-            MonsterStatusKind.Poison => new Color4(0.28f, 0.9f, 0.32f, 1f),
-            MonsterStatusKind.Red => new Color4(0.94f, 0.25f, 0.22f, 1f),
-            MonsterStatusKind.IncomingDamageIncrease => new Color4(1f, 0.9f, 0.25f, 1f),
-            MonsterStatusKind.RodeOfWinds or MonsterStatusKind.HealtBeat or MonsterStatusKind.Snapped => new Color4(0.72f, 0.35f, 0.9f, 1f),
-            MonsterStatusKind.Frozen or MonsterStatusKind.SlowMovement => new Color4(0.32f, 0.72f, 1f, 1f),
-            MonsterStatusKind.Stun => new Color4(0.58f, 0.9f, 1f, 1f),
-            MonsterStatusKind.Engulf => new Color4(0.84f, 0.44f, 1f, 1f),
-            MonsterStatusKind.Shock => new Color4(0.3f, 0.94f, 1f, 1f),
+            MonsterStatusKind.GreenPoison => new Color4(0.28f, 0.9f, 0.32f, 1f),
+            MonsterStatusKind.RedPoison => new Color4(0.94f, 0.25f, 0.22f, 1f),
+            MonsterStatusKind.YellowPoison => new Color4(1f, 0.9f, 0.25f, 1f),
+            MonsterStatusKind.Curse or MonsterStatusKind.Hallucination or MonsterStatusKind.MagicWeakness => new Color4(0.72f, 0.35f, 0.9f, 1f),
+            MonsterStatusKind.Cold or MonsterStatusKind.Slow => new Color4(0.32f, 0.72f, 1f, 1f),
+            MonsterStatusKind.Frozen => new Color4(0.58f, 0.9f, 1f, 1f),
+            MonsterStatusKind.Paralysis => new Color4(0.84f, 0.44f, 1f, 1f),
+            MonsterStatusKind.ElectricShock => new Color4(0.3f, 0.94f, 1f, 1f),
             MonsterStatusKind.Trap => new Color4(1f, 0.58f, 0.18f, 1f),
-            MonsterStatusKind.PameHeal or MonsterStatusKind.BloodStraw => new Color4(0.3f, 0.9f, 0.65f, 1f),
+            MonsterStatusKind.Healing or MonsterStatusKind.MassHealing => new Color4(0.3f, 0.9f, 0.65f, 1f),
             _ => new Color4(0.95f, 0.76f, 0.28f, 1f)
         };
     }

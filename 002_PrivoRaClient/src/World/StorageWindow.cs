@@ -49,12 +49,12 @@ internal sealed class StorageWindow : GameFloatingWindow, IDisposable
         _grid = new ItemGrid(
             ColumnCount,
             VisibleRowCount,
-            allowsDragging: true,
-            getSlotCount: () => _inventory.StorageCapacity,
-            isInteractive: slot => slot >= 0 && slot < _inventory.StorageCapacity,
-            getItem: GetGridItem,
-            textures: textures,
-            invalidate: _foregroundCache.Invalidate);
+            true,
+            () => _inventory.StorageCapacity,
+            slot => slot >= 0 && slot < _inventory.StorageCapacity,
+            GetGridItem,
+            textures,
+            _foregroundCache.Invalidate);
     }
 
     public bool CanTransfer { get; private set; }
@@ -156,11 +156,11 @@ internal sealed class StorageWindow : GameFloatingWindow, IDisposable
         // Quick transfer needs all three: access granted, an item in the clicked slot, and a free
         // backpack slot. If any fails, no request is queued and an older pending move stays.
         if (CanTransfer && _inventory.TryGetStorage(slot, out var item) &&
-            _inventory.GetQuickTransferSlot(item.Id, ItemOwnerType.Inventory) is { } targetSlot)
+            _inventory.GetQuickTransferSlot(item.Id, ItemOwnerType.CharacterInventory) is { } targetSlot)
         {
             // The move is only recorded here; the caller collects it through TakeItemMove, so at
             // most one request is held at a time.
-            PendingItemMove = new ItemMoveRequestMessage(item.Id, ItemOwnerType.Inventory, targetSlot);
+            PendingItemMove = new ItemMoveRequestMessage(item.Id, ItemOwnerType.CharacterInventory, targetSlot);
         }
     }
 
@@ -258,7 +258,7 @@ internal sealed class StorageWindow : GameFloatingWindow, IDisposable
         RectangleF bounds,
         InterfacePalette palette)
     {
-        DrawCloseButton(renderer, _language.FlowDirection, _titleStyle, palette, showsFocus: true);
+        DrawCloseButton(renderer, _language.FlowDirection, _titleStyle, palette, true);
         _sortButton.Draw(renderer, bounds, palette);
         renderer.Text(
             CanTransfer ? _language.StorageTransferAvailable : _language.StorageOrganizationOnly,
@@ -309,7 +309,7 @@ internal sealed class StorageWindow : GameFloatingWindow, IDisposable
         CreateStyles(UiRasterizer renderer, InterfaceLanguage language)
     {
         return (
-            UiWindowChrome.CreateTitleStyle(renderer, language, alignLeft: false),
+            UiWindowChrome.CreateTitleStyle(renderer, language),
             renderer.CreateTextStyle(
                 language.Locale,
                 12f,

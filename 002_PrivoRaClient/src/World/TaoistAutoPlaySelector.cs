@@ -14,16 +14,16 @@ internal sealed class TaoistAutoPlaySelector
     /// </summary>
     internal static readonly IReadOnlySet<MagicType> Mir3AutoPlayMagics = new HashSet<MagicType>
     {
-        MagicType.CounterAttack, MagicType.Entrapment, MagicType.Taoctrl, MagicType.Curse, MagicType.SummonSkeleton, MagicType.Purification,
-        MagicType.SoulShield, MagicType.HealingShield, MagicType.TaoKQ, MagicType.BlessedArmour, MagicType.SummonDemon,
-        MagicType.ThunderStrike, MagicType.Evasion, MagicType.SummonShinsu, MagicType.Hide, MagicType.TigerSnap,
-        MagicType.RollingDagger, MagicType.FlashDash, MagicType.TaoFreezing, MagicType.Invincibility, MagicType.Revelation,
-        MagicType.Tempering, MagicType.Relax, MagicType.Psyshield, MagicType.DemonFire
+        MagicType.Mir3Heal, MagicType.Mir3PoisonDust, MagicType.Mir3ExplosiveTalisman, MagicType.Mir3EvilSlayer, MagicType.Mir3Invisibility, MagicType.Mir3MagicResistance,
+        MagicType.Mir3MassInvisibility, MagicType.Mir3GreaterEvilSlayer, MagicType.Mir3Resilience, MagicType.Mir3TrapOctagon, MagicType.Mir3TaoistCombatKick,
+        MagicType.Mir3ElementalSuperiority, MagicType.Mir3MassHeal, MagicType.Mir3BloodLust, MagicType.Mir3Purification, MagicType.Mir3Transparency,
+        MagicType.Mir3CelestialLight, MagicType.Mir3LifeSteal, MagicType.Mir3ImprovedExplosiveTalisman, MagicType.Mir3Scarecrow, MagicType.Mir3StrengthOfFaith,
+        MagicType.Mir3SummonSkeleton, MagicType.Mir3SummonJinSkeleton, MagicType.Mir3SummonShinsu, MagicType.Mir3SummonDemonicCreature
     };
 
-    internal static readonly IReadOnlySet<MagicType> Mir3PassiveMagics = new HashSet<MagicType> { MagicType.MentalState, MagicType.DoomofTao, MagicType.ChainOfLightning, MagicType.Traction, MagicType.TaoWitchCraft, MagicType.Temptation, MagicType.GuardianRock };
-    internal static readonly IReadOnlySet<MagicType> Mir3ManualMagics = new HashSet<MagicType> { MagicType.DemonExplosion, MagicType.GoodtoSee };
-    internal static readonly IReadOnlySet<MagicType> Mir3UnsupportedMagics = new HashSet<MagicType> { MagicType.TaoWitchcraft, MagicType.TaoVampiricDrainage, MagicType.DeathSummon, MagicType.Renewal };
+    internal static readonly IReadOnlySet<MagicType> Mir3PassiveMagics = new HashSet<MagicType> { MagicType.Mir3SpiritSword, MagicType.Mir3EmpoweredHealing, MagicType.Mir3GreaterPoisonDust, MagicType.Mir3AugmentExplosiveTalisman, MagicType.Mir3AugmentEvilSlayer, MagicType.Mir3AugmentPurification, MagicType.Mir3OathOfThePerished };
+    internal static readonly IReadOnlySet<MagicType> Mir3ManualMagics = new HashSet<MagicType> { MagicType.Mir3DemonExplosion, MagicType.Mir3Resurrection };
+    internal static readonly IReadOnlySet<MagicType> Mir3UnsupportedMagics = new HashSet<MagicType> { MagicType.Mir3ThunderKick, MagicType.Mir3DragonBreath, MagicType.Mir3MassTransparency, MagicType.Mir3GreaterHolyStrike };
 
     public IReadOnlyList<TaoistActionCandidate> EvaluatedCandidates => _evaluated;
 

@@ -60,7 +60,7 @@ internal sealed partial class TicketsWindow : GameFloatingWindow, IDisposable
     private bool _isAdmin;
     private long _selectedTicketId;
     private TicketDetailMessage? _detail;
-    private TicketCategory _newCategory = TicketCategory.General;
+    private TicketCategory _newCategory = TicketCategory.GeneralIssue;
     private int _listScrollOffset;
     private int _threadScrollOffset;
     private bool _confirmingDelete;
@@ -243,7 +243,7 @@ internal sealed partial class TicketsWindow : GameFloatingWindow, IDisposable
                 _status = _language.TicketsSubmitted;
                 _titleEditor.SetText(string.Empty);
                 _descriptionEditor.SetText(string.Empty);
-                _newCategory = TicketCategory.General;
+                _newCategory = TicketCategory.GeneralIssue;
                 // Only moves to the new ticket if the player is still on the form; if they
                 // navigated away meanwhile, their current view is kept.
                 if (_view == TicketsView.New)
@@ -254,7 +254,7 @@ internal sealed partial class TicketsWindow : GameFloatingWindow, IDisposable
                     _pendingDetail = new TicketDetailRequestMessage(message.TicketId);
                 }
                 break;
-            case TicketSubmitResult.LimitReached:
+            case TicketSubmitResult.TooManyActiveTickets:
                 _status = _language.TicketsLimitReached;
                 break;
             default:
@@ -316,9 +316,9 @@ internal sealed partial class TicketsWindow : GameFloatingWindow, IDisposable
         _supportLogDecisionInFlight = false;
         if (_selectedTicketId == message.TicketId)
         {
-            // Only an upload failure keeps a message; other results clear it and the refetched
+            // Only a rejected response keeps a message; other results clear it and the refetched
             // detail supplies the state text.
-            _supportLogStatus = message.Result == TicketSupportLogDecisionResult.UploadFailed
+            _supportLogStatus = message.Result == TicketSupportLogDecisionResult.Rejected
                 ? _language.TicketsSupportLogsResponseFailed
                 : null;
             _pendingDetail = new TicketDetailRequestMessage(message.TicketId);
@@ -603,7 +603,7 @@ internal sealed partial class TicketsWindow : GameFloatingWindow, IDisposable
                 // the new decision will be handed out.
                 _pendingSupportLogDecision = new TicketSupportLogDecisionMessage(
                     area.Value,
-                    TicketSupportLogDecision.Accept,
+                    TicketSupportLogDecision.Upload,
                     SupportLogBundle.Create());
                 _supportLogDecisionInFlight = false;
                 _supportLogStatus = _language.TicketsSupportLogsUploading;
@@ -912,6 +912,50 @@ internal sealed partial class TicketsWindow : GameFloatingWindow, IDisposable
         }
     }
 
+    /// <summary>
+    /// The selected ticket: header, status actions, support logs, then the thread down to the reply
+    /// box that ArrangeInputs places 96 above the panel bottom, and the send button beneath it.
+    /// Staff move a ticket between statuses; anyone may reopen a finished ticket they can see.
+    /// </summary>
+    private void DrawDetail(UiRasterizer renderer, InterfacePalette palette, RectangleF panel)
+    {
+        float width = panel.Width - 20;
+        float left = panel.Left + PanelInset;
+        if (_detail is not { } detail || detail.Summary.TicketId != _selectedTicketId)
+        {
+            renderer.Text("…", new RectangleF(left, panel.Top + HeaderHeight + 22, width, RowHeight), _bodyStyle, palette.MutedText);
+            return;
+        }
+        TicketSummary summary = detail.Summary;
+        renderer.Text($"#{summary.TicketId} · {summary.Title}", new RectangleF(left, panel.Top + 6, width, 22), _sectionStyle, palette.Text);
+        renderer.Text($"{_language.TicketCategoryName(summary.Category)} · {_language.TicketStatusName(summary.Status)} · {summary.CharacterName} · {FormatTime(summary.CreatedUtc)}",
+            new RectangleF(left, panel.Top + 30, width, 18), _smallStyle, GetStatusColour(summary.Status));
+
+        bool active = TicketRules.IsActive(summary.Status);
+        bool canChange = _pendingStatusChange is null;
+        float top = panel.Top + 54;
+        float x = DrawActionButton(renderer, palette, left, top, "Copy", TicketAction.CopyTicket, summary.TicketId, true);
+        if (_isAdmin && active && summary.Status != TicketStatus.InProgress)
+            x = DrawActionButton(renderer, palette, x, top, "In progress", TicketAction.MarkInProgress, summary.TicketId, canChange);
+        if (_isAdmin && active)
+            x = DrawActionButton(renderer, palette, x, top, "Resolve", TicketAction.MarkResolved, summary.TicketId, canChange);
+        if (_isAdmin && summary.Status != TicketStatus.Closed)
+            x = DrawActionButton(renderer, palette, x, top, "Close", TicketAction.MarkClosed, summary.TicketId, canChange);
+        if (!active)
+            x = DrawActionButton(renderer, palette, x, top, "Reopen", TicketAction.Reopen, summary.TicketId, canChange);
+        if (_isAdmin || detail.ViewerOwnsTicket)
+            DrawActionButton(renderer, palette, x, top, _confirmingDelete ? "Confirm delete" : "Delete", TicketAction.Delete, summary.TicketId, _pendingDelete is null);
+        top = DrawSupportLogs(renderer, palette, panel, top + ButtonHeight + 8, detail);
+
+        float threadBottom = _replyInput.Bounds.Top - 8;
+        if (threadBottom - top >= 40)
+            DrawThread(renderer, palette, new RectangleF(left, top, width, threadBottom - top), detail);
+        bool canReply = summary.Status != TicketStatus.Closed && detail.Replies.Count < TicketRules.MaximumRepliesPerTicket;
+        DrawButton(renderer, palette, new RectangleF(left, panel.Bottom - PanelInset - ButtonHeight, width, ButtonHeight),
+            "Send reply", TicketAction.SendReply, summary.TicketId,
+            canReply && _pendingReply is null);
+    }
+
     private float DrawSupportLogs(UiRasterizer renderer, InterfacePalette palette, RectangleF panel,
         float top, TicketDetailMessage detail)
     {
@@ -1104,8 +1148,8 @@ internal sealed partial class TicketsWindow : GameFloatingWindow, IDisposable
 
     private static Color4 GetStatusColour(TicketStatus status) => status switch
     {
-        TicketStatus.Open or TicketStatus.Reopened => OpenColour,
-        TicketStatus.AwaitingResponse => GameMasterColour,
+        TicketStatus.Open or TicketStatus.PlayerReplied => OpenColour,
+        TicketStatus.GMReplied => GameMasterColour,
         TicketStatus.InProgress => InProgressColour,
         TicketStatus.Resolved => ResolvedColour,
         TicketStatus.Closed => ClosedColour,

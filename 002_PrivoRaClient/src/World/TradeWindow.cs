@@ -50,6 +50,9 @@ internal sealed class TradeWindow : GameFloatingWindow, IDisposable
 
     public bool HasTextInputFocus => _goldInput.IsFocused;
 
+    /// <summary>A trade session is shown and not closed locally, so offers can still be made.</summary>
+    public bool Active => IsOpen && _state is not null;
+
     public ItemTooltipItem? HoveredItem
     {
         get
@@ -74,7 +77,8 @@ internal sealed class TradeWindow : GameFloatingWindow, IDisposable
             WindowHeight,
             WindowWidth,
             WindowHeight,
-            anchor: UiWindowAnchor.Center)
+            null,
+            UiWindowAnchor.Center)
     {
         _renderer = renderer;
         _language = language;
@@ -244,7 +248,7 @@ internal sealed class TradeWindow : GameFloatingWindow, IDisposable
         // Arranged on every draw so the gold box follows the window when it moves or the viewport
         // scale changes.
         Arrange(viewport);
-        graphicsDevice.WindowSkin.Draw(viewport, Bounds, priority: 50, alpha: false);
+        graphicsDevice.WindowSkin.Draw(viewport, Bounds, 50, false);
         graphicsDevice.DrawUiCache(_backgroundCache, Bounds, viewport.Scale.Factor,
             renderer => DrawBackground(renderer, palette));
         if (_state is not null)
@@ -499,7 +503,7 @@ internal sealed class TradeWindow : GameFloatingWindow, IDisposable
 
     private static (UiTextStyle, UiTextStyle, UiTextStyle, UiTextStyle, UiTextStyle, UiTextStyle) CreateStyles(
         UiRasterizer renderer, InterfaceLanguage language) => (
-            UiWindowChrome.CreateTitleStyle(renderer, language, compact: false),
+            UiWindowChrome.CreateTitleStyle(renderer, language),
             renderer.CreateTextStyle(language.Locale, 13, TextAlignment.Center, language.ReadingDirection,
                 ParagraphAlignment.Center, FontWeight.SemiBold),
             renderer.CreateTextStyle(language.Locale, Inset, TextAlignment.Center, language.ReadingDirection,

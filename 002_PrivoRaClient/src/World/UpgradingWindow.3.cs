@@ -92,7 +92,7 @@ internal sealed partial class UpgradingWindow : GameFloatingWindow, IDisposable
         if (_tabs.Selected is UpgradeTab.Item) return IsItemRefineCandidate(item);
         // Fragmentation accepts any unlocked item that can be dismantled. The weapon tab needs an
         // unlocked, non-stacking weapon that is not marked unrepairable.
-        return _tabs.Selected == UpgradeTab.Fragmentation ? !item.IsLocked && WeaponRefineRules.CanDismantle(definition) : definition.Type == ItemType.Weapon && definition.StackSize == 1 && !item.IsLocked && !definition.Restrictions.HasFlag(ItemRestrictions.Unrepairable);
+        return _tabs.Selected == UpgradeTab.Fragmentation ? !item.IsLocked && WeaponRefineRules.CanDismantle(definition) : definition.Type == ItemType.Weapon && definition.StackSize == 1 && !item.IsLocked && !definition.Restrictions.HasFlag(ItemRestrictions.CannotRepair);
     }
 
     /// <summary>
@@ -144,9 +144,9 @@ internal sealed partial class UpgradingWindow : GameFloatingWindow, IDisposable
     /// Takes the first refine ore usable by the profile. The nullable cast makes an empty result
     /// null instead of a default struct.
     /// </summary>
-    private ItemDefinition? OreDefinition(MirProfile profile) => _inventory.Definitions.Where(item => item.SubType is ItemSubType.WeaponRefineOre && ItemProfileRules.IsUsableBy(item, profile)).Select(static item => (ItemDefinition?)item).FirstOrDefault();
+    private ItemDefinition? OreDefinition(MirProfile profile) => _inventory.Definitions.Where(item => item.SubType is ItemSubType.BlackIronOre && ItemProfileRules.IsUsableBy(item, profile)).Select(static item => (ItemDefinition?)item).FirstOrDefault();
 
-    private ItemDefinition? RefinerOreDefinition(MirProfile profile) => _inventory.Definitions.Where(item => item.SubType is ItemSubType.ArmourRefineOre && ItemProfileRules.IsUsableBy(item, profile)).Select(static item => (ItemDefinition?)item).FirstOrDefault();
+    private ItemDefinition? RefinerOreDefinition(MirProfile profile) => _inventory.Definitions.Where(item => item.SubType is ItemSubType.ItemRefineOre && ItemProfileRules.IsUsableBy(item, profile)).Select(static item => (ItemDefinition?)item).FirstOrDefault();
 
     private void ArrangeControls()
     {

@@ -15,9 +15,9 @@ internal sealed partial class UpgradingWindow : GameFloatingWindow
         return bonus switch
         {
             ItemRefineType.DC => "DC",
-            ItemRefineType.MagicAndSoul => "MC / SC",
+            ItemRefineType.SpellPower => "MC / SC",
             ItemRefineType.AC => "AC",
-            ItemRefineType.MagicResist => "MR",
+            ItemRefineType.MR => "MR",
             >= ItemRefineType.Fire => _language.ElementDisplayName((CombatElement)((byte)bonus - (byte)ItemRefineType.Fire + 1)),
             _ => _language.StatName(ItemRefineRules.BonusStats(bonus, new Stats())[0]),
         };
@@ -102,7 +102,7 @@ internal sealed partial class UpgradingWindow : GameFloatingWindow
     {
         for (var i = 0; i < 3; i++) if (ItemCell(i).Contains(point) && RefineItem(i) is { } item) return new(item.Id, _inventory.GetDefinition(item.ItemDefinitionId), item.Amount, item.CurrentDurability, item.AddedStats, item.EnhancementStats, Progress: item.Progress);
         // The ore has no instance id, so 0 is passed. The long count is clamped to fit int.
-        if (ItemOreCell.Contains(point) && ItemOreDefinition is { } ore) return new(0, ore, (int)Math.Min(int.MaxValue, ItemOreCount));
+        if (ItemOreCell.Contains(point) && ItemOreDefinition is { } ore) return new(0, ore, (int)Math.Min(int.MaxValue, ItemOreCount), 0, new(), new());
         return null;
     }
     private void ClickItemRefine(PointF point)
@@ -133,7 +133,7 @@ internal sealed partial class UpgradingWindow : GameFloatingWindow
     /// <summary>
     /// Oils only apply to the item in the right-hand slot.
     /// </summary>
-    public EquipmentItemSnapshot? OilWeapon => _inventory.TryGetEquipment(EquipmentSlot.RightHand, out var item) ? item : null;
+    public EquipmentItemSnapshot? OilWeapon => _inventory.TryGetEquipment(EquipmentSlot.Weapon, out var item) ? item : null;
     public bool OilBusy => _oilRun is { IsActive: true } or { IsAwaitingResult: true };
     private ItemDefinition? SelectedOil => _oils.Selected == 0 ? null : _inventory.GetDefinition(_oils.Selected);
     /// <summary>
@@ -190,6 +190,15 @@ internal sealed partial class UpgradingWindow : GameFloatingWindow
             && OilValue == plan.StartingValue && _oilTarget.Selected == plan.TargetValue && OilLimit == plan.MaximumOils;
     }
     private void OilSelectionChanged() { _oilRun = null; _oilStatus = _language.OilChanged; Invalidate(); }
+    /// <summary>
+    /// The reviewed item and bonus, its preview, chance and cost, then the risk, as the window
+    /// shows them.
+    /// </summary>
+    public string ItemRefineReviewText(ItemRefinePlan plan) =>
+        $"{_inventory.GetDefinition(plan.Primary.ItemDefinitionId).Name}: {ItemBonusName(plan.Bonus)}\n"
+        + $"{ItemBonusPreview(plan.Primary, plan.Bonus)}\n"
+        + $"{_language.ItemRefineChance}: {ItemRefineRules.Chance(plan.Ore is not null)}%\n"
+        + _language.ItemRefineSpend(plan.Ore is not null) + "\n\n" + _language.ItemRefineRisk;
     public string OilReviewText(WeaponOilPlan plan) => _language.OilConfirmation(_inventory.GetDefinition(OilWeapon!.Value.ItemDefinitionId).Name, SelectedOil!.Value.Name, plan.StartingValue, plan.TargetValue, plan.MaximumOils) + "\n\n" + _language.OilRisk;
     public void StartOils(WeaponOilPlan plan)
     {

@@ -5,7 +5,6 @@ using PrivoRa.Client.UserInterface;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 using Vortice.Mathematics;
-using Color = System.Drawing.Color;
 using PointF = System.Drawing.PointF;
 using RectangleF = System.Drawing.RectangleF;
 
@@ -60,7 +59,7 @@ internal sealed partial class UpgradingWindow : GameFloatingWindow, IDisposable
     {
         // The drop-down list is drawn with a fully opaque panel so rows underneath don't show
         // through; alpha 1 is the top of the Color4 0–1 range.
-        InterfacePalette list = palette with { Panel = palette.Panel with { A = 1 } };
+        InterfacePalette list = palette with { Panel = new Color4(palette.Panel.R, palette.Panel.G, palette.Panel.B, 1) };
         _oilTarget.DrawDropDown(renderer, _gemTargetStyle, list);
         _oils.DrawDropDown(renderer, _buttonStyle, list,
             (id, bounds) => DrawOilOption(renderer, palette, id, bounds));
@@ -309,7 +308,7 @@ internal sealed partial class UpgradingWindow : GameFloatingWindow, IDisposable
         if (_bonus.IsExpanded)
         {
             _bonus.DrawDropDown(renderer, _buttonStyle,
-                palette with { Panel = palette.Panel with { A = 1 } });
+                palette with { Panel = new Color4(palette.Panel.R, palette.Panel.G, palette.Panel.B, 1) });
         }
     }
 

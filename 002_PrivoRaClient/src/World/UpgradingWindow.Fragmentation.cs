@@ -45,8 +45,8 @@ internal sealed partial class UpgradingWindow
 
     private static (UiTextStyle, UiTextStyle, UiTextStyle, UiTextStyle) CreateStyles(UiRasterizer renderer, InterfaceLanguage language)
         => (UiWindowChrome.CreateTitleStyle(renderer, language, false),
-            renderer.CreateTextStyle(language.Locale, 14, readingDirection: language.ReadingDirection, fontFamily: "Segoe UI"),
-            renderer.CreateTextStyle(language.Locale, 12, readingDirection: language.ReadingDirection, fontFamily: "Segoe UI"),
+            renderer.CreateTextStyle(language.Locale, 14, Vortice.DirectWrite.TextAlignment.Leading, language.ReadingDirection, fontFamily: "Segoe UI"),
+            renderer.CreateTextStyle(language.Locale, 12, Vortice.DirectWrite.TextAlignment.Leading, language.ReadingDirection, fontFamily: "Segoe UI"),
             renderer.CreateTextStyle(language.Locale, 13, Vortice.DirectWrite.TextAlignment.Center, language.ReadingDirection, fontFamily: "Segoe UI"));
 
     private void DisposeStyles()
@@ -103,11 +103,11 @@ internal sealed partial class UpgradingWindow
     /// </summary>
     private int MaximumConversion => (int)Math.Min(_fragmentOwned / 25, _inventory.Gold / WeaponRefineRules.ConversionGold(_conversionGrade, 1));
     /// <summary>
-    /// Sums over the occupied slots, each adding the grade 1 dismantling amount times the stack
+    /// Sums over the occupied slots, each adding the grade 1 fragment value times the stack
     /// size, in long to avoid overflow. Slots that are empty, or whose item is gone, add 0; a
-    /// negative dismantling amount counts as 0.
+    /// negative fragment value counts as 0.
     /// </summary>
-    private long FragmentTotal => Enumerable.Range(0, _fragmentItems.Length).Sum(slot => _fragmentItems[slot] is { } id && _inventory.TryGetItem(id, out var item) ? Math.Max(0, FragmentDefinition(1, item.Progress.Class)?.DismantlingAmount ?? 0) * (long)item.Amount : 0L);
+    private long FragmentTotal => Enumerable.Range(0, _fragmentItems.Length).Sum(slot => _fragmentItems[slot] is { } id && _inventory.TryGetItem(id, out var item) ? Math.Max(0, FragmentDefinition(1, _inventory.GetDefinition(item.ItemDefinitionId).Profile)?.FragmentValue ?? 0) * (long)item.Amount : 0L);
 
     /// <summary>
     /// Returns a definition only when exactly one fragment definition of this grade fits the

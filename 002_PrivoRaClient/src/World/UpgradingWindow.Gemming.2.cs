@@ -2,7 +2,6 @@ using System.Drawing;
 using System.Globalization;
 using PrivoRa.Client.Graphics;
 using PrivoRa.Client.UserInterface;
-using PrivoRa.Client.World.Assets;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 using Vortice.Mathematics;
@@ -419,7 +418,7 @@ internal sealed partial class UpgradingWindow
 	/// </summary>
 	private long ItemOreCount =>
 		RefineItem(0) is not InventoryItemSnapshot primary ? 0 :
-		_inventory.Items.Where(item => ItemRefineRules.CanUseOre(_inventory.GetDefinition(item.ItemDefinitionId), item, primary)).Sum(item => (long)item.Quantity);
+		_inventory.Items.Where(item => ItemRefineRules.CanUseOre(_inventory.GetDefinition(item.ItemDefinitionId), item, primary)).Sum(item => (long)item.Amount);
 	private RectangleF ItemCell(int slot)
 	{
 		// Slot 0 is the primary item on its own row. Slots 1 and 2 sit 70 pixels apart below it,

@@ -41,9 +41,9 @@ internal sealed partial class UpgradingWindow
 
     private void CreateGemStyles()
     {
-        _gemHeadingStyle = _renderer.CreateTextStyle(_language.Locale, 17, readingDirection: _language.ReadingDirection, fontFamily: "Georgia");
-        _gemCountStyle = _renderer.CreateTextStyle(_language.Locale, 23, _language.FlowDirection == FlowDirection.LeftToRight ? Vortice.DirectWrite.TextAlignment.Leading : Vortice.DirectWrite.TextAlignment.Trailing, fontFamily: "Segoe UI");
-        _gemTargetStyle = _renderer.CreateTextStyle(_language.Locale, 13, Vortice.DirectWrite.TextAlignment.Center, fontFamily: "Segoe UI");
+        _gemHeadingStyle = _renderer.CreateTextStyle(_language.Locale, 17, Vortice.DirectWrite.TextAlignment.Leading, _language.ReadingDirection, fontFamily: "Georgia");
+        _gemCountStyle = _renderer.CreateTextStyle(_language.Locale, 23, _language.FlowDirection == UiFlowDirection.LeftToRight ? Vortice.DirectWrite.TextAlignment.Leading : Vortice.DirectWrite.TextAlignment.Trailing, _language.ReadingDirection, fontFamily: "Segoe UI");
+        _gemTargetStyle = _renderer.CreateTextStyle(_language.Locale, 13, Vortice.DirectWrite.TextAlignment.Center, _language.ReadingDirection, fontFamily: "Segoe UI");
     }
 
     private bool IsGemTarget(InventoryItemSnapshot item)
@@ -51,7 +51,7 @@ internal sealed partial class UpgradingWindow
         var definition = _inventory.GetDefinition(item.ItemDefinitionId);
         // Only unlocked, unstackable items usable by every profile qualify, and only if a shape
         // from 2 to 14 (skipping 7) lists their type.
-        return !item.IsLocked && definition.Profile == MirProfile.All && definition.StackSize == 1
+        return !item.IsLocked && definition.Profile == ItemProfile.Standard && definition.StackSize == 1
             && Enumerable.Range(2, 13).Where(shape => shape != 7)
                 .Any(shape => GemRules.Targets(shape).Contains(definition.Type));
     }

@@ -112,7 +112,7 @@ internal sealed partial class UpgradingWindow : GameFloatingWindow, IDisposable
     /// Quantities are summed as long and capped at int.MaxValue so large stacks cannot overflow the
     /// count. A General profile on either side matches any profile.
     /// </summary>
-    private int Owned(ItemSubType type, MirProfile profile) => (int)Math.Min(2147483647L, _inventory.Items.Where(item => item.ItemType == ItemType.FragmentWeapon && item.ItemSubType == type && (profile == MirProfile.General || item.Profile == MirProfile.General || item.Profile == profile)).Sum(item => item.Quantity));
+    private int Owned(ItemSubType type, MirProfile profile) => (int)Math.Min(2147483647L, _inventory.Items.Where(item => _inventory.GetDefinition(item.ItemDefinitionId) is var definition && definition.Type == ItemType.Material && definition.SubType == type && (profile == ItemProfile.Standard || definition.Profile == ItemProfile.Standard || definition.Profile == profile)).Sum(item => (long)item.Amount));
     private void UpdateFragmentText() => _fragmentEditor.SetText(_fragmentSlider.Value.ToString(CultureInfo.InvariantCulture));
     private void RefreshUpgradeControls()
     {
@@ -137,7 +137,7 @@ internal sealed partial class UpgradingWindow : GameFloatingWindow, IDisposable
         _fragMinus.IsEnabled = refining && _fragmentSlider.Value > 0;
         _fragPlus.IsEnabled = refining && _fragmentSlider.Value < _fragmentOwned;
         int remainingSeconds = 0;
-        if (_tabs.Selected == UpgradeTab.Refining && CanRefineWeapon && IsRefineThrottled(out remainingSeconds))
+        if (_tabs.Selected == UpgradeTab.Weapon && CanRefineWeapon && IsRefineThrottled(out remainingSeconds))
         {
             _refine.IsEnabled = false;
             _refine.Text = $"Please wait ({remainingSeconds}s)";
@@ -177,7 +177,7 @@ internal sealed partial class UpgradingWindow : GameFloatingWindow, IDisposable
     /// The State request carries placeholder arguments and only asks the server for the current
     /// state.
     /// </summary>
-    public void RequestRefresh() { _request = new UpgradeRequestMessage(UpgradeOperation.State, 0, 0, WeaponRefineType.DefenseWhenAttacked, 0, 0, false); _status = ""; }
+    public void RequestRefresh() { _request = new UpgradeRequestMessage(UpgradeOperation.Refresh, 0, 0, WeaponRefineType.DC, 0, 0, false); _status = ""; }
     /// <summary>
     /// The pending request is handed over once and cleared, so the caller sends each request only
     /// once.
@@ -232,7 +232,7 @@ internal sealed partial class UpgradingWindow : GameFloatingWindow, IDisposable
             _fragmentInput.SetFocused(false);
             _oreInput.SetFocused(false);
         }
-        else if (_tabs.Selected == UpgradeTab.Refining && SelectedWeapon is { } weapon)
+        else if (_tabs.Selected == UpgradeTab.Weapon && SelectedWeapon is { } weapon)
         {
             // The throttle is checked again here because the button state may be stale by the time
             // of the click.
@@ -246,7 +246,7 @@ internal sealed partial class UpgradingWindow : GameFloatingWindow, IDisposable
             // changed since the review.
             _reviewRequest = new UpgradeRequestMessage(UpgradeOperation.Refine, weapon.Id, weapon.Progress.Level, _bonus.Selected, _ore.Value, _fragmentSlider.Value, _refinerOre.IsChecked);
         }
-        else _reviewRequest = _conversion ? new UpgradeRequestMessage(UpgradeOperation.Convert, 0, 0, WeaponRefineType.DefenseWhenAttacked, 0, 0, false, _conversionGrade, _fragmentSlider.Value) : new UpgradeRequestMessage(UpgradeOperation.Fragment, 0, 0, WeaponRefineType.DefenseWhenAttacked, 0, 0, false, 1, 1, [.. _fragmentItems.Where(id => id.HasValue).Select(id => id!.Value)]);
+        else _reviewRequest = _conversion ? new UpgradeRequestMessage(UpgradeOperation.Convert, 0, 0, WeaponRefineType.DC, 0, 0, false, _conversionGrade, _fragmentSlider.Value) : new UpgradeRequestMessage(UpgradeOperation.Fragment, 0, 0, WeaponRefineType.DC, 0, 0, false, 1, 1, [.. _fragmentItems.Where(id => id.HasValue).Select(id => id!.Value)]);
         RefreshUpgradeControls();
         Invalidate();
     }

@@ -6,7 +6,7 @@ namespace PrivoRa.Client.World;
 internal static class VoidMap
 {
     public const int FloorImageIndex = 0;
-    public const MirProfile AssetProfile = MirProfile.Jaguar;
+    public const MirProfile AssetProfile = MirProfile.Mir2;
     public static readonly MapLayer FloorLayer = new(0, FloorImageIndex);
 
     public static MapData Create()
@@ -20,7 +20,7 @@ internal static class VoidMap
         for (var y = 0; y < height; y += 2)
         {
             for (var x = 0; x < width; x += 2)
-                cells[x + y * width] = new MapCell(false, 0, floorLayer: FloorLayer);
+                cells[x + y * width] = new MapCell(false, 0, FloorLayer, null, null);
         }
 
         return new MapData(width, height, cells);

@@ -14,17 +14,17 @@ internal sealed class WarriorAutoPlaySelector
     private const int MaximumExactTimeToKillHealth = 20000;
     private static readonly MagicType[] Mir2SelectableAttackMagics =
     [
-        MagicType.Warrior_Slash,
-        MagicType.Warrior_FireSplash,
-        MagicType.Warrior_FlameSplash,
-        MagicType.Warrior_Hanbok
+        MagicType.Mir2DoubleSlash,
+        MagicType.Mir2Thrusting,
+        MagicType.Mir2HalfMoon,
+        MagicType.Mir2CrossHalfMoon
     ];
 
     private static readonly MagicType[] Mir3SelectableAttackMagics =
     [
-        MagicType.Fencer_FireSplash,
-        MagicType.Fencer_FlameSplash,
-        MagicType.Fencer_AlbatrossBlade
+        MagicType.Mir3Thrusting,
+        MagicType.Mir3HalfMoon,
+        MagicType.Mir3DestructiveSurge
     ];
     private readonly UserObject _user;
     private readonly MirProfile _profile;
@@ -87,8 +87,8 @@ internal sealed class WarriorAutoPlaySelector
         _evaluatedCandidates.Add(baselineDecision);
 
         MagicType baselineSkill = _profile == MirProfile.Mir3
-            ? MagicType.Fencer_DoubleCut
-            : MagicType.Warrior_SwiftSword;
+            ? MagicType.Mir3Slaying
+            : MagicType.Mir2Slaying;
         WarriorAttackDecision? learnedBaseline = _activeAttackMagics.Contains(baselineSkill)
             && _entries.TryGetValue(baselineSkill, out MagicWindowEntry baselineEntry)
             && baselineEntry.Learned is { AutoUse: true }
@@ -114,8 +114,8 @@ internal sealed class WarriorAutoPlaySelector
             _evaluatedCandidates.Add(candidate);
             // Splash-type skills only compete when they actually reach a secondary target. Without
             // any collateral they would just spend mana on the primary.
-            if ((magic is MagicType.Warrior_FireSplash or MagicType.Warrior_FlameSplash or MagicType.Warrior_Hanbok
-                    or MagicType.Fencer_FireSplash or MagicType.Fencer_FlameSplash)
+            if ((magic is MagicType.Mir2Thrusting or MagicType.Mir2HalfMoon or MagicType.Mir2CrossHalfMoon
+                    or MagicType.Mir3Thrusting or MagicType.Mir3HalfMoon)
                 && candidate.CollateralExpectedReturn <= 0d)
             {
                 continue;
@@ -134,11 +134,11 @@ internal sealed class WarriorAutoPlaySelector
         WarriorAttackDecision baselineDecision = Evaluate(MagicType.None, null, direction, retainedTarget, 0);
         _evaluatedCandidates.Add(baselineDecision);
         MagicType[] assassinMagics = [
-            MagicType.TaoistAssassin_SoulChainLotus,
-            MagicType.TaoistAssassin_SoulChainRestLotus,
-            MagicType.TaoistAssassin_SoulChainWindLotus,
-            MagicType.TaoistAssassin_RollingSlashingLotus,
-            MagicType.TaoistAssassin_FlameSplash
+            MagicType.Mir3FullBloom,
+            MagicType.Mir3WhiteLotus,
+            MagicType.Mir3RedLotus,
+            MagicType.Mir3SweetBrier,
+            MagicType.Mir3FlameSplash
         ];
         WarriorAttackDecision best = baselineDecision;
         foreach (MagicType magic in assassinMagics)
@@ -175,17 +175,17 @@ internal sealed class WarriorAutoPlaySelector
         if (GetKillChance(target, GetDamageDistribution(MagicType.None, null, target, true)) >= GuaranteedKillProbability)
             return true;
 
-        MagicType fallback = _profile == MirProfile.Mir3 ? MagicType.Fencer_DoubleCut : MagicType.Warrior_SwiftSword;
+        MagicType fallback = _profile == MirProfile.Mir3 ? MagicType.Mir3Slaying : MagicType.Mir2Slaying;
         if (_activeAttackMagics.Contains(fallback) && _entries.TryGetValue(fallback, out MagicWindowEntry fallbackEntry)
             && fallbackEntry.Learned is { AutoUse: true } && CanUse(fallbackEntry)
             && GetKillChance(target, GetDamageDistribution(fallback, fallbackEntry, target, true)) >= GuaranteedKillProbability)
             return true;
 
         return _profile == MirProfile.Mir2
-            && _entries.TryGetValue(MagicType.Warrior_Slash, out MagicWindowEntry slashEntry)
+            && _entries.TryGetValue(MagicType.Mir2DoubleSlash, out MagicWindowEntry slashEntry)
             && slashEntry.Learned is { AutoUse: true }
             && CanUse(slashEntry)
-            && GetKillChance(target, GetDamageDistribution(MagicType.Warrior_Slash, slashEntry, target, true))
+            && GetKillChance(target, GetDamageDistribution(MagicType.Mir2DoubleSlash, slashEntry, target, true))
                 >= GuaranteedKillProbability;
     }
 
@@ -233,7 +233,7 @@ internal sealed class WarriorAutoPlaySelector
             int baselineInterval = GetOutcomeIntervalMilliseconds(baseline.Magic);
             // A splash-type baseline keeps priority when the expected return it gives the target
             // plus its splash is higher than the charge's.
-            if ((baseline.Magic is MagicType.Warrior_FlameSplash or MagicType.Warrior_Hanbok or MagicType.Fencer_FlameSplash)
+            if ((baseline.Magic is MagicType.Mir2HalfMoon or MagicType.Mir2CrossHalfMoon or MagicType.Mir3HalfMoon)
                 && GetExpectedUsefulReturn(retainedTarget, baselineDamage, baselineInterval)
                 + baseline.CollateralExpectedReturn > GetExpectedUsefulReturn(retainedTarget, charged, baselineInterval)
                 + chargedDecision.CollateralExpectedReturn)
@@ -249,24 +249,24 @@ internal sealed class WarriorAutoPlaySelector
 
     public WarriorAreaDecision? EvaluateBladeAvalanche(MapDirection direction, RemoteMapObject retainedTarget, bool compareWithPhysical = true)
     {
-        IReadOnlySet<Point> footprint = GetFootprint(_user.Location, direction, MagicType.BladeAvalanche);
-        if (!footprint.Contains(retainedTarget.FinalLocation) || !_entries.TryGetValue(MagicType.BladeAvalanche, out MagicWindowEntry entry)
+        IReadOnlySet<Point> footprint = GetFootprint(_user.Location, direction, MagicType.Mir2BladeAvalanche);
+        if (!footprint.Contains(retainedTarget.FinalLocation) || !_entries.TryGetValue(MagicType.Mir2BladeAvalanche, out MagicWindowEntry entry)
             || entry.Learned is not { AutoUse: true } || !CanUse(entry))
             return null;
 
         WarriorAttackDecision physical = Select(direction, retainedTarget);
-        WarriorAttackDecision blade = Evaluate(MagicType.BladeAvalanche, entry, direction, retainedTarget, entry.Definition.GetManaCost(entry.Learned.Value.Level));
+        WarriorAttackDecision blade = Evaluate(MagicType.Mir2BladeAvalanche, entry, direction, retainedTarget, entry.Definition.GetManaCost(entry.Learned.Value.Level));
         _evaluatedCandidates.Add(blade);
         // A target counts toward the area when it takes a meaningful expected return over the
         // skill's 1800 ms interval. The area option needs at least two such targets.
         int averageTargets = _eligibleTargets.Count(target => footprint.Contains(target.FinalLocation)
-            && GetExpectedUsefulReturn(target, GetDamageDistribution(MagicType.BladeAvalanche, entry, target, target.ObjectId == retainedTarget.ObjectId), 1800) > 0.001);
+            && GetExpectedUsefulReturn(target, GetDamageDistribution(MagicType.Mir2BladeAvalanche, entry, target, target.ObjectId == retainedTarget.ObjectId), 1800) > 0.001);
         return new WarriorAreaDecision(averageTargets >= 2 && (!compareWithPhysical || IsBetter(blade, physical)), averageTargets, blade, physical);
     }
 
     public WarriorAreaDecision? EvaluateSwiftBlade(RemoteMapObject retainedTarget, bool compareWithPhysical = true)
     {
-        if (!_entries.TryGetValue(MagicType.TaoistAssassin_SwiftBlade, out MagicWindowEntry entry) || entry.Learned is not { AutoUse: true } || !CanUse(entry))
+        if (!_entries.TryGetValue(MagicType.Mir3SwiftBlade, out MagicWindowEntry entry) || entry.Learned is not { AutoUse: true } || !CanUse(entry))
             return null;
 
         Point centre = retainedTarget.FinalLocation;
@@ -275,10 +275,10 @@ internal sealed class WarriorAutoPlaySelector
             .Select(x => new Point(centre.X + x, centre.Y + y))).ToHashSet();
         MapDirection direction = MovementRules.GetDirection(centre.X - _user.Location.X, centre.Y - _user.Location.Y);
         WarriorAttackDecision physical = Select(direction, retainedTarget);
-        WarriorAttackDecision skill = Evaluate(MagicType.TaoistAssassin_SwiftBlade, entry, direction, retainedTarget, entry.Definition.GetManaCost(entry.Learned.Value.Level), footprint);
+        WarriorAttackDecision skill = Evaluate(MagicType.Mir3SwiftBlade, entry, direction, retainedTarget, entry.Definition.GetManaCost(entry.Learned.Value.Level), footprint);
         _evaluatedCandidates.Add(skill);
         int averageTargets = _eligibleTargets.Count(target => footprint.Contains(target.FinalLocation)
-            && GetExpectedUsefulReturn(target, GetDamageDistribution(MagicType.TaoistAssassin_SwiftBlade, entry, target, target.ObjectId == retainedTarget.ObjectId), 1800) > 0.001);
+            && GetExpectedUsefulReturn(target, GetDamageDistribution(MagicType.Mir3SwiftBlade, entry, target, target.ObjectId == retainedTarget.ObjectId), 1800) > 0.001);
         return new WarriorAreaDecision(averageTargets >= 2 && (!compareWithPhysical || IsBetter(skill, physical)), averageTargets, skill, physical);
     }
 
@@ -310,7 +310,7 @@ internal sealed class WarriorAutoPlaySelector
             IReadOnlyDictionary<int, double> damage = GetDamageDistribution(magic, entry, target, false);
             // Secondary splash targets are weighted by how likely they are to be picked among the
             // adjacent candidates.
-            double collateralShare = magic == MagicType.TaoistAssassin_FlameSplash
+            double collateralShare = magic == MagicType.Mir3FlameSplash
                 ? GetFlameSplashSecondarySelectionChance(direction)
                 : 1d;
             collateralReturn += collateralShare * GetExpectedUsefulReturn(target, damage, intervalMilliseconds);
@@ -332,28 +332,28 @@ internal sealed class WarriorAutoPlaySelector
 
     private IReadOnlyDictionary<int, double> GetDamageDistribution(MagicType magic, MagicWindowEntry? entry, RemoteMapObject target, bool primary)
     {
-        if (magic == MagicType.BladeAvalanche)
+        if (magic == MagicType.Mir2BladeAvalanche)
         {
             return GetBladeAvalancheDamageDistribution(entry.Value, target);
         }
 
-        if (magic == MagicType.TaoistAssassin_SwiftBlade)
+        if (magic == MagicType.Mir3SwiftBlade)
         {
             return GetSwiftBladeDamageDistribution(entry.Value, target);
         }
 
-        if (magic == MagicType.Fencer_EvilSlayingWheel)
+        if (magic == MagicType.Mir3BladeStorm)
         {
             return GetBladeStormDamageDistribution(entry.Value, target);
         }
 
-        if (magic is MagicType.TaoistAssassin_SoulChainLotus or MagicType.TaoistAssassin_SoulChainRestLotus or MagicType.TaoistAssassin_SoulChainWindLotus or MagicType.TaoistAssassin_RollingSlashingLotus)
+        if (magic is MagicType.Mir3FullBloom or MagicType.Mir3WhiteLotus or MagicType.Mir3RedLotus or MagicType.Mir3SweetBrier)
         {
             return GetLotusDamageDistribution(magic, entry.Value, target);
         }
 
-        IReadOnlyDictionary<int, double> physicalRolls = CreateRollDistribution(_user.Stats[StatType.MinimumDC], _user.Stats[StatType.MaximumDC], _user.Stats[StatType.Luck]);
-        if (entry.HasValue && (magic == MagicType.Attack || magic == MagicType.Warrior_Slash))
+        IReadOnlyDictionary<int, double> physicalRolls = CreateRollDistribution(_user.Stats[StatType.MinDC], _user.Stats[StatType.MaxDC], _user.Stats[StatType.Luck]);
+        if (entry.HasValue && (magic == MagicType.Mir2TwinDrakeBlade || magic == MagicType.Mir2DoubleSlash))
             return GetMultiHitDamageDistribution(magic, entry.Value, target, physicalRolls);
 
         IReadOnlyDictionary<int, double> basePower = physicalRolls;
@@ -361,7 +361,7 @@ internal sealed class WarriorAutoPlaySelector
         {
             MagicWindowEntry learned = entry.Value;
             int evaluationLevel = AutoPlayMagicTrainingRules.GetEvaluationLevel(learned, _user.Level);
-            if (magic == MagicType.Warrior_SwiftSword || magic == MagicType.Fencer_DoubleCut)
+            if (magic == MagicType.Mir2Slaying || magic == MagicType.Mir3Slaying)
             {
                 (int minimum, int maximum) = learned.Definition.GetPowerRange(evaluationLevel);
                 // Swift Sword and Double Cut add a flat blade roll to the physical roll instead of
@@ -373,14 +373,14 @@ internal sealed class WarriorAutoPlaySelector
                         AddProbability(doublePhysical, checked(firstRoll.Key + secondRoll.Key), firstRoll.Value * secondRoll.Value);
                 basePower = Compress(doublePhysical);
             }
-            else if (magic == MagicType.Warrior_RollingClaymore || magic == MagicType.Fencer_EvilSlayer || magic == MagicType.Fencer_EvilSlayingWheelEx || !primary)
+            else if (magic == MagicType.Mir2FlamingSword || magic == MagicType.Mir3FlamingSword || magic == MagicType.Mir3DragonRise || !primary)
             {
                 (int minimum, int maximum) = learned.Definition.GetPowerRange(evaluationLevel);
                 basePower = CombinePercentage(basePower, CreateRollDistribution(minimum, maximum, 0));
             }
         }
 
-        if (magic == MagicType.TaoistAssassin_FlameSplash && !primary)
+        if (magic == MagicType.Mir3FlameSplash && !primary)
         {
             MagicWindowEntry splash = entry.Value;
             (int splashMinimum, int splashMaximum) = splash.Definition.GetPowerRange(AutoPlayMagicTrainingRules.GetEvaluationLevel(entry.Value, _user.Level));
@@ -404,7 +404,7 @@ internal sealed class WarriorAutoPlaySelector
             // Non-primary splash from these Warrior skills ignores armour. Because of operator
             // precedence, the pattern test applies to the magic after !primary.
             attackPower = !primary
-                    && magic is MagicType.Warrior_FireSplash or MagicType.Warrior_FlameSplash or MagicType.Warrior_Hanbok
+                    && magic is MagicType.Mir2Thrusting or MagicType.Mir2HalfMoon or MagicType.Mir2CrossHalfMoon
                 ? basePower
                 : ApplyArmour(basePower, definition.Stats);
             attackPower = ApplyPhysicalElements(attackPower, affinity, definition.Stats);
@@ -438,11 +438,11 @@ internal sealed class WarriorAutoPlaySelector
         IReadOnlyDictionary<int, double> basePower)
     {
         int evaluationLevel = AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, _user.Level);
-        int firstPercent = entry.Definition.GetParameter(MagicParameterType.MultiHit, evaluationLevel);
+        int firstPercent = entry.Definition.GetParameter(MagicParameterType.DamagePercent, evaluationLevel);
         // Slash uses its MultiHit percent for both hits. Only the plain Attack has a separate
         // extra percent.
-        int secondPercent = magic == MagicType.Attack
-            ? entry.Definition.GetParameter(MagicParameterType.MultiHitExtra, evaluationLevel)
+        int secondPercent = magic == MagicType.Mir2TwinDrakeBlade
+            ? entry.Definition.GetParameter(MagicParameterType.SecondaryDamagePercent, evaluationLevel)
             : firstPercent;
         CombatElement affinity = entry.Definition.Affinity;
         IReadOnlyDictionary<int, double> firstRaw = ApplyPercentage(basePower, firstPercent);
@@ -456,8 +456,8 @@ internal sealed class WarriorAutoPlaySelector
             ApplyPercentage(basePower, secondPercent),
             target,
             affinity,
-            ignoreArmour: magic != MagicType.Attack || target is not RemotePlayerObject,
-            canTriggerSlashingBurst: magic == MagicType.Attack);
+            ignoreArmour: magic != MagicType.Mir2TwinDrakeBlade || target is not RemotePlayerObject,
+            canTriggerSlashingBurst: magic == MagicType.Mir2TwinDrakeBlade);
         return CombineDamage(firstHit, secondHit);
     }
 
@@ -465,8 +465,8 @@ internal sealed class WarriorAutoPlaySelector
     {
         MagicType[] procTypes =
         [
-            MagicType.TaoistAssassin_ArcingBlade, MagicType.TaoistAssassin_WindBlade,
-            MagicType.TaoistAssassin_BlueLightning, MagicType.TaoistAssassin_RedLightning
+            MagicType.Mir2FatalSword, MagicType.Mir2MPEater,
+            MagicType.Mir2Hemorrhage, MagicType.Mir3CalamityOfFullMoon
         ];
 
         foreach (MagicType procType in procTypes)
@@ -476,8 +476,8 @@ internal sealed class WarriorAutoPlaySelector
 
             // Every entry kept by the constructor has Learned set, so this value is present.
             LearnedMagic learned = entry.Learned!.Value;
-            int probabilityParameter = entry.Definition.GetParameter(MagicParameterType.ProcChance, learned.Level);
-            int effectivenessParameter = entry.Definition.GetParameter(MagicParameterType.Parameter, learned.Level);
+            int probabilityParameter = entry.Definition.GetParameter(MagicParameterType.ActivationChanceDenominator, learned.Level);
+            int effectivenessParameter = entry.Definition.GetParameter(MagicParameterType.ActivationChanceNumerator, learned.Level);
             // The proc chance is Parameter/ProcChance, clamped to [0,1]. A ProcChance of zero or
             // less disables the proc.
             double probability = probabilityParameter <= 0 ? 0d : Math.Clamp((double)effectivenessParameter / probabilityParameter, 0d, 1d);
@@ -485,11 +485,11 @@ internal sealed class WarriorAutoPlaySelector
                 continue;
 
             IReadOnlyDictionary<int, double> resolvedRolls;
-            if (procType == MagicType.TaoistAssassin_WindBlade)
+            if (procType == MagicType.Mir2MPEater)
             {
                 // Wind Blade scales the same hit by 100 plus its MultiHit percent. The other procs
                 // add their own magic roll to the hit.
-                int percentage = checked(100 + entry.Definition.GetParameter(MagicParameterType.MultiHit, learned.Level));
+                int percentage = checked(100 + entry.Definition.GetParameter(MagicParameterType.DamagePercent, learned.Level));
                 resolvedRolls = ApplyPercentage(power, percentage);
             }
             else
@@ -548,8 +548,8 @@ internal sealed class WarriorAutoPlaySelector
     private IReadOnlyDictionary<int, double> GetLotusDamageDistribution(MagicType magic, MagicWindowEntry entry, RemoteMapObject target)
     {
         int evaluationLevel = AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, _user.Level);
-        int damagePercent = entry.Definition.GetParameter(MagicParameterType.MultiHit, evaluationLevel);
-        IReadOnlyDictionary<int, double> basePower = CreateRollDistribution(_user.Stats[StatType.MinimumDC], _user.Stats[StatType.MaximumDC], _user.Stats[StatType.Luck]);
+        int damagePercent = entry.Definition.GetParameter(MagicParameterType.DamagePercent, evaluationLevel);
+        IReadOnlyDictionary<int, double> basePower = CreateRollDistribution(_user.Stats[StatType.MinDC], _user.Stats[StatType.MaxDC], _user.Stats[StatType.Luck]);
         MagicType activeStage = LotusChainRules.GetActiveStage(_user.GetStatuses(_timestamp).Select(status => status.SourceMagic));
         LotusChainSelection stage = LotusChainRules.Classify(magic, activeStage);
         // An enhanced lotus stage scales the power and always hits.
@@ -584,7 +584,7 @@ internal sealed class WarriorAutoPlaySelector
     private IReadOnlyDictionary<int, double> GetBladeStormDamageDistribution(MagicWindowEntry entry, RemoteMapObject target)
     {
         int level = AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, _user.Level);
-        IReadOnlyDictionary<int, double> physical = CreateRollDistribution(_user.Stats[StatType.MinimumDC], _user.Stats[StatType.MaximumDC], _user.Stats[StatType.Luck]);
+        IReadOnlyDictionary<int, double> physical = CreateRollDistribution(_user.Stats[StatType.MinDC], _user.Stats[StatType.MaxDC], _user.Stats[StatType.Luck]);
         (int minimum, int maximum) = entry.Definition.GetPowerRange(level);
         // Blade Storm halves each combined roll, then lands two independent hits at that power.
         IReadOnlyDictionary<int, double> halfPercent = Transform(CombinePercentage(physical, CreateRollDistribution(minimum, maximum, 0)), value => value / 2);
@@ -601,7 +601,7 @@ internal sealed class WarriorAutoPlaySelector
     private IReadOnlyDictionary<int, double> GetSwiftBladeDamageDistribution(MagicWindowEntry entry, RemoteMapObject target)
     {
         int level = AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, _user.Level);
-        IReadOnlyDictionary<int, double> physical = CreateRollDistribution(_user.Stats[StatType.MinimumDC], _user.Stats[StatType.MaximumDC], _user.Stats[StatType.Luck]);
+        IReadOnlyDictionary<int, double> physical = CreateRollDistribution(_user.Stats[StatType.MinDC], _user.Stats[StatType.MaxDC], _user.Stats[StatType.Luck]);
         (int minimum, int maximum) = entry.Definition.GetPowerRange(level);
         return ResolvePhysicalDamage(CombinePercentage(physical, CreateRollDistribution(minimum, maximum, 0)), target, entry.Definition.Affinity, false, false, ignoreAccuracy: true);
     }
@@ -618,22 +618,22 @@ internal sealed class WarriorAutoPlaySelector
     private IReadOnlyDictionary<int, double> GetBladeAvalancheDamageDistribution(MagicWindowEntry entry, RemoteMapObject target)
     {
         int level = AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, _user.Level);
-        int maximumDC = Math.Max(0, _user.Stats[StatType.MaximumDC]);
+        int maximumDC = Math.Max(0, _user.Stats[StatType.MaxDC]);
         int distance = Math.Max(
             Math.Abs(target.FinalLocation.X - _user.Location.X),
             Math.Abs(target.FinalLocation.Y - _user.Location.Y));
         bool near = distance <= 2;
-        int power = entry.Definition.GetParameter(near ? MagicParameterType.BladeAvalancheNearPower : MagicParameterType.BladeAvalancheFarPower, level);
+        int power = entry.Definition.GetParameter(near ? MagicParameterType.CloseDamageCoefficient : MagicParameterType.FarDamageCoefficient, level);
         // Integer division means level power grows only once per full level step. Example: level
         // 45 with step 10 gives 4 times the per-step power. A step parameter of zero would throw
         // here.
-        int levelPower = _user.Level / entry.Definition.GetParameter(MagicParameterType.BladeAvalancheLevelStep, level)
-            * entry.Definition.GetParameter(near ? MagicParameterType.BladeAvalancheNearLevelPower : MagicParameterType.BladeAvalancheFarLevelPower, level);
-        int minimumDC = _user.Stats[StatType.MinimumDC];
-        int criticalPercent = entry.Definition.GetParameter(MagicParameterType.BladeAvalancheCriticalPercent, level);
-        int criticalDivisor = entry.Definition.GetParameter(MagicParameterType.BladeAvalancheCriticalDivisor, level);
+        int levelPower = _user.Level / entry.Definition.GetParameter(MagicParameterType.PlayerLevelDivisor, level)
+            * entry.Definition.GetParameter(near ? MagicParameterType.CloseLevelMultiplier : MagicParameterType.FarLevelMultiplier, level);
+        int minimumDC = _user.Stats[StatType.MinDC];
+        int criticalPercent = entry.Definition.GetParameter(MagicParameterType.CriticalDamagePercent, level);
+        int criticalDivisor = entry.Definition.GetParameter(MagicParameterType.CriticalChanceDenominator, level);
         double criticalChance = Math.Clamp(
-            (entry.Definition.GetParameter(MagicParameterType.BladeAvalancheCriticalChance, level) + _user.Stats[StatType.Luck]) / (double)criticalDivisor,
+            (entry.Definition.GetParameter(MagicParameterType.CriticalChanceNumerator, level) + _user.Stats[StatType.Luck]) / (double)criticalDivisor,
             0d,
             1d);
 
@@ -680,7 +680,7 @@ internal sealed class WarriorAutoPlaySelector
             double hittingProbability = probability * hitChance;
             // Bursts are only modelled against non-coward monsters whose health is known.
             if (canTriggerSlashingBurst && _slashingBurstChance > 0d && target is MonsterObject { Definition: { Basic: { } definition }, } monster
-                && (definition.Flags & MonsterFlags.Coward) == 0 && monster.TryGetKnownHealth(out int currentHealth, out _))
+                && (definition.Flags & MonsterFlags.Boss) == 0 && monster.TryGetKnownHealth(out int currentHealth, out _))
             {
                 // A slashing burst is modelled as dealing exactly the monster's current health,
                 // which is a certain kill. Its probability is taken out of the normal hit, so the
@@ -743,7 +743,7 @@ internal sealed class WarriorAutoPlaySelector
     }
 
     private int GetOutcomeIntervalMilliseconds(MagicType magic)
-        => magic is MagicType.BladeAvalanche or MagicType.TaoistAssassin_SwiftBlade ? 1800
+        => magic is MagicType.Mir2BladeAvalanche or MagicType.Mir3SwiftBlade ? 1800
             : _user.GetCurrentAttackIntervalMilliseconds(_timestamp);
 
     private static double GetKillChance(RemoteMapObject target, IReadOnlyDictionary<int, double> damage)
@@ -764,12 +764,12 @@ internal sealed class WarriorAutoPlaySelector
 
     private double GetSlashingBurstChance()
     {
-        if (!_entries.TryGetValue(MagicType.Warrior_Slashing, out MagicWindowEntry entry))
+        if (!_entries.TryGetValue(MagicType.Mir2SlashingBurst, out MagicWindowEntry entry))
             return 0d;
 
         int level = entry.Learned!.Value.Level;
-        int denominator = entry.Definition.GetParameter(MagicParameterType.ProcChance, level);
-        int numerator = entry.Definition.GetParameter(MagicParameterType.Parameter, level);
+        int denominator = entry.Definition.GetParameter(MagicParameterType.ActivationChanceDenominator, level);
+        int numerator = entry.Definition.GetParameter(MagicParameterType.ActivationChanceNumerator, level);
         return denominator <= 0 ? 0d : Math.Clamp(numerator / (double)denominator, 0d, 1d);
     }
 
@@ -789,22 +789,22 @@ internal sealed class WarriorAutoPlaySelector
         Point front = MovementRules.GetOffset(direction);
         IEnumerable<Point> areaOffsets = magic switch
         {
-            MagicType.BladeAvalanche => GetBladeAvalancheOffsets(direction),
-            MagicType.Warrior_FireSplash or MagicType.Fencer_FireSplash =>
+            MagicType.Mir2BladeAvalanche => GetBladeAvalancheOffsets(direction),
+            MagicType.Mir2Thrusting or MagicType.Mir3Thrusting =>
             [
                 front,
                 new(front.X * 2, front.Y * 2)
             ],
-            MagicType.Warrior_FlameSplash or MagicType.Fencer_FlameSplash or MagicType.Fencer_EvilSlayingWheelEx =>
+            MagicType.Mir2HalfMoon or MagicType.Mir3HalfMoon or MagicType.Mir3DragonRise =>
             [
                 front,
                 MovementRules.GetOffset(Rotate(direction, -1)),
                 MovementRules.GetOffset(Rotate(direction, 1)),
                 MovementRules.GetOffset(Rotate(direction, 2))
             ],
-            MagicType.Warrior_Hanbok or MagicType.Fencer_AlbatrossBlade =>
+            MagicType.Mir2CrossHalfMoon or MagicType.Mir3DestructiveSurge =>
                 Enum.GetValues<MapDirection>().Select(MovementRules.GetOffset),
-            MagicType.TaoistAssassin_FlameSplash =>
+            MagicType.Mir3FlameSplash =>
                 Enum.GetValues<MapDirection>().Select(MovementRules.GetOffset),
             _ => [front]
         };
@@ -833,7 +833,7 @@ internal sealed class WarriorAutoPlaySelector
 
     private static IReadOnlyDictionary<int, double> ApplyArmour(IReadOnlyDictionary<int, double> power, Stats targetStats)
     {
-        IReadOnlyDictionary<int, double> defenceRolls = CreateRollDistribution(targetStats[StatType.MinimumAC], targetStats[StatType.MaximumAC], 0);
+        IReadOnlyDictionary<int, double> defenceRolls = CreateRollDistribution(targetStats[StatType.MinAC], targetStats[StatType.MaxAC], 0);
         Dictionary<int, double> result = new();
         foreach ((int attackValue, double attackProbability) in power)
             foreach ((int defence, double defenceProbability) in defenceRolls)

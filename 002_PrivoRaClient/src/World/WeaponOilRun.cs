@@ -28,7 +28,7 @@ internal sealed class WeaponOilRun
     public bool IsActive => StopReason is WeaponOilStopReason.None;
 
     public static bool IsOil(ItemDefinition definition) =>
-        definition.SubType is ItemSubType.AttackOil or ItemSubType.MagicOil;
+        definition.SubType is ItemSubType.WarGodOil or ItemSubType.BenedictionOil;
 
     /// <summary>
     /// Throws for any item that IsOil rejects.
@@ -36,8 +36,8 @@ internal sealed class WeaponOilRun
     public static StatType Stat(ItemDefinition definition) =>
         definition.SubType switch
         {
-            ItemSubType.AttackOil => StatType.PhysicalAttack,
-            ItemSubType.MagicOil => StatType.MagicalAttack,
+            ItemSubType.WarGodOil => StatType.MaxDC,
+            ItemSubType.BenedictionOil => StatType.MaxMC,
             _ => throw new ArgumentOutOfRangeException(nameof(definition))
         };
 

@@ -20,40 +20,40 @@ internal sealed class WizardAutoPlaySelector
 
     private static readonly MagicType[] Mir2ObjectDamageMagics =
     [
-        MagicType.Fire,
-        MagicType.Frost,
-        MagicType.ThunderBolt,
-        MagicType.Thrusting,
-        MagicType.Snow
+        MagicType.Mir2FireBall,
+        MagicType.Mir2GreatFireBall,
+        MagicType.Mir2ThunderBolt,
+        MagicType.Mir2FrostCrunch,
+        MagicType.Mir2FlameDisruptor
     ];
 
     private static readonly MagicType[] Mir3ObjectDamageMagics =
     [
-        MagicType.FireBall,
-        MagicType.HellFire,
-        MagicType.MirrorImage,
-        MagicType.FrostCrunch,
-        MagicType.Lightning,
-        MagicType.FireBall2,
-        MagicType.ExplosiveTalisman,
-        MagicType.FlameDisruptor
+        MagicType.Mir3FireBall,
+        MagicType.Mir3LightningBall,
+        MagicType.Mir3IceBolt,
+        MagicType.Mir3GustBlast,
+        MagicType.Mir3AdamantineFireBall,
+        MagicType.Mir3ThunderBolt,
+        MagicType.Mir3IceBlades,
+        MagicType.Mir3Cyclone
     ];
 
     private static readonly MagicType[] Mir3DirectionalDamageMagics =
     [
-        MagicType.FireStorm,
-        MagicType.LightningBeam,
-        MagicType.FrostCrunch2,
-        MagicType.FireShock,
-        MagicType.IceStorm
+        MagicType.Mir3ScortchedEarth,
+        MagicType.Mir3LightningBeam,
+        MagicType.Mir3FrozenEarth,
+        MagicType.Mir3BlowEarth,
+        MagicType.Mir3GreaterFrozenEarth
     ];
 
     private static readonly MagicType[] Mir3TargetAreaDamageMagics =
     [
-        MagicType.Mass,
-        MagicType.FireRain,
-        MagicType.IceRain,
-        MagicType.LightningStorm
+        MagicType.Mir3LightningWave,
+        MagicType.Mir3FireStorm,
+        MagicType.Mir3IceStorm,
+        MagicType.Mir3DragonTornado
     ];
 
     private static readonly HashSet<MagicType> ObjectDamageMagics = new(
@@ -61,11 +61,11 @@ internal sealed class WizardAutoPlaySelector
 
     private static readonly HashSet<MagicType> SupportedDamageMagics = new(
         Mir2ObjectDamageMagics
-            .Concat([MagicType.ThunderStorm, MagicType.Mirroring, MagicType.HellDown, MagicType.FireBang, MagicType.DoubleSlash, MagicType.Cross, MagicType.SlashingBurst, MagicType.MassFireBall, MagicType.TurnUndead])
+            .Concat([MagicType.Mir2HellFire, MagicType.Mir2Lightning, MagicType.Mir2FireBang, MagicType.Mir2IceStorm, MagicType.Mir2ThunderStorm, MagicType.Mir2FlameField, MagicType.Mir2Blizzard, MagicType.Mir2MeteorStrike, MagicType.Mir2TurnUndead])
             .Concat(Mir3ObjectDamageMagics)
             .Concat(Mir3DirectionalDamageMagics)
             .Concat(Mir3TargetAreaDamageMagics)
-            .Concat([MagicType.ExpelUndead, MagicType.Earthquake, MagicType.Meteor, MagicType.Hurricane]));
+            .Concat([MagicType.Mir3ExpelUndead, MagicType.Mir3ChainLightning, MagicType.Mir3MeteorShower, MagicType.Mir3ThunderStrike]));
 
     private readonly UserObject _user;
     private readonly MirProfile _profile;
@@ -131,7 +131,7 @@ internal sealed class WizardAutoPlaySelector
             if (entry.Learned is not { AutoUse: true })
                 continue;
 
-            if (entry.Definition.Type is MagicType.DoubleSlash or MagicType.Cross)
+            if (entry.Definition.Type is MagicType.Mir2ThunderStorm or MagicType.Mir2FlameField)
                 hasCloseRangeDamage = true;
             else if (IsSupportedDamageMagic(MirProfile.Mir2, entry.Definition.Type))
                 return false;
@@ -152,23 +152,23 @@ internal sealed class WizardAutoPlaySelector
             return false;
 
         var magic = entry.Definition.Type;
-        if (magic == MagicType.TurnUndead
+        if (magic == MagicType.Mir2TurnUndead
             && !TryGetTurnUndeadSuccessChance(entry, user, target, out _, out _))
             return false;
-        if (magic == MagicType.ExpelUndead
+        if (magic == MagicType.Mir3ExpelUndead
             && !TryGetExpelUndeadSuccessChance(entry, user, target, out _, out _))
             return false;
         var distance = GetDistance(origin, target.FinalLocation);
         if (ObjectDamageMagics.Contains(magic)
-            || magic is MagicType.HellDown or MagicType.TurnUndead or MagicType.FireBang or MagicType.SlashingBurst or MagicType.MassFireBall
-                or MagicType.ExpelUndead or MagicType.Mass or MagicType.FireRain or MagicType.IceRain or MagicType.LightningStorm
-                or MagicType.Earthquake or MagicType.Meteor)
+            || magic is MagicType.Mir2FireBang or MagicType.Mir2TurnUndead or MagicType.Mir2IceStorm or MagicType.Mir2Blizzard or MagicType.Mir2MeteorStrike
+                or MagicType.Mir3ExpelUndead or MagicType.Mir3LightningWave or MagicType.Mir3FireStorm or MagicType.Mir3IceStorm or MagicType.Mir3DragonTornado
+                or MagicType.Mir3ChainLightning or MagicType.Mir3MeteorShower)
             return distance <= 10;
 
-        if (magic is MagicType.DoubleSlash or MagicType.Cross)
+        if (magic is MagicType.Mir2ThunderStorm or MagicType.Mir2FlameField)
             return distance <= 2;
 
-        if (magic == MagicType.Hurricane)
+        if (magic == MagicType.Mir3ThunderStrike)
             return distance <= 6;
 
         if (Mir3DirectionalDamageMagics.Contains(magic))
@@ -176,8 +176,8 @@ internal sealed class WizardAutoPlaySelector
 
         var maximumDistance = magic switch
         {
-            MagicType.Mirroring => 7,
-            MagicType.ThunderStorm => 4,
+            MagicType.Mir2Lightning => 7,
+            MagicType.Mir2HellFire => 4,
             _ => 0
         };
         var xOffset = Math.Abs(target.FinalLocation.X - origin.X);
@@ -228,7 +228,7 @@ internal sealed class WizardAutoPlaySelector
                     continue;
 
                 EligibleCandidateCount++;
-                if (entry.Definition.Type is not (MagicType.SlashingBurst or MagicType.MassFireBall)
+                if (entry.Definition.Type is not (MagicType.Mir2Blizzard or MagicType.Mir2MeteorStrike)
                     && (!bestImmediate.HasValue || IsBetter(decision, bestImmediate.Value)))
                     bestImmediate = decision;
                 if (best is null || IsBetter(decision, best.Value))
@@ -248,7 +248,7 @@ internal sealed class WizardAutoPlaySelector
         WizardCastDecision? best = null;
         foreach (var decision in _bestDiagnosticCandidates.Values)
         {
-            if (decision.Entry.Definition.Type is not (MagicType.DoubleSlash or MagicType.Cross)
+            if (decision.Entry.Definition.Type is not (MagicType.Mir2ThunderStorm or MagicType.Mir2FlameField)
                 || !decision.IncludesRetainedTarget
                 || decision.ExpectedReturn <= 0
                 || decision.AffectedTargetCount < minimumAffectedTargets)
@@ -275,7 +275,7 @@ internal sealed class WizardAutoPlaySelector
         Func<Point, bool> hasActiveHazard)
     {
         var level = AutoPlayMagicTrainingRules.GetEvaluationLevel(hazard, _user.Level);
-        var tickInterval = hazard.Definition.GetParameter(MagicParameterType.Damage, level);
+        var tickInterval = hazard.Definition.GetParameter(MagicParameterType.TickIntervalMilliseconds, level);
         var hazardDurationMilliseconds = GetExpectedHazardDurationMilliseconds(hazard);
         // Approach projection is capped at 12.5 s even for longer hazards.
         var approachHorizonMilliseconds = Math.Min(hazardDurationMilliseconds, 12500);
@@ -302,7 +302,7 @@ internal sealed class WizardAutoPlaySelector
             .ThenBy(centre => centre.X)
             .Take(MaximumCentres)
             .ToArray();
-        var recastPenalty = hazard.Definition.Type == MagicType.FireWall
+        var recastPenalty = hazard.Definition.Type == MagicType.Mir2FireWall
             ? GetFireWallRecastPenalty(GetPowerDistribution(hazard), activeOwnedFireWalls, tickInterval)
             : 0d;
         WizardCastDecision? best = null;
@@ -399,7 +399,7 @@ internal sealed class WizardAutoPlaySelector
     {
         var availableTargets = GetTargetsIncluding(retainedTarget);
         var magic = entry.Definition.Type;
-        if (magic == MagicType.ExpelUndead)
+        if (magic == MagicType.Mir3ExpelUndead)
         {
             if (GetDistance(_user.Location, retainedTarget.FinalLocation) <= 10
                 && CreateExpelUndeadDecision(entry, retainedTarget, retainedTarget) is { } undeadCandidate)
@@ -433,12 +433,12 @@ internal sealed class WizardAutoPlaySelector
             yield break;
         }
 
-        if (Mir3TargetAreaDamageMagics.Contains(magic) || magic is MagicType.Earthquake or MagicType.Meteor)
+        if (Mir3TargetAreaDamageMagics.Contains(magic) || magic is MagicType.Mir3ChainLightning or MagicType.Mir3MeteorShower)
         {
             var radius = magic switch
             {
-                MagicType.Earthquake => 4,
-                MagicType.Meteor => 3,
+                MagicType.Mir3ChainLightning => 4,
+                MagicType.Mir3MeteorShower => 3,
                 _ => 1
             };
             var centres = availableTargets
@@ -457,12 +457,12 @@ internal sealed class WizardAutoPlaySelector
             {
                 var targets = availableTargets
                     .Where(target => GetDistance(centre, target.FinalLocation) <= radius
-                        && (magic != MagicType.Meteor || GetDistance(_user.Location, target.FinalLocation) <= 10))
+                        && (magic != MagicType.Mir3MeteorShower || GetDistance(_user.Location, target.FinalLocation) <= 10))
                     .ToArray();
                 if (targets.Length == 0)
                     continue;
-                var meteorTargetCount = magic == MagicType.Meteor
-                    ? Math.Min(targets.Length, entry.Definition.GetParameter(MagicParameterType.Value, AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, _user.Level)))
+                var meteorTargetCount = magic == MagicType.Mir3MeteorShower
+                    ? Math.Min(targets.Length, entry.Definition.GetParameter(MagicParameterType.TargetCount, AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, _user.Level)))
                     : targets.Length;
 
                 yield return EvaluateCandidate(
@@ -472,12 +472,12 @@ internal sealed class WizardAutoPlaySelector
                     GetDirection(_user.Location, centre, _user.Direction),
                     targets,
                     retainedTarget,
-                    target => GetMir3AreaTargetEvaluation(entry, target, centre, radius, magic == MagicType.Meteor ? meteorTargetCount / (double)targets.Length : 1d));
+                    target => GetMir3AreaTargetEvaluation(entry, target, centre, radius, magic == MagicType.Mir3MeteorShower ? meteorTargetCount / (double)targets.Length : 1d));
             }
             yield break;
         }
 
-        if (magic == MagicType.Hurricane)
+        if (magic == MagicType.Mir3ThunderStrike)
         {
             var targets = availableTargets.Where(target => GetDistance(_user.Location, target.FinalLocation) <= 6).ToArray();
             var activationChance = GetActivationChance(entry);
@@ -492,7 +492,7 @@ internal sealed class WizardAutoPlaySelector
             yield break;
         }
 
-        if (magic == MagicType.TurnUndead)
+        if (magic == MagicType.Mir2TurnUndead)
         {
             if (GetDistance(_user.Location, retainedTarget.FinalLocation) <= 10
                 && CreateTurnUndeadDecision(entry, retainedTarget, retainedTarget) is { } undeadCandidate)
@@ -516,10 +516,10 @@ internal sealed class WizardAutoPlaySelector
             yield break;
         }
 
-        if (magic is MagicType.HellDown or MagicType.FireBang or MagicType.SlashingBurst or MagicType.MassFireBall)
+        if (magic is MagicType.Mir2FireBang or MagicType.Mir2IceStorm or MagicType.Mir2Blizzard or MagicType.Mir2MeteorStrike)
         {
-            var staged = magic is MagicType.SlashingBurst or MagicType.MassFireBall;
-            var radius = magic is MagicType.HellDown or MagicType.FireBang ? 1 : 2;
+            var staged = magic is MagicType.Mir2Blizzard or MagicType.Mir2MeteorStrike;
+            var radius = magic is MagicType.Mir2FireBang or MagicType.Mir2IceStorm ? 1 : 2;
             var centres = availableTargets
                 .Where(target => GetDistance(_user.Location, target.FinalLocation) <= 10)
                 .SelectMany(target => GetArea(target.FinalLocation, radius))
@@ -550,14 +550,14 @@ internal sealed class WizardAutoPlaySelector
             yield break;
         }
 
-        if (magic is MagicType.DoubleSlash or MagicType.Cross)
+        if (magic is MagicType.Mir2ThunderStorm or MagicType.Mir2FlameField)
         {
             var targets = availableTargets.Where(target => GetDistance(_user.Location, target.FinalLocation) <= 2).ToArray();
             yield return EvaluateCandidate(entry, 0L, _user.Location, _user.Direction, targets, retainedTarget);
             yield break;
         }
 
-        var distance = magic == MagicType.ThunderStorm ? 4 : 7;
+        var distance = magic == MagicType.Mir2HellFire ? 4 : 7;
         foreach (var direction in Enum.GetValues<MapDirection>())
         {
             var offset = MovementRules.GetOffset(direction);
@@ -600,8 +600,8 @@ internal sealed class WizardAutoPlaySelector
     {
         var impacts = GetImpactMilliseconds(entry, target);
         var cycleMilliseconds = GetCycleMilliseconds(entry);
-        var isStagedObjectMagic = entry.Definition.Type is MagicType.SlashingBurst or MagicType.MassFireBall;
-        var isImmediateAreaMagic = entry.Definition.Type is MagicType.HellDown or MagicType.FireBang;
+        var isStagedObjectMagic = entry.Definition.Type is MagicType.Mir2Blizzard or MagicType.Mir2MeteorStrike;
+        var isImmediateAreaMagic = entry.Definition.Type is MagicType.Mir2FireBang or MagicType.Mir2IceStorm;
         var total = 0.0;
         var collateralReturn = 0.0;
         var bestOneCastKillChance = 0.0;
@@ -756,25 +756,25 @@ internal sealed class WizardAutoPlaySelector
         if (entry.Learned is null
             || target.Definition.Basic is not { } basic
             || ((basic.Flags & MonsterFlags.Undead) == 0)
-            || (basic.Flags & MonsterFlags.NoSpecial) != 0
+            || (basic.Flags & MonsterFlags.Boss) != 0
             || !target.TryGetFiniteCombatHealth(out health, out _))
             return false;
 
         var definition = entry.Definition;
         var level = AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, user.Level);
-        if (basic.Level >= definition.GetParameter(MagicParameterType.MaxLevel, level))
+        if (basic.Level >= definition.GetParameter(MagicParameterType.TargetLevelCap, level))
             return false;
-        var maximum = definition.GetParameter(MagicParameterType.EvasionChance, level);
-        var levelDifference = basic.Level - user.Level - definition.GetParameter(MagicParameterType.AddRate, level);
+        var maximum = definition.GetParameter(MagicParameterType.DistanceVariance, level);
+        var levelDifference = basic.Level - user.Level - definition.GetParameter(MagicParameterType.LevelTolerance, level);
         // When the EvasionChance window is zero or less, the share becomes all-or-nothing on the
         // level difference. That avoids a divide by zero.
         var levelRangeProbability = maximum <= 0
             ? levelDifference < 0 ? 1d : 0d
             : Math.Clamp(maximum - Math.Max(0, levelDifference + 1), 0, maximum) / (double)maximum;
-        var capability = definition.GetParameter(MagicParameterType.DefenceChance, level);
-        var success = definition.GetParameter(MagicParameterType.GoodChance, level)
-            + (user.Level - basic.Level) * definition.GetParameter(MagicParameterType.BadChance, level)
-            + user.Stats[StatType.LuckBonus] / 2;
+        var capability = definition.GetParameter(MagicParameterType.SuccessChanceDenominator, level);
+        var success = definition.GetParameter(MagicParameterType.SuccessChanceNumerator, level)
+            + (user.Level - basic.Level) * definition.GetParameter(MagicParameterType.LevelGapMultiplier, level)
+            + user.Stats[StatType.Luck] / 2;
         successChance = levelRangeProbability * Math.Clamp(success, 0, capability) / capability;
         return successChance > 0;
     }
@@ -809,7 +809,7 @@ internal sealed class WizardAutoPlaySelector
         var evaluations = new Dictionary<MonsterObject, TargetEvaluation>();
         var impactMilliseconds = GetImpactMilliseconds(entry, _user.Location)[0];
         var cycleMilliseconds = GetCycleMilliseconds(entry);
-        var tickInterval = entry.Definition.GetParameter(MagicParameterType.FireRate, AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, _user.Level));
+        var tickInterval = entry.Definition.GetParameter(MagicParameterType.TickIntervalMilliseconds, AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, _user.Level));
         foreach (var (target, hits) in footprintByTarget)
         {
             // Per-target hits are convolved onto a certain zero, so a target crossing several
@@ -855,12 +855,12 @@ internal sealed class WizardAutoPlaySelector
     {
         // Meteor's timing depends on each target's own distance from the caster, while the others
         // time from the chosen centre.
-        var impact = entry.Definition.Type == MagicType.Meteor
+        var impact = entry.Definition.Type == MagicType.Mir3MeteorShower
             ? GetImpactMilliseconds(entry, target.FinalLocation)[0]
             : GetImpactMilliseconds(entry, centre)[0];
         var cycleMilliseconds = GetCycleMilliseconds(entry);
         var occupancyProbability = GetImmediateAreaOccupancyProbability(target, centre, radius, impact);
-        var distance = entry.Definition.Type == MagicType.Earthquake ? GetDistance(target.FinalLocation, centre) : 0;
+        var distance = entry.Definition.Type == MagicType.Mir3ChainLightning ? GetDistance(target.FinalLocation, centre) : 0;
         var distribution = WithHitProbability(GetDamageDistribution(entry, target, chainDistance: distance), occupancyProbability * activationChance);
         var totalDamage = target.TryGetFiniteCombatHealth(out var health, out _)
             ? distribution.Where(value => value.Key >= health).Sum(value => value.Value)
@@ -879,7 +879,7 @@ internal sealed class WizardAutoPlaySelector
     private double GetActivationChance(MagicWindowEntry entry)
     {
         var level = AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, _user.Level);
-        return entry.Definition.GetParameter(MagicParameterType.MLv, level) / (double)entry.Definition.GetParameter(MagicParameterType.SkillLevel, level);
+        return entry.Definition.GetParameter(MagicParameterType.ActivationChanceNumerator, level) / (double)entry.Definition.GetParameter(MagicParameterType.ActivationChanceDenominator, level);
     }
 
     /// <summary>
@@ -904,14 +904,14 @@ internal sealed class WizardAutoPlaySelector
 
         var definition = entry.Definition;
         var level = AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, user.Level);
-        if (basic.Level >= definition.GetParameter(MagicParameterType.MaxLevel, level))
+        if (basic.Level >= definition.GetParameter(MagicParameterType.TargetLevelCap, level))
             return false;
 
-        var maximum = definition.GetParameter(MagicParameterType.EvasionChance, level);
-        var levelDifference = basic.Level - user.Level - definition.GetParameter(MagicParameterType.AddRate, level);
+        var maximum = definition.GetParameter(MagicParameterType.DistanceVariance, level);
+        var levelDifference = basic.Level - user.Level - definition.GetParameter(MagicParameterType.LevelTolerance, level);
         var levelRangeProbability = Math.Clamp(maximum - levelDifference - 1, 0, maximum) / (double)maximum;
-        var capability = definition.GetParameter(MagicParameterType.DefenceChance, level);
-        var success = definition.GetParameter(MagicParameterType.GoodChance, level) + user.Level - basic.Level / 2;
+        var capability = definition.GetParameter(MagicParameterType.SuccessChanceDenominator, level);
+        var success = definition.GetParameter(MagicParameterType.SuccessChanceNumerator, level) + user.Level - basic.Level / 2;
         successChance = levelRangeProbability * Math.Clamp(success, 0, capability) / capability;
         return successChance > 0;
     }
@@ -925,18 +925,18 @@ internal sealed class WizardAutoPlaySelector
         foreach (var entry in available.Where(entry => IsSupportedDamageMagic(_profile, entry.Definition.Type)))
         {
             if (_profile == MirProfile.Mir3 && !Mir3ObjectDamageMagics.Contains(entry.Definition.Type)
-                && entry.Definition.Type != MagicType.ExpelUndead)
+                && entry.Definition.Type != MagicType.Mir3ExpelUndead)
                 continue;
             if (!CanAffectTarget(entry.Definition.Type, target.FinalLocation))
                 continue;
-            if (entry.Definition.Type == MagicType.TurnUndead)
+            if (entry.Definition.Type == MagicType.Mir2TurnUndead)
             {
                 if (CreateTurnUndeadDecision(entry, target, target) is not { } turnUndead)
                     continue;
                 best = Math.Min(best, turnUndead.PrimaryTimeToKillMilliseconds);
                 continue;
             }
-            if (entry.Definition.Type == MagicType.ExpelUndead)
+            if (entry.Definition.Type == MagicType.Mir3ExpelUndead)
             {
                 if (CreateExpelUndeadDecision(entry, target, target) is not { } expelUndead)
                     continue;
@@ -963,7 +963,7 @@ internal sealed class WizardAutoPlaySelector
         foreach (var entry in available)
         {
             if (!IsSupportedDamageMagic(_profile, entry.Definition.Type)
-                || entry.Definition.Type is MagicType.TurnUndead or MagicType.ExpelUndead)
+                || entry.Definition.Type is MagicType.Mir2TurnUndead or MagicType.Mir3ExpelUndead)
                 continue;
             if (_profile == MirProfile.Mir3 && !Mir3ObjectDamageMagics.Contains(entry.Definition.Type))
                 continue;
@@ -1144,29 +1144,29 @@ internal sealed class WizardAutoPlaySelector
         var monsterFlags = target.Definition.Basic?.Flags;
         IReadOnlyDictionary<int, double> direct = magic switch
         {
-            MagicType.ThunderBolt or MagicType.FireBall2
+            MagicType.Mir2ThunderBolt or MagicType.Mir3ThunderBolt
                 => ApplyPercentage(power, ThunderBoltDamageRules.GetDamagePercent(entry.Definition, level, monsterFlags)),
-            MagicType.Snow when monsterFlags is { } flags && (flags & MonsterFlags.Undead) == 0
-                => ApplyPercentage(power, entry.Definition.GetParameter(MagicParameterType.MaintainMana, level)),
-            MagicType.Mirroring
-                => ApplyPercentage(power, entry.Definition.GetParameter(MagicParameterType.MaintainMana, level)),
-            MagicType.DoubleSlash => ApplyPercentage(power, entry.Definition.GetParameter(
+            MagicType.Mir2FlameDisruptor when monsterFlags is { } flags && (flags & MonsterFlags.Undead) == 0
+                => ApplyPercentage(power, entry.Definition.GetParameter(MagicParameterType.DamagePercent, level)),
+            MagicType.Mir2Lightning
+                => ApplyPercentage(power, entry.Definition.GetParameter(MagicParameterType.DamagePercent, level)),
+            MagicType.Mir2ThunderStorm => ApplyPercentage(power, entry.Definition.GetParameter(
                 monsterFlags is { } trapFlags && (trapFlags & MonsterFlags.Undead) != 0
-                    ? MagicParameterType.DequeueHp
+                    ? MagicParameterType.UndeadDamagePercent
                     : monsterFlags.HasValue
-                        ? MagicParameterType.DequeueMp
+                        ? MagicParameterType.LivingDamagePercent
                         : GetConservativeTargetParameter(entry.Definition, level),
                 level)),
-            MagicType.ElectricArrow or MagicType.Tempest or MagicType.Hurricane
-                => ApplyPercentage(power, entry.Definition.GetParameter(MagicParameterType.MaintainMana, level)),
+            MagicType.Mir3FireWall or MagicType.Mir3Tempest or MagicType.Mir3ThunderStrike
+                => ApplyPercentage(power, entry.Definition.GetParameter(MagicParameterType.DamagePercent, level)),
             _ => power
         };
 
         if (damagePercent != 100)
             direct = ApplyPercentage(direct, damagePercent);
-        if (magic == MagicType.Earthquake)
+        if (magic == MagicType.Mir3ChainLightning)
         {
-            var falloff = entry.Definition.GetParameter(MagicParameterType.IntervalTime2, level);
+            var falloff = entry.Definition.GetParameter(MagicParameterType.DistanceFalloff, level);
             // Earthquake damage falls off as falloff/(distance+falloff). For example, a falloff of
             // 4 at distance 4 halves the damage. The multiplication is done in long and then
             // checked back to int.
@@ -1175,7 +1175,7 @@ internal sealed class WizardAutoPlaySelector
         // A target that needs push damage is treated as taking nothing.
         IReadOnlyDictionary<int, double> distribution = target.RequiresPushDamage
             ? new Dictionary<int, double> { [0] = 1d }
-            : magic == MagicType.MassFireBall
+            : magic == MagicType.Mir2MeteorStrike
                 ? Transform(direct, value => AutoPlayElementalDamage.ApplyMagic(value, 0, entry.Definition.Affinity, _statsAffinity, _user.Stats, target.Definition.Basic?.Stats))
                 : target.Definition.Basic is { } basic
                     ? ApplyMagicArmour(direct, entry.Definition.Affinity, basic.Stats)
@@ -1206,16 +1206,16 @@ internal sealed class WizardAutoPlaySelector
         // Cross draws one of UseCount equally likely values. Each combines the value times magic
         // attack with Duration times spirit, divided by 10, and the product is clamped into int
         // before the checked cast.
-        if (definition.Type == MagicType.Cross)
+        if (definition.Type == MagicType.Mir2FlameField)
         {
-            var minimum = definition.GetParameter(MagicParameterType.UseCount, level);
-            var maximum = definition.GetParameter(MagicParameterType.Duration, level);
+            var minimum = definition.GetParameter(MagicParameterType.RandomPowerFactor, level);
+            var maximum = definition.GetParameter(MagicParameterType.MinimumPowerFactor, level);
             var counts = new Dictionary<int, double>();
             // If UseCount is 0 or less the loop never runs and Cross gets an empty distribution,
             // which every later step treats as zero damage.
             for (var value = 0; value < minimum; value++)
             {
-                var actual = checked((int)Math.Min(int.MaxValue, ((long)value * GetMagicControl(StatType.MagicAttack) + (long)maximum * GetMagicControl(StatType.Spirit)) / 10L));
+                var actual = checked((int)Math.Min(int.MaxValue, ((long)value * GetMagicControl(StatType.MaxMC) + (long)maximum * GetMagicControl(StatType.MinMC)) / 10L));
                 AddProbability(counts, actual, 1d / minimum);
             }
 
@@ -1225,10 +1225,10 @@ internal sealed class WizardAutoPlaySelector
         {
             var (minimum, maximum) = definition.GetPowerRange(level);
             var casterControlled = CreateRollDistribution(minimum, maximum, luck);
-            var targetControlled = CreateRollDistribution(GetMagicControl(StatType.Spirit), GetMagicControl(StatType.MagicAttack), luck);
+            var targetControlled = CreateRollDistribution(GetMagicControl(StatType.MinMC), GetMagicControl(StatType.MaxMC), luck);
             // SlashingBurst takes only half of the stat-driven roll. This is halved before
             // convolving with the spell's own power range.
-            if (definition.Type == MagicType.SlashingBurst)
+            if (definition.Type == MagicType.Mir2Blizzard)
                 targetControlled = Transform(targetControlled, value => value / 2);
             result = Convolve(casterControlled, targetControlled);
         }
@@ -1246,7 +1246,7 @@ internal sealed class WizardAutoPlaySelector
         CombatElement magicAffinity,
         Stats stats)
     {
-        var defenseDistribution = CreateRollDistribution(stats[StatType.MagicDefence], stats[StatType.MaximumMagicDefence], 0);
+        var defenseDistribution = CreateRollDistribution(stats[StatType.MinAMC], stats[StatType.MaxAMC], 0);
         var result = new Dictionary<int, double>();
         foreach (var (powerValue, powerProbability) in power)
         foreach (var (defenseValue, defenseProbability) in defenseDistribution)
@@ -1503,11 +1503,11 @@ internal sealed class WizardAutoPlaySelector
 
     private int GetExpectedHazardDurationMilliseconds(MagicWindowEntry entry)
     {
-        if (entry.Definition.Type == MagicType.FireWall)
+        if (entry.Definition.Type == MagicType.Mir2FireWall)
             return GetExpectedMir2FireWallDurationMilliseconds(entry);
 
         var level = AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, _user.Level);
-        return checked(entry.Definition.GetParameter(MagicParameterType.Count, level) * entry.Definition.GetParameter(MagicParameterType.Damage, level));
+        return checked(entry.Definition.GetParameter(MagicParameterType.TickCount, level) * entry.Definition.GetParameter(MagicParameterType.TickIntervalMilliseconds, level));
     }
 
     /// <summary>
@@ -1519,13 +1519,13 @@ internal sealed class WizardAutoPlaySelector
         var level = AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, _user.Level);
         var definition = entry.Definition;
         var powerDistribution = CreateRollDistribution(
-            GetMagicControl(StatType.Spirit),
-            GetMagicControl(StatType.MagicAttack),
+            GetMagicControl(StatType.MinMC),
+            GetMagicControl(StatType.MaxMC),
             _user.Stats[StatType.Luck]);
-        var minimum = definition.GetParameter(MagicParameterType.FlameRadius, level);
-        var maximum = definition.GetParameter(MagicParameterType.RemainFlame, level);
-        var bonus = definition.GetParameter(MagicParameterType.CorrectionY, level);
-        var tickInterval = definition.GetParameter(MagicParameterType.Damage, level);
+        var minimum = definition.GetParameter(MagicParameterType.MinimumEffectDurationMilliseconds, level);
+        var maximum = definition.GetParameter(MagicParameterType.MaximumEffectDurationMilliseconds, level);
+        var bonus = definition.GetParameter(MagicParameterType.DurationBonusMilliseconds, level);
+        var tickInterval = definition.GetParameter(MagicParameterType.TickIntervalMilliseconds, level);
         var expectedCellDurationMilliseconds = powerDistribution.Sum(entry =>
         {
             // Integer division truncates to whole seconds after the clamp. For example, a roll of
@@ -1549,9 +1549,9 @@ internal sealed class WizardAutoPlaySelector
     {
         var hits = hitLocations.Count;
         var damage = GetDamageDistribution(entry, target);
-        if (entry.Definition.Type == MagicType.FireWall)
+        if (entry.Definition.Type == MagicType.Mir2FireWall)
             return Scale(damage, hits);
-        if (entry.Definition.Type != MagicType.Tempest || hits <= 1)
+        if (entry.Definition.Type != MagicType.Mir3Tempest || hits <= 1)
             return RepeatConvolve(damage, hits);
 
         var repelChance = GetTempestRepelChance(entry, target) * GetProjectedRepelExitChance(target, hitLocations[0], footprint);
@@ -1586,11 +1586,11 @@ internal sealed class WizardAutoPlaySelector
     /// </summary>
     private double GetTempestRepelChance(MagicWindowEntry entry, MonsterObject target)
     {
-        if (target.Definition.Basic is not { } basic || basic.Level >= _user.Level || (basic.Flags & MonsterFlags.Immovable) != 0)
+        if (target.Definition.Basic is not { } basic || basic.Level >= _user.Level || (basic.Flags & MonsterFlags.CannotPush) != 0)
             return 0d;
 
         var level = AutoPlayMagicTrainingRules.GetEvaluationLevel(entry, _user.Level);
-        return entry.Definition.GetParameter(MagicParameterType.Range, level) / (double)entry.Definition.GetParameter(MagicParameterType.AttackSpeed, level);
+        return entry.Definition.GetParameter(MagicParameterType.StatusChanceNumerator, level) / (double)entry.Definition.GetParameter(MagicParameterType.StatusChanceDenominator, level);
     }
 
     /// <summary>
@@ -1921,15 +1921,15 @@ internal sealed class WizardAutoPlaySelector
     private int[] GetImpactMilliseconds(MagicWindowEntry entry, Point target)
         => entry.Definition.Type switch
         {
-            MagicType.SlashingBurst => [1500, 2000, 2500, 3000],
-            MagicType.MassFireBall => [3500, 4000, 4500, 5000],
-            MagicType.ThunderBolt or MagicType.Snow => [600],
-            MagicType.Fire or MagicType.Frost or MagicType.Thrusting => [FireWallEffectDelayMilliseconds + 50 * GetDistance(_user.Location, target)],
-            MagicType.FireBall or MagicType.HellFire or MagicType.MirrorImage or MagicType.FrostCrunch or MagicType.Lightning or MagicType.ExplosiveTalisman or MagicType.Meteor
+            MagicType.Mir2Blizzard => [1500, 2000, 2500, 3000],
+            MagicType.Mir2MeteorStrike => [3500, 4000, 4500, 5000],
+            MagicType.Mir2ThunderBolt or MagicType.Mir2FlameDisruptor => [600],
+            MagicType.Mir2FireBall or MagicType.Mir2GreatFireBall or MagicType.Mir2FrostCrunch => [FireWallEffectDelayMilliseconds + 50 * GetDistance(_user.Location, target)],
+            MagicType.Mir3FireBall or MagicType.Mir3LightningBall or MagicType.Mir3IceBolt or MagicType.Mir3GustBlast or MagicType.Mir3AdamantineFireBall or MagicType.Mir3IceBlades or MagicType.Mir3MeteorShower
                 => [FireWallEffectDelayMilliseconds + 48 * GetDistance(_user.Location, target)],
-            MagicType.FireBall2 or MagicType.FlameDisruptor => [600],
-            MagicType.FireStorm or MagicType.FrostCrunch2 or MagicType.FireShock or MagicType.IceStorm => [800],
-            MagicType.LightningStorm => [1200],
+            MagicType.Mir3ThunderBolt or MagicType.Mir3Cyclone => [600],
+            MagicType.Mir3ScortchedEarth or MagicType.Mir3FrozenEarth or MagicType.Mir3BlowEarth or MagicType.Mir3GreaterFrozenEarth => [800],
+            MagicType.Mir3DragonTornado => [1200],
             _ => [FireWallEffectDelayMilliseconds]
         };
     /// <summary>
@@ -1954,30 +1954,30 @@ internal sealed class WizardAutoPlaySelector
     private bool CanAffectTarget(MagicType magic, Point target)
     {
         var distance = GetDistance(_user.Location, target);
-        if (ObjectDamageMagics.Contains(magic) || magic == MagicType.TurnUndead || magic == MagicType.ExpelUndead)
+        if (ObjectDamageMagics.Contains(magic) || magic == MagicType.Mir2TurnUndead || magic == MagicType.Mir3ExpelUndead)
             return distance <= 10;
 
-        if (magic is MagicType.HellDown or MagicType.FireBang or MagicType.SlashingBurst or MagicType.MassFireBall)
+        if (magic is MagicType.Mir2FireBang or MagicType.Mir2IceStorm or MagicType.Mir2Blizzard or MagicType.Mir2MeteorStrike)
         {
-            var radius = magic is MagicType.HellDown or MagicType.FireBang ? 1 : 2;
+            var radius = magic is MagicType.Mir2FireBang or MagicType.Mir2IceStorm ? 1 : 2;
             return GetArea(target, radius).Any(centre => IsInMap(centre) && GetDistance(_user.Location, centre) <= 10);
         }
 
-        if (magic is MagicType.DoubleSlash or MagicType.Cross)
+        if (magic is MagicType.Mir2ThunderStorm or MagicType.Mir2FlameField)
             return distance <= 2;
 
-        if (magic == MagicType.Hurricane)
+        if (magic == MagicType.Mir3ThunderStrike)
             return distance <= 6;
 
         if (Mir3DirectionalDamageMagics.Contains(magic))
             return distance > 0 && distance <= 8 && IsAligned(_user.Location, target);
 
-        if (Mir3TargetAreaDamageMagics.Contains(magic) || magic is MagicType.Earthquake or MagicType.Meteor)
+        if (Mir3TargetAreaDamageMagics.Contains(magic) || magic is MagicType.Mir3ChainLightning or MagicType.Mir3MeteorShower)
         {
             var radius = magic switch
             {
-                MagicType.Earthquake => 4,
-                MagicType.Meteor => 3,
+                MagicType.Mir3ChainLightning => 4,
+                MagicType.Mir3MeteorShower => 3,
                 _ => 1
             };
             return GetArea(target, radius).Any(centre => IsInMap(centre) && GetDistance(_user.Location, centre) <= 10);
@@ -1985,8 +1985,8 @@ internal sealed class WizardAutoPlaySelector
 
         var maximumDistance = magic switch
         {
-            MagicType.Mirroring => 7,
-            MagicType.ThunderStorm => 4,
+            MagicType.Mir2Lightning => 7,
+            MagicType.Mir2HellFire => 4,
             _ => 0
         };
         var xOffset = Math.Abs(target.X - _user.Location.X);
@@ -2017,10 +2017,10 @@ internal sealed class WizardAutoPlaySelector
     }
 
     private static MagicParameterType GetConservativeTargetParameter(MagicDefinition definition, int level)
-        => definition.GetParameter(MagicParameterType.DequeueHp, level)
-            <= definition.GetParameter(MagicParameterType.DequeueMp, level)
-            ? MagicParameterType.DequeueHp
-            : MagicParameterType.DequeueMp;
+        => definition.GetParameter(MagicParameterType.UndeadDamagePercent, level)
+            <= definition.GetParameter(MagicParameterType.LivingDamagePercent, level)
+            ? MagicParameterType.UndeadDamagePercent
+            : MagicParameterType.LivingDamagePercent;
 
     private bool IsInMap(Point location)
         => location.X >= 0 && location.Y >= 0 && location.X < _map.Width && location.Y < _map.Height;
@@ -2029,7 +2029,7 @@ internal sealed class WizardAutoPlaySelector
         => GetHazardCells(affectedCell, magic);
 
     private static IEnumerable<Point> GetHazardCells(Point centre, MagicType magic)
-        => magic == MagicType.Tempest ? GetArea(centre, 1) : GetCross(centre);
+        => magic == MagicType.Mir3Tempest ? GetArea(centre, 1) : GetCross(centre);
 
     internal readonly record struct WizardDirectionalCell(Point Location, bool Primary);
 
@@ -2043,8 +2043,8 @@ internal sealed class WizardAutoPlaySelector
         MapDirection requestedDirection,
         MagicType magic)
     {
-        var firstDirectionShift = magic == MagicType.IceStorm ? -1 : 0;
-        var lastDirectionShift = magic == MagicType.IceStorm ? 1 : 0;
+        var firstDirectionShift = magic == MagicType.Mir3GreaterFrozenEarth ? -1 : 0;
+        var lastDirectionShift = magic == MagicType.Mir3GreaterFrozenEarth ? 1 : 0;
         for (var shift = firstDirectionShift; shift <= lastDirectionShift; shift++)
         {
         var direction = Rotate(requestedDirection, shift);

@@ -28,7 +28,7 @@ internal sealed class WorldKnowledgeCache
 
     public AccountMapHistory GetHistory(long mapId)
     {
-        if (!_histories.TryGetValue(mapId, out AccountMapHistory? history)) throw new InvalidDataException("The selected map is not present in the account world knowledge.");
+        if (!_histories.TryGetValue(mapId, out AccountMapHistory history)) throw new InvalidDataException("The selected map is not present in the account world knowledge.");
         return history;
     }
 
@@ -172,7 +172,7 @@ internal sealed class WorldKnowledgeCache
         if (left.Count != right.Count) return false;
         foreach ((long mapId, AccountMapHistory oldMap) in left)
         {
-            if (!right.TryGetValue(mapId, out AccountMapHistory? newMap) ||
+            if (!right.TryGetValue(mapId, out AccountMapHistory newMap) ||
                 oldMap.Profile != newMap.Profile || oldMap.Name != newMap.Name ||
                 oldMap.FileName != newMap.FileName) return false;
         }
@@ -211,20 +211,20 @@ internal sealed class WorldKnowledgeCache
         // change; a name-only change does not affect navigation.
         foreach (long mapId in leftHistories.Keys.Concat(rightHistories.Keys).Distinct())
         {
-            if (!leftHistories.TryGetValue(mapId, out AccountMapHistory? left) ||
-                !rightHistories.TryGetValue(mapId, out AccountMapHistory? right) ||
+            if (!leftHistories.TryGetValue(mapId, out AccountMapHistory left) ||
+                !rightHistories.TryGetValue(mapId, out AccountMapHistory right) ||
                 left.Profile != right.Profile || left.FileName != right.FileName)
                 changedMapIds.Add(mapId);
         }
         foreach (MovementPortalKey key in leftPortals.Keys.Concat(rightPortals.Keys).Distinct())
         {
-            bool hasLeft = leftPortals.TryGetValue(key, out MovementPortal? left);
-            bool hasRight = rightPortals.TryGetValue(key, out MovementPortal? right);
+            bool hasLeft = leftPortals.TryGetValue(key, out MovementPortal left);
+            bool hasRight = rightPortals.TryGetValue(key, out MovementPortal right);
             // Portal changed, added or removed: both the old and new versions' maps are marked, so
             // a portal moved between maps flags both.
-            if (hasLeft && hasRight && PortalNavigationEqual(left!, right!)) continue;
-            if (hasLeft) AddPortalMaps(changedMapIds, left!);
-            if (hasRight) AddPortalMaps(changedMapIds, right!);
+            if (hasLeft && hasRight && PortalNavigationEqual(left, right)) continue;
+            if (hasLeft) AddPortalMaps(changedMapIds, left);
+            if (hasRight) AddPortalMaps(changedMapIds, right);
         }
         return changedMapIds;
     }

@@ -1,6 +1,7 @@
 using PrivoRa.Client.Graphics;
 using PrivoRa.Client.UserInterface;
 using PrivoRa.Client.World.Objects;
+using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 using PrivoRa.Shared.World;
 using Vortice.Mathematics;
@@ -15,11 +16,11 @@ internal static class WorldNameLabel
     /// </summary>
     private static readonly MonsterStatusKind[] StatusPriority =
     [
+        MonsterStatusKind.ElectricShock,
+        MonsterStatusKind.Trap,
+        MonsterStatusKind.Paralysis,
         MonsterStatusKind.Frozen,
-        MonsterStatusKind.PowerReduced,
-        MonsterStatusKind.WeaknessReduced,
-        MonsterStatusKind.SpeedReduced,
-        MonsterStatusKind.HitRateReduced
+        MonsterStatusKind.Slow
     ];
 
     /// <summary>
@@ -62,10 +63,10 @@ internal static class WorldNameLabel
         // A criminality value that is not listed here throws rather than falling back to a colour.
         return player.Criminality switch
         {
-            PlayerCriminality.Normal => Colors.White,
-            PlayerCriminality.Purple => new Color4(1.00f, 0.92f, 0.20f, 1.00f),
-            PlayerCriminality.Red => new Color4(0.55f, 0.27f, 0.07f, 1.00f),
-            PlayerCriminality.Dark => new Color4(1.00f, 0.15f, 0.15f, 1.00f),
+            PlayerCriminality.Innocent => Colors.White,
+            PlayerCriminality.Warning => new Color4(1.00f, 0.92f, 0.20f, 1.00f),
+            PlayerCriminality.Brown => new Color4(0.55f, 0.27f, 0.07f, 1.00f),
+            PlayerCriminality.Red => new Color4(1.00f, 0.15f, 0.15f, 1.00f),
             _ => throw new ArgumentOutOfRangeException(nameof(player))
         };
     }
@@ -98,11 +99,11 @@ internal static class WorldNameLabel
     {
         return status switch
         {
-            MonsterStatusKind.Frozen => new Color4(0.30f, 0.94f, 1.00f, 1.00f),
-            MonsterStatusKind.PowerReduced => new Color4(1.00f, 0.58f, 0.18f, 1.00f),
-            MonsterStatusKind.WeaknessReduced => new Color4(0.84f, 0.44f, 1.00f, 1.00f),
-            MonsterStatusKind.SpeedReduced => new Color4(0.58f, 0.90f, 1.00f, 1.00f),
-            MonsterStatusKind.HitRateReduced => new Color4(0.32f, 0.72f, 1.00f, 1.00f),
+            MonsterStatusKind.ElectricShock => new Color4(0.30f, 0.94f, 1.00f, 1.00f),
+            MonsterStatusKind.Trap => new Color4(1.00f, 0.58f, 0.18f, 1.00f),
+            MonsterStatusKind.Paralysis => new Color4(0.84f, 0.44f, 1.00f, 1.00f),
+            MonsterStatusKind.Frozen => new Color4(0.58f, 0.90f, 1.00f, 1.00f),
+            MonsterStatusKind.Slow => new Color4(0.32f, 0.72f, 1.00f, 1.00f),
             _ => throw new ArgumentOutOfRangeException(nameof(status))
         };
     }

@@ -13,8 +13,8 @@ internal static class WorldShadowRules
         return shadowType switch
         {
             0 or 48 or 51 => null,
-            50 => WorldShadowProjection.Stacked,
-            49 or 176 or 177 => WorldShadowProjection.Diagonal,
+            50 => WorldShadowProjection.Flat,
+            49 or 176 or 177 => WorldShadowProjection.Projected,
             _ => throw new InvalidDataException(
                 $"Unsupported world shadow type {shadowType}.")
         };

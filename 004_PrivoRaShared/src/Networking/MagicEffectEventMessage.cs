@@ -50,4 +50,25 @@ public readonly record struct MagicEffectEventMessage(
         // nonnegative; a reader treats -1 as null, for example null writes -1 and 7 writes 7.
         writer.WriteInt32(RelocationCancelledSequence ?? -1);
     }
+
+    /// <summary>
+    /// Reads a payload written by <see cref="Write"/>, in the same field order.
+    /// </summary>
+    public static MagicEffectEventMessage Read(ReadOnlySpan<byte> payload)
+    {
+        var reader = new PacketReader(payload);
+        var message = new MagicEffectEventMessage(
+            (MagicEffectEventKind)reader.ReadByte(),
+            (MagicType)reader.ReadInt32(),
+            reader.ReadInt64(),
+            reader.ReadInt32(),
+            reader.ReadInt32(),
+            reader.ReadInt32(),
+            reader.ReadByte(),
+            reader.ReadInt64(),
+            (MagicEffectPresentation)reader.ReadByte(),
+            reader.ReadInt32() is var sequence and not -1 ? sequence : null);
+        reader.Complete();
+        return message;
+    }
 }

@@ -37,6 +37,9 @@ public static class MovementRules
     /// </summary>
     private static readonly int[] PlayerInputDirectionSearch = { 0, -1, 1 };
 
+    public static readonly MapDirection[] CardinalDirections =
+        { MapDirection.Up, MapDirection.Right, MapDirection.Down, MapDirection.Left };
+
     public static Point GetOffset(MapDirection direction) => Offsets[(int)direction];
     /// <summary>
     /// Adding half the eight directions gives the reverse, e.g. Up (0) becomes 4.

@@ -6,7 +6,7 @@ namespace PrivoRa.Client.World.Objects;
 /// <summary>
 /// MountShape defaults to -1.
 /// </summary>
-internal readonly record struct CharacterAppearance(
+internal record struct CharacterAppearance(
     MirProfile Profile,
     CharacterClass Class,
     CharacterGender Gender,
@@ -25,7 +25,7 @@ internal readonly record struct CharacterAppearance(
     /// recomputes it, and record equality includes it.
     /// </summary>
     public CharacterSpriteGroup SpriteGroup { get; } = CharacterSpriteLayout.SelectGroup(
-        Profile == MirProfile.V3,
-        Class == CharacterClass.Wizard,
-        Gender == CharacterGender.Male);
+        Profile == MirProfile.Mir3,
+        Class == CharacterClass.Assassin,
+        Gender == CharacterGender.Female);
 }

@@ -1,6 +1,7 @@
 using PrivoRa.Client.World;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
+using System.Drawing;
 
 namespace PrivoRa.Client.World.Objects;
 
@@ -10,6 +11,17 @@ internal sealed class FloorItemObject : MapObject
     /// Null until a pickup is deferred, so no revision matches before DeferPickup is called.
     /// </summary>
     private long? _pickupDeferredInventoryRevision;
+
+    /// <summary>
+    /// A floor item has no facing, so it keeps the first direction.
+    /// </summary>
+    public FloorItemObject(FloorItemSpawnMessage spawn, ItemDefinition definition)
+        : base(spawn.ObjectId, new Point(spawn.X, spawn.Y), default)
+    {
+        Definition = definition;
+        Amount = spawn.Amount;
+        IsPlayerDrop = spawn.IsPlayerDrop;
+    }
 
     public ItemDefinition Definition { get; private set; }
 

@@ -124,16 +124,17 @@ internal sealed class MapStatusCollection
 
     private static MonsterStatusState GetCurrent(ActiveStatus active, long timestamp)
     {
-        MonsterStatusState status = active.State;
         // Remaining time rounds up with a floor of 1, so a status that is still active never
         // reports 0 ms; the checked cast throws if the value overflows int.
-        status.RemainingMilliseconds = active.ExpiresAt == long.MaxValue ?
-            int.MaxValue : Math.Max(1, checked((int)Math.Ceiling(
-                Stopwatch.GetElapsedTime(timestamp, active.ExpiresAt).TotalMilliseconds)));
-        status.NextTickMilliseconds = active.NextTickAt == 0 ? 0 :
-            Math.Max(1, checked((int)Math.Ceiling(Stopwatch.GetElapsedTime(
-                timestamp, active.NextTickAt).TotalMilliseconds)));
-        return status;
+        return active.State with
+        {
+            RemainingMilliseconds = active.ExpiresAt == long.MaxValue ?
+                int.MaxValue : Math.Max(1, checked((int)Math.Ceiling(
+                    Stopwatch.GetElapsedTime(timestamp, active.ExpiresAt).TotalMilliseconds))),
+            NextTickMilliseconds = active.NextTickAt == 0 ? 0 :
+                Math.Max(1, checked((int)Math.Ceiling(Stopwatch.GetElapsedTime(
+                    timestamp, active.NextTickAt).TotalMilliseconds)))
+        };
     }
 
     private static long ToStopwatchTicks(int milliseconds)

@@ -5,6 +5,7 @@ using PrivoRa.Client.Audio;
 using PrivoRa.Client.Graphics;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
+using PrivoRa.Shared.World;
 
 namespace PrivoRa.Client.World.Objects;
 
@@ -101,7 +102,7 @@ sealed class MonsterObject : RemoteMapObject
     /// Light radius comes from the AccuracyRange stat of a known definition; unknown monsters give
     /// no light.
     /// </summary>
-    public override int Light => Definition.Basic?.Stats[StatType.AccuracyRange] ?? 0;
+    public override int Light => Definition.Basic?.Stats[StatType.Light] ?? 0;
     public long OwnerObjectId { get; private set; }
     public string? OwnerName { get; private set; }
     public long TargetObjectId { get; private set; }
@@ -109,6 +110,20 @@ sealed class MonsterObject : RemoteMapObject
     public bool CanSeeHidden { get; }
     public int ViewRange { get; }
     public MonsterAttackDefences AttackDefences { get; }
+
+    /// <summary>
+    /// A known monster that is not undead carries a living soul.
+    /// </summary>
+    public bool IsLifeSoul => Definition.Basic is { } basic && (basic.Flags & MonsterFlags.Undead) == 0;
+
+    /// <summary>
+    /// An amulet of an element counters a monster whose magic attacks, checked against AMC, are of
+    /// that element.
+    /// </summary>
+    public bool IsAmuletCounterThreatTo(CombatElement affinity)
+        => (AttackDefences & MonsterAttackDefences.AMC) != 0
+            && Definition.Basic is { } basic
+            && basic.AttackElement == affinity;
     public int MoveDelayMilliseconds { get; }
     public int AttackRange { get; }
 
@@ -270,31 +285,31 @@ sealed class MonsterObject : RemoteMapObject
         => _statuses.GetActive(timestamp);
 
     /// <summary>
-    /// Natural regeneration is blocked only for as long as the Poisoned status remains; 0 means not
+    /// Natural regeneration is blocked only for as long as green poison remains; 0 means not
     /// blocked.
     /// </summary>
     public int GetNaturalRegenerationBlockedMilliseconds(long timestamp)
     {
-        if (!TryGetStatus(MonsterStatusKind.Poisoned, timestamp, out MonsterStatusState status))
+        if (!TryGetStatus(MonsterStatusKind.GreenPoison, timestamp, out MonsterStatusState status))
             return 0;
         return status.RemainingMilliseconds;
     }
 
     public bool IsCold(long timestamp)
-        => TryGetStatus(MonsterStatusKind.ColdState, timestamp, out _)
-           || TryGetStatus(MonsterStatusKind.FrozenState, timestamp, out _);
+        => TryGetStatus(MonsterStatusKind.Cold, timestamp, out _)
+           || TryGetStatus(MonsterStatusKind.Frozen, timestamp, out _);
 
     public bool IsHidden(long timestamp)
         => TryGetStatus(MonsterStatusKind.Hiding, timestamp, out _)
-           || TryGetStatus(MonsterStatusKind.Transparent, timestamp, out _);
+           || TryGetStatus(MonsterStatusKind.MassHiding, timestamp, out _);
 
     public int GetColdRemainingMilliseconds(long timestamp)
     {
         // Frozen takes priority over Cold when both are active.
-        if (TryGetStatus(MonsterStatusKind.FrozenState, timestamp,
+        if (TryGetStatus(MonsterStatusKind.Frozen, timestamp,
             out MonsterStatusState frozen))
             return frozen.RemainingMilliseconds;
-        return TryGetStatus(MonsterStatusKind.ColdState, timestamp,
+        return TryGetStatus(MonsterStatusKind.Cold, timestamp,
             out MonsterStatusState cold) ? cold.RemainingMilliseconds : 0;
     }
 
@@ -359,7 +374,7 @@ sealed class MonsterObject : RemoteMapObject
     protected override void OnPresentationStarted(MapObjectAction action)
     {
         // Casting and ranged attacks fall back to the plain attack cue; ranged attacks fall back
-        // only for archers, otherwise they play nothing.
+        // only for Mir 2 monsters, otherwise they play nothing.
         MonsterAudioAction? cue = action switch
         {
             MapObjectAction.Attacking => MonsterAudioAction.Attack,
@@ -370,7 +385,7 @@ sealed class MonsterObject : RemoteMapObject
             MapObjectAction.RangedAttacking =>
                 Audio.TryGet(MonsterAudioAction.RangeAttack, out _)
                     ? MonsterAudioAction.RangeAttack
-                    : Definition.Profile == MirProfile.Archer
+                    : Definition.Profile == MirProfile.Mir2
                         ? MonsterAudioAction.Attack : null,
             MapObjectAction.Appearing =>
                 TakeSummonCry() && Audio.TryGet(
@@ -401,7 +416,7 @@ sealed class MonsterObject : RemoteMapObject
         if (movement.Distance is not 0 and not 255)
         {
             _statuses.Remove(MonsterStatusKind.Hiding);
-            _statuses.Remove(MonsterStatusKind.Transparent);
+            _statuses.Remove(MonsterStatusKind.MassHiding);
         }
         ApplyRemoteMovement(movement, timestamp, false);
     }
@@ -418,7 +433,7 @@ sealed class MonsterObject : RemoteMapObject
                 QueueAttack(message.Direction, message.Element,
                     message.Magic, timestamp);
                 break;
-            case ObjectCombatAction.RangedAttack:
+            case ObjectCombatAction.RangeAttack:
                 _sitting = false;
                 QueuePresentation(MapObjectAction.RangedAttacking,
                     message.Direction, timestamp);
@@ -442,7 +457,7 @@ sealed class MonsterObject : RemoteMapObject
                 else
                     CorrectRemote(FinalLocation, message.Direction, timestamp);
                 break;
-            case ObjectCombatAction.Vanish:
+            case ObjectCombatAction.Disappear:
                 QueuePresentation(MapObjectAction.Disappearing,
                     message.Direction, timestamp);
                 break;
@@ -466,7 +481,7 @@ sealed class MonsterObject : RemoteMapObject
                 BeginPresentation(MapObjectAction.Appearing,
                     message.Direction, timestamp);
                 break;
-            case ObjectCombatAction.Appear:
+            case ObjectCombatAction.Show:
                 // The summon cry is only for a visible, living monster reappearing; waking from
                 // dormancy uses the normal appear cue.
                 _summonCryPending = !_dormant && !IsDead;
@@ -475,7 +490,7 @@ sealed class MonsterObject : RemoteMapObject
                     message.Direction, timestamp);
                 break;
             // Slave actions change no presentation.
-            case ObjectCombatAction.Slave:
+            case ObjectCombatAction.TargetEffect:
                 break;
             default:
                 throw new ArgumentOutOfRangeException(nameof(message));

@@ -164,8 +164,8 @@ internal class PlayerObject : RemoteMapObject
                 MagicType.FireCloakRelease => 5,
                 MagicType.DragonWhirl => 10,
                 MagicType.Rage => 100,
-                MagicType.DoubleSlash or MagicType.Transformation or MagicType.SwordMaster or
-                    MagicType.MirrorImage =>
+                MagicType.Mir3FullBloom or MagicType.Mir3WhiteLotus or MagicType.Mir3RedLotus or
+                    MagicType.Mir3SweetBrier =>
                     GetMir3AssassinAttackStyle(false),
                 MagicType.LungeStrikeLH or MagicType.RapidRush => GetMir3AssassinAttackStyle(true),
                 _ => 0
@@ -202,7 +202,7 @@ internal class PlayerObject : RemoteMapObject
             case ObjectCombatAction.Struck:
                 QueueStruck(message.Direction, message.Element, timestamp);
                 break;
-            case ObjectCombatAction.Death:
+            case ObjectCombatAction.Die:
                 QueuePresentation(MapObjectAction.Dying, message.Direction, timestamp);
                 break;
             case ObjectCombatAction.Harvest:
@@ -345,9 +345,9 @@ internal class PlayerObject : RemoteMapObject
         {
             MapObjectAction.Attacking when Appearance.Profile == MirProfile.Mir3 && Mir3CombatStyle != 0 =>
                 Mir3CombatPresentation.GetFrameCount(Mir3CombatStyle),
-            MapObjectAction.Attacking when PresentedMagic == MagicType.Thrusting =>
+            MapObjectAction.Attacking when PresentedMagic == MagicType.Mir2DoubleSlash =>
                 CharacterSpriteLayout.GetFrameCount(Appearance.SpriteGroup, CharacterSpriteAction.Attack) +
-                CharacterSpriteLayout.GetFrameCount(Appearance.SpriteGroup, CharacterSpriteAction.Thrust),
+                CharacterSpriteLayout.GetFrameCount(Appearance.SpriteGroup, CharacterSpriteAction.DoubleSlashSecondAttack),
             MapObjectAction.HeavyAttacking when Appearance.Profile == MirProfile.Mir3 && Mir3CombatStyle != 0 =>
                 Mir3CombatPresentation.GetFrameCount(Mir3CombatStyle),
             MapObjectAction.HeavyAttacking =>
@@ -359,7 +359,7 @@ internal class PlayerObject : RemoteMapObject
             MapObjectAction.Casting when Appearance.Profile == MirProfile.Mir3 && Mir3CombatStyle != 0 =>
                 Mir3CombatPresentation.GetFrameCount(Mir3CombatStyle),
             MapObjectAction.Casting =>
-                CharacterSpriteLayout.GetFrameCount(Appearance.SpriteGroup, CharacterSpriteAction.Cast),
+                CharacterSpriteLayout.GetFrameCount(Appearance.SpriteGroup, CharacterSpriteAction.Magic),
             MapObjectAction.Struck => 3,
             MapObjectAction.Dying or MapObjectAction.Reviving =>
                 CharacterSpriteLayout.GetFrameCount(Appearance.SpriteGroup, CharacterSpriteAction.Die),
@@ -374,7 +374,7 @@ internal class PlayerObject : RemoteMapObject
                 _ghostWalkPresentation ? 100 : 200,
             MapObjectAction.Attacking when Appearance.Profile == MirProfile.Mir3 && Mir3CombatStyle != 0 =>
                 Mir3CombatPresentation.GetFrameMilliseconds(Mir3CombatStyle),
-            MapObjectAction.Attacking when PresentedMagic == MagicType.Thrusting =>
+            MapObjectAction.Attacking when PresentedMagic == MagicType.Mir2DoubleSlash =>
                 600 / GetFrameCount(MapObjectAction.Attacking),
             MapObjectAction.HeavyAttacking when Appearance.Profile == MirProfile.Mir3 && Mir3CombatStyle != 0 =>
                 Mir3CombatPresentation.GetFrameMilliseconds(Mir3CombatStyle),
@@ -389,7 +389,7 @@ internal class PlayerObject : RemoteMapObject
             MapObjectAction.Casting =>
                 600 / CharacterSpriteLayout.GetFrameCount(
                     Appearance.SpriteGroup,
-                    CharacterSpriteAction.Cast),
+                    CharacterSpriteAction.Magic),
             MapObjectAction.Struck => 100,
             MapObjectAction.Dying or MapObjectAction.Reviving =>
                 CharacterSpriteLayout.GetDeathFrameMilliseconds(Appearance.SpriteGroup),
@@ -451,7 +451,7 @@ internal class PlayerObject : RemoteMapObject
         bool dragonRepulseStance =
             Action == MapObjectAction.Standing && _dragonRepulsePresentationStyle != 0;
         var spriteAction = dragonRepulseStance ?
-            CharacterSpriteAction.Stand :
+            CharacterSpriteAction.Standing :
             GetSpriteAction(timestamp);
         // The repulse pose advances one frame every 100 ms and then holds on its last frame. For
         // example, 350 ms after the start it shows frame 3, clamped to the frame count minus one.
@@ -459,7 +459,7 @@ internal class PlayerObject : RemoteMapObject
             Math.Min(
                 Mir3CombatPresentation.GetFrameCount(_dragonRepulsePresentationStyle) - 1,
                 (int)(Stopwatch.GetElapsedTime(_dragonRepulsePresentationStartedAt, timestamp).TotalMilliseconds / 100)) :
-            spriteAction == CharacterSpriteAction.CombatStanceProjectile ?
+            spriteAction == CharacterSpriteAction.CombatStance ?
                 GetCombatStanceFrame(timestamp) :
                 GetSpriteFrame(spriteAction);
         if (spriteAction != SpriteAction || spriteFrame != SpriteFrame)
@@ -546,51 +546,51 @@ internal class PlayerObject : RemoteMapObject
         IsMounted
             ? Action switch
             {
-                MapObjectAction.Standing => CharacterSpriteAction.PlayerMountStand,
-                MapObjectAction.Walking => CharacterSpriteAction.PlayerMountWalk,
+                MapObjectAction.Standing => CharacterSpriteAction.MountedStanding,
+                MapObjectAction.Walking => CharacterSpriteAction.MountedWalking,
                 MapObjectAction.Running or MapObjectAction.Dashing =>
-                    CharacterSpriteAction.PlayerMountRun,
-                _ => CharacterSpriteAction.Stand
+                    CharacterSpriteAction.MountedRunning,
+                _ => CharacterSpriteAction.Standing
             }
             : _moonLightPresentation &&
-                Appearance.Profile == MirProfile.Classic &&
-                Appearance.Class == CharacterClass.Taoist &&
+                Appearance.Profile == MirProfile.Mir2 &&
+                Appearance.Class == CharacterClass.Assassin &&
                 Action == MapObjectAction.Walking
-                ? CharacterSpriteAction.CloakWalk
+                ? CharacterSpriteAction.CreepWalking
             : _cloakPresentation && Action == MapObjectAction.Standing
-                ? CharacterSpriteAction.Cloak
+                ? CharacterSpriteAction.CreepStanding
             : _cloakPresentation && Action == MapObjectAction.Walking
-                ? CharacterSpriteAction.CloakWalk
+                ? CharacterSpriteAction.CreepWalking
             : Action == MapObjectAction.Standing &&
               timestamp < _combatStanceUntil
-                ? CharacterSpriteAction.CombatStanceProjectile
+                ? CharacterSpriteAction.CombatStance
             : Action == MapObjectAction.Attacking &&
-              PresentedMagic == MagicType.Thrusting &&
+              PresentedMagic == MagicType.Mir2DoubleSlash &&
               Frame >= CharacterSpriteLayout.GetFrameCount(
                   Appearance.SpriteGroup,
                   CharacterSpriteAction.Attack)
-                ? CharacterSpriteAction.Thrust
+                ? CharacterSpriteAction.DoubleSlashSecondAttack
                 : Action switch
                 {
-                    MapObjectAction.Standing => CharacterSpriteAction.Stand,
-                    MapObjectAction.Walking => CharacterSpriteAction.Walk,
-                    MapObjectAction.Running => CharacterSpriteAction.Run,
-                    MapObjectAction.Dashing => CharacterSpriteAction.Run,
+                    MapObjectAction.Standing => CharacterSpriteAction.Standing,
+                    MapObjectAction.Walking => CharacterSpriteAction.Walking,
+                    MapObjectAction.Running => CharacterSpriteAction.Running,
+                    MapObjectAction.Dashing => CharacterSpriteAction.Running,
                     MapObjectAction.Harvesting => CharacterSpriteAction.Harvest,
                     MapObjectAction.Attacking => CharacterSpriteAction.Attack,
                     MapObjectAction.HeavyAttacking => CharacterSpriteAction.HeavyAttack,
-                    MapObjectAction.Casting => CharacterSpriteAction.Cast,
+                    MapObjectAction.Casting => CharacterSpriteAction.Magic,
                     MapObjectAction.Struck => CharacterSpriteAction.Struck,
                     MapObjectAction.Dying => CharacterSpriteAction.Die,
-                    MapObjectAction.Dead => CharacterSpriteAction.DeadBody,
+                    MapObjectAction.Dead => CharacterSpriteAction.Dead,
                     MapObjectAction.Reviving => CharacterSpriteAction.Revive,
                     _ => throw new ArgumentOutOfRangeException(nameof(Action))
                 };
 
     private int GetSpriteFrame(CharacterSpriteAction action) =>
-        PresentedMagic == MagicType.Thrusting &&
+        PresentedMagic == MagicType.Mir2DoubleSlash &&
         Action == MapObjectAction.Attacking &&
-        action == CharacterSpriteAction.Thrust
+        action == CharacterSpriteAction.DoubleSlashSecondAttack
             ? Frame -
                 CharacterSpriteLayout.GetFrameCount(
                     Appearance.SpriteGroup,

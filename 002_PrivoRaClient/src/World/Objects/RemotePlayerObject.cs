@@ -30,7 +30,7 @@ namespace PrivoRa.Client.World.Objects
 					spawn.Light,
 					spawn.MountShape),
 				audio,
-				smoothMovement: false,
+				playFootsteps: false,
 				playSound,
 				new Point(spawn.X, spawn.Y),
 				spawn.Direction)
@@ -56,7 +56,7 @@ namespace PrivoRa.Client.World.Objects
 			{
 			// Marked dead before the action is queued, so IsDead is true while the dying animation
 			// is still waiting to play.
-			if (message.Action == ObjectCombatAction.Died)
+			if (message.Action == ObjectCombatAction.Die)
 				IsDead = true;
 			ApplyRemoteCombatAction(message, timestamp);
 			}

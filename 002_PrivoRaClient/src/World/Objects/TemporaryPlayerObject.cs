@@ -33,7 +33,7 @@ namespace PrivoRa.Client.World.Objects
 					spawn.Light,
 					-1),
 				audio,
-				smoothMovement: false,
+				playFootsteps: false,
 				playSound,
 				new Point(spawn.X, spawn.Y),
 				spawn.Direction)
@@ -59,8 +59,8 @@ namespace PrivoRa.Client.World.Objects
 		/// </summary>
 		public MagicType AttackMagic => SourceMagic switch
 			{
-			MagicType.ShamansCall => MagicType.SummonSkeleton,
-			MagicType.AncestralSwarm => MagicType.Infection,
+			MagicType.Mir2Mirroring => MagicType.Mir2ThunderBolt,
+			MagicType.Mir3MirrorImage => MagicType.Mir3ThunderBolt,
 			_ => MagicType.None,
 			};
 
@@ -90,7 +90,7 @@ namespace PrivoRa.Client.World.Objects
 				case ObjectCombatAction.Struck:
 					QueueStruck(message.Direction, message.Element, timestamp);
 					break;
-				case ObjectCombatAction.Died:
+				case ObjectCombatAction.Die:
 					IsDead = true;
 					QueuePresentation(MapObjectAction.Dying, message.Direction, timestamp);
 					break;
@@ -106,8 +106,8 @@ namespace PrivoRa.Client.World.Objects
 			=> magic == AttackMagic
 				|| SourceMagic switch
 					{
-					MagicType.ShamansCall => magic == MagicType.ShamansGuard,
-					MagicType.AncestralSwarm => magic == MagicType.AncestralGuard,
+					MagicType.Mir2Mirroring => magic == MagicType.Mir2MagicShield,
+					MagicType.Mir3MirrorImage => magic == MagicType.Mir3MagicShield,
 					_ => false,
 					};
 		}

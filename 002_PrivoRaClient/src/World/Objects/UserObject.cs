@@ -1,10 +1,8 @@
 using System.Diagnostics;
 using System.Drawing;
-using PrivoRa.AssetLibrary.Extensions;
 using PrivoRa.AssetLibrary.Runtime;
 using PrivoRa.Client.Audio;
 using PrivoRa.Shared;
-using PrivoRa.Shared.Data;
 using PrivoRa.Shared.Networking;
 using PrivoRa.Shared.World;
 
@@ -72,6 +70,7 @@ internal sealed class UserObject : PlayerObject
     public int HermitUnspentPoints { get; private set; }
     public bool IsDead => Health == 0;
     public bool IsCancelledActionResult(int sequence) => _cancelledSequence == sequence;
+    public bool HasOutstandingAction => _outstandingSequence is not null;
     public UserMovementDiagnosticState CaptureMovementDiagnosticState(long timestamp) => new(
         Location.X,
         Location.Y,
@@ -82,7 +81,7 @@ internal sealed class UserObject : PlayerObject
         RemainingMilliseconds(_runAvailableUntil, timestamp),
         RemainingMilliseconds(_runBlockedUntil, timestamp));
     public bool IsHidden { get; private set; }
-    public bool IsTransparent => _concealments.Contains(MagicType.Transparency);
+    public bool IsTransparent => _concealments.Contains(MagicType.Mir3Transparency);
     public bool IsHiddenFromMonster(bool canSeeHidden)
         => IsTransparent || (IsHidden && !canSeeHidden);
 
@@ -201,7 +200,7 @@ internal sealed class UserObject : PlayerObject
         BeginTurn(direction, timestamp);
         _outstandingSequence = sequence;
         _actionAvailableAt = timestamp + ToStopwatchTicks(300);
-        request = new MovementRequestMessage(sequence, direction, StepCount: 0);
+        request = new MovementRequestMessage(sequence, direction, Distance: 0);
         return true;
     }
 
@@ -295,7 +294,7 @@ internal sealed class UserObject : PlayerObject
         var correctedLocation = new Point(result.X, result.Y);
         // The server's position and direction are authoritative. Any mismatch snaps to them,
         // unlocks actions at once and drops the run window.
-        if (result.Result == MovementResult.Correction ||
+        if (result.Result == MovementResult.Corrected ||
             correctedLocation != Location ||
             result.Direction != Direction)
         {
@@ -312,8 +311,8 @@ internal sealed class UserObject : PlayerObject
         long timestamp,
         out AttackRequestMessage request)
     {
-        // The attack has its own interval, based on Fitness and any active fury, on top of the 600
-        // ms body action lock. Whichever ends later limits the next swing.
+        // The attack has its own interval, based on attack speed and any active fury, on top of the
+        // 600 ms body action lock. Whichever ends later limits the next swing.
         if (IsMounted || !CanAct(timestamp) || timestamp < _attackAvailableAt) { request = default; return false; }
         int sequence = _nextSequence++;
         BeginMagicAttack(magic, direction, timestamp);
@@ -355,7 +354,7 @@ internal sealed class UserObject : PlayerObject
         if (_outstandingSequence != result.Sequence)
             throw new InvalidDataException("The mining result does not match the outstanding action.");
         _outstandingSequence = null;
-        if (result.Result != MiningResult.Success || Location.X != result.X
+        if (result.Result != MiningResult.Accepted || Location.X != result.X
             || Location.Y != result.Y || Direction != result.Direction)
         {
             Correct(new Point(result.X, result.Y), result.Direction, timestamp);
@@ -410,8 +409,8 @@ internal sealed class UserObject : PlayerObject
         int actionMilliseconds = MagicTimingRules.GetActionMilliseconds(magic, magicLevel);
         // These magics present their own movement or effect once the result arrives, so no cast
         // animation is started in advance.
-        if (magic is not MagicType.Poisoning and not MagicType.Teleport
-            and not MagicType.DashAttack and not MagicType.ShadowStep and not MagicType.DragonCharge)
+        if (magic is not MagicType.Mir2Teleport and not MagicType.Mir2ShoulderDash
+            and not MagicType.Mir2FlashDash and not MagicType.Mir3ShoulderDash and not MagicType.Mir3Teleportation)
             BeginMagicCast(magic, direction, timestamp);
         _attackAccepted = false;
         _completedAttackAt = null;
@@ -440,7 +439,7 @@ internal sealed class UserObject : PlayerObject
             throw new InvalidDataException("The attack result does not match the outstanding action.");
         _outstandingSequence = null;
         var location = new Point(result.X, result.Y);
-        if (result.Result == AttackResult.Correction || location != Location || result.Direction != Direction)
+        if (result.Result == AttackResult.Corrected || location != Location || result.Direction != Direction)
         {
             Correct(location, result.Direction, timestamp);
             _completedAttackAt = null;
@@ -465,7 +464,7 @@ internal sealed class UserObject : PlayerObject
         _outstandingSequence = null;
         _outstandingMagic = MagicType.None;
         var location = new Point(result.X, result.Y);
-        if (result.Result != MagicCastResult.Success)
+        if (result.Result != MagicCastResult.Accepted)
         {
             Correct(location, result.Direction, timestamp);
             _completedAttackAt = null;
@@ -474,13 +473,13 @@ internal sealed class UserObject : PlayerObject
             // A Cooldown rejection adopts the server's remaining time. Other failures clear the
             // local per-spell cooldown that the cast predicted, but only for magics that have a
             // cast cooldown.
-            if (result.Result == MagicCastResult.Cooldown)
+            if (result.Result == MagicCastResult.OnCooldown)
                 _magicCastAvailableAt[result.Magic] = timestamp + ToStopwatchTicks(result.CooldownRemainingMilliseconds);
             else if (MagicTimingRules.GetCastCooldownMilliseconds(result.Magic, 1) != 0)
                 _magicCastAvailableAt.Remove(result.Magic);
             _runAvailableUntil = 0;
         }
-        else if (result.Magic == MagicType.Teleport && location == Location)
+        else if (result.Magic == MagicType.Mir2ShoulderDash && location == Location)
         {
             int delay = BeginFailedDash(result.Direction, timestamp);
             ApplyPresentedMagic(result.Magic);
@@ -488,7 +487,7 @@ internal sealed class UserObject : PlayerObject
             _attackAccepted = false;
             _completedAttackAt = null;
         }
-        else if (result.Magic == MagicType.DashAttack)
+        else if (result.Magic == MagicType.Mir2FlashDash)
         {
             int dashMilliseconds = 0;
             if (location != Location)
@@ -522,7 +521,7 @@ internal sealed class UserObject : PlayerObject
         else
         if (location != Location)
         {
-            if (result.Magic == MagicType.DragonRise)
+            if (result.Magic == MagicType.Mir3DanceOfSwallow)
             {
                 Correct(location, result.Direction, timestamp);
                 BeginMagicAttack(result.Magic, result.Direction, timestamp);
@@ -531,7 +530,7 @@ internal sealed class UserObject : PlayerObject
                 _completedAttackAt = null;
                 return;
             }
-            if (result.Magic == MagicType.DragonRepulse)
+            if (result.Magic == MagicType.Mir3DragonRepulse)
             {
                 // `InAction` begins when the area appears, not when the button issues the spell.
                 Correct(location, result.Direction, timestamp);
@@ -541,7 +540,7 @@ internal sealed class UserObject : PlayerObject
                 return;
             }
             int dashMilliseconds = BeginDash(location, result.Direction, timestamp);
-            if (result.Magic is MagicType.Teleport or MagicType.ShadowStep)
+            if (result.Magic is MagicType.Mir2ShoulderDash or MagicType.Mir3ShoulderDash)
             {
                 ApplyPresentedMagic(result.Magic);
                 _actionAvailableAt = timestamp + ToStopwatchTicks(Math.Max(
@@ -579,7 +578,7 @@ internal sealed class UserObject : PlayerObject
     internal int GetCurrentAttackIntervalMilliseconds(long timestamp)
     {
         int furyPower = timestamp < _furyUntil ? _furyPower : 0;
-        return CombatRules.GetPlayerAttackInterval(Stats[StatType.Fitness], furyPower);
+        return CombatRules.GetPlayerAttackInterval(Stats[StatType.AttackSpeed], furyPower);
     }
 
     public void Apply(HarvestResultMessage result, long timestamp)
@@ -588,7 +587,7 @@ internal sealed class UserObject : PlayerObject
             throw new InvalidDataException("The harvest result does not match the outstanding action.");
         _outstandingSequence = null;
         var correctedLocation = new Point(result.X, result.Y);
-        if (result.Result == HarvestResult.Correction || correctedLocation != Location
+        if (result.Result == HarvestResult.Corrected || correctedLocation != Location
             || result.Direction != Direction)
         {
             Correct(correctedLocation, result.Direction, timestamp);
@@ -607,7 +606,7 @@ internal sealed class UserObject : PlayerObject
 
     public void Apply(MagicChargeResultMessage result, long timestamp)
     {
-        if (result.Result is not MagicChargeResult.Success and not MagicChargeResult.RaceLimit)
+        if (result.Result is not MagicChargeResult.Accepted and not MagicChargeResult.OnCooldown)
             return;
         if (result.CooldownMilliseconds > 0)
             _magicCastAvailableAt[result.Magic] = timestamp + ToStopwatchTicks(result.CooldownMilliseconds);
@@ -657,7 +656,7 @@ internal sealed class UserObject : PlayerObject
                 // While a teleport is outstanding, being struck is only queued, so it does not
                 // interrupt the teleport presentation. It plays once the character returns to
                 // standing.
-                if (_outstandingMagic == MagicType.Teleport)
+                if (_outstandingMagic == MagicType.Mir2ShoulderDash)
                     _forcedPresentations.Enqueue(new ForcedPresentationAction(
                         MapObjectAction.Struck,
                         message.Direction));
@@ -667,7 +666,7 @@ internal sealed class UserObject : PlayerObject
                         message.Direction,
                         timestamp);
                 break;
-            case ObjectCombatAction.Dead:
+            case ObjectCombatAction.Die:
                 // Vitals must report zero health before the death action arrives; the reverse
                 // order is treated as corrupt input.
                 if (!IsDead)
@@ -688,7 +687,7 @@ internal sealed class UserObject : PlayerObject
                     message.Direction,
                     timestamp);
                 break;
-            case ObjectCombatAction.Revived:
+            case ObjectCombatAction.Revive:
                 QueueForcedPresentation(
                     MapObjectAction.Reviving,
                     message.Direction,
@@ -701,7 +700,7 @@ internal sealed class UserObject : PlayerObject
 
     public void ApplyObserved(ObjectCombatActionMessage message, long timestamp)
     {
-        if (message.Action == ObjectCombatAction.Revived)
+        if (message.Action == ObjectCombatAction.Revive)
         {
             SetRemoteActionLocation(message);
             CorrectRemote(FinalLocation, message.Direction, timestamp);
@@ -709,7 +708,7 @@ internal sealed class UserObject : PlayerObject
             return;
         }
 
-        if (message.Action == ObjectCombatAction.Dead && !IsDead)
+        if (message.Action == ObjectCombatAction.Die && !IsDead)
             throw new InvalidDataException("The player death action preceded zero health.");
 
         ApplyRemoteCombatAction(message, timestamp);
@@ -781,13 +780,12 @@ internal sealed class UserObject : PlayerObject
             new(movement.X, movement.Y),
             movement.Direction,
             movement.Distance,
-            timestamp,
-            animated: true);
+            timestamp);
         _actionAvailableAt = timestamp + ToStopwatchTicks(300);
     }
 
     public void ApplyObservedMovement(ObjectMovementMessage movement, long timestamp)
-        => ApplyRemoteMovement(movement, timestamp, animated: true);
+        => ApplyRemoteMovement(movement, timestamp);
     /// <summary>
     /// New actions are blocked while a reply is still outstanding, so sequences are always answered
     /// in order, one at a time.

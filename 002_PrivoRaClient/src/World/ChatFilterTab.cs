@@ -1,0 +1,3 @@
+namespace PrivoRa.Client.World;
+
+internal enum ChatFilterTab { All, Chat, System }
