@@ -45,7 +45,7 @@ public sealed class PatcherTests : IDisposable
         foreach (var (name, content, corrupt) in files)
         {
             File.WriteAllText(PatchPath("Staged", name), content);
-            var entry = new PatchStateEntry(name, MD5.HashData(Encoding.UTF8.GetBytes(corrupt ? content + "!" : content)));
+            var entry = new PatchStateEntry(name, MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(corrupt ? content + "!" : content)));
             staged.Record(entry);
             ready.Record(entry);
         }
