@@ -32,8 +32,8 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 		}
 
 		var handle = Handle;
-		ApplyDpiSizing(DeviceDpi);
-		SetClientResolution(_settings.Resolution, DeviceDpi);
+		ApplyDpiSizing(CurrentDpi);
+		SetClientResolution(_settings.Resolution, CurrentDpi);
 		_graphicsDevice = new GraphicsDevice(handle, ClientSize);
 		_mapTextureCache = new MapTextureCache(_graphicsDevice, ClientAssetPaths.DataDirectory);
 		_audioDevice = new AudioDevice();
@@ -687,7 +687,7 @@ internal sealed partial class MainForm : System.Windows.Forms.Form
 				_inSizeMove = false;
 				// A MessageBox, selector or drag-and-drop can move the window to a monitor with another
 				// DPI. One retained renderer is kept, so the resolution size is synchronized immediately.
-				ApplyDpiSizing(DeviceDpi);
+				ApplyDpiSizing(CurrentDpi);
 				if (FormBorderStyle != FormBorderStyle.None)
 				{
 					SetClientResolution(_settings.Resolution);

@@ -624,7 +624,7 @@ internal sealed partial class MainForm : Form
     }
 
     private void SetClientResolution(WindowResolution resolution) =>
-        SetClientResolution(resolution, DeviceDpi);
+        SetClientResolution(resolution, CurrentDpi);
 
     private void ApplyDpiSizing(int dpi) =>
         MinimumSize = ScaleForDpi(MinimumLogicalSize, dpi);

@@ -18,6 +18,26 @@ namespace PrivoRa.Client;
 internal sealed partial class MainForm : Form
 {
     private const int LogicalDpi = 96;
+
+    /// <summary>
+    /// The window's DPI: Control.DeviceDpi on the .NET Framework, whose Windows Forms has it, and
+    /// the screen DPI of a Graphics under Mono, whose Windows Forms does not. DeviceDpi is named
+    /// only in a method of its own, so Mono never compiles the reference.
+    /// </summary>
+    private int CurrentDpi
+    {
+        get
+        {
+            if (Type.GetType("Mono.Runtime") is null)
+                return FrameworkDeviceDpi();
+
+            using var graphics = CreateGraphics();
+            return (int)Math.Round(graphics.DpiX);
+        }
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private int FrameworkDeviceDpi() => DeviceDpi;
     private ControllerState _previousController;
     private object? _controllerContext;
     private GameScene? _controllerScene;
@@ -393,7 +413,7 @@ internal sealed partial class MainForm : Form
         // Full stick deflection moves 900 logical pixels per second, scaled by DPI. At 144 DPI
         // with a 0.016 s frame that is 900 * 1.5 * 0.016 = 21.6 px. The fraction is carried to the
         // next poll so slow stick motion still moves.
-        var sample = stick * (900f * DeviceDpi / LogicalDpi * elapsed) + _controllerCursorRemainder;
+        var sample = stick * (900f * CurrentDpi / LogicalDpi * elapsed) + _controllerCursorRemainder;
         var dx = (int)sample.X;
         var dy = (int)sample.Y;
         _controllerCursorRemainder = sample - new Vector2(dx, dy);
