@@ -296,7 +296,10 @@ internal sealed partial class MainForm : Form
                 throw new InvalidDataException("The sign-in address is invalid.");
             _browserSignInPending = true;
             _loginScene.OpenAccountDialog(AccountDialogKind.BrowserSignIn);
-            try { _ = Process.Start(new ProcessStartInfo(challenge.AbsoluteUri) { UseShellExecute = true }); }
+            // Mono's shell execute on Linux never hands an address to xdg-open, so it is started directly.
+            try { _ = Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT
+                ? new ProcessStartInfo(challenge.AbsoluteUri) { UseShellExecute = true }
+                : new ProcessStartInfo("xdg-open", $"\"{challenge.AbsoluteUri}\"") { UseShellExecute = false }); }
             catch { CancelProviderLogin(); _loginScene.SetStatus(LoginStatus.ExternalFailed); }
             return;
         }

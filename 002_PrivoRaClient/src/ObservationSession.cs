@@ -80,7 +80,12 @@ internal sealed class ObservationSession : IDisposable
         EnterObservingWhenReady();
     }
 
-    public void Dispose() => _connection.Dispose();
+    /// <summary>The session owns its connection and the scene that shows the watched world.</summary>
+    public void Dispose()
+    {
+        _connection.Dispose();
+        Scene.Dispose();
+    }
 
     private void EnterObservingWhenReady()
     {

@@ -205,6 +205,8 @@ internal sealed class PatchClient : IDisposable
 
 				_progress = _progress with { Faulted = true };
 				ClientCrashReporter.LogRecoverable(exception, "The patch cycle failed; retrying with bounded backoff.");
+				// A demand queued during the failed cycle must not cut the backoff short.
+				_retryRequested.Reset();
 				_retryRequested.Wait((int)(delayMilliseconds * (0.8 + (0.2 * Random.Shared.NextDouble()))));
 				delayMilliseconds = Math.Min(delayMilliseconds * 2, MaximumRetryDelayMilliseconds);
 			}

@@ -916,8 +916,9 @@ internal sealed class SettingsWindow : UiWindow, IDisposable
                 break;
             case SettingsAction.RestoreDefaults:
                 // Restoring defaults can change the language, so the styles are rebuilt and the
-                // layout is redone for a possible change in flow direction.
-                _draft = ClientSettings.Default;
+                // layout is redone for a possible change in flow direction. The server and patch
+                // addresses, which the window does not show, are kept.
+                _draft = ClientSettings.Default with { ServerAddress = _draft.ServerAddress, ServerPort = _draft.ServerPort, PatchAddress = _draft.PatchAddress };
                 SetLanguage(renderer, InterfaceLanguage.From(_draft.Language));
                 Arrange(_viewport);
                 break;

@@ -27,11 +27,11 @@ internal sealed class GuildMemberDialog : GameFloatingWindow, IDisposable
     // Guild Master has implicit leadership and so never appears in the checkbox rows.
     private const int PermissionRows = 3;
     /// <summary>
-    /// Every GuildPermissions value except Leader gets a checkbox. Leader is never toggled
+    /// Every GuildPermissions flag except Leader gets a checkbox. Leader is never toggled
     /// directly; only Submit adds it back.
     /// </summary>
     private static readonly GuildPermissions[] EditablePermissions =
-        Enum.GetValues<GuildPermissions>().Where(flag => flag != GuildPermissions.Leader).ToArray();
+        Enum.GetValues<GuildPermissions>().Where(flag => flag is not (GuildPermissions.None or GuildPermissions.Leader)).ToArray();
 
     private enum MemberAction
     {

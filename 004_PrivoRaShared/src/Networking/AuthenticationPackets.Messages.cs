@@ -61,8 +61,8 @@ public readonly record struct SavedLoginMessage(
             reader.ReadString(1016),
             reader.ReadString(256));
         reader.Complete();
-        // Only Email and Discord are accepted, even if SignInProvider defines other members.
-        if (provider is not SignInProvider.Email and not SignInProvider.Discord)
+        // Only the outside providers, Google and Discord, are accepted; Password is not.
+        if (provider is not SignInProvider.Google and not SignInProvider.Discord)
             throw new InvalidDataException("Invalid saved sign-in provider.");
         return message;
     }

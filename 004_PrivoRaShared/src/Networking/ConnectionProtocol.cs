@@ -29,9 +29,7 @@ public enum SignInProvider : byte
 {
     Password = 0,
     Google = 1,
-    Discord = 2,
-    Email = 3,
-    Steam = 4
+    Discord = 2
 }
 
 /// <summary>

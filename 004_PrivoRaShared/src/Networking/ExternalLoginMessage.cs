@@ -17,8 +17,8 @@ public readonly record struct ExternalLoginRequestMessage(SignInProvider Provide
         SignInProvider provider = (SignInProvider)reader.ReadByte();
         string callbackUri = reader.ReadString(256);
         reader.Complete();
-        // Only Google and Steam are accepted here, even if SignInProvider defines other values.
-        if (provider is not (SignInProvider.Google or SignInProvider.Steam))
+        // Only the outside providers, Google and Discord, are accepted here; Password is not.
+        if (provider is not (SignInProvider.Google or SignInProvider.Discord))
         {
             throw new InvalidDataException("Invalid external sign-in provider.");
         }
@@ -49,7 +49,7 @@ public readonly record struct ExternalLoginResponseMessage(
         reader.Complete();
         // The detail text is bounded at 2048 characters by the read but is otherwise passed
         // through unchecked.
-        if (!Enum.IsDefined(result) || provider is not (SignInProvider.Google or SignInProvider.Steam))
+        if (!Enum.IsDefined(result) || provider is not (SignInProvider.Google or SignInProvider.Discord))
         {
             throw new InvalidDataException("Invalid external sign-in response.");
         }

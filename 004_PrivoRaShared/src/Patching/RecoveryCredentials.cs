@@ -1,8 +1,12 @@
+using System.Security.Cryptography;
+using System.Text;
+
 namespace PrivoRa.Shared.Patching;
 
 /// <summary>
-/// Named secrets of the current user, one file per name in the user's own profile, with no native
-/// credential store so that it works alike on Windows and under Mono elsewhere. Persistent entries
+/// Named secrets of the current user, one file per name in the user's own profile: the user name in
+/// plain text and the secret protected for the current user (ProtectedData: DPAPI on Windows, a
+/// per-user key under Mono elsewhere). Persistent entries
 /// live under local application data; the others in the login session's runtime folder where the
 /// system has one (cleared at logout), else in the user's temporary folder on Windows, else beside
 /// the persistent ones.
@@ -34,7 +38,9 @@ public static class RecoveryCredentials
         using (var writer = new BinaryWriter(File.Create(path + ".tmp")))
         {
             writer.Write(userName);
-            writer.Write(secret);
+            var protectedSecret = ProtectedData.Protect(Encoding.UTF8.GetBytes(secret), null, DataProtectionScope.CurrentUser);
+            writer.Write(protectedSecret.Length);
+            writer.Write(protectedSecret);
         }
         File.Move(path + ".tmp", path, overwrite: true);
     }
@@ -49,7 +55,9 @@ public static class RecoveryCredentials
             var path = PathOf(directory, name);
             if (!File.Exists(path)) continue;
             using var reader = new BinaryReader(File.OpenRead(path));
-            return (reader.ReadString(), reader.ReadString());
+            var userName = reader.ReadString();
+            var protectedSecret = reader.ReadBytes(reader.ReadInt32());
+            return (userName, Encoding.UTF8.GetString(ProtectedData.Unprotect(protectedSecret, null, DataProtectionScope.CurrentUser)));
         }
         return null;
     }
