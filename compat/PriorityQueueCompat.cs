@@ -1,13 +1,11 @@
 // Compatibility for net48, which lacks PriorityQueue<TElement, TPriority>: a binary min-heap with
-// the members the client calls (Enqueue, TryDequeue, Count).
+// the members the client calls (Enqueue, TryDequeue).
 namespace System.Collections.Generic;
 
 internal sealed class PriorityQueue<TElement, TPriority>
 {
     private readonly List<(TElement Element, TPriority Priority)> _heap = [];
     private readonly IComparer<TPriority> _comparer = Comparer<TPriority>.Default;
-
-    public int Count => _heap.Count;
 
     public void Enqueue(TElement element, TPriority priority)
     {

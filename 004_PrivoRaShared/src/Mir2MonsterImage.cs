@@ -2,14 +2,18 @@ namespace PrivoRa.Shared;
 
 /// <summary>
 /// Mir2 monster appearances, stored as the monster definition's Image. Image 3 is the Shinsu,
-/// the only one with the ShinsuAttack form (MonsterPresentationRules).
+/// the only one with the ShinsuAttack form (MonsterPresentationRules). The names are numbered in
+/// text order, except the images that the client also names by number (the Cannibal Plant 13 and
+/// the Frost Tiger 19 in MonsterPresentationCatalog, the Blood Evil Axeman 254 in GameScene): each
+/// takes the place of the name that held its number, and ShinsuHolyBeast, which has a presentation
+/// of its own, comes last.
 /// </summary>
 public enum Mir2MonsterImage : ushort
 {
     Archer = 0,
     ArcherGuard,
     ArmouredAnt,
-    ShinsuHolyBeast = 3,
+    Shinsu = 3,
     ArrowKeeper,
     AssaultWarrior,
     AxeSkeleton,
@@ -19,13 +23,13 @@ public enum Mir2MonsterImage : ushort
     BeetleWarrior,
     BetaEarthSpirit,
     BigCaveBat,
-    BigPoisonousSpider,
+    CannibalPlant = 13,
     BigRat,
     BlackBoar,
     BlackBoar2,
     BlackFirecat,
     BlackFoxman,
-    BlackHammerer,
+    FrostTiger = 19,
     BlackMaggot,
     BlackPig,
     BlackPincerAnt,
@@ -34,7 +38,7 @@ public enum Mir2MonsterImage : ushort
     BlackSnakeMyth,
     BlackWidow,
     BladeSpirit,
-    BloodEvilAxeman,
+    Salamander,
     BlueCaveBeetle,
     BlueFieryArrowSpider,
     BlueFighter,
@@ -56,7 +60,7 @@ public enum Mir2MonsterImage : ushort
     BrownTusk,
     BugBat,
     BugBatMaggot,
-    CannibalPlant,
+    BigPoisonousSpider,
     CastleBridgeArcher,
     CaveBat,
     CaveBeeQueen,
@@ -130,7 +134,7 @@ public enum Mir2MonsterImage : ushort
     FlyingStatue,
     ForestSprite,
     FrostMage,
-    FrostTiger,
+    BlackHammerer,
     FrostYeti,
     FrostiteCaptain,
     GateGuard,
@@ -260,7 +264,7 @@ public enum Mir2MonsterImage : ushort
     RightGuard,
     Rockblaster,
     RoyalGuard,
-    Salamander,
+    BloodEvilAxeman = 254,
     SandCrawler,
     SandMan,
     SandWorm,
@@ -367,5 +371,6 @@ public enum Mir2MonsterImage : ushort
     ZumaArcher,
     ZumaGuardian,
     ZumaStone,
-    ZumaTaurus
+    ZumaTaurus,
+    ShinsuHolyBeast
 }

@@ -14,14 +14,4 @@ public enum MeasuringMode
     Natural
 }
 
-public readonly struct PixelFormat
-{
-    public PixelFormat(Format format, AlphaMode alphaMode)
-    {
-        Format = format;
-        AlphaMode = alphaMode;
-    }
-
-    internal Format Format { get; }
-    internal AlphaMode AlphaMode { get; }
-}
+public readonly record struct PixelFormat(Format Format, AlphaMode AlphaMode);

@@ -38,45 +38,11 @@ public enum WindowAssociationFlags
     IgnoreAltEnter = 1 << 1
 }
 
-public readonly struct Rational
-{
-    public Rational(uint numerator, uint denominator)
-    {
-        Numerator = numerator;
-        Denominator = denominator;
-    }
+public readonly record struct Rational(uint Numerator, uint Denominator);
 
-    internal uint Numerator { get; }
-    internal uint Denominator { get; }
-}
+public readonly record struct SampleDescription(uint Count, uint Quality);
 
-public readonly struct SampleDescription
-{
-    public SampleDescription(uint count, uint quality)
-    {
-        Count = count;
-        Quality = quality;
-    }
-
-    internal uint Count { get; }
-    internal uint Quality { get; }
-}
-
-public readonly struct ModeDescription
-{
-    public ModeDescription(uint width, uint height, Rational refreshRate, Format format)
-    {
-        Width = width;
-        Height = height;
-        RefreshRate = refreshRate;
-        Format = format;
-    }
-
-    internal uint Width { get; }
-    internal uint Height { get; }
-    internal Rational RefreshRate { get; }
-    internal Format Format { get; }
-}
+public readonly record struct ModeDescription(uint Width, uint Height, Rational RefreshRate, Format Format);
 
 public struct SwapChainDescription
 {

@@ -51,35 +51,9 @@ public enum AntialiasMode
     PerPrimitive
 }
 
-public readonly struct BitmapProperties1
-{
-    public BitmapProperties1(PixelFormat pixelFormat, float dpiX, float dpiY, BitmapOptions bitmapOptions = default)
-    {
-        PixelFormat = pixelFormat;
-        DpiX = dpiX;
-        DpiY = dpiY;
-        BitmapOptions = bitmapOptions;
-    }
+public readonly record struct BitmapProperties1(PixelFormat PixelFormat, float DpiX, float DpiY, BitmapOptions BitmapOptions = default);
 
-    internal PixelFormat PixelFormat { get; }
-    internal float DpiX { get; }
-    internal float DpiY { get; }
-    internal BitmapOptions BitmapOptions { get; }
-}
-
-public readonly struct RoundedRectangle
-{
-    public RoundedRectangle(RectangleF rectangle, float radiusX, float radiusY)
-    {
-        Rect = rectangle;
-        RadiusX = radiusX;
-        RadiusY = radiusY;
-    }
-
-    internal RectangleF Rect { get; }
-    internal float RadiusX { get; }
-    internal float RadiusY { get; }
-}
+public readonly record struct RoundedRectangle(RectangleF Rect, float RadiusX, float RadiusY);
 
 public static class D2D1
 {

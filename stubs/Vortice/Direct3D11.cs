@@ -104,31 +104,9 @@ public struct Texture2DDescription
     }
 }
 
-public readonly struct SubresourceData
-{
-    public SubresourceData(nint dataPointer, uint rowPitch, uint slicePitch)
-    {
-        DataPointer = dataPointer;
-        RowPitch = rowPitch;
-        SlicePitch = slicePitch;
-    }
+public readonly record struct SubresourceData(nint DataPointer, uint RowPitch, uint SlicePitch);
 
-    internal nint DataPointer { get; }
-    internal uint RowPitch { get; }
-    internal uint SlicePitch { get; }
-}
-
-public readonly struct MappedSubresource
-{
-    public MappedSubresource(nint dataPointer, uint rowPitch)
-    {
-        DataPointer = dataPointer;
-        RowPitch = rowPitch;
-    }
-
-    public nint DataPointer { get; }
-    public uint RowPitch { get; }
-}
+public readonly record struct MappedSubresource(nint DataPointer, uint RowPitch);
 
 public readonly struct SamplerDescription
 {
@@ -228,7 +206,7 @@ public class ID3D11Device : StandInObject
 
 public class ID3D11DeviceContext : StandInObject
 {
-    public void OMSetRenderTargets(ID3D11RenderTargetView renderTargetView, ID3D11DepthStencilView? depthStencilView = null)
+    public void OMSetRenderTargets(ID3D11RenderTargetView renderTargetView)
     {
     }
 

@@ -62,17 +62,7 @@ public struct Trimming
     public TrimmingGranularity Granularity;
 }
 
-public readonly struct TextRange
-{
-    public TextRange(uint startPosition, uint length)
-    {
-        StartPosition = startPosition;
-        Length = length;
-    }
-
-    internal uint StartPosition { get; }
-    internal uint Length { get; }
-}
+public readonly record struct TextRange(uint StartPosition, uint Length);
 
 public struct TextMetrics
 {

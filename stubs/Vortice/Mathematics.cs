@@ -6,32 +6,7 @@ using System.Drawing;
 namespace Vortice.Mathematics;
 
 /// <summary>A colour with float channels from 0 to 1, laid out as four consecutive floats.</summary>
-public readonly struct Color4 : IEquatable<Color4>
-{
-    public Color4(float r, float g, float b, float a = 1F)
-    {
-        R = r;
-        G = g;
-        B = b;
-        A = a;
-    }
-
-    public float R { get; }
-    public float G { get; }
-    public float B { get; }
-    public float A { get; }
-
-    public bool Equals(Color4 other) => R.Equals(other.R) && G.Equals(other.G) && B.Equals(other.B) && A.Equals(other.A);
-
-    public override bool Equals(object? obj) => obj is Color4 other && Equals(other);
-
-    public override int GetHashCode() =>
-        unchecked((((R.GetHashCode() * 397) ^ G.GetHashCode()) * 397 ^ B.GetHashCode()) * 397 ^ A.GetHashCode());
-
-    public static bool operator ==(Color4 left, Color4 right) => left.Equals(right);
-
-    public static bool operator !=(Color4 left, Color4 right) => !left.Equals(right);
-}
+public readonly record struct Color4(float R, float G, float B, float A = 1F);
 
 public static class Colors
 {
@@ -42,21 +17,7 @@ public static class Colors
 }
 
 /// <summary>The area of the target that drawing maps to, with the full depth range.</summary>
-public readonly struct Viewport
-{
-    public Viewport(float x, float y, float width, float height)
-    {
-        X = x;
-        Y = y;
-        Width = width;
-        Height = height;
-    }
-
-    internal float X { get; }
-    internal float Y { get; }
-    internal float Width { get; }
-    internal float Height { get; }
-}
+public readonly record struct Viewport(float X, float Y, float Width, float Height);
 
 public readonly struct Rect
 {
@@ -74,14 +35,4 @@ public readonly struct Rect
     internal float Height { get; }
 }
 
-public readonly struct SizeI
-{
-    public SizeI(int width, int height)
-    {
-        Width = width;
-        Height = height;
-    }
-
-    internal int Width { get; }
-    internal int Height { get; }
-}
+public readonly record struct SizeI(int Width, int Height);

@@ -15,34 +15,6 @@ public abstract class StandInObject : IDisposable
     }
 }
 
-public readonly struct RawRect
-{
-    public RawRect(int left, int top, int right, int bottom)
-    {
-        Left = left;
-        Top = top;
-        Right = right;
-        Bottom = bottom;
-    }
+public readonly record struct RawRect(int Left, int Top, int Right, int Bottom);
 
-    internal int Left { get; }
-    internal int Top { get; }
-    internal int Right { get; }
-    internal int Bottom { get; }
-}
-
-public readonly struct RawRectF
-{
-    public RawRectF(float left, float top, float right, float bottom)
-    {
-        Left = left;
-        Top = top;
-        Right = right;
-        Bottom = bottom;
-    }
-
-    internal float Left { get; }
-    internal float Top { get; }
-    internal float Right { get; }
-    internal float Bottom { get; }
-}
+public readonly record struct RawRectF(float Left, float Top, float Right, float Bottom);

@@ -1,6 +1,4 @@
 using System.Drawing;
-using System.IO;
-using PrivoRa.AssetLibrary.Runtime;
 using PrivoRa.Client.Graphics;
 using PrivoRa.Client.Patching;
 using PrivoRa.Client.UserInterface;
@@ -543,28 +541,8 @@ internal sealed class MapWindow : GameFloatingWindow, IDisposable
         Marker(_user.Location.X, _user.Location.Y, Colors.White);
     }
 
-    private GraphicsTexture? LoadTexture(AccountMapHistory history)
-    {
-        var path = MapAssetPaths.GetMiniMapLibraryPath(_dataDirectory, history.Profile);
-        if (!File.Exists(path))
-        {
-            PresentationAssetRecovery.LogMissing(path);
-            return null;
-        }
-        try
-        {
-            using var library = RuntimeImageLibrary.Open(path);
-            // Minimap images are found by the map's file name, so the library must be named.
-            if (!library.IsNamed) throw new InvalidDataException("The game minimap library must use named entries.");
-            if (library.TryRead(history.FileName, out RuntimeImage? image)) return _graphicsDevice.CreateTexture(image);
-            PresentationAssetRecovery.LogMissing($"{history.Profile} minimap image '{history.FileName}'");
-        }
-        catch (Exception exception) when (PresentationAssetRecovery.IsRecoverable(exception))
-        {
-            PresentationAssetRecovery.Log(exception, $"{history.Profile} minimap image '{history.FileName}'");
-        }
-        return null;
-    }
+    private GraphicsTexture? LoadTexture(AccountMapHistory history) =>
+        MiniMapRadar.LoadTexture(_graphicsDevice, _dataDirectory, history);
 
     private static (UiTextStyle Title, UiTextStyle Label, UiTextStyle Small) CreateStyles(
         UiRasterizer renderer,

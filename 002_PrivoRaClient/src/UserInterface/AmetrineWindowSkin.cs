@@ -9,10 +9,10 @@ internal sealed class AmetrineWindowSkin(GraphicsDevice graphics)
     /// <summary>
     /// Without a corner size the corners keep the artwork's own border width.
     /// </summary>
-    public void Draw(UiViewport viewport, RectangleF bounds, bool drawShadow = true)
+    public void Draw(UiViewport viewport, RectangleF bounds)
     {
         GraphicsTexture? texture = graphics.InterfaceArtwork.Get(5);
-        Draw(viewport, bounds, texture is null ? 0 : Math.Min(texture.Width, texture.Height) * 0.2F, drawShadow);
+        Draw(viewport, bounds, texture is null ? 0 : Math.Min(texture.Width, texture.Height) * 0.2F);
     }
 
     public void Draw(UiViewport viewport, RectangleF bounds, float cornerSize, bool drawShadow = true)

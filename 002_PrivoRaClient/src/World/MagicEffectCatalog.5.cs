@@ -12,7 +12,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         // The final flag differs per spell: Flaming, Thrusting, HellFire and Smiting pass true,
         // while Dragon and FireBang pass false.
         LoadMir3DirectionalAttack(graphicsDevice, libraries, MagicType.Flaming, Mir3MagicPresentationSection.Spell, 10012, 10, true);
-        LoadMir3DirectionalAttack(graphicsDevice, libraries, MagicType.Thrusting, Mir3MagicPresentationSection.Spell, 25, 10, true);
+        LoadMir3DirectionalAttack(graphicsDevice, libraries, MagicType.Mir3Thrusting, Mir3MagicPresentationSection.Spell, 25, 10, true);
         LoadMir3DirectionalAttack(graphicsDevice, libraries, MagicType.FireBang, Mir3MagicPresentationSection.Spell, 26, 10, false);
         LoadMir3DirectionalAttack(graphicsDevice, libraries, MagicType.HellFire, Mir3MagicPresentationSection.Spell, 35, 10, true);
         LoadMir3DirectionalAttack(graphicsDevice, libraries, MagicType.Smiting, Mir3MagicPresentationSection.Spell, 34, 10, true);
@@ -58,7 +58,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
 
     private void LoadMir3Wizard(GraphicsDevice graphicsDevice, Mir3ImageLibraries libraries)
     {
-        AddSelf(MagicType.FireBall, 1);
+        AddSelf(MagicType.Mir3FireBall, 1);
         AddSelf(MagicType.SummonSkeleton, 41);
         AddSelf(MagicType.SummonSkeletonLord, 39);
         AddSelf(MagicType.PoisonCloud, 67);
@@ -86,7 +86,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         AddSecondarySelf(MagicType.MeteorStrike, Mir3MagicPresentationSection.Spell, 112, false);
         AddSecondarySelf(MagicType.Fimburthvetr, Mir3MagicPresentationSection.Spell, 114, false);
 
-        AddProjectile16(MagicType.FireBall, 1);
+        AddProjectile16(MagicType.Mir3FireBall, 1);
         // SummonSkeleton gets its projectile only when no entry for it exists under variant 0,
         // because Dictionary.Add throws on a duplicate key and would stop the whole load; the same
         // pattern guards the skeleton's persistent target effect further down.
@@ -100,7 +100,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         AddDirectionalProjectile16(MagicType.TriangleBlast, 40);
         AddProjectile16(MagicType.WildBlaster, 113);
         AddDirectionalProjectile16(MagicType.SummonSuccubus, 73);
-        AddPersistent(MagicType.FireBall, EffectRole.Target, Mir3MagicPresentationSection.Explosion, 1);
+        AddPersistent(MagicType.Mir3FireBall, EffectRole.Target, Mir3MagicPresentationSection.Explosion, 1);
         AddPersistent(MagicType.IceStorm, EffectRole.Target, Mir3MagicPresentationSection.Magic, 20);
 
         // Checked separately from the projectile guard, so each of the two SummonSkeleton entries
@@ -225,7 +225,6 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         Add(MagicType.DragonBreath, Mir3MagicPresentationSection.Spell, 121);
         Add(MagicType.VoidJudgment, Mir3MagicPresentationSection.Spell, 122);
         AddProjectile(MagicType.VoidHand, 136);
-        AddProjectile(MagicType.FinalHour, 124);
 
         AddDirectional(MagicType.SoulFireBall, 13);
         // SummonVampire and RedMoonEvil use 16-direction frame sets, while the other Taoist
@@ -237,6 +236,8 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         AddDirectional(MagicType.SearingStorm, 15);
         AddDirectional(MagicType.Revelation, 89);
         AddDirectional(MagicType.NapalmStrike, 94);
+        // Unlike the spells above, FinalHour has no single Spell projectile: its projectile is this
+        // 16-direction set, and a single one would take the same key as its variant 0.
         AddDirectionalProjectile16(MagicType.FinalHour, 124);
         AddTarget(MagicType.Healing, Mir3MagicPresentationSection.Magic, 2, loop: false);
         AddTarget(MagicType.Poisoning, Mir3MagicPresentationSection.Magic, 6, loop: true);

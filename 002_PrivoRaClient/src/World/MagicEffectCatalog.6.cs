@@ -130,7 +130,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
             Light = Mir2Light(MagicType.FrostTiger, Mir2MagicLightRole.Impact)
         };
 
-        _mir2MonsterEffects.Add(
+        if (Presents((Mir2MonsterImage)252, MonsterTriggeredEffectRole.Appear)) _mir2MonsterEffects.Add(
             (Mir2MonsterImage)252,
             LoadMonsterEffect(
                 (Mir2MonsterImage)252,
@@ -152,7 +152,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                 mon22,
                 mon23,
                 mon24));
-        _mir2MonsterEffects.Add(
+        if (Presents((Mir2MonsterImage)225, MonsterTriggeredEffectRole.Appear)) _mir2MonsterEffects.Add(
             (Mir2MonsterImage)225,
             LoadMonsterEffect(
                 (Mir2MonsterImage)225,
@@ -174,7 +174,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                 mon22,
                 mon23,
                 mon24));
-        _mir2MonsterEffects.Add(
+        if (Presents((Mir2MonsterImage)254, MonsterTriggeredEffectRole.Appear)) _mir2MonsterEffects.Add(
             (Mir2MonsterImage)254,
             LoadMonsterEffect(
                 (Mir2MonsterImage)254,
@@ -196,7 +196,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                 mon22,
                 mon23,
                 mon24));
-        _mir2MonsterEffects.Add(
+        if (Presents((Mir2MonsterImage)260, MonsterTriggeredEffectRole.BallLightning)) _mir2MonsterEffects.Add(
             (Mir2MonsterImage)260,
             LoadMonsterEffect(
                 (Mir2MonsterImage)260,
@@ -218,7 +218,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                 mon22,
                 mon23,
                 mon24));
-        _mir2MonsterEffects.Add(
+        if (Presents((Mir2MonsterImage)263, MonsterTriggeredEffectRole.Appear)) _mir2MonsterEffects.Add(
             (Mir2MonsterImage)263,
             LoadMonsterEffect(
                 (Mir2MonsterImage)263,
@@ -289,7 +289,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         // must therefore use a defined MapDirection value, or it finds no entry.
         foreach (var direction in Enum.GetValues<MapDirection>())
         {
-            _mir2MonsterDirectionalEffects.Add(
+            if (Presents((Mir2MonsterImage)175, MonsterTriggeredEffectRole.Appear)) _mir2MonsterDirectionalEffects.Add(
                 ((Mir2MonsterImage)175, direction),
                 LoadMonsterEffect(
                     (Mir2MonsterImage)175,
@@ -311,7 +311,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                     mon22,
                     mon23,
                     mon24));
-            _mir2MonsterDirectionalEffects.Add(
+            if (Presents((Mir2MonsterImage)258, MonsterTriggeredEffectRole.Appear)) _mir2MonsterDirectionalEffects.Add(
                 ((Mir2MonsterImage)258, direction),
                 LoadMonsterEffect(
                     (Mir2MonsterImage)258,
@@ -333,7 +333,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                     mon22,
                     mon23,
                     mon24));
-            _mir2MonsterDirectionalEffects.Add(
+            if (Presents((Mir2MonsterImage)189, MonsterTriggeredEffectRole.Appear)) _mir2MonsterDirectionalEffects.Add(
                 ((Mir2MonsterImage)189, direction),
                 LoadMonsterEffect(
                     (Mir2MonsterImage)189,
@@ -355,7 +355,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                     mon22,
                     mon23,
                     mon24));
-            _mir2MonsterDirectionalEffects.Add(
+            if (Presents((Mir2MonsterImage)256, MonsterTriggeredEffectRole.BallLightning)) _mir2MonsterDirectionalEffects.Add(
                 ((Mir2MonsterImage)256, direction),
                 LoadMonsterEffect(
                     (Mir2MonsterImage)256,
@@ -377,7 +377,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                     mon22,
                     mon23,
                     mon24));
-            _mir2MonsterDirectionalEffects.Add(
+            if (Presents((Mir2MonsterImage)224, MonsterTriggeredEffectRole.Appear)) _mir2MonsterDirectionalEffects.Add(
                 ((Mir2MonsterImage)224, direction),
                 LoadMonsterEffect(
                     (Mir2MonsterImage)224,
@@ -399,7 +399,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                     mon22,
                     mon23,
                     mon24));
-            _mir2MonsterDirectionalEffects.Add(
+            if (Presents((Mir2MonsterImage)259, MonsterTriggeredEffectRole.Appear)) _mir2MonsterDirectionalEffects.Add(
                 ((Mir2MonsterImage)259, direction),
                 LoadMonsterEffect(
                     (Mir2MonsterImage)259,
@@ -421,7 +421,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                     mon22,
                     mon23,
                     mon24));
-            _mir2MonsterDirectionalEffects.Add(
+            if (Presents((Mir2MonsterImage)261, MonsterTriggeredEffectRole.BallLightning)) _mir2MonsterDirectionalEffects.Add(
                 ((Mir2MonsterImage)261, direction),
                 LoadMonsterEffect(
                     (Mir2MonsterImage)261,
@@ -443,7 +443,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                     mon22,
                     mon23,
                     mon24));
-            _mir2MonsterProjectiles.Add(
+            if (Presents((Mir2MonsterImage)205, MonsterTriggeredEffectRole.Projectile)) _mir2MonsterProjectiles.Add(
                 ((Mir2MonsterImage)205, direction),
                 LoadMonsterEffect(
                     (Mir2MonsterImage)205,
@@ -465,7 +465,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                     mon22,
                     mon23,
                     mon24));
-            _mir2MonsterProjectiles.Add(
+            if (Presents((Mir2MonsterImage)173, MonsterTriggeredEffectRole.Projectile)) _mir2MonsterProjectiles.Add(
                 ((Mir2MonsterImage)173, direction),
                 LoadMonsterEffect(
                     (Mir2MonsterImage)173,
@@ -487,7 +487,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                     mon22,
                     mon23,
                     mon24));
-            _mir2MonsterProjectiles.Add(
+            if (Presents((Mir2MonsterImage)231, MonsterTriggeredEffectRole.Projectile)) _mir2MonsterProjectiles.Add(
                 ((Mir2MonsterImage)231, direction),
                 LoadMonsterEffect(
                     (Mir2MonsterImage)231,
@@ -513,9 +513,10 @@ internal sealed partial class MagicEffectCatalog : IDisposable
 
         foreach (var monster in Mir2ProjectileMonsters)
         {
-            // Single throws unless the Stand form declares exactly one Projectile triggered
-            // effect. A monster in this list with no such entry, or with two, fails the whole
-            // load.
+            // A monster that the catalogue does not present with a Projectile gets no bank. Single
+            // still throws when its presentation declares two, which fails the whole load.
+            if (!Presents(monster, MonsterTriggeredEffectRole.Projectile))
+                continue;
             var directionCount = MonsterPresentationCatalog.Get(MirProfile.Mir2, (ushort)monster, MonsterForm.Normal)
                 .TriggeredEffects.Single(candidate => candidate.Role == MonsterTriggeredEffectRole.Projectile)
                 .DirectionCount;
@@ -553,7 +554,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
 
         // Image 213 gets two magic effects and both teleport animations. The teleport-out and
         // teleport-in effects are stored in fields and are not keyed by spell.
-        _mir2MonsterMagicEffects.Add(
+        if (Presents((Mir2MonsterImage)213, MonsterTriggeredEffectRole.PrimaryMagic)) _mir2MonsterMagicEffects.Add(
             ((Mir2MonsterImage)213, MagicType.MagicShield),
             LoadTeleportMonsterEffect(
                 (Mir2MonsterImage)213,
@@ -574,7 +575,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                 mon22,
                 mon23,
                 mon24));
-        _mir2MonsterMagicEffects.Add(
+        if (Presents((Mir2MonsterImage)213, MonsterTriggeredEffectRole.SecondaryMagic)) _mir2MonsterMagicEffects.Add(
             ((Mir2MonsterImage)213, MagicType.TaoistCompanion),
             LoadTeleportMonsterEffect(
                 (Mir2MonsterImage)213,
@@ -595,7 +596,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                 mon22,
                 mon23,
                 mon24));
-        _redFoxTeleportOut =
+        if (Presents((Mir2MonsterImage)213, MonsterTriggeredEffectRole.TeleportOut)) _redFoxTeleportOut =
             LoadTeleportMonsterEffect(
                 (Mir2MonsterImage)213,
                 MonsterTriggeredEffectRole.TeleportOut,
@@ -615,7 +616,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                 mon22,
                 mon23,
                 mon24);
-        _redFoxTeleportIn =
+        if (Presents((Mir2MonsterImage)213, MonsterTriggeredEffectRole.TeleportIn)) _redFoxTeleportIn =
             LoadTeleportMonsterEffect(
                 (Mir2MonsterImage)213,
                 MonsterTriggeredEffectRole.TeleportIn,
@@ -637,7 +638,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                 mon24);
         // Image 231 is also registered as a directional projectile above. These entries add its
         // primary and secondary impacts, keyed by spell.
-        _mir2MonsterMagicEffects.Add(
+        if (Presents((Mir2MonsterImage)231, MonsterTriggeredEffectRole.PrimaryImpact)) _mir2MonsterMagicEffects.Add(
             ((Mir2MonsterImage)231, MagicType.SoulFireBall),
             LoadTeleportMonsterEffect(
                 (Mir2MonsterImage)231,
@@ -658,7 +659,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                 mon22,
                 mon23,
                 mon24));
-        _mir2MonsterMagicEffects.Add(
+        if (Presents((Mir2MonsterImage)231, MonsterTriggeredEffectRole.SecondaryImpact)) _mir2MonsterMagicEffects.Add(
             ((Mir2MonsterImage)231, MagicType.Curse),
             LoadTeleportMonsterEffect(
                 (Mir2MonsterImage)231,
@@ -679,6 +680,12 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                 mon22,
                 mon23,
                 mon24));
+
+        // The catalogue presents only part of the Mir 2 monsters, so an effect is loaded only for
+        // a monster whose presentation declares it; a monster without a presentation is never drawn.
+        static bool Presents(Mir2MonsterImage image, MonsterTriggeredEffectRole role) =>
+            MonsterPresentationCatalog.TryGet(MirProfile.Mir2, (ushort)image, MonsterForm.Normal, out MonsterPresentation presentation) &&
+            presentation.TriggeredEffects.Any(candidate => candidate.Role == role);
 
         // Both helpers take every library but Magic, which they read from this method.
         Animation LoadMonsterEffect(
@@ -824,7 +831,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
     {
         LoadDirectionalAttack(graphicsDevice, magic, "Magic", MagicType.Fencing, 1820, 10, 6, 600);
         LoadDirectionalAttack(graphicsDevice, magic, "Magic", MagicType.Slaying, 2190, 10, 6, 600);
-        LoadDirectionalAttack(graphicsDevice, magic, "Magic", MagicType.Thrusting, 2560, 10, 6, 600);
+        LoadDirectionalAttack(graphicsDevice, magic, "Magic", MagicType.Mir2Thrusting, 2560, 10, 6, 600);
         LoadDirectionalAttack(graphicsDevice, magic2, "Magic2", MagicType.HalfMoon, 220, 20, 6, 600);
         LoadDirectionalAttack(graphicsDevice, magic, "Magic", MagicType.DestructiveBlow, 3480, 10, 6, 600);
         LoadDirectionalAttack(graphicsDevice, magic2, "Magic2", MagicType.Backstab, 40, 10, 6, 600);
@@ -866,7 +873,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
             MagicType.IllusionShield,
             Load(graphicsDevice, magic2, "Magic2", 1520, 20, 1600, false));
         _selfAnimations.Add(
-            MagicType.FireBurst,
+            MagicType.Mir2FireBurst,
             Load(graphicsDevice, magic2, "Magic2", 1510, 10, 800, false));
         _entrapmentImpact = Load(graphicsDevice, magic2, "Magic2", 1010, 20, 1500, false);
         // Each facing uses 15 frames at a stride of 20, starting at image 740 + direction × 20.
@@ -892,7 +899,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         void AddEffect(MagicType type, EffectRole role, EffectImageLibrary library, string libraryName, int start, int frames, int duration) =>
             _effects.Add((type, role), Load(graphicsDevice, library, libraryName, start, frames, duration, false));
 
-        AddSelf(MagicType.FireBall, magic, "Magic", 0, 10, 600);
+        AddSelf(MagicType.Mir2FireBall, magic, "Magic", 0, 10, 600);
         AddSelf(MagicType.Repulsion, magic, "Magic", 900, 6, 600);
         AddSelf(MagicType.Thunderbolt, magic, "Magic", 1560, 10, 1000);
         AddSelf(MagicType.ElectricShock, magic, "Magic", 400, 10, 600);
@@ -920,10 +927,10 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         // FireStorm uses a stride of 20 images per direction and 10 frames.
         LoadDirectionalWizard(graphicsDevice, magic, "Magic", MagicType.FireStorm, 970, 20, 10, 600, _directionalEffects);
         // These three 16-direction projectile sets share one table, keyed apart by spell type.
-        LoadDirectionalProjectile16(graphicsDevice, magic, "Magic", MagicType.FireBall, 10, 10, 5, 600, _projectiles16);
+        LoadDirectionalProjectile16(graphicsDevice, magic, "Magic", MagicType.Mir2FireBall, 10, 10, 5, 600, _projectiles16);
         LoadDirectionalProjectile16(graphicsDevice, magic, "Magic", MagicType.ElectricShock, 410, 10, 5, 600, _projectiles16);
         LoadDirectionalProjectile16(graphicsDevice, magic2, "Magic2", MagicType.FrostTiger, 410, 10, 4, 600, _projectiles16);
-        AddEffect(MagicType.FireBall, EffectRole.Target, magic, "Magic", 170, 10, 500);
+        AddEffect(MagicType.Mir2FireBall, EffectRole.Target, magic, "Magic", 170, 10, 500);
         AddEffect(MagicType.Thunderbolt, EffectRole.Target, magic, "Magic", 1570, 10, 1000);
         AddEffect(MagicType.ElectricShock, EffectRole.Target, magic, "Magic", 570, 10, 500);
         AddEffect(MagicType.FrostTiger, EffectRole.Target, magic2, "Magic2", 570, 10, 500);

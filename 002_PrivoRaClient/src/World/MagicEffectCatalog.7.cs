@@ -68,7 +68,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         AddSelf(MagicType.SoulBlaze, magic, "Magic", 600, 10, 600);
         AddSelf(MagicType.Curse, magic, "Magic", 1500, 10, 600);
         AddSelf(MagicType.Hemming, magic2, "Magic2", 0, 10, 600);
-        AddSelf(MagicType.PoisonCloud, magic, "Magic", 1520, 10, 600);
+        AddSelf(MagicType.Mir2PoisonCloud, magic, "Magic", 1520, 10, 600);
         AddSelf(MagicType.FireStorm, magic, "Magic", 3990, 10, 1000);
         AddSelf(MagicType.FrostBiteSelf, magic2, "Magic2", 190, 6, 600);
         AddSelf(MagicType.PoisonOfFrost, magic, "Magic", 1380, 10, 600);

@@ -1462,9 +1462,9 @@ internal sealed partial class MapRenderer : IDisposable
     }
 
     /// <summary>
-    /// Blended middle and front layers marked to draw on the floor glow on the terrain, under every
-    /// object, placed by their image offsets. Rows run to the extended bottom because tall images
-    /// reach up into view.
+    /// Middle and front layers marked to draw on the floor, blended or not, go on the terrain,
+    /// under every object, placed by their image offsets. Rows run to the extended bottom because
+    /// tall images reach up into view.
     /// </summary>
     private void DrawFloorAnimations(
         GraphicsDevice graphicsDevice,
@@ -1473,22 +1473,29 @@ internal sealed partial class MapRenderer : IDisposable
         Rectangle visible,
         int extendedBottom,
         long animationFrame)
+        => DrawMiddleAndFrontLayers(graphicsDevice, viewport,
+            Rectangle.FromLTRB(floorBounds.Left, floorBounds.Top, visible.Right, extendedBottom), animationFrame,
+            static layer => layer.DrawOnFloor);
+
+    /// <summary>Each cell's middle, then front layer that include accepts, placed by its image offset.</summary>
+    private void DrawMiddleAndFrontLayers(
+        GraphicsDevice graphicsDevice, UiViewport viewport, Rectangle cells, long animationFrame, Func<MapRenderLayer, bool> include)
     {
-        for (int y = floorBounds.Top; y < extendedBottom; y++)
+        for (int y = cells.Top; y < cells.Bottom; y++)
         {
-            for (int x = floorBounds.Left; x < visible.Right; x++)
+            for (int x = cells.Left; x < cells.Right; x++)
             {
                 if (!_presentation.TryGetCell(x, y, out MapRenderCell cell))
                 {
                     continue;
                 }
 
-                if (cell.Middle is { DrawOnFloor: true } middle)
+                if (cell.Middle is { } middle && include(middle))
                 {
                     DrawCellLayer(graphicsDevice, viewport, middle, x, y, animationFrame);
                 }
 
-                if (cell.Front is { DrawOnFloor: true } front)
+                if (cell.Front is { } front && include(front))
                 {
                     DrawCellLayer(graphicsDevice, viewport, front, x, y, animationFrame);
                 }
@@ -3017,28 +3024,9 @@ internal sealed partial class MapRenderer : IDisposable
         Rectangle visible,
         int extendedBottom,
         long animationFrame)
-    {
-        for (int y = visible.Top; y < extendedBottom; y++)
-        {
-            for (int x = visible.Left; x < visible.Right; x++)
-            {
-                if (!_presentation.TryGetCell(x, y, out MapRenderCell cell))
-                {
-                    continue;
-                }
-
-                if (cell.Middle is { Blend: true, DrawOnFloor: false } middle)
-                {
-                    DrawCellLayer(graphicsDevice, viewport, middle, x, y, animationFrame);
-                }
-
-                if (cell.Front is { Blend: true, DrawOnFloor: false } front)
-                {
-                    DrawCellLayer(graphicsDevice, viewport, front, x, y, animationFrame);
-                }
-            }
-        }
-    }
+        => DrawMiddleAndFrontLayers(graphicsDevice, viewport,
+            Rectangle.FromLTRB(visible.Left, visible.Top, visible.Right, extendedBottom), animationFrame,
+            static layer => layer is { Blend: true, DrawOnFloor: false });
 
     private void DrawObjectLights(GraphicsDevice graphicsDevice, UiViewport viewport)
     {

@@ -582,7 +582,7 @@ internal sealed class MiniMapRadar : GameFloatingWindow, IDisposable
         _texture?.Dispose();
     }
 
-    private static GraphicsTexture? LoadTexture(GraphicsDevice graphicsDevice, string dataDirectory, AccountMapHistory history)
+    internal static GraphicsTexture? LoadTexture(GraphicsDevice graphicsDevice, string dataDirectory, AccountMapHistory history)
     {
         string path = MapAssetPaths.GetMiniMapLibraryPath(dataDirectory, history.Profile);
         if (!File.Exists(path))

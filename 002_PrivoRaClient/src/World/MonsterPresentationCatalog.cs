@@ -26,4 +26,7 @@ internal static partial class MonsterPresentationCatalog
 
         return presentation;
     }
+
+    public static bool TryGet(MirProfile profile, ushort image, MonsterForm form, out MonsterPresentation presentation)
+        => Presentations.TryGetValue(new MonsterPresentationKey(profile, image, form), out presentation);
 }

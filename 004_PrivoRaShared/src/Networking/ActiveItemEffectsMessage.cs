@@ -17,18 +17,6 @@ public readonly record struct ActiveItemEffectsMessage(IReadOnlyList<ActiveItemE
 {
     public const int MaximumEffects = 64;
 
-    public void Write(PacketWriter writer)
-    {
-        writer.WriteInt32(Effects.Count);
-        foreach (var effect in Effects)
-        {
-            writer.WriteInt64(effect.ItemDefinitionId);
-            writer.WriteByte((byte)effect.Stat);
-            writer.WriteInt32(effect.Amount);
-            writer.WriteInt64(effect.RemainingMilliseconds);
-        }
-    }
-
     public static ActiveItemEffectsMessage Read(ReadOnlySpan<byte> payload)
     {
         var reader = new PacketReader(payload);

@@ -15,7 +15,6 @@ public static class CombatRules
     public const int MinimumAttackIntervalMilliseconds = 600;
     public const int AttackSpeedBonusPercentPerPoint = 5;
     public const int FuryBonusPercentPerPower = 10;
-    public const int NaturalRegenerationIntervalMilliseconds = 8_000;
     public const int ProjectileMillisecondsPerCell = 48;
 
     /// <summary>
