@@ -1,5 +1,5 @@
-using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using PrivoRa.Client;
 using PrivoRa.Client.Patching;
@@ -31,25 +31,26 @@ public sealed class BootstrapTests
         using var view = new BootstrapView([present, missing], () => completed++);
         var status = view.Controls.OfType<Label>().Single();
 
-        Pump(TimeSpan.FromMilliseconds(700));
+        Tick(view);
+        Tick(view);
         Assert.Equal(0, completed);
         Assert.Equal("Required game files are missing and patching is not active.", status.Text);
 
         File.WriteAllText(missing, "");
-        Pump(TimeSpan.FromMilliseconds(700));
+        Tick(view);
+        Tick(view);
         Assert.Equal(1, completed);
         Assert.Equal("Starting PrivoRa...", status.Text);
         File.Delete(present);
         File.Delete(missing);
     }
 
-    private static void Pump(TimeSpan duration)
+    /// <summary>
+    /// Raises the tick of the view's poll timer, as the window's message loop does every 250 ms.
+    /// </summary>
+    private static void Tick(BootstrapView view)
     {
-        var watch = Stopwatch.StartNew();
-        while (watch.Elapsed < duration)
-        {
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
+        var timer = typeof(BootstrapView).GetField("_timer", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(view);
+        typeof(System.Windows.Forms.Timer).GetMethod("OnTick", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(timer, [EventArgs.Empty]);
     }
 }
