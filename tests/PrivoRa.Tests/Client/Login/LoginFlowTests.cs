@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Reflection;
+using System.Windows.Forms;
 using PrivoRa.Client;
 using PrivoRa.Client.Audio;
 using PrivoRa.Client.Graphics;
@@ -7,6 +8,7 @@ using PrivoRa.Client.Networking;
 using PrivoRa.Client.Scenes;
 using PrivoRa.Client.UserInterface;
 using PrivoRa.Client.World;
+using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 using Xunit;
@@ -172,6 +174,38 @@ public sealed class LoginFlowTests : IDisposable
         PumpUntil(() => select.DeleteConfirmationOpen);
         Perform(SelectionAction.ConfirmCharacterTakeover);
         Assert.Equal(DisconnectReason.CharacterTakenOver, DisconnectMessage.Read(other.Expect(NetworkMessageId.Disconnect)).Reason);
+    }
+
+    [Fact]
+    public void StartGame_GameReadyLoadsTheGameScene_AndAStepIsAnsweredOnceTheServerHasGameLoaded()
+    {
+        using (var other = new Connection(_server)) other.SignIn("gil@example.com");
+        SignIn("gil@example.com", "password1");
+        PumpUntil(() => Scene() == "Select");
+        var select = Get<SelectScene>("_selectScene");
+        select.OpenCharacterCreation();
+        NameCharacter(select, "Gilda");
+        PumpUntil(() => Roster().Count == 1);
+
+        Perform(SelectionAction.StartGame);
+        PumpUntil(() => Scene() == "Game");
+        Assert.Equal(ConnectionStage.Game, Get<LoginNetworkClient>("_networkClient").Stage);
+
+        // The left button held three cells right of the character, as ProcessFrame runs the scene;
+        // the stand-in moves a character only once its GameLoaded has arrived.
+        var scene = Get<GameScene>("_gameScene");
+        var user = Get<UserObject>(scene, "_user");
+        var start = user.Location;
+        var bounds = scene.Viewport.Bounds;
+        scene.PointerDown(MouseButtons.Left, scene.Viewport.Scale.ToPhysical(new PointF(bounds.Left + bounds.Width / 2 + 3 * 48, bounds.Top + bounds.Height / 2)), 1, false, false, false);
+        PumpUntil(() =>
+        {
+            Call("ProcessGameAction", scene.Update(ClientFrameTime.Capture(), true, false, false, false));
+            return user.HasOutstandingAction;
+        });
+        scene.PointerUp(MouseButtons.Left);
+        PumpUntil(() => !user.HasOutstandingAction);
+        Assert.Equal(new Point(start.X + 1, start.Y), user.Location);
     }
 
     [Fact]

@@ -197,6 +197,36 @@ public sealed class RankingAndObservationTests : IDisposable
         Assert.False(Get<ApplicationMessageBox>("_messageBox").IsOpen);
     }
 
+    [Fact]
+    public void Observing_LoadsTheWatchedWorld_AndTheWatchedPlayersMovesArriveWrappedInObservationFrames()
+    {
+        Call("BeginObservation", 7L);
+        var observation = Observation!;
+        Expect(NetworkMessageId.ClientHello, Pump);
+        _server.Send(NetworkMessageId.ServerHello, new ServerHelloMessage(291, NetworkProtocol.CoreVersion).Write);
+        Expect(NetworkMessageId.ObservationStart, Pump);
+        _server.Send(NetworkMessageId.ObservationStartResult, new ObservationStartResultMessage(ObservationStartResult.Success).Write);
+        _server.Send(NetworkMessageId.ObservationReady, new ObservationReadyMessage(new GameReadyMessage(3, 40, 7, "Player7", MirProfile.Mir3,
+            CharacterClass.Warrior, CharacterGender.Male, 0, 0, -1, 0, 0, 0, 0, 0, 20, 20, 10, 10, 1, 0, 100, MapDirection.Down, 0, 50, 50, false)).Write);
+        PumpUntil(() => Get<GameReadyMessage?>("_pendingObservationReady") is not null);
+
+        // Map 0 is built by the client itself; the load is acknowledged with the server's load id.
+        Call("ProcessObservationLoad");
+        Assert.Equal(3, ObservationLoadedMessage.Read(Expect(NetworkMessageId.ObservationLoaded)).LoadId);
+        Observed(NetworkMessageId.InventorySnapshot, new InventorySnapshotMessage(7, 0, 40, 0, 20, [], [], [], []).Write);
+        Observed(NetworkMessageId.PlayerStats, new PlayerStatsMessage(new Stats(), new Stats()).Write);
+        PumpUntil(() => observation.Stage == ConnectionStage.Observing);
+        Assert.Equal(ConnectionStage.Observing, observation.Stage);
+
+        var watched = (PrivoRa.Client.World.Objects.UserObject)Field(observation.Scene, "_user").GetValue(observation.Scene)!;
+        Observed(NetworkMessageId.ObjectMovement, new ObjectMovementMessage(40, 51, 50, MapDirection.Right, 1, false).Write);
+        PumpUntil(() => watched.Location == new Point(51, 50));
+        Assert.Equal(new Point(51, 50), watched.Location);
+    }
+
+    private void Observed(NetworkMessageId messageId, Action<PacketWriter> write) =>
+        _server.Send(NetworkMessageId.ObservationFrame, new ObservationFrameMessage(messageId, PrivoRa.Tests.Shared.Wire.Bytes(write)).Write);
+
     private void Pump() => Call("ProcessObservationNetwork");
 
     private void PumpUntil(Func<bool> done)
