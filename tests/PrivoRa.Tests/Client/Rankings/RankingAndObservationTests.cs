@@ -220,8 +220,8 @@ public sealed class RankingAndObservationTests : IDisposable
 
         var watched = (PrivoRa.Client.World.Objects.UserObject)Field(observation.Scene, "_user").GetValue(observation.Scene)!;
         Observed(NetworkMessageId.ObjectMovement, new ObjectMovementMessage(40, 51, 50, MapDirection.Right, 1, false).Write);
-        PumpUntil(() => watched.Location == new Point(51, 50));
-        Assert.Equal(new Point(51, 50), watched.Location);
+        PumpUntil(() => watched.FinalLocation == new Point(51, 50));
+        Assert.Equal(new Point(51, 50), watched.FinalLocation);
     }
 
     private void Observed(NetworkMessageId messageId, Action<PacketWriter> write) =>
