@@ -115,6 +115,35 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
             case NetworkMessageId.MountToggle:
                 ToggleMount(session, MountToggleMessage.Read(payload));
                 break;
+            case NetworkMessageId.MountOpen:
+                MountOpenMessage.Read(payload);
+                SendMountState(session);
+                break;
+            case NetworkMessageId.MountPurchase:
+                PurchaseMount(session, MountPurchaseMessage.Read(payload));
+                break;
+            case NetworkMessageId.MountUpgrade:
+                UpgradeMount(session, MountUpgradeMessage.Read(payload));
+                break;
+            case NetworkMessageId.MountEquip:
+                EquipMount(session, MountEquipMessage.Read(payload));
+                break;
+            case NetworkMessageId.CompanionOpen:
+                CompanionOpenMessage.Read(payload);
+                SendCompanionState(session);
+                break;
+            case NetworkMessageId.CompanionUnlock:
+                UnlockCompanion(session, CompanionUnlockMessage.Read(payload));
+                break;
+            case NetworkMessageId.CompanionSelect:
+                SelectCompanion(session, CompanionSelectMessage.Read(payload));
+                break;
+            case NetworkMessageId.CompanionAdopt:
+                AdoptCompanion(session, CompanionAdoptMessage.Read(payload));
+                break;
+            case NetworkMessageId.CompanionAppearance:
+                ChangeCompanionAppearance(session, CompanionAppearanceMessage.Read(payload));
+                break;
             case NetworkMessageId.GroupAllowChange:
                 ChangeGroupAllow(session, GroupAllowChangeMessage.Read(payload));
                 break;

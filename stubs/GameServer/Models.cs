@@ -38,6 +38,7 @@ internal sealed class Character
     public MapDirection Direction { get; set; } = MapDirection.Down;
     public bool Observable { get; set; }
     public bool AllowGroup { get; set; } = true;
+    public long Gold { get; set; }
     /// <summary>The connection playing this character, from StartGame until it leaves the world.</summary>
     public Session? Session { get; set; }
 }

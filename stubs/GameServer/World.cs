@@ -56,6 +56,7 @@ internal sealed partial class GameServer
             session.Send(NetworkMessageId.PlayerSpawn, Spawn(other).Write);
             other.Send(NetworkMessageId.PlayerSpawn, Spawn(session).Write);
         }
+        ShowCompanions(session);
     }
 
     private void Move(Session session, MovementRequestMessage request)
@@ -69,7 +70,7 @@ internal sealed partial class GameServer
             result = new(request.Sequence, MovementResult.Accepted, character.X, character.Y, character.Direction, 0);
         }
         else if (MovementRules.TryResolvePlayerInput(VoidMap, (x, y) => IsOccupied(x, y, session), character.X, character.Y,
-            request.Direction, request.Distance, out var direction, out var distance, out var destination))
+            request.Direction, AllowedDistance(character, request.Distance), out var direction, out var distance, out var destination))
         {
             (character.X, character.Y, character.Direction) = (destination.X, destination.Y, direction);
             result = new(request.Sequence, MovementResult.Accepted, character.X, character.Y, direction, distance);
@@ -80,6 +81,7 @@ internal sealed partial class GameServer
         if (result.Result == MovementResult.Accepted)
             Broadcast(session, NetworkMessageId.ObjectMovement,
                 new ObjectMovementMessage(session.ObjectId, character.X, character.Y, character.Direction, result.Distance, false).Write);
+        if (result.Result == MovementResult.Accepted) FollowOwner(session);
     }
 
     /// <summary>A swing at the air: there is nothing to hit on map 0, and no magic is learned.</summary>
@@ -128,12 +130,6 @@ internal sealed partial class GameServer
                 session.Character!.X, session.Character.Y, session.Character.Direction).Write);
     }
 
-    private void ToggleMount(Session session, MountToggleMessage request)
-    {
-        if (session.Stage == ConnectionStage.Game)
-            session.Send(NetworkMessageId.MountToggleResult, new MountToggleResultMessage(request.Sequence, MountToggleResult.NoMountEquipped, false).Write);
-    }
-
     private void ChangeGroupAllow(Session session, GroupAllowChangeMessage request)
     {
         session.Character!.AllowGroup = request.Allow;
@@ -157,6 +153,8 @@ internal sealed partial class GameServer
         EndObservations(session, ObservationEndReason.TargetOffline);
         if (session.Stage == ConnectionStage.Game)
             Broadcast(session, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(session.ObjectId).Write);
+        _mounted.Remove(character);
+        Dismiss(session, toOwner: false);
         character.Session = null;
         session.Character = null;
     }
@@ -214,7 +212,7 @@ internal sealed partial class GameServer
     {
         var character = session.Character!;
         return new(session.ObjectId, character.Name, character.Profile, character.Class, character.Gender, character.Hair, 0,
-            -1, 0, 0, 0, 0, -1, 0, character.X, character.Y, character.Direction, false, PlayerCriminality.Innocent,
+            -1, 0, 0, 0, 0, MountShape(character), 0, character.X, character.Y, character.Direction, false, PlayerCriminality.Innocent,
             string.Empty, IsTopRanked(character));
     }
 }

@@ -1,0 +1,251 @@
+// Stand-in for the PrivoRa game server: companions. The account unlocks companion appearances and
+// adopts named companions with a character's gold; a character summons one (CompanionSelect), which
+// appears beside it and follows it; bonuses at levels 3, 5, 7 and 10 are rolled and rerolled with
+// elixirs, all as Shared's companion rules say.
+using System.Drawing;
+using PrivoRa.Shared;
+using PrivoRa.Shared.Networking;
+using PrivoRa.Shared.World;
+
+namespace PrivoRa.GameServer;
+
+/// <summary>An adopted companion; AssignedCharacter is the character that has it summoned.</summary>
+internal sealed class OwnedCompanion(long id, long appearanceId, string name)
+{
+    public long Id { get; } = id;
+    public long AppearanceId { get; set; } = appearanceId;
+    public string Name { get; } = name;
+    public int Level { get; set; } = 1;
+    public int Experience { get; set; }
+    public int Hunger { get; set; } = CompanionProgressionRules.MaximumHunger(1);
+    /// <summary>The bonus of each milestone level (3, 5, 7, 10), empty until the level is reached.</summary>
+    public Dictionary<int, Stats> Bonuses { get; } = CompanionBonusRules.Levels.ToDictionary(level => level, _ => new Stats());
+    public Dictionary<int, CompanionRerollProgress> Rerolls { get; } = [];
+    public Character? AssignedCharacter { get; set; }
+}
+
+/// <summary>A summoned companion in the world.</summary>
+internal sealed class CompanionInWorld(long objectId, OwnedCompanion companion, int x, int y)
+{
+    public long ObjectId { get; } = objectId;
+    public OwnedCompanion Companion { get; } = companion;
+    public int X { get; set; } = x;
+    public int Y { get; set; } = y;
+    public MapDirection Direction { get; set; } = MapDirection.Down;
+    /// <summary>When the companion's progression was last brought up to date.</summary>
+    public DateTime LastTick { get; set; } = DateTime.UtcNow;
+}
+
+internal sealed partial class GameServer
+{
+    /// <summary>The starter appearance (Mir3, no prerequisite) and one to unlock after it.</summary>
+    private static readonly CompanionDefinition[] CompanionDefinitions =
+    [
+        new(1, CompanionRules.StarterSkinProfile, "Lotus", "A quiet flower that follows its owner.", 0, 1_000, 0,
+            CompanionRules.DefaultMoveDelayMilliseconds, CompanionRules.DefaultViewRange, new(), new(), new()),
+        new(2, MirProfile.Mir2, "Sunflower", "A bright flower that turns to its owner.", 1, 3_000, 1,
+            CompanionRules.DefaultMoveDelayMilliseconds, CompanionRules.DefaultViewRange, new(), new(), new()),
+    ];
+    /// <summary>The experience a summoned, fed companion gains each progression tick.</summary>
+    private const int CompanionTickExperience = 100;
+
+    private readonly Dictionary<Account, List<OwnedCompanion>> _companions = [];
+    private readonly Dictionary<Account, HashSet<long>> _unlockedCompanions = [];
+    private readonly Dictionary<Session, CompanionInWorld> _summoned = [];
+    private long _nextCompanionId;
+
+    private List<OwnedCompanion> Companions(Account account) =>
+        _companions.TryGetValue(account, out var companions) ? companions : _companions[account] = [];
+
+    private HashSet<long> UnlockedCompanions(Account account) =>
+        _unlockedCompanions.TryGetValue(account, out var unlocked) ? unlocked : _unlockedCompanions[account] = [];
+
+    private OwnedCompanion? SummonedCompanion(Character character) =>
+        Companions(character.Account).FirstOrDefault(companion => companion.AssignedCharacter == character);
+
+    private void SendCompanionState(Session session)
+    {
+        var character = session.Character!;
+        foreach (var summoned in _summoned.Values) Progress(summoned);
+        var unlocked = UnlockedCompanions(character.Account);
+        var entries = CompanionDefinitions.Select(definition => new CompanionWindowEntry(definition, unlocked.Contains(definition.Id))).ToArray();
+        var owned = Companions(character.Account).Select(companion => new CompanionInstanceEntry(companion.Id, companion.AppearanceId,
+            companion.AssignedCharacter?.Name ?? string.Empty, companion.Name, companion.Level, companion.Experience, companion.Hunger,
+            companion.Bonuses[3], companion.Bonuses[5], companion.Bonuses[7], companion.Bonuses[10])).ToArray();
+        session.Send(NetworkMessageId.CompanionState, new CompanionStateMessage(character.Gold, SummonedCompanion(character)?.Id ?? 0, entries, owned).Write);
+    }
+
+    private void UnlockCompanion(Session session, CompanionUnlockMessage request)
+    {
+        var character = session.Character!;
+        var unlocked = UnlockedCompanions(character.Account);
+        var definition = CompanionDefinitions.Where(value => value.Id == request.CompanionId).Select(value => (CompanionDefinition?)value).SingleOrDefault();
+        CompanionUnlockResult result = definition is null ? CompanionUnlockResult.Unavailable
+            : unlocked.Contains(definition.Value.Id) ? CompanionUnlockResult.AlreadyUnlocked
+            : definition.Value.PreviousCompanionId != 0 && !unlocked.Contains(definition.Value.PreviousCompanionId) ? CompanionUnlockResult.PreviousCompanionRequired
+            : character.Gold < definition.Value.Price ? CompanionUnlockResult.InsufficientGold
+            : CompanionUnlockResult.Success;
+        session.Log($"companion unlock {request.CompanionId}: {result}");
+        if (result == CompanionUnlockResult.Success)
+        {
+            SpendGold(session, definition!.Value.Price);
+            unlocked.Add(definition.Value.Id);
+        }
+        session.Send(NetworkMessageId.CompanionUnlockResult, new CompanionUnlockResultMessage(result).Write);
+        SendCompanionState(session);
+    }
+
+    /// <summary>A new companion of the starter appearance, which the adoption unlocks.</summary>
+    private void AdoptCompanion(Session session, CompanionAdoptMessage request)
+    {
+        var character = session.Character!;
+        var companions = Companions(character.Account);
+        var starter = CompanionDefinitions.Single(value => value.Profile == CompanionRules.StarterSkinProfile && value.PreviousCompanionId == 0);
+        CompanionAdoptResult result = request.Name.Length > CompanionProgressionRules.MaximumNameLength ? CompanionAdoptResult.Unavailable
+            : companions.Count >= CompanionRules.MaximumOwned ? CompanionAdoptResult.CollectionFull
+            : character.Gold < starter.Price ? CompanionAdoptResult.InsufficientGold
+            : CompanionAdoptResult.Success;
+        session.Log($"companion adopt {request.Name}: {result}");
+        if (result == CompanionAdoptResult.Success)
+        {
+            SpendGold(session, starter.Price);
+            companions.Add(new(++_nextCompanionId, starter.Id, request.Name));
+            UnlockedCompanions(character.Account).Add(starter.Id);
+        }
+        session.Send(NetworkMessageId.CompanionAdoptResult, new CompanionAdoptResultMessage(result).Write);
+        SendCompanionState(session);
+    }
+
+    /// <summary>Companion id 0 dismisses the summoned companion.</summary>
+    private void SelectCompanion(Session session, CompanionSelectMessage request)
+    {
+        var character = session.Character!;
+        var companion = Companions(character.Account).FirstOrDefault(value => value.Id == request.CompanionId);
+        var current = SummonedCompanion(character);
+        CompanionSelectResult result = request.CompanionId != 0 && companion is null ? CompanionSelectResult.Unavailable
+            : companion?.AssignedCharacter is { } holder && holder != character ? CompanionSelectResult.AlreadyInUse
+            // The companion bag belongs to the summoned companion: it must be empty to change it.
+            : current != companion && CompanionBagCount(character) > 0 ? CompanionSelectResult.BagNotEmpty
+            : CompanionSelectResult.Success;
+        session.Log($"companion select {request.CompanionId}: {result}");
+        if (result == CompanionSelectResult.Success && current != companion)
+        {
+            Dismiss(session);
+            if (current is not null) current.AssignedCharacter = null;
+            if (companion is not null)
+            {
+                companion.AssignedCharacter = character;
+                Summon(session);
+            }
+        }
+        session.Send(NetworkMessageId.CompanionSelectResult, new CompanionSelectResultMessage(result).Write);
+        SendCompanionState(session);
+    }
+
+    private void ChangeCompanionAppearance(Session session, CompanionAppearanceMessage request)
+    {
+        var character = session.Character!;
+        var companion = Companions(character.Account).FirstOrDefault(value => value.Id == request.CompanionId);
+        CompanionAppearanceResult result = companion is null || CompanionDefinitions.All(value => value.Id != request.AppearanceDefinitionId) ? CompanionAppearanceResult.Unavailable
+            : !UnlockedCompanions(character.Account).Contains(request.AppearanceDefinitionId) ? CompanionAppearanceResult.Locked
+            : CompanionAppearanceResult.Success;
+        session.Log($"companion appearance {request.CompanionId} -> {request.AppearanceDefinitionId}: {result}");
+        if (result == CompanionAppearanceResult.Success && companion!.AppearanceId != request.AppearanceDefinitionId)
+        {
+            companion.AppearanceId = request.AppearanceDefinitionId;
+            // A summoned companion is shown again in its new appearance.
+            if (companion.AssignedCharacter == character)
+            {
+                Dismiss(session);
+                Summon(session);
+            }
+        }
+        session.Send(NetworkMessageId.CompanionAppearanceResult, new CompanionAppearanceResultMessage(result).Write);
+        SendCompanionState(session);
+    }
+
+    /// <summary>The summoned companion appears on a free cell beside its owner, for everyone on the map.</summary>
+    private void Summon(Session session)
+    {
+        var character = session.Character!;
+        if (session.Stage != ConnectionStage.Game || SummonedCompanion(character) is not { } companion || _summoned.ContainsKey(session)) return;
+        var cell = MovementRules.CardinalDirections.Select(direction => MovementRules.GetOffset(direction))
+            .Select(offset => new Point(character.X + offset.X, character.Y + offset.Y))
+            .FirstOrDefault(point => point.X >= 0 && point.Y >= 0 && point.X < VoidMap.Width && point.Y < VoidMap.Height
+                && !VoidMap.IsBlocked(point.X, point.Y) && !IsOccupied(point.X, point.Y, null));
+        if (cell.IsEmpty) cell = new(character.X, character.Y);
+        var summoned = _summoned[session] = new(++_nextObjectId, companion, cell.X, cell.Y);
+        session.Send(NetworkMessageId.CompanionSpawn, CompanionSpawn(session, summoned).Write);
+        Broadcast(session, NetworkMessageId.CompanionSpawn, CompanionSpawn(session, summoned).Write);
+    }
+
+    /// <summary>The companion leaves the world; its owner is not told when it leaves the world too.</summary>
+    private void Dismiss(Session session, bool toOwner = true)
+    {
+        if (!_summoned.Remove(session, out var summoned)) return;
+        Progress(summoned);
+        if (toOwner) session.Send(NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(summoned.ObjectId).Write);
+        Broadcast(session, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(summoned.ObjectId).Write);
+    }
+
+    private CompanionSpawnMessage CompanionSpawn(Session owner, CompanionInWorld summoned)
+    {
+        var definition = CompanionDefinitions.Single(value => value.Id == summoned.Companion.AppearanceId);
+        return new(summoned.ObjectId, owner.Character!.Id, owner.Character.Name, definition.Id, summoned.Companion.Name,
+            definition.Profile, definition.ImageOffset, summoned.X, summoned.Y, summoned.Direction);
+    }
+
+    /// <summary>After its owner moves, the companion walks toward it until it stands beside it again.</summary>
+    private void FollowOwner(Session session)
+    {
+        if (!_summoned.TryGetValue(session, out var summoned)) return;
+        var character = session.Character!;
+        var gap = Math.Max(Math.Abs(character.X - summoned.X), Math.Abs(character.Y - summoned.Y));
+        if (gap <= 1) return;
+        var toward = MovementRules.GetDirection(character.X - summoned.X, character.Y - summoned.Y);
+        if (!MovementRules.TryResolve(VoidMap, (x, y) => IsOccupied(x, y, null), summoned.X, summoned.Y, toward,
+                (byte)Math.Min(gap - 1, MovementRules.SprintDistance), out var direction, out var distance, out var destination))
+            return;
+        (summoned.X, summoned.Y, summoned.Direction) = (destination.X, destination.Y, direction);
+        var movement = new ObjectMovementMessage(summoned.ObjectId, summoned.X, summoned.Y, direction, distance, false);
+        session.Send(NetworkMessageId.ObjectMovement, movement.Write);
+        Broadcast(session, NetworkMessageId.ObjectMovement, movement.Write);
+    }
+
+    /// <summary>The newcomer sees the companions already summoned, and its own appears for everyone.</summary>
+    private void ShowCompanions(Session session)
+    {
+        foreach (var (owner, summoned) in _summoned)
+            if (owner != session)
+                session.Send(NetworkMessageId.CompanionSpawn, CompanionSpawn(owner, summoned).Write);
+        Summon(session);
+    }
+
+    /// <summary>
+    /// Every progression tick since the last look, a summoned companion with food in it eats one
+    /// point of hunger and gains experience; reaching a bonus level rolls that level's bonus.
+    /// </summary>
+    private void Progress(CompanionInWorld summoned)
+    {
+        var companion = summoned.Companion;
+        for (; DateTime.UtcNow - summoned.LastTick >= CompanionProgressionRules.TickInterval; summoned.LastTick += CompanionProgressionRules.TickInterval)
+        {
+            if (companion.Hunger == 0 || companion.Level >= CompanionProgressionRules.MaximumLevel) continue;
+            companion.Hunger--;
+            companion.Experience += CompanionTickExperience;
+            while (companion.Level < CompanionProgressionRules.MaximumLevel
+                && companion.Experience >= CompanionProgressionRules.RequiredExperience(companion.Level))
+            {
+                companion.Experience -= CompanionProgressionRules.RequiredExperience(companion.Level);
+                companion.Level++;
+                if (CompanionRerollRules.IsMilestone(companion.Level))
+                    companion.Bonuses[companion.Level] = CompanionBonusRules.Roll(companion.Level, Random.Shared);
+            }
+            if (companion.Level == CompanionProgressionRules.MaximumLevel) companion.Experience = 0;
+            companion.Hunger = Math.Min(companion.Hunger, CompanionProgressionRules.MaximumHunger(companion.Level));
+        }
+    }
+
+    // Until the inventory model lands: the companion bag is empty.
+    private static int CompanionBagCount(Character character) => 0;
+}
