@@ -11,7 +11,7 @@ internal sealed partial class GameServer
     {
         var summaries = session.Account!.Characters
             .Select(character => new CharacterSummary(character.Id, character.Name, character.Profile, character.Class,
-                character.Gender, character.Level, $"Void ({character.X}, {character.Y})"))
+                character.Gender, character.Level, $"{Content.Maps.Single(map => map.Id == character.MapId).Name} ({character.X}, {character.Y})"))
             .ToArray();
         session.Send(NetworkMessageId.CharacterList, new CharacterListMessage(summaries).Write);
     }

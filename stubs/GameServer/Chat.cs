@@ -1,5 +1,5 @@
-// Stand-in for the PrivoRa game server: chat. A local line reaches everyone on the map and comes
-// back to its sender; a whisper reaches only the named player; the rest is answered by a notice.
+// Stand-in for the PrivoRa game server: chat. A local or map line reaches everyone on the sender's
+// map and comes back to its sender, a shout or global line everyone; a whisper reaches only the named player; the rest is answered by a notice.
 using PrivoRa.Shared.Networking;
 
 namespace PrivoRa.GameServer;
@@ -29,14 +29,13 @@ internal sealed partial class GameServer
                 session.Send(NetworkMessageId.ChatReceived, new ChatReceivedMessage(recipient.ObjectId, ChatMessageType.WhisperOutgoing, recipient.Character!.Name, text).Write);
                 break;
             case ChatChannel.Local or ChatChannel.Map or ChatChannel.Shout or ChatChannel.Global:
-                // Every player is on map 0, so the map and the server reach the same players.
                 var type = message.Channel switch
                 {
                     ChatChannel.Local => ChatMessageType.Local,
                     ChatChannel.Global => ChatMessageType.Global,
                     _ => ChatMessageType.Map
                 };
-                foreach (var listener in Playing())
+                foreach (var listener in message.Channel is ChatChannel.Local or ChatChannel.Map ? OnMap(session.Character!.MapId) : Playing())
                     listener.Send(NetworkMessageId.ChatReceived, new ChatReceivedMessage(session.ObjectId, type, name, text).Write);
                 break;
             case ChatChannel.Guild:

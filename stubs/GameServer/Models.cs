@@ -1,7 +1,8 @@
-// Stand-in for the PrivoRa game server: the accounts and characters it keeps in memory (nothing
-// is saved; a restart starts empty).
+// Stand-in for the PrivoRa game server: the accounts, characters, monsters and NPCs it keeps in
+// memory (nothing is saved; a restart starts empty).
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
+using PrivoRa.Shared.World;
 
 namespace PrivoRa.GameServer;
 
@@ -32,12 +33,42 @@ internal sealed class Character
     public int MaxHealth { get; set; } = 20;
     public int Mana { get; set; } = 10;
     public int MaxMana { get; set; } = 10;
-    /// <summary>Every character lives on map 0, the client's built-in 100 by 100 open map.</summary>
-    public int X { get; set; } = 50;
-    public int Y { get; set; } = 50;
+    /// <summary>A new character starts in the town (Content).</summary>
+    public long MapId { get; set; } = Content.TownMapId;
+    public int X { get; set; } = Content.StartX;
+    public int Y { get; set; } = Content.StartY;
     public MapDirection Direction { get; set; } = MapDirection.Down;
     public bool Observable { get; set; }
     public bool AllowGroup { get; set; } = true;
     /// <summary>The connection playing this character, from StartGame until it leaves the world.</summary>
     public Session? Session { get; set; }
+}
+
+/// <summary>A monster standing on a map, made from a Content respawn; found by its object id.</summary>
+internal sealed class Monster
+{
+    public required long ObjectId { get; init; }
+    public required MonsterDefinition Definition { get; init; }
+    public required RespawnDefinition Respawn { get; init; }
+    public required long MapId { get; set; }
+    public required int X { get; set; }
+    public required int Y { get; set; }
+    public MapDirection Direction { get; set; } = MapDirection.Down;
+    public required int Health { get; set; }
+    public bool Dead => Health <= 0;
+
+    public MonsterSpawnMessage Spawn() =>
+        new(ObjectId, Definition.Id, X, Y, Direction, Dead, 0, string.Empty, 0, CurrentHealth: Health,
+            MaxHealth: Definition.Health, ViewRange: Definition.ViewRange, MoveDelayMilliseconds: Definition.MoveDelayMilliseconds);
+}
+
+/// <summary>An NPC standing at its Content placement.</summary>
+internal sealed class Npc(long objectId, NpcDefinition definition, NpcPlacementDefinition placement)
+{
+    public long ObjectId { get; } = objectId;
+    public NpcDefinition Definition { get; } = definition;
+    public NpcPlacementDefinition Placement { get; } = placement;
+
+    public NpcSpawnMessage Spawn() =>
+        new(ObjectId, Placement.Id, Definition.Service, Placement.Image, Placement.X, Placement.Y, Placement.EnglishName);
 }

@@ -39,6 +39,7 @@ for (var index = 0; index < args.Length; index++)
 
 var certificate = CreateCertificate();
 var server = new GameServer(settings, updateRequired, signInPort);
+server.Populate();
 using var stop = new CancellationTokenSource();
 var listener = new TcpListener(IPAddress.Parse(settings.ListenAddress), settings.Port);
 listener.Start();

@@ -59,12 +59,15 @@ internal sealed partial class GameServer
         session.Target = target;
         session.LoadId = ++_nextLoadId;
         target!.Observers.Add(session);
+        // The observer's own caches start empty: it is told the world before it loads the watched map.
+        foreach (var (messageId, write) in KnowledgeFrames())
+            session.Send(NetworkMessageId.ObservationFrame, new ObservationFrameMessage(messageId, Payload(write)).Write);
         session.Send(NetworkMessageId.ObservationReady, new ObservationReadyMessage(Ready(target, session.LoadId)).Write);
     }
 
     /// <summary>
-    /// The observer has loaded the watched world: it gets the watched player's public inventory,
-    /// stats and the other players on the map, then everything the protocol lets it see.
+    /// The observer has loaded the watched world: it gets the item definitions, the watched player's
+    /// public inventory and stats and what is on the map, then everything the protocol lets it see.
     /// </summary>
     private void ObservationLoaded(Session session, ObservationLoadedMessage message)
     {
@@ -72,11 +75,12 @@ internal sealed partial class GameServer
         if (session.Target is not { } target) return;
         if (message.LoadId != session.LoadId) throw new InvalidDataException("ObservationLoaded names another load.");
         session.Stage = ConnectionStage.Observing;
+        session.SendObserved(NetworkMessageId.ItemDefinitionBatch, Payload(ItemDefinitions().Write));
         var inventory = ObservationProtocol.CreatePublicInventorySnapshot(Inventory(target.Character!));
         session.SendObserved(NetworkMessageId.InventorySnapshot, Payload(inventory.Write));
         session.SendObserved(NetworkMessageId.PlayerStats, Payload(Stats().Write));
-        foreach (var other in Playing(target))
-            session.SendObserved(NetworkMessageId.PlayerSpawn, Payload(Spawn(other).Write));
+        foreach (var (messageId, write) in View(target.Character!.MapId, target))
+            session.SendObserved(messageId, Payload(write));
     }
 
     /// <summary>What the watched player does itself, which its own connection is not sent.</summary>

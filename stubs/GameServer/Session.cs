@@ -39,6 +39,10 @@ internal sealed class Session
     public long ObjectId { get; set; }
     public long LoadId { get; set; }
     public ExternalLoginAttempt? Attempt { get; set; }
+    /// <summary>Whether this connection has been told the world, monster knowledge (once per connection).</summary>
+    public bool KnowledgeSent { get; set; }
+    /// <summary>The last SafeZoneAccess sent.</summary>
+    public bool InSafeZone { get; set; }
     /// <summary>For an observer connection: the session it watches.</summary>
     public Session? Target { get; set; }
     /// <summary>For a player: the observer connections that watch it.</summary>

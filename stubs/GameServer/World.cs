@@ -1,5 +1,6 @@
-// Stand-in for the PrivoRa game server: entering the world (map 0, the client's built-in open map),
-// movement resolved with the shared MovementRules, the answers to the other sequenced actions,
+// Stand-in for the PrivoRa game server: entering the world (the character's map of Content, with its
+// knowledge, the item definitions and the view of the map), movement resolved with the shared
+// MovementRules on the map's cells (and portals), the answers to the other sequenced actions,
 // leaving the world, and the client's incident reports.
 using System.Drawing;
 using PrivoRa.Shared;
@@ -10,8 +11,6 @@ namespace PrivoRa.GameServer;
 
 internal sealed partial class GameServer
 {
-    /// <summary>Map 0: 100 by 100 cells and none blocked, as the client builds it (VoidMap).</summary>
-    private static readonly MapData VoidMap = new(100, 100, new MapCell[100 * 100]);
     private const int BagCapacity = 40;
 
     private void StartGame(Session session, StartGameRequestMessage request)
@@ -27,7 +26,7 @@ internal sealed partial class GameServer
             LeaveWorld(holder);
             holder.Close(immediately: false);
         }
-        Point? start = result == StartGameResult.Success ? FindFreeCell(character!.X, character.Y) : null;
+        Point? start = result == StartGameResult.Success ? FindFreeCell(character!.MapId, character.X, character.Y) : null;
         if (result == StartGameResult.Success && start is null) result = StartGameResult.StartPointUnavailable;
         session.Log($"start game {request.CharacterId}{(request.Force ? " (force)" : "")}: {result}");
         session.Send(NetworkMessageId.StartGameResponse, new StartGameResponseMessage(result).Write);
@@ -39,23 +38,28 @@ internal sealed partial class GameServer
         session.ObjectId = ++_nextObjectId;
         session.LoadId = ++_nextLoadId;
         session.Stage = ConnectionStage.GameLoading;
+        if (!session.KnowledgeSent)
+            foreach (var (messageId, write) in KnowledgeFrames())
+                session.Send(messageId, write);
+        session.KnowledgeSent = true;
+        session.Send(NetworkMessageId.ItemDefinitionBatch, ItemDefinitions().Write);
         session.Send(NetworkMessageId.InventorySnapshot, Inventory(character).Write);
         session.Send(NetworkMessageId.GameReady, Ready(session, session.LoadId).Write);
         session.Send(NetworkMessageId.PlayerStats, Stats().Write);
         session.Send(NetworkMessageId.ObservableState, ObservableState(character).Write);
         session.Send(NetworkMessageId.GroupAllowState, new GroupAllowStateMessage(character.AllowGroup).Write);
+        SendSafeZone(session);
     }
 
     private void GameLoaded(Session session, GameLoadedMessage message)
     {
         if (message.LoadId != session.LoadId) throw new InvalidDataException("GameLoaded names another load.");
         session.Stage = ConnectionStage.Game;
-        // The newcomer sees everyone already on the map, and everyone sees the newcomer.
-        foreach (var other in Playing(session))
-        {
-            session.Send(NetworkMessageId.PlayerSpawn, Spawn(other).Write);
+        // The newcomer sees what is on its map, and everyone there sees the newcomer.
+        foreach (var (messageId, write) in View(session.Character!.MapId, session))
+            session.Send(messageId, write);
+        foreach (var other in OnMap(session.Character!.MapId, session).Where(other => SeesPlayer(other, session)))
             other.Send(NetworkMessageId.PlayerSpawn, Spawn(session).Write);
-        }
     }
 
     private void Move(Session session, MovementRequestMessage request)
@@ -68,7 +72,7 @@ internal sealed partial class GameServer
             character.Direction = request.Direction;
             result = new(request.Sequence, MovementResult.Accepted, character.X, character.Y, character.Direction, 0);
         }
-        else if (MovementRules.TryResolvePlayerInput(VoidMap, (x, y) => IsOccupied(x, y, session), character.X, character.Y,
+        else if (MovementRules.TryResolvePlayerInput(MapCells[character.MapId], (x, y) => IsOccupied(character.MapId, x, y, session), character.X, character.Y,
             request.Direction, request.Distance, out var direction, out var distance, out var destination))
         {
             (character.X, character.Y, character.Direction) = (destination.X, destination.Y, direction);
@@ -76,13 +80,22 @@ internal sealed partial class GameServer
         }
         else
             result = new(request.Sequence, MovementResult.Corrected, character.X, character.Y, character.Direction, 0);
-        session.Send(NetworkMessageId.MovementResult, result.Write);
-        if (result.Result == MovementResult.Accepted)
-            Broadcast(session, NetworkMessageId.ObjectMovement,
-                new ObjectMovementMessage(session.ObjectId, character.X, character.Y, character.Direction, result.Distance, false).Write);
+        // A step that ends on a portal takes the player to the other map once this result is sent.
+        var portal = result.Distance > 0 ? PortalAt(character.MapId, character.X, character.Y) : null;
+        var landing = portal is { } found ? Landing(found) : null;
+        session.Send(NetworkMessageId.MovementResult, (result with { PortalTransitionExpected = landing is not null }).Write);
+        if (result.Result != MovementResult.Accepted) return;
+        if (landing is { } cell)
+        {
+            ChangeMap(session, portal!.Value.DestinationMapId, cell);
+            return;
+        }
+        Broadcast(session, NetworkMessageId.ObjectMovement,
+            new ObjectMovementMessage(session.ObjectId, character.X, character.Y, character.Direction, result.Distance, false).Write);
+        UpdateSafeZone(session);
     }
 
-    /// <summary>A swing at the air: there is nothing to hit on map 0, and no magic is learned.</summary>
+    /// <summary>A swing at the air: no magic is learned.</summary>
     private void Attack(Session session, AttackRequestMessage request)
     {
         if (session.Stage != ConnectionStage.Game) return;
@@ -113,7 +126,7 @@ internal sealed partial class GameServer
             session.Send(NetworkMessageId.MagicChargeResult, new MagicChargeResultMessage(request.RequestId, MagicChargeResult.Unavailable, request.Magic, 0).Write);
     }
 
-    /// <summary>Nothing lies on map 0 to harvest.</summary>
+    /// <summary>Nothing lies on the maps to harvest.</summary>
     private void Harvest(Session session, HarvestRequestMessage request)
     {
         if (session.Stage == ConnectionStage.Game)
@@ -167,31 +180,12 @@ internal sealed partial class GameServer
         session.Send(NetworkMessageId.ClientIncidentReceipt, new ClientIncidentReceiptMessage(report.Id, report.Occurrences, ClientIncidentReceipt.Stored).Write);
     }
 
-    /// <summary>Sends to everyone else on the map; the sender's observers see it too.</summary>
+    /// <summary>What the sender does itself: sent to the others on its map who see it; its observers see it too.</summary>
     private void Broadcast(Session sender, NetworkMessageId messageId, Action<PacketWriter> write)
     {
-        foreach (var other in Playing(sender))
+        foreach (var other in OnMap(sender.Character!.MapId, sender).Where(other => SeesPlayer(other, sender)))
             other.Send(messageId, write);
         SendToObservers(sender, messageId, write);
-    }
-
-    private bool IsOccupied(int x, int y, Session? except) =>
-        _sessions.Any(session => session != except && session.Character is { } other && other.X == x && other.Y == y);
-
-    /// <summary>The nearest free cell, searching square rings around the wanted one.</summary>
-    private Point? FindFreeCell(int x, int y)
-    {
-        for (var radius = 0; radius < VoidMap.Width; radius++)
-            for (var dy = -radius; dy <= radius; dy++)
-                for (var dx = -radius; dx <= radius; dx++)
-                {
-                    int cellX = x + dx, cellY = y + dy;
-                    if ((Math.Abs(dx) == radius || Math.Abs(dy) == radius)
-                        && cellX >= 0 && cellY >= 0 && cellX < VoidMap.Width && cellY < VoidMap.Height
-                        && !VoidMap.IsBlocked(cellX, cellY) && !IsOccupied(cellX, cellY, null))
-                        return new Point(cellX, cellY);
-                }
-        return null;
     }
 
     /// <summary>The stand-in keeps no items or gold.</summary>
@@ -206,7 +200,7 @@ internal sealed partial class GameServer
         var character = session.Character!;
         return new(loadId, session.ObjectId, character.Id, character.Name, character.Profile, character.Class, character.Gender,
             character.Hair, 0, -1, 0, 0, 0, 0, 0, character.Health, character.MaxHealth, character.Mana, character.MaxMana,
-            character.Level, character.Experience, character.RequiredExperience, character.Direction, 0, character.X, character.Y,
+            character.Level, character.Experience, character.RequiredExperience, character.Direction, character.MapId, character.X, character.Y,
             IsTopRanked(character));
     }
 

@@ -9,12 +9,13 @@ using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
+using PrivoRa.Shared.World;
 using Xunit;
 
 namespace PrivoRa.Tests.Client.Login;
 
 /// <summary>
-/// Entering the game and playing on map 0 against the stand-in game server, through the client's
+/// Entering the game and playing on the start map against the stand-in game server, through the client's
 /// own network client and the client classes that make and take the game messages (the user's
 /// movement prediction, the chat window, the incident reporter).
 /// </summary>
@@ -23,6 +24,18 @@ public sealed class GameFlowTests : IDisposable
 {
     private readonly StandInServer _server = new();
     private readonly List<Connection> _connections = [];
+    private readonly Dictionary<long, AccountMapHistory> _maps = [];
+
+    /// <summary>What a new connection is sent after StartGameResponse, up to GameLoaded: its knowledge, then the entry.</summary>
+    internal static readonly NetworkMessageId[] EntryFrames =
+    [
+        NetworkMessageId.WorldKnowledgeBegin, NetworkMessageId.WorldMapHistoryBatch, NetworkMessageId.WorldPortalChunk,
+        NetworkMessageId.WorldPortalChunk, NetworkMessageId.WorldNpcPlacementBatch, NetworkMessageId.WorldMapMonsterBatch,
+        NetworkMessageId.WorldKnowledgeReady, NetworkMessageId.MonsterKnowledgeBegin, NetworkMessageId.MonsterDefinitionBatch,
+        NetworkMessageId.MonsterKnowledgeReady, NetworkMessageId.ItemDefinitionBatch, NetworkMessageId.InventorySnapshot,
+        NetworkMessageId.GameReady, NetworkMessageId.PlayerStats, NetworkMessageId.ObservableState, NetworkMessageId.GroupAllowState,
+        NetworkMessageId.SafeZoneGeometry, NetworkMessageId.SafeZoneAccess
+    ];
 
     public void Dispose()
     {
@@ -31,13 +44,13 @@ public sealed class GameFlowTests : IDisposable
     }
 
     [Fact]
-    public void StartGame_TheSnapshotThenTheReadyForMap0_ThenTheGameStage()
+    public void StartGame_TheSnapshotThenTheReadyForTheStartMap_ThenTheGameStage()
     {
         var (_, ready) = Enter("ann@example.com", "Anna");
 
-        // The client builds map 0 itself; the character must stand on an open cell of it.
-        var map = VoidMap.Create();
-        Assert.Equal((0L, "Anna"), (ready.MapId, ready.CharacterName));
+        // The character must stand on an open cell of the map file the client loads.
+        var map = Map(ready.MapId);
+        Assert.Equal("Anna", ready.CharacterName);
         Assert.InRange(ready.X, 0, map.Width - 1);
         Assert.InRange(ready.Y, 0, map.Height - 1);
         Assert.False(map.IsBlocked(ready.X, ready.Y));
@@ -55,7 +68,7 @@ public sealed class GameFlowTests : IDisposable
             new CharacterAppearance(ready.Profile, ready.Class, ready.Gender, ready.Hair, 0, 0, 0, 0, 0, 0, 0),
             new PlayerAudioSet(new Dictionary<PlayerAudioName, RuntimeAudio>(), (_, _) => default, _ => null, [], default, true, 0),
             (_, _) => { }, new Point(ready.X, ready.Y), ready.Direction, 20, 20, 10, 10, 1, 0, 100, Stopwatch.GetTimestamp());
-        var map = VoidMap.Create();
+        var map = Map(ready.MapId);
         var now = Stopwatch.GetTimestamp();
         var step = Stopwatch.Frequency * 7 / 10;
         Assert.True(user.TryMove(map, (_, _) => false, MapDirection.Left, false, now, out var walk));
@@ -114,7 +127,7 @@ public sealed class GameFlowTests : IDisposable
         leaver.Send(NetworkMessageId.GameLogoutRequest, default(GameLogoutMessage).Write);
         leaver.Expect(NetworkMessageId.GameLogoutResponse);
         leaver.Client.SetStage(ConnectionStage.CharacterSelection);
-        Assert.Equal($"Void ({ready.X}, {ready.Y})", CharacterListMessage.Read(leaver.Expect(NetworkMessageId.CharacterList)).Characters.Single().Location);
+        Assert.Equal($"{_maps[ready.MapId].Name} ({ready.X}, {ready.Y})", CharacterListMessage.Read(leaver.Expect(NetworkMessageId.CharacterList)).Characters.Single().Location);
         Assert.Equal(ready.ObjectId, ObjectRemoveMessage.Read(stayer.Expect(NetworkMessageId.ObjectRemove)).ObjectId);
     }
 
@@ -149,7 +162,7 @@ public sealed class GameFlowTests : IDisposable
         return connection;
     }
 
-    /// <summary>A new account and character, entered into the game on map 0 as the client enters it.</summary>
+    /// <summary>A new account and character, entered into the game on its start map as the client enters it.</summary>
     private (Connection Player, GameReadyMessage Ready) Enter(string account, string name)
     {
         var player = Connect();
@@ -160,16 +173,23 @@ public sealed class GameFlowTests : IDisposable
         player.Send(NetworkMessageId.StartGameRequest, new StartGameRequestMessage(character.Id, false).Write);
         Assert.Equal(StartGameResult.Success, StartGameResponseMessage.Read(player.Expect(NetworkMessageId.StartGameResponse)).Result);
         player.Client.SetStage(ConnectionStage.GameLoading);
-        var snapshot = InventorySnapshotMessage.Read(player.Expect(NetworkMessageId.InventorySnapshot));
-        var ready = GameReadyMessage.Read(player.Expect(NetworkMessageId.GameReady));
+        var frames = EntryFrames.Select(messageId => (messageId, Payload: player.Expect(messageId))).ToArray();
+        foreach (var change in WorldMapHistoryBatchMessage.Read(frames.First(frame => frame.messageId == NetworkMessageId.WorldMapHistoryBatch).Payload).Changes)
+            _maps[change.History.MapId] = change.History;
+        var snapshot = InventorySnapshotMessage.Read(frames.First(frame => frame.messageId == NetworkMessageId.InventorySnapshot).Payload);
+        var ready = GameReadyMessage.Read(frames.First(frame => frame.messageId == NetworkMessageId.GameReady).Payload);
         Assert.Equal((character.Id, character.Id), (snapshot.CharacterId, ready.CharacterId));
-        player.Expect(NetworkMessageId.PlayerStats);
-        player.Expect(NetworkMessageId.ObservableState);
-        player.Expect(NetworkMessageId.GroupAllowState);
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
+        // The start map's NPC and monster come first.
+        player.Expect(NetworkMessageId.NpcSpawn);
+        player.Expect(NetworkMessageId.MonsterSpawn);
         return (player, ready);
     }
+
+    /// <summary>The map's cells as the client reads them from its map file.</summary>
+    private MapData Map(long mapId) =>
+        MapFile.Read(File.ReadAllBytes(MapAssetPaths.GetMapPath(ClientAssetPaths.DataDirectory, _maps[mapId].Profile, _maps[mapId].FileName)));
 
     /// <summary>
     /// Sends the user's request; the server's result must be where the client predicted, and the

@@ -167,8 +167,7 @@ public sealed class LoginFlowTests : IDisposable
         other.Send(NetworkMessageId.StartGameRequest, new StartGameRequestMessage(Roster()[0].Id, false).Write);
         Assert.Equal(StartGameResult.Success, StartGameResponseMessage.Read(other.Expect(NetworkMessageId.StartGameResponse)).Result);
         other.Client.SetStage(ConnectionStage.GameLoading);
-        foreach (var messageId in new[] { NetworkMessageId.InventorySnapshot, NetworkMessageId.GameReady, NetworkMessageId.PlayerStats,
-                     NetworkMessageId.ObservableState, NetworkMessageId.GroupAllowState })
+        foreach (var messageId in GameFlowTests.EntryFrames)
             other.Expect(messageId);
         Perform(SelectionAction.StartGame);
         PumpUntil(() => select.DeleteConfirmationOpen);

@@ -1,0 +1,94 @@
+// Stand-in for the PrivoRa game server: its content, a small table in code with Shared's own
+// definition records (items, monsters and their drops, the NPC and its placement, the two maps,
+// the portal between them, the safe zone and where the monsters stand). One entry a line: a job
+// that needs more appends its own entries with the next free id.
+// The maps are file maps (ids 1 and 2): the protocol names no map 0 in world knowledge, portals,
+// NPC placements or safe zones, and the client plans travel only on maps with a history and a file.
+using PrivoRa.Shared;
+using PrivoRa.Shared.Networking;
+using PrivoRa.Shared.World;
+
+namespace PrivoRa.GameServer;
+
+internal static class Content
+{
+    /// <summary>Map 1: the field, with a blocked border, monsters, and a short wall (x 20, y 8-12) to mine.</summary>
+    public const long FieldMapId = 1;
+    /// <summary>Map 2: the town, open, with the NPC and its safe zone; characters start here.</summary>
+    public const long TownMapId = 2;
+    public const int StartX = 20, StartY = 20;
+
+    public const long WoodenSwordId = 1, CottonTunicId = 2, CottonDressId = 3, HealthPotionId = 4, ManaPotionId = 5,
+        PickaxeId = 6, IronOreId = 7, RubyId = 8, BenedictionOilId = 9, MeatId = 10;
+
+    /// <summary>Every item is usable by both profiles (BothProfiles) and, but for the armours' gender, every class.</summary>
+    public static readonly ItemDefinition[] Items =
+    [
+        new(WoodenSwordId, MirProfile.Mir2, "Wooden Sword", ItemType.Weapon, ItemSubType.None, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 0, 1, 1, 5000, false, 50, CombatElement.None, new([new(StatType.MinDC, 1), new(StatType.MaxDC, 3)]), BothProfiles: true),
+        new(CottonTunicId, MirProfile.Mir2, "Cotton Tunic", ItemType.MaleArmour, ItemSubType.None, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 1, 1, 1, 5000, false, 50, CombatElement.None, new([new(StatType.MinAC, 1), new(StatType.MaxAC, 2)]), BothProfiles: true),
+        new(CottonDressId, MirProfile.Mir2, "Cotton Dress", ItemType.FemaleArmour, ItemSubType.None, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 2, 1, 1, 5000, false, 50, CombatElement.None, new([new(StatType.MinAC, 1), new(StatType.MaxAC, 2)]), BothProfiles: true),
+        new(HealthPotionId, MirProfile.Mir2, "Health Potion", ItemType.Consumable, ItemSubType.HealthPotion, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 3, 0, 10, 0, false, 10, CombatElement.None, new([new(StatType.Health, 20)]), BothProfiles: true),
+        new(ManaPotionId, MirProfile.Mir2, "Mana Potion", ItemType.Consumable, ItemSubType.ManaPotion, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 4, 0, 10, 0, false, 10, CombatElement.None, new([new(StatType.Mana, 20)]), BothProfiles: true),
+        new(PickaxeId, MirProfile.Mir2, "Pickaxe", ItemType.Pickaxe, ItemSubType.None, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 5, 0, 1, 5000, false, 100, CombatElement.None, new([new(StatType.MiningSpeed, 1)]), BothProfiles: true),
+        new(IronOreId, MirProfile.Mir2, "Iron Ore", ItemType.Ore, ItemSubType.IronOre, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 6, 0, 1, 0, false, 20, CombatElement.None, new(), BothProfiles: true),
+        new(RubyId, MirProfile.Mir2, "Ruby", ItemType.Gem, ItemSubType.None, ItemRarity.Uncommon, ItemRestrictions.None, CharacterClassFlags.All, 0, 7, 0, 1, 0, false, 200, CombatElement.None, new([new(StatType.MaxDC, 1)]), BothProfiles: true),
+        new(BenedictionOilId, MirProfile.Mir2, "Benediction Oil", ItemType.Consumable, ItemSubType.BenedictionOil, ItemRarity.Uncommon, ItemRestrictions.None, CharacterClassFlags.All, 0, 8, 0, 10, 0, false, 100, CombatElement.None, new(), BothProfiles: true),
+        new(MeatId, MirProfile.Mir2, "Meat", ItemType.Meat, ItemSubType.None, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 9, 0, 1, 0, false, 5, CombatElement.None, new(), BothProfiles: true),
+    ];
+
+    public const long HenId = 1, DeerId = 2;
+
+    public static readonly MonsterDefinition[] Monsters =
+    [
+        new(HenId, MirProfile.Mir2, "Hen", (ushort)Mir2MonsterImage.Hen, (ushort)Mir2MonsterAI.None, 1, 5, 0, 10, 0, 0, 0, 0, 0, 1, 5, 5, 7, MonsterAttackDefences.None, CombatElement.None, 0, 1800, 2000, 1, MonsterFlags.None, new()),
+        new(DeerId, MirProfile.Mir2, "Deer", (ushort)Mir2MonsterImage.Deer, (ushort)Mir2MonsterAI.None, 3, 15, 0, 25, 0, 1, 0, 0, 1, 3, 8, 8, 7, MonsterAttackDefences.None, CombatElement.None, 0, 1600, 2000, 1, MonsterFlags.None, new()),
+    ];
+
+    /// <summary>Chance is one in Chance (1 always drops).</summary>
+    public static readonly DropDefinition[] Drops =
+    [
+        new(1, HenId, MeatId, 2, 1),
+        new(2, DeerId, MeatId, 1, 1),
+        new(3, DeerId, HealthPotionId, 3, 1),
+    ];
+
+    public static readonly MapDefinition[] Maps =
+    [
+        new(FieldMapId, MirProfile.Mir2, "Field", "Field", string.Empty, MapLightSetting.AlwaysLight, false) { Fight = true, Mining = new([new(IronOreId, 2)]) },
+        new(TownMapId, MirProfile.Mir2, "Town", "Town", string.Empty, MapLightSetting.AlwaysLight, false),
+    ];
+
+    /// <summary>
+    /// Each movement is a portal on both maps: stepping on a Map1 point leads beside the Map2
+    /// points, and back (DestinationMode Perimeter).
+    /// </summary>
+    public static readonly MovementDefinition[] Movements =
+    [
+        new(1, TownMapId, [new(36, 20)], FieldMapId, [new(3, 20)], false, MapIcon.Exit, MapIcon.Exit, 0),
+    ];
+
+    /// <summary>The cells within Size of (X, Y) on both axes, as the client draws and reads them.</summary>
+    public static readonly SafeZoneDefinition[] SafeZones =
+    [
+        new(1, TownMapId, 20, 16, 6, CharacterClassFlags.All, SafeZoneType.Town),
+    ];
+
+    public static readonly NpcDefinition[] Npcs =
+    [
+        new(1, "Merchant", NpcService.Buy, "Welcome, traveller."),
+    ];
+
+    /// <summary>Image is the NPC library image (npc.maim).</summary>
+    public static readonly NpcPlacementDefinition[] NpcPlacements =
+    [
+        new(1, true, 1, TownMapId, 20, 16, 0, "Merchant"),
+    ];
+
+    /// <summary>Count monsters stand within Range of (X, Y) from the start; IntervalMinutes is the wait before one killed returns.</summary>
+    public static readonly RespawnDefinition[] Respawns =
+    [
+        new(1, true, HenId, TownMapId, 30, 30, 0, 1, 1, 30, 30),
+        new(2, true, HenId, FieldMapId, 10, 26, 1, 1, 1, 10, 26),
+        new(3, true, DeerId, FieldMapId, 28, 26, 1, 1, 1, 28, 26),
+    ];
+}
