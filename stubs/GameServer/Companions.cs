@@ -169,10 +169,10 @@ internal sealed partial class GameServer
     {
         var character = session.Character!;
         if (session.Stage != ConnectionStage.Game || SummonedCompanion(character) is not { } companion || _summoned.ContainsKey(session)) return;
+        var map = MapCells[character.MapId];
         var cell = MovementRules.CardinalDirections.Select(direction => MovementRules.GetOffset(direction))
             .Select(offset => new Point(character.X + offset.X, character.Y + offset.Y))
-            .FirstOrDefault(point => point.X >= 0 && point.Y >= 0 && point.X < VoidMap.Width && point.Y < VoidMap.Height
-                && !VoidMap.IsBlocked(point.X, point.Y) && !IsOccupied(point.X, point.Y, null));
+            .FirstOrDefault(point => IsInside(map, point.X, point.Y) && !map.IsBlocked(point.X, point.Y) && !IsOccupied(character.MapId, point.X, point.Y, null));
         if (cell.IsEmpty) cell = new(character.X, character.Y);
         var summoned = _summoned[session] = new(++_nextObjectId, companion, cell.X, cell.Y);
         session.Send(NetworkMessageId.CompanionSpawn, CompanionSpawn(session, summoned).Write);
@@ -203,7 +203,7 @@ internal sealed partial class GameServer
         var gap = Math.Max(Math.Abs(character.X - summoned.X), Math.Abs(character.Y - summoned.Y));
         if (gap <= 1) return;
         var toward = MovementRules.GetDirection(character.X - summoned.X, character.Y - summoned.Y);
-        if (!MovementRules.TryResolve(VoidMap, (x, y) => IsOccupied(x, y, null), summoned.X, summoned.Y, toward,
+        if (!MovementRules.TryResolve(MapCells[character.MapId], (x, y) => IsOccupied(character.MapId, x, y, null), summoned.X, summoned.Y, toward,
                 (byte)Math.Min(gap - 1, MovementRules.SprintDistance), out var direction, out var distance, out var destination))
             return;
         (summoned.X, summoned.Y, summoned.Direction) = (destination.X, destination.Y, direction);
@@ -216,7 +216,7 @@ internal sealed partial class GameServer
     private void ShowCompanions(Session session)
     {
         foreach (var (owner, summoned) in _summoned)
-            if (owner != session)
+            if (owner != session && owner.Character!.MapId == session.Character!.MapId)
                 session.Send(NetworkMessageId.CompanionSpawn, CompanionSpawn(owner, summoned).Write);
         Summon(session);
     }

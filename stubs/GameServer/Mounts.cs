@@ -126,7 +126,9 @@ internal sealed partial class GameServer
     {
         if (session.Stage != ConnectionStage.Game) return;
         var character = session.Character!;
-        var result = EquippedMount(character) is null ? MountToggleResult.NoMountEquipped : MountToggleResult.Success;
+        var result = EquippedMount(character) is null ? MountToggleResult.NoMountEquipped
+            : !_mounted.Contains(character) && !Content.Maps.Single(map => map.Id == character.MapId).MountsAllowed ? MountToggleResult.MapRestricted
+            : MountToggleResult.Success;
         if (result == MountToggleResult.Success && !_mounted.Remove(character)) _mounted.Add(character);
         session.Log($"mount toggle: {result}, mounted {_mounted.Contains(character)}");
         session.Send(NetworkMessageId.MountToggleResult, new MountToggleResultMessage(request.Sequence, result, _mounted.Contains(character)).Write);
@@ -134,6 +136,31 @@ internal sealed partial class GameServer
         var changed = new PlayerMountChangedMessage(session.ObjectId, MountShape(character));
         session.Send(NetworkMessageId.PlayerMountChanged, changed.Write);
         Broadcast(session, NetworkMessageId.PlayerMountChanged, changed.Write);
+    }
+
+    /// <summary>
+    /// A player who has loaded a map: the rider stays mounted where the map allows it (the client
+    /// learns it again, as GameReady carries no mount) and gets off where it does not; its
+    /// companion appears.
+    /// </summary>
+    private void EnteredWorld(Session session)
+    {
+        var character = session.Character!;
+        if (_mounted.Contains(character) && !Content.Maps.Single(map => map.Id == character.MapId).MountsAllowed)
+        {
+            _mounted.Remove(character);
+            Broadcast(session, NetworkMessageId.PlayerMountChanged, new PlayerMountChangedMessage(session.ObjectId, -1).Write);
+        }
+        else if (_mounted.Contains(character))
+            session.Send(NetworkMessageId.PlayerMountChanged, new PlayerMountChangedMessage(session.ObjectId, MountShape(character)).Write);
+        ShowCompanions(session);
+    }
+
+    /// <summary>Leaving the world, the rider gets off and the companion goes.</summary>
+    private void LeftWorld(Session session)
+    {
+        _mounted.Remove(session.Character!);
+        Dismiss(session, toOwner: false);
     }
 
     // Until the inventory model lands: gold is only counted.
