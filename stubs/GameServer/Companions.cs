@@ -38,14 +38,6 @@ internal sealed class CompanionInWorld(long objectId, OwnedCompanion companion, 
 
 internal sealed partial class GameServer
 {
-    /// <summary>The starter appearance (Mir3, no prerequisite) and one to unlock after it.</summary>
-    private static readonly CompanionDefinition[] CompanionDefinitions =
-    [
-        new(1, CompanionRules.StarterSkinProfile, "Lotus", "A quiet flower that follows its owner.", 0, 1_000, 0,
-            CompanionRules.DefaultMoveDelayMilliseconds, CompanionRules.DefaultViewRange, new(), new(), new()),
-        new(2, MirProfile.Mir2, "Sunflower", "A bright flower that turns to its owner.", 1, 3_000, 1,
-            CompanionRules.DefaultMoveDelayMilliseconds, CompanionRules.DefaultViewRange, new(), new(), new()),
-    ];
     /// <summary>The experience a summoned, fed companion gains each progression tick.</summary>
     private const int CompanionTickExperience = 100;
 
@@ -68,7 +60,7 @@ internal sealed partial class GameServer
         var character = session.Character!;
         foreach (var summoned in _summoned.Values) Progress(summoned);
         var unlocked = UnlockedCompanions(character.Account);
-        var entries = CompanionDefinitions.Select(definition => new CompanionWindowEntry(definition, unlocked.Contains(definition.Id))).ToArray();
+        var entries = Content.Companions.Select(definition => new CompanionWindowEntry(definition, unlocked.Contains(definition.Id))).ToArray();
         var owned = Companions(character.Account).Select(companion => new CompanionInstanceEntry(companion.Id, companion.AppearanceId,
             companion.AssignedCharacter?.Name ?? string.Empty, companion.Name, companion.Level, companion.Experience, companion.Hunger,
             companion.Bonuses[3], companion.Bonuses[5], companion.Bonuses[7], companion.Bonuses[10])).ToArray();
@@ -79,7 +71,7 @@ internal sealed partial class GameServer
     {
         var character = session.Character!;
         var unlocked = UnlockedCompanions(character.Account);
-        var definition = CompanionDefinitions.Where(value => value.Id == request.CompanionId).Select(value => (CompanionDefinition?)value).SingleOrDefault();
+        var definition = Content.Companions.Where(value => value.Id == request.CompanionId).Select(value => (CompanionDefinition?)value).SingleOrDefault();
         CompanionUnlockResult result = definition is null ? CompanionUnlockResult.Unavailable
             : unlocked.Contains(definition.Value.Id) ? CompanionUnlockResult.AlreadyUnlocked
             : definition.Value.PreviousCompanionId != 0 && !unlocked.Contains(definition.Value.PreviousCompanionId) ? CompanionUnlockResult.PreviousCompanionRequired
@@ -100,7 +92,7 @@ internal sealed partial class GameServer
     {
         var character = session.Character!;
         var companions = Companions(character.Account);
-        var starter = CompanionDefinitions.Single(value => value.Profile == CompanionRules.StarterSkinProfile && value.PreviousCompanionId == 0);
+        var starter = Content.Companions.Single(value => value.Profile == CompanionRules.StarterSkinProfile && value.PreviousCompanionId == 0);
         CompanionAdoptResult result = request.Name.Length > CompanionProgressionRules.MaximumNameLength ? CompanionAdoptResult.Unavailable
             : companions.Count >= CompanionRules.MaximumOwned ? CompanionAdoptResult.CollectionFull
             : character.Gold < starter.Price ? CompanionAdoptResult.InsufficientGold
@@ -146,7 +138,7 @@ internal sealed partial class GameServer
     {
         var character = session.Character!;
         var companion = Companions(character.Account).FirstOrDefault(value => value.Id == request.CompanionId);
-        CompanionAppearanceResult result = companion is null || CompanionDefinitions.All(value => value.Id != request.AppearanceDefinitionId) ? CompanionAppearanceResult.Unavailable
+        CompanionAppearanceResult result = companion is null || Content.Companions.All(value => value.Id != request.AppearanceDefinitionId) ? CompanionAppearanceResult.Unavailable
             : !UnlockedCompanions(character.Account).Contains(request.AppearanceDefinitionId) ? CompanionAppearanceResult.Locked
             : CompanionAppearanceResult.Success;
         session.Log($"companion appearance {request.CompanionId} -> {request.AppearanceDefinitionId}: {result}");
@@ -190,7 +182,7 @@ internal sealed partial class GameServer
 
     private CompanionSpawnMessage CompanionSpawn(Session owner, CompanionInWorld summoned)
     {
-        var definition = CompanionDefinitions.Single(value => value.Id == summoned.Companion.AppearanceId);
+        var definition = Content.Companions.Single(value => value.Id == summoned.Companion.AppearanceId);
         return new(summoned.ObjectId, owner.Character!.Id, owner.Character.Name, definition.Id, summoned.Companion.Name,
             definition.Profile, definition.ImageOffset, summoned.X, summoned.Y, summoned.Direction);
     }

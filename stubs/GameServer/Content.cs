@@ -20,6 +20,7 @@ internal static class Content
 
     public const long WoodenSwordId = 1, CottonTunicId = 2, CottonDressId = 3, HealthPotionId = 4, ManaPotionId = 5,
         PickaxeId = 6, IronOreId = 7, RubyId = 8, BenedictionOilId = 9, MeatId = 10;
+    public const long CompanionFoodId = 11, RerollElixirId = 12, HairVoucherId = 13;
 
     /// <summary>Every item is usable by both profiles (BothProfiles) and, but for the armours' gender, every class.</summary>
     public static readonly ItemDefinition[] Items =
@@ -34,6 +35,9 @@ internal static class Content
         new(RubyId, MirProfile.Mir2, "Ruby", ItemType.Gem, ItemSubType.None, ItemRarity.Uncommon, ItemRestrictions.None, CharacterClassFlags.All, 0, 7, 0, 1, 0, false, 200, CombatElement.None, new([new(StatType.MaxDC, 1)]), BothProfiles: true),
         new(BenedictionOilId, MirProfile.Mir2, "Benediction Oil", ItemType.Consumable, ItemSubType.BenedictionOil, ItemRarity.Uncommon, ItemRestrictions.None, CharacterClassFlags.All, 0, 8, 0, 10, 0, false, 100, CombatElement.None, new(), BothProfiles: true),
         new(MeatId, MirProfile.Mir2, "Meat", ItemType.Meat, ItemSubType.None, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 9, 0, 1, 0, false, 5, CombatElement.None, new(), BothProfiles: true),
+        new(CompanionFoodId, MirProfile.Mir2, "Companion Food", ItemType.Consumable, ItemSubType.CompanionFood, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 10, 0, 10, 0, false, 10, CombatElement.None, new([new(StatType.CompanionHunger, 50)]), BothProfiles: true, GameStoreAvailable: true, GameGoldPrice: 10, HuntGoldPrice: 1, GameStoreCategory: "Companion"),
+        new(RerollElixirId, MirProfile.Mir2, "Companion Elixir", ItemType.Consumable, ItemSubType.CompanionRerollElixir, ItemRarity.Rare, ItemRestrictions.None, CharacterClassFlags.All, 0, 11, 0, 10, 0, false, 50, CombatElement.None, new(), BothProfiles: true, GameStoreAvailable: true, GameGoldPrice: 50, HuntGoldPrice: 2, GameStoreCategory: "Companion"),
+        new(HairVoucherId, MirProfile.Mir2, "Hair Change", ItemType.Consumable, ItemSubType.AppearanceChange, ItemRarity.Uncommon, ItemRestrictions.None, CharacterClassFlags.All, 0, 12, 0, 1, 0, false, 0, CombatElement.None, new(), BothProfiles: true, GameStoreAvailable: true, GameGoldPrice: 100, HuntGoldPrice: 1, GameStoreCategory: "Services"),
     ];
 
     public const long HenId = 1, DeerId = 2;
@@ -90,5 +94,19 @@ internal static class Content
         new(1, true, HenId, TownMapId, 30, 30, 0, 1, 1, 30, 30),
         new(2, true, HenId, FieldMapId, 10, 26, 1, 1, 1, 10, 26),
         new(3, true, DeerId, FieldMapId, 28, 26, 1, 1, 1, 28, 26),
+    ];
+
+    /// <summary>The mount grade chain (MountDefinition): a brown horse and its upgrade.</summary>
+    public static readonly MountDefinition[] Mounts =
+    [
+        new(1, 0, 600, new([new(StatType.Health, 10)]), new("Brown Horse", "A steady horse.", 0, 0), new("Brown Horse", "A steady horse.", 0, 0)),
+        new(2, 1, 900, new([new(StatType.Health, 25)]), new("Black Horse", "A swift horse.", 1, 1), new("Black Horse", "A swift horse.", 1, 1)),
+    ];
+
+    /// <summary>Companion appearances: the starter (Mir3, no prerequisite; adopting costs its price) and one to unlock after it.</summary>
+    public static readonly CompanionDefinition[] Companions =
+    [
+        new(1, CompanionRules.StarterSkinProfile, "Lotus", "A quiet flower that follows its owner.", 0, 500, 0, CompanionRules.DefaultMoveDelayMilliseconds, CompanionRules.DefaultViewRange, new(), new(), new()),
+        new(2, MirProfile.Mir2, "Sunflower", "A bright flower that turns to its owner.", 1, 300, 1, CompanionRules.DefaultMoveDelayMilliseconds, CompanionRules.DefaultViewRange, new(), new(), new()),
     ];
 }

@@ -17,14 +17,6 @@ internal sealed class OwnedMount(long id, long definitionId)
 
 internal sealed partial class GameServer
 {
-    /// <summary>The grade chain: a brown horse and its upgrade.</summary>
-    private static readonly MountDefinition[] MountGrades =
-    [
-        new(1, 0, 5_000, new([new(StatType.Health, 10)]),
-            new("Brown Horse", "A steady horse.", 0, 0), new("Brown Horse", "A steady horse.", 0, 0)),
-        new(2, 1, 15_000, new([new(StatType.Health, 25)]),
-            new("Black Horse", "A swift horse.", 1, 1), new("Black Horse", "A swift horse.", 1, 1)),
-    ];
     /// <summary>The most mounts one account may own, as MountStateMessage carries them.</summary>
     private const int MountCollectionLimit = 10;
 
@@ -41,7 +33,7 @@ internal sealed partial class GameServer
     /// <summary>The shape others see: the equipped grade's, while riding; -1 on foot.</summary>
     private int MountShape(Character character) =>
         _mounted.Contains(character) && EquippedMount(character) is { } mount
-            ? MountGrades.Single(grade => grade.Id == mount.DefinitionId).PresentationFor(character.Profile).Shape
+            ? Content.Mounts.Single(grade => grade.Id == mount.DefinitionId).PresentationFor(character.Profile).Shape
             : -1;
 
     /// <summary>A run covers three cells only when riding; on foot a run stops at two.</summary>
@@ -51,7 +43,7 @@ internal sealed partial class GameServer
     private void SendMountState(Session session)
     {
         var character = session.Character!;
-        var grades = MountGrades.Select(grade => new MountWindowEntry(grade.Id, grade.PreviousMountId, grade.Price,
+        var grades = Content.Mounts.Select(grade => new MountWindowEntry(grade.Id, grade.PreviousMountId, grade.Price,
             grade.EquippedStats, grade.PresentationFor(character.Profile))).ToArray();
         var mounts = Mounts(character.Account).Select(mount => new MountInstanceEntry(mount.Id, mount.DefinitionId,
             mount.AssignedCharacter?.Id ?? 0, mount.AssignedCharacter?.Name ?? string.Empty)).ToArray();
@@ -63,7 +55,7 @@ internal sealed partial class GameServer
     {
         var character = session.Character!;
         var mounts = Mounts(character.Account);
-        var grade = MountGrades.Single(value => value.PreviousMountId == 0);
+        var grade = Content.Mounts.Single(value => value.PreviousMountId == 0);
         MountPurchaseResult result = request.ExpectedDefinitionId != grade.Id || request.ExpectedPrice != grade.Price ? MountPurchaseResult.Stale
             : mounts.Count >= MountCollectionLimit ? MountPurchaseResult.CollectionFull
             : character.Gold < grade.Price ? MountPurchaseResult.InsufficientGold
@@ -83,7 +75,7 @@ internal sealed partial class GameServer
         var character = session.Character!;
         var mount = Mounts(character.Account).FirstOrDefault(value => value.Id == request.MountId);
         var next = mount is null ? (MountDefinition?)null
-            : MountGrades.Where(grade => grade.PreviousMountId == mount.DefinitionId).Select(grade => (MountDefinition?)grade).SingleOrDefault();
+            : Content.Mounts.Where(grade => grade.PreviousMountId == mount.DefinitionId).Select(grade => (MountDefinition?)grade).SingleOrDefault();
         MountUpgradeResult result = mount is null ? MountUpgradeResult.NotOwned
             : mount.AssignedCharacter is { } holder && holder != character ? MountUpgradeResult.AlreadyInUse
             : mount.AssignedCharacter == character && _mounted.Contains(character) ? MountUpgradeResult.Mounted
