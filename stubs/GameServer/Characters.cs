@@ -31,6 +31,7 @@ internal sealed partial class GameServer
             : CharacterCreateResult.Success;
         session.Log($"create character {request.Name}: {result}");
         if (result == CharacterCreateResult.Success)
+        {
             account.Characters.Add(new Character
             {
                 Id = ++_nextCharacterId,
@@ -42,6 +43,8 @@ internal sealed partial class GameServer
                 // Style 1 is within CharacterAppearanceRules' bounds for every profile, class and gender.
                 Hair = 1
             });
+            GiveStartingItems(account.Characters[^1]);
+        }
         session.Send(NetworkMessageId.CreateCharacterResponse, new CreateCharacterResponseMessage(result).Write);
         if (result == CharacterCreateResult.Success) SendCharacterList(session);
     }

@@ -14,6 +14,10 @@ internal sealed class Account(string email)
     public bool Verified { get; set; }
     public HashSet<SignInProvider> Providers { get; } = [];
     public List<Character> Characters { get; } = [];
+    /// <summary>The account's storage, shared by its characters (Items.cs).</summary>
+    public List<ItemInstance> Storage { get; } = [];
+    /// <summary>The belt's ten item definition ids (0 for an empty slot), one belt per profile.</summary>
+    public Dictionary<MirProfile, long[]> Belts { get; } = [];
 }
 
 internal sealed class Character
@@ -38,6 +42,13 @@ internal sealed class Character
     public MapDirection Direction { get; set; } = MapDirection.Down;
     public bool Observable { get; set; }
     public bool AllowGroup { get; set; } = true;
+    /// <summary>The bag and the worn equipment, told apart by each item's Owner (Items.cs).</summary>
+    public List<ItemInstance> Items { get; } = [];
+    public long Gold { get; set; }
+    /// <summary>When each potion kind may be used again.</summary>
+    public Dictionary<ItemSubType, DateTime> ItemCooldowns { get; } = [];
+    /// <summary>Running timed item effects, each with the time it ends.</summary>
+    public List<(ActiveItemEffectEntry Effect, DateTime Ends)> ItemEffects { get; } = [];
     /// <summary>The connection playing this character, from StartGame until it leaves the world.</summary>
     public Session? Session { get; set; }
 }

@@ -12,7 +12,6 @@ internal sealed partial class GameServer
 {
     /// <summary>Map 0: 100 by 100 cells and none blocked, as the client builds it (VoidMap).</summary>
     private static readonly MapData VoidMap = new(100, 100, new MapCell[100 * 100]);
-    private const int BagCapacity = 40;
 
     private void StartGame(Session session, StartGameRequestMessage request)
     {
@@ -41,9 +40,10 @@ internal sealed partial class GameServer
         session.Stage = ConnectionStage.GameLoading;
         session.Send(NetworkMessageId.InventorySnapshot, Inventory(character).Write);
         session.Send(NetworkMessageId.GameReady, Ready(session, session.LoadId).Write);
-        session.Send(NetworkMessageId.PlayerStats, Stats().Write);
+        session.Send(NetworkMessageId.PlayerStats, Stats(character).Write);
         session.Send(NetworkMessageId.ObservableState, ObservableState(character).Write);
         session.Send(NetworkMessageId.GroupAllowState, new GroupAllowStateMessage(character.AllowGroup).Write);
+        session.Send(NetworkMessageId.BeltShortcutSnapshot, Belt(character).Write);
     }
 
     private void GameLoaded(Session session, GameLoadedMessage message)
@@ -194,18 +194,12 @@ internal sealed partial class GameServer
         return null;
     }
 
-    /// <summary>The stand-in keeps no items or gold.</summary>
-    private static InventorySnapshotMessage Inventory(Character character) =>
-        new(character.Id, 0, BagCapacity, StorageRules.Capacity, CompanionRules.BagCapacity, [], [], [], []);
-
-    /// <summary>No equipment or Hermit bonuses add to the stats.</summary>
-    private static PlayerStatsMessage Stats() => new(new Stats(), new Stats());
-
     private GameReadyMessage Ready(Session session, long loadId)
     {
         var character = session.Character!;
+        var looks = Appearance(character);
         return new(loadId, session.ObjectId, character.Id, character.Name, character.Profile, character.Class, character.Gender,
-            character.Hair, 0, -1, 0, 0, 0, 0, 0, character.Health, character.MaxHealth, character.Mana, character.MaxMana,
+            character.Hair, 0, looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, looks.Light, character.Health, character.MaxHealth, character.Mana, character.MaxMana,
             character.Level, character.Experience, character.RequiredExperience, character.Direction, 0, character.X, character.Y,
             IsTopRanked(character));
     }
@@ -213,8 +207,9 @@ internal sealed partial class GameServer
     private PlayerSpawnMessage Spawn(Session session)
     {
         var character = session.Character!;
+        var looks = Appearance(character);
         return new(session.ObjectId, character.Name, character.Profile, character.Class, character.Gender, character.Hair, 0,
-            -1, 0, 0, 0, 0, -1, 0, character.X, character.Y, character.Direction, false, PlayerCriminality.Innocent,
+            looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, -1, looks.Light, character.X, character.Y, character.Direction, false, PlayerCriminality.Innocent,
             string.Empty, IsTopRanked(character));
     }
 }

@@ -166,6 +166,7 @@ public sealed class GameFlowTests : IDisposable
         player.Expect(NetworkMessageId.PlayerStats);
         player.Expect(NetworkMessageId.ObservableState);
         player.Expect(NetworkMessageId.GroupAllowState);
+        player.Expect(NetworkMessageId.BeltShortcutSnapshot);
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
         return (player, ready);

@@ -168,7 +168,7 @@ public sealed class LoginFlowTests : IDisposable
         Assert.Equal(StartGameResult.Success, StartGameResponseMessage.Read(other.Expect(NetworkMessageId.StartGameResponse)).Result);
         other.Client.SetStage(ConnectionStage.GameLoading);
         foreach (var messageId in new[] { NetworkMessageId.InventorySnapshot, NetworkMessageId.GameReady, NetworkMessageId.PlayerStats,
-                     NetworkMessageId.ObservableState, NetworkMessageId.GroupAllowState })
+                     NetworkMessageId.ObservableState, NetworkMessageId.GroupAllowState, NetworkMessageId.BeltShortcutSnapshot })
             other.Expect(messageId);
         Perform(SelectionAction.StartGame);
         PumpUntil(() => select.DeleteConfirmationOpen);
