@@ -178,6 +178,33 @@ internal sealed partial class GameServer
     private static BeltShortcutSnapshotMessage Belt(Character character) =>
         new(character.Profile, character.Account.Belts.TryGetValue(character.Profile, out var belt) ? belt : new long[BeltShortcutRules.SlotCount]);
 
+    /// <summary>The map the character is on.</summary>
+    private static long MapOf(Character character) => 0;
+
+    /// <summary>Puts an item, or gold when item is null, on the floor at a cell of a map; everyone on that map sees it.</summary>
+    private FloorItem PutOnFloor(long mapId, int x, int y, ItemInstance? item, long gold = 0, bool isPlayerDrop = false)
+    {
+        if (item is not null) item.Owner = ItemOwnerType.None;
+        var floorItem = new FloorItem(++_nextObjectId, mapId, x, y, item, gold, isPlayerDrop);
+        _floorItems.Add(floorItem);
+        foreach (var player in Playing().Where(player => MapOf(player.Character!) == mapId))
+            player.Send(NetworkMessageId.FloorItemSpawn, FloorSpawn(floorItem).Write);
+        return floorItem;
+    }
+
+    /// <summary>The floor items of the player's map, for a player who has just loaded it.</summary>
+    private void SendFloorItems(Session session)
+    {
+        foreach (var floorItem in _floorItems.Where(value => value.MapId == MapOf(session.Character!)))
+            session.Send(NetworkMessageId.FloorItemSpawn, FloorSpawn(floorItem).Write);
+    }
+
+    /// <summary>Gold lies on the floor as the gold definition, its amount the gold.</summary>
+    private static FloorItemSpawnMessage FloorSpawn(FloorItem floorItem) => floorItem.Item is { } item
+        ? new(floorItem.ObjectId, item.DefinitionId, item.Amount, floorItem.X, floorItem.Y, floorItem.IsPlayerDrop)
+        : new(floorItem.ObjectId, ItemCatalog.First(value => value.SubType == ItemSubType.Gold).Id,
+            (int)Math.Min(int.MaxValue, floorItem.Gold), floorItem.X, floorItem.Y, floorItem.IsPlayerDrop);
+
     private static void SendInventory(Session session) =>
         session.Send(NetworkMessageId.InventorySnapshot, Inventory(session.Character!).Write);
 

@@ -56,6 +56,7 @@ internal sealed partial class GameServer
             session.Send(NetworkMessageId.PlayerSpawn, Spawn(other).Write);
             other.Send(NetworkMessageId.PlayerSpawn, Spawn(session).Write);
         }
+        SendFloorItems(session);
     }
 
     private void Move(Session session, MovementRequestMessage request)
