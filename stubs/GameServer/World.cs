@@ -11,7 +11,6 @@ namespace PrivoRa.GameServer;
 
 internal sealed partial class GameServer
 {
-    private const int BagCapacity = 40;
 
     private void StartGame(Session session, StartGameRequestMessage request)
     {
@@ -45,10 +44,11 @@ internal sealed partial class GameServer
         session.Send(NetworkMessageId.ItemDefinitionBatch, ItemDefinitions().Write);
         session.Send(NetworkMessageId.InventorySnapshot, Inventory(character).Write);
         session.Send(NetworkMessageId.GameReady, Ready(session, session.LoadId).Write);
-        session.Send(NetworkMessageId.PlayerStats, Stats().Write);
+        session.Send(NetworkMessageId.PlayerStats, Stats(character).Write);
         session.Send(NetworkMessageId.ObservableState, ObservableState(character).Write);
         session.Send(NetworkMessageId.GroupAllowState, new GroupAllowStateMessage(character.AllowGroup).Write);
         SendSafeZone(session);
+        session.Send(NetworkMessageId.BeltShortcutSnapshot, Belt(character).Write);
     }
 
     private void GameLoaded(Session session, GameLoadedMessage message)
@@ -60,6 +60,7 @@ internal sealed partial class GameServer
             session.Send(messageId, write);
         foreach (var other in OnMap(session.Character!.MapId, session).Where(other => SeesPlayer(other, session)))
             other.Send(NetworkMessageId.PlayerSpawn, Spawn(session).Write);
+        SendFloorItems(session);
     }
 
     private void Move(Session session, MovementRequestMessage request)
@@ -188,18 +189,13 @@ internal sealed partial class GameServer
         SendToObservers(sender, messageId, write);
     }
 
-    /// <summary>The stand-in keeps no items or gold.</summary>
-    private static InventorySnapshotMessage Inventory(Character character) =>
-        new(character.Id, 0, BagCapacity, StorageRules.Capacity, CompanionRules.BagCapacity, [], [], [], []);
-
-    /// <summary>No equipment or Hermit bonuses add to the stats.</summary>
-    private static PlayerStatsMessage Stats() => new(new Stats(), new Stats());
 
     private GameReadyMessage Ready(Session session, long loadId)
     {
         var character = session.Character!;
+        var looks = Appearance(character);
         return new(loadId, session.ObjectId, character.Id, character.Name, character.Profile, character.Class, character.Gender,
-            character.Hair, 0, -1, 0, 0, 0, 0, 0, character.Health, character.MaxHealth, character.Mana, character.MaxMana,
+            character.Hair, 0, looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, looks.Light, character.Health, character.MaxHealth, character.Mana, character.MaxMana,
             character.Level, character.Experience, character.RequiredExperience, character.Direction, character.MapId, character.X, character.Y,
             IsTopRanked(character));
     }
@@ -207,8 +203,9 @@ internal sealed partial class GameServer
     private PlayerSpawnMessage Spawn(Session session)
     {
         var character = session.Character!;
+        var looks = Appearance(character);
         return new(session.ObjectId, character.Name, character.Profile, character.Class, character.Gender, character.Hair, 0,
-            -1, 0, 0, 0, 0, -1, 0, character.X, character.Y, character.Direction, false, PlayerCriminality.Innocent,
+            looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, -1, looks.Light, character.X, character.Y, character.Direction, false, PlayerCriminality.Innocent,
             string.Empty, IsTopRanked(character));
     }
 }
