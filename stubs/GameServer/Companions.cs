@@ -117,7 +117,7 @@ internal sealed partial class GameServer
         CompanionSelectResult result = request.CompanionId != 0 && companion is null ? CompanionSelectResult.Unavailable
             : companion?.AssignedCharacter is { } holder && holder != character ? CompanionSelectResult.AlreadyInUse
             // The companion bag belongs to the summoned companion: it must be empty to change it.
-            : current != companion && CompanionBagCount(character) > 0 ? CompanionSelectResult.BagNotEmpty
+            : current != companion && character.Items.Any(item => item.Owner == ItemOwnerType.CompanionBag) ? CompanionSelectResult.BagNotEmpty
             : CompanionSelectResult.Success;
         session.Log($"companion select {request.CompanionId}: {result}");
         if (result == CompanionSelectResult.Success && current != companion)
@@ -238,6 +238,90 @@ internal sealed partial class GameServer
         }
     }
 
-    // Until the inventory model lands: the companion bag is empty.
-    private static int CompanionBagCount(Character character) => 0;
+
+    /// <summary>
+    /// Rerolls a milestone bonus with the elixirs in the bag: one roll at a time to accept or
+    /// discard, or automatically until a roll of the target stat reaches the minimum.
+    /// </summary>
+    private void RerollCompanion(Session session, CompanionRerollRequestMessage request)
+    {
+        var character = session.Character!;
+        foreach (var summoned in _summoned.Values) Progress(summoned);
+        if (Companions(character.Account).FirstOrDefault(value => value.Id == request.CompanionId) is not { } companion)
+        {
+            session.Log($"companion reroll {request.CompanionId}: no such companion");
+            return;
+        }
+        if (!companion.Rerolls.TryGetValue(request.Level, out var progress))
+            companion.Rerolls[request.Level] = progress = new() { Level = request.Level };
+        var current = companion.Bonuses[request.Level];
+        var outcome = CompanionRerollOutcome.None;
+        var elixirs = Bag(character).Where(item => item.Definition.SubType == ItemSubType.CompanionRerollElixir).ToArray();
+        CompanionRerollResult result = companion.Level < request.Level ? CompanionRerollResult.Locked
+            : request.Action == CompanionRerollAction.Query ? CompanionRerollResult.Success
+            : request.Revision != progress.Revision ? CompanionRerollResult.Stale
+            : request.Action is CompanionRerollAction.Roll or CompanionRerollAction.Start or CompanionRerollAction.Resume
+                && CompanionRerollRules.HasPendingResult(progress) ? CompanionRerollResult.PendingChoice
+            : request.Action is CompanionRerollAction.Accept or CompanionRerollAction.Decline
+                && !CompanionRerollRules.HasPendingResult(progress) ? CompanionRerollResult.Unavailable
+            : request.Action is CompanionRerollAction.Start or CompanionRerollAction.Resume
+                && !CompanionBonusRules.Options.Any(option => option.Level == request.Level && option.Stat == request.Target && request.Minimum <= option.Maximum)
+                ? CompanionRerollResult.InvalidTarget
+            : request.Action is CompanionRerollAction.Roll or CompanionRerollAction.Start or CompanionRerollAction.Resume
+                && elixirs.Length == 0 ? CompanionRerollResult.NoElixir
+            : request.Action == CompanionRerollAction.Accept
+                && !CompanionRerollRules.CanAccept(current, progress.NewStat, progress.NewAmount) ? CompanionRerollResult.CurrentBonusBetter
+            : CompanionRerollResult.Success;
+        if (result == CompanionRerollResult.Success && request.Action != CompanionRerollAction.Query)
+        {
+            progress.Revision++;
+            switch (request.Action)
+            {
+                case CompanionRerollAction.Roll:
+                    UseElixir(character);
+                    progress.Used++;
+                    progress.Automatic = false;
+                    var roll = CompanionBonusRules.Reroll(request.Level, current, Random.Shared).Entries[0];
+                    (progress.NewStat, progress.NewAmount, progress.Status) = (roll.Type, roll.Amount, CompanionRerollStatus.Pending);
+                    break;
+                case CompanionRerollAction.Accept or CompanionRerollAction.Decline:
+                    if (request.Action == CompanionRerollAction.Accept)
+                        companion.Bonuses[request.Level] = current = new([new(progress.NewStat, progress.NewAmount)]);
+                    outcome = request.Action == CompanionRerollAction.Accept ? CompanionRerollOutcome.Accepted : CompanionRerollOutcome.Discarded;
+                    (progress.NewStat, progress.NewAmount, progress.Status) = (StatType.None, 0, CompanionRerollStatus.Ready);
+                    break;
+                case CompanionRerollAction.Start or CompanionRerollAction.Resume:
+                    (progress.Automatic, progress.Target, progress.Minimum) = (true, request.Target, request.Minimum);
+                    progress.Status = CompanionRerollStatus.Stopped;
+                    // The rolls run at once, each with an elixir, until one reaches the minimum of the target.
+                    while (UseElixir(character))
+                    {
+                        progress.Used++;
+                        var rolled = CompanionBonusRules.Reroll(request.Level, current, Random.Shared).Entries[0];
+                        if (rolled.Type != request.Target || rolled.Amount < request.Minimum) continue;
+                        companion.Bonuses[request.Level] = current = new([rolled]);
+                        progress.Status = CompanionRerollStatus.Complete;
+                        break;
+                    }
+                    break;
+                case CompanionRerollAction.Stop:
+                    if (progress.Automatic) progress.Status = CompanionRerollStatus.Stopped;
+                    break;
+            }
+            SendInventory(session);
+        }
+        session.Log($"companion reroll {request.Action} level {request.Level}: {result}");
+        session.Send(NetworkMessageId.CompanionRerollState, new CompanionRerollStateMessage(companion.Id, companion.Name, companion.Level, progress,
+            false, current, Bag(character).Where(item => item.Definition.SubType == ItemSubType.CompanionRerollElixir).Sum(item => item.Amount),
+            result, true, outcome).Write);
+        if (outcome == CompanionRerollOutcome.Accepted || progress.Status == CompanionRerollStatus.Complete) SendCompanionState(session);
+    }
+
+    /// <summary>Takes one reroll elixir from the bag; false when there is none.</summary>
+    private bool UseElixir(Character character)
+    {
+        if (Bag(character).FirstOrDefault(item => item.Definition.SubType == ItemSubType.CompanionRerollElixir) is not { } elixir) return false;
+        TakeFromBag(character, elixir.Id, 1);
+        return true;
+    }
 }

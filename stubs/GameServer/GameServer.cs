@@ -144,6 +144,31 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
             case NetworkMessageId.CompanionAppearance:
                 ChangeCompanionAppearance(session, CompanionAppearanceMessage.Read(payload));
                 break;
+            case NetworkMessageId.CompanionRerollRequest:
+                RerollCompanion(session, CompanionRerollRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.GameStoreRequest:
+                GameStoreRequest(session, GameStoreRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.MarketplaceOpen:
+                MarketplaceOpenMessage.Read(payload);
+                SendMarketplaceAccount(session);
+                break;
+            case NetworkMessageId.MarketplaceSearch:
+                SearchMarketplace(session, MarketplaceSearchRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.MarketplaceCreateListing:
+                CreateListing(session, MarketplaceCreateListingMessage.Read(payload));
+                break;
+            case NetworkMessageId.MarketplaceBuy:
+                BuyListing(session, MarketplaceBuyMessage.Read(payload));
+                break;
+            case NetworkMessageId.MarketplaceCancelListing:
+                CancelListing(session, MarketplaceCancelListingMessage.Read(payload));
+                break;
+            case NetworkMessageId.MarketplaceHistory:
+                SendMarketplaceHistory(session, MarketplaceHistoryRequestMessage.Read(payload));
+                break;
             case NetworkMessageId.GroupAllowChange:
                 ChangeGroupAllow(session, GroupAllowChangeMessage.Read(payload));
                 break;

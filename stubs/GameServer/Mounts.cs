@@ -133,7 +133,7 @@ internal sealed partial class GameServer
     /// <summary>
     /// A player who has loaded a map: the rider stays mounted where the map allows it (the client
     /// learns it again, as GameReady carries no mount) and gets off where it does not; its
-    /// companion appears.
+    /// companion appears; its time in the game starts counting toward Hunt Gold.
     /// </summary>
     private void EnteredWorld(Session session)
     {
@@ -146,15 +146,23 @@ internal sealed partial class GameServer
         else if (_mounted.Contains(character))
             session.Send(NetworkMessageId.PlayerMountChanged, new PlayerMountChangedMessage(session.ObjectId, MountShape(character)).Write);
         ShowCompanions(session);
+        _huntGoldCountedUntil.TryAdd(session, DateTime.UtcNow);
     }
 
-    /// <summary>Leaving the world, the rider gets off and the companion goes.</summary>
+    /// <summary>Leaving the world, the rider gets off, the companion goes and the time played counts toward Hunt Gold.</summary>
     private void LeftWorld(Session session)
     {
         _mounted.Remove(session.Character!);
         Dismiss(session, toOwner: false);
+        if (_huntGoldCountedUntil.ContainsKey(session)) EarnHuntGold(session);
+        _huntGoldCountedUntil.Remove(session);
     }
 
-    // Until the inventory model lands: gold is only counted.
-    private static void SpendGold(Session session, long amount) => session.Character!.Gold -= amount;
+
+    /// <summary>Takes the price from the character's gold, which the caller has checked, and shows the bag's gold.</summary>
+    private static void SpendGold(Session session, long amount)
+    {
+        ChangeGold(session.Character!, -amount);
+        SendInventory(session);
+    }
 }

@@ -78,7 +78,7 @@ internal sealed partial class GameServer
         session.SendObserved(NetworkMessageId.ItemDefinitionBatch, Payload(ItemDefinitions().Write));
         var inventory = ObservationProtocol.CreatePublicInventorySnapshot(Inventory(target.Character!));
         session.SendObserved(NetworkMessageId.InventorySnapshot, Payload(inventory.Write));
-        session.SendObserved(NetworkMessageId.PlayerStats, Payload(Stats().Write));
+        session.SendObserved(NetworkMessageId.PlayerStats, Payload(Stats(target.Character!).Write));
         foreach (var (messageId, write) in View(target.Character!.MapId, target))
             session.SendObserved(messageId, Payload(write));
     }

@@ -34,7 +34,7 @@ public sealed class GameFlowTests : IDisposable
         NetworkMessageId.WorldKnowledgeReady, NetworkMessageId.MonsterKnowledgeBegin, NetworkMessageId.MonsterDefinitionBatch,
         NetworkMessageId.MonsterKnowledgeReady, NetworkMessageId.ItemDefinitionBatch, NetworkMessageId.InventorySnapshot,
         NetworkMessageId.GameReady, NetworkMessageId.PlayerStats, NetworkMessageId.ObservableState, NetworkMessageId.GroupAllowState,
-        NetworkMessageId.SafeZoneGeometry, NetworkMessageId.SafeZoneAccess
+        NetworkMessageId.SafeZoneGeometry, NetworkMessageId.SafeZoneAccess, NetworkMessageId.BeltShortcutSnapshot
     ];
 
     public void Dispose()
