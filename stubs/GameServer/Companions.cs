@@ -324,4 +324,13 @@ internal sealed partial class GameServer
         TakeFromBag(character, elixir.Id, 1);
         return true;
     }
+
+    /// <summary>The companion bag's size: the base grown by the companion equipment's stats.</summary>
+    private static int CompanionBagCapacity(Character character) =>
+        CompanionEquipmentRules.GetBagCapacity(character.Items.Where(item => item.Owner == ItemOwnerType.CompanionEquipment)
+            .Select(item => item.Definition.Stats));
+
+    private static CompanionBagItemSnapshot[] CompanionItems(Character character, ItemOwnerType owner) =>
+        [.. character.Items.Where(item => item.Owner == owner).Select(item => new CompanionBagItemSnapshot(item.Id, item.DefinitionId, item.Slot,
+            item.Amount, item.Durability, item.Colour, item.AddedStats, item.EnhancementStats, item.IsLocked, item.Progress))];
 }

@@ -146,7 +146,7 @@ internal sealed partial class GameServer
     }
 
     private static InventorySnapshotMessage Inventory(Character character) =>
-        new(character.Id, character.Gold, BagCapacity, StorageRules.Capacity, CompanionRules.BagCapacity,
+        new(character.Id, character.Gold, BagCapacity, StorageRules.Capacity, CompanionBagCapacity(character),
             [.. Bag(character).Select(item => new InventoryItemSnapshot(item.Id, item.DefinitionId, item.Slot, item.Amount,
                 item.Durability, item.Colour, item.AddedStats, item.EnhancementStats, item.IsLocked, item.Progress))],
             [.. character.Items.Where(item => item.Owner == ItemOwnerType.CharacterEquipment).Select(item => new EquipmentItemSnapshot(
@@ -154,7 +154,7 @@ internal sealed partial class GameServer
                 item.EnhancementStats, item.IsLocked, item.Progress))],
             [.. character.Account.Storage.Select(item => new StorageItemSnapshot(item.Id, item.DefinitionId, item.Slot, item.Amount,
                 item.Durability, item.Colour, item.AddedStats, item.EnhancementStats, item.IsLocked, item.Progress))],
-            []);
+            CompanionItems(character, ItemOwnerType.CompanionBag)) { CompanionEquipment = CompanionItems(character, ItemOwnerType.CompanionEquipment) };
 
     /// <summary>The stats the worn equipment gives: each unbroken item's own, added and enhancement stats, and completed set bonuses.</summary>
     private static PlayerStatsMessage Stats(Character character)
