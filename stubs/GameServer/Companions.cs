@@ -167,6 +167,7 @@ internal sealed partial class GameServer
             .FirstOrDefault(point => IsInside(map, point.X, point.Y) && !map.IsBlocked(point.X, point.Y) && !IsOccupied(character.MapId, point.X, point.Y, null));
         if (cell.IsEmpty) cell = new(character.X, character.Y);
         var summoned = _summoned[session] = new(++_nextObjectId, companion, cell.X, cell.Y);
+        session.Log($"companion {companion.Name} appears at ({cell.X}, {cell.Y}) beside ({character.X}, {character.Y})");
         session.Send(NetworkMessageId.CompanionSpawn, CompanionSpawn(session, summoned).Write);
         Broadcast(session, NetworkMessageId.CompanionSpawn, CompanionSpawn(session, summoned).Write);
     }
@@ -199,6 +200,7 @@ internal sealed partial class GameServer
                 (byte)Math.Min(gap - 1, MovementRules.SprintDistance), out var direction, out var distance, out var destination))
             return;
         (summoned.X, summoned.Y, summoned.Direction) = (destination.X, destination.Y, direction);
+        session.Log($"companion {summoned.Companion.Name} follows to ({summoned.X}, {summoned.Y}), its owner at ({character.X}, {character.Y})");
         var movement = new ObjectMovementMessage(summoned.ObjectId, summoned.X, summoned.Y, direction, distance, false);
         session.Send(NetworkMessageId.ObjectMovement, movement.Write);
         Broadcast(session, NetworkMessageId.ObjectMovement, movement.Write);

@@ -20,7 +20,7 @@ internal static class Content
 
     public const long WoodenSwordId = 1, CottonTunicId = 2, CottonDressId = 3, HealthPotionId = 4, ManaPotionId = 5,
         PickaxeId = 6, IronOreId = 7, RubyId = 8, BenedictionOilId = 9, MeatId = 10;
-    public const long CompanionFoodId = 11, RerollElixirId = 12, HairVoucherId = 13;
+    public const long CompanionFoodId = 14, RerollElixirId = 15, HairVoucherId = 16;
 
     /// <summary>Every item is usable by both profiles (BothProfiles) and, but for the armours' gender, every class.</summary>
     public static readonly ItemDefinition[] Items =
