@@ -278,6 +278,7 @@ internal sealed partial class MainForm : Form
         }
         _externalProvider = provider;
         _externalCredential = null;
+        _statusBeforeProviderLogin = _loginScene.FormStatus;
         BeginAuthentication(PendingAuthentication.ExternalLogin);
     }
 
@@ -348,7 +349,7 @@ internal sealed partial class MainForm : Form
 
     /// <summary>
     /// The cancellation is sent to the server only while connected. Local sign-in state is always
-    /// reset.
+    /// reset, and the status goes back to what it was before the attempt began.
     /// </summary>
     private void CancelProviderLogin()
     {
@@ -361,6 +362,7 @@ internal sealed partial class MainForm : Form
         _pendingAuthentication = null;
         _networkClient.CancelLoginDiagnostics();
         _loginScene.CloseAccountDialog();
+        _loginScene.SetStatus(_statusBeforeProviderLogin);
     }
 
     private void ReceiveSavedLogin(SavedLoginMessage message)

@@ -112,6 +112,7 @@ internal sealed partial class MainForm : Form
     private ExternalLoginCredential? _externalCredential;
     private SignInProvider _externalProvider;
     private bool _browserSignInPending;
+    private LoginStatus _statusBeforeProviderLogin;
     private ExternalLoginBrowserSession? _externalBrowserSession;
     private long _lastUiCacheRebuildCount;
     private Rectangle _windowedBounds;

@@ -118,6 +118,8 @@ internal sealed class LoginScene : IDisposable
 
     public bool RememberDetails => _loginPanel.RememberDetails;
 
+    public LoginStatus FormStatus => _loginPanel.Status;
+
     public void ToggleRememberDetails() => _loginPanel.SetRememberDetails(!_loginPanel.RememberDetails);
 
     public void RestoreCredentials(string email, string password, bool remember)
@@ -342,13 +344,14 @@ internal sealed class LoginScene : IDisposable
         _accountDialogPanel.Open(
             kind,
             Viewport,
-            Account,
+            kind is AccountDialogKind.ResetPassword or AccountDialogKind.VerifyAccount ? string.Empty : Account,
             detail,
             SignInProvider.Password);
 
     /// <summary>
     /// Automatic sign-in passes an empty account and puts the email in the detail slot, unlike
-    /// OpenAccountDialog, which passes the current account.
+    /// OpenAccountDialog, which passes the current account to the dialogs whose first field is the
+    /// account (the reset and verification codes open empty).
     /// </summary>
     public void OpenAutomaticSignIn(SignInProvider provider, string email) =>
         _accountDialogPanel.Open(

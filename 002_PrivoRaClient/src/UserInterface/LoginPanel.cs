@@ -249,6 +249,8 @@ internal sealed class LoginPanel : UiWindow, IDisposable
 
     public bool RememberDetails { get; private set; }
 
+    public LoginStatus Status => _loginStatus;
+
     public void SetRememberDetails(bool value)
     {
         RememberDetails = value;

@@ -436,7 +436,7 @@ internal sealed class PatchNotesWindow : UiWindow, IDisposable
             text.AppendLine();
         }
         // Drops the separator and blank lines after the last release.
-        return text.ToString().TrimEnd();
+        return text.ToString().TrimEnd().TrimEnd('─').TrimEnd();
     }
 
     private static (UiTextStyle Title, UiTextStyle Status, UiTextStyle Button) CreateInterfaceStyles(

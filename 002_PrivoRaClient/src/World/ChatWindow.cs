@@ -192,6 +192,7 @@ internal sealed class ChatWindow:GameFloatingWindow,IDisposable
         else if(text.StartsWith("!!",StringComparison.Ordinal)){channel=ChatChannel.Group;body=text[2..].Trim();}
         else if(text.StartsWith("!@",StringComparison.Ordinal)){channel=ChatChannel.Announcement;body=text[2..].Trim();}
         else if(text[0]=='!'){channel=ChatChannel.Shout;body=text[1..].Trim();}
+        else if(channel==ChatChannel.Whisper)recipient=_lastWhisper;
         if(!IsValidMessageText(body))
         {
             Receive(new(0,ChatMessageType.System,"",$"Chat must contain 1 to {120} visible characters."));

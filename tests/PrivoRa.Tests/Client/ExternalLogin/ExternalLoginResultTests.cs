@@ -4,9 +4,11 @@ using System.Reflection;
 using PrivoRa.Client;
 using PrivoRa.Client.Audio;
 using PrivoRa.Client.Graphics;
+using PrivoRa.Client.Networking;
 using PrivoRa.Client.Scenes;
 using PrivoRa.Client.UserInterface;
 using PrivoRa.Shared.Networking;
+using PrivoRa.Tests.Client.Rankings;
 using Xunit;
 
 namespace PrivoRa.Tests.Client.ExternalLogin;
@@ -73,14 +75,25 @@ public sealed class ExternalLoginResultTests : IDisposable
     }
 
     [Fact]
-    public async Task OpenBrowser_HandsTheAddressToTheBrowser_AndCancellingFromTheDialogEndsIt()
+    public async Task OpenBrowser_HandsTheAddressToTheBrowser_AndCancellingFromTheDialogEndsIt_LeavingTheStatusAsItWas()
     {
         var opened = Path.Combine(_bin, "opened");
         File.WriteAllText(Path.Combine(_bin, "xdg-open"), $"#!/bin/sh\nprintf '%s' \"$1\" > '{opened}'\n");
         using (var chmod = System.Diagnostics.Process.Start("/bin/chmod", $"+x \"{_bin}/xdg-open\""))
             chmod.WaitForExit();
+        // The provider button on a connected login form that shows an earlier attempt's status.
+        using var server = new LoopbackServer();
+        var network = new LoginNetworkClient("127.0.0.1", server.Port);
+        Set("_networkClient", network);
+        network.Connect();
+        for (var wait = 0; wait < 500 && !(network.TryDequeue(out var connected) && connected is TransportConnected); wait++)
+            Thread.Sleep(10);
+        network.SetStage(ConnectionStage.Login);
+        Set("_networkReady", true);
+        _scene.SetStatus(LoginStatus.IncorrectPassword);
+        Call("StartProviderLogin", SignInProvider.Google);
+        Assert.Equal(NetworkMessageId.ExternalLoginRequest, server.Receive().MessageId);
         var callback = (string)Call("BrowserCallbackUri");
-        Set("_authenticationPending", true);
 
         Respond(ExternalLoginResult.OpenBrowser, SignInProvider.Google, Address + "?next=a%20b#x");
 
@@ -95,6 +108,7 @@ public sealed class ExternalLoginResultTests : IDisposable
         Assert.False(_scene.AccountDialogOpen);
         Assert.False(Get<bool>("_browserSignInPending"));
         Assert.Null(Get<ExternalLoginBrowserSession?>("_externalBrowserSession"));
+        Assert.Equal(LoginStatus.IncorrectPassword, Status());
         using var client = new System.Net.Sockets.TcpClient();
         await Assert.ThrowsAsync<System.Net.Sockets.SocketException>(() => client.ConnectAsync("127.0.0.1", new Uri(callback).Port));
     }

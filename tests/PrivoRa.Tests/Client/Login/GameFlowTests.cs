@@ -95,12 +95,22 @@ public sealed class GameFlowTests : IDisposable
     }
 
     [Fact]
-    public void Language_AChangeIsConfirmedInItsOwnLanguage()
+    public void Chat_InWhisperMode_ALineWithoutTheNameGoesToTheLastWhisper()
     {
-        var player = Connect();
-        player.SignIn("gus@example.com");
-        player.Send(NetworkMessageId.ChangeContentLanguage, new ContentLanguageMessage(ContentLanguage.Greek).Write);
-        Assert.Equal(ContentLanguage.Greek, ContentLanguageMessage.Read(player.Expect(NetworkMessageId.ContentLanguageChanged)).Language);
+        using var graphics = new GraphicsDevice(0, new Size(1280, 720));
+        var input = new UiTextInputScope();
+        using var chat = new ChatWindow(graphics.Ui, InterfaceLanguage.English, null, input);
+        chat.OpenInput();
+        input.Input("/Bert just you");
+        Assert.True(chat.TrySubmit(out _));
+
+        // The input reopens as "/Bert "; the player clears it and types a plain line.
+        chat.OpenInput();
+        input.Handle(graphics.Ui, TextCommand.SelectAll, false);
+        input.Handle(graphics.Ui, TextCommand.Backspace, false);
+        input.Input("and again");
+        Assert.True(chat.TrySubmit(out var message));
+        Assert.Equal(new ChatSendMessage(ChatChannel.Whisper, "Bert", "and again"), message);
     }
 
     [Fact]

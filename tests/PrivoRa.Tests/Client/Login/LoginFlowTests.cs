@@ -100,7 +100,7 @@ public sealed class LoginFlowTests : IDisposable
     }
 
     [Fact]
-    public void AccountDialogs_VerifyChangeAndResetThePassword_WithTheTokensTheServerMails()
+    public void AccountDialogs_VerifyChangeAndResetThePassword_WithTheTokensTheServerMails_InCodeFieldsThatOpenEmpty()
     {
         Restart("--require-verification");
         PumpUntil(() => Get<bool>("_networkReady"));
@@ -108,9 +108,8 @@ public sealed class LoginFlowTests : IDisposable
         Type("eve@example.com", "password1", "password1");
         Perform(LoginAction.ConfirmCreateAccount);
         PumpUntil(() => Status() == LoginStatus.VerificationSent);
-        Assert.Equal(AccountDialogKind.VerifyAccount, _scene.AccountDialogKind);
+        Assert.Equal((AccountDialogKind.VerifyAccount, ""), (_scene.AccountDialogKind, _scene.AccountDialogValue(0)));
         var token = _server.Mail("eve@example.com");
-        Replace("");
         Perform(LoginAction.VerifyAccount);
         PumpUntil(() => Status() == LoginStatus.InvalidToken);
         Replace(token);
@@ -129,6 +128,7 @@ public sealed class LoginFlowTests : IDisposable
         _scene.OpenAccountDialog(AccountDialogKind.RequestPasswordReset);
         Perform(LoginAction.RequestPasswordReset);
         PumpUntil(() => _scene.AccountDialogKind == AccountDialogKind.ResetPassword);
+        Assert.Equal("", _scene.AccountDialogValue(0));
         Replace(_server.Mail("eve@example.com"), "password3", "password3");
         Perform(LoginAction.ConfirmPasswordReset);
         PumpUntil(() => Status() == LoginStatus.PasswordChanged);
@@ -194,6 +194,9 @@ public sealed class LoginFlowTests : IDisposable
         // The left button held three cells right of the character, as ProcessFrame runs the scene;
         // the stand-in moves a character only once its GameLoaded has arrived.
         var scene = Get<GameScene>("_gameScene");
+        // Entering built the magic effect catalogue (Load, through MapRenderer) and prepares the
+        // monster presentations on a worker, whose fault would show only at the first monster.
+        Assert.True(Get<Task>(scene, "_monsterPresentationPreparation").Wait(TimeSpan.FromSeconds(30)));
         var user = Get<UserObject>(scene, "_user");
         var start = user.Location;
         var bounds = scene.Viewport.Bounds;
@@ -225,6 +228,26 @@ public sealed class LoginFlowTests : IDisposable
         PumpUntil(() => Scene() == "Login" && !Get<bool>("_networkReady"));
         Assert.Equal(LoginStatus.ConnectionFailed, Status());
         PumpUntil(() => _scene.LoginAvailable);
+    }
+
+    [Fact]
+    public void Language_ApplyingAnotherSwitchesTheScreens_AndTheServersConfirmationOfWhatTheClientSentIsTaken()
+    {
+        // Applying saves the settings beside the program, here the tests' own copy of the shipped file.
+        var file = Path.Combine(AppContext.BaseDirectory, "Settings.json");
+        var shipped = File.ReadAllText(file);
+        try { Call("ApplySettings", Get<ClientSettings>("_settings") with { Language = ClientLanguage.Greek }); }
+        finally { File.WriteAllText(file, shipped); }
+        Assert.Same(InterfaceLanguage.Greek, _scene.Language);
+
+        // The server's answer, handed to ProcessServerFrame as ProcessNetwork hands it.
+        var client = Get<LoginNetworkClient>("_networkClient");
+        ClientNetworkEvent? answer = null;
+        for (var wait = 0; wait < 1000 && !client.TryDequeue(out answer); wait++) Thread.Sleep(10);
+        var frame = Assert.IsType<ServerFrameReceived>(answer).Frame;
+        Assert.Equal((NetworkMessageId.ContentLanguageChanged, ContentLanguage.Greek), (frame.MessageId, ContentLanguageMessage.Read(frame.Payload).Language));
+        Call("ProcessServerFrame", 1L, frame, 0L, 0L);
+        Assert.Throws<InvalidDataException>(() => Call("ProcessServerFrame", 2L, new InboundFrame(NetworkMessageId.ContentLanguageChanged, [9]), 0L, 0L));
     }
 
     [Fact]

@@ -1,11 +1,14 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Drawing;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using PrivoRa.Client.Graphics;
 using PrivoRa.Client.Patching;
+using PrivoRa.Client.UserInterface;
 using PrivoRa.Shared.Patching;
 using Xunit;
 
@@ -117,6 +120,24 @@ public sealed class PatchClientTests : PatchingFolder
         Publish(("Data/Map.bin", "v2"));
         WaitUntil(() => { PatchClient.Demand(path); return File.Exists(path); });
         Assert.Equal("v2", File.ReadAllText(path));
+    }
+
+    [Fact]
+    public void PatchNotes_SeparateTheReleases_ButEndWithTheLastOnesItems()
+    {
+        _service.Files["PATCH_NOTES.md"] = Encoding.UTF8.GetBytes(
+            "## 1.0.1\nPublished: 2024-01-02T00:00:00Z\n### Fixes\n- b\n\n## 1.0.0\nPublished: 2024-01-01T00:00:00Z\n### Fixes\n- a\n");
+        using var graphics = new GraphicsDevice(0, new Size(1280, 720));
+        using var window = new PatchNotesWindow(graphics.Ui, InterfaceLanguage.English);
+        var viewport = new UiViewport(new UiScale(1), new RectangleF(0, 0, 1280, 720));
+        var text = typeof(PatchNotesWindow).GetField("_documentText", BindingFlags.NonPublic | BindingFlags.Instance)!;
+
+        window.Open(_service.Address.ToString(), graphics.Ui, InterfaceLanguage.English, viewport);
+        WaitUntil(() => { window.Draw(graphics, viewport, InterfacePalette.Ametrine); return (string)text.GetValue(window) != ""; });
+
+        var lines = ((string)text.GetValue(window)).Split('\n').Select(line => line.TrimEnd('\r')).ToArray();
+        Assert.Equal("• a", lines.Last());
+        Assert.Single(lines, line => line.StartsWith("────", StringComparison.Ordinal));
     }
 
     /// <summary>The patch service on 127.0.0.1: serves its files by name and records every request's path.</summary>
