@@ -120,18 +120,18 @@ internal sealed partial class GameServer
             : current != companion && character.Items.Any(item => item.Owner == ItemOwnerType.CompanionBag) ? CompanionSelectResult.BagNotEmpty
             : CompanionSelectResult.Success;
         session.Log($"companion select {request.CompanionId}: {result}");
-        if (result == CompanionSelectResult.Success && current != companion)
+        var changed = result == CompanionSelectResult.Success && current != companion;
+        if (changed)
         {
-            Dismiss(session);
             if (current is not null) current.AssignedCharacter = null;
-            if (companion is not null)
-            {
-                companion.AssignedCharacter = character;
-                Summon(session);
-            }
+            if (companion is not null) companion.AssignedCharacter = character;
         }
         session.Send(NetworkMessageId.CompanionSelectResult, new CompanionSelectResultMessage(result).Write);
         SendCompanionState(session);
+        // The companion left behind goes from the world; the one taken along appears.
+        if (!changed) return;
+        Dismiss(session);
+        Summon(session);
     }
 
     private void ChangeCompanionAppearance(Session session, CompanionAppearanceMessage request)
@@ -142,18 +142,14 @@ internal sealed partial class GameServer
             : !UnlockedCompanions(character.Account).Contains(request.AppearanceDefinitionId) ? CompanionAppearanceResult.Locked
             : CompanionAppearanceResult.Success;
         session.Log($"companion appearance {request.CompanionId} -> {request.AppearanceDefinitionId}: {result}");
-        if (result == CompanionAppearanceResult.Success && companion!.AppearanceId != request.AppearanceDefinitionId)
-        {
-            companion.AppearanceId = request.AppearanceDefinitionId;
-            // A summoned companion is shown again in its new appearance.
-            if (companion.AssignedCharacter == character)
-            {
-                Dismiss(session);
-                Summon(session);
-            }
-        }
+        var changed = result == CompanionAppearanceResult.Success && companion!.AppearanceId != request.AppearanceDefinitionId;
+        if (changed) companion!.AppearanceId = request.AppearanceDefinitionId;
         session.Send(NetworkMessageId.CompanionAppearanceResult, new CompanionAppearanceResultMessage(result).Write);
         SendCompanionState(session);
+        // A summoned companion is shown again in its new appearance.
+        if (!changed || companion!.AssignedCharacter != character) return;
+        Dismiss(session);
+        Summon(session);
     }
 
     /// <summary>The summoned companion appears on a free cell beside its owner, for everyone on the map.</summary>
