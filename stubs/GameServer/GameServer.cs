@@ -115,6 +115,12 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
             case NetworkMessageId.MountToggle:
                 ToggleMount(session, MountToggleMessage.Read(payload));
                 break;
+            case NetworkMessageId.GameMasterControlChange:
+                ChangeGameMasterControl(session, GameMasterControlChangeMessage.Read(payload));
+                break;
+            case NetworkMessageId.GameMasterTeleportRequest:
+                Teleport(session, GameMasterTeleportRequestMessage.Read(payload));
+                break;
             case NetworkMessageId.GroupAllowChange:
                 ChangeGroupAllow(session, GroupAllowChangeMessage.Read(payload));
                 break;

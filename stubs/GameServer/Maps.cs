@@ -1,8 +1,10 @@
 // Stand-in for the PrivoRa game server: the maps (read from the client's own map files, which the
 // stand-in's build copies beside it), the monsters and NPCs that stand on them, and what each
-// player sees: everything on its own map. Helpers for other jobs: FindMonster(objectId),
-// MonstersOn(mapId), OnMap(mapId) (the players there), SendToMap(mapId, except, ...) (to those
-// players, and their observers).
+// player sees: the NPCs and players of its map, and the monsters within ViewRange cells (all of the
+// map's for a game master who reveals them). Helpers for other jobs: FindMonster(objectId),
+// MonstersOn(mapId), Viewers(monster) (the players who see it: send its moves, damage, death to
+// them), ShowMonster(monster) (after it appears or moves), HideMonster(monster) (when it goes),
+// OnMap(mapId) (the players there), SendToMap(mapId, except, ...).
 using System.Drawing;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
@@ -12,6 +14,9 @@ namespace PrivoRa.GameServer;
 
 internal sealed partial class GameServer
 {
+    /// <summary>How far a player sees monsters, in cells on both axes.</summary>
+    public const int ViewRange = 16;
+
     private static readonly Dictionary<long, MapData> MapCells = Content.Maps.ToDictionary(map => map.Id, map =>
         MapFile.Read(File.ReadAllBytes(MapAssetPaths.GetMapPath(Path.Combine(AppContext.BaseDirectory, "Data"), map.Profile, map.FileName))));
 
@@ -61,19 +66,61 @@ internal sealed partial class GameServer
             other.Send(messageId, write);
     }
 
-    /// <summary>What a player who arrives on the map sees there: its NPCs, monsters and the other players.</summary>
-    private IEnumerable<(NetworkMessageId MessageId, Action<PacketWriter> Write)> View(long mapId, Session viewer)
+    /// <summary>What a player who arrives on the map sees there: its NPCs, the monsters in view, the other players.</summary>
+    private IEnumerable<(NetworkMessageId MessageId, Action<PacketWriter> Write)> View(Session viewer)
     {
+        var mapId = viewer.Character!.MapId;
         foreach (var npc in _npcs.Values.Where(npc => npc.Placement.MapId == mapId))
             yield return (NetworkMessageId.NpcSpawn, npc.Spawn().Write);
-        foreach (var monster in MonstersOn(mapId))
+        foreach (var monster in viewer.SeenMonsters.Select(FindMonster).OfType<Monster>())
             yield return (NetworkMessageId.MonsterSpawn, monster.Spawn().Write);
         foreach (var other in OnMap(mapId, viewer).Where(other => SeesPlayer(viewer, other)))
             yield return (NetworkMessageId.PlayerSpawn, Spawn(other).Write);
     }
 
-    /// <summary>Whether the viewer is shown the other player.</summary>
-    private static bool SeesPlayer(Session viewer, Session player) => true;
+    private bool Sees(Session viewer, Monster monster) =>
+        viewer.Character is { } character && monster.MapId == character.MapId
+        && (character.GameMaster.RevealMapMonsters && IsAdmin(viewer)
+            || Math.Max(Math.Abs(monster.X - character.X), Math.Abs(monster.Y - character.Y)) <= ViewRange);
+
+    /// <summary>Which monsters the player sees now (after GameLoaded), without telling it.</summary>
+    private void Look(Session session) =>
+        session.SeenMonsters.UnionWith(MonstersOn(session.Character!.MapId).Where(monster => Sees(session, monster)).Select(monster => monster.ObjectId));
+
+    /// <summary>After the player moved: the monsters that came into view spawn, those out of it are removed.</summary>
+    private void RefreshView(Session session)
+    {
+        if (session.Stage != ConnectionStage.Game) return;
+        foreach (var objectId in session.SeenMonsters.ToArray())
+            if (FindMonster(objectId) is not { } monster || !Sees(session, monster))
+            {
+                session.SeenMonsters.Remove(objectId);
+                session.Send(NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(objectId).Write);
+            }
+        foreach (var monster in MonstersOn(session.Character!.MapId).Where(monster => !session.SeenMonsters.Contains(monster.ObjectId) && Sees(session, monster)).ToArray())
+        {
+            session.SeenMonsters.Add(monster.ObjectId);
+            session.Send(NetworkMessageId.MonsterSpawn, monster.Spawn().Write);
+        }
+    }
+
+    /// <summary>The players who see the monster.</summary>
+    public IEnumerable<Session> Viewers(Monster monster) => Playing().Where(session => session.SeenMonsters.Contains(monster.ObjectId));
+
+    /// <summary>After a monster appeared or moved: it spawns for the players it came in view of, and goes for those it left.</summary>
+    public void ShowMonster(Monster monster)
+    {
+        foreach (var session in Playing().Where(session => session.SeenMonsters.Contains(monster.ObjectId) != Sees(session, monster)))
+            RefreshView(session);
+    }
+
+    /// <summary>The monster leaves the world: its viewers see it go.</summary>
+    public void HideMonster(Monster monster)
+    {
+        _monsters.Remove(monster.ObjectId);
+        foreach (var session in Playing().Where(session => session.SeenMonsters.Remove(monster.ObjectId)))
+            session.Send(NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(monster.ObjectId).Write);
+    }
 
     /// <summary>Players, live monsters and NPCs block a cell, as the client's movement prediction counts them.</summary>
     private bool IsOccupied(long mapId, int x, int y, Session? except) =>

@@ -40,6 +40,8 @@ internal sealed class Character
     public MapDirection Direction { get; set; } = MapDirection.Down;
     public bool Observable { get; set; }
     public bool AllowGroup { get; set; } = true;
+    /// <summary>The game-master controls (IsAdmin is not kept: it comes from the --admin option).</summary>
+    public GameMasterStatusMessage GameMaster { get; set; }
     /// <summary>The connection playing this character, from StartGame until it leaves the world.</summary>
     public Session? Session { get; set; }
 }

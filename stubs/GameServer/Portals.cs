@@ -57,12 +57,15 @@ internal sealed partial class GameServer
     private void ChangeMap(Session session, long mapId, Point cell)
     {
         var character = session.Character!;
-        Broadcast(session, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(session.ObjectId).Write);
+        var left = character.MapId;
+        SendToOthers(session, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(session.ObjectId).Write);
         (character.MapId, character.X, character.Y) = (mapId, cell.X, cell.Y);
+        session.SeenMonsters.Clear();
         session.LoadId = ++_nextLoadId;
         session.Stage = ConnectionStage.GameLoading;
         session.Log($"to map {mapId} ({cell.X}, {cell.Y})");
         session.Send(NetworkMessageId.GameReady, Ready(session, session.LoadId).Write);
         SendSafeZone(session);
+        UpdateMapPlayers(left, session);
     }
 }

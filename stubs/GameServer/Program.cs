@@ -15,6 +15,7 @@ using PrivoRa.Shared.Networking;
 var settings = new AdministrativeServerSettings { ListenAddress = IPAddress.Loopback.ToString() };
 var updateRequired = false;
 var signInPort = 7443;
+string? admin = null;
 for (var index = 0; index < args.Length; index++)
 {
     switch (args[index])
@@ -28,17 +29,20 @@ for (var index = 0; index < args.Length; index++)
         case "--update-required":
             updateRequired = true;
             break;
+        case "--admin" when index + 1 < args.Length:
+            admin = args[++index];
+            break;
         case "--require-verification":
             settings = settings with { RequireEmailVerification = true };
             break;
         default:
-            Console.WriteLine("Usage: PrivoRa.GameServer [--port 7000] [--signin-port 7443] [--update-required] [--require-verification]");
+            Console.WriteLine("Usage: PrivoRa.GameServer [--port 7000] [--signin-port 7443] [--update-required] [--require-verification] [--admin ACCOUNT]");
             return 2;
     }
 }
 
 var certificate = CreateCertificate();
-var server = new GameServer(settings, updateRequired, signInPort);
+var server = new GameServer(settings, updateRequired, signInPort) { AdminAccount = admin };
 server.Populate();
 using var stop = new CancellationTokenSource();
 var listener = new TcpListener(IPAddress.Parse(settings.ListenAddress), settings.Port);
@@ -46,7 +50,7 @@ listener.Start();
 _ = server.RunSignInPageAsync(certificate, stop.Token);
 Console.WriteLine($"PrivoRa game server stand-in on {settings.ListenAddress}:{settings.Port} (TLS, protocol {NetworkProtocol.Version}); " +
     $"sign-in page on https://127.0.0.1:{signInPort}/{(updateRequired ? "; answering UpdateRequired" : "")}" +
-    $"{(settings.RequireEmailVerification ? "; e-mail verification required" : "")}");
+    $"{(settings.RequireEmailVerification ? "; e-mail verification required" : "")}{(admin is null ? "" : $"; game master: {admin}")}");
 Console.CancelKeyPress += (_, e) =>
 {
     e.Cancel = true;

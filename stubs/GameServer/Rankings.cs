@@ -79,7 +79,7 @@ internal sealed partial class GameServer
         var inventory = ObservationProtocol.CreatePublicInventorySnapshot(Inventory(target.Character!));
         session.SendObserved(NetworkMessageId.InventorySnapshot, Payload(inventory.Write));
         session.SendObserved(NetworkMessageId.PlayerStats, Payload(Stats().Write));
-        foreach (var (messageId, write) in View(target.Character!.MapId, target))
+        foreach (var (messageId, write) in View(target))
             session.SendObserved(messageId, Payload(write));
     }
 

@@ -43,6 +43,8 @@ internal sealed class Session
     public bool KnowledgeSent { get; set; }
     /// <summary>The last SafeZoneAccess sent.</summary>
     public bool InSafeZone { get; set; }
+    /// <summary>The object ids of the monsters this player's client holds.</summary>
+    public HashSet<long> SeenMonsters { get; } = [];
     /// <summary>For an observer connection: the session it watches.</summary>
     public Session? Target { get; set; }
     /// <summary>For a player: the observer connections that watch it.</summary>

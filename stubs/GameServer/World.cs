@@ -38,6 +38,7 @@ internal sealed partial class GameServer
         session.ObjectId = ++_nextObjectId;
         session.LoadId = ++_nextLoadId;
         session.Stage = ConnectionStage.GameLoading;
+        session.SeenMonsters.Clear();
         if (!session.KnowledgeSent)
             foreach (var (messageId, write) in KnowledgeFrames())
                 session.Send(messageId, write);
@@ -56,10 +57,12 @@ internal sealed partial class GameServer
         if (message.LoadId != session.LoadId) throw new InvalidDataException("GameLoaded names another load.");
         session.Stage = ConnectionStage.Game;
         // The newcomer sees what is on its map, and everyone there sees the newcomer.
-        foreach (var (messageId, write) in View(session.Character!.MapId, session))
+        Look(session);
+        foreach (var (messageId, write) in View(session))
             session.Send(messageId, write);
-        foreach (var other in OnMap(session.Character!.MapId, session).Where(other => SeesPlayer(other, session)))
-            other.Send(NetworkMessageId.PlayerSpawn, Spawn(session).Write);
+        SendToOthers(session, NetworkMessageId.PlayerSpawn, Spawn(session).Write);
+        SendGameMasterStatus(session);
+        UpdateMapPlayers(session.Character!.MapId, session);
     }
 
     private void Move(Session session, MovementRequestMessage request)
@@ -92,7 +95,10 @@ internal sealed partial class GameServer
         }
         Broadcast(session, NetworkMessageId.ObjectMovement,
             new ObjectMovementMessage(session.ObjectId, character.X, character.Y, character.Direction, result.Distance, false).Write);
+        if (result.Distance == 0) return;
+        RefreshView(session);
         UpdateSafeZone(session);
+        UpdateMapPlayers(character.MapId, session);
     }
 
     /// <summary>A swing at the air: no magic is learned.</summary>
@@ -172,6 +178,7 @@ internal sealed partial class GameServer
             Broadcast(session, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(session.ObjectId).Write);
         character.Session = null;
         session.Character = null;
+        UpdateMapPlayers(character.MapId);
     }
 
     private void ReceiveIncident(Session session, ClientIncident report)
@@ -183,9 +190,15 @@ internal sealed partial class GameServer
     /// <summary>What the sender does itself: sent to the others on its map who see it; its observers see it too.</summary>
     private void Broadcast(Session sender, NetworkMessageId messageId, Action<PacketWriter> write)
     {
+        SendToOthers(sender, messageId, write);
+        SendToObservers(sender, messageId, write);
+    }
+
+    /// <summary>To the others on the sender's map who see it (not its observers, who watch it from its own place).</summary>
+    private void SendToOthers(Session sender, NetworkMessageId messageId, Action<PacketWriter> write)
+    {
         foreach (var other in OnMap(sender.Character!.MapId, sender).Where(other => SeesPlayer(other, sender)))
             other.Send(messageId, write);
-        SendToObservers(sender, messageId, write);
     }
 
     /// <summary>The stand-in keeps no items or gold.</summary>
