@@ -1,5 +1,6 @@
 // Stand-in for the PrivoRa game server: chat. A local or map line reaches everyone on the sender's
-// map and comes back to its sender, a shout or global line everyone; a whisper reaches only the named player; the rest is answered by a notice.
+// map and comes back to its sender, a shout or global line everyone; a whisper reaches only the
+// named player; the rest is answered by a notice.
 using PrivoRa.Shared.Networking;
 
 namespace PrivoRa.GameServer;
