@@ -51,6 +51,8 @@ internal sealed class Character
     public Dictionary<ItemSubType, DateTime> ItemCooldowns { get; } = [];
     /// <summary>Running timed item effects, each with the time it ends.</summary>
     public List<(ActiveItemEffectEntry Effect, DateTime Ends)> ItemEffects { get; } = [];
+    /// <summary>The game-master controls (IsAdmin is not kept: it comes from the --admin option).</summary>
+    public GameMasterStatusMessage GameMaster { get; set; }
     /// <summary>The connection playing this character, from StartGame until it leaves the world.</summary>
     public Session? Session { get; set; }
 }
