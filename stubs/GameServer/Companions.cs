@@ -165,7 +165,7 @@ internal sealed partial class GameServer
         var summoned = _summoned[session] = new(++_nextObjectId, companion, cell.X, cell.Y);
         session.Log($"companion {companion.Name} appears at ({cell.X}, {cell.Y}) beside ({character.X}, {character.Y})");
         session.Send(NetworkMessageId.CompanionSpawn, CompanionSpawn(session, summoned).Write);
-        Broadcast(session, NetworkMessageId.CompanionSpawn, CompanionSpawn(session, summoned).Write);
+        SendToMap(session.Character!.MapId, session, NetworkMessageId.CompanionSpawn, CompanionSpawn(session, summoned).Write);
     }
 
     /// <summary>The companion leaves the world; its owner is not told when it leaves the world too.</summary>
@@ -174,7 +174,7 @@ internal sealed partial class GameServer
         if (!_summoned.Remove(session, out var summoned)) return;
         Progress(summoned);
         if (toOwner) session.Send(NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(summoned.ObjectId).Write);
-        Broadcast(session, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(summoned.ObjectId).Write);
+        SendToMap(session.Character!.MapId, session, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(summoned.ObjectId).Write);
     }
 
     private CompanionSpawnMessage CompanionSpawn(Session owner, CompanionInWorld summoned)
@@ -199,7 +199,7 @@ internal sealed partial class GameServer
         session.Log($"companion {summoned.Companion.Name} follows to ({summoned.X}, {summoned.Y}), its owner at ({character.X}, {character.Y})");
         var movement = new ObjectMovementMessage(summoned.ObjectId, summoned.X, summoned.Y, direction, distance, false);
         session.Send(NetworkMessageId.ObjectMovement, movement.Write);
-        Broadcast(session, NetworkMessageId.ObjectMovement, movement.Write);
+        SendToMap(character.MapId, session, NetworkMessageId.ObjectMovement, movement.Write);
     }
 
     /// <summary>The newcomer sees the companions already summoned, and its own appears for everyone.</summary>
