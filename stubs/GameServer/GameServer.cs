@@ -1,5 +1,5 @@
 // Stand-in for the PrivoRa game server: the state kept in memory and the dispatch of each client
-// request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings).
+// request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings, Tickets).
 using PrivoRa.Shared.Networking;
 
 namespace PrivoRa.GameServer;
@@ -143,6 +143,40 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
                 break;
             case NetworkMessageId.ObservationLoaded:
                 ObservationLoaded(session, ObservationLoadedMessage.Read(payload));
+                break;
+            case NetworkMessageId.TicketsOpen:
+                TicketsOpenMessage.Read(payload);
+                SendTickets(session);
+                break;
+            case NetworkMessageId.TicketDetailRequest:
+                SendTicket(session, TicketDetailRequestMessage.Read(payload).TicketId);
+                break;
+            case NetworkMessageId.TicketSubmit:
+                SubmitTicket(session, TicketSubmitMessage.Read(payload));
+                break;
+            case NetworkMessageId.TicketReply:
+                ReplyToTicket(session, TicketReplyMessage.Read(payload));
+                break;
+            case NetworkMessageId.TicketStatusChange:
+                ChangeTicketStatus(session, TicketStatusChangeMessage.Read(payload));
+                break;
+            case NetworkMessageId.TicketDelete:
+                DeleteTicket(session, TicketDeleteMessage.Read(payload).TicketId);
+                break;
+            case NetworkMessageId.TicketSupportLogRequest:
+                RequestTicketLogs(session, TicketSupportLogRequestMessage.Read(payload).TicketId);
+                break;
+            case NetworkMessageId.TicketSupportLogDecision:
+                DecideTicketLogs(session, TicketSupportLogDecisionMessage.Read(payload));
+                break;
+            case NetworkMessageId.TicketSupportLogContentRequest:
+                SendTicketLogs(session, TicketSupportLogContentRequestMessage.Read(payload).TicketId);
+                break;
+            case NetworkMessageId.TicketLogArchiveUpload:
+                ReceiveTicketArchive(session, TicketLogArchiveUploadMessage.Read(payload));
+                break;
+            case NetworkMessageId.TicketLogArchiveDownload:
+                SendTicketArchive(session, TicketLogArchiveDownloadMessage.Read(payload));
                 break;
             default:
                 // Shops, items, guilds and the other services are not part of this stand-in.

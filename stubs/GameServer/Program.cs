@@ -3,7 +3,8 @@
 // IP 127.0.0.1 and DNS localhost, made at start), keeps accounts and characters in memory, and
 // answers each request from the request and that state, with PrivoRa.Shared's frames, messages,
 // registry and rules. Console commands: "drop" closes every connection without a message (as a
-// lost network would), "quit" (or Ctrl+C) tells the clients the server is shutting down and exits.
+// lost network would), "quit" (or Ctrl+C) tells the clients the server is shutting down and exits;
+// the game master's ticket commands are in Tickets.cs.
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -15,6 +16,7 @@ using PrivoRa.Shared.Networking;
 var settings = new AdministrativeServerSettings { ListenAddress = IPAddress.Loopback.ToString() };
 var updateRequired = false;
 var signInPort = 7443;
+var admins = new List<string>();
 for (var index = 0; index < args.Length; index++)
 {
     switch (args[index])
@@ -28,17 +30,21 @@ for (var index = 0; index < args.Length; index++)
         case "--update-required":
             updateRequired = true;
             break;
+        case "--admin" when index + 1 < args.Length:
+            admins.Add(args[++index]);
+            break;
         case "--require-verification":
             settings = settings with { RequireEmailVerification = true };
             break;
         default:
-            Console.WriteLine("Usage: PrivoRa.GameServer [--port 7000] [--signin-port 7443] [--update-required] [--require-verification]");
+            Console.WriteLine("Usage: PrivoRa.GameServer [--port 7000] [--signin-port 7443] [--update-required] [--require-verification] [--admin ACCOUNT]");
             return 2;
     }
 }
 
 var certificate = CreateCertificate();
 var server = new GameServer(settings, updateRequired, signInPort);
+server.GameMasters.UnionWith(admins);
 using var stop = new CancellationTokenSource();
 var listener = new TcpListener(IPAddress.Parse(settings.ListenAddress), settings.Port);
 listener.Start();
@@ -59,6 +65,8 @@ _ = Task.Run(() =>
             lock (server.Sync) server.DropAll();
         else if (line.Trim() == "quit")
             stop.Cancel();
+        else
+            lock (server.Sync) server.TicketCommand(line.Trim());
     }
 });
 _ = AcceptAsync();
