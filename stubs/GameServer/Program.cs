@@ -16,7 +16,7 @@ using PrivoRa.Shared.Networking;
 var settings = new AdministrativeServerSettings { ListenAddress = IPAddress.Loopback.ToString() };
 var updateRequired = false;
 var signInPort = 7443;
-var admins = new List<string>();
+string? admin = null;
 for (var index = 0; index < args.Length; index++)
 {
     switch (args[index])
@@ -31,7 +31,7 @@ for (var index = 0; index < args.Length; index++)
             updateRequired = true;
             break;
         case "--admin" when index + 1 < args.Length:
-            admins.Add(args[++index]);
+            admin = args[++index];
             break;
         case "--require-verification":
             settings = settings with { RequireEmailVerification = true };
@@ -43,8 +43,7 @@ for (var index = 0; index < args.Length; index++)
 }
 
 var certificate = CreateCertificate();
-var server = new GameServer(settings, updateRequired, signInPort);
-server.GameMasters.UnionWith(admins);
+var server = new GameServer(settings, updateRequired, signInPort) { AdminAccount = admin };
 using var stop = new CancellationTokenSource();
 var listener = new TcpListener(IPAddress.Parse(settings.ListenAddress), settings.Port);
 listener.Start();

@@ -3,8 +3,8 @@
 // the ZIP archive uploaded in chunks), answered with Shared's ticket messages and TicketRules. Game
 // masters answer from a tool that is not part of this code; this console gives their part:
 // "tickets" lists them, "reply <id> <text>" answers as a game master, "status <id> <status>" sets
-// the status, "logs <id>" asks the player for the logs. An account named with --admin also gets
-// the staff side of the client's tickets window.
+// the status, "logs <id>" asks the player for the logs. The game-master account (--admin,
+// GameMaster.cs) also gets the staff side of the client's tickets window.
 using System.Security.Cryptography;
 using PrivoRa.Shared.Networking;
 
@@ -42,20 +42,15 @@ internal sealed partial class GameServer
     private long _nextTicketId;
     private long _nextReplyId;
 
-    /// <summary>Account e-mail addresses named with --admin.</summary>
-    public HashSet<string> GameMasters { get; } = new(StringComparer.OrdinalIgnoreCase);
-
-    private bool IsGameMaster(Session session) => session.Account is { } account && GameMasters.Contains(account.Email);
-
     /// <summary>A player sees the account's own tickets; a game master sees every ticket.</summary>
     private Ticket? FindTicket(Session session, long ticketId) =>
-        _supportTickets.FirstOrDefault(ticket => ticket.Id == ticketId && (ticket.Account == session.Account || IsGameMaster(session)));
+        _supportTickets.FirstOrDefault(ticket => ticket.Id == ticketId && (ticket.Account == session.Account || IsAdmin(session)));
 
     private int ActiveTickets(Account account) => _supportTickets.Count(ticket => ticket.Account == account && TicketRules.IsActive(ticket.Status));
 
-    public void SendTickets(Session session) =>
+    private void SendTickets(Session session) =>
         session.Send(NetworkMessageId.TicketList, new TicketListMessage(_supportTickets
-            .Where(ticket => ticket.Account == session.Account || IsGameMaster(session))
+            .Where(ticket => ticket.Account == session.Account || IsAdmin(session))
             .OrderByDescending(ticket => ticket.UpdatedUtc)
             .Take(TicketRules.MaximumListEntries)
             .Select(ticket => ticket.Current).ToArray()).Write);
@@ -94,7 +89,7 @@ internal sealed partial class GameServer
     {
         if (FindTicket(session, request.TicketId) is not { } ticket)
             session.Send(NetworkMessageId.TicketRemoved, new TicketRemovedMessage(request.TicketId).Write);
-        else if (!TryReply(ticket, IsGameMaster(session), session.Character!.Name, request.Message, out var refusal))
+        else if (!TryReply(ticket, IsAdmin(session), session.Character!.Name, request.Message, out var refusal))
         {
             // The window sends no reply it would refuse; the thread as it is comes back.
             session.Log($"ticket #{ticket.Id} reply refused: {refusal}");
@@ -128,7 +123,7 @@ internal sealed partial class GameServer
             session.Send(NetworkMessageId.TicketRemoved, new TicketRemovedMessage(request.TicketId).Write);
             return;
         }
-        var allowed = IsGameMaster(session) || request.Status == TicketStatus.Closed
+        var allowed = IsAdmin(session) || request.Status == TicketStatus.Closed
             || request.Status == TicketStatus.Open && !TicketRules.IsActive(ticket.Status) && ActiveTickets(ticket.Account) < settings.MaxActiveTicketsPerAccount;
         session.Log($"ticket #{ticket.Id} {ticket.Status} -> {request.Status}: {(allowed ? "done" : "refused")}");
         if (allowed) SetTicketStatus(ticket, request.Status);
@@ -159,7 +154,7 @@ internal sealed partial class GameServer
     /// <summary>The staff side of the window asks for the player's logs.</summary>
     private void RequestTicketLogs(Session session, long ticketId)
     {
-        var ticket = IsGameMaster(session) ? FindTicket(session, ticketId) : null;
+        var ticket = IsAdmin(session) ? FindTicket(session, ticketId) : null;
         if (ticket is null || !TryRequestLogs(ticket))
             session.Log($"ticket #{ticketId} logs request refused");
     }
@@ -267,7 +262,7 @@ internal sealed partial class GameServer
 
     /// <summary>The ticket's player and every game master in the game.</summary>
     private IEnumerable<Session> TicketWatchers(Ticket ticket) =>
-        Playing().Where(session => session.Account == ticket.Account || IsGameMaster(session));
+        Playing().Where(session => session.Account == ticket.Account || IsAdmin(session));
 
     private void TicketChanged(Ticket ticket, Session? except = null)
     {

@@ -50,7 +50,7 @@ internal sealed partial class GameServer
     {
         if (message.LoadId != session.LoadId) throw new InvalidDataException("GameLoaded names another load.");
         session.Stage = ConnectionStage.Game;
-        if (IsGameMaster(session))
+        if (IsAdmin(session))
             session.Send(NetworkMessageId.GameMasterStatus, new GameMasterStatusMessage(true, false, false, true, false, false).Write);
         // The newcomer sees everyone already on the map, and everyone sees the newcomer.
         foreach (var other in Playing(session))
