@@ -144,8 +144,29 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
             case NetworkMessageId.ObservationLoaded:
                 ObservationLoaded(session, ObservationLoadedMessage.Read(payload));
                 break;
+            case NetworkMessageId.ItemMoveRequest:
+                MoveItem(session, ItemMoveRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.ItemUseRequest:
+                UseItem(session, ItemUseRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.BeltShortcutConfigure:
+                ConfigureBelt(session, BeltShortcutConfigureMessage.Read(payload));
+                break;
+            case NetworkMessageId.BeltUseRequest:
+                UseBelt(session, BeltUseRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.ItemDropRequest:
+                DropItem(session, ItemDropRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.FloorItemPickupRequest:
+                PickUp(session, FloorItemPickupRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.ItemLockChange:
+                LockItem(session, ItemLockChangeMessage.Read(payload));
+                break;
             default:
-                // Shops, items, guilds and the other services are not part of this stand-in.
+                // Shops, guilds and the other services are not part of this stand-in.
                 session.Log($"{messageId} has no stand-in service; ignored");
                 break;
         }
