@@ -1,5 +1,5 @@
 // Stand-in for the PrivoRa game server: the state kept in memory and the dispatch of each client
-// request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings).
+// request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings, ItemRequests).
 using PrivoRa.Shared.Networking;
 
 namespace PrivoRa.GameServer;
