@@ -56,7 +56,7 @@ public sealed class ItemTests : IDisposable
         var drunk = player.Use(potion.Id);
         Assert.Equal((ItemUseResult.Success, ItemSubType.HealthPotion), (drunk.Result, drunk.CooldownType));
         player.Next(NetworkMessageId.InventorySnapshot);
-        Assert.Equal(potion.Amount - 1, player.Carried(ItemSubType.HealthPotion).Amount);
+        Assert.Equal(potion.Amount - 1, player.Item(potion.Id).Amount);
         var vitals = PlayerVitalsMessage.Read(player.Next(NetworkMessageId.PlayerVitals));
         Assert.Equal(vitals.MaxHealth, vitals.CurrentHealth);
         var again = player.Use(potion.Id);
@@ -106,7 +106,7 @@ public sealed class ItemTests : IDisposable
 
         Assert.Equal(ItemDropResult.Success, dropper.Drop(potion.Id, 2));
         dropper.Next(NetworkMessageId.InventorySnapshot);
-        Assert.Equal(potion.Amount - 2, dropper.Carried(ItemSubType.HealthPotion).Amount);
+        Assert.Equal(potion.Amount - 2, dropper.Item(potion.Id).Amount);
         var floor = FloorItemSpawnMessage.Read(dropper.Next(NetworkMessageId.FloorItemSpawn));
         Assert.Equal((potion.ItemDefinitionId, 2, dropper.Ready.X, dropper.Ready.Y, true), (floor.ItemDefinitionId, floor.Amount, floor.X, floor.Y, floor.IsPlayerDrop));
         Assert.Equal(floor, FloorItemSpawnMessage.Read(watcher.Next(NetworkMessageId.FloorItemSpawn)));
@@ -117,12 +117,12 @@ public sealed class ItemTests : IDisposable
         Assert.Equal((floor.ObjectId, FloorItemPickupResult.Success), FloorItemPickupResultMessage.Read(dropper.Next(NetworkMessageId.FloorItemPickupResult)) is var picked ? (picked.ObjectId, picked.Result) : default);
         Assert.Equal(floor.ObjectId, ObjectRemoveMessage.Read(watcher.Next(NetworkMessageId.ObjectRemove)).ObjectId);
         dropper.Next(NetworkMessageId.InventorySnapshot);
-        Assert.Equal(potion.Amount, dropper.Carried(ItemSubType.HealthPotion).Amount);
+        Assert.Equal(potion.Amount, dropper.Item(potion.Id).Amount);
 
         // The inventory window's middle click toggles the lock.
         dropper.Connection.Send(NetworkMessageId.ItemLockChange, new ItemLockChangeMessage(potion.Id, !potion.IsLocked).Write);
         dropper.Next(NetworkMessageId.InventorySnapshot);
-        Assert.True(dropper.Carried(ItemSubType.HealthPotion).IsLocked);
+        Assert.True(dropper.Item(potion.Id).IsLocked);
         Assert.Equal(ItemDropResult.CannotDrop, dropper.Drop(potion.Id, 1));
     }
 
@@ -249,7 +249,9 @@ public sealed class ItemTests : IDisposable
 
         public ItemDefinition Definition(InventoryItemSnapshot item) => Inventory.GetDefinition(item.ItemDefinitionId);
 
-        public InventoryItemSnapshot Carried(ItemSubType subType) => Inventory.Items.Single(item => Definition(item).SubType == subType);
+        public InventoryItemSnapshot Carried(ItemSubType subType) => Inventory.Items.First(item => Definition(item).SubType == subType);
+
+        public InventoryItemSnapshot Item(long itemId) => Inventory.TryGetItem(itemId, out var item) ? item : default;
 
         public ItemMoveResult Move(long itemId, ItemOwnerType owner, int slot)
         {
