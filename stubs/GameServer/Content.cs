@@ -20,6 +20,7 @@ internal static class Content
 
     public const long WoodenSwordId = 1, CottonTunicId = 2, CottonDressId = 3, HealthPotionId = 4, ManaPotionId = 5,
         PickaxeId = 6, IronOreId = 7, RubyId = 8, BenedictionOilId = 9, MeatId = 10;
+    public const long GoldId = 11, IronSwordId = 12, ElixirId = 13;
 
     /// <summary>Every item is usable by both profiles (BothProfiles) and, but for the armours' gender, every class.</summary>
     public static readonly ItemDefinition[] Items =
@@ -31,9 +32,12 @@ internal static class Content
         new(ManaPotionId, MirProfile.Mir2, "Mana Potion", ItemType.Consumable, ItemSubType.ManaPotion, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 4, 0, 10, 0, false, 10, CombatElement.None, new([new(StatType.Mana, 20)]), BothProfiles: true),
         new(PickaxeId, MirProfile.Mir2, "Pickaxe", ItemType.Pickaxe, ItemSubType.None, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 5, 0, 1, 5000, false, 100, CombatElement.None, new([new(StatType.MiningSpeed, 1)]), BothProfiles: true),
         new(IronOreId, MirProfile.Mir2, "Iron Ore", ItemType.Ore, ItemSubType.IronOre, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 6, 0, 1, 0, false, 20, CombatElement.None, new(), BothProfiles: true),
-        new(RubyId, MirProfile.Mir2, "Ruby", ItemType.Gem, ItemSubType.None, ItemRarity.Uncommon, ItemRestrictions.None, CharacterClassFlags.All, 0, 7, 0, 1, 0, false, 200, CombatElement.None, new([new(StatType.MaxDC, 1)]), BothProfiles: true),
+        new(RubyId, MirProfile.Mir2, "Ruby", ItemType.Gem, ItemSubType.None, ItemRarity.Uncommon, ItemRestrictions.None, CharacterClassFlags.All, 0, 7, 4, 1, 0, false, 200, CombatElement.None, new([new(StatType.MaxDC, 1)]), BothProfiles: true),
         new(BenedictionOilId, MirProfile.Mir2, "Benediction Oil", ItemType.Consumable, ItemSubType.BenedictionOil, ItemRarity.Uncommon, ItemRestrictions.None, CharacterClassFlags.All, 0, 8, 0, 10, 0, false, 100, CombatElement.None, new(), BothProfiles: true),
         new(MeatId, MirProfile.Mir2, "Meat", ItemType.Meat, ItemSubType.None, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 9, 0, 1, 0, false, 5, CombatElement.None, new(), BothProfiles: true),
+        new(GoldId, MirProfile.Mir2, "Gold", ItemType.None, ItemSubType.Gold, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 10, 0, 1, 0, false, 0, CombatElement.None, new(), BothProfiles: true),
+        new(IronSwordId, MirProfile.Mir2, "Iron Sword", ItemType.Weapon, ItemSubType.None, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.Warrior, 0, 11, 2, 1, 8000, false, 150, CombatElement.None, new([new(StatType.MinDC, 2), new(StatType.MaxDC, 5)]), BothProfiles: true),
+        new(ElixirId, MirProfile.Mir2, "Elixir", ItemType.Consumable, ItemSubType.TemporaryStatBoost, ItemRarity.Uncommon, ItemRestrictions.None, CharacterClassFlags.All, 0, 12, 0, 10, 0, false, 50, CombatElement.None, new([new(StatType.MaxDC, 2), new(StatType.DurationMilliseconds, 60000)]), BothProfiles: true),
     ];
 
     public const long HenId = 1, DeerId = 2;
