@@ -331,4 +331,38 @@ internal sealed partial class GameServer
     private static CompanionBagItemSnapshot[] CompanionItems(Character character, ItemOwnerType owner) =>
         [.. character.Items.Where(item => item.Owner == owner).Select(item => new CompanionBagItemSnapshot(item.Id, item.DefinitionId, item.Slot,
             item.Amount, item.Durability, item.Colour, item.AddedStats, item.EnhancementStats, item.IsLocked, item.Progress))];
+
+    /// <summary>
+    /// Where the companion's items may go (ItemMoveRequest to the companion bag or equipment): only
+    /// with a companion summoned, into the bag's slots, or onto the gear slot the item fits at the
+    /// companion's level (CompanionEquipmentRules).
+    /// </summary>
+    private ItemMoveResult CheckCompanionMove(Character character, ItemInstance item, ItemOwnerType owner, int slot) =>
+        SummonedCompanion(character) is not { } companion || !ItemOwnerRules.IsCarried(item.Owner) && item.Owner != ItemOwnerType.CompanionBag
+            || owner == ItemOwnerType.CompanionBag && slot >= CompanionBagCapacity(character)
+            || owner == ItemOwnerType.CompanionEquipment && slot >= CompanionEquipmentRules.SlotCount ? ItemMoveResult.InvalidDestination
+        : owner == ItemOwnerType.CompanionEquipment && !CompanionEquipmentRules.CanEquip(item.Definition, (CompanionEquipmentSlot)slot, companion.Level)
+            ? ItemMoveResult.Incompatible
+        : ItemMoveResult.Success;
+
+    /// <summary>Food from the bag or the companion bag fills the summoned companion's hunger by its CompanionHunger stat.</summary>
+    private void FeedCompanion(Session session, ItemInstance food)
+    {
+        var character = session.Character!;
+        var companion = SummonedCompanion(character);
+        if (_summoned.TryGetValue(session, out var summoned)) Progress(summoned);
+        var result = companion is null || companion.Hunger >= CompanionProgressionRules.MaximumHunger(companion.Level) ? ItemUseResult.Unsupported
+            : !CompanionEquipmentRules.CanEquip(food.Definition, CompanionEquipmentSlot.Food, companion.Level) ? ItemUseResult.RequirementNotMet
+            : ItemUseResult.Success;
+        session.Log($"feed companion with {food.Id}: {result}");
+        if (result == ItemUseResult.Success)
+        {
+            companion!.Hunger = Math.Min(CompanionProgressionRules.MaximumHunger(companion.Level), companion.Hunger + food.Definition.Stats[StatType.CompanionHunger]);
+            if ((food.Amount -= 1) == 0) character.Items.Remove(food);
+        }
+        session.Send(NetworkMessageId.ItemUseResult, new ItemUseResultMessage(result, ItemSubType.None, 0).Write);
+        if (result != ItemUseResult.Success) return;
+        SendInventory(session);
+        SendCompanionState(session);
+    }
 }

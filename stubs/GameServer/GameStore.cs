@@ -135,4 +135,42 @@ internal sealed partial class GameServer
         SendInventory(session);
         return $"{receipt.Item.Name} x{request.Amount} refunded.";
     }
+
+    /// <summary>A hair change bought in the store: the style (CharacterAppearanceRules) and colour chosen, seen by everyone.</summary>
+    private void UseHairChange(Session session, ItemInstance voucher, ItemUseRequestMessage request)
+    {
+        var character = session.Character!;
+        var result = CharacterAppearanceRules.IsValidHair(character.Profile, character.Class, character.Gender, request.Hair)
+            ? ItemUseResult.Success : ItemUseResult.Unsupported;
+        session.Log($"hair change {voucher.Id} to style {request.Hair}: {result}");
+        if (result == ItemUseResult.Success)
+        {
+            (character.Hair, character.HairColour) = (request.Hair, request.Colour);
+            TakeFromBag(character, voucher.Id, 1);
+        }
+        session.Send(NetworkMessageId.ItemUseResult, new ItemUseResultMessage(result, ItemSubType.None, 0).Write);
+        if (result != ItemUseResult.Success) return;
+        SendInventory(session);
+        SendEquipmentChange(session);
+    }
+
+    /// <summary>
+    /// The item uses that are not the bag's own: food for the companion (from the bag or the
+    /// companion bag) and the store's hair change, which carries the chosen style and colour.
+    /// </summary>
+    private bool UseCompanionOrStoreItem(Session session, ItemUseRequestMessage request)
+    {
+        var item = session.Character!.Items.FirstOrDefault(value => value.Id == request.ItemId && ItemOwnerRules.IsCarried(value.Owner));
+        switch (item?.Definition.SubType)
+        {
+            case ItemSubType.CompanionFood:
+                FeedCompanion(session, item);
+                return true;
+            case ItemSubType.AppearanceChange when item.Owner == ItemOwnerType.CharacterInventory:
+                UseHairChange(session, item, request);
+                return true;
+            default:
+                return false;
+        }
+    }
 }

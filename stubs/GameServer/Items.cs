@@ -42,24 +42,22 @@ internal sealed partial class GameServer
     /// <summary>A new item of the definition, lying nowhere until it is placed.</summary>
     private ItemInstance NewItem(ItemDefinition definition, int amount = 1) => new(++_nextItemId, definition, amount);
 
-    /// <summary>A new character's bag: a weapon and armour it may wear, potions, a pickaxe, a gem and an oil; and some gold.</summary>
+    /// <summary>
+    /// A new character's bag: of the catalog's items for its profile, each weapon (the class is
+    /// checked on equipping), the armour for its gender, five of each potion and timed item, a
+    /// pickaxe, a gem and an oil; and some gold.
+    /// </summary>
     private void GiveStartingItems(Character character)
     {
         var armour = character.Gender == CharacterGender.Male ? ItemType.MaleArmour : ItemType.FemaleArmour;
-        (Func<ItemDefinition, bool> Match, int Amount)[] kit =
-        [
-            (value => value.Type == ItemType.Weapon && ItemUseRules.MeetsRequirements(value, character.Class, character.Level), 1),
-            (value => value.Type == armour, 1),
-            (value => value.SubType == ItemSubType.HealthPotion, 5),
-            (value => value.SubType == ItemSubType.ManaPotion, 5),
-            (value => value.Type == ItemType.Pickaxe, 1),
-            (value => value.Type == ItemType.Gem, 1),
-            (value => value.SubType is ItemSubType.BenedictionOil or ItemSubType.ConservationOil or ItemSubType.WarGodOil, 1)
-        ];
-        foreach (var (match, amount) in kit)
-            if (ItemCatalog.Where(value => ItemProfileRules.IsUsableBy(value, character.Profile)).Cast<ItemDefinition?>()
-                .FirstOrDefault(value => match(value!.Value)) is { } definition)
-                TryAddToBag(character, definition, amount);
+        foreach (var definition in ItemCatalog.Where(value => ItemProfileRules.IsUsableBy(value, character.Profile)))
+        {
+            var amount = definition.SubType is ItemSubType.HealthPotion or ItemSubType.ManaPotion or ItemSubType.TemporaryStatBoost ? 5
+                : definition.Type is ItemType.Weapon or ItemType.Pickaxe or ItemType.Gem || definition.Type == armour
+                    || definition.SubType is ItemSubType.BenedictionOil or ItemSubType.ConservationOil or ItemSubType.WarGodOil ? 1
+                : 0;
+            if (amount > 0) TryAddToBag(character, definition, amount);
+        }
         character.Gold = StartingGold;
     }
 
@@ -178,25 +176,15 @@ internal sealed partial class GameServer
     private static BeltShortcutSnapshotMessage Belt(Character character) =>
         new(character.Profile, character.Account.Belts.TryGetValue(character.Profile, out var belt) ? belt : new long[BeltShortcutRules.SlotCount]);
 
-    /// <summary>The map the character is on.</summary>
-    private static long MapOf(Character character) => character.MapId;
-
     /// <summary>Puts an item, or gold when item is null, on the floor at a cell of a map; everyone on that map sees it.</summary>
     private FloorItem PutOnFloor(long mapId, int x, int y, ItemInstance? item, long gold = 0, bool isPlayerDrop = false)
     {
         if (item is not null) item.Owner = ItemOwnerType.None;
         var floorItem = new FloorItem(++_nextObjectId, mapId, x, y, item, gold, isPlayerDrop);
         _floorItems.Add(floorItem);
-        foreach (var player in Playing().Where(player => MapOf(player.Character!) == mapId))
+        foreach (var player in OnMap(mapId))
             player.Send(NetworkMessageId.FloorItemSpawn, FloorSpawn(floorItem).Write);
         return floorItem;
-    }
-
-    /// <summary>The floor items of the player's map, for a player who has just loaded it.</summary>
-    private void SendFloorItems(Session session)
-    {
-        foreach (var floorItem in _floorItems.Where(value => value.MapId == MapOf(session.Character!)))
-            session.Send(NetworkMessageId.FloorItemSpawn, FloorSpawn(floorItem).Write);
     }
 
     /// <summary>Gold lies on the floor as the gold definition, its amount the gold.</summary>

@@ -3,7 +3,8 @@
 // IP 127.0.0.1 and DNS localhost, made at start), keeps accounts and characters in memory, and
 // answers each request from the request and that state, with PrivoRa.Shared's frames, messages,
 // registry and rules. Console commands: "drop" closes every connection without a message (as a
-// lost network would), "quit" (or Ctrl+C) tells the clients the server is shutting down and exits.
+// lost network would), "quit" (or Ctrl+C) tells the clients the server is shutting down and exits;
+// the game master's ticket commands are in Tickets.cs.
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -64,6 +65,8 @@ _ = Task.Run(() =>
             lock (server.Sync) server.DropAll();
         else if (line.Trim() == "quit")
             stop.Cancel();
+        else
+            lock (server.Sync) server.TicketCommand(line.Trim());
     }
 });
 _ = AcceptAsync();

@@ -108,6 +108,15 @@ public sealed class MarketAndStoreTests : IDisposable
             NetworkMessageId.CompanionAppearanceResult, CompanionAppearanceResultMessage.Read).Result);
         Assert.Equal(second.Id, CompanionSpawnMessage.Read(watcher.Next(NetworkMessageId.CompanionSpawn)).CompanionDefinitionId);
 
+        // The companion bag takes a bag item while the companion is along; with it full, the companion stays.
+        var potion = owner.Inventory.Items.First(item => item.Amount >= 2);
+        owner.Connection.Send(NetworkMessageId.ItemMoveRequest, new ItemMoveRequestMessage(potion.Id, ItemOwnerType.CompanionBag, 0).Write);
+        Assert.Equal(ItemMoveResult.Success, ItemMoveResultMessage.Read(owner.Next(NetworkMessageId.ItemMoveResult)).Result);
+        owner.Next(NetworkMessageId.InventorySnapshot);
+        Assert.True(owner.Inventory.TryGetCompanionBag(potion.Id, out var carried) && carried.Amount == potion.Amount);
+        Assert.Equal(CompanionSelectResult.BagNotEmpty, owner.Companion(NetworkMessageId.CompanionSelect, new CompanionSelectMessage(0).Write,
+            NetworkMessageId.CompanionSelectResult, CompanionSelectResultMessage.Read).Result);
+
         owner.Connection.Send(NetworkMessageId.CompanionRerollRequest, new CompanionRerollRequestMessage(pip.Id, 0, CompanionRerollAction.Query, 3, StatType.None, 1).Write);
         var reroll = CompanionRerollStateMessage.Read(owner.Next(NetworkMessageId.CompanionRerollState));
         Assert.Equal((CompanionRerollResult.Locked, 1, true), (reroll.Result, reroll.CompanionLevel, reroll.Open));
