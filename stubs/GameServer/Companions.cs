@@ -1,7 +1,7 @@
 // Stand-in for the PrivoRa game server: companions. The account unlocks companion appearances and
 // adopts named companions with a character's gold; a character summons one (CompanionSelect), which
-// appears beside it and follows it; bonuses at levels 3, 5, 7 and 10 are rolled and rerolled with
-// elixirs, all as Shared's companion rules say.
+// appears beside it and follows it, carries items in its bag and gear, and eats food; bonuses at
+// levels 3, 5, 7 and 10 are rolled and rerolled with elixirs, all as Shared's companion rules say.
 using System.Drawing;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;

@@ -2,7 +2,7 @@
 // the store, priced by GameStoreRules in Game Gold (bought with money: the stand-in takes no
 // payment, so a top-up is answered as not paid and the balance stays 0) and in Hunt Gold (earned by
 // playing, one piece each interval up to the cap). A purchase delivers the items to the bag; its
-// unused items may be refunded.
+// unused items may be refunded; the hair change it sells is used through ItemUseRequest.
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 

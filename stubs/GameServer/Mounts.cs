@@ -1,6 +1,7 @@
 // Stand-in for the PrivoRa game server: mounts. The account owns mounts bought with a character's
-// gold; one may be equipped by one character, upgraded along the grade chain, and ridden (Shift+M),
-// which lets a run cover three cells.
+// gold; one may be equipped by one character, upgraded along the grade chain, and ridden (Shift+M)
+// where the map allows it, which lets a run cover three cells. Also what entering and leaving the
+// world means for a player's mount, companion and Hunt Gold.
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 using PrivoRa.Shared.World;
