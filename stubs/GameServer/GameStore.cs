@@ -98,15 +98,21 @@ internal sealed partial class GameServer
         var total = price * request.Amount;
         var balance = request.Currency == GameStoreCurrency.GameGold ? store.GameGold : store.HuntGold;
         if (balance < total) return request.Currency == GameStoreCurrency.GameGold ? "Not enough Game Gold." : "Not enough Hunt Gold.";
-        if (!CanAddToBag(character, item, request.Amount)) return "Your bag is full.";
+        // The purchase fills free slots of its own, so its items keep its receipt and stack with no others.
+        var slots = FreeBagSlots(character).Take((request.Amount + item.StackSize - 1) / item.StackSize).ToArray();
+        if (slots.Length * (long)item.StackSize < request.Amount) return "Your bag is full.";
         var receipt = new GameStoreReceipt(++_nextReceiptId, item, DateTime.UtcNow, request.Currency, price, request.Amount);
         store.Receipts.Add(receipt);
         if (request.Currency == GameStoreCurrency.GameGold) store.GameGold -= total;
         else store.HuntGold -= total;
         // Hunt Gold purchases are bound to the character.
-        var delivered = NewItem(item, request.Amount);
-        delivered.Progress = delivered.Progress with { GameStorePurchaseId = receipt.Id, IsBound = request.Currency == GameStoreCurrency.HuntGold };
-        TryAddToBag(character, delivered);
+        for (var (index, left) = (0, request.Amount); left > 0; index++, left -= item.StackSize)
+        {
+            var delivered = NewItem(item, Math.Min(left, item.StackSize));
+            delivered.Progress = delivered.Progress with { GameStorePurchaseId = receipt.Id, IsBound = request.Currency == GameStoreCurrency.HuntGold };
+            (delivered.Owner, delivered.Slot) = (ItemOwnerType.CharacterInventory, slots[index]);
+            character.Items.Add(delivered);
+        }
         SendInventory(session);
         return $"{item.Name} x{request.Amount} is in your bag.";
     }
