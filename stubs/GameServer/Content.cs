@@ -14,7 +14,7 @@ internal static class Content
 {
     /// <summary>Map 1: the field, with a blocked border, monsters, and a short wall (x 20, y 8-12) to mine.</summary>
     public const long FieldMapId = 1;
-    /// <summary>Map 2: the town, open, with the NPC and its safe zone; characters start here.</summary>
+    /// <summary>Map 2: the town, open, with the NPC and its safe zone; characters start here and may ride.</summary>
     public const long TownMapId = 2;
     public const int StartX = 20, StartY = 20;
 

@@ -1,5 +1,6 @@
 // Stand-in for the PrivoRa game server: the state kept in memory and the dispatch of each client
-// request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings, Tickets, ItemRequests).
+// request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings, Tickets, ItemRequests,
+// Mounts, Companions, GameStore, Marketplace).
 using PrivoRa.Shared.Networking;
 
 namespace PrivoRa.GameServer;
