@@ -1,5 +1,6 @@
 // Stand-in for the PrivoRa game server: chat. A local line reaches everyone on the map and comes
-// back to its sender; a whisper reaches only the named player; the rest is answered by a notice.
+// back to its sender; a whisper reaches only the named player; a group or guild line its members
+// online, a shout everyone on the server; an announcement from anyone but a game master is refused.
 using PrivoRa.Shared.Networking;
 
 namespace PrivoRa.GameServer;
@@ -40,10 +41,21 @@ internal sealed partial class GameServer
                     listener.Send(NetworkMessageId.ChatReceived, new ChatReceivedMessage(session.ObjectId, type, name, text).Write);
                 break;
             case ChatChannel.Guild:
-                Notice(session, "You are not in a guild.");
+                if (GuildOf(session.Character!) is not { } membership)
+                {
+                    Notice(session, "You are not in a guild.");
+                    return;
+                }
+                SendToGuild(membership.Guild, NetworkMessageId.ChatReceived, new ChatReceivedMessage(session.ObjectId, ChatMessageType.Guild, name, text).Write);
                 break;
             case ChatChannel.Group:
-                Notice(session, "You are not in a group.");
+                if (!_groups.TryGetValue(session.Character!, out var group))
+                {
+                    Notice(session, "You are not in a group.");
+                    return;
+                }
+                foreach (var member in group.Members)
+                    member.Session?.Send(NetworkMessageId.ChatReceived, new ChatReceivedMessage(session.ObjectId, ChatMessageType.Group, name, text).Write);
                 break;
             default:
                 Notice(session, "Only game masters may make announcements.");

@@ -1,5 +1,5 @@
 // Stand-in for the PrivoRa game server: the state kept in memory and the dispatch of each client
-// request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings).
+// request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings, Group, Guild).
 using PrivoRa.Shared.Networking;
 
 namespace PrivoRa.GameServer;
@@ -117,6 +117,44 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
                 break;
             case NetworkMessageId.GroupAllowChange:
                 ChangeGroupAllow(session, GroupAllowChangeMessage.Read(payload));
+                break;
+            case NetworkMessageId.GroupInvite:
+                InviteToGroup(session, GroupInviteMessage.Read(payload));
+                break;
+            case NetworkMessageId.GroupInviteAnswer:
+                AnswerGroupInvite(session, GroupInviteAnswerMessage.Read(payload));
+                break;
+            case NetworkMessageId.GroupLeave:
+                GroupLeaveMessage.Read(payload);
+                LeaveGroup(session);
+                break;
+            case NetworkMessageId.GroupKick:
+                KickFromGroup(session, GroupKickMessage.Read(payload));
+                break;
+            case NetworkMessageId.PlayerInspectRequest:
+                InspectPlayer(session, PlayerInspectRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.GuildCreate:
+                CreateGuild(session, GuildCreateMessage.Read(payload));
+                break;
+            case NetworkMessageId.GuildInvite:
+                InviteToGuild(session, GuildInviteMessage.Read(payload));
+                break;
+            case NetworkMessageId.GuildInviteAnswer:
+                AnswerGuildInvite(session, GuildInviteAnswerMessage.Read(payload));
+                break;
+            case NetworkMessageId.GuildMemberEdit:
+                EditGuildMember(session, GuildMemberEditMessage.Read(payload));
+                break;
+            case NetworkMessageId.GuildKick:
+                KickFromGuild(session, GuildKickMessage.Read(payload));
+                break;
+            case NetworkMessageId.GuildLeave:
+                GuildLeaveMessage.Read(payload);
+                LeaveGuild(session);
+                break;
+            case NetworkMessageId.GuildNoticeEdit:
+                EditGuildNotice(session, GuildNoticeEditMessage.Read(payload));
                 break;
             case NetworkMessageId.GameLogoutRequest:
                 GameLogoutMessage.Read(payload);

@@ -28,11 +28,14 @@ for (var index = 0; index < args.Length; index++)
         case "--update-required":
             updateRequired = true;
             break;
+        case "--guild" when index + 2 < args.Length:
+            settings = settings with { GuildCreationLevel = int.Parse(args[++index]), GuildCreationGoldCost = long.Parse(args[++index]) };
+            break;
         case "--require-verification":
             settings = settings with { RequireEmailVerification = true };
             break;
         default:
-            Console.WriteLine("Usage: PrivoRa.GameServer [--port 7000] [--signin-port 7443] [--update-required] [--require-verification]");
+            Console.WriteLine("Usage: PrivoRa.GameServer [--port 7000] [--signin-port 7443] [--update-required] [--require-verification] [--guild LEVEL GOLD]");
             return 2;
     }
 }
@@ -45,7 +48,8 @@ listener.Start();
 _ = server.RunSignInPageAsync(certificate, stop.Token);
 Console.WriteLine($"PrivoRa game server stand-in on {settings.ListenAddress}:{settings.Port} (TLS, protocol {NetworkProtocol.Version}); " +
     $"sign-in page on https://127.0.0.1:{signInPort}/{(updateRequired ? "; answering UpdateRequired" : "")}" +
-    $"{(settings.RequireEmailVerification ? "; e-mail verification required" : "")}");
+    $"{(settings.RequireEmailVerification ? "; e-mail verification required" : "")}" +
+    $"; guilds from level {settings.GuildCreationLevel} for {settings.GuildCreationGoldCost} gold");
 Console.CancelKeyPress += (_, e) =>
 {
     e.Cancel = true;

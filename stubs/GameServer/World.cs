@@ -50,6 +50,7 @@ internal sealed partial class GameServer
     {
         if (message.LoadId != session.LoadId) throw new InvalidDataException("GameLoaded names another load.");
         session.Stage = ConnectionStage.Game;
+        SendGuildOnEntering(session);
         // The newcomer sees everyone already on the map, and everyone sees the newcomer.
         foreach (var other in Playing(session))
         {
@@ -80,6 +81,7 @@ internal sealed partial class GameServer
         if (result.Result == MovementResult.Accepted)
             Broadcast(session, NetworkMessageId.ObjectMovement,
                 new ObjectMovementMessage(session.ObjectId, character.X, character.Y, character.Direction, result.Distance, false).Write);
+        if (result.Result == MovementResult.Accepted && result.Distance > 0) SendGroupLocation(character);
     }
 
     /// <summary>A swing at the air: there is nothing to hit on map 0, and no magic is learned.</summary>
@@ -159,6 +161,8 @@ internal sealed partial class GameServer
             Broadcast(session, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(session.ObjectId).Write);
         character.Session = null;
         session.Character = null;
+        RemoveFromGroup(character, GroupMemberRemovalReason.LoggedOut);
+        GuildMemberLeavesWorld(character);
     }
 
     private void ReceiveIncident(Session session, ClientIncident report)
@@ -215,6 +219,6 @@ internal sealed partial class GameServer
         var character = session.Character!;
         return new(session.ObjectId, character.Name, character.Profile, character.Class, character.Gender, character.Hair, 0,
             -1, 0, 0, 0, 0, -1, 0, character.X, character.Y, character.Direction, false, PlayerCriminality.Innocent,
-            string.Empty, IsTopRanked(character));
+            GuildOf(character)?.Guild.Name ?? string.Empty, IsTopRanked(character));
     }
 }

@@ -168,6 +168,7 @@ public sealed class GameFlowTests : IDisposable
         player.Expect(NetworkMessageId.GroupAllowState);
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
+        player.Expect(NetworkMessageId.GuildSettingsState);
         return (player, ready);
     }
 

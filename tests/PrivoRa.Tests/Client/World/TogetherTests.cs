@@ -1,0 +1,328 @@
+using System.Drawing;
+using PrivoRa.Client.Graphics;
+using PrivoRa.Client.UserInterface;
+using PrivoRa.Client.World;
+using PrivoRa.Shared;
+using PrivoRa.Shared.Networking;
+using PrivoRa.Tests.Client.Login;
+using Xunit;
+
+namespace PrivoRa.Tests.Client.World;
+
+/// <summary>
+/// Players together against the stand-in game server: groups, guilds, inspection and the chat
+/// channels, through the client's own network client and the client state classes that take the
+/// server's answers (GroupClientState, GuildClientState, the chat window).
+/// </summary>
+[Collection(nameof(LoginProfile))]
+public sealed class TogetherTests : IDisposable
+{
+    private readonly List<Connection> _connections = [];
+    private readonly List<(Connection Player, GameReadyMessage Ready)> _playing = [];
+    private StandInServer _server = new();
+
+    public void Dispose()
+    {
+        foreach (var connection in _connections) connection.Dispose();
+        _server.Dispose();
+    }
+
+    [Fact]
+    public void Group_AnInvitationAnsweredGivesEveryMemberTheRoster_MovesAndLinesReachTheGroup_AndAKickDisbandsIt()
+    {
+        var (anna, annaReady) = Enter("ann@example.com", "Anna");
+        var (bert, bertReady) = Enter("bert@example.com", "Bert");
+
+        anna.Send(NetworkMessageId.GroupInvite, new GroupInviteMessage("Nobody").Write);
+        Assert.Equal("Nobody is not online.", Notice(anna));
+        bert.Send(NetworkMessageId.GroupAllowChange, new GroupAllowChangeMessage(false).Write);
+        Assert.False(GroupAllowStateMessage.Read(bert.Expect(NetworkMessageId.GroupAllowState)).Allow);
+        anna.Send(NetworkMessageId.GroupInvite, new GroupInviteMessage("bert").Write);
+        Assert.Equal("Bert does not allow groups.", Notice(anna));
+        bert.Send(NetworkMessageId.GroupAllowChange, new GroupAllowChangeMessage(true).Write);
+        bert.Expect(NetworkMessageId.GroupAllowState);
+
+        anna.Send(NetworkMessageId.GroupInvite, new GroupInviteMessage("Bert").Write);
+        Assert.Equal("Anna", GroupInviteReceivedMessage.Read(bert.Expect(NetworkMessageId.GroupInviteReceived)).InviterName);
+        bert.Send(NetworkMessageId.GroupInviteAnswer, new GroupInviteAnswerMessage(true).Write);
+        var annaGroup = new GroupClientState { SelfCharacterId = annaReady.CharacterId };
+        var bertGroup = new GroupClientState { SelfCharacterId = bertReady.CharacterId };
+        annaGroup.Apply(GroupStateMessage.Read(anna.Expect(NetworkMessageId.GroupState)));
+        bertGroup.Apply(GroupStateMessage.Read(bert.Expect(NetworkMessageId.GroupState)));
+        Assert.True(annaGroup.SelfIsLeader);
+        Assert.False(bertGroup.SelfIsLeader);
+        Assert.Equal(["Anna", "Bert"], bertGroup.Members.Select(member => member.Name));
+        Assert.Equal(annaReady.ObjectId, bertGroup.Leader!.Value.PlayerObjectId);
+
+        // Bert's step shows on Anna's map as well as in the world.
+        bert.Send(NetworkMessageId.MovementRequest, new MovementRequestMessage(1, MapDirection.Right, 1).Write);
+        var step = MovementResultMessage.Read(bert.Expect(NetworkMessageId.MovementResult));
+        anna.Expect(NetworkMessageId.ObjectMovement);
+        annaGroup.Apply(GroupMemberLocationMessage.Read(anna.Expect(NetworkMessageId.GroupMemberLocation)));
+        Assert.Equal((step.X, step.Y), annaGroup.Members.Where(member => member.Name == "Bert").Select(member => (member.X, member.Y)).Single());
+
+        using var graphics = new GraphicsDevice(0, new Size(1280, 720));
+        Say(graphics, bert, "!!together");
+        Assert.Equal((ChatMessageType.Group, "Bert", "together"), Heard(anna));
+        Assert.Equal((ChatMessageType.Group, "Bert", "together"), Heard(bert));
+
+        anna.Send(NetworkMessageId.GroupKick, new GroupKickMessage(bertReady.CharacterId).Write);
+        Assert.Equal(GroupClearReason.Kicked, GroupStateClearedMessage.Read(bert.Expect(NetworkMessageId.GroupStateCleared)).Reason);
+        Assert.Equal(GroupClearReason.Disbanded, GroupStateClearedMessage.Read(anna.Expect(NetworkMessageId.GroupStateCleared)).Reason);
+        Say(graphics, bert, "!!anyone?");
+        Assert.Equal((ChatMessageType.System, "", "You are not in a group."), Heard(bert));
+    }
+
+    [Fact]
+    public void Group_OnlyTheLeaderInvitesOrKicks_AndALeaderWhoLeavesHandsTheLeadToTheNextMember()
+    {
+        var (anna, _) = Enter("ann@example.com", "Anna");
+        var (bert, bertReady) = Enter("bert@example.com", "Bert");
+        var (cleo, cleoReady) = Enter("cleo@example.com", "Cleo");
+        Join(anna, bert, "Bert");
+        anna.Expect(NetworkMessageId.GroupState);
+        bert.Expect(NetworkMessageId.GroupState);
+        Join(anna, cleo, "Cleo");
+        var cleoGroup = new GroupClientState { SelfCharacterId = cleoReady.CharacterId };
+        cleoGroup.Apply(GroupStateMessage.Read(cleo.Expect(NetworkMessageId.GroupState)));
+        Assert.Equal(3, GroupStateMessage.Read(anna.Expect(NetworkMessageId.GroupState)).Members.Count);
+        bert.Expect(NetworkMessageId.GroupState);
+
+        bert.Send(NetworkMessageId.GroupKick, new GroupKickMessage(cleoReady.CharacterId).Write);
+        Assert.Equal("Only the group leader may remove members.", Notice(bert));
+        bert.Send(NetworkMessageId.GroupInvite, new GroupInviteMessage("Anna").Write);
+        Assert.Equal("Only the group leader may invite.", Notice(bert));
+
+        anna.Send(NetworkMessageId.GroupLeave, new GroupLeaveMessage().Write);
+        Assert.Equal(GroupClearReason.Left, GroupStateClearedMessage.Read(anna.Expect(NetworkMessageId.GroupStateCleared)).Reason);
+        var removed = GroupMemberRemovedMessage.Read(cleo.Expect(NetworkMessageId.GroupMemberRemoved));
+        Assert.Equal(GroupMemberRemovalReason.Left, removed.Reason);
+        cleoGroup.Remove(removed.CharacterId);
+        cleoGroup.Apply(GroupMemberUpdatedMessage.Read(cleo.Expect(NetworkMessageId.GroupMemberUpdated)).Member);
+        Assert.Equal(bertReady.CharacterId, cleoGroup.Leader!.Value.CharacterId);
+        Assert.Equal(2, cleoGroup.Members.Count);
+
+        // A member who logs out leaves the group; a group of one is no group.
+        bert.Send(NetworkMessageId.GameLogoutRequest, default(GameLogoutMessage).Write);
+        Assert.Equal(GroupClearReason.Disbanded, GroupStateClearedMessage.Read(ExpectAfterRemoval(cleo, NetworkMessageId.GroupStateCleared)).Reason);
+    }
+
+    [Fact]
+    public void Guild_TooLowALevelIsRefused_WithTheServersSettingsSentOnEntering()
+    {
+        var (anna, _) = Enter("ann@example.com", "Anna", out var guildSettings);
+        var settings = new AdministrativeServerSettings();
+        Assert.Equal((settings.GuildCreationLevel, settings.GuildCreationGoldCost, settings.GuildMemberLimit),
+            (guildSettings.CreationLevel, guildSettings.CreationGoldCost, guildSettings.MemberLimit));
+
+        anna.Send(NetworkMessageId.GuildCreate, new GuildCreateMessage("Wolves").Write);
+        Assert.Equal(GuildCreateResult.LevelTooLow, GuildCreateResultMessage.Read(anna.Expect(NetworkMessageId.GuildCreateResult)).Result);
+    }
+
+    [Fact]
+    public void Guild_FoundedInvitedEditedAndNoticed_ReachesTheMembers_AndTheNameTagsFollow()
+    {
+        Restart("--guild", "1", "0");
+        var (anna, annaReady) = Enter("ann@example.com", "Anna");
+        var (bert, bertReady) = Enter("bert@example.com", "Bert");
+
+        anna.Send(NetworkMessageId.GuildCreate, new GuildCreateMessage("Wolves").Write);
+        Assert.Equal(GuildCreateResult.Success, GuildCreateResultMessage.Read(anna.Expect(NetworkMessageId.GuildCreateResult)).Result);
+        anna.Expect(NetworkMessageId.InventorySnapshot);
+        var annaGuild = new GuildClientState { SelfCharacterId = annaReady.CharacterId };
+        annaGuild.Apply(GuildStateMessage.Read(anna.Expect(NetworkMessageId.GuildState)));
+        Assert.True(annaGuild.SelfIsLeader);
+        Assert.Equal((annaReady.ObjectId, "Wolves"), NameTag(anna));
+        Assert.Equal((annaReady.ObjectId, "Wolves"), NameTag(bert));
+
+        bert.Send(NetworkMessageId.GuildCreate, new GuildCreateMessage("wolves").Write);
+        Assert.Equal(GuildCreateResult.NameTaken, GuildCreateResultMessage.Read(bert.Expect(NetworkMessageId.GuildCreateResult)).Result);
+        bert.Send(NetworkMessageId.GuildCreate, new GuildCreateMessage("Wolf Pack").Write);
+        Assert.Equal(GuildCreateResult.InvalidName, GuildCreateResultMessage.Read(bert.Expect(NetworkMessageId.GuildCreateResult)).Result);
+
+        anna.Send(NetworkMessageId.GuildInvite, new GuildInviteMessage("Nobody").Write);
+        Assert.Equal("Nobody is not online.", Notice(anna));
+        anna.Send(NetworkMessageId.GuildInvite, new GuildInviteMessage("Bert").Write);
+        Assert.Equal(new GuildInviteReceivedMessage("Wolves", "Anna"), GuildInviteReceivedMessage.Read(bert.Expect(NetworkMessageId.GuildInviteReceived)));
+        bert.Send(NetworkMessageId.GuildInviteAnswer, new GuildInviteAnswerMessage(true).Write);
+        annaGuild.Apply(GuildMemberUpdatedMessage.Read(anna.Expect(NetworkMessageId.GuildMemberUpdated)).Member);
+        var bertGuild = new GuildClientState { SelfCharacterId = bertReady.CharacterId };
+        bertGuild.Apply(GuildStateMessage.Read(bert.Expect(NetworkMessageId.GuildState)));
+        Assert.Equal((bertReady.ObjectId, "Wolves"), NameTag(bert));
+        Assert.Equal((bertReady.ObjectId, "Wolves"), NameTag(anna));
+        Assert.Equal(2, annaGuild.Members.Count);
+        Assert.False(bertGuild.SelfHas(GuildPermissions.EditNotice));
+
+        anna.Send(NetworkMessageId.GuildMemberEdit, new GuildMemberEditMessage(bertReady.CharacterId, " Scout ", GuildPermissions.EditNotice).Write);
+        annaGuild.Apply(GuildMemberUpdatedMessage.Read(anna.Expect(NetworkMessageId.GuildMemberUpdated)).Member);
+        bertGuild.Apply(GuildMemberUpdatedMessage.Read(bert.Expect(NetworkMessageId.GuildMemberUpdated)).Member);
+        Assert.True(bertGuild.SelfHas(GuildPermissions.EditNotice));
+        Assert.Equal("Scout", bertGuild.Self!.Value.Title);
+
+        bert.Send(NetworkMessageId.GuildNoticeEdit, new GuildNoticeEditMessage("Meet at noon").Write);
+        foreach (var member in new[] { anna, bert })
+            Assert.Equal(new GuildNoticeChangedMessage("Meet at noon", "Bert"), GuildNoticeChangedMessage.Read(member.Expect(NetworkMessageId.GuildNoticeChanged)));
+
+        using var graphics = new GraphicsDevice(0, new Size(1280, 720));
+        Say(graphics, bert, "!~hello guild");
+        Assert.Equal((ChatMessageType.Guild, "Bert", "hello guild"), Heard(anna));
+        Assert.Equal((ChatMessageType.Guild, "Bert", "hello guild"), Heard(bert));
+
+        bert.Send(NetworkMessageId.PlayerInspectRequest, new PlayerInspectRequestMessage(annaReady.ObjectId).Write);
+        var inspected = PlayerInspectResultMessage.Read(bert.Expect(NetworkMessageId.PlayerInspectResult));
+        Assert.Equal(("Anna", 1, "Wolves", GuildRules.LeaderTitle), (inspected.Name, inspected.Level, inspected.GuildName, inspected.GuildTitle));
+
+        anna.Send(NetworkMessageId.GuildKick, new GuildKickMessage(bertReady.CharacterId).Write);
+        Assert.Equal(GuildClearReason.Kicked, GuildStateClearedMessage.Read(bert.Expect(NetworkMessageId.GuildStateCleared)).Reason);
+        Assert.Equal((bertReady.ObjectId, ""), NameTag(bert));
+        Assert.Equal((bertReady.ObjectId, ""), NameTag(anna));
+        Assert.Equal(GuildMemberRemovalReason.Kicked, GuildMemberRemovedMessage.Read(anna.Expect(NetworkMessageId.GuildMemberRemoved)).Reason);
+    }
+
+    [Fact]
+    public void Guild_PermissionsBindMembers_AndALeaderWhoLeavesHandsTheLeadOn()
+    {
+        Restart("--guild", "1", "0");
+        var (anna, annaReady) = Enter("ann@example.com", "Anna");
+        var (bert, bertReady) = Enter("bert@example.com", "Bert");
+        var (cleo, _) = Enter("cleo@example.com", "Cleo");
+        anna.Send(NetworkMessageId.GuildCreate, new GuildCreateMessage("Wolves").Write);
+        foreach (var messageId in new[] { NetworkMessageId.GuildCreateResult, NetworkMessageId.InventorySnapshot, NetworkMessageId.GuildState, NetworkMessageId.PlayerGuildChanged })
+            anna.Expect(messageId);
+        bert.Expect(NetworkMessageId.PlayerGuildChanged);
+        cleo.Expect(NetworkMessageId.PlayerGuildChanged);
+        anna.Send(NetworkMessageId.GuildInvite, new GuildInviteMessage("Bert").Write);
+        bert.Expect(NetworkMessageId.GuildInviteReceived);
+        bert.Send(NetworkMessageId.GuildInviteAnswer, new GuildInviteAnswerMessage(true).Write);
+        foreach (var messageId in new[] { NetworkMessageId.GuildState, NetworkMessageId.PlayerGuildChanged })
+            bert.Expect(messageId);
+        anna.Expect(NetworkMessageId.GuildMemberUpdated);
+        anna.Expect(NetworkMessageId.PlayerGuildChanged);
+        cleo.Expect(NetworkMessageId.PlayerGuildChanged);
+
+        // A plain member may neither invite, nor edit the leader, nor make a leader.
+        bert.Send(NetworkMessageId.GuildInvite, new GuildInviteMessage("Cleo").Write);
+        Assert.Equal("You may not add members to the guild.", Notice(bert));
+        anna.Send(NetworkMessageId.GuildMemberEdit, new GuildMemberEditMessage(bertReady.CharacterId, "Officer", GuildPermissions.EditMember).Write);
+        anna.Expect(NetworkMessageId.GuildMemberUpdated);
+        bert.Expect(NetworkMessageId.GuildMemberUpdated);
+        bert.Send(NetworkMessageId.GuildMemberEdit, new GuildMemberEditMessage(annaReady.CharacterId, "Nobody", GuildPermissions.None).Write);
+        Assert.Equal("A leader's rank is theirs to change.", Notice(bert));
+        bert.Send(NetworkMessageId.GuildMemberEdit, new GuildMemberEditMessage(bertReady.CharacterId, "Chief", GuildRules.AllPermissions).Write);
+        Assert.Equal("Only a leader may make or unmake a leader.", Notice(bert));
+        anna.Send(NetworkMessageId.GuildMemberEdit, new GuildMemberEditMessage(annaReady.CharacterId, "Leader", GuildPermissions.EditNotice).Write);
+        Assert.Equal("The guild must keep a leader.", Notice(anna));
+        anna.Send(NetworkMessageId.GuildNoticeEdit, new GuildNoticeEditMessage(new string('x', GuildRules.MaximumNoticeLength + 1)).Write);
+        Assert.Equal($"The notice holds at most {GuildRules.MaximumNoticeLength} characters.", Notice(anna));
+
+        anna.Send(NetworkMessageId.GuildLeave, new GuildLeaveMessage().Write);
+        Assert.Equal(GuildClearReason.Left, GuildStateClearedMessage.Read(anna.Expect(NetworkMessageId.GuildStateCleared)).Reason);
+        Assert.Equal(GuildMemberRemovalReason.Left, GuildMemberRemovedMessage.Read(ExpectAfterNameTag(bert, NetworkMessageId.GuildMemberRemoved)).Reason);
+        var heir = GuildMemberUpdatedMessage.Read(bert.Expect(NetworkMessageId.GuildMemberUpdated)).Member;
+        Assert.Equal((bertReady.CharacterId, GuildRules.AllPermissions), (heir.CharacterId, heir.Permissions));
+    }
+
+    [Fact]
+    public void Chat_AShoutReachesEveryone_AndAnAnnouncementFromAPlayerIsRefused()
+    {
+        var (anna, _) = Enter("ann@example.com", "Anna");
+        var (bert, _) = Enter("bert@example.com", "Bert");
+        using var graphics = new GraphicsDevice(0, new Size(1280, 720));
+
+        Say(graphics, anna, "!hear me");
+        Assert.Equal((ChatMessageType.Map, "Anna", "hear me"), Heard(anna));
+        Assert.Equal((ChatMessageType.Map, "Anna", "hear me"), Heard(bert));
+
+        Say(graphics, anna, "!@attention");
+        Assert.Equal((ChatMessageType.System, "", "Only game masters may make announcements."), Heard(anna));
+        Assert.True(bert.ReceivesNothingFor(300));
+    }
+
+    private void Restart(params string[] flags)
+    {
+        _server.Dispose();
+        _server = new StandInServer(flags);
+    }
+
+    private Connection Connect()
+    {
+        var connection = new Connection(_server);
+        _connections.Add(connection);
+        return connection;
+    }
+
+    private (Connection Player, GameReadyMessage Ready) Enter(string account, string name) => Enter(account, name, out _);
+
+    /// <summary>
+    /// A new account and character entered into the game; the players already there and the newcomer
+    /// see each other spawn.
+    /// </summary>
+    private (Connection Player, GameReadyMessage Ready) Enter(string account, string name, out GuildSettingsStateMessage guildSettings)
+    {
+        var player = Connect();
+        player.SignIn(account);
+        player.Send(NetworkMessageId.CreateCharacterRequest, new CreateCharacterRequestMessage(name, MirProfile.Mir3, CharacterClass.Warrior, CharacterGender.Male).Write);
+        player.Expect(NetworkMessageId.CreateCharacterResponse);
+        var character = CharacterListMessage.Read(player.Expect(NetworkMessageId.CharacterList)).Characters.Single();
+        player.Send(NetworkMessageId.StartGameRequest, new StartGameRequestMessage(character.Id, false).Write);
+        player.Expect(NetworkMessageId.StartGameResponse);
+        player.Client.SetStage(ConnectionStage.GameLoading);
+        player.Expect(NetworkMessageId.InventorySnapshot);
+        var ready = GameReadyMessage.Read(player.Expect(NetworkMessageId.GameReady));
+        foreach (var messageId in new[] { NetworkMessageId.PlayerStats, NetworkMessageId.ObservableState, NetworkMessageId.GroupAllowState })
+            player.Expect(messageId);
+        player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
+        player.Client.SetStage(ConnectionStage.Game);
+        guildSettings = GuildSettingsStateMessage.Read(player.Expect(NetworkMessageId.GuildSettingsState));
+        foreach (var (other, _) in _playing)
+        {
+            player.Expect(NetworkMessageId.PlayerSpawn);
+            other.Expect(NetworkMessageId.PlayerSpawn);
+        }
+        _playing.Add((player, ready));
+        return (player, ready);
+    }
+
+    /// <summary>The leader invites the player, who accepts.</summary>
+    private static void Join(Connection leader, Connection player, string name)
+    {
+        leader.Send(NetworkMessageId.GroupInvite, new GroupInviteMessage(name).Write);
+        player.Expect(NetworkMessageId.GroupInviteReceived);
+        player.Send(NetworkMessageId.GroupInviteAnswer, new GroupInviteAnswerMessage(true).Write);
+    }
+
+    /// <summary>The next frame after the leaver's ObjectRemove, which must be the given message.</summary>
+    private static byte[] ExpectAfterRemoval(Connection player, NetworkMessageId messageId)
+    {
+        player.Expect(NetworkMessageId.ObjectRemove);
+        return player.Expect(messageId);
+    }
+
+    private static byte[] ExpectAfterNameTag(Connection player, NetworkMessageId messageId)
+    {
+        player.Expect(NetworkMessageId.PlayerGuildChanged);
+        return player.Expect(messageId);
+    }
+
+    private static (long ObjectId, string GuildName) NameTag(Connection player) =>
+        PlayerGuildChangedMessage.Read(player.Expect(NetworkMessageId.PlayerGuildChanged)) is var tag ? (tag.ObjectId, tag.GuildName) : default;
+
+    private static string Notice(Connection player) =>
+        ChatReceivedMessage.Read(player.Expect(NetworkMessageId.ChatReceived)) is { Type: ChatMessageType.System } notice ? notice.Text : throw new InvalidDataException("Not a notice.");
+
+    /// <summary>The line as the chat window turns typed text into a message.</summary>
+    private static void Say(GraphicsDevice graphics, Connection speaker, string text)
+    {
+        var input = new UiTextInputScope();
+        using var chat = new ChatWindow(graphics.Ui, InterfaceLanguage.English, null, input);
+        chat.SetInGroup(true);
+        chat.SetInGuild(true);
+        chat.OpenInput();
+        input.Input(text);
+        Assert.True(chat.TrySubmit(out var message));
+        speaker.Send(NetworkMessageId.ChatSend, message.Write);
+    }
+
+    private static (ChatMessageType Type, string Sender, string Text) Heard(Connection listener) =>
+        ChatReceivedMessage.Read(listener.Expect(NetworkMessageId.ChatReceived)) is var heard ? (heard.Type, heard.Sender, heard.Text) : default;
+}
