@@ -11,7 +11,7 @@ internal sealed partial class GameServer
     {
         var summaries = session.Account!.Characters
             .Select(character => new CharacterSummary(character.Id, character.Name, character.Profile, character.Class,
-                character.Gender, character.Level, $"Void ({character.X}, {character.Y})"))
+                character.Gender, character.Level, $"{Content.Maps.Single(map => map.Id == character.MapId).Name} ({character.X}, {character.Y})"))
             .ToArray();
         session.Send(NetworkMessageId.CharacterList, new CharacterListMessage(summaries).Write);
     }
@@ -31,6 +31,7 @@ internal sealed partial class GameServer
             : CharacterCreateResult.Success;
         session.Log($"create character {request.Name}: {result}");
         if (result == CharacterCreateResult.Success)
+        {
             account.Characters.Add(new Character
             {
                 Id = ++_nextCharacterId,
@@ -42,6 +43,8 @@ internal sealed partial class GameServer
                 // Style 1 is within CharacterAppearanceRules' bounds for every profile, class and gender.
                 Hair = 1
             });
+            GiveStartingItems(account.Characters[^1]);
+        }
         session.Send(NetworkMessageId.CreateCharacterResponse, new CreateCharacterResponseMessage(result).Write);
         if (result == CharacterCreateResult.Success) SendCharacterList(session);
     }

@@ -118,11 +118,14 @@ internal sealed partial class GameServer
         }
     }
 
-    /// <summary>After an accepted step: the other members' maps show where the character now is.</summary>
-    private void SendGroupLocation(Character character)
+    /// <summary>
+    /// After an accepted step the other members' maps show where the character is; a step onto a
+    /// portal is told with the portal cell first, then the landing on the other map.
+    /// </summary>
+    private void SendGroupLocation(Character character, bool portalTransitionExpected)
     {
         if (!_groups.TryGetValue(character, out var group)) return;
-        var location = new GroupMemberLocationMessage(character.Id, 0, character.X, character.Y, character.Health <= 0, false);
+        var location = new GroupMemberLocationMessage(character.Id, character.MapId, character.X, character.Y, character.Health <= 0, portalTransitionExpected);
         foreach (var member in group.Members)
             if (member != character)
                 member.Session?.Send(NetworkMessageId.GroupMemberLocation, location.Write);
@@ -132,7 +135,7 @@ internal sealed partial class GameServer
     {
         var online = member.Session is not null;
         return new(member.Id, member.Name, member.Profile, member.Class, member.Gender, member.Level, group.Members[0] == member,
-            member.Health <= 0, online ? member.Session!.ObjectId : 0, 0, online ? member.X : 0, online ? member.Y : 0, online);
+            member.Health <= 0, online ? member.Session!.ObjectId : 0, online ? member.MapId : 0, online ? member.X : 0, online ? member.Y : 0, online);
     }
 
     /// <summary>The other player's name, class, level, guild and worn equipment, while it is in the world.</summary>

@@ -267,13 +267,13 @@ public sealed class TogetherTests : IDisposable
         player.Send(NetworkMessageId.StartGameRequest, new StartGameRequestMessage(character.Id, false).Write);
         player.Expect(NetworkMessageId.StartGameResponse);
         player.Client.SetStage(ConnectionStage.GameLoading);
-        player.Expect(NetworkMessageId.InventorySnapshot);
-        var ready = GameReadyMessage.Read(player.Expect(NetworkMessageId.GameReady));
-        foreach (var messageId in new[] { NetworkMessageId.PlayerStats, NetworkMessageId.ObservableState, NetworkMessageId.GroupAllowState })
-            player.Expect(messageId);
+        var ready = GameReadyMessage.Read(GameFlowTests.EntryFrames.Select(messageId => (messageId, Payload: player.Expect(messageId)))
+            .Single(frame => frame.messageId == NetworkMessageId.GameReady).Payload);
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
         guildSettings = GuildSettingsStateMessage.Read(player.Expect(NetworkMessageId.GuildSettingsState));
+        player.Expect(NetworkMessageId.NpcSpawn);
+        player.Expect(NetworkMessageId.MonsterSpawn);
         foreach (var (other, _) in _playing)
         {
             player.Expect(NetworkMessageId.PlayerSpawn);
