@@ -1,5 +1,6 @@
 // Stand-in for the PrivoRa game server: the state kept in memory and the dispatch of each client
-// request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings, Group, Guild).
+// request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings, Group, Guild, Trade,
+// Mail).
 using PrivoRa.Shared.Networking;
 
 namespace PrivoRa.GameServer;
@@ -155,6 +156,49 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
                 break;
             case NetworkMessageId.GuildNoticeEdit:
                 EditGuildNotice(session, GuildNoticeEditMessage.Read(payload));
+                break;
+            case NetworkMessageId.TradeAllowChange:
+                ChangeTradeAllow(session, TradeAllowChangeMessage.Read(payload));
+                break;
+            case NetworkMessageId.TradeRequest:
+                RequestTrade(session, TradeRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.TradeInviteAnswer:
+                AnswerTradeInvite(session, TradeInviteAnswerMessage.Read(payload));
+                break;
+            case NetworkMessageId.TradeOfferItem:
+                OfferTradeItem(session, TradeOfferItemMessage.Read(payload));
+                break;
+            case NetworkMessageId.TradeOfferGold:
+                OfferTradeGold(session, TradeOfferGoldMessage.Read(payload));
+                break;
+            case NetworkMessageId.TradeConfirm:
+                ConfirmTrade(session, TradeConfirmMessage.Read(payload));
+                break;
+            case NetworkMessageId.TradeClose:
+                CloseTrade(session, TradeCloseMessage.Read(payload));
+                break;
+            case NetworkMessageId.MailboxPageRequest:
+                SendMailboxPage(session, MailboxPageRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.MailSend:
+                SendMail(session, MailSendMessage.Read(payload));
+                break;
+            case NetworkMessageId.MailMarkRead:
+                MarkMailRead(session, MailIdentityMessage.Read(payload));
+                break;
+            case NetworkMessageId.MailCollect:
+                CollectMail(session, MailCollectMessage.Read(payload));
+                break;
+            case NetworkMessageId.MailCollectAll:
+                CollectAllMail(session, MailCollectAllMessage.Read(payload));
+                break;
+            case NetworkMessageId.MailDelete:
+                DeleteMail(session, MailIdentityMessage.Read(payload));
+                break;
+            case NetworkMessageId.MailDeleteAll:
+                MailEmptyRequestMessage.Read(payload);
+                DeleteAllMail(session);
                 break;
             case NetworkMessageId.GameLogoutRequest:
                 GameLogoutMessage.Read(payload);

@@ -15,8 +15,28 @@ internal sealed partial class GameServer
     }
 
     private readonly Dictionary<Character, Group> _groups = [];
+    /// <summary>The characters that have entered the world and not left it (a portal's new map is no new entry).</summary>
+    private readonly HashSet<Character> _entered = [];
     /// <summary>The invitations awaiting an answer: invitee → inviter.</summary>
     private readonly Dictionary<Character, Character> _groupInvites = [];
+
+    /// <summary>On entering the world: the trade switch, the mailbox counts and the guild.</summary>
+    private void EnterTogether(Session session)
+    {
+        if (!_entered.Add(session.Character!)) return;
+        session.Send(NetworkMessageId.TradeAllowState, new TradeAllowStateMessage(!_tradeRefused.Contains(session.Character!)).Write);
+        SendMailboxSummary(session);
+        SendGuildOnEntering(session);
+    }
+
+    /// <summary>On leaving the world: its trade ends, it leaves its group, and its guild sees it go offline.</summary>
+    private void LeaveTogether(Character character)
+    {
+        _entered.Remove(character);
+        EndTradeOf(character, TradeCloseReason.PartnerUnavailable);
+        RemoveFromGroup(character, GroupMemberRemovalReason.LoggedOut);
+        GuildMemberLeavesWorld(character);
+    }
 
     private void InviteToGroup(Session session, GroupInviteMessage message)
     {
@@ -150,7 +170,7 @@ internal sealed partial class GameServer
         var character = target.Character!;
         var membership = GuildOf(character);
         session.Send(NetworkMessageId.PlayerInspectResult, new PlayerInspectResultMessage(target.ObjectId, character.Name,
-            character.Class, character.Level, membership?.Guild.Name ?? string.Empty, membership?.Title ?? string.Empty, []).Write);
+            character.Class, character.Level, membership?.Guild.Name ?? string.Empty, membership?.Title ?? string.Empty, Inventory(character).Equipment).Write);
     }
 
     private Session? FindPlaying(string name) =>

@@ -15,6 +15,7 @@ using PrivoRa.Shared.Networking;
 var settings = new AdministrativeServerSettings { ListenAddress = IPAddress.Loopback.ToString() };
 var updateRequired = false;
 var signInPort = 7443;
+var mailPolicy = PrivoRa.Shared.MailPolicy.Default;
 for (var index = 0; index < args.Length; index++)
 {
     switch (args[index])
@@ -31,17 +32,20 @@ for (var index = 0; index < args.Length; index++)
         case "--guild" when index + 2 < args.Length:
             settings = settings with { GuildCreationLevel = int.Parse(args[++index]), GuildCreationGoldCost = long.Parse(args[++index]) };
             break;
+        case "--mail-postage" when index + 2 < args.Length:
+            mailPolicy = mailPolicy with { BasePostage = long.Parse(args[++index]), AttachmentPostage = long.Parse(args[++index]) };
+            break;
         case "--require-verification":
             settings = settings with { RequireEmailVerification = true };
             break;
         default:
-            Console.WriteLine("Usage: PrivoRa.GameServer [--port 7000] [--signin-port 7443] [--update-required] [--require-verification] [--guild LEVEL GOLD]");
+            Console.WriteLine("Usage: PrivoRa.GameServer [--port 7000] [--signin-port 7443] [--update-required] [--require-verification] [--guild LEVEL GOLD] [--mail-postage BASE ATTACHMENT]");
             return 2;
     }
 }
 
 var certificate = CreateCertificate();
-var server = new GameServer(settings, updateRequired, signInPort);
+var server = new GameServer(settings, updateRequired, signInPort) { MailPolicy = mailPolicy };
 server.Populate();
 using var stop = new CancellationTokenSource();
 var listener = new TcpListener(IPAddress.Parse(settings.ListenAddress), settings.Port);
@@ -50,7 +54,8 @@ _ = server.RunSignInPageAsync(certificate, stop.Token);
 Console.WriteLine($"PrivoRa game server stand-in on {settings.ListenAddress}:{settings.Port} (TLS, protocol {NetworkProtocol.Version}); " +
     $"sign-in page on https://127.0.0.1:{signInPort}/{(updateRequired ? "; answering UpdateRequired" : "")}" +
     $"{(settings.RequireEmailVerification ? "; e-mail verification required" : "")}" +
-    $"; guilds from level {settings.GuildCreationLevel} for {settings.GuildCreationGoldCost} gold");
+    $"; guilds from level {settings.GuildCreationLevel} for {settings.GuildCreationGoldCost} gold" +
+    $"; mail postage {mailPolicy.BasePostage} and {mailPolicy.AttachmentPostage} an attachment");
 Console.CancelKeyPress += (_, e) =>
 {
     e.Cancel = true;

@@ -55,7 +55,7 @@ internal sealed partial class GameServer
     {
         if (message.LoadId != session.LoadId) throw new InvalidDataException("GameLoaded names another load.");
         session.Stage = ConnectionStage.Game;
-        SendGuildOnEntering(session);
+        EnterTogether(session);
         // The newcomer sees what is on its map, and everyone there sees the newcomer.
         foreach (var (messageId, write) in View(session.Character!.MapId, session))
             session.Send(messageId, write);
@@ -90,6 +90,7 @@ internal sealed partial class GameServer
         if (landing is { } cell)
         {
             SendGroupLocation(character, true);
+            EndTradeOf(character, TradeCloseReason.OutOfRange);
             ChangeMap(session, portal!.Value.DestinationMapId, cell);
             SendGroupLocation(character, false);
             return;
@@ -177,8 +178,7 @@ internal sealed partial class GameServer
             Broadcast(session, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(session.ObjectId).Write);
         character.Session = null;
         session.Character = null;
-        RemoveFromGroup(character, GroupMemberRemovalReason.LoggedOut);
-        GuildMemberLeavesWorld(character);
+        LeaveTogether(character);
     }
 
     private void ReceiveIncident(Session session, ClientIncident report)

@@ -191,7 +191,8 @@ public sealed class GameFlowTests : IDisposable
         Assert.Equal((character.Id, character.Id), (snapshot.CharacterId, ready.CharacterId));
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
-        player.Expect(NetworkMessageId.GuildSettingsState);
+        foreach (var messageId in new[] { NetworkMessageId.TradeAllowState, NetworkMessageId.MailboxSummary, NetworkMessageId.GuildSettingsState })
+            player.Expect(messageId);
         // The start map's NPC and monster come first.
         player.Expect(NetworkMessageId.NpcSpawn);
         player.Expect(NetworkMessageId.MonsterSpawn);

@@ -19,6 +19,8 @@ public sealed class TogetherTests : IDisposable
 {
     private readonly List<Connection> _connections = [];
     private readonly List<(Connection Player, GameReadyMessage Ready)> _playing = [];
+    /// <summary>Each player's bag and gold as the client keeps them.</summary>
+    private readonly Dictionary<Connection, CharacterInventory> _inventories = [];
     private StandInServer _server = new();
 
     public void Dispose()
@@ -223,6 +225,127 @@ public sealed class TogetherTests : IDisposable
     }
 
     [Fact]
+    public void Trade_OffersOfItemsAndGoldShowOnBothSides_AndWhenBothConfirmTheGoodsChangeHands()
+    {
+        var (anna, annaReady) = Enter("ann@example.com", "Anna");
+        var (bert, bertReady) = Enter("bert@example.com", "Bert");
+        var potions = _inventories[anna].Items.First(item => item.Amount > 1);
+
+        bert.Send(NetworkMessageId.TradeAllowChange, new TradeAllowChangeMessage(false).Write);
+        Assert.False(TradeAllowStateMessage.Read(bert.Expect(NetworkMessageId.TradeAllowState)).Allow);
+        anna.Send(NetworkMessageId.TradeRequest, new TradeRequestMessage(bertReady.ObjectId).Write);
+        Assert.Equal(TradeCloseReason.PartnerUnavailable, TradeClosedMessage.Read(anna.Expect(NetworkMessageId.TradeClosed)).Reason);
+        bert.Send(NetworkMessageId.TradeAllowChange, new TradeAllowChangeMessage(true).Write);
+        bert.Expect(NetworkMessageId.TradeAllowState);
+
+        anna.Send(NetworkMessageId.TradeRequest, new TradeRequestMessage(bertReady.ObjectId).Write);
+        var invitation = TradeInviteReceivedMessage.Read(bert.Expect(NetworkMessageId.TradeInviteReceived));
+        Assert.Equal("Anna", invitation.InviterName);
+        bert.Send(NetworkMessageId.TradeInviteAnswer, new TradeInviteAnswerMessage(invitation.SessionId, true).Write);
+        Assert.Equal("Bert", TradeStateMessage.Read(anna.Expect(NetworkMessageId.TradeState)).PartnerName);
+        Assert.Equal("Anna", TradeStateMessage.Read(bert.Expect(NetworkMessageId.TradeState)).PartnerName);
+
+        // An item Anna does not carry is refused, and the state stays as it was.
+        var bertsItem = _inventories[bert].Items.First();
+        anna.Send(NetworkMessageId.TradeOfferItem, new TradeOfferItemMessage(invitation.SessionId, 0, bertsItem.Id, 1).Write);
+        Assert.Equal("Only an item you carry can be traded.", Notice(anna));
+        Assert.Empty(TradeStateMessage.Read(anna.Expect(NetworkMessageId.TradeState)).SelfItems);
+        bert.Expect(NetworkMessageId.TradeState);
+
+        anna.Send(NetworkMessageId.TradeOfferItem, new TradeOfferItemMessage(invitation.SessionId, 0, potions.Id, 2).Write);
+        anna.Expect(NetworkMessageId.TradeState);
+        Assert.Equal((potions.ItemDefinitionId, 2), TradeStateMessage.Read(bert.Expect(NetworkMessageId.TradeState)).PartnerItems.Select(item => (item.ItemDefinitionId, item.Amount)).Single());
+        bert.Send(NetworkMessageId.TradeOfferGold, new TradeOfferGoldMessage(invitation.SessionId, 300).Write);
+        bert.Expect(NetworkMessageId.TradeState);
+        Assert.Equal(300, TradeStateMessage.Read(anna.Expect(NetworkMessageId.TradeState)).PartnerGold);
+        anna.Send(NetworkMessageId.TradeConfirm, new TradeConfirmMessage(invitation.SessionId).Write);
+        anna.Expect(NetworkMessageId.TradeState);
+        Assert.True(TradeStateMessage.Read(bert.Expect(NetworkMessageId.TradeState)).PartnerConfirmed);
+        bert.Send(NetworkMessageId.TradeConfirm, new TradeConfirmMessage(invitation.SessionId).Write);
+
+        foreach (var player in new[] { anna, bert })
+        {
+            _inventories[player].Replace(InventorySnapshotMessage.Read(player.Expect(NetworkMessageId.InventorySnapshot)));
+            Assert.Equal(new TradeClosedMessage(invitation.SessionId, TradeCloseReason.Completed), TradeClosedMessage.Read(player.Expect(NetworkMessageId.TradeClosed)));
+        }
+        Assert.Equal((1300L, 700L), (_inventories[anna].Gold, _inventories[bert].Gold));
+        Assert.Equal(potions.Amount - 2, _inventories[anna].Items.Single(item => item.Id == potions.Id).Amount);
+        Assert.Equal(potions.Amount + 2, _inventories[bert].Items.Where(item => item.ItemDefinitionId == potions.ItemDefinitionId).Sum(item => item.Amount));
+    }
+
+    [Fact]
+    public void Trade_ClosingEndsItForBoth_AndADeclinedInvitationTellsTheInviter()
+    {
+        var (anna, _) = Enter("ann@example.com", "Anna");
+        var (bert, bertReady) = Enter("bert@example.com", "Bert");
+        anna.Send(NetworkMessageId.TradeRequest, new TradeRequestMessage(bertReady.ObjectId).Write);
+        var first = TradeInviteReceivedMessage.Read(bert.Expect(NetworkMessageId.TradeInviteReceived)).SessionId;
+        bert.Send(NetworkMessageId.TradeInviteAnswer, new TradeInviteAnswerMessage(first, false).Write);
+        Assert.Equal(new TradeClosedMessage(first, TradeCloseReason.Declined), TradeClosedMessage.Read(anna.Expect(NetworkMessageId.TradeClosed)));
+
+        anna.Send(NetworkMessageId.TradeRequest, new TradeRequestMessage(bertReady.ObjectId).Write);
+        var second = TradeInviteReceivedMessage.Read(bert.Expect(NetworkMessageId.TradeInviteReceived)).SessionId;
+        bert.Send(NetworkMessageId.TradeInviteAnswer, new TradeInviteAnswerMessage(second, true).Write);
+        anna.Expect(NetworkMessageId.TradeState);
+        bert.Expect(NetworkMessageId.TradeState);
+        anna.Send(NetworkMessageId.TradeOfferGold, new TradeOfferGoldMessage(second, 5000).Write);
+        Assert.Equal("You do not have that much gold.", Notice(anna));
+        Assert.Equal(0, TradeStateMessage.Read(anna.Expect(NetworkMessageId.TradeState)).SelfGold);
+        bert.Expect(NetworkMessageId.TradeState);
+        bert.Send(NetworkMessageId.TradeClose, new TradeCloseMessage(second).Write);
+        foreach (var player in new[] { anna, bert })
+            Assert.Equal(new TradeClosedMessage(second, TradeCloseReason.Cancelled), TradeClosedMessage.Read(player.Expect(NetworkMessageId.TradeClosed)));
+    }
+
+    [Fact]
+    public void Mail_SentWithGoldAndItemsReachesTheRecipient_WhoReadsCollectsAndDeletesIt()
+    {
+        Restart("--mail-postage", "100", "200");
+        var (anna, _) = Enter("ann@example.com", "Anna");
+        var (bert, _) = Enter("bert@example.com", "Bert");
+        var potions = _inventories[anna].Items.First(item => item.Amount > 1);
+
+        anna.Send(NetworkMessageId.MailSend, new MailSendMessage("Nobody", "Hello", "", 0, []).Write);
+        Assert.Equal(MailOperationResult.RecipientNotFound, MailOperationResultMessage.Read(anna.Expect(NetworkMessageId.MailOperationResult)).Result);
+        anna.Send(NetworkMessageId.MailSend, new MailSendMessage("Bert", "Hello", "", 1000, []).Write);
+        Assert.Equal(MailOperationResult.InsufficientGold, MailOperationResultMessage.Read(anna.Expect(NetworkMessageId.MailOperationResult)).Result);
+
+        // Postage: 100, and 200 for the attachment, and the 300 gold sent.
+        anna.Send(NetworkMessageId.MailSend, new MailSendMessage("bert", "Supplies", "Two potions", 300,
+            [new MailAttachmentReference(ItemOwnerType.CharacterInventory, potions.Id, 2)]).Write);
+        _inventories[anna].Replace(InventorySnapshotMessage.Read(anna.Expect(NetworkMessageId.InventorySnapshot)));
+        var sent = MailOperationResultMessage.Read(anna.Expect(NetworkMessageId.MailOperationResult));
+        Assert.Equal((MailMutationKind.Send, MailOperationResult.Success, 1, 300L), (sent.Kind, sent.Result, sent.ItemCount, sent.GoldAmount));
+        Assert.Equal(400, _inventories[anna].Gold);
+        Assert.Equal(new MailChangedMessage(sent.MailId, "Anna", "Supplies", true), MailChangedMessage.Read(bert.Expect(NetworkMessageId.MailChanged)));
+        var summary = MailboxSummaryMessage.Read(bert.Expect(NetworkMessageId.MailboxSummary));
+        Assert.Equal((1, 1, 1), (summary.TotalMail, summary.UnreadMail, summary.ValueMail));
+
+        bert.Send(NetworkMessageId.MailboxPageRequest, new MailboxPageRequestMessage(0).Write);
+        var mail = MailboxPageMessage.Read(bert.Expect(NetworkMessageId.MailboxPage)).Mail.Single();
+        Assert.Equal(("Anna", "Two potions", 300L, 2, false), (mail.Sender, mail.Body, mail.Gold, mail.Items.Single().Amount, mail.IsRead));
+        bert.Send(NetworkMessageId.MailMarkRead, new MailIdentityMessage(mail.Id).Write);
+        Assert.Equal(MailOperationResult.Success, MailOperationResultMessage.Read(bert.Expect(NetworkMessageId.MailOperationResult)).Result);
+        Assert.Equal(0, MailboxSummaryMessage.Read(bert.Expect(NetworkMessageId.MailboxSummary)).UnreadMail);
+
+        // A mail that still holds its gold and items is not deleted.
+        bert.Send(NetworkMessageId.MailDelete, new MailIdentityMessage(mail.Id).Write);
+        Assert.Equal(MailOperationResult.InvalidRequest, MailOperationResultMessage.Read(bert.Expect(NetworkMessageId.MailOperationResult)).Result);
+        bert.Expect(NetworkMessageId.MailboxSummary);
+        bert.Send(NetworkMessageId.MailCollect, new MailCollectMessage(mail.Id, MailCollectionDestination.Inventory).Write);
+        _inventories[bert].Replace(InventorySnapshotMessage.Read(bert.Expect(NetworkMessageId.InventorySnapshot)));
+        Assert.Equal(MailOperationResult.Success, MailOperationResultMessage.Read(bert.Expect(NetworkMessageId.MailOperationResult)).Result);
+        Assert.Equal(0, MailboxSummaryMessage.Read(bert.Expect(NetworkMessageId.MailboxSummary)).ValueMail);
+        Assert.Equal(1300, _inventories[bert].Gold);
+        Assert.Equal(potions.Amount + 2, _inventories[bert].Items.Where(item => item.ItemDefinitionId == potions.ItemDefinitionId).Sum(item => item.Amount));
+
+        bert.Send(NetworkMessageId.MailDeleteAll, new MailEmptyRequestMessage().Write);
+        var deleted = MailOperationResultMessage.Read(bert.Expect(NetworkMessageId.MailOperationResult));
+        Assert.Equal((MailMutationKind.DeleteAll, MailOperationResult.Success, 1), (deleted.Kind, deleted.Result, deleted.MailCount));
+        Assert.Equal(0, MailboxSummaryMessage.Read(bert.Expect(NetworkMessageId.MailboxSummary)).TotalMail);
+    }
+
+    [Fact]
     public void Chat_AShoutReachesEveryone_AndAnAnnouncementFromAPlayerIsRefused()
     {
         var (anna, _) = Enter("ann@example.com", "Anna");
@@ -267,10 +390,15 @@ public sealed class TogetherTests : IDisposable
         player.Send(NetworkMessageId.StartGameRequest, new StartGameRequestMessage(character.Id, false).Write);
         player.Expect(NetworkMessageId.StartGameResponse);
         player.Client.SetStage(ConnectionStage.GameLoading);
-        var ready = GameReadyMessage.Read(GameFlowTests.EntryFrames.Select(messageId => (messageId, Payload: player.Expect(messageId)))
-            .Single(frame => frame.messageId == NetworkMessageId.GameReady).Payload);
+        var frames = GameFlowTests.EntryFrames.Select(messageId => (messageId, Payload: player.Expect(messageId))).ToArray();
+        var ready = GameReadyMessage.Read(frames.Single(frame => frame.messageId == NetworkMessageId.GameReady).Payload);
+        var inventory = _inventories[player] = new CharacterInventory();
+        inventory.Apply(ItemDefinitionBatchMessage.Read(frames.Single(frame => frame.messageId == NetworkMessageId.ItemDefinitionBatch).Payload));
+        inventory.Replace(InventorySnapshotMessage.Read(frames.Single(frame => frame.messageId == NetworkMessageId.InventorySnapshot).Payload));
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
+        Assert.True(TradeAllowStateMessage.Read(player.Expect(NetworkMessageId.TradeAllowState)).Allow);
+        Assert.Equal(0, MailboxSummaryMessage.Read(player.Expect(NetworkMessageId.MailboxSummary)).TotalMail);
         guildSettings = GuildSettingsStateMessage.Read(player.Expect(NetworkMessageId.GuildSettingsState));
         player.Expect(NetworkMessageId.NpcSpawn);
         player.Expect(NetworkMessageId.MonsterSpawn);
