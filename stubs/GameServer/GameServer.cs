@@ -154,6 +154,14 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
                 GuildLeaveMessage.Read(payload);
                 LeaveGuild(session);
                 break;
+            case NetworkMessageId.ItemMoveRequest:
+                if (!MoveGuildStorageItem(session, ItemMoveRequestMessage.Read(payload)))
+                    session.Log("only moves to and from the guild storage are served here; ignored");
+                break;
+            case NetworkMessageId.GuildStorageOpen:
+                GuildStorageOpenMessage.Read(payload);
+                OpenGuildStorage(session);
+                break;
             case NetworkMessageId.GuildNoticeEdit:
                 EditGuildNotice(session, GuildNoticeEditMessage.Read(payload));
                 break;

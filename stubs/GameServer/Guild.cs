@@ -1,7 +1,10 @@
 // Stand-in for the PrivoRa game server: guilds. The creation level, cost and member limit are the
 // server settings (GuildSettingsState); names, titles, the notice and permissions follow Shared's
 // GuildRules. Invitations by name, member edits, kicks, leaving, the notice and guild chat reach the
-// members online, and every player sees the name tags change (PlayerGuildChanged).
+// members online, and every player sees the name tags change (PlayerGuildChanged). The guild's storage
+// (GuildRules.StorageCapacity slots) takes bag items from members who may store and gives them back
+// to members who may take, inside a safe zone as account storage is.
+using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 
 namespace PrivoRa.GameServer;
@@ -15,6 +18,8 @@ internal sealed partial class GameServer
         public string Notice { get; set; } = string.Empty;
         public string NoticeAuthorName { get; set; } = string.Empty;
         public List<GuildMember> Members { get; } = [];
+        /// <summary>The stored items, each with Owner GuildStorage and its slot.</summary>
+        public List<ItemInstance> Storage { get; } = [];
     }
 
     private sealed class GuildMember(Guild guild, Character character, string title, GuildPermissions permissions)
@@ -207,6 +212,53 @@ internal sealed partial class GameServer
         SendToGuild(editor.Guild, NetworkMessageId.GuildNoticeChanged, new GuildNoticeChangedMessage(message.Notice, editor.Character.Name).Write);
     }
 
+    private void OpenGuildStorage(Session session)
+    {
+        if (GuildOf(session.Character!) is { } member)
+            session.Send(NetworkMessageId.GuildStorageState, GuildStorageState(member.Guild).Write);
+        else
+            Notice(session, "You are not in a guild.");
+    }
+
+    /// <summary>
+    /// A move into, out of or within the guild's storage; false for any other move. The bag item must
+    /// be tradeable, unlocked and carried; the slot free (or, inside the storage, another slot).
+    /// </summary>
+    private bool MoveGuildStorageItem(Session session, ItemMoveRequestMessage request)
+    {
+        var character = session.Character!;
+        var member = GuildOf(character);
+        var stored = member?.Guild.Storage.FirstOrDefault(item => item.Id == request.ItemId);
+        if (stored is null && request.DestinationOwnerType != ItemOwnerType.GuildStorage) return false;
+        var carried = stored is null ? Bag(character).FirstOrDefault(item => item.Id == request.ItemId) : null;
+        var taking = stored is not null && request.DestinationOwnerType != ItemOwnerType.GuildStorage;
+        var required = taking ? GuildPermissions.TakeItem : stored is null ? GuildPermissions.StoreItem : GuildPermissions.StoreItem | GuildPermissions.TakeItem;
+        var result = member is null || !InSafeZone(character) || !GuildRules.HasPermission(member.Permissions, required) ? ItemMoveResult.StorageUnavailable
+            : stored is null && (carried is null || carried.IsLocked || (carried.Definition.Restrictions & ItemRestrictions.CannotTrade) != 0) ? ItemMoveResult.ItemUnavailable
+            : taking && request.DestinationOwnerType != ItemOwnerType.CharacterInventory ? ItemMoveResult.InvalidDestination
+            : taking && !FreeBagSlots(character).Contains(request.DestinationSlot) ? ItemMoveResult.InventoryFull
+            : !taking && (request.DestinationSlot is < 0 or >= GuildRules.StorageCapacity
+                || member.Guild.Storage.Any(item => item.Slot == request.DestinationSlot)) ? ItemMoveResult.InvalidDestination
+            : ItemMoveResult.Success;
+        session.Send(NetworkMessageId.ItemMoveResult, new ItemMoveResultMessage(result).Write);
+        if (result != ItemMoveResult.Success) return true;
+        var item = stored ?? carried!;
+        if (taking)
+        {
+            member!.Guild.Storage.Remove(item);
+            character.Items.Add(item);
+        }
+        else if (stored is null)
+        {
+            character.Items.Remove(item);
+            member!.Guild.Storage.Add(item);
+        }
+        (item.Owner, item.Slot) = (request.DestinationOwnerType, request.DestinationSlot);
+        SendInventory(session);
+        SendToGuild(member!.Guild, NetworkMessageId.GuildStorageState, GuildStorageState(member.Guild).Write);
+        return true;
+    }
+
     /// <summary>A member leaving the world stays in the guild; the others see it go offline.</summary>
     private void GuildMemberLeavesWorld(Character character)
     {
@@ -229,6 +281,10 @@ internal sealed partial class GameServer
             if (member.Character != except)
                 member.Character.Session?.Send(messageId, write);
     }
+
+    private static GuildStorageStateMessage GuildStorageState(Guild guild) =>
+        new([.. guild.Storage.Select(item => new StorageItemSnapshot(item.Id, item.DefinitionId, item.Slot, item.Amount, item.Durability,
+            item.Colour, item.AddedStats, item.EnhancementStats, item.IsLocked, item.Progress))]);
 
     private static GuildStateMessage GuildState(Guild guild) =>
         new(guild.Name, guild.Notice, guild.NoticeAuthorName, guild.CreatedUtc, guild.Members.Select(GuildRow).ToArray());

@@ -225,6 +225,51 @@ public sealed class TogetherTests : IDisposable
     }
 
     [Fact]
+    public void GuildStorage_AMemberWhoMayStorePutsAnItemIn_AndOnlyOneWhoMayTakeGetsItOut()
+    {
+        Restart("--guild", "1", "0");
+        var (anna, _) = Enter("ann@example.com", "Anna");
+        var (bert, bertReady) = Enter("bert@example.com", "Bert");
+        anna.Send(NetworkMessageId.GuildCreate, new GuildCreateMessage("Wolves").Write);
+        foreach (var messageId in new[] { NetworkMessageId.GuildCreateResult, NetworkMessageId.InventorySnapshot, NetworkMessageId.GuildState, NetworkMessageId.PlayerGuildChanged })
+            anna.Expect(messageId);
+        bert.Expect(NetworkMessageId.PlayerGuildChanged);
+        anna.Send(NetworkMessageId.GuildInvite, new GuildInviteMessage("Bert").Write);
+        bert.Expect(NetworkMessageId.GuildInviteReceived);
+        bert.Send(NetworkMessageId.GuildInviteAnswer, new GuildInviteAnswerMessage(true).Write);
+        foreach (var messageId in new[] { NetworkMessageId.GuildState, NetworkMessageId.PlayerGuildChanged })
+            bert.Expect(messageId);
+        anna.Expect(NetworkMessageId.GuildMemberUpdated);
+        anna.Expect(NetworkMessageId.PlayerGuildChanged);
+        var potions = _inventories[anna].Items.First(item => item.Amount > 1);
+
+        anna.Send(NetworkMessageId.ItemMoveRequest, new ItemMoveRequestMessage(potions.Id, ItemOwnerType.GuildStorage, 3).Write);
+        Assert.Equal(ItemMoveResult.Success, ItemMoveResultMessage.Read(anna.Expect(NetworkMessageId.ItemMoveResult)).Result);
+        _inventories[anna].Replace(InventorySnapshotMessage.Read(anna.Expect(NetworkMessageId.InventorySnapshot)));
+        _inventories[anna].Apply(GuildStorageStateMessage.Read(anna.Expect(NetworkMessageId.GuildStorageState)));
+        bert.Expect(NetworkMessageId.GuildStorageState);
+        Assert.False(_inventories[anna].TryGetCarriedItem(potions.Id, out _));
+        Assert.True(_inventories[anna].TryGetGuildStorage(3, out var stored));
+        Assert.Equal((potions.Id, potions.Amount), (stored.Id, stored.Amount));
+
+        bert.Send(NetworkMessageId.GuildStorageOpen, new GuildStorageOpenMessage().Write);
+        _inventories[bert].Apply(GuildStorageStateMessage.Read(bert.Expect(NetworkMessageId.GuildStorageState)));
+        Assert.True(_inventories[bert].TryGetGuildStorage(3, out _));
+        var freeSlot = Enumerable.Range(0, _inventories[bert].Capacity).First(slot => _inventories[bert].Items.All(item => item.Slot != slot));
+        bert.Send(NetworkMessageId.ItemMoveRequest, new ItemMoveRequestMessage(potions.Id, ItemOwnerType.CharacterInventory, freeSlot).Write);
+        Assert.Equal(ItemMoveResult.StorageUnavailable, ItemMoveResultMessage.Read(bert.Expect(NetworkMessageId.ItemMoveResult)).Result);
+
+        anna.Send(NetworkMessageId.GuildMemberEdit, new GuildMemberEditMessage(bertReady.CharacterId, "Keeper", GuildPermissions.TakeItem).Write);
+        anna.Expect(NetworkMessageId.GuildMemberUpdated);
+        bert.Expect(NetworkMessageId.GuildMemberUpdated);
+        bert.Send(NetworkMessageId.ItemMoveRequest, new ItemMoveRequestMessage(potions.Id, ItemOwnerType.CharacterInventory, freeSlot).Write);
+        Assert.Equal(ItemMoveResult.Success, ItemMoveResultMessage.Read(bert.Expect(NetworkMessageId.ItemMoveResult)).Result);
+        _inventories[bert].Replace(InventorySnapshotMessage.Read(bert.Expect(NetworkMessageId.InventorySnapshot)));
+        Assert.Equal(freeSlot, _inventories[bert].Items.Single(item => item.Id == potions.Id).Slot);
+        Assert.Empty(GuildStorageStateMessage.Read(anna.Expect(NetworkMessageId.GuildStorageState)).Items);
+    }
+
+    [Fact]
     public void Trade_OffersOfItemsAndGoldShowOnBothSides_AndWhenBothConfirmTheGoodsChangeHands()
     {
         var (anna, annaReady) = Enter("ann@example.com", "Anna");
