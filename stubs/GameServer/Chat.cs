@@ -58,7 +58,13 @@ internal sealed partial class GameServer
                     member.Session?.Send(NetworkMessageId.ChatReceived, new ChatReceivedMessage(session.ObjectId, ChatMessageType.Group, name, text).Write);
                 break;
             default:
-                Notice(session, "Only game masters may make announcements.");
+                if (!IsAdmin(session))
+                {
+                    Notice(session, "Only game masters may make announcements.");
+                    return;
+                }
+                foreach (var listener in Playing())
+                    listener.Send(NetworkMessageId.ChatReceived, new ChatReceivedMessage(session.ObjectId, ChatMessageType.Announcement, name, text).Write);
                 break;
         }
     }

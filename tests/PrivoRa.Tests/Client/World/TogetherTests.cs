@@ -391,19 +391,25 @@ public sealed class TogetherTests : IDisposable
     }
 
     [Fact]
-    public void Chat_AShoutReachesEveryone_AndAnAnnouncementFromAPlayerIsRefused()
+    public void Chat_AShoutReachesEveryone_AndAnAnnouncementOnlyFromAGameMaster()
     {
+        Restart("--admin", "gm@example.com");
         var (anna, _) = Enter("ann@example.com", "Anna");
         var (bert, _) = Enter("bert@example.com", "Bert");
+        var (master, _) = Enter("gm@example.com", "Master");
+        Assert.True(GameMasterStatusMessage.Read(master.Expect(NetworkMessageId.GameMasterStatus)).IsAdmin);
         using var graphics = new GraphicsDevice(0, new Size(1280, 720));
 
         Say(graphics, anna, "!hear me");
-        Assert.Equal((ChatMessageType.Map, "Anna", "hear me"), Heard(anna));
-        Assert.Equal((ChatMessageType.Map, "Anna", "hear me"), Heard(bert));
+        foreach (var listener in new[] { anna, bert, master })
+            Assert.Equal((ChatMessageType.Map, "Anna", "hear me"), Heard(listener));
 
         Say(graphics, anna, "!@attention");
         Assert.Equal((ChatMessageType.System, "", "Only game masters may make announcements."), Heard(anna));
         Assert.True(bert.ReceivesNothingFor(300));
+        Say(graphics, master, "!@Server restarts soon");
+        foreach (var listener in new[] { anna, bert, master })
+            Assert.Equal((ChatMessageType.Announcement, "Master", "Server restarts soon"), Heard(listener));
     }
 
     private void Restart(params string[] flags)
