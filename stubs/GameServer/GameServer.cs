@@ -1,6 +1,6 @@
 // Stand-in for the PrivoRa game server: the state kept in memory and the dispatch of each client
-// request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings, Group, Guild, Trade,
-// Mail).
+// request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings, Tickets, ItemRequests,
+// Group, Guild, Trade, Mail).
 using PrivoRa.Shared.Networking;
 
 namespace PrivoRa.GameServer;
@@ -160,10 +160,6 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
                 GuildLeaveMessage.Read(payload);
                 LeaveGuild(session);
                 break;
-            case NetworkMessageId.ItemMoveRequest:
-                if (!MoveGuildStorageItem(session, ItemMoveRequestMessage.Read(payload)))
-                    session.Log("only moves to and from the guild storage are served here; ignored");
-                break;
             case NetworkMessageId.GuildStorageOpen:
                 GuildStorageOpenMessage.Read(payload);
                 OpenGuildStorage(session);
@@ -240,8 +236,64 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
             case NetworkMessageId.ObservationLoaded:
                 ObservationLoaded(session, ObservationLoadedMessage.Read(payload));
                 break;
+            case NetworkMessageId.TicketsOpen:
+                TicketsOpenMessage.Read(payload);
+                SendTickets(session);
+                break;
+            case NetworkMessageId.TicketDetailRequest:
+                SendTicket(session, TicketDetailRequestMessage.Read(payload).TicketId);
+                break;
+            case NetworkMessageId.TicketSubmit:
+                SubmitTicket(session, TicketSubmitMessage.Read(payload));
+                break;
+            case NetworkMessageId.TicketReply:
+                ReplyToTicket(session, TicketReplyMessage.Read(payload));
+                break;
+            case NetworkMessageId.TicketStatusChange:
+                ChangeTicketStatus(session, TicketStatusChangeMessage.Read(payload));
+                break;
+            case NetworkMessageId.TicketDelete:
+                DeleteTicket(session, TicketDeleteMessage.Read(payload).TicketId);
+                break;
+            case NetworkMessageId.TicketSupportLogRequest:
+                RequestTicketLogs(session, TicketSupportLogRequestMessage.Read(payload).TicketId);
+                break;
+            case NetworkMessageId.TicketSupportLogDecision:
+                DecideTicketLogs(session, TicketSupportLogDecisionMessage.Read(payload));
+                break;
+            case NetworkMessageId.TicketSupportLogContentRequest:
+                SendTicketLogs(session, TicketSupportLogContentRequestMessage.Read(payload).TicketId);
+                break;
+            case NetworkMessageId.TicketLogArchiveUpload:
+                ReceiveTicketArchive(session, TicketLogArchiveUploadMessage.Read(payload));
+                break;
+            case NetworkMessageId.TicketLogArchiveDownload:
+                SendTicketArchive(session, TicketLogArchiveDownloadMessage.Read(payload));
+                break;
+            case NetworkMessageId.ItemMoveRequest:
+                var move = ItemMoveRequestMessage.Read(payload);
+                if (!MoveGuildStorageItem(session, move)) MoveItem(session, move);
+                break;
+            case NetworkMessageId.ItemUseRequest:
+                UseItem(session, ItemUseRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.BeltShortcutConfigure:
+                ConfigureBelt(session, BeltShortcutConfigureMessage.Read(payload));
+                break;
+            case NetworkMessageId.BeltUseRequest:
+                UseBelt(session, BeltUseRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.ItemDropRequest:
+                DropItem(session, ItemDropRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.FloorItemPickupRequest:
+                PickUp(session, FloorItemPickupRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.ItemLockChange:
+                LockItem(session, ItemLockChangeMessage.Read(payload));
+                break;
             default:
-                // Shops, items, guilds and the other services are not part of this stand-in.
+                // Shops, guilds and the other services are not part of this stand-in.
                 session.Log($"{messageId} has no stand-in service; ignored");
                 break;
         }

@@ -240,6 +240,7 @@ internal sealed partial class GameServer
             : !taking && (request.DestinationSlot is < 0 or >= GuildRules.StorageCapacity
                 || member.Guild.Storage.Any(item => item.Slot == request.DestinationSlot)) ? ItemMoveResult.InvalidDestination
             : ItemMoveResult.Success;
+        session.Log($"move item {request.ItemId} to {request.DestinationOwnerType} {request.DestinationSlot}: {result}");
         session.Send(NetworkMessageId.ItemMoveResult, new ItemMoveResultMessage(result).Write);
         if (result != ItemMoveResult.Success) return true;
         var item = stored ?? carried!;

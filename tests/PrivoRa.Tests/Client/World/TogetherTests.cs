@@ -290,12 +290,17 @@ public sealed class TogetherTests : IDisposable
         Assert.Equal("Bert", TradeStateMessage.Read(anna.Expect(NetworkMessageId.TradeState)).PartnerName);
         Assert.Equal("Anna", TradeStateMessage.Read(bert.Expect(NetworkMessageId.TradeState)).PartnerName);
 
-        // An item Anna does not carry is refused, and the state stays as it was.
-        var bertsItem = _inventories[bert].Items.First();
-        anna.Send(NetworkMessageId.TradeOfferItem, new TradeOfferItemMessage(invitation.SessionId, 0, bertsItem.Id, 1).Write);
-        Assert.Equal("Only an item you carry can be traded.", Notice(anna));
-        Assert.Empty(TradeStateMessage.Read(anna.Expect(NetworkMessageId.TradeState)).SelfItems);
-        bert.Expect(NetworkMessageId.TradeState);
+        // A locked item, or one Anna does not carry, is refused, and the state stays as it was.
+        var sword = _inventories[anna].Items.First(item => item.Amount == 1);
+        anna.Send(NetworkMessageId.ItemLockChange, new ItemLockChangeMessage(sword.Id, true).Write);
+        anna.Expect(NetworkMessageId.InventorySnapshot);
+        foreach (var (itemId, refusal) in new[] { (sword.Id, "A locked item cannot be traded."), (_inventories[bert].Items.First().Id, "Only an item you carry can be traded.") })
+        {
+            anna.Send(NetworkMessageId.TradeOfferItem, new TradeOfferItemMessage(invitation.SessionId, 0, itemId, 1).Write);
+            Assert.Equal(refusal, Notice(anna));
+            Assert.Empty(TradeStateMessage.Read(anna.Expect(NetworkMessageId.TradeState)).SelfItems);
+            bert.Expect(NetworkMessageId.TradeState);
+        }
 
         anna.Send(NetworkMessageId.TradeOfferItem, new TradeOfferItemMessage(invitation.SessionId, 0, potions.Id, 2).Write);
         anna.Expect(NetworkMessageId.TradeState);
