@@ -17,7 +17,7 @@ internal sealed partial class GameServer
     private readonly Dictionary<Character, Group> _groups = [];
     /// <summary>The characters that have entered the world and not left it (a portal's new map is no new entry).</summary>
     private readonly HashSet<Character> _entered = [];
-    /// <summary>The invitations awaiting an answer: invitee → inviter.</summary>
+    /// <summary>The invitations awaiting an answer: invitee → inviter. A newer invitation replaces an older one.</summary>
     private readonly Dictionary<Character, Character> _groupInvites = [];
 
     /// <summary>On entering the world: the trade switch, the mailbox counts and the guild.</summary>
@@ -49,7 +49,6 @@ internal sealed partial class GameServer
             : group is not null && group.Members.Count >= GroupRules.MaximumMembers ? $"A group holds at most {GroupRules.MaximumMembers} members."
             : _groups.ContainsKey(invitee) ? $"{invitee.Name} is already in a group."
             : !invitee.AllowGroup ? $"{invitee.Name} does not allow groups."
-            : _groupInvites.ContainsKey(invitee) ? $"{invitee.Name} is answering another invitation."
             : null;
         if (refusal is not null)
         {

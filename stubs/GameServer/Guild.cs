@@ -31,7 +31,7 @@ internal sealed partial class GameServer
     }
 
     private readonly List<Guild> _guilds = [];
-    /// <summary>The guild invitations awaiting an answer: invitee → the inviting member.</summary>
+    /// <summary>The guild invitations awaiting an answer: invitee → the inviting member. A newer invitation replaces an older one.</summary>
     private readonly Dictionary<Character, GuildMember> _guildInvites = [];
 
     private GuildMember? GuildOf(Character character) =>
@@ -81,7 +81,6 @@ internal sealed partial class GameServer
             : invitee is null ? $"{message.CharacterName.Trim()} is not online."
             : GuildOf(invitee) is not null ? $"{invitee.Name} is already in a guild."
             : inviter.Guild.Members.Count >= settings.GuildMemberLimit ? $"The guild holds at most {settings.GuildMemberLimit} members."
-            : _guildInvites.ContainsKey(invitee) ? $"{invitee.Name} is answering another invitation."
             : null;
         if (refusal is not null)
         {

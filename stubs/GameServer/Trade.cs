@@ -45,6 +45,9 @@ internal sealed partial class GameServer
 
     private void RequestTrade(Session session, TradeRequestMessage message)
     {
+        // Invitations left unanswered past their lifetime end first, so they hold no one up.
+        foreach (var stale in _trades.Where(trade => !trade.Open && Expired(trade)).ToArray())
+            EndTrade(stale, TradeCloseReason.Expired);
         var inviter = session.Character!;
         var target = OnMap(inviter.MapId, session).FirstOrDefault(other => other.ObjectId == message.TargetObjectId)?.Character;
         var id = ++_nextTradeId;
@@ -68,7 +71,7 @@ internal sealed partial class GameServer
             session.Log($"trade answer for no invitation {message.SessionId}; ignored");
             return;
         }
-        if (DateTime.UtcNow - trade.InvitedUtc > TimeSpan.FromSeconds(TradeRules.InvitationLifetimeSeconds))
+        if (Expired(trade))
             EndTrade(trade, TradeCloseReason.Expired);
         else if (!message.Accept)
         {
@@ -182,6 +185,8 @@ internal sealed partial class GameServer
         session.Log($"trade {id} is not open for this player; ignored");
         return null;
     }
+
+    private static bool Expired(Trade trade) => DateTime.UtcNow - trade.InvitedUtc > TimeSpan.FromSeconds(TradeRules.InvitationLifetimeSeconds);
 
     private static void Unconfirm(Trade trade)
     {
