@@ -1,7 +1,7 @@
 // Stand-in for the PrivoRa game server: the marketplace, with MarketplacePolicy.Default's fee, tax,
 // duration and limits. A listing holds its item in escrow; a buyer's gold goes to the seller less
-// the tax and the item into the buyer's bag; a cancelled listing's item goes back to the seller's
-// bag. Each account's sales and purchases are kept for its history.
+// the tax and the item to the buyer's mailbox; a cancelled listing's item goes back to the seller's
+// mailbox, as the client tells them. Each account's sales and purchases are kept for its history.
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 
@@ -128,7 +128,7 @@ internal sealed partial class GameServer
         MarketplaceOperationResult result = listing is null ? MarketplaceOperationResult.ListingNotFound
             : listing.Seller.Account == buyer.Account || request.Quantity > listing.Item.Amount ? MarketplaceOperationResult.InvalidRequest
             : buyer.Gold < total ? MarketplaceOperationResult.InsufficientGold
-            : !CanAddToBag(buyer, listing.Item.Definition, request.Quantity) ? MarketplaceOperationResult.NoSpace
+            : Mailbox(buyer).Count >= MailPolicy.PlayerCapacity ? MarketplaceOperationResult.NoSpace
             : MarketplaceOperationResult.Success;
         if (result != MarketplaceOperationResult.Success)
         {
@@ -152,7 +152,6 @@ internal sealed partial class GameServer
                 (listing.Item.Durability, listing.Item.Colour, listing.Item.AddedStats, listing.Item.EnhancementStats, listing.Item.Progress);
         }
         _marketActivities.Add(new(++_nextActivityId, DateTime.UtcNow, listing.Id, bought, request.Quantity, listing.UnitPrice, tax, listing.Seller, buyer));
-        TryAddToBag(buyer, bought);
         SendInventory(session);
         if (listing.Seller.Session is { } seller)
         {
@@ -160,6 +159,7 @@ internal sealed partial class GameServer
             SendMarketplaceAccount(seller);
         }
         MarketplaceResult(session, MarketplaceMutationKind.Buy, new(result, listing.Id, total));
+        MailGoods(buyer, "Marketplace purchase", bought);
     }
 
     private void CancelListing(Session session, MarketplaceCancelListingMessage request)
@@ -167,15 +167,11 @@ internal sealed partial class GameServer
         var character = session.Character!;
         var listing = _listings.FirstOrDefault(value => value.Id == request.ListingId && value.Seller.Account == character.Account);
         MarketplaceOperationResult result = listing is null ? MarketplaceOperationResult.ListingNotFound
-            : !CanAddToBag(character, listing.Item.Definition, listing.Item.Amount) ? MarketplaceOperationResult.NoSpace
+            : Mailbox(character).Count >= MailPolicy.PlayerCapacity ? MarketplaceOperationResult.NoSpace
             : MarketplaceOperationResult.Success;
-        if (result == MarketplaceOperationResult.Success)
-        {
-            _listings.Remove(listing!);
-            TryAddToBag(character, listing!.Item);
-            SendInventory(session);
-        }
+        if (result == MarketplaceOperationResult.Success) _listings.Remove(listing!);
         MarketplaceResult(session, MarketplaceMutationKind.CancelListing, new(result, request.ListingId));
+        if (result == MarketplaceOperationResult.Success) MailGoods(character, "Marketplace listing cancelled", listing!.Item);
     }
 
     /// <summary>The account's sales and purchases, newest first.</summary>
@@ -194,5 +190,17 @@ internal sealed partial class GameServer
                 item.AddedStats, item.EnhancementStats);
         }).ToArray();
         session.Send(NetworkMessageId.MarketplaceHistoryResult, new MarketplaceHistoryResultMessage(request.RequestId, request.Page, activities.Length, page).Write);
+    }
+
+    /// <summary>The marketplace's mail with the goods; the recipient online sees it arrive.</summary>
+    private void MailGoods(Character recipient, string subject, ItemInstance item)
+    {
+        var mail = new Mail(++_nextMailId, "Marketplace", subject, $"{item.Definition.Name} x{item.Amount}", DateTime.UtcNow) { Origin = MailOrigin.System };
+        (item.Owner, item.Slot) = (ItemOwnerType.MailAttachment, 0);
+        mail.Items.Add(item);
+        Mailbox(recipient).Add(mail);
+        if (recipient.Session is not { Stage: ConnectionStage.Game } online) return;
+        online.Send(NetworkMessageId.MailChanged, new MailChangedMessage(mail.Id, mail.Sender, mail.Subject, true).Write);
+        SendMailboxSummary(online);
     }
 }

@@ -180,7 +180,7 @@ public sealed class MarketAndStoreTests : IDisposable
     }
 
     [Fact]
-    public void Marketplace_AListingInTheSafeZoneIsFoundAndBought_TheSellerGetsThePriceLessTax_TheRestIsCancelled_AndOutsideTheZoneListingIsRefused()
+    public void Marketplace_AListingInTheSafeZoneIsFoundAndBought_TheGoodsAreMailed_TheSellerGetsThePriceLessTax_TheRestIsCancelled_AndOutsideTheZoneListingIsRefused()
     {
         var seller = Enter("sel@example.com", "Sela");
         var buyer = Enter("buy@example.com", "Bram");
@@ -204,14 +204,16 @@ public sealed class MarketAndStoreTests : IDisposable
         Assert.Equal((MarketplaceOperationResult.Success, 150L), (bought.Result, bought.GoldAmount));
         seller.Next(NetworkMessageId.InventorySnapshot);
         Assert.Equal(gold - policy.ListingFee + 150 - 150 * policy.TaxBasisPoints / 10_000, seller.Inventory.Gold);
-        Assert.Equal(stack.Amount + 1, buyer.Inventory.GetInventoryAmount(stack.ItemDefinitionId));
+        // The goods come by mail, as the window tells the buyer.
+        Assert.Equal("Marketplace", MailChangedMessage.Read(buyer.Next(NetworkMessageId.MailChanged)).Sender);
+        Assert.Equal(stack.Amount, buyer.Inventory.GetInventoryAmount(stack.ItemDefinitionId));
         seller.Connection.Send(NetworkMessageId.MarketplaceHistory, new MarketplaceHistoryRequestMessage(3, 0).Write);
         var history = MarketplaceHistoryResultMessage.Read(seller.Next(NetworkMessageId.MarketplaceHistoryResult));
         Assert.Equal((3, MarketplaceActivityType.Sale, "Bram", 1), (history.RequestId, history.Activities.Single().Type, history.Activities.Single().BuyerName, history.Activities.Single().Quantity));
 
         var cancelled = seller.Market(NetworkMessageId.MarketplaceCancelListing, new MarketplaceCancelListingMessage(created.ListingId).Write);
         Assert.Equal(MarketplaceOperationResult.Success, cancelled.Result);
-        Assert.Equal(stack.Amount - 1, seller.Inventory.GetInventoryAmount(stack.ItemDefinitionId));
+        Assert.Equal("Marketplace", MailChangedMessage.Read(seller.Next(NetworkMessageId.MailChanged)).Sender);
         Assert.Equal(MarketplaceOperationResult.ListingNotFound,
             buyer.Market(NetworkMessageId.MarketplaceBuy, new MarketplaceBuyMessage(created.ListingId, 1).Write).Result);
 
