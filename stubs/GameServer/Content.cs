@@ -20,6 +20,7 @@ internal static class Content
 
     public const long WoodenSwordId = 1, CottonTunicId = 2, CottonDressId = 3, HealthPotionId = 4, ManaPotionId = 5,
         PickaxeId = 6, IronOreId = 7, RubyId = 8, BenedictionOilId = 9, MeatId = 10;
+    public const long BlackIronOreId = 14, FragmentIId = 15, FragmentIIId = 16, CopperBraceletId = 17;
 
     /// <summary>Every item is usable by both profiles (BothProfiles) and, but for the armours' gender, every class.</summary>
     public static readonly ItemDefinition[] Items =
@@ -34,6 +35,10 @@ internal static class Content
         new(RubyId, MirProfile.Mir2, "Ruby", ItemType.Gem, ItemSubType.None, ItemRarity.Uncommon, ItemRestrictions.None, CharacterClassFlags.All, 0, 7, 0, 1, 0, false, 200, CombatElement.None, new([new(StatType.MaxDC, 1)]), BothProfiles: true),
         new(BenedictionOilId, MirProfile.Mir2, "Benediction Oil", ItemType.Consumable, ItemSubType.BenedictionOil, ItemRarity.Uncommon, ItemRestrictions.None, CharacterClassFlags.All, 0, 8, 0, 10, 0, false, 100, CombatElement.None, new(), BothProfiles: true),
         new(MeatId, MirProfile.Mir2, "Meat", ItemType.Meat, ItemSubType.None, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 9, 0, 1, 0, false, 5, CombatElement.None, new(), BothProfiles: true),
+        new(BlackIronOreId, MirProfile.Mir2, "Black Iron Ore", ItemType.Material, ItemSubType.BlackIronOre, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 13, 0, 50, 0, false, 30, CombatElement.None, new(), BothProfiles: true),
+        new(FragmentIId, MirProfile.Mir2, "Fragment I", ItemType.Material, ItemSubType.RefineFragment1, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 14, 0, 100, 0, false, 10, CombatElement.None, new(), BothProfiles: true, FragmentValue: 1),
+        new(FragmentIIId, MirProfile.Mir2, "Fragment II", ItemType.Material, ItemSubType.RefineFragment2, ItemRarity.Uncommon, ItemRestrictions.None, CharacterClassFlags.All, 0, 15, 0, 100, 0, false, 50, CombatElement.None, new(), BothProfiles: true, FragmentValue: 1),
+        new(CopperBraceletId, MirProfile.Mir2, "Copper Bracelet", ItemType.Bracelet, ItemSubType.None, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 16, 0, 1, 3000, false, 40, CombatElement.None, new([new(StatType.MaxAC, 1)]), BothProfiles: true, FragmentValue: 1),
     ];
 
     public const long HenId = 1, DeerId = 2;

@@ -144,6 +144,18 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
             case NetworkMessageId.ObservationLoaded:
                 ObservationLoaded(session, ObservationLoadedMessage.Read(payload));
                 break;
+            case NetworkMessageId.UpgradeRequest:
+                Upgrade(session, UpgradeRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.GemUseRequest:
+                UseGem(session, GemUseRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.HermitRerollRequest:
+                RerollHermit(session, HermitRerollRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.HermitAllocationRequest:
+                AllocateHermit(session, HermitAllocationRequestMessage.Read(payload));
+                break;
             default:
                 // Shops, items, guilds and the other services are not part of this stand-in.
                 session.Log($"{messageId} has no stand-in service; ignored");

@@ -61,6 +61,7 @@ internal sealed partial class GameServer
                 .FirstOrDefault(value => match(value!.Value)) is { } definition)
                 TryAddToBag(character, definition, amount);
         character.Gold = StartingGold;
+        GiveUpgradingMaterials(character);
     }
 
     private static IEnumerable<ItemInstance> Bag(Character character) =>
@@ -162,8 +163,8 @@ internal sealed partial class GameServer
         var worn = character.Items.Where(item => item.Owner == ItemOwnerType.CharacterEquipment
             && !EquipmentRules.IsBroken(item.Definition, item.Durability)).ToArray();
         var setBonus = ItemSetRules.GetCompletedBonus(worn.Select(item => item.Definition), ItemCatalog, []);
-        return new(PrivoRa.Shared.Stats.Combine([.. worn.SelectMany(item => new[] { item.Definition.Stats, item.AddedStats, item.EnhancementStats }), setBonus]),
-            new Stats());
+        return new(PrivoRa.Shared.Stats.Combine([.. worn.SelectMany(item => new[] { item.Definition.Stats, item.AddedStats, item.EnhancementStats }), setBonus, character.HermitStats]),
+            character.HermitStats);
     }
 
     /// <summary>What others see of the equipment: weapon and armour shapes and colours (-1 and 0 when none), and the light's radius.</summary>

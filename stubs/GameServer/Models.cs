@@ -51,6 +51,10 @@ internal sealed class Character
     public Dictionary<ItemSubType, DateTime> ItemCooldowns { get; } = [];
     /// <summary>Running timed item effects, each with the time it ends.</summary>
     public List<(ActiveItemEffectEntry Effect, DateTime Ends)> ItemEffects { get; } = [];
+    /// <summary>The Hermit's points spent, the bonus they gave, and the reroll's progress (Hermit.cs).</summary>
+    public int HermitSpent { get; set; }
+    public Stats HermitStats { get; set; } = new();
+    public HermitRerollProgress Hermit { get; } = new();
     /// <summary>The connection playing this character, from StartGame until it leaves the world.</summary>
     public Session? Session { get; set; }
 }
