@@ -223,4 +223,27 @@ internal sealed partial class GameServer
         SendInventory(session);
         SendStats(session);
     }
+
+    /// <summary>
+    /// An oil used from the bag (ItemUseRequest) works on the worn weapon as OilEnhancementRules
+    /// say: Benediction Oil rolls its luck, Conservation Oil its strength, up to
+    /// MaximumEnhancement. Null for any other item; otherwise the result, the weapon changed on
+    /// success (the caller uses up the oil).
+    /// </summary>
+    private static ItemUseResult? UseOil(Character character, ItemInstance oil)
+    {
+        var stat = oil.Definition.SubType switch
+        {
+            ItemSubType.BenedictionOil => StatType.Luck,
+            ItemSubType.ConservationOil => StatType.Strength,
+            _ => StatType.None
+        };
+        if (stat == StatType.None) return null;
+        if (Worn(character, EquipmentSlot.Weapon) is not { } weapon) return ItemUseResult.Unsupported;
+        var value = weapon.EnhancementStats[stat];
+        if (value >= OilEnhancementRules.MaximumEnhancement) return ItemUseResult.Unsupported;
+        var rolled = stat == StatType.Luck ? OilEnhancementRules.RollBenediction(value, Random.Shared) : OilEnhancementRules.RollConservation(value, Random.Shared);
+        weapon.EnhancementStats = weapon.EnhancementStats.With(stat, rolled);
+        return ItemUseResult.Success;
+    }
 }

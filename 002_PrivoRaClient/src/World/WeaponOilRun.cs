@@ -37,7 +37,7 @@ internal sealed class WeaponOilRun
         definition.SubType switch
         {
             ItemSubType.WarGodOil => StatType.MaxDC,
-            ItemSubType.BenedictionOil => StatType.MaxMC,
+            ItemSubType.BenedictionOil => StatType.Luck,
             _ => throw new ArgumentOutOfRangeException(nameof(definition))
         };
 
