@@ -1,0 +1,195 @@
+using System.Diagnostics;
+using System.Drawing;
+using PrivoRa.AssetLibrary.Runtime;
+using PrivoRa.Client;
+using PrivoRa.Client.Audio;
+using PrivoRa.Client.Graphics;
+using PrivoRa.Client.UserInterface;
+using PrivoRa.Client.World;
+using PrivoRa.Client.World.Objects;
+using PrivoRa.Shared;
+using PrivoRa.Shared.Networking;
+using PrivoRa.Shared.World;
+using PrivoRa.Tests.Client.Login;
+using Xunit;
+
+namespace PrivoRa.Tests.Client.World;
+
+/// <summary>
+/// Upgrading against the stand-in game server: the upgrading window's requests and its state, gems
+/// and the Hermit window, through the client's network client and windows; then the Shared rules
+/// the server computes them with.
+/// </summary>
+[Collection(nameof(LoginProfile))]
+public sealed class UpgradingTests : IDisposable
+{
+    private readonly StandInServer _server = new();
+    private readonly List<Connection> _connections = [];
+    private readonly GraphicsDevice _graphics = new(0, new Size(1280, 720));
+    private readonly CharacterInventory _inventory = new();
+
+    public void Dispose()
+    {
+        foreach (var connection in _connections) connection.Dispose();
+        _server.Dispose();
+        _graphics.Dispose();
+    }
+
+    [Fact]
+    public void UpgradingWindow_ItsStateThenDismantlingAndConversion_AreChargedAsTheRulesSay()
+    {
+        var (player, _) = Enter("uma@example.com");
+        using var window = new UpgradingWindow(_graphics.Ui, InterfaceLanguage.English, _inventory,
+            new ItemTextureCatalog(_graphics, ClientAssetPaths.DataDirectory), new UiTextInputScope());
+        window.Toggle();
+        window.RequestRefresh();
+        var state = Upgrade(player, window.TakeRequest()!.Value, changes: false);
+        Assert.Equal((0L, _inventory.Gold, ""), (state.PointsTenths, state.Gold, state.Result));
+        window.Apply(state);
+
+        var gold = _inventory.Gold;
+        var bracelet = Carried(ItemType.Bracelet).Single();
+        var fragments = Count(ItemSubType.RefineFragment1);
+        state = Upgrade(player, new UpgradeRequestMessage(UpgradeOperation.Fragment, 0, 0, WeaponRefineType.DC, 0, 0, false, 1, 1, [bracelet.Id]));
+        Assert.StartsWith("Dismantled", state.Result);
+        Assert.Equal((gold - WeaponRefineRules.FragmentGold, fragments + 1), (state.Gold, Count(ItemSubType.RefineFragment1)));
+        Assert.Empty(Carried(ItemType.Bracelet));
+
+        state = Upgrade(player, new UpgradeRequestMessage(UpgradeOperation.Convert, 0, 0, WeaponRefineType.DC, 0, 0, false, 1, 1));
+        Assert.Equal((gold - WeaponRefineRules.FragmentGold - WeaponRefineRules.ConversionGold(1, 1), fragments + 1 - WeaponRefineRules.FragmentRatio, 1),
+            (state.Gold, Count(ItemSubType.RefineFragment1), Count(ItemSubType.RefineFragment2)));
+        window.Apply(state);
+    }
+
+    [Fact]
+    public void UpgradingWindow_RefiningWithoutTheGold_TooFewFragments_OrAnItemThatCannotBeDismantled_AreRefusedAndChangeNothing()
+    {
+        var (player, _) = Enter("ray@example.com");
+        var weapon = Carried(ItemType.Weapon).First();
+        var before = (_inventory.Gold, Count(ItemSubType.BlackIronOre), Count(ItemSubType.RefineFragment1));
+
+        var refused = new[]
+        {
+            new UpgradeRequestMessage(UpgradeOperation.Refine, weapon.Id, weapon.Progress.Level, WeaponRefineType.DC, 1, 1, false),
+            new UpgradeRequestMessage(UpgradeOperation.Convert, 0, 0, WeaponRefineType.DC, 0, 0, false, 1, 2),
+            new UpgradeRequestMessage(UpgradeOperation.Fragment, 0, 0, WeaponRefineType.DC, 0, 0, false, 1, 1, [weapon.Id])
+        }.Select(request => Upgrade(player, request).Result).ToArray();
+
+        Assert.Equal($"You need {WeaponRefineRules.GoldRequired(0):N0} Gold for this attempt.", refused[0]);
+        Assert.Equal($"You need {2 * WeaponRefineRules.FragmentRatio} fragments of grade 1.", refused[1]);
+        Assert.Equal("Those items cannot be dismantled.", refused[2]);
+        // None starts with "Refine", so none holds refining back in the window.
+        Assert.DoesNotContain(refused, result => result.StartsWith("Refine"));
+        Assert.Equal(before, (_inventory.Gold, Count(ItemSubType.BlackIronOre), Count(ItemSubType.RefineFragment1)));
+        Assert.True(_inventory.TryGetItem(weapon.Id, out _));
+    }
+
+    [Fact]
+    public void Hermit_TheWindowInspects_AndAPointBeforeLevel40IsRefused()
+    {
+        var (player, ready) = Enter("hal@example.com");
+        var user = new UserObject(ready.ObjectId, ready.CharacterId, ready.CharacterName,
+            new CharacterAppearance(ready.Profile, ready.Class, ready.Gender, ready.Hair, 0, 0, 0, 0, 0, 0, 0),
+            new PlayerAudioSet(new Dictionary<PlayerAudioName, RuntimeAudio>(), (_, _) => default, _ => null, [], default, true, 0),
+            (_, _) => { }, new Point(ready.X, ready.Y), ready.Direction, 20, 20, 10, 10, 1, 0, 100, Stopwatch.GetTimestamp());
+        using var window = new HermitWindow(_graphics.Ui, InterfaceLanguage.English, user, new UiTextInputScope());
+
+        window.Open();
+        player.Send(NetworkMessageId.HermitRerollRequest, window.TakeRequest()!.Value.Write);
+        user.ApplyHermitProgression(HermitProgressionMessage.Read(player.Expect(NetworkMessageId.HermitProgression)));
+        user.ApplyStats(PlayerStatsMessage.Read(player.Expect(NetworkMessageId.PlayerStats)));
+        var state = HermitRerollStateMessage.Read(player.Expect(NetworkMessageId.HermitRerollState));
+        window.Apply(state);
+        Assert.Equal((0, 0, 0, HermitRerollOutcome.None), (state.TotalPoints, state.Spent, user.HermitUnspentPoints, state.Outcome));
+
+        player.Send(NetworkMessageId.HermitAllocationRequest, new HermitAllocationRequestMessage(HermitAllocationType.DC).Write);
+        Assert.Equal(HermitAllocationResult.NoPoints, HermitAllocationResultMessage.Read(player.Expect(NetworkMessageId.HermitAllocationResult)).Result);
+        Assert.True(player.ReceivesNothingFor(300));
+    }
+
+    [Fact]
+    public void WeaponRefineRules_ChanceIsCappedWithoutRefinerOre_AndCutOnCooldown()
+    {
+        Assert.Equal(90m, WeaponRefineRules.Chance(0, 10, 5, false, false));
+        Assert.Equal(100m, WeaponRefineRules.Chance(0, 10, 5, true, false));
+        Assert.Equal(76.5m, WeaponRefineRules.Chance(0, 10, 5, false, true));
+        // Ore beyond the requirement adds nothing: 3 of the 5 fragments give 30 + 42.
+        Assert.Equal(72m, WeaponRefineRules.Chance(0, 100, 3, false, false));
+        Assert.Equal((2, 10, 200_000L), (WeaponRefineRules.FragmentGrade(5), WeaponRefineRules.FragmentsRequired(6), WeaponRefineRules.GoldRequired(1)));
+    }
+
+    [Fact]
+    public void GemRules_AGemFitsOnlyItsTargets_AndAFailedRollIsCriticalOnlyUnprotected()
+    {
+        var gem = Definition(ItemType.Gem, shape: 4);
+        Assert.True(GemRules.CanUpgrade(gem, Definition(ItemType.Weapon)));
+        Assert.False(GemRules.CanUpgrade(gem, Definition(ItemType.MaleArmour)));
+        Assert.False(GemRules.CanUpgrade(gem, Definition(ItemType.Weapon, stackSize: 2)));
+        // The durability gem needs a target with durability.
+        Assert.False(GemRules.CanUpgrade(Definition(ItemType.Gem, shape: 7), Definition(ItemType.Weapon, durability: 0)));
+        Assert.False(GemRules.IsGem(Definition(ItemType.Gem, shape: 0)));
+
+        Assert.Equal(GemResult.Success, GemRules.Roll(5000, false, 4999));
+        Assert.Equal(GemResult.Failed, GemRules.Roll(5000, false, 8499));
+        Assert.Equal(GemResult.CriticalFailure, GemRules.Roll(5000, false, 8500));
+        Assert.Equal(GemResult.Failed, GemRules.Roll(5000, true, 9999));
+        Assert.Equal(0, GemRules.Chance(gem, ItemType.Weapon, GemRules.MaximumUpgrades, 0));
+    }
+
+    [Fact]
+    public void OilAndHermitRules_OilsStopAtTheMaximum_AndHermitPointsStartAtLevel40()
+    {
+        Assert.Throws<ArgumentOutOfRangeException>(() => OilEnhancementRules.RollBenediction(OilEnhancementRules.MaximumEnhancement, new Random(1)));
+        Assert.Throws<ArgumentOutOfRangeException>(() => OilEnhancementRules.RollConservation(OilEnhancementRules.MaximumEnhancement, new Random(1)));
+        // Luck at the floor cannot drop, and luck at or below zero always rises.
+        Assert.Equal(OilEnhancementRules.MinimumLuck + 1, OilEnhancementRules.RollBenediction(OilEnhancementRules.MinimumLuck, new Random(1)));
+        Assert.Equal((0, 1, 0), (HermitRules.GetUnspentPoints(39, 0), HermitRules.GetUnspentPoints(40, 0), HermitRules.GetUnspentPoints(40, 1)));
+        Assert.Equal((1, 10), HermitRules.Range(HermitAllocationType.Health, 0));
+    }
+
+    private static ItemDefinition Definition(ItemType type, int shape = 0, int stackSize = 1, int durability = 1000) =>
+        new(1, MirProfile.Mir2, type.ToString(), type, ItemSubType.None, ItemRarity.Common, ItemRestrictions.None,
+            CharacterClassFlags.All, 0, 0, shape, stackSize, durability, false, 10, CombatElement.None, new Stats());
+
+    private IEnumerable<InventoryItemSnapshot> Carried(ItemType type) =>
+        _inventory.Items.Where(item => _inventory.GetDefinition(item.ItemDefinitionId).Type == type);
+
+    private int Count(ItemSubType subType) =>
+        _inventory.Items.Where(item => _inventory.GetDefinition(item.ItemDefinitionId).SubType == subType).Sum(item => item.Amount);
+
+    /// <summary>Sends the window's request; an operation first changes the bag (snapshot, stats), then the state comes.</summary>
+    private UpgradingStateMessage Upgrade(Connection player, UpgradeRequestMessage request, bool changes = true)
+    {
+        player.Send(NetworkMessageId.UpgradeRequest, request.Write);
+        if (changes)
+        {
+            _inventory.Replace(InventorySnapshotMessage.Read(player.Expect(NetworkMessageId.InventorySnapshot)));
+            player.Expect(NetworkMessageId.PlayerStats);
+        }
+        return UpgradingStateMessage.Read(player.Expect(NetworkMessageId.UpgradingState));
+    }
+
+    /// <summary>A new account and Mir2 warrior entered into the game, its item definitions and bag in the client's inventory.</summary>
+    private (Connection Player, GameReadyMessage Ready) Enter(string account)
+    {
+        var player = new Connection(_server);
+        _connections.Add(player);
+        player.SignIn(account);
+        player.Send(NetworkMessageId.CreateCharacterRequest, new CreateCharacterRequestMessage(account.Substring(0, 3), MirProfile.Mir2, CharacterClass.Warrior, CharacterGender.Male).Write);
+        Assert.Equal(CharacterCreateResult.Success, CreateCharacterResponseMessage.Read(player.Expect(NetworkMessageId.CreateCharacterResponse)).Result);
+        var character = CharacterListMessage.Read(player.Expect(NetworkMessageId.CharacterList)).Characters.Single();
+        player.Send(NetworkMessageId.StartGameRequest, new StartGameRequestMessage(character.Id, false).Write);
+        Assert.Equal(StartGameResult.Success, StartGameResponseMessage.Read(player.Expect(NetworkMessageId.StartGameResponse)).Result);
+        player.Client.SetStage(ConnectionStage.GameLoading);
+        var frames = GameFlowTests.EntryFrames.Select(messageId => (messageId, Payload: player.Expect(messageId))).ToArray();
+        byte[] Frame(NetworkMessageId messageId) => frames.First(frame => frame.messageId == messageId).Payload;
+        _inventory.Apply(ItemDefinitionBatchMessage.Read(Frame(NetworkMessageId.ItemDefinitionBatch)));
+        _inventory.Replace(InventorySnapshotMessage.Read(Frame(NetworkMessageId.InventorySnapshot)));
+        var ready = GameReadyMessage.Read(Frame(NetworkMessageId.GameReady));
+        player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
+        player.Client.SetStage(ConnectionStage.Game);
+        player.Expect(NetworkMessageId.NpcSpawn);
+        player.Expect(NetworkMessageId.MonsterSpawn);
+        return (player, ready);
+    }
+}
