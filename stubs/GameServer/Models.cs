@@ -55,6 +55,8 @@ internal sealed class Character
     public int HermitSpent { get; set; }
     public Stats HermitStats { get; set; } = new();
     public HermitRerollProgress Hermit { get; } = new();
+    /// <summary>The game-master controls (IsAdmin is not kept: it comes from the --admin option).</summary>
+    public GameMasterStatusMessage GameMaster { get; set; }
     /// <summary>The connection playing this character, from StartGame until it leaves the world.</summary>
     public Session? Session { get; set; }
 }
