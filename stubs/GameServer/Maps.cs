@@ -66,7 +66,7 @@ internal sealed partial class GameServer
             other.Send(messageId, write);
     }
 
-    /// <summary>What a player who arrives on the map sees there: its NPCs, the monsters in view, the other players.</summary>
+    /// <summary>What a player who arrives on the map sees there: its NPCs, monsters, the other players and the floor items.</summary>
     private IEnumerable<(NetworkMessageId MessageId, Action<PacketWriter> Write)> View(Session viewer)
     {
         var mapId = viewer.Character!.MapId;
@@ -76,6 +76,8 @@ internal sealed partial class GameServer
             yield return (NetworkMessageId.MonsterSpawn, monster.Spawn().Write);
         foreach (var other in OnMap(mapId, viewer).Where(other => SeesPlayer(viewer, other)))
             yield return (NetworkMessageId.PlayerSpawn, Spawn(other).Write);
+        foreach (var floorItem in _floorItems.Where(floorItem => floorItem.MapId == mapId))
+            yield return (NetworkMessageId.FloorItemSpawn, FloorSpawn(floorItem).Write);
     }
 
     private bool Sees(Session viewer, Monster monster) =>

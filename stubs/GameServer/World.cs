@@ -11,7 +11,6 @@ namespace PrivoRa.GameServer;
 
 internal sealed partial class GameServer
 {
-
     private void StartGame(Session session, StartGameRequestMessage request)
     {
         var character = session.Account!.Characters.FirstOrDefault(value => value.Id == request.CharacterId);
@@ -63,7 +62,6 @@ internal sealed partial class GameServer
         SendToOthers(session, NetworkMessageId.PlayerSpawn, Spawn(session).Write);
         SendGameMasterStatus(session);
         UpdateMapPlayers(session.Character!.MapId, session);
-        SendFloorItems(session);
     }
 
     private void Move(Session session, MovementRequestMessage request)
@@ -207,7 +205,8 @@ internal sealed partial class GameServer
         var character = session.Character!;
         var looks = Appearance(character);
         return new(loadId, session.ObjectId, character.Id, character.Name, character.Profile, character.Class, character.Gender,
-            character.Hair, 0, looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, looks.Light, character.Health, character.MaxHealth, character.Mana, character.MaxMana,
+            character.Hair, 0, looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, looks.Light,
+            character.Health, character.MaxHealth, character.Mana, character.MaxMana,
             character.Level, character.Experience, character.RequiredExperience, character.Direction, character.MapId, character.X, character.Y,
             IsTopRanked(character));
     }
@@ -217,7 +216,8 @@ internal sealed partial class GameServer
         var character = session.Character!;
         var looks = Appearance(character);
         return new(session.ObjectId, character.Name, character.Profile, character.Class, character.Gender, character.Hair, 0,
-            looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, -1, looks.Light, character.X, character.Y, character.Direction, false, PlayerCriminality.Innocent,
+            looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, -1, looks.Light,
+            character.X, character.Y, character.Direction, false, PlayerCriminality.Innocent,
             string.Empty, IsTopRanked(character));
     }
 }
