@@ -4,6 +4,7 @@ using PrivoRa.AssetLibrary.Runtime;
 using PrivoRa.Client;
 using PrivoRa.Client.Audio;
 using PrivoRa.Client.Graphics;
+using PrivoRa.Client.Networking;
 using PrivoRa.Client.UserInterface;
 using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
@@ -16,9 +17,9 @@ using Xunit;
 namespace PrivoRa.Tests.Client.World;
 
 /// <summary>
-/// Upgrading against the stand-in game server: the upgrading window's requests and its state, gems
-/// and the Hermit window, through the client's network client and windows; then the Shared rules
-/// the server computes them with.
+/// Upgrading against the stand-in game server: the upgrading window's requests and its state, gems,
+/// the oil run and the Hermit window, through the client's network client and windows; then the
+/// Shared rules the server computes them with.
 /// </summary>
 [Collection(nameof(LoginProfile))]
 public sealed class UpgradingTests : IDisposable
@@ -82,6 +83,52 @@ public sealed class UpgradingTests : IDisposable
         Assert.DoesNotContain(refused, result => result.StartsWith("Refine"));
         Assert.Equal(before, (_inventory.Gold, Count(ItemSubType.BlackIronOre), Count(ItemSubType.RefineFragment1)));
         Assert.True(_inventory.TryGetItem(weapon.Id, out _));
+    }
+
+    [Fact]
+    public void Gem_OnAWeaponItFits_IsRolledAndUsedUp_AndOnArmourItDoesNotFitItIsKept()
+    {
+        var (player, _) = Enter("gil@example.com");
+        var gem = Carried(ItemType.Gem).Single();
+        var armour = Carried(ItemType.MaleArmour).Single();
+        var weapon = Carried(ItemType.Weapon).First();
+
+        Assert.Equal(GemResult.Incompatible, UseGem(player, gem.Id, armour.Id));
+        Assert.True(_inventory.TryGetItem(gem.Id, out _));
+
+        var result = UseGem(player, gem.Id, weapon.Id);
+        Assert.False(_inventory.TryGetItem(gem.Id, out _));
+        Assert.True(_inventory.TryGetItem(weapon.Id, out var gemmed));
+        var stat = GemRules.Stat(_inventory.GetDefinition(gem.ItemDefinitionId).Shape);
+        Assert.Equal(result switch
+        {
+            GemResult.Success => (1, 1, false),
+            GemResult.Failed => (0, 0, false),
+            _ => (0, 0, true)
+        }, (gemmed.Progress.GemUpgrades, gemmed.AddedStats[stat], gemmed.Progress.GemmingBlocked));
+    }
+
+    [Fact]
+    public void Oil_TheOilRunsUseOnTheWornWeapon_RollsItsLuck_AndTheRunStopsAtItsLimit()
+    {
+        var (player, _) = Enter("oli@example.com");
+        var weapon = Carried(ItemType.Weapon).First();
+        player.Send(NetworkMessageId.ItemMoveRequest, new ItemMoveRequestMessage(weapon.Id, ItemOwnerType.CharacterEquipment, (int)EquipmentSlot.Weapon).Write);
+        _inventory.Replace(InventorySnapshotMessage.Read(Until(player, NetworkMessageId.InventorySnapshot)));
+        Until(player, NetworkMessageId.PlayerAppearance);
+        var oil = _inventory.GetDefinition(Carried(ItemType.Consumable).First(item => WeaponOilRun.IsOil(_inventory.GetDefinition(item.ItemDefinitionId))).ItemDefinitionId);
+        var run = new WeaponOilRun(new WeaponOilPlan(weapon.Id, oil.Id, 0, OilEnhancementRules.MaximumEnhancement, 1));
+
+        player.Send(NetworkMessageId.ItemUseRequest, run.TakeNext(_inventory)!.Value.Write);
+        run.Complete(ItemUseResultMessage.Read(player.Expect(NetworkMessageId.ItemUseResult)).Result);
+        _inventory.Replace(InventorySnapshotMessage.Read(player.Expect(NetworkMessageId.InventorySnapshot)));
+
+        // From 0 the luck rises, or drops one time in twenty.
+        Assert.True(_inventory.TryGetEquipment(EquipmentSlot.Weapon, out var oiled));
+        Assert.Contains(oiled.EnhancementStats[WeaponOilRun.Stat(oil)], new[] { -1, 1 });
+        Assert.DoesNotContain(_inventory.Items, item => item.ItemDefinitionId == oil.Id);
+        Assert.Null(run.TakeNext(_inventory));
+        Assert.Equal(WeaponOilStopReason.LimitReached, run.StopReason);
     }
 
     [Fact]
@@ -156,6 +203,25 @@ public sealed class UpgradingTests : IDisposable
 
     private int Count(ItemSubType subType) =>
         _inventory.Items.Where(item => _inventory.GetDefinition(item.ItemDefinitionId).SubType == subType).Sum(item => item.Amount);
+
+    /// <summary>The gem's result, then the bag as it changed.</summary>
+    private GemResult UseGem(Connection player, long gemId, long targetId)
+    {
+        player.Send(NetworkMessageId.GemUseRequest, new GemUseRequestMessage(gemId, targetId).Write);
+        var result = GemUseResultMessage.Read(player.Expect(NetworkMessageId.GemUseResult));
+        Assert.Equal((gemId, targetId), (result.GemId, result.TargetId));
+        _inventory.Replace(InventorySnapshotMessage.Read(player.Expect(NetworkMessageId.InventorySnapshot)));
+        player.Expect(NetworkMessageId.PlayerStats);
+        return result.Result;
+    }
+
+    /// <summary>The next frame of this message, past the others the change sends first.</summary>
+    private static byte[] Until(Connection player, NetworkMessageId messageId)
+    {
+        while (true)
+            if (Assert.IsType<ServerFrameReceived>(player.NextEvent()).Frame is { } frame && frame.MessageId == messageId)
+                return frame.Payload;
+    }
 
     /// <summary>Sends the window's request; an operation first changes the bag (snapshot, stats), then the state comes.</summary>
     private UpgradingStateMessage Upgrade(Connection player, UpgradeRequestMessage request, bool changes = true)
