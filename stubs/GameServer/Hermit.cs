@@ -51,7 +51,9 @@ internal sealed partial class GameServer
         if (request.Action != HermitRerollAction.Query && request.Revision == progress.Revision)
         {
             progress.Revision++;
-            (progress.Targets, progress.Potion) = (request.Targets, request.Potion);
+            // Stop and Resume carry no targets of their own.
+            if (request.Action is not (HermitRerollAction.Stop or HermitRerollAction.Resume))
+                (progress.Targets, progress.Potion) = (request.Targets, request.Potion);
             switch (request.Action)
             {
                 case HermitRerollAction.SaveTargets:
