@@ -1,5 +1,6 @@
 // Stand-in for the PrivoRa game server: the state kept in memory and the dispatch of each client
-// request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings, Tickets, ItemRequests).
+// request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings, Tickets, ItemRequests,
+// Group, Guild, Trade, Mail).
 using PrivoRa.Shared.Networking;
 
 namespace PrivoRa.GameServer;
@@ -124,6 +125,91 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
             case NetworkMessageId.GroupAllowChange:
                 ChangeGroupAllow(session, GroupAllowChangeMessage.Read(payload));
                 break;
+            case NetworkMessageId.GroupInvite:
+                InviteToGroup(session, GroupInviteMessage.Read(payload));
+                break;
+            case NetworkMessageId.GroupInviteAnswer:
+                AnswerGroupInvite(session, GroupInviteAnswerMessage.Read(payload));
+                break;
+            case NetworkMessageId.GroupLeave:
+                GroupLeaveMessage.Read(payload);
+                LeaveGroup(session);
+                break;
+            case NetworkMessageId.GroupKick:
+                KickFromGroup(session, GroupKickMessage.Read(payload));
+                break;
+            case NetworkMessageId.PlayerInspectRequest:
+                InspectPlayer(session, PlayerInspectRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.GuildCreate:
+                CreateGuild(session, GuildCreateMessage.Read(payload));
+                break;
+            case NetworkMessageId.GuildInvite:
+                InviteToGuild(session, GuildInviteMessage.Read(payload));
+                break;
+            case NetworkMessageId.GuildInviteAnswer:
+                AnswerGuildInvite(session, GuildInviteAnswerMessage.Read(payload));
+                break;
+            case NetworkMessageId.GuildMemberEdit:
+                EditGuildMember(session, GuildMemberEditMessage.Read(payload));
+                break;
+            case NetworkMessageId.GuildKick:
+                KickFromGuild(session, GuildKickMessage.Read(payload));
+                break;
+            case NetworkMessageId.GuildLeave:
+                GuildLeaveMessage.Read(payload);
+                LeaveGuild(session);
+                break;
+            case NetworkMessageId.GuildStorageOpen:
+                GuildStorageOpenMessage.Read(payload);
+                OpenGuildStorage(session);
+                break;
+            case NetworkMessageId.GuildNoticeEdit:
+                EditGuildNotice(session, GuildNoticeEditMessage.Read(payload));
+                break;
+            case NetworkMessageId.TradeAllowChange:
+                ChangeTradeAllow(session, TradeAllowChangeMessage.Read(payload));
+                break;
+            case NetworkMessageId.TradeRequest:
+                RequestTrade(session, TradeRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.TradeInviteAnswer:
+                AnswerTradeInvite(session, TradeInviteAnswerMessage.Read(payload));
+                break;
+            case NetworkMessageId.TradeOfferItem:
+                OfferTradeItem(session, TradeOfferItemMessage.Read(payload));
+                break;
+            case NetworkMessageId.TradeOfferGold:
+                OfferTradeGold(session, TradeOfferGoldMessage.Read(payload));
+                break;
+            case NetworkMessageId.TradeConfirm:
+                ConfirmTrade(session, TradeConfirmMessage.Read(payload));
+                break;
+            case NetworkMessageId.TradeClose:
+                CloseTrade(session, TradeCloseMessage.Read(payload));
+                break;
+            case NetworkMessageId.MailboxPageRequest:
+                SendMailboxPage(session, MailboxPageRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.MailSend:
+                SendMail(session, MailSendMessage.Read(payload));
+                break;
+            case NetworkMessageId.MailMarkRead:
+                MarkMailRead(session, MailIdentityMessage.Read(payload));
+                break;
+            case NetworkMessageId.MailCollect:
+                CollectMail(session, MailCollectMessage.Read(payload));
+                break;
+            case NetworkMessageId.MailCollectAll:
+                CollectAllMail(session, MailCollectAllMessage.Read(payload));
+                break;
+            case NetworkMessageId.MailDelete:
+                DeleteMail(session, MailIdentityMessage.Read(payload));
+                break;
+            case NetworkMessageId.MailDeleteAll:
+                MailEmptyRequestMessage.Read(payload);
+                DeleteAllMail(session);
+                break;
             case NetworkMessageId.GameLogoutRequest:
                 GameLogoutMessage.Read(payload);
                 Logout(session);
@@ -197,7 +283,8 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
                 SendTicketArchive(session, TicketLogArchiveDownloadMessage.Read(payload));
                 break;
             case NetworkMessageId.ItemMoveRequest:
-                MoveItem(session, ItemMoveRequestMessage.Read(payload));
+                var move = ItemMoveRequestMessage.Read(payload);
+                if (!MoveGuildStorageItem(session, move)) MoveItem(session, move);
                 break;
             case NetworkMessageId.ItemUseRequest:
                 UseItem(session, ItemUseRequestMessage.Read(payload));

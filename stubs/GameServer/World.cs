@@ -55,6 +55,7 @@ internal sealed partial class GameServer
     {
         if (message.LoadId != session.LoadId) throw new InvalidDataException("GameLoaded names another load.");
         session.Stage = ConnectionStage.Game;
+        EnterTogether(session);
         // The newcomer sees what is on its map, and everyone there sees the newcomer.
         Look(session);
         foreach (var (messageId, write) in View(session))
@@ -89,7 +90,10 @@ internal sealed partial class GameServer
         if (result.Result != MovementResult.Accepted) return;
         if (landing is { } cell)
         {
+            SendGroupLocation(character, true);
+            EndTradeOf(character, TradeCloseReason.OutOfRange);
             ChangeMap(session, portal!.Value.DestinationMapId, cell);
+            SendGroupLocation(character, false);
             return;
         }
         Broadcast(session, NetworkMessageId.ObjectMovement,
@@ -98,6 +102,7 @@ internal sealed partial class GameServer
         RefreshView(session);
         UpdateSafeZone(session);
         UpdateMapPlayers(character.MapId, session);
+        SendGroupLocation(character, false);
     }
 
     /// <summary>A swing at the air: no magic is learned.</summary>
@@ -178,6 +183,7 @@ internal sealed partial class GameServer
         character.Session = null;
         session.Character = null;
         UpdateMapPlayers(character.MapId);
+        LeaveTogether(character);
     }
 
     private void ReceiveIncident(Session session, ClientIncident report)
@@ -218,6 +224,6 @@ internal sealed partial class GameServer
         return new(session.ObjectId, character.Name, character.Profile, character.Class, character.Gender, character.Hair, 0,
             looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, -1, looks.Light,
             character.X, character.Y, character.Direction, false, PlayerCriminality.Innocent,
-            string.Empty, IsTopRanked(character));
+            GuildOf(character)?.Guild.Name ?? string.Empty, IsTopRanked(character));
     }
 }
