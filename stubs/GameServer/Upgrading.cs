@@ -15,12 +15,11 @@ internal sealed partial class GameServer
     /// </summary>
     private readonly Dictionary<Account, long> _refinePointsTenths = [];
 
-    /// <summary>What a new character gets for trying the upgrading window: ore, fragments, an item to dismantle, and gold for a conversion.</summary>
+    /// <summary>What a new character gets for trying the upgrading window: ore, fragments and an item to dismantle.</summary>
     private void GiveUpgradingMaterials(Character character)
     {
         foreach (var (definition, amount) in new[] { (Content.BlackIronOreId, 10), (Content.FragmentIId, 30), (Content.CopperBraceletId, 1) })
             TryAddToBag(character, ItemCatalog.First(value => value.Id == definition), amount);
-        ChangeGold(character, 10_000);
     }
 
     /// <summary>

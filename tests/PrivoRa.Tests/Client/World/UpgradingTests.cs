@@ -37,7 +37,7 @@ public sealed class UpgradingTests : IDisposable
     }
 
     [Fact]
-    public void UpgradingWindow_ItsStateThenDismantlingAndConversion_AreChargedAsTheRulesSay()
+    public void UpgradingWindow_ItsStateThenDismantling_AreChargedAsTheRulesSay_AndAConversionBeyondTheGoldIsRefused()
     {
         var (player, _) = Enter("uma@example.com");
         using var window = new UpgradingWindow(_graphics.Ui, InterfaceLanguage.English, _inventory,
@@ -56,9 +56,10 @@ public sealed class UpgradingTests : IDisposable
         Assert.Equal((gold - WeaponRefineRules.FragmentGold, fragments + 1), (state.Gold, Count(ItemSubType.RefineFragment1)));
         Assert.Empty(Carried(ItemType.Bracelet));
 
+        // Enough fragments for one Fragment II, but a new character's gold does not pay for it.
         state = Upgrade(player, new UpgradeRequestMessage(UpgradeOperation.Convert, 0, 0, WeaponRefineType.DC, 0, 0, false, 1, 1));
-        Assert.Equal((gold - WeaponRefineRules.FragmentGold - WeaponRefineRules.ConversionGold(1, 1), fragments + 1 - WeaponRefineRules.FragmentRatio, 1),
-            (state.Gold, Count(ItemSubType.RefineFragment1), Count(ItemSubType.RefineFragment2)));
+        Assert.Equal($"You need {WeaponRefineRules.ConversionGold(1, 1):N0} Gold for this conversion.", state.Result);
+        Assert.Equal((gold - WeaponRefineRules.FragmentGold, fragments + 1, 0), (state.Gold, Count(ItemSubType.RefineFragment1), Count(ItemSubType.RefineFragment2)));
         window.Apply(state);
     }
 
@@ -254,8 +255,8 @@ public sealed class UpgradingTests : IDisposable
         var ready = GameReadyMessage.Read(Frame(NetworkMessageId.GameReady));
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
-        player.Expect(NetworkMessageId.NpcSpawn);
-        player.Expect(NetworkMessageId.MonsterSpawn);
+        // The other services' states, then the start map's NPC and monster.
+        Until(player, NetworkMessageId.MonsterSpawn);
         return (player, ready);
     }
 }
