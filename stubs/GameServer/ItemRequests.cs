@@ -131,7 +131,7 @@ internal sealed partial class GameServer
             : cooldown > TimeSpan.Zero ? ItemUseResult.OnCooldown
             : subType is ItemSubType.HealthPotion or ItemSubType.ManaPotion
                 || TemporaryStatBoostRules.TryGetEffects(item.Definition, out effects, out duration) ? ItemUseResult.Success
-            : ItemUseResult.Unsupported;
+            : UseOil(character, item!) ?? ItemUseResult.Unsupported;
         session.Log($"use item {item?.Id}: {result}");
         if (result == ItemUseResult.Success)
         {
