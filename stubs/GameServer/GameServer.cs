@@ -118,6 +118,19 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
             case NetworkMessageId.GroupAllowChange:
                 ChangeGroupAllow(session, GroupAllowChangeMessage.Read(payload));
                 break;
+            case NetworkMessageId.AttackModeChange:
+                ChangeAttackMode(session, AttackModeChangeMessage.Read(payload));
+                break;
+            case NetworkMessageId.PetModeChange:
+                ChangePetMode(session, PetModeChangeMessage.Read(payload));
+                break;
+            case NetworkMessageId.ReviveRequest:
+                ReviveRequestMessage.Read(payload);
+                Revive(session);
+                break;
+            case NetworkMessageId.PvpLogRequest:
+                SendPvpLog(session, PvpLogRequestMessage.Read(payload));
+                break;
             case NetworkMessageId.GameLogoutRequest:
                 GameLogoutMessage.Read(payload);
                 Logout(session);

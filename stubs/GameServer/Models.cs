@@ -40,4 +40,5 @@ internal sealed class Character
     public bool AllowGroup { get; set; } = true;
     /// <summary>The connection playing this character, from StartGame until it leaves the world.</summary>
     public Session? Session { get; set; }
+    public CombatState Combat { get; } = new();
 }

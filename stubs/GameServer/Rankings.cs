@@ -74,7 +74,7 @@ internal sealed partial class GameServer
         session.Stage = ConnectionStage.Observing;
         var inventory = ObservationProtocol.CreatePublicInventorySnapshot(Inventory(target.Character!));
         session.SendObserved(NetworkMessageId.InventorySnapshot, Payload(inventory.Write));
-        session.SendObserved(NetworkMessageId.PlayerStats, Payload(Stats().Write));
+        session.SendObserved(NetworkMessageId.PlayerStats, Payload(Stats(target.Character!).Write));
         foreach (var other in Playing(target))
             session.SendObserved(NetworkMessageId.PlayerSpawn, Payload(Spawn(other).Write));
     }

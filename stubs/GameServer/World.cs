@@ -41,7 +41,7 @@ internal sealed partial class GameServer
         session.Stage = ConnectionStage.GameLoading;
         session.Send(NetworkMessageId.InventorySnapshot, Inventory(character).Write);
         session.Send(NetworkMessageId.GameReady, Ready(session, session.LoadId).Write);
-        session.Send(NetworkMessageId.PlayerStats, Stats().Write);
+        session.Send(NetworkMessageId.PlayerStats, Stats(character).Write);
         session.Send(NetworkMessageId.ObservableState, ObservableState(character).Write);
         session.Send(NetworkMessageId.GroupAllowState, new GroupAllowStateMessage(character.AllowGroup).Write);
     }
@@ -56,6 +56,7 @@ internal sealed partial class GameServer
             session.Send(NetworkMessageId.PlayerSpawn, Spawn(other).Write);
             other.Send(NetworkMessageId.PlayerSpawn, Spawn(session).Write);
         }
+        EnterCombat(session);
     }
 
     private void Move(Session session, MovementRequestMessage request)
@@ -80,23 +81,6 @@ internal sealed partial class GameServer
         if (result.Result == MovementResult.Accepted)
             Broadcast(session, NetworkMessageId.ObjectMovement,
                 new ObjectMovementMessage(session.ObjectId, character.X, character.Y, character.Direction, result.Distance, false).Write);
-    }
-
-    /// <summary>A swing at the air: there is nothing to hit on map 0, and no magic is learned.</summary>
-    private void Attack(Session session, AttackRequestMessage request)
-    {
-        if (session.Stage != ConnectionStage.Game) return;
-        var character = session.Character!;
-        var accepted = request.Magic == MagicType.None;
-        if (accepted && character.Direction != request.Direction)
-        {
-            character.Direction = request.Direction;
-            Broadcast(session, NetworkMessageId.ObjectMovement,
-                new ObjectMovementMessage(session.ObjectId, character.X, character.Y, character.Direction, 0, false).Write);
-        }
-        session.Send(NetworkMessageId.AttackResult, new AttackResultMessage(request.Sequence,
-            accepted ? AttackResult.Accepted : AttackResult.Corrected, character.X, character.Y, character.Direction,
-            CombatElement.None, MagicType.None, false).Write);
     }
 
     private void CastMagic(Session session, MagicCastRequestMessage request)
@@ -198,8 +182,8 @@ internal sealed partial class GameServer
     private static InventorySnapshotMessage Inventory(Character character) =>
         new(character.Id, 0, BagCapacity, StorageRules.Capacity, CompanionRules.BagCapacity, [], [], [], []);
 
-    /// <summary>No equipment or Hermit bonuses add to the stats.</summary>
-    private static PlayerStatsMessage Stats() => new(new Stats(), new Stats());
+    /// <summary>The character's own stats (Combat.cs); no Hermit bonuses add to them.</summary>
+    private static PlayerStatsMessage Stats(Character character) => new(CombatStats(character), new Stats());
 
     private GameReadyMessage Ready(Session session, long loadId)
     {

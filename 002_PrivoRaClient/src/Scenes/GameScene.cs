@@ -319,8 +319,9 @@ internal sealed partial class GameScene : IDisposable
     private readonly Dictionary<int, (WizardAutoPlaySelector Selector, long ValidUntil)> _autoWizardSelectors = [];
     private long _reincarnationOfferId;
     private long _reincarnationOfferExpiresAt;
-    private static readonly MagicType[] AssassinLotusAttackMagics;
-    private static readonly MagicType[] AssassinOneShotAttackMagics;
+    private static readonly MagicType[] AssassinLotusAttackMagics =
+        [MagicType.Mir3FullBloom, MagicType.Mir3WhiteLotus, MagicType.Mir3RedLotus, MagicType.Mir3SweetBrier];
+    private static readonly MagicType[] AssassinOneShotAttackMagics = [.. AssassinLotusAttackMagics, MagicType.Mir3Karma];
     private GameStoreWindow _gameStoreWindow;
     private GameStoreStateMessage? _gameStoreState;
     private PendingGemUse _pendingGemUse;

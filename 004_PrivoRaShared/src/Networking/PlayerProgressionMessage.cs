@@ -13,6 +13,17 @@ public readonly record struct PlayerProgressionMessage(
     long WeaponId = 0,
     ItemProgress Weapon = default)
 {
+    public void Write(PacketWriter writer)
+    {
+        writer.WriteInt64(ExperienceGained);
+        writer.WriteInt32(LevelsGained);
+        writer.WriteInt32(Level);
+        writer.WriteInt64(Experience);
+        writer.WriteInt64(RequiredExperience);
+        writer.WriteInt64(WeaponId);
+        Weapon.Write(writer);
+    }
+
     public static PlayerProgressionMessage Read(ReadOnlySpan<byte> payload)
     {
         var reader = new PacketReader(payload);
