@@ -90,7 +90,7 @@ internal sealed partial class GameServer
         var stats = CombatStats(character);
         character.Combat.NextActionAt = now + CombatRules.GetPlayerAttackInterval(stats[StatType.AttackSpeed], 0);
         Broadcast(session, NetworkMessageId.ObjectCombatAction, new ObjectCombatActionMessage(session.ObjectId, character.Direction,
-            ObjectCombatAction.Attack, CombatElement.None, new MovementPoint(character.X, character.Y), TargetObjectId: target?.ObjectId ?? 0).Write);
+            ObjectCombatAction.Attack, CombatElement.None, new MovementPoint(character.X, character.Y)).Write);
         if (target?.Player is { } victim)
             StrikePlayer(session, victim, stats);
     }

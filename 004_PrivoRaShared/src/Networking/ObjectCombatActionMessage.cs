@@ -67,7 +67,7 @@ public readonly record struct ObjectCombatActionMessage(
             new MovementPoint(reader.ReadInt32(), reader.ReadInt32()),
             (MagicType)reader.ReadInt32(),
             reader.ReadInt64(),
-            ReadMarker(reader));
+            ReadMarker(ref reader));
 
         reader.Complete();
         // Both positions must be non-negative, and every enum read from a raw byte or integer must
@@ -111,7 +111,7 @@ public readonly record struct ObjectCombatActionMessage(
     /// The flag byte decides whether eight coordinate bytes follow; any value other than 0 or 1 is
     /// rejected.
     /// </summary>
-    private static MovementPoint? ReadMarker(PacketReader reader)
+    private static MovementPoint? ReadMarker(ref PacketReader reader)
     {
         return reader.ReadByte() switch
         {
