@@ -26,14 +26,12 @@ internal sealed partial class GameServer
 {
     /// <summary>A player's death window counts down this long before the client revives by itself.</summary>
     private const int AutoRespawnMilliseconds = 10_000;
+    /// <summary>How long the attacker sees a monster's health after a hit.</summary>
+    private const int HealthRevealMilliseconds = 5_000;
     private Timer? _combatTimer;
 
-    /// <summary>The experience that takes a character from the level before to each level.</summary>
-    private static readonly LevelExperienceDefinition[] LevelExperience =
-        [new(1, 2, 100), new(2, 3, 200), new(3, 4, 400), new(4, 5, 800), new(5, 6, 1600)];
-
-    /// <summary>The character's stats at its level: health and the physical attack, defence, accuracy and agility.</summary>
-    private static Stats CombatStats(Character character) => new([
+    /// <summary>The character's own stats at its level (the worn items' join them in Stats): health and the physical attack, defence, accuracy and agility.</summary>
+    private static Stats LevelStats(Character character) => new([
         new(StatType.Health, character.MaxHealth),
         new(StatType.MinDC, 1 + character.Level / 2), new(StatType.MaxDC, 4 + character.Level),
         new(StatType.MinAC, character.Level / 3), new(StatType.MaxAC, 1 + character.Level / 2),
@@ -45,7 +43,7 @@ internal sealed partial class GameServer
         var state = session.Character!.Combat;
         session.Send(NetworkMessageId.AttackModeState, new AttackModeStateMessage(state.AttackMode).Write);
         session.Send(NetworkMessageId.PetModeState, new PetModeStateMessage(state.PetMode).Write);
-        session.Send(NetworkMessageId.PlayerPvpState, new PlayerPvpStateMessage(0, 0, false).Write);
+        session.Send(NetworkMessageId.PlayerPvpState, new PlayerPvpStateMessage(session.Character.MapId, 0, false).Write);
         if (state.Criminality != PlayerCriminality.Innocent)
             session.Send(NetworkMessageId.PlayerCriminalityChanged, new PlayerCriminalityChangedMessage(session.ObjectId, state.Criminality).Write);
         _combatTimer ??= new Timer(_ => { lock (Sync) CombatTick(Environment.TickCount64); }, null, 250, 250);
@@ -74,7 +72,7 @@ internal sealed partial class GameServer
         var now = Environment.TickCount64;
         var offset = MovementRules.GetOffset(request.Direction);
         var cell = new Point(character.X + offset.X, character.Y + offset.Y);
-        var target = request.TargetObjectId != 0 ? FindCombatant(request.TargetObjectId) : FindCombatantAt(cell, session);
+        var target = request.TargetObjectId != 0 ? FindCombatant(request.TargetObjectId, character.MapId) : FindCombatantAt(cell, session);
         var accepted = request.Magic == MagicType.None && character.Health > 0 && now >= character.Combat.NextActionAt
             && (request.TargetObjectId == 0 || target is not null && target.Value.Location == cell);
         if (accepted && character.Direction != request.Direction)
@@ -87,12 +85,14 @@ internal sealed partial class GameServer
             accepted ? AttackResult.Accepted : AttackResult.Corrected, character.X, character.Y, character.Direction,
             CombatElement.None, MagicType.None, false).Write);
         if (!accepted) return;
-        var stats = CombatStats(character);
+        var stats = Stats(character).Stats;
         character.Combat.NextActionAt = now + CombatRules.GetPlayerAttackInterval(stats[StatType.AttackSpeed], 0);
         Broadcast(session, NetworkMessageId.ObjectCombatAction, new ObjectCombatActionMessage(session.ObjectId, character.Direction,
             ObjectCombatAction.Attack, CombatElement.None, new MovementPoint(character.X, character.Y)).Write);
         if (target?.Player is { } victim)
             StrikePlayer(session, victim, stats);
+        else if (target?.Monster is { } monster)
+            StrikeMonster(session, monster, stats);
     }
 
     /// <summary>
@@ -109,11 +109,12 @@ internal sealed partial class GameServer
         damage = PvpMagicRules.ScaleDamage(magic, Math.Min(damage, PvpMagicRules.GetMaximumDamage(magic)));
         if (victimCharacter.Combat.Criminality == PlayerCriminality.Innocent && attackerState.Criminality == PlayerCriminality.Innocent)
             SetCriminality(attacker, PlayerCriminality.Brown);
-        var killed = damage >= victimCharacter.Health;
+        var dealt = IsImmortal(victim) ? 0 : Math.Min(damage, victimCharacter.Health);
+        var killed = dealt == victimCharacter.Health;
         if (killed && victimCharacter.Combat.Criminality == PlayerCriminality.Innocent)
             SetCriminality(attacker, PlayerCriminality.Red);
-        LogFight(attacker, victim, magic, damage, killed);
-        LogFight(victim, attacker, magic, -damage, killed);
+        LogFight(attacker, victim, magic, dealt, killed);
+        LogFight(victim, attacker, magic, -dealt, killed);
         DamagePlayer(victim, damage, attacker.ObjectId, magic);
     }
 
@@ -145,7 +146,7 @@ internal sealed partial class GameServer
         // Nobody is in a group or guild in this stand-in; red and brown players may be hit in RedBrown mode.
         if (!CombatRules.CanAttackPlayerTarget(mode, false, false, victimCharacter.Combat.Criminality is PlayerCriminality.Brown or PlayerCriminality.Red))
             return;
-        var defence = CombatStats(victimCharacter);
+        var defence = Stats(victimCharacter).Stats;
         var (kind, damage) = Strike(stats, defence[StatType.MinAC], defence[StatType.MaxAC], defence[StatType.Agility]);
         if (kind == DamageEventKind.Miss)
             ToViewers(victim, NetworkMessageId.DamageEvent, new DamageEventMessage(victim.ObjectId, 0, MagicType.None, false, kind, attacker.ObjectId).Write);
@@ -197,21 +198,17 @@ internal sealed partial class GameServer
     }
 
     /// <summary>
-    /// Respawn from the death window: the character comes back at map 0's start with full health
-    /// through a new GameReady; the others see the body leave and, once it has loaded, the
+    /// Respawn from the death window: the character comes back at the start (the town) with full
+    /// health through a new GameReady; the others see the body leave and, once it has loaded, the
     /// character appear again.
     /// </summary>
     private void Revive(Session session)
     {
         var character = session.Character!;
         if (session.Stage != ConnectionStage.Game || character.Health > 0) return;
-        Broadcast(session, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(session.ObjectId).Write);
-        var start = FindFreeCell(50, 50)!.Value;
-        (character.X, character.Y, character.Health, character.Mana) = (start.X, start.Y, character.MaxHealth, character.MaxMana);
-        session.LoadId = ++_nextLoadId;
-        session.Stage = ConnectionStage.GameLoading;
-        session.Log($"revive at ({character.X}, {character.Y})");
-        session.Send(NetworkMessageId.GameReady, Ready(session, session.LoadId).Write);
+        (character.Health, character.Mana) = (character.MaxHealth, character.MaxMana);
+        session.Log("revive");
+        ChangeMap(session, Content.TownMapId, FindFreeCell(Content.TownMapId, Content.StartX, Content.StartY)!.Value);
     }
 
     /// <summary>Experience from a kill; each time it reaches the requirement the level rises, and with it health and stats.</summary>
@@ -240,7 +237,7 @@ internal sealed partial class GameServer
 
     /// <summary>The experience to go from the given level to the next, while the table has one.</summary>
     private static long? RequiredExperience(int level) =>
-        LevelExperience.Where(entry => entry.Level == level + 1).Select(entry => (long?)entry.RequiredExperience).FirstOrDefault();
+        Content.LevelExperience.Where(entry => entry.Level == level + 1).Select(entry => (long?)entry.RequiredExperience).FirstOrDefault();
 
     private static PlayerVitalsMessage Vitals(Character character) =>
         new(character.Health, character.MaxHealth, character.Mana, character.MaxMana);
@@ -255,17 +252,196 @@ internal sealed partial class GameServer
     private bool IsImmortal(Session session) => false;
 
     /// <summary>One thing that can be hit: a player (Player set) or a monster.</summary>
-    private readonly record struct Combatant(long ObjectId, Point Location, Session? Player);
+    private readonly record struct Combatant(long ObjectId, Point Location, Session? Player, Monster? Monster);
 
-    private Combatant? FindCombatant(long objectId) =>
-        Playing().Where(other => other.ObjectId == objectId && other.Character!.Health > 0)
-            .Select(other => (Combatant?)new Combatant(other.ObjectId, new Point(other.Character!.X, other.Character.Y), other)).FirstOrDefault();
+    private Combatant? FindCombatant(long objectId, long mapId) =>
+        Playing().Where(other => other.ObjectId == objectId && other.Character!.MapId == mapId && other.Character.Health > 0)
+            .Select(other => (Combatant?)new Combatant(other.ObjectId, new Point(other.Character!.X, other.Character.Y), other, null))
+            .Concat(_monsters.Values.Where(monster => monster.ObjectId == objectId && monster.MapId == mapId && !monster.Dead)
+                .Select(monster => (Combatant?)new Combatant(monster.ObjectId, new Point(monster.X, monster.Y), null, monster)))
+            .FirstOrDefault();
 
     private Combatant? FindCombatantAt(Point cell, Session except) =>
-        Playing(except).Where(other => other.Character!.X == cell.X && other.Character.Y == cell.Y && other.Character.Health > 0)
-            .Select(other => (Combatant?)new Combatant(other.ObjectId, cell, other)).FirstOrDefault();
+        Playing(except).Where(other => other.Character!.MapId == except.Character!.MapId && other.Character.X == cell.X && other.Character.Y == cell.Y && other.Character.Health > 0)
+            .Select(other => (Combatant?)new Combatant(other.ObjectId, cell, other, null))
+            .Concat(_monsters.Values.Where(monster => monster.MapId == except.Character!.MapId && monster.X == cell.X && monster.Y == cell.Y && !monster.Dead)
+                .Select(monster => (Combatant?)new Combatant(monster.ObjectId, cell, null, monster)))
+            .FirstOrDefault();
 
+    private void StrikeMonster(Session attacker, Monster monster, Stats stats)
+    {
+        var definition = monster.Definition;
+        var (kind, damage) = Strike(stats, definition.MinAC, definition.MaxAC, definition.Agility);
+        if (kind == DamageEventKind.Miss)
+            SendToMap(monster.MapId, null, NetworkMessageId.DamageEvent, new DamageEventMessage(monster.ObjectId, 0, MagicType.None, false, kind, attacker.ObjectId).Write);
+        else
+            DamageMonster(attacker, monster, damage);
+    }
+
+    /// <summary>
+    /// Takes damage off a monster as the attacker's hit: the map sees the DamageEvent, the new
+    /// health (MonsterHealth, and ObjectHealthReveal for the attacker) and the monster struck; the
+    /// monster turns on the attacker, and at 0 health it dies, the attacker gains its experience
+    /// and its drops fall. The magic helper calls this with the damage its rules computed.
+    /// </summary>
+    public void DamageMonster(Session attacker, Monster monster, int damage, MagicType magic = MagicType.None)
+    {
+        if (monster.Dead) return;
+        var definition = monster.Definition;
+        SendToMap(monster.MapId, null, NetworkMessageId.DamageEvent, new DamageEventMessage(monster.ObjectId, damage, magic, damage > 0,
+            damage > 0 ? DamageEventKind.Damage : DamageEventKind.Block, attacker.ObjectId).Write);
+        if (damage <= 0) return;
+        monster.Health = Math.Max(0, monster.Health - damage);
+        SendToMap(monster.MapId, null, NetworkMessageId.MonsterHealth, new MonsterHealthMessage(monster.ObjectId, monster.Health, definition.Health).Write);
+        attacker.Send(NetworkMessageId.ObjectHealthReveal, new ObjectHealthRevealMessage(monster.ObjectId, monster.Health, definition.Health, HealthRevealMilliseconds).Write);
+        var location = new MovementPoint(monster.X, monster.Y);
+        if (!monster.Dead)
+        {
+            SendToMap(monster.MapId, null, NetworkMessageId.ObjectCombatAction, new ObjectCombatActionMessage(monster.ObjectId, monster.Direction,
+                ObjectCombatAction.Struck, CombatElement.None, location).Write);
+            if (monster.Target != attacker)
+            {
+                monster.Target = attacker;
+                monster.NextAttackAt = Environment.TickCount64 + definition.AttackDelayMilliseconds;
+                SendToMap(monster.MapId, null, NetworkMessageId.MonsterTargetChanged, new MonsterTargetChangedMessage(monster.ObjectId, attacker.ObjectId).Write);
+            }
+            return;
+        }
+        monster.Target = null;
+        monster.DiedAt = Environment.TickCount64;
+        SendToMap(monster.MapId, null, NetworkMessageId.ObjectCombatAction, new ObjectCombatActionMessage(monster.ObjectId, monster.Direction,
+            ObjectCombatAction.Die, CombatElement.None, location).Write);
+        attacker.Log($"killed {definition.Name} {monster.ObjectId}");
+        var boss = definition.Flags.HasFlag(MonsterFlags.Boss);
+        GainExperience(attacker, MonsterRewardFormulas.GetMonsterExperience(definition.Health, MonsterRewardFormulas.GetMonsterLevel(definition.Level, boss)));
+        // The drops that are not meat fall to the floor with the gold; the meat waits on the corpse for a harvest.
+        var drops = Content.Drops.Where(drop => drop.MonsterId == definition.Id && Random.Shared.Next(drop.Chance) == 0).ToArray();
+        monster.Harvest = drops.Where(drop => IsMeat(drop.ItemId)).ToList();
+        monster.HarvestActions = 0;
+        PutOnFloor(monster.MapId, monster.X, monster.Y, null, boss ? MonsterRewardFormulas.GetBossGoldAmount(definition.Health) : MonsterRewardFormulas.GetNormalGoldAmount(definition.Health));
+        foreach (var drop in drops.Where(drop => !IsMeat(drop.ItemId)))
+            PutOnFloor(monster.MapId, monster.X, monster.Y, NewItem(Item(drop.ItemId), drop.Amount));
+    }
+
+    private static ItemDefinition Item(long itemId) => Content.Items.Single(item => item.Id == itemId);
+
+    private static bool IsMeat(long itemId) => Item(itemId).Type == ItemType.Meat;
+
+    /// <summary>The pickaxe in the weapon slot, unless it is broken.</summary>
+    private static ItemDefinition? EquippedPickaxe(Character character) =>
+        Worn(character, EquipmentSlot.Weapon) is { Definition.Type: ItemType.Pickaxe } tool && !EquipmentRules.IsBroken(tool.Definition, tool.Durability)
+            ? tool.Definition : null;
+
+    /// <summary>
+    /// The monsters' turn: each strikes the player it has turned on while that player stands next
+    /// to it and lives, on its attack interval (MonsterAttackRules decide the defence), and gives
+    /// up once the player has gone or died; a corpse is removed after the respawn interval and the
+    /// monster stands again at its respawn point.
+    /// </summary>
     private void CombatTick(long now)
     {
+        foreach (var monster in _monsters.Values)
+        {
+            if (monster.Dead)
+            {
+                if (now - monster.DiedAt >= monster.Respawn.IntervalMinutes * 60_000L)
+                    Respawn(monster);
+                continue;
+            }
+            if (monster.Target is not { } target) continue;
+            var character = target.Character;
+            if (character is null || target.Closing || target.Stage != ConnectionStage.Game || character.Health == 0 || character.MapId != monster.MapId
+                || Math.Max(Math.Abs(character.X - monster.X), Math.Abs(character.Y - monster.Y)) != 1)
+            {
+                monster.Target = null;
+                SendToMap(monster.MapId, null, NetworkMessageId.MonsterTargetChanged, new MonsterTargetChangedMessage(monster.ObjectId, 0).Write);
+                continue;
+            }
+            if (now < monster.NextAttackAt) continue;
+            monster.NextAttackAt = now + monster.Definition.AttackDelayMilliseconds;
+            MonsterStrike(monster, target);
+        }
+    }
+
+    private void MonsterStrike(Monster monster, Session victim)
+    {
+        var definition = monster.Definition;
+        var character = victim.Character!;
+        monster.Direction = MovementRules.GetDirection(character.X - monster.X, character.Y - monster.Y);
+        SendToMap(monster.MapId, null, NetworkMessageId.ObjectCombatAction, new ObjectCombatActionMessage(monster.ObjectId, monster.Direction,
+            ObjectCombatAction.Attack, definition.AttackElement, new MovementPoint(monster.X, monster.Y)).Write);
+        var defences = MonsterAttackRules.GetImplementedDefences(definition.Profile, definition.Image, definition.AI, definition.AttackElement);
+        var stats = Stats(character).Stats;
+        var (minimum, maximum) = defences.HasFlag(MonsterAttackDefences.AC) && (definition.AttackElement == CombatElement.None || !defences.HasFlag(MonsterAttackDefences.AMC))
+            ? (stats[StatType.MinAC], stats[StatType.MaxAC])
+            : defences.HasFlag(MonsterAttackDefences.AMC) ? (stats[StatType.MinAMC], stats[StatType.MaxAMC]) : (0, 0);
+        var (kind, damage) = Strike(definition.CreateCombinedStats(), minimum, maximum, stats[StatType.Agility]);
+        if (kind == DamageEventKind.Miss)
+            ToViewers(victim, NetworkMessageId.DamageEvent, new DamageEventMessage(victim.ObjectId, 0, MagicType.None, false, kind).Write);
+        else
+            DamagePlayer(victim, damage, 0);
+    }
+
+    /// <summary>The corpse goes and the monster stands again, whole, where its respawn puts it.</summary>
+    private void Respawn(Monster monster)
+    {
+        SendToMap(monster.MapId, null, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(monster.ObjectId).Write);
+        (monster.X, monster.Y, monster.Health, monster.Harvest) = (monster.Respawn.X, monster.Respawn.Y, monster.Definition.Health, []);
+        SendToMap(monster.MapId, null, NetworkMessageId.MonsterSpawn, monster.Spawn().Write);
+    }
+
+    /// <summary>
+    /// One harvest action at the corpse in front: HarvestRules.RequiredActions of them move the
+    /// corpse's meat into the bag; each is answered with HarvestResult and the corpse's manifest.
+    /// </summary>
+    private void Harvest(Session session, HarvestRequestMessage request)
+    {
+        if (session.Stage != ConnectionStage.Game) return;
+        var character = session.Character!;
+        var offset = MovementRules.GetOffset(request.Direction);
+        var corpse = _monsters.Values.FirstOrDefault(monster => monster.Dead && monster.Harvest.Count > 0 && monster.MapId == character.MapId
+            && monster.X == character.X + offset.X && monster.Y == character.Y + offset.Y);
+        var accepted = corpse is not null && character.Health > 0;
+        if (accepted) character.Direction = request.Direction;
+        session.Send(NetworkMessageId.HarvestResult, new HarvestResultMessage(request.Sequence,
+            accepted ? HarvestResult.Accepted : HarvestResult.Corrected, character.X, character.Y, character.Direction).Write);
+        if (!accepted) return;
+        if (++corpse!.HarvestActions >= HarvestRules.RequiredActions && corpse.Harvest.RemoveAll(drop => TryAddToBag(character, Item(drop.ItemId), drop.Amount)) > 0)
+            SendInventory(session);
+        var remaining = Math.Max(0, HarvestRules.RequiredActions - corpse.HarvestActions);
+        session.Send(NetworkMessageId.HarvestManifest, new HarvestManifestMessage(corpse.ObjectId, remaining,
+            corpse.Harvest.Select(drop => new HarvestManifestItem(drop.ItemId, drop.Amount, 0, 0, new Stats())).ToArray()).Write);
+    }
+
+    /// <summary>
+    /// One pickaxe swing at the wall in front (MiningRules: the tool, the swing time, and the map's
+    /// mining table for the ore); the others see MiningSwing and the ore goes into the bag.
+    /// </summary>
+    private void Mine(Session session, MiningRequestMessage request)
+    {
+        if (session.Stage != ConnectionStage.Game) return;
+        var character = session.Character!;
+        var now = Environment.TickCount64;
+        var offset = MovementRules.GetOffset(request.Direction);
+        int wallX = character.X + offset.X, wallY = character.Y + offset.Y;
+        var table = Content.Maps.FirstOrDefault(map => map.Id == character.MapId).Mining;
+        var tool = EquippedPickaxe(character);
+        MiningResult result = tool is null || table is not { Drops.Count: > 0 } || character.Health == 0
+                || !MapCells[character.MapId].IsBlocked(wallX, wallY) ? MiningResult.Unavailable
+            : now < character.Combat.NextActionAt ? MiningResult.Busy
+            : MiningResult.Accepted;
+        List<MiningDrop> ore = [];
+        if (result == MiningResult.Accepted)
+        {
+            MiningRules.ValidateTool(tool!.Value);
+            character.Direction = request.Direction;
+            character.Combat.NextActionAt = now + MiningRules.SwingMilliseconds(tool.Value.Stats[StatType.MiningSpeed]);
+            ore = table!.Drops.Where(drop => Random.Shared.Next(drop.Chance) == 0).ToList();
+            if (ore.Any(drop => !TryAddToBag(character, Item(drop.ItemId), 1))) result = MiningResult.BagFull;
+            if (ore.Count > 0) SendInventory(session);
+        }
+        session.Send(NetworkMessageId.MiningResult, new MiningResultMessage(request.Sequence, result, character.X, character.Y, character.Direction).Write);
+        if (result != MiningResult.Unavailable && result != MiningResult.Busy)
+            Broadcast(session, NetworkMessageId.MiningSwing, new MiningSwingMessage(session.ObjectId, wallX, wallY, character.Direction, tool!.Value.Shape).Write);
     }
 }
