@@ -120,16 +120,15 @@ internal sealed partial class GameServer
 
     /// <summary>
     /// Takes damage off a player's health (none from an immortal game master): every viewer sees the
-    /// DamageEvent and the struck player its PlayerVitals; at 0 health the player dies.
+    /// DamageEvent and the struck player its PlayerVitals; at 0 health the player dies. A miss or a
+    /// blocked hit (no damage) shows nothing: DamageEventMessage.Read takes no Miss or Block event.
     /// </summary>
     public void DamagePlayer(Session victim, int damage, long responsibleObjectId, MagicType magic = MagicType.None)
     {
         var character = victim.Character!;
-        if (IsImmortal(victim) || character.Health == 0) return;
-        var kind = damage > 0 ? DamageEventKind.Damage : DamageEventKind.Block;
+        if (IsImmortal(victim) || character.Health == 0 || damage <= 0) return;
         ToViewers(victim, NetworkMessageId.DamageEvent,
-            new DamageEventMessage(victim.ObjectId, damage, magic, damage > 0, kind, responsibleObjectId).Write);
-        if (damage <= 0) return;
+            new DamageEventMessage(victim.ObjectId, damage, magic, true, DamageEventKind.Damage, responsibleObjectId).Write);
         character.Health = Math.Max(0, character.Health - damage);
         victim.Send(NetworkMessageId.PlayerVitals, Vitals(character).Write);
         var death = character.Health == 0;
@@ -147,20 +146,15 @@ internal sealed partial class GameServer
         if (!CombatRules.CanAttackPlayerTarget(mode, false, false, victimCharacter.Combat.Criminality is PlayerCriminality.Brown or PlayerCriminality.Red))
             return;
         var defence = Stats(victimCharacter).Stats;
-        var (kind, damage) = Strike(stats, defence[StatType.MinAC], defence[StatType.MaxAC], defence[StatType.Agility]);
-        if (kind == DamageEventKind.Miss)
-            ToViewers(victim, NetworkMessageId.DamageEvent, new DamageEventMessage(victim.ObjectId, 0, MagicType.None, false, kind, attacker.ObjectId).Write);
-        else
-            DamagePlayer(attacker, victim, damage);
+        DamagePlayer(attacker, victim, Strike(stats, defence[StatType.MinAC], defence[StatType.MaxAC], defence[StatType.Agility]));
     }
 
-    /// <summary>A physical hit: a miss when the accuracy loses to the agility, else the attack roll less the defence roll.</summary>
-    private static (DamageEventKind Kind, int Damage) Strike(Stats attacker, int minDefence, int maxDefence, int agility)
+    /// <summary>A physical hit's damage: none when the accuracy loses to the agility, else the attack roll less the defence roll.</summary>
+    private static int Strike(Stats attacker, int minDefence, int maxDefence, int agility)
     {
         int accuracy = attacker[StatType.Accuracy];
-        if (agility > 0 ? Random.Shared.Next(agility) >= accuracy : accuracy <= 0) return (DamageEventKind.Miss, 0);
-        var damage = Math.Max(0, Roll(attacker[StatType.MinDC], attacker[StatType.MaxDC]) - Roll(minDefence, maxDefence));
-        return (damage > 0 ? DamageEventKind.Damage : DamageEventKind.Block, damage);
+        if (agility > 0 ? Random.Shared.Next(agility) >= accuracy : accuracy <= 0) return 0;
+        return Math.Max(0, Roll(attacker[StatType.MinDC], attacker[StatType.MaxDC]) - Roll(minDefence, maxDefence));
     }
 
     private static int Roll(int minimum, int maximum) => Random.Shared.Next(minimum, Math.Max(minimum, maximum) + 1);
@@ -268,29 +262,22 @@ internal sealed partial class GameServer
                 .Select(monster => (Combatant?)new Combatant(monster.ObjectId, cell, null, monster)))
             .FirstOrDefault();
 
-    private void StrikeMonster(Session attacker, Monster monster, Stats stats)
-    {
-        var definition = monster.Definition;
-        var (kind, damage) = Strike(stats, definition.MinAC, definition.MaxAC, definition.Agility);
-        if (kind == DamageEventKind.Miss)
-            SendToMap(monster.MapId, null, NetworkMessageId.DamageEvent, new DamageEventMessage(monster.ObjectId, 0, MagicType.None, false, kind, attacker.ObjectId).Write);
-        else
-            DamageMonster(attacker, monster, damage);
-    }
+    private void StrikeMonster(Session attacker, Monster monster, Stats stats) =>
+        DamageMonster(attacker, monster, Strike(stats, monster.Definition.MinAC, monster.Definition.MaxAC, monster.Definition.Agility));
 
     /// <summary>
     /// Takes damage off a monster as the attacker's hit: the map sees the DamageEvent, the new
     /// health (MonsterHealth, and ObjectHealthReveal for the attacker) and the monster struck; the
     /// monster turns on the attacker, and at 0 health it dies, the attacker gains its experience
-    /// and its drops fall. The magic helper calls this with the damage its rules computed.
+    /// and its drops fall. No damage (a miss or a blocked hit) shows nothing. The magic helper calls
+    /// this with the damage its rules computed.
     /// </summary>
     public void DamageMonster(Session attacker, Monster monster, int damage, MagicType magic = MagicType.None)
     {
-        if (monster.Dead) return;
+        if (monster.Dead || damage <= 0) return;
         var definition = monster.Definition;
-        SendToMap(monster.MapId, null, NetworkMessageId.DamageEvent, new DamageEventMessage(monster.ObjectId, damage, magic, damage > 0,
-            damage > 0 ? DamageEventKind.Damage : DamageEventKind.Block, attacker.ObjectId).Write);
-        if (damage <= 0) return;
+        SendToMap(monster.MapId, null, NetworkMessageId.DamageEvent, new DamageEventMessage(monster.ObjectId, damage, magic, true,
+            DamageEventKind.Damage, attacker.ObjectId).Write);
         monster.Health = Math.Max(0, monster.Health - damage);
         SendToMap(monster.MapId, null, NetworkMessageId.MonsterHealth, new MonsterHealthMessage(monster.ObjectId, monster.Health, definition.Health).Write);
         attacker.Send(NetworkMessageId.ObjectHealthReveal, new ObjectHealthRevealMessage(monster.ObjectId, monster.Health, definition.Health, HealthRevealMilliseconds).Write);
@@ -375,11 +362,7 @@ internal sealed partial class GameServer
         var (minimum, maximum) = defences.HasFlag(MonsterAttackDefences.AC) && (definition.AttackElement == CombatElement.None || !defences.HasFlag(MonsterAttackDefences.AMC))
             ? (stats[StatType.MinAC], stats[StatType.MaxAC])
             : defences.HasFlag(MonsterAttackDefences.AMC) ? (stats[StatType.MinAMC], stats[StatType.MaxAMC]) : (0, 0);
-        var (kind, damage) = Strike(definition.CreateCombinedStats(), minimum, maximum, stats[StatType.Agility]);
-        if (kind == DamageEventKind.Miss)
-            ToViewers(victim, NetworkMessageId.DamageEvent, new DamageEventMessage(victim.ObjectId, 0, MagicType.None, false, kind).Write);
-        else
-            DamagePlayer(victim, damage, 0);
+        DamagePlayer(victim, Strike(definition.CreateCombinedStats(), minimum, maximum, stats[StatType.Agility]), 0);
     }
 
     /// <summary>The corpse goes and the monster stands again, whole, where its respawn puts it.</summary>
