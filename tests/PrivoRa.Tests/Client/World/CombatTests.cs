@@ -1,0 +1,244 @@
+using System.Diagnostics;
+using System.Drawing;
+using System.Reflection;
+using System.Windows.Forms;
+using PrivoRa.AssetLibrary.Runtime;
+using PrivoRa.Client;
+using PrivoRa.Client.Audio;
+using PrivoRa.Client.Graphics;
+using PrivoRa.Client.Networking;
+using PrivoRa.Client.Scenes;
+using PrivoRa.Client.UserInterface;
+using PrivoRa.Client.World;
+using PrivoRa.Client.World.Objects;
+using PrivoRa.Shared;
+using PrivoRa.Shared.Networking;
+using PrivoRa.Shared.World;
+using PrivoRa.Tests.Client.Login;
+using Xunit;
+
+namespace PrivoRa.Tests.Client.World;
+
+/// <summary>
+/// Fighting in the stand-in world: a player in the real game scene (MainForm's own methods, as in
+/// the login tests) and others through the client's network client and its user object.
+/// </summary>
+[Collection(nameof(LoginProfile))]
+public sealed class CombatTests : IDisposable
+{
+    private readonly GraphicsDevice _graphics = new(0, new Size(1280, 720));
+    private readonly AudioDevice _audio = new();
+    private readonly StandInServer _server = new();
+    private readonly List<Connection> _connections = [];
+    private MainForm? _form;
+
+    public void Dispose()
+    {
+        foreach (var connection in _connections) connection.Dispose();
+        _server.Dispose();
+        _form?.Dispose();
+        _audio.Dispose();
+        _graphics.Dispose();
+    }
+
+    [Fact]
+    public void AttackAMonster_TheClickedHenIsApproachedAndStruckUntilItDies_ThenItsExperienceArrivesAndItsGoldLiesThere()
+    {
+        var scene = EnterScene("hal@example.com", "Hal");
+        var user = Get<UserObject>(scene, "_user");
+        var hen = Objects(scene).OfType<MonsterObject>().Single();
+
+        // Walk toward the hen (down and right), then click it: the scene approaches and swings.
+        Hold(scene, 4, 4, () => Math.Max(Math.Abs(hen.Location.X - user.Location.X), Math.Abs(hen.Location.Y - user.Location.Y)) <= 3);
+        var settled = Stopwatch.StartNew();
+        PumpScene(scene, () => settled.ElapsedMilliseconds > 1000);
+        Hold(scene, hen.Location.X - user.Location.X, hen.Location.Y - user.Location.Y, () => Get<MonsterObject?>(scene, "_targetedMonster") is not null);
+        PumpScene(scene, () => hen.IsDead);
+
+        Assert.Equal(0, hen.CurrentHealth);
+        var basic = hen.Definition.Basic!.Value;
+        Assert.Equal(MonsterRewardFormulas.GetMonsterExperience(basic.Stats[StatType.Health], basic.Level), user.Experience);
+        PumpScene(scene, () => Objects(scene).OfType<FloorItemObject>().Any(item => item.Location == hen.Location));
+    }
+
+    [Fact]
+    public void FightPlayers_PeaceSparesThePlayer_AllHitsIt_ThenItDiesTurnsTheAttackerRed_AndRevivesAtTheStart()
+    {
+        var scene = EnterScene("val@example.com", "Val");
+        var victim = Get<UserObject>(scene, "_user");
+        var (attacker, ready, _) = Enter("axe@example.com", "Axe");
+        var spawn = PlayerSpawnMessage.Read(attacker.Expect(NetworkMessageId.PlayerSpawn));
+        PumpScene(scene, () => Objects(scene).OfType<RemotePlayerObject>().Any());
+        var direction = MovementRules.GetDirection(spawn.X - ready.X, spawn.Y - ready.Y);
+        Assert.Equal(1, Math.Max(Math.Abs(spawn.X - ready.X), Math.Abs(spawn.Y - ready.Y)));
+
+        // In Peace the swing is accepted and nobody is hurt.
+        var sequence = 0;
+        Swing(attacker, ++sequence, direction);
+        Assert.True(attacker.ReceivesNothingFor(300));
+        attacker.Send(NetworkMessageId.AttackModeChange, new AttackModeChangeMessage(AttackMode.All).Write);
+        Assert.Equal(AttackMode.All, AttackModeStateMessage.Read(attacker.Expect(NetworkMessageId.AttackModeState)).Mode);
+        while (victim.Health > 0)
+        {
+            Thread.Sleep(CombatRules.BaseAttackIntervalMilliseconds);
+            Swing(attacker, ++sequence, direction);
+            PumpScene(scene, () => attacker.ReceivesNothingFor(100));
+        }
+        var attackerObject = Objects(scene).OfType<RemotePlayerObject>().Single();
+        PumpScene(scene, () => Get<DeathWindow>(scene, "_deathWindow").IsOpen && attackerObject.Criminality == PlayerCriminality.Red);
+
+        Get<DeathWindow>(scene, "_deathWindow").RequestRevive();
+        PumpScene(scene, () => victim.Health > 0);
+        Assert.Equal((victim.MaxHealth, false), (victim.Health, Get<DeathWindow>(scene, "_deathWindow").IsOpen));
+        attacker.Send(NetworkMessageId.PvpLogRequest, new PvpLogRequestMessage(0, 0, false).Write);
+        var log = Drain<PvpLogPageMessage>(attacker, NetworkMessageId.PvpLogPage, payload => PvpLogPageMessage.Read(payload));
+        Assert.Equal(("Val", 1L, 0L, (long)victim.MaxHealth), (log.Rows.Single().Name, log.Totals.Kills, log.Totals.Deaths, log.Totals.DamageDealt));
+    }
+
+    [Fact]
+    public void AttackChecks_AnEmptyCellIsASwingAtTheAir_ATargetThatIsNotNextToTheCharacterIsCorrected_AndMagicIsNotLearned()
+    {
+        var (player, ready, hen) = Enter("amy@example.com", "Amy");
+        var user = User(ready);
+        var now = Stopwatch.GetTimestamp();
+        Assert.True(user.TryAttack(MapDirection.Up, MagicType.None, 0, now, out var air));
+        player.Send(NetworkMessageId.AttackRequest, air.Write);
+        Assert.Equal(AttackResult.Accepted, AttackResultMessage.Read(player.Expect(NetworkMessageId.AttackResult)).Result);
+        Assert.True(player.ReceivesNothingFor(300));
+
+        player.Send(NetworkMessageId.AttackRequest, new AttackRequestMessage(2, MapDirection.Up, MagicType.None, hen.ObjectId).Write);
+        Assert.Equal(AttackResult.Corrected, AttackResultMessage.Read(player.Expect(NetworkMessageId.AttackResult)).Result);
+        player.Send(NetworkMessageId.AttackRequest, new AttackRequestMessage(3, MapDirection.Up, MagicType.Mir2Slaying, 0).Write);
+        Assert.Equal(AttackResult.Corrected, AttackResultMessage.Read(player.Expect(NetworkMessageId.AttackResult)).Result);
+    }
+
+    /// <summary>A form on the stand-in, signed in with a new account and character, in the game scene.</summary>
+    private GameScene EnterScene(string account, string name)
+    {
+        using (var other = new Connection(_server)) other.SignIn(account);
+        _form = new MainForm();
+        var language = InterfaceLanguage.English;
+        var settings = Get<ClientSettings>(_form, "_settings") with { ServerAddress = "127.0.0.1", ServerPort = _server.Port, Language = ClientLanguage.English };
+        Set("_settings", settings);
+        Set("_networkClient", new LoginNetworkClient("127.0.0.1", _server.Port));
+        Set("_graphicsDevice", _graphics);
+        Set("_audioDevice", _audio);
+        Set("_mapTextureCache", new MapTextureCache(_graphics, ClientAssetPaths.DataDirectory));
+        var login = new LoginScene(_graphics, _audio, new Size(1280, 720), language, false);
+        Set("_loginScene", login);
+        Set("_settingsWindow", new SettingsWindow(_graphics.Ui, language, settings));
+        Set("_keyBindingsWindow", new KeyBindingsWindow(_graphics.Ui, language));
+        Set("_patchNotesWindow", new PatchNotesWindow(_graphics.Ui, language));
+        Set("_rankingWindow", new RankingWindow(_graphics.Ui, language));
+        Set("_observationControls", new ObservationControls(_graphics.Ui, language));
+        Set("_messageBox", new ApplicationMessageBox(_graphics.Ui, language));
+        Set("_downloadOverlay", new DownloadOverlay(_graphics.Ui, language));
+        Call("PrepareSavedAccounts");
+        Call("BeginConnection");
+        PumpUntil(() => Get<bool>(_form, "_networkReady"));
+        login.RestoreCredentials(account, "password1", false);
+        Call("Perform", (LoginAction?)LoginAction.Login);
+        PumpUntil(() => Get<object>(_form, "_activeScene").ToString() == "Select");
+        var select = Get<SelectScene>(_form, "_selectScene");
+        select.OpenCharacterCreation();
+        select.Input(name);
+        Call("Perform", (SelectionAction?)SelectionAction.ConfirmCreateCharacter);
+        PumpUntil(() => Get<IReadOnlyList<SelectionCharacter>>(select, "_characters").Count == 1);
+        Call("Perform", (SelectionAction?)SelectionAction.StartGame);
+        PumpUntil(() => Get<object>(_form, "_activeScene").ToString() == "Game");
+        var scene = Get<GameScene>(_form, "_gameScene");
+        PumpScene(scene, () => Objects(scene).OfType<MonsterObject>().Any());
+        return scene;
+    }
+
+    /// <summary>Holds the left button the given cells from the character while the scene runs, until done.</summary>
+    private void Hold(GameScene scene, int dx, int dy, Func<bool> done)
+    {
+        var bounds = scene.Viewport.Bounds;
+        scene.PointerDown(MouseButtons.Left, scene.Viewport.Scale.ToPhysical(new PointF(bounds.Left + bounds.Width / 2 + dx * 48, bounds.Top + bounds.Height / 2 + dy * 32)), 1, false, false, false);
+        PumpScene(scene, done);
+        scene.PointerUp(MouseButtons.Left);
+    }
+
+    /// <summary>Runs the scene as ProcessFrame does (its action sent, the network read) until done.</summary>
+    private void PumpScene(GameScene scene, Func<bool> done) => PumpUntil(() =>
+    {
+        Call("ProcessGameAction", scene.Update(ClientFrameTime.Capture(), true, false, false, false));
+        return done();
+    });
+
+    private void PumpUntil(Func<bool> done)
+    {
+        var deadline = Stopwatch.StartNew();
+        while (!done() && deadline.Elapsed < TimeSpan.FromSeconds(40))
+        {
+            Call("ProcessNetwork");
+            Call("SendPendingAuthentication");
+            Call("TryCompleteSelectionEntry");
+            Thread.Sleep(10);
+        }
+        Assert.True(done(), "The client did not get there.");
+    }
+
+    private static List<MapObject> Objects(GameScene scene) => Get<List<MapObject>>(scene, "_objects");
+
+    /// <summary>A new account and character entered into the game through the client's network client.</summary>
+    private (Connection Player, GameReadyMessage Ready, MonsterSpawnMessage Hen) Enter(string account, string name)
+    {
+        var player = new Connection(_server);
+        _connections.Add(player);
+        player.SignIn(account);
+        player.Send(NetworkMessageId.CreateCharacterRequest, new CreateCharacterRequestMessage(name, MirProfile.Mir2, CharacterClass.Warrior, CharacterGender.Male).Write);
+        player.Expect(NetworkMessageId.CreateCharacterResponse);
+        var character = CharacterListMessage.Read(player.Expect(NetworkMessageId.CharacterList)).Characters.Single();
+        player.Send(NetworkMessageId.StartGameRequest, new StartGameRequestMessage(character.Id, false).Write);
+        player.Expect(NetworkMessageId.StartGameResponse);
+        player.Client.SetStage(ConnectionStage.GameLoading);
+        var frames = GameFlowTests.EntryFrames.Select(messageId => (messageId, Payload: player.Expect(messageId))).ToArray();
+        var ready = GameReadyMessage.Read(frames.Single(frame => frame.messageId == NetworkMessageId.GameReady).Payload);
+        player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
+        player.Client.SetStage(ConnectionStage.Game);
+        // The modes and the map's PvP state, then the town's NPC and its hen.
+        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState, NetworkMessageId.NpcSpawn })
+            player.Expect(messageId);
+        return (player, ready, MonsterSpawnMessage.Read(player.Expect(NetworkMessageId.MonsterSpawn)));
+    }
+
+    /// <summary>Skips what else arrives until the message.</summary>
+    private static T Drain<T>(Connection player, NetworkMessageId messageId, Func<byte[], T> read)
+    {
+        while (true)
+            if (player.NextEvent() is ServerFrameReceived { Frame: var frame } && frame.MessageId == messageId)
+                return read(frame.Payload);
+    }
+
+    private static void Swing(Connection attacker, int sequence, MapDirection direction)
+    {
+        attacker.Send(NetworkMessageId.AttackRequest, new AttackRequestMessage(sequence, direction, MagicType.None, 0).Write);
+        Assert.Equal(AttackResult.Accepted, Drain(attacker, NetworkMessageId.AttackResult, payload => AttackResultMessage.Read(payload)).Result);
+    }
+
+    private static UserObject User(GameReadyMessage ready) =>
+        new(ready.ObjectId, ready.CharacterId, ready.CharacterName,
+            new CharacterAppearance(ready.Profile, ready.Class, ready.Gender, ready.Hair, 0, 0, 0, 0, 0, 0, 0),
+            new PlayerAudioSet(new Dictionary<PlayerAudioName, RuntimeAudio>(), (_, _) => default, _ => null, [], default, true, 0),
+            (_, _) => { }, new Point(ready.X, ready.Y), ready.Direction, ready.CurrentHealth, ready.MaxHealth, ready.CurrentMana,
+            ready.MaxMana, ready.Level, ready.Experience, ready.RequiredExperience, Stopwatch.GetTimestamp());
+
+    private object? Call(string name, params object?[] arguments)
+    {
+        var method = typeof(MainForm).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
+            .Single(method => method.Name == name && method.GetParameters().Length == arguments.Length
+                && method.GetParameters().Zip(arguments, (parameter, argument) => argument is null
+                    || (Nullable.GetUnderlyingType(parameter.ParameterType) ?? parameter.ParameterType).IsInstanceOfType(argument)).All(match => match));
+        try { return method.Invoke(_form, arguments); }
+        catch (TargetInvocationException exception) { throw exception.InnerException!; }
+    }
+
+    private void Set(string name, object value) => Field(typeof(MainForm), name).SetValue(_form, value);
+
+    private static T Get<T>(object owner, string name) => (T)Field(owner.GetType(), name).GetValue(owner)!;
+
+    private static FieldInfo Field(Type type, string name) =>
+        type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic) ?? Field(type.BaseType!, name);
+}
