@@ -55,6 +55,7 @@ internal sealed class Character
     public GameMasterStatusMessage GameMaster { get; set; }
     /// <summary>The connection playing this character, from StartGame until it leaves the world.</summary>
     public Session? Session { get; set; }
+    public CombatState Combat { get; } = new();
 }
 
 /// <summary>A monster standing on a map, made from a Content respawn; found by its object id.</summary>
@@ -69,6 +70,13 @@ internal sealed class Monster
     public MapDirection Direction { get; set; } = MapDirection.Down;
     public required int Health { get; set; }
     public bool Dead => Health <= 0;
+    /// <summary>The player it strikes back at (Combat.cs), and when it may strike next (Environment.TickCount64).</summary>
+    public Session? Target { get; set; }
+    public long NextAttackAt { get; set; }
+    /// <summary>When it died, and the meat its corpse holds for a harvest with the harvest actions done so far.</summary>
+    public long DiedAt { get; set; }
+    public List<DropDefinition> Harvest { get; set; } = [];
+    public int HarvestActions { get; set; }
 
     public MonsterSpawnMessage Spawn() =>
         new(ObjectId, Definition.Id, X, Y, Direction, Dead, 0, string.Empty, 0, CurrentHealth: Health,

@@ -55,6 +55,7 @@ internal sealed partial class GameServer
     {
         if (message.LoadId != session.LoadId) throw new InvalidDataException("GameLoaded names another load.");
         session.Stage = ConnectionStage.Game;
+        EnterCombat(session);
         // The newcomer sees what is on its map, and everyone there sees the newcomer.
         Look(session);
         foreach (var (messageId, write) in View(session))
@@ -100,23 +101,6 @@ internal sealed partial class GameServer
         UpdateMapPlayers(character.MapId, session);
     }
 
-    /// <summary>A swing at the air: no magic is learned.</summary>
-    private void Attack(Session session, AttackRequestMessage request)
-    {
-        if (session.Stage != ConnectionStage.Game) return;
-        var character = session.Character!;
-        var accepted = request.Magic == MagicType.None;
-        if (accepted && character.Direction != request.Direction)
-        {
-            character.Direction = request.Direction;
-            Broadcast(session, NetworkMessageId.ObjectMovement,
-                new ObjectMovementMessage(session.ObjectId, character.X, character.Y, character.Direction, 0, false).Write);
-        }
-        session.Send(NetworkMessageId.AttackResult, new AttackResultMessage(request.Sequence,
-            accepted ? AttackResult.Accepted : AttackResult.Corrected, character.X, character.Y, character.Direction,
-            CombatElement.None, MagicType.None, false).Write);
-    }
-
     private void CastMagic(Session session, MagicCastRequestMessage request)
     {
         if (session.Stage != ConnectionStage.Game) return;
@@ -129,21 +113,6 @@ internal sealed partial class GameServer
     {
         if (session.Stage == ConnectionStage.Game)
             session.Send(NetworkMessageId.MagicChargeResult, new MagicChargeResultMessage(request.RequestId, MagicChargeResult.Unavailable, request.Magic, 0).Write);
-    }
-
-    /// <summary>Nothing lies on the maps to harvest.</summary>
-    private void Harvest(Session session, HarvestRequestMessage request)
-    {
-        if (session.Stage == ConnectionStage.Game)
-            session.Send(NetworkMessageId.HarvestResult, new HarvestResultMessage(request.Sequence, HarvestResult.Corrected,
-                session.Character!.X, session.Character.Y, session.Character.Direction).Write);
-    }
-
-    private void Mine(Session session, MiningRequestMessage request)
-    {
-        if (session.Stage == ConnectionStage.Game)
-            session.Send(NetworkMessageId.MiningResult, new MiningResultMessage(request.Sequence, MiningResult.Unavailable,
-                session.Character!.X, session.Character.Y, session.Character.Direction).Write);
     }
 
     private void ToggleMount(Session session, MountToggleMessage request)
@@ -217,7 +186,7 @@ internal sealed partial class GameServer
         var looks = Appearance(character);
         return new(session.ObjectId, character.Name, character.Profile, character.Class, character.Gender, character.Hair, 0,
             looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, -1, looks.Light,
-            character.X, character.Y, character.Direction, false, PlayerCriminality.Innocent,
+            character.X, character.Y, character.Direction, false, character.Combat.Criminality,
             string.Empty, IsTopRanked(character));
     }
 }
