@@ -1,5 +1,5 @@
 // Stand-in for the PrivoRa game server: the state kept in memory and the dispatch of each client
-// request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings).
+// request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings, Npcs).
 using PrivoRa.Shared.Networking;
 
 namespace PrivoRa.GameServer;
@@ -143,6 +143,38 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
                 break;
             case NetworkMessageId.ObservationLoaded:
                 ObservationLoaded(session, ObservationLoadedMessage.Read(payload));
+                break;
+            case NetworkMessageId.NpcInteract:
+                NpcInteract(session, NpcInteractMessage.Read(payload));
+                break;
+            case NetworkMessageId.NpcButton:
+                NpcButton(session, NpcButtonMessage.Read(payload));
+                break;
+            case NetworkMessageId.NpcClose:
+                NpcDialogueCloseMessage.Read(payload);
+                NpcClose(session);
+                break;
+            case NetworkMessageId.NpcShopBuy:
+                NpcShopBuy(session, NpcShopBuyMessage.Read(payload));
+                break;
+            case NetworkMessageId.NpcQuickBuyTarget:
+                NpcQuickBuyTarget(session, NpcQuickBuyTargetMessage.Read(payload));
+                break;
+            case NetworkMessageId.NpcQuickBuy:
+                NpcQuickBuyMessage.Read(payload);
+                NpcQuickBuy(session);
+                break;
+            case NetworkMessageId.NpcQuickBuyConfirm:
+                NpcQuickBuyConfirm(session, NpcQuickBuyConfirmMessage.Read(payload));
+                break;
+            case NetworkMessageId.NpcSellItems:
+                NpcSellItems(session, NpcSellItemsMessage.Read(payload));
+                break;
+            case NetworkMessageId.NpcBuyBackPurchase:
+                NpcBuyBackPurchase(session, NpcBuyBackPurchaseMessage.Read(payload));
+                break;
+            case NetworkMessageId.NpcRepairItems:
+                NpcRepairItems(session, NpcRepairItemsMessage.Read(payload));
                 break;
             default:
                 // Shops, items, guilds and the other services are not part of this stand-in.

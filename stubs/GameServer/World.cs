@@ -50,6 +50,7 @@ internal sealed partial class GameServer
     {
         if (message.LoadId != session.LoadId) throw new InvalidDataException("GameLoaded names another load.");
         session.Stage = ConnectionStage.Game;
+        SendQuickBuyTargets(session);
         // The newcomer sees everyone already on the map, and everyone sees the newcomer.
         foreach (var other in Playing(session))
         {
@@ -80,6 +81,7 @@ internal sealed partial class GameServer
         if (result.Result == MovementResult.Accepted)
             Broadcast(session, NetworkMessageId.ObjectMovement,
                 new ObjectMovementMessage(session.ObjectId, character.X, character.Y, character.Direction, result.Distance, false).Write);
+        CheckNpcRange(session);
     }
 
     /// <summary>A swing at the air: there is nothing to hit on map 0, and no magic is learned.</summary>
@@ -157,6 +159,7 @@ internal sealed partial class GameServer
         EndObservations(session, ObservationEndReason.TargetOffline);
         if (session.Stage == ConnectionStage.Game)
             Broadcast(session, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(session.ObjectId).Write);
+        _npcVisits.Remove(character);
         character.Session = null;
         session.Character = null;
     }
