@@ -1,6 +1,8 @@
-// Stand-in for the PrivoRa game server: talking to the NPC on map 0 (its dialogue pages and their
-// buttons, a guide to a placement) and its services: the shop with Quick Buy, selling with buy-back,
-// and repairs, each priced by Shared's rules (ItemSaleRules, ItemRepairRules, BuyBackRules).
+// Stand-in for the PrivoRa game server: talking to the NPCs (dialogue pages and their buttons, a
+// guide to another NPC's placement) and their services: the shop with Quick Buy, selling with
+// buy-back, and repairs, priced by Shared's rules (ItemSaleRules, ItemRepairRules, BuyBackRules).
+// For other jobs (town work): QuickBuyPreview, QuickBuy, SellItems, SellableItems, RepairItems and
+// RepairableItems do the work for a character and leave telling the client to the caller.
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 
@@ -8,24 +10,33 @@ namespace PrivoRa.GameServer;
 
 internal sealed partial class GameServer
 {
-    /// <summary>How far (in cells, either axis) a character may stand from the NPC it talks to.</summary>
-    private const int NpcRange = 20;
+    /// <summary>How far (in cells, on either axis) a character may stand from the NPC it talks to.</summary>
+    private const int NpcRange = 10;
+    /// <summary>The client takes at most 20 stacks of an item in one purchase or Quick Buy target.</summary>
+    private const int MaximumPurchaseStacks = 20;
     private const long ShopId = 1;
-    private const string ShopName = "Void Goods";
-    /// <summary>The shop's goods: item definition ids, and whether Quick Buy may restock them.</summary>
-    private static readonly (long ItemDefinitionId, bool CanQuickBuy)[] ShopGoods = [];
+    private const string ShopName = "Town Goods";
+    /// <summary>The one quick-sell filter the sell window is given: the default, which marks nothing.</summary>
+    private static readonly ItemFilterSummary QuickSellFilter = new(1, "Default", true);
+
+    /// <summary>The shop's goods (every NPC's shop is this one): item definition ids, and whether Quick Buy restocks them.</summary>
+    internal static readonly (long ItemDefinitionId, bool CanQuickBuy)[] ShopGoods =
+    [
+        (Content.HealthPotionId, true),
+        (Content.ManaPotionId, true),
+        (Content.WoodenSwordId, false),
+    ];
 
     private readonly Dictionary<Character, NpcVisit> _npcVisits = [];
-    /// <summary>Per character, the items sold and kept for buy-back (with their sale price), oldest first.</summary>
-    private readonly Dictionary<Character, List<ItemInstanceDefinition>> _buyBack = [];
+    /// <summary>Per character, the items sold and kept for buy-back with the unit price they sold at, oldest first.</summary>
+    private readonly Dictionary<Character, List<(ItemInstance Item, long UnitPrice)>> _buyBack = [];
     /// <summary>Per character, the Quick Buy target amount per item definition.</summary>
     private readonly Dictionary<Character, Dictionary<long, int>> _quickBuyTargets = [];
 
-    /// <summary>The NPC a character talks to and the one service of it that is open.</summary>
-    private sealed class NpcVisit(long objectId)
+    /// <summary>The NPC a character talks to, the page it was shown last and the one service of it that is open.</summary>
+    private sealed class NpcVisit(Npc npc)
     {
-        public long ObjectId { get; } = objectId;
-        /// <summary>The dialogue page shown last, whose buttons the client may press.</summary>
+        public Npc Npc { get; } = npc;
         public int Page { get; set; }
         public NpcService Service { get; set; }
     }
@@ -33,45 +44,52 @@ internal sealed partial class GameServer
     /// <summary>A dialogue button: it shows another page, opens a service, or guides to a placement.</summary>
     private readonly record struct NpcChoice(int ButtonId, string Text, int Page = -1, NpcService Service = NpcService.None, long GuidePlacementId = 0);
 
-    private sealed record NpcDialoguePage(string Text, NpcChoice[] Choices);
+    private const int MainPage = 0, DirectionsPage = 1;
 
-    private static readonly NpcDialoguePage[] NpcPages =
-    [
-        new("Welcome to the Void, traveller. I trade in what little drifts in here.",
+    private static string NpcPageText(int page) => page == MainPage
+        ? "Welcome to the town, traveller. What do you need?"
+        : "Lost already? I can show you the way.";
+
+    /// <summary>The main page opens the services; the directions page guides to each other NPC.</summary>
+    private static NpcChoice[] NpcChoices(int page, Npc npc) => page == MainPage
+        ?
         [
             new(1, "Buy goods", Service: NpcService.Buy),
             new(2, "Sell items", Service: NpcService.Sell),
             new(3, "Repair gear", Service: NpcService.Repair),
-            new(4, "Ask for directions", Page: 1)
-        ]),
-        new("Lost already? I can show you the way.",
+            new(4, "Ask for directions", Page: DirectionsPage),
+        ]
+        :
         [
-            new(5, "Take me there", GuidePlacementId: 0),
-            new(6, "Back", Page: 0)
-        ])
-    ];
+            .. Content.NpcPlacements.Where(placement => placement.Enabled && placement.Id != npc.Placement.Id)
+                .Select(placement => new NpcChoice(10 + (int)placement.Id, $"Take me to the {placement.EnglishName}", GuidePlacementId: placement.Id)),
+            new(5, "Back", Page: MainPage),
+        ];
 
     private void NpcInteract(Session session, NpcInteractMessage request)
     {
         if (session.Stage != ConnectionStage.Game) return;
         var character = session.Character!;
-        if (FindNpc(request.ObjectId) is not { } npc || !InNpcRange(character, npc))
+        if (_npcs.GetValueOrDefault(request.ObjectId) is not { } npc || !InNpcRange(character, npc))
         {
             Notice(session, "You are too far away to talk to them.");
             return;
         }
         // A new conversation ends the service the last one had open.
         CloseNpcService(session);
-        _npcVisits[character] = new NpcVisit(npc.ObjectId);
-        SendNpcPage(session, 0);
+        _npcVisits[character] = new NpcVisit(npc);
+        SendNpcPage(session, MainPage);
     }
 
     private void NpcButton(Session session, NpcButtonMessage request)
     {
-        if (CurrentNpcVisit(session) is not { } visit) return;
-        var choice = NpcPages[visit.Page].Choices.FirstOrDefault(value => value.ButtonId == request.ButtonId);
-        if (choice.ButtonId == 0)
-            throw new InvalidDataException($"NPC button {request.ButtonId} is not on the page shown.");
+        // A click that crossed the end of the conversation, or a page change, is stale: nothing to do.
+        if (CurrentNpcVisit(session) is not { } visit
+            || NpcChoices(visit.Page, visit.Npc).FirstOrDefault(value => value.ButtonId == request.ButtonId) is not { ButtonId: > 0 } choice)
+        {
+            session.Log($"NPC button {request.ButtonId} is not on the page shown; ignored");
+            return;
+        }
         if (choice.Page >= 0)
             SendNpcPage(session, choice.Page);
         else if (choice.GuidePlacementId != 0)
@@ -90,28 +108,32 @@ internal sealed partial class GameServer
     private void CheckNpcRange(Session session)
     {
         var character = session.Character!;
-        if (_npcVisits.TryGetValue(character, out var visit) && (FindNpc(visit.ObjectId) is not { } npc || !InNpcRange(character, npc)))
-            EndNpcVisit(session);
+        if (_npcVisits.TryGetValue(character, out var visit) && !InNpcRange(character, visit.Npc))
+        {
+            CloseNpcService(session);
+            _npcVisits.Remove(character);
+            session.Send(NetworkMessageId.NpcDialogueClosed, default(NpcDialogueCloseMessage).Write);
+        }
     }
 
     private void SendNpcPage(Session session, int page)
     {
         var visit = _npcVisits[session.Character!];
         visit.Page = page;
-        var segments = new List<NpcPageSegment> { new(NpcPages[page].Text, 0) };
-        foreach (var choice in NpcPages[page].Choices)
+        var segments = new List<NpcPageSegment> { new(NpcPageText(page), 0) };
+        foreach (var choice in NpcChoices(page, visit.Npc))
         {
             segments.Add(new("\n", 0));
             segments.Add(new(choice.Text, choice.ButtonId));
         }
-        session.Send(NetworkMessageId.NpcPage, new NpcPageMessage(visit.ObjectId, FindNpc(visit.ObjectId)!.Name, segments).Write);
+        session.Send(NetworkMessageId.NpcPage, new NpcPageMessage(visit.Npc.ObjectId, visit.Npc.Placement.EnglishName, segments).Write);
     }
 
+    /// <summary>Opens the service's window; the one open before is closed first.</summary>
     private void OpenNpcService(Session session, NpcVisit visit, NpcService service)
     {
         if (visit.Service != service) CloseNpcService(session);
         visit.Service = service;
-        var character = session.Character!;
         switch (service)
         {
             case NpcService.Buy:
@@ -127,7 +149,7 @@ internal sealed partial class GameServer
         }
     }
 
-    /// <summary>Closes the service window the conversation has open, as the client closes each.</summary>
+    /// <summary>Closes the service window the conversation has open, with the message the client closes it by.</summary>
     private void CloseNpcService(Session session)
     {
         if (!_npcVisits.TryGetValue(session.Character!, out var visit)) return;
@@ -146,31 +168,23 @@ internal sealed partial class GameServer
         visit.Service = NpcService.None;
     }
 
-    /// <summary>Walking away ends the open service and then the conversation.</summary>
-    private void EndNpcVisit(Session session)
-    {
-        CloseNpcService(session);
-        _npcVisits.Remove(session.Character!);
-        session.Send(NetworkMessageId.NpcDialogueClosed, default(NpcDialogueCloseMessage).Write);
-    }
-
-    /// <summary>The conversation of this character, if its NPC is still in range; otherwise it ends.</summary>
     private NpcVisit? CurrentNpcVisit(Session session)
     {
         CheckNpcRange(session);
         return _npcVisits.GetValueOrDefault(session.Character!);
     }
 
-    /// <summary>The open service a request belongs to; a request for a service that is not open gets a notice.</summary>
+    /// <summary>Whether the service is open in the character's conversation; a request for one that is not gets a notice.</summary>
     private bool NpcServiceOpen(Session session, NpcService service)
     {
         if (CurrentNpcVisit(session)?.Service == service) return true;
-        Notice(session, "Talk to the merchant first.");
+        Notice(session, "Talk to a merchant first.");
         return false;
     }
 
-    private static bool InNpcRange(Character character, NpcPlacement npc) =>
-        Math.Max(Math.Abs(character.X - npc.X), Math.Abs(character.Y - npc.Y)) <= NpcRange;
+    private static bool InNpcRange(Character character, Npc npc) =>
+        character.MapId == npc.Placement.MapId
+        && Math.Max(Math.Abs(character.X - npc.Placement.X), Math.Abs(character.Y - npc.Placement.Y)) <= NpcRange;
 
     private void SendShopState(Session session)
     {
@@ -186,11 +200,16 @@ internal sealed partial class GameServer
     }
 
     /// <summary>
-    /// As many as the bag has room for, up to the 20 stacks the client takes in one purchase; the
-    /// gold is checked when buying, so a purchase past it is refused rather than hidden.
+    /// As many as the bag has room for, up to 20 stacks. Gold is checked when buying, so a purchase
+    /// past it is refused rather than hidden.
     /// </summary>
-    private int PurchaseLimit(Character character, ItemDefinition definition) =>
-        (int)Math.Min(20L * definition.StackSize, BagRoom(character, definition));
+    private static int PurchaseLimit(Character character, ItemDefinition definition) =>
+        (int)Math.Min((long)MaximumPurchaseStacks * definition.StackSize, BagRoom(character, definition));
+
+    /// <summary>How many of the definition the bag takes: the room left in its stacks and a full stack per free slot.</summary>
+    private static long BagRoom(Character character, ItemDefinition definition) =>
+        Bag(character).Where(stack => CanStack(stack, definition)).Sum(stack => (long)definition.StackSize - stack.Amount)
+            + (long)FreeBagSlots(character).Count() * definition.StackSize;
 
     private void NpcShopBuy(Session session, NpcShopBuyMessage request)
     {
@@ -202,16 +221,14 @@ internal sealed partial class GameServer
     private void NpcQuickBuyTarget(Session session, NpcQuickBuyTargetMessage request)
     {
         if (!NpcServiceOpen(session, NpcService.Buy)) return;
-        var character = session.Character!;
+        var targets = QuickBuyTargets(session.Character!);
         if (!ShopGoods.Any(good => good.ItemDefinitionId == request.ItemId && good.CanQuickBuy)
-            || request.Target > 20L * ItemDefinitionOf(request.ItemId).StackSize)
-        {
+            || request.Target > (long)MaximumPurchaseStacks * ItemDefinitionOf(request.ItemId).StackSize)
             Notice(session, "That target cannot be kept here.");
-        }
         else if (request.Target == 0)
-            QuickBuyTargets(character).Remove(request.ItemId);
+            targets.Remove(request.ItemId);
         else
-            QuickBuyTargets(character)[request.ItemId] = request.Target;
+            targets[request.ItemId] = request.Target;
         SendQuickBuyTargets(session);
         SendShopState(session);
     }
@@ -231,7 +248,7 @@ internal sealed partial class GameServer
         FinishPurchase(session, request.ShopId != ShopId ? "That shop is not open." : QuickBuy(session.Character!, request.Items));
     }
 
-    /// <summary>After a purchase or its refusal: the bag (when bought) and the shop as they are now.</summary>
+    /// <summary>After a purchase, or its refusal: the bag when bought, and the shop as it is now.</summary>
     private void FinishPurchase(Session session, string? refusal)
     {
         if (refusal is null)
@@ -242,8 +259,8 @@ internal sealed partial class GameServer
     }
 
     /// <summary>
-    /// What Quick Buy would buy now: for each Quick Buy good, the amount missing to its target in
-    /// the bag, as far as bag room and gold go.
+    /// What Quick Buy would buy now: of each Quick Buy good, what the bag lacks of its target, as far
+    /// as bag room and gold go.
     /// </summary>
     internal IReadOnlyList<NpcQuickBuyPreviewEntry> QuickBuyPreview(Character character)
     {
@@ -253,23 +270,24 @@ internal sealed partial class GameServer
         foreach (var good in ShopGoods.Where(good => good.CanQuickBuy))
         {
             var definition = ItemDefinitionOf(good.ItemDefinitionId);
-            var amount = Math.Min(targets.GetValueOrDefault(definition.Id) - BagAmount(character, definition.Id), PurchaseLimit(character, definition));
-            if (definition.Price > 0) amount = (int)Math.Min(amount, gold / definition.Price);
+            var lacking = targets.GetValueOrDefault(definition.Id) - Bag(character).Where(item => item.DefinitionId == definition.Id).Sum(item => (long)item.Amount);
+            var amount = Math.Min(lacking, PurchaseLimit(character, definition));
+            if (definition.Price > 0) amount = Math.Min(amount, gold / definition.Price);
             if (amount <= 0) continue;
-            items.Add(new(definition.Id, amount, definition.Price, definition.Price * amount));
+            items.Add(new(definition.Id, (int)amount, definition.Price, definition.Price * amount));
             gold -= definition.Price * amount;
         }
         return items;
     }
 
-    /// <summary>Buys confirmed Quick Buy rows; null when bought, else why not (nothing is bought then).</summary>
+    /// <summary>Buys Quick Buy rows as confirmed; null when bought, else why not (and nothing is bought).</summary>
     internal string? QuickBuy(Character character, IReadOnlyList<NpcQuickBuyConfirmEntry> items) =>
         BuyGoods(character, items, quickBuy: true);
 
     private string? BuyGoods(Character character, IReadOnlyList<NpcQuickBuyConfirmEntry> items, bool quickBuy)
     {
-        var definitions = new List<(ItemDefinition Definition, int Amount)>();
         long total = 0;
+        var slots = 0L;
         foreach (var item in items)
         {
             if (!ShopGoods.Any(good => good.ItemDefinitionId == item.ItemId && (good.CanQuickBuy || !quickBuy)))
@@ -277,20 +295,24 @@ internal sealed partial class GameServer
             var definition = ItemDefinitionOf(item.ItemId);
             // A price the client saw before a change is not honoured.
             if (item.UnitPrice != definition.Price) return $"The price of {definition.Name} has changed.";
-            if (item.Amount > 20L * definition.StackSize) return $"That is more {definition.Name} than one purchase takes.";
+            if (item.Amount > (long)MaximumPurchaseStacks * definition.StackSize) return $"That is more {definition.Name} than one purchase takes.";
             try { total = checked(total + definition.Price * item.Amount); }
             catch (OverflowException) { return "You do not have enough gold."; }
-            definitions.Add((definition, item.Amount));
+            // The free slots this good needs once its own stacks are full.
+            var stackRoom = BagRoom(character, definition) - (long)FreeBagSlots(character).Count() * definition.StackSize;
+            slots += (Math.Max(0, item.Amount - stackRoom) + definition.StackSize - 1) / definition.StackSize;
         }
         if (total > character.Gold) return "You do not have enough gold.";
-        if (!TryAddToBag(character, definitions)) return "Your bag has no room for that.";
-        character.Gold -= total;
+        if (slots > FreeBagSlots(character).Count()) return "Your bag has no room for that.";
+        foreach (var item in items)
+            TryAddToBag(character, ItemDefinitionOf(item.ItemId), item.Amount);
+        ChangeGold(character, -total);
         return null;
     }
 
     private void SendQuickBuyTargets(Session session) =>
         session.Send(NetworkMessageId.QuickBuyTargetsSnapshot, new QuickBuyTargetsSnapshotMessage(
-            QuickBuyTargets(session.Character!).Select(target => new QuickBuyTargetSnapshotEntry(target.Key, target.Value)).ToArray()).Write);
+            [.. QuickBuyTargets(session.Character!).Select(target => new QuickBuyTargetSnapshotEntry(target.Key, target.Value))]).Write);
 
     private Dictionary<long, int> QuickBuyTargets(Character character) =>
         _quickBuyTargets.TryGetValue(character, out var targets) ? targets : _quickBuyTargets[character] = [];
@@ -299,13 +321,15 @@ internal sealed partial class GameServer
     {
         var character = session.Character!;
         var targets = QuickBuyTargets(character);
-        var items = BagItems(character)
-            .Where(item => SalePrice(item) > 0 && (ItemDefinitionOf(item.ItemDefinitionId).Restrictions & ItemRestrictions.CannotSell) == 0)
-            .Select(item => new NpcSellItemEntry(item.Id, SalePrice(item), QuickSellMode.Never, targets.GetValueOrDefault(item.ItemDefinitionId)))
+        var items = SellableItems(character)
+            .Select(item => new NpcSellItemEntry(item.Id, SalePrice(item), QuickSellMode.Never, targets.GetValueOrDefault(item.DefinitionId)))
             .ToArray();
-        // One quick-sell filter, the default, which marks nothing for sale.
-        session.Send(NetworkMessageId.NpcSellState, new NpcSellStateMessage(character.Gold, 1, [new ItemFilterSummary(1, "Default", true)], items).Write);
+        session.Send(NetworkMessageId.NpcSellState, new NpcSellStateMessage(character.Gold, QuickSellFilter.Id, [QuickSellFilter], items).Write);
     }
+
+    /// <summary>The bag items a merchant buys: priced above zero and not restricted from sale (locked ones are listed, and refused).</summary>
+    internal static IEnumerable<ItemInstance> SellableItems(Character character) =>
+        Bag(character).Where(item => SalePrice(item) > 0 && (item.Definition.Restrictions & ItemRestrictions.CannotSell) == 0);
 
     private void NpcSellItems(Session session, NpcSellItemsMessage request)
     {
@@ -321,76 +345,51 @@ internal sealed partial class GameServer
 
     /// <summary>
     /// Sells bag items at ItemSaleRules' price and keeps them for buy-back; null when sold, else
-    /// why not (nothing is sold then).
+    /// why not (and nothing is sold).
     /// </summary>
     internal string? SellItems(Character character, IReadOnlyList<NpcSellSelection> selections)
     {
-        var sold = new List<(InventoryItemSnapshot Item, int Amount, long UnitPrice)>();
         long total = 0;
         foreach (var selection in selections)
         {
-            if (BagItems(character).FirstOrDefault(item => item.Id == selection.ItemId) is not { Id: > 0 } item || selection.Amount > item.Amount)
+            if (Bag(character).FirstOrDefault(item => item.Id == selection.ItemId) is not { } item || selection.Amount > item.Amount)
                 return "That item is no longer in your bag.";
-            var definition = ItemDefinitionOf(item.ItemDefinitionId);
-            if (item.IsLocked) return $"{definition.Name} is locked and cannot be sold.";
-            var price = SalePrice(item);
-            if (price <= 0 || (definition.Restrictions & ItemRestrictions.CannotSell) != 0) return $"{definition.Name} cannot be sold.";
-            try { total = checked(total + price * selection.Amount); _ = checked(character.Gold + total); }
+            if (item.IsLocked) return $"{item.Definition.Name} is locked and cannot be sold.";
+            if (!SellableItems(character).Contains(item)) return $"{item.Definition.Name} cannot be sold.";
+            try { total = checked(total + SalePrice(item) * selection.Amount); _ = checked(character.Gold + total); }
             catch (OverflowException) { return "You cannot carry that much gold."; }
-            sold.Add((item, selection.Amount, price));
         }
         var buyBack = BuyBackItems(character);
-        foreach (var (item, amount, price) in sold)
+        foreach (var selection in selections)
         {
-            RemoveFromBag(character, item.Id, amount);
-            // A part of a stack is kept under an id of its own; the rest stays in the bag.
-            buyBack.Add(new(amount == item.Amount ? item.Id : NewItemId(), item.ItemDefinitionId, ItemOwnerType.AccountBuyBack,
-                character.Id, 0, amount, item.CurrentDurability, item.Colour, item.AddedStats, item.EnhancementStats, item.IsLocked,
-                price, item.Progress));
+            var price = SalePrice(Bag(character).First(item => item.Id == selection.ItemId));
+            var sold = TakeFromBag(character, selection.ItemId, selection.Amount)!;
+            sold.Owner = ItemOwnerType.AccountBuyBack;
+            buyBack.Add((sold, price));
         }
-        // The oldest sales go once more are kept than BuyBackRules allows.
+        // Once more are kept than BuyBackRules allows, the oldest sales go.
         if (buyBack.Count > BuyBackRules.MaximumItems)
             buyBack.RemoveRange(0, buyBack.Count - BuyBackRules.MaximumItems);
-        character.Gold += total;
+        ChangeGold(character, total);
         return null;
     }
 
-    private long SalePrice(InventoryItemSnapshot item) =>
-        ItemSaleRules.GetUnitPrice(ItemDefinitionOf(item.ItemDefinitionId), item.CurrentDurability, Stats.Combine(item.AddedStats, item.EnhancementStats));
+    private static long SalePrice(ItemInstance item) =>
+        ItemSaleRules.GetUnitPrice(item.Definition, item.Durability, Modifications(item));
 
     private void SendBuyBackState(Session session)
     {
         var character = session.Character!;
-        var items = BuyBackItems(character).Select((item, slot) => new NpcBuyBackItemEntry(item.Id, item.ItemDefinitionId, slot,
-            item.Amount, item.CurrentDurability, item.Colour, item.AddedStats, item.EnhancementStats, item.IsLocked,
-            item.BuyBackUnitPrice, item.Progress)).ToArray();
+        var items = BuyBackItems(character).Select((kept, slot) => new NpcBuyBackItemEntry(kept.Item.Id, kept.Item.DefinitionId, slot,
+            kept.Item.Amount, kept.Item.Durability, kept.Item.Colour, kept.Item.AddedStats, kept.Item.EnhancementStats, kept.Item.IsLocked,
+            kept.UnitPrice, kept.Item.Progress)).ToArray();
         session.Send(NetworkMessageId.NpcBuyBackState, new NpcBuyBackStateMessage(character.Gold, items).Write);
     }
 
     private void NpcBuyBackPurchase(Session session, NpcBuyBackPurchaseMessage request)
     {
         if (!NpcServiceOpen(session, NpcService.Sell)) return;
-        var character = session.Character!;
-        var buyBack = BuyBackItems(character);
-        var index = buyBack.FindIndex(item => item.Id == request.ItemId);
-        string? refusal = index < 0 || request.Amount > buyBack[index].Amount ? "That item is no longer kept for you."
-            : buyBack[index].BuyBackUnitPrice * request.Amount > character.Gold ? "You do not have enough gold."
-            : null;
-        if (refusal is null)
-        {
-            var item = buyBack[index];
-            var returned = request.Amount == item.Amount ? item : item with { Id = NewItemId(), Amount = request.Amount };
-            if (!TryReturnToBag(character, returned))
-                refusal = "Your bag has no room for that.";
-            else
-            {
-                character.Gold -= item.BuyBackUnitPrice * request.Amount;
-                if (returned.Id == item.Id)
-                    buyBack.RemoveAt(index);
-                else
-                    buyBack[index] = item with { Amount = item.Amount - request.Amount };
-            }
-        }
+        var refusal = BuyBack(session.Character!, request.ItemId, request.Amount);
         if (refusal is null)
         {
             SendInventory(session);
@@ -402,14 +401,38 @@ internal sealed partial class GameServer
         SendBuyBackState(session);
     }
 
-    private List<ItemInstanceDefinition> BuyBackItems(Character character) =>
+    /// <summary>Returns (part of) a kept item to the bag for the price it sold at; null when bought, else why not.</summary>
+    private string? BuyBack(Character character, long itemId, int amount)
+    {
+        var buyBack = BuyBackItems(character);
+        var index = buyBack.FindIndex(kept => kept.Item.Id == itemId);
+        if (index < 0 || amount > buyBack[index].Item.Amount) return "That item is no longer kept for you.";
+        var (item, price) = buyBack[index];
+        if (price * amount > character.Gold) return "You do not have enough gold.";
+        if (!CanAddToBag(character, item.Definition, amount)) return "Your bag has no room for that.";
+        var returned = item;
+        if (amount < item.Amount)
+        {
+            item.Amount -= amount;
+            returned = NewItem(item.Definition, amount);
+            (returned.Durability, returned.Colour, returned.AddedStats, returned.EnhancementStats, returned.Progress) =
+                (item.Durability, item.Colour, item.AddedStats, item.EnhancementStats, item.Progress);
+        }
+        else
+            buyBack.RemoveAt(index);
+        TryAddToBag(character, returned);
+        ChangeGold(character, -price * amount);
+        return null;
+    }
+
+    private List<(ItemInstance Item, long UnitPrice)> BuyBackItems(Character character) =>
         _buyBack.TryGetValue(character, out var items) ? items : _buyBack[character] = [];
 
     private void SendRepairState(Session session)
     {
         var character = session.Character!;
         var items = RepairableItems(character)
-            .Select(item => new NpcRepairItemEntry(item.Id, item.OwnerType, item.CurrentDurability, RepairCost(item)))
+            .Select(item => new NpcRepairItemEntry(item.Id, item.Owner, item.Durability, RepairCost(item)))
             .ToArray();
         session.Send(NetworkMessageId.NpcRepairState, new NpcRepairStateMessage(character.Gold, items).Write);
     }
@@ -425,42 +448,39 @@ internal sealed partial class GameServer
         SendRepairState(session);
     }
 
+    /// <summary>Bag and worn items below their full durability that ItemRepairRules lets be repaired.</summary>
+    internal static IEnumerable<ItemInstance> RepairableItems(Character character) =>
+        character.Items.Where(item => item.Owner is ItemOwnerType.CharacterInventory or ItemOwnerType.CharacterEquipment
+            && ItemRepairRules.CanRepair(item.Definition, item.Durability, Modifications(item)));
+
     /// <summary>
-    /// Repairs bag and worn items to full for ItemRepairRules' price; null when repaired, else why
-    /// not (nothing is repaired then).
+    /// Repairs bag and worn items to their full durability for ItemRepairRules' price; null when
+    /// repaired, else why not (and nothing is repaired).
     /// </summary>
     internal string? RepairItems(Character character, IReadOnlyList<NpcRepairSelection> selections)
     {
-        var repairable = RepairableItems(character).ToList();
-        var chosen = new List<RepairableItem>();
+        var chosen = new List<ItemInstance>();
+        long total = 0;
         foreach (var selection in selections)
         {
-            if (repairable.FirstOrDefault(item => item.Id == selection.ItemId && item.OwnerType == selection.OwnerType) is not { } item)
+            if (RepairableItems(character).FirstOrDefault(item => item.Id == selection.ItemId && item.Owner == selection.OwnerType) is not { } item)
                 return "That item needs no repair.";
+            try { total = checked(total + RepairCost(item)); }
+            catch (OverflowException) { return "You do not have enough gold."; }
             chosen.Add(item);
         }
-        long total = 0;
-        try { total = chosen.Aggregate(0L, (sum, item) => checked(sum + RepairCost(item))); }
-        catch (OverflowException) { return "You do not have enough gold."; }
         if (total > character.Gold) return "You do not have enough gold.";
         foreach (var item in chosen)
-            SetDurability(character, item.Id, item.OwnerType,
-                WeaponRefineRules.MaximumDurability(ItemDefinitionOf(item.ItemDefinitionId), Stats.Combine(item.AddedStats, item.EnhancementStats)));
-        character.Gold -= total;
+            item.Durability = WeaponRefineRules.MaximumDurability(item.Definition, Modifications(item));
+        ChangeGold(character, -total);
         return null;
     }
 
-    private sealed record RepairableItem(long Id, ItemOwnerType OwnerType, long ItemDefinitionId, int CurrentDurability, Stats AddedStats, Stats EnhancementStats);
+    private static long RepairCost(ItemInstance item) =>
+        ItemRepairRules.GetRepairCost(item.Definition, item.Durability, Modifications(item));
 
-    /// <summary>Bag and worn items below their full durability that ItemRepairRules lets be repaired.</summary>
-    private IEnumerable<RepairableItem> RepairableItems(Character character) =>
-        BagItems(character).Select(item => new RepairableItem(item.Id, ItemOwnerType.CharacterInventory, item.ItemDefinitionId, item.CurrentDurability, item.AddedStats, item.EnhancementStats))
-            .Concat(EquippedItems(character).Select(item => new RepairableItem(item.Id, ItemOwnerType.CharacterEquipment, item.ItemDefinitionId, item.CurrentDurability, item.AddedStats, item.EnhancementStats)))
-            .Where(item => ItemRepairRules.CanRepair(ItemDefinitionOf(item.ItemDefinitionId), item.CurrentDurability, Stats.Combine(item.AddedStats, item.EnhancementStats)));
+    /// <summary>What the item's own stats add to its definition, as the client prices and repairs it.</summary>
+    private static Stats Modifications(ItemInstance item) => PrivoRa.Shared.Stats.Combine(item.AddedStats, item.EnhancementStats);
 
-    private long RepairCost(RepairableItem item) =>
-        ItemRepairRules.GetRepairCost(ItemDefinitionOf(item.ItemDefinitionId), item.CurrentDurability, Stats.Combine(item.AddedStats, item.EnhancementStats));
-
-    private int BagAmount(Character character, long itemDefinitionId) =>
-        (int)Math.Min(int.MaxValue, BagItems(character).Where(item => item.ItemDefinitionId == itemDefinitionId).Sum(item => (long)item.Amount));
+    private static ItemDefinition ItemDefinitionOf(long itemDefinitionId) => ItemCatalog.First(definition => definition.Id == itemDefinitionId);
 }
