@@ -234,7 +234,7 @@ internal sealed class NpcWindow : GameFloatingWindow, IDisposable
         return (
             UiWindowChrome.CreateTitleStyle(renderer,language,false),
             renderer.CreateTextStyle(language.Locale,ContentInset,TextAlignment.Leading,
-                language.ReadingDirection,fontWeight:FontWeight.Normal),
+                language.ReadingDirection,ParagraphAlignment.Near,FontWeight.Normal),
             renderer.CreateTextStyle(language.Locale,ContentInset,TextAlignment.Center,
                 language.ReadingDirection,ParagraphAlignment.Center,FontWeight.Normal));
     }

@@ -2123,6 +2123,7 @@ internal sealed partial class MapRenderer : IDisposable
                 break;
             }
             case MonsterObject:
+            case NpcObject:
             case FloorItemObject:
             case CompanionObject:
                 break;
