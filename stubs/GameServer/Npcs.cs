@@ -110,6 +110,7 @@ internal sealed partial class GameServer
         var character = session.Character!;
         if (_npcVisits.TryGetValue(character, out var visit) && !InNpcRange(character, visit.Npc))
         {
+            session.Log($"out of the {visit.Npc.Placement.EnglishName}'s range: {visit.Service} and the conversation end");
             CloseNpcService(session);
             _npcVisits.Remove(character);
             session.Send(NetworkMessageId.NpcDialogueClosed, default(NpcDialogueCloseMessage).Write);
