@@ -335,12 +335,12 @@ internal sealed partial class GameServer
     private void NpcSellItems(Session session, NpcSellItemsMessage request)
     {
         if (!NpcServiceOpen(session, NpcService.Sell)) return;
-        if (SellItems(session.Character!, request.Items) is { } refusal)
-            Notice(session, refusal);
-        else
-            SendInventory(session);
-        // The sell window waits for this state, sold or not.
+        var refusal = SellItems(session.Character!, request.Items);
+        if (refusal is not null) Notice(session, refusal);
+        // The sell window waits for this state, sold or not. It goes before the bag: the window
+        // draws its tray from the bag, and the sold items leave the tray with this state.
         SendSellState(session);
+        if (refusal is null) SendInventory(session);
         SendBuyBackState(session);
     }
 

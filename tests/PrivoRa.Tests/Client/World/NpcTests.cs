@@ -2,6 +2,7 @@ using System.Collections;
 using System.Drawing;
 using System.Reflection;
 using System.Windows.Forms;
+using PrivoRa.AssetLibrary.Runtime;
 using PrivoRa.Client;
 using PrivoRa.Client.Audio;
 using PrivoRa.Client.Graphics;
@@ -31,6 +32,7 @@ public sealed class NpcTests : IDisposable
     private readonly StandInServer _server = new();
     private readonly MainForm _form = new();
     private GameScene _scene = null!;
+    private readonly HashSet<string> _received = [];
 
     public void Dispose()
     {
@@ -38,6 +40,131 @@ public sealed class NpcTests : IDisposable
         _form.Dispose();
         _audio.Dispose();
         _graphics.Dispose();
+    }
+
+    [Fact]
+    public void Dialogue_AClickOnTheNpcOpensItsFirstPage_AButtonTheNext_AndClosingIsAnswered()
+    {
+        EnterGame("dia@example.com");
+        TalkTo("Merchant");
+        Assert.Contains("Ask for directions", PageText());
+
+        PressChoice("Ask for directions");
+        PumpUntil(() => PageText().Contains("Take me to the Smith"));
+        PressChoice("Back");
+        PumpUntil(() => PageText().Contains("Buy goods"));
+
+        // Esc closes the dialogue; the client tells the server, which answers NpcDialogueClosed.
+        _scene.CloseWindows();
+        PumpUntil(() => Received("NpcDialogueClosed"));
+        Assert.False(Window<NpcWindow>("_npcWindow").IsOpen);
+    }
+
+    [Fact]
+    public void GuideAndLeaving_TheCharacterWalksToTheNamedNpc_AndWalkingAwayClosesTheShopAndTheDialogue()
+    {
+        EnterGame("gui@example.com");
+        TalkTo("Merchant");
+        PressChoice("Buy goods");
+        PumpUntil(() => Window<NpcShopWindow>("_npcShopWindow").IsOpen);
+        PressChoice("Ask for directions");
+        PumpUntil(() => PageText().Contains("Take me to the Smith"));
+
+        PressChoice("Take me to the Smith");
+        var smith = Objects().OfType<NpcObject>().Single(npc => npc.Name == "Smith");
+        PumpUntil(() => Distance(User().Location, smith.Location) <= 1);
+        // Out of the Merchant's range the server closed the shop, then the conversation.
+        Assert.True(Received("NpcShopClosed") && Received("NpcDialogueClosed"));
+        Assert.False(Window<NpcShopWindow>("_npcShopWindow").IsOpen);
+        Assert.False(Window<NpcWindow>("_npcWindow").IsOpen);
+    }
+
+    [Fact]
+    public void Shop_BuyingTakesThePriceAndFillsTheBag_AndMoreThanTheGoldPaysForIsRefused()
+    {
+        EnterGame("sho@example.com");
+        TalkTo("Merchant");
+        PressChoice("Buy goods");
+        var shop = Window<NpcShopWindow>("_npcShopWindow");
+        PumpUntil(() => shop.IsOpen);
+        var gold = Inventory().Gold;
+        var potion = Definition("Health Potion");
+        var carried = Carried(potion.Id);
+
+        Press(shop, "Buy", potion.Id);
+        PumpUntil(() => Carried(potion.Id) == carried + 1);
+        Assert.Equal(gold - potion.Price, Inventory().Gold);
+
+        // The most the bag takes costs more than the gold left: nothing is bought.
+        Press(shop, "QuantityMaximum");
+        Press(shop, "Buy", potion.Id);
+        PumpUntil(() => ChatLines().Contains("You do not have enough gold."));
+        Assert.Equal((gold - potion.Price, carried + 1), (Inventory().Gold, Carried(potion.Id)));
+    }
+
+    [Fact]
+    public void QuickBuy_ATargetIsKept_AndQuickBuyTopsTheBagUpToIt()
+    {
+        EnterGame("qui@example.com");
+        TalkTo("Merchant");
+        PressChoice("Buy goods");
+        var shop = Window<NpcShopWindow>("_npcShopWindow");
+        PumpUntil(() => shop.IsOpen);
+        var gold = Inventory().Gold;
+        var potion = Definition("Health Potion");
+        var carried = Carried(potion.Id);
+
+        Press(shop, "OpenSettings");
+        Press(shop, "TargetUpTen");
+        Press(shop, "SaveTarget", potion.Id);
+        PumpUntil(() => Get<Dictionary<long, int>?>(_scene, "_quickBuyTargets") is { } targets && targets.TryGetValue(potion.Id, out var target) && target == 10);
+        Press(shop, "CloseSettings");
+
+        Press(shop, "QuickBuy");
+        PumpUntil(() => Get<NpcQuickBuyPreviewMessage?>(shop, "_quickBuyPreview") is not null);
+        Assert.Equal((potion.Id, 10 - carried), Get<NpcQuickBuyPreviewMessage?>(shop, "_quickBuyPreview")!.Value.Items.Select(item => (item.ItemId, item.Amount)).Single());
+        Press(shop, "ConfirmQuickBuy");
+        PumpUntil(() => Carried(potion.Id) == 10);
+        Assert.Equal(gold - (10 - carried) * potion.Price, Inventory().Gold);
+    }
+
+    [Fact]
+    public void Sell_AnItemPaysItsSalePrice_AndIsKeptForBuyBack()
+    {
+        EnterGame("sel@example.com");
+        TalkTo("Merchant");
+        PressChoice("Sell items");
+        var sell = Window<NpcSellWindow>("_npcSellWindow");
+        PumpUntil(() => sell.IsOpen);
+        var gold = Inventory().Gold;
+        var ruby = Inventory().Items.Single(item => item.ItemDefinitionId == Definition("Ruby").Id);
+
+        Press(sell, "AddItem", ruby.Id);
+        Press(sell, "Sell");
+        PumpUntil(() => !Inventory().TryGetItem(ruby.Id, out _));
+        Assert.Equal(gold + ItemSaleRules.GetUnitPrice(Definition("Ruby"), ruby.CurrentDurability, new Stats()), Inventory().Gold);
+        PumpUntil(() => Get<NpcBuyBackStateMessage?>(Window<NpcBuyBackWindow>("_npcBuyBackWindow"), "_state")?.Items.Any(item => item.ItemId == ruby.Id) == true);
+    }
+
+    [Fact]
+    public void BuyBack_ASoldItemReturnsToTheBagForThePriceItSoldAt()
+    {
+        EnterGame("buy@example.com");
+        TalkTo("Merchant");
+        PressChoice("Sell items");
+        var sell = Window<NpcSellWindow>("_npcSellWindow");
+        var buyBack = Window<NpcBuyBackWindow>("_npcBuyBackWindow");
+        PumpUntil(() => sell.IsOpen);
+        var gold = Inventory().Gold;
+        var ruby = Inventory().Items.Single(item => item.ItemDefinitionId == Definition("Ruby").Id);
+        Press(sell, "AddItem", ruby.Id);
+        Press(sell, "Sell");
+        PumpUntil(() => Get<NpcBuyBackStateMessage?>(buyBack, "_state")?.Items.Count == 1);
+
+        Press(buyBack, "Purchase");
+        PumpUntil(() => Inventory().TryGetItem(ruby.Id, out _));
+        Assert.Equal(gold, Inventory().Gold);
+        PumpUntil(() => Get<NpcBuyBackStateMessage?>(buyBack, "_state")?.Items.Count == 0);
     }
 
     /// <summary>A form connected to the stand-in, signed in, with a new character in the game on map 0.</summary>
@@ -49,6 +176,9 @@ public sealed class NpcTests : IDisposable
         Set("_networkClient", new LoginNetworkClient("127.0.0.1", _server.Port));
         Set("_graphicsDevice", _graphics);
         Set("_audioDevice", _audio);
+        // The dialogue's button sound, read as InitializeClient reads it.
+        using (var interfaceSounds = RuntimeAudioLibrary.Open(Path.Combine(ClientAssetPaths.SoundDirectory, "Shared", "Interface.maau")))
+            Set("_npcButtonSound", interfaceSounds.Read("NpcButton"));
         Set("_mapTextureCache", new MapTextureCache(_graphics, ClientAssetPaths.DataDirectory));
         var login = new LoginScene(_graphics, _audio, new Size(1280, 720), language, false);
         Set("_loginScene", login);
@@ -79,11 +209,67 @@ public sealed class NpcTests : IDisposable
         PumpUntil(() => Objects().OfType<NpcObject>().Any());
     }
 
+    /// <summary>A left click on the NPC's cell, as a player clicks it.</summary>
+    private void TalkTo(string name)
+    {
+        var npc = Objects().OfType<NpcObject>().Single(value => value.Name == name);
+        var renderer = Get<MapRenderer>(_scene, "_renderer");
+        var bounds = _scene.Viewport.Bounds;
+        var point = Enumerable.Range(0, (int)bounds.Width / 8).SelectMany(x => Enumerable.Range(0, (int)bounds.Height / 8)
+                .Select(y => new PointF(bounds.Left + x * 8, bounds.Top + y * 8)))
+            .First(value => renderer.ScreenToCell(value) == npc.Location);
+        Click(point);
+        PumpUntil(() => Window<NpcWindow>("_npcWindow") is { IsOpen: true } window && window.ObjectId == npc.ObjectId);
+    }
+
+    /// <summary>The dialogue page as the window laid it out.</summary>
+    private string PageText() => LayoutText(Get<UiTextLayout>(Window<NpcWindow>("_npcWindow"), "_layout"));
+
+    private static string LayoutText(UiTextLayout layout) =>
+        (string)layout.Layout.GetType().GetProperty("Text", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(layout.Layout)!;
+
+    /// <summary>Clicks the dialogue button with this text where the window drew its first letter.</summary>
+    private void PressChoice(string text)
+    {
+        var window = Window<NpcWindow>("_npcWindow");
+        var layout = Get<UiTextLayout>(window, "_layout");
+        var start = LayoutText(layout).IndexOf(text, StringComparison.Ordinal);
+        Assert.Contains(((IEnumerable)Get<object>(window, "_buttons")).Cast<object>(), button => (int)Property(button, "Start") == start);
+        var content = (RectangleF)typeof(NpcWindow).GetMethod("GetContentBounds", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(window, [])!;
+        var caret = layout.GetCaret(start);
+        Click(new PointF(content.Left + caret.X + 2, content.Top + caret.Y + caret.Height / 2));
+    }
+
+    private T Window<T>(string name) where T : GameFloatingWindow => Get<T>(_scene, name);
+
+    private UserObject User() => Get<UserObject>(_scene, "_user");
+
+    private CharacterInventory Inventory() => Get<CharacterInventory>(_scene, "_inventory");
+
+    private ItemDefinition Definition(string name) => Inventory().Definitions.Single(definition => definition.Name == name);
+
+    private long Carried(long definitionId) => Inventory().Items.Where(item => item.ItemDefinitionId == definitionId).Sum(item => (long)item.Amount);
+
+    private static int Distance(Point a, Point b) => Math.Max(Math.Abs(a.X - b.X), Math.Abs(a.Y - b.Y));
+
+    /// <summary>The system lines the chat window shows.</summary>
+    private IEnumerable<string> ChatLines() =>
+        ((IEnumerable)Get<object>(Get<ChatWindow>(_scene, "_chatWindow"), "_history")).Cast<object>()
+            .Select(line => ((ChatReceivedMessage)Property(line, "Message")).Text);
+
+    /// <summary>Whether the client has received the message (the network diagnostics record each frame in).</summary>
+    private bool Received(string messageId) => _received.Contains(messageId);
+
     private IReadOnlyList<MapObject> Objects() => Get<List<MapObject>>(_scene, "_objects");
 
     private void Pump()
     {
         Call("ProcessNetwork");
+        // The names of the messages dispatched, from the client's own recent network trace.
+        var recent = Get<Queue<string>>(Get<object>("_networkDiagnostics"), "_recent");
+        lock (recent)
+            foreach (var entry in recent.Where(entry => entry.Contains("event=frame.dispatched")))
+                _received.Add(entry.Split(' ').Single(part => part.StartsWith("message=", StringComparison.Ordinal)).Substring(8));
         Call("ProcessGameAction", _scene.Update(ClientFrameTime.Capture(), true, false, false, false));
         _scene.Draw(_graphics);
     }
@@ -103,14 +289,19 @@ public sealed class NpcTests : IDisposable
     {
         _scene.PointerDown(MouseButtons.Left, Point.Round(_scene.Viewport.Scale.ToPhysical(logical)), 1, false, false, false);
         _scene.PointerUp(MouseButtons.Left);
+        // The pointer moves off again, so no item tooltip is asked for.
+        _scene.PointerMove(new Point(5, 200));
     }
 
     /// <summary>Clicks the middle of the button a window drew last for this action (and item).</summary>
     private void Press(GameFloatingWindow window, string action, long itemId = 0)
     {
-        var area = ((IEnumerable)Get<object>(window, "_hitAreas")).Cast<object>().First(value =>
+        _scene.Draw(_graphics);
+        var areas = ((IEnumerable)Get<object>(window, "_hitAreas")).Cast<object>().ToArray();
+        var area = areas.FirstOrDefault(value =>
             Property(value, "Action").ToString() == action && (itemId == 0 || (long)Property(value, "ItemId") == itemId));
-        var local = (RectangleF)Property(area, "LocalBounds");
+        Assert.True(area is not null, $"{action} {itemId} not among {string.Join(", ", areas)}");
+        var local = (RectangleF)Property(area!, "LocalBounds");
         Click(new PointF(window.Bounds.Left + local.Left + local.Width / 2, window.Bounds.Top + local.Top + local.Height / 2));
     }
 
@@ -123,7 +314,7 @@ public sealed class NpcTests : IDisposable
                 && method.GetParameters().Zip(arguments, (parameter, argument) => argument is null
                     || (Nullable.GetUnderlyingType(parameter.ParameterType) ?? parameter.ParameterType).IsInstanceOfType(argument)).All(match => match));
         try { return method.Invoke(_form, arguments); }
-        catch (TargetInvocationException exception) { throw exception.InnerException!; }
+        catch (TargetInvocationException exception) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(exception.InnerException!).Throw(); throw; }
     }
 
     private T Get<T>(string name) => Get<T>(_form, name);
