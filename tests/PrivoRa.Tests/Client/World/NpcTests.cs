@@ -326,3 +326,64 @@ public sealed class NpcTests : IDisposable
     private static FieldInfo Field(Type type, string name) =>
         type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic) ?? Field(type.BaseType!, name);
 }
+
+/// <summary>The prices, limits and checks the NPC services rest on: Shared's rules and messages, and the client's windows.</summary>
+public sealed class NpcRuleTests
+{
+    private static readonly ItemDefinition Sword = World.Item(1, ItemType.Weapon, "Sword", durability: 100) with { Price = 1000 };
+
+    [Fact]
+    public void SalePrice_IsHalf_ScaledByDurabilityBetween75And100Percent_AndRaised10PercentPerAddedStat()
+    {
+        Assert.Equal(500, ItemSaleRules.GetUnitPrice(Sword, 100, new Stats()));
+        Assert.Equal(375, ItemSaleRules.GetUnitPrice(Sword, 0, new Stats()));
+        Assert.Equal(600, ItemSaleRules.GetUnitPrice(Sword, 100, Stats.Parse("MaxDC=1;Luck=1")));
+        // A light keeps its price whatever its durability.
+        Assert.Equal(500, ItemSaleRules.GetUnitPrice(Sword with { Type = ItemType.Light }, 0, new Stats()));
+    }
+
+    [Fact]
+    public void RepairCost_IsHalfTheMissingShare_AtLeastOne_AndNothingForWhatCannotBeRepaired()
+    {
+        Assert.Equal(125, ItemRepairRules.GetRepairCost(Sword, 75, new Stats()));
+        Assert.Equal(150, ItemRepairRules.GetRepairCost(Sword, 75, Stats.Parse("MaxDC=1;Luck=1")));
+        Assert.Equal(1, ItemRepairRules.GetRepairCost(Sword with { Price = 1 }, 99, new Stats()));
+        Assert.Equal(0, ItemRepairRules.GetRepairCost(Sword, 100, new Stats()));
+        // Refined durability raises the ceiling, so an item at its base durability still needs repair.
+        Assert.True(ItemRepairRules.CanRepair(Sword, 100, Stats.Parse("RefineDurability=20")));
+        Assert.False(ItemRepairRules.CanRepair(Sword with { Type = ItemType.Light }, 50));
+        Assert.False(ItemRepairRules.CanRepair(Sword with { Restrictions = ItemRestrictions.CannotRepair }, 50));
+    }
+
+    [Fact]
+    public void Messages_APageRepeatsNoButton_APreviewCostsNoMoreThanTheGold_AndBuyBackSlotsRunFromZero()
+    {
+        Assert.Throws<InvalidDataException>(() => NpcPageMessage.Read(Shared.Wire.Bytes(
+            new NpcPageMessage(1, "Merchant", [new("Buy", 1), new("Sell", 1)]).Write)));
+        Assert.Equal(2, NpcPageMessage.Read(Shared.Wire.Bytes(
+            new NpcPageMessage(1, "Merchant", [new("Hello", 0), new("\n", 0), new("Buy", 1)]).Write)).Segments.Count(segment => !segment.IsButton));
+        Assert.Throws<InvalidDataException>(() => NpcQuickBuyPreviewMessage.Read(Shared.Wire.Bytes(
+            new NpcQuickBuyPreviewMessage(1, 30, [new(4, 4, 10, 40)], 40).Write)));
+        NpcBuyBackItemEntry Kept(long id, int slot) => new(id, 8, slot, 1, 0, 0, new Stats(), new Stats(), false, 100);
+        Assert.Throws<InvalidDataException>(() => NpcBuyBackStateMessage.Read(Shared.Wire.Bytes(
+            new NpcBuyBackStateMessage(0, [Kept(1, 0), Kept(2, 2)]).Write)));
+    }
+
+    [Fact]
+    public void Windows_RefuseAShopPastTwentyStacks_ASaleOfAnItemNotCarried_AndARepairOfAnItemNotHeld()
+    {
+        using var graphics = new GraphicsDevice(0, new Size(1280, 720));
+        var potion = World.Item(4, ItemType.Consumable, "Potion", stackSize: 10);
+        var inventory = World.Inventory([Sword, potion], [World.Carried(10, 4, 0, 5)]);
+        var textures = new ItemTextureCatalog(graphics, ClientAssetPaths.DataDirectory);
+        using var shop = new NpcShopWindow(graphics.Ui, InterfaceLanguage.English, inventory, textures, new UiTextInputScope());
+        using var sell = new NpcSellWindow(graphics.Ui, InterfaceLanguage.English, inventory, textures);
+        using var repair = new NpcRepairWindow(graphics.Ui, InterfaceLanguage.English, inventory, textures);
+
+        Assert.Throws<InvalidDataException>(() => shop.Apply(new NpcShopStateMessage(1, "Shop", 0, [new(4, true, 0, 10, 201)])));
+        shop.Apply(new NpcShopStateMessage(1, "Shop", 0, [new(4, true, 0, 10, 200)]));
+        Assert.Throws<InvalidDataException>(() => shop.Apply(new NpcQuickBuyPreviewMessage(2, 0, [], 0)));
+        Assert.Throws<InvalidDataException>(() => sell.Apply(new NpcSellStateMessage(0, 1, [new(1, "Default", true)], [new(11, 5, QuickSellMode.Never, 0)])));
+        Assert.Throws<InvalidDataException>(() => repair.Apply(new NpcRepairStateMessage(0, [new(11, ItemOwnerType.CharacterInventory, 50, 10)])));
+    }
+}
