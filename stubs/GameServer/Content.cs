@@ -80,12 +80,14 @@ internal static class Content
     public static readonly NpcDefinition[] Npcs =
     [
         new(1, "Merchant", NpcService.Buy, "Welcome, traveller."),
+        new(2, "Smith", NpcService.Repair, "Mind the sparks."),
     ];
 
     /// <summary>Image is the NPC library image (npc.maim).</summary>
     public static readonly NpcPlacementDefinition[] NpcPlacements =
     [
         new(1, true, 1, TownMapId, 20, 16, 0, "Merchant"),
+        new(2, true, 2, TownMapId, 32, 32, 0, "Smith"),
     ];
 
     /// <summary>Count monsters stand within Range of (X, Y) from the start; IntervalMinutes is the wait before one killed returns.</summary>

@@ -56,6 +56,7 @@ internal sealed partial class GameServer
         if (message.LoadId != session.LoadId) throw new InvalidDataException("GameLoaded names another load.");
         session.Stage = ConnectionStage.Game;
         EnterCombat(session);
+        SendQuickBuyTargets(session);
         // The newcomer sees what is on its map, and everyone there sees the newcomer.
         Look(session);
         foreach (var (messageId, write) in View(session))
@@ -88,6 +89,7 @@ internal sealed partial class GameServer
         var landing = portal is { } found ? Landing(found) : null;
         session.Send(NetworkMessageId.MovementResult, (result with { PortalTransitionExpected = landing is not null }).Write);
         if (result.Result != MovementResult.Accepted) return;
+        CheckNpcRange(session);
         if (landing is { } cell)
         {
             ChangeMap(session, portal!.Value.DestinationMapId, cell);
@@ -144,6 +146,7 @@ internal sealed partial class GameServer
         EndObservations(session, ObservationEndReason.TargetOffline);
         if (session.Stage == ConnectionStage.Game)
             Broadcast(session, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(session.ObjectId).Write);
+        _npcVisits.Remove(character);
         character.Session = null;
         session.Character = null;
         UpdateMapPlayers(character.MapId);
