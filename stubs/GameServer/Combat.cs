@@ -300,7 +300,9 @@ internal sealed partial class GameServer
             ObjectCombatAction.Die, CombatElement.None, location).Write);
         attacker.Log($"killed {definition.Name} {monster.ObjectId}");
         var boss = definition.Flags.HasFlag(MonsterFlags.Boss);
-        GainExperience(attacker, MonsterRewardFormulas.GetMonsterExperience(definition.Health, MonsterRewardFormulas.GetMonsterLevel(definition.Level, boss)));
+        var experience = MonsterRewardFormulas.GetMonsterExperience(definition.Health, MonsterRewardFormulas.GetMonsterLevel(definition.Level, boss));
+        GainExperience(attacker, experience);
+        CountKill(attacker, definition, experience);
         // The drops that are not meat fall to the floor with the gold; the meat waits on the corpse for a harvest.
         var drops = Content.Drops.Where(drop => drop.MonsterId == definition.Id && Random.Shared.Next(drop.Chance) == 0).ToArray();
         monster.Harvest = drops.Where(drop => IsMeat(drop.ItemId)).ToList();

@@ -81,6 +81,8 @@ internal static class Content
     [
         new(1, "Merchant", NpcService.Buy, "Welcome, traveller."),
         new(2, "Smith", NpcService.Repair, "Mind the sparks."),
+        new(3, "Trader", NpcService.Sell, "I buy what you bring."),
+        new(4, "Tinker", NpcService.Repair, "Bring me what is worn."),
     ];
 
     /// <summary>Image is the NPC library image (npc.maim).</summary>
@@ -88,6 +90,9 @@ internal static class Content
     [
         new(1, true, 1, TownMapId, 20, 16, 0, "Merchant"),
         new(2, true, 2, TownMapId, 32, 32, 0, "Smith"),
+        // Town work visits the placements in the Town's safe zone: Trader (sell), Tinker (repair), Merchant (buy).
+        new(3, true, 3, TownMapId, 24, 16, 0, "Trader"),
+        new(4, true, 4, TownMapId, 16, 16, 0, "Tinker"),
     ];
 
     /// <summary>Count monsters stand within Range of (X, Y) from the start; IntervalMinutes is the wait before one killed returns.</summary>

@@ -1,5 +1,7 @@
 // Stand-in for the PrivoRa game server: the state kept in memory and the dispatch of each client
-// request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings, Tickets, ItemRequests, Npcs).
+// request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings, Tickets, ItemRequests, Npcs,
+// AutoPlay, ItemFilters).
+using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 
 namespace PrivoRa.GameServer;
@@ -250,6 +252,87 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
             case NetworkMessageId.NpcRepairItems:
                 NpcRepairItems(session, NpcRepairItemsMessage.Read(payload));
                 break;
+            case NetworkMessageId.AutoPotionSettingsChange:
+                ChangeAutoPotion(session, AutoPotionSettingsChangeMessage.Read(payload));
+                break;
+            case NetworkMessageId.AutoReturnSettingsChange:
+                ChangeAutoReturn(session, AutoReturnSettingsChangeMessage.Read(payload));
+                break;
+            case NetworkMessageId.AutoTownSettingsChange:
+                ChangeAutoTown(session, AutoTownSettingsChangeMessage.Read(payload));
+                break;
+            case NetworkMessageId.MonsterTargetPreferenceChange:
+                ChangeTargetPreference(session, MonsterTargetPreferenceChangeMessage.Read(payload));
+                break;
+            case NetworkMessageId.NpcTownWorkAction:
+                TownWork(session, NpcTownWorkActionMessage.Read(payload));
+                break;
+            case NetworkMessageId.ItemFilterOpen:
+                ItemFilterOpenMessage.Read(payload);
+                SendItemFilters(session);
+                break;
+            case NetworkMessageId.DropFilterCreate:
+            {
+                var create = DropFilterCreateMessage.Read(payload);
+                ChangeFilters(session, false, list => CreateFilter(list, create.Name, create.SourceFilterId));
+                break;
+            }
+            case NetworkMessageId.DropFilterRename:
+            {
+                var rename = DropFilterRenameMessage.Read(payload);
+                ChangeFilters(session, false, list => RenameFilter(list, rename.FilterId, rename.Name));
+                break;
+            }
+            case NetworkMessageId.DropFilterSelect:
+            {
+                var select = DropFilterSelectMessage.Read(payload);
+                ChangeFilters(session, false, list => SelectFilter(list, select.FilterId));
+                break;
+            }
+            case NetworkMessageId.DropFilterDelete:
+            {
+                var delete = DropFilterDeleteMessage.Read(payload);
+                ChangeFilters(session, false, list => DeleteFilter(list, delete.FilterId));
+                break;
+            }
+            case NetworkMessageId.DropFilterChange:
+            {
+                var change = DropFilterChangeMessage.Read(payload);
+                ChangeFilters(session, false, list => ChangeFilterRule(list, change.FilterId, change.ItemId, (byte)change.Rule,
+                    type => change.Rule != DropFilterRule.SpecialOnly || ItemAddedStatRules.CanRollAddedStats(type)));
+                break;
+            }
+            case NetworkMessageId.QuickSellFilterCreate:
+            {
+                var create = QuickSellFilterCreateMessage.Read(payload);
+                ChangeFilters(session, true, list => CreateFilter(list, create.Name, create.SourceFilterId));
+                break;
+            }
+            case NetworkMessageId.QuickSellFilterRename:
+            {
+                var rename = QuickSellFilterRenameMessage.Read(payload);
+                ChangeFilters(session, true, list => RenameFilter(list, rename.FilterId, rename.Name));
+                break;
+            }
+            case NetworkMessageId.QuickSellFilterSelect:
+            {
+                var select = QuickSellFilterSelectMessage.Read(payload);
+                ChangeFilters(session, true, list => SelectFilter(list, select.FilterId));
+                break;
+            }
+            case NetworkMessageId.QuickSellFilterDelete:
+            {
+                var delete = QuickSellFilterDeleteMessage.Read(payload);
+                ChangeFilters(session, true, list => DeleteFilter(list, delete.FilterId));
+                break;
+            }
+            case NetworkMessageId.QuickSellFilterChange:
+            {
+                var change = QuickSellFilterChangeMessage.Read(payload);
+                ChangeFilters(session, true, list => ChangeFilterRule(list, change.FilterId, change.ItemId, (byte)change.Mode,
+                    type => LootPreferenceRules.IsQuickSellModeValid(type, change.Mode)));
+                break;
+            }
             default:
                 // Shops, guilds and the other services are not part of this stand-in.
                 session.Log($"{messageId} has no stand-in service; ignored");

@@ -218,6 +218,7 @@ internal sealed partial class GameServer
         var result = floorItem is null ? FloorItemPickupResult.ItemUnavailable
             : Math.Max(Math.Abs(floorItem.X - character.X), Math.Abs(floorItem.Y - character.Y))
                 > Math.Max(0, Stats(character).Stats[StatType.PickupRadius]) ? FloorItemPickupResult.OutOfRange
+            : !AcceptsDrop(character, floorItem.Item) ? FloorItemPickupResult.ItemUnavailable
             : floorItem.Item is { } item && !TryAddToBag(character, item) ? FloorItemPickupResult.InventoryFull
             : FloorItemPickupResult.Success;
         session.Log($"pick up {request.ObjectId}: {result}");

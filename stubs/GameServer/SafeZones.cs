@@ -23,6 +23,7 @@ internal sealed partial class GameServer
             Content.SafeZones.Where(zone => zone.MapId == character.MapId).Select(zone => new SafeZoneArea(zone.X, zone.Y, zone.Size)).ToArray()).Write);
         session.InSafeZone = InSafeZone(character);
         session.Send(NetworkMessageId.SafeZoneAccess, new SafeZoneAccessMessage(session.InSafeZone).Write);
+        SendAutoTownSettings(session);
     }
 
     /// <summary>After a move: SafeZoneAccess only when the player stepped in or out.</summary>
@@ -32,5 +33,6 @@ internal sealed partial class GameServer
         if (inside == session.InSafeZone) return;
         session.InSafeZone = inside;
         session.Send(NetworkMessageId.SafeZoneAccess, new SafeZoneAccessMessage(inside).Write);
+        SendAutoTownSettings(session);
     }
 }

@@ -49,6 +49,7 @@ internal sealed partial class GameServer
         session.Send(NetworkMessageId.GroupAllowState, new GroupAllowStateMessage(character.AllowGroup).Write);
         SendSafeZone(session);
         session.Send(NetworkMessageId.BeltShortcutSnapshot, Belt(character).Write);
+        SendAutoPlaySettings(session);
     }
 
     private void GameLoaded(Session session, GameLoadedMessage message)

@@ -4,6 +4,14 @@ namespace PrivoRa.Shared.Networking;
 public readonly record struct AutoPotionSettingsChangeMessage(AutoPotionSettings Settings)
 {
     public void Write(PacketWriter writer) => AutoPotionSettingsMessageSerialization.Write(writer, Settings);
+
+    public static AutoPotionSettingsChangeMessage Read(ReadOnlySpan<byte> payload)
+    {
+        var reader = new PacketReader(payload);
+        var settings = AutoPotionSettingsMessageSerialization.Read(ref reader);
+        reader.Complete();
+        return new AutoPotionSettingsChangeMessage(settings);
+    }
 }
 
 /// <summary>

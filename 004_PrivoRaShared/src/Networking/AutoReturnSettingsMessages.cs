@@ -32,6 +32,12 @@ public readonly record struct AutoReturnSettings(
 /// <summary>Authoritative Auto Return settings of a character.</summary>
 public readonly record struct AutoReturnSettingsSnapshotMessage(long CharacterId, AutoReturnSettings Settings)
 {
+    public void Write(PacketWriter writer)
+    {
+        writer.WriteInt64(CharacterId);
+        AutoReturnSettingsMessageSerialization.Write(writer, Settings);
+    }
+
     public static AutoReturnSettingsSnapshotMessage Read(ReadOnlySpan<byte> payload)
     {
         var reader = new PacketReader(payload);
@@ -48,6 +54,14 @@ public readonly record struct AutoReturnSettingsSnapshotMessage(long CharacterId
 public readonly record struct AutoReturnSettingsChangeMessage(AutoReturnSettings Settings)
 {
     public void Write(PacketWriter writer) => AutoReturnSettingsMessageSerialization.Write(writer, Settings);
+
+    public static AutoReturnSettingsChangeMessage Read(ReadOnlySpan<byte> payload)
+    {
+        var reader = new PacketReader(payload);
+        var settings = AutoReturnSettingsMessageSerialization.Read(ref reader);
+        reader.Complete();
+        return new AutoReturnSettingsChangeMessage(settings);
+    }
 }
 
 /// <summary>

@@ -14,6 +14,17 @@ public readonly record struct MonsterTargetPreferencesSnapshotMessage(
 {
     public const int MaximumPreferences = 10_000;
 
+    public void Write(PacketWriter writer)
+    {
+        writer.WriteInt64(CharacterId);
+        writer.WriteInt32(Preferences.Count);
+        foreach (var preference in Preferences)
+        {
+            writer.WriteInt64(preference.MonsterId);
+            writer.WriteByte((byte)preference.Mode);
+        }
+    }
+
     public static MonsterTargetPreferencesSnapshotMessage Read(ReadOnlySpan<byte> payload)
     {
         var reader = new PacketReader(payload);
@@ -45,5 +56,15 @@ public readonly record struct MonsterTargetPreferenceChangeMessage(long MonsterI
     {
         writer.WriteInt64(MonsterId);
         writer.WriteByte((byte)Mode);
+    }
+
+    public static MonsterTargetPreferenceChangeMessage Read(ReadOnlySpan<byte> payload)
+    {
+        var reader = new PacketReader(payload);
+        var message = new MonsterTargetPreferenceChangeMessage(reader.ReadInt64(), (MonsterAutoTargetMode)reader.ReadByte());
+        reader.Complete();
+        if (message.MonsterId <= 0 || !Enum.IsDefined(message.Mode))
+            throw new InvalidDataException("The monster target preference change is invalid.");
+        return message;
     }
 }

@@ -34,7 +34,9 @@ public sealed class GameFlowTests : IDisposable
         NetworkMessageId.WorldKnowledgeReady, NetworkMessageId.MonsterKnowledgeBegin, NetworkMessageId.MonsterDefinitionBatch,
         NetworkMessageId.MonsterKnowledgeReady, NetworkMessageId.ItemDefinitionBatch, NetworkMessageId.InventorySnapshot,
         NetworkMessageId.GameReady, NetworkMessageId.PlayerStats, NetworkMessageId.ObservableState, NetworkMessageId.GroupAllowState,
-        NetworkMessageId.SafeZoneGeometry, NetworkMessageId.SafeZoneAccess, NetworkMessageId.BeltShortcutSnapshot
+        NetworkMessageId.SafeZoneGeometry, NetworkMessageId.SafeZoneAccess, NetworkMessageId.AutoTownSettingsSnapshot,
+        NetworkMessageId.BeltShortcutSnapshot, NetworkMessageId.AutoPotionSettingsSnapshot, NetworkMessageId.AutoReturnSettingsSnapshot,
+        NetworkMessageId.MonsterTargetPreferencesSnapshot
     ];
 
     public void Dispose()
