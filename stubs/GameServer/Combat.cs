@@ -33,9 +33,9 @@ internal sealed partial class GameServer
     /// <summary>The character's own stats at its level (the worn items' join them in Stats): health and the physical attack, defence, accuracy and agility.</summary>
     private static Stats LevelStats(Character character) => new([
         new(StatType.Health, character.MaxHealth),
-        new(StatType.MinDC, 1 + character.Level / 2), new(StatType.MaxDC, 4 + character.Level),
-        new(StatType.MinAC, character.Level / 3), new(StatType.MaxAC, 1 + character.Level / 2),
-        new(StatType.Accuracy, 5), new(StatType.Agility, 5)]);
+        new(StatType.MinDC, 2 + character.Level / 2), new(StatType.MaxDC, 5 + character.Level),
+        new(StatType.MinAC, 1 + character.Level / 3), new(StatType.MaxAC, 2 + character.Level / 2),
+        new(StatType.Accuracy, 8), new(StatType.Agility, 5)]);
 
     /// <summary>The attack and pet modes and the map's PvP state, once the client is in the game.</summary>
     private void EnterCombat(Session session)

@@ -112,6 +112,59 @@ public sealed class CombatTests : IDisposable
         Assert.Equal(AttackResult.Corrected, AttackResultMessage.Read(player.Expect(NetworkMessageId.AttackResult)).Result);
     }
 
+    [Fact]
+    public void MonstersStrikeBack_AHenStruckTurnsOnThePlayerAndStrikesOnItsInterval_AndGivesUpWhenThePlayerSteppedAway()
+    {
+        var (player, ready, hen) = Enter("ned@example.com", "Ned");
+        var at = new Point(ready.X, ready.Y);
+        var sequence = Walk(player, ref at, new Point(hen.X, hen.Y), 1);
+        player.Send(NetworkMessageId.AttackRequest, new AttackRequestMessage(++sequence, Toward(at, hen), MagicType.None, hen.ObjectId).Write);
+        Assert.Equal(AttackResult.Accepted, Drain(player, NetworkMessageId.AttackResult, payload => AttackResultMessage.Read(payload)).Result);
+        Assert.Equal((hen.ObjectId, ready.ObjectId), Drain(player, NetworkMessageId.MonsterTargetChanged, payload =>
+        {
+            var turned = MonsterTargetChangedMessage.Read(payload);
+            return (turned.ObjectId, turned.TargetObjectId);
+        }));
+        var turnedAt = Stopwatch.StartNew();
+        var strike = Drain(player, NetworkMessageId.ObjectCombatAction, payload => ObjectCombatActionMessage.Read(payload));
+        Assert.Equal((hen.ObjectId, ObjectCombatAction.Attack), (strike.ObjectId, strike.Action));
+        Assert.InRange(turnedAt.ElapsedMilliseconds, 1500, 3000);
+
+        player.Send(NetworkMessageId.MovementRequest, new MovementRequestMessage(++sequence, MapDirection.UpLeft, 1).Write);
+        Assert.Equal(0L, Drain(player, NetworkMessageId.MonsterTargetChanged, payload => MonsterTargetChangedMessage.Read(payload)).TargetObjectId);
+    }
+
+    [Fact]
+    public void Harvest_TheFieldDeersCorpseGivesItsMeatIntoTheBagAfterThreeActions_AndAnEmptyCellIsCorrected()
+    {
+        var (player, ready, _) = Enter("dee@example.com", "Dee");
+        var (at, deer, sequence) = EnterField(player, ready);
+        do
+        {
+            Thread.Sleep(CombatRules.BaseAttackIntervalMilliseconds);
+            player.Send(NetworkMessageId.AttackRequest, new AttackRequestMessage(++sequence, Toward(at, deer), MagicType.None, deer.ObjectId).Write);
+            Assert.Equal(AttackResult.Accepted, Drain(player, NetworkMessageId.AttackResult, payload => AttackResultMessage.Read(payload)).Result);
+        }
+        while (!Killed(player, deer.ObjectId));
+
+        // Nothing lies up there.
+        player.Send(NetworkMessageId.HarvestRequest, new HarvestRequestMessage(++sequence, MapDirection.UpLeft).Write);
+        Assert.Equal(HarvestResult.Corrected, Drain(player, NetworkMessageId.HarvestResult, payload => HarvestResultMessage.Read(payload)).Result);
+        var meat = 0L;
+        for (var action = 1; action <= HarvestRules.RequiredActions; action++)
+        {
+            player.Send(NetworkMessageId.HarvestRequest, new HarvestRequestMessage(++sequence, Toward(at, deer)).Write);
+            Assert.Equal(HarvestResult.Accepted, Drain(player, NetworkMessageId.HarvestResult, payload => HarvestResultMessage.Read(payload)).Result);
+            if (action == HarvestRules.RequiredActions)
+                Assert.Contains(Drain(player, NetworkMessageId.InventorySnapshot, payload => InventorySnapshotMessage.Read(payload)).Items,
+                    item => item.ItemDefinitionId == meat);
+            var manifest = Drain(player, NetworkMessageId.HarvestManifest, payload => HarvestManifestMessage.Read(payload));
+            Assert.Equal(HarvestRules.RequiredActions - action, manifest.ActionsRemaining);
+            if (action == 1) meat = manifest.Items.Single().ItemDefinitionId;
+            else if (action == HarvestRules.RequiredActions) Assert.Empty(manifest.Items);
+        }
+    }
+
     /// <summary>A form on the stand-in, signed in with a new account and character, in the game scene.</summary>
     private GameScene EnterScene(string account, string name)
     {
@@ -211,6 +264,52 @@ public sealed class CombatTests : IDisposable
             if (player.NextEvent() is ServerFrameReceived { Frame: var frame } && frame.MessageId == messageId)
                 return read(frame.Payload);
     }
+
+    /// <summary>Through the town's portal (the cell in the WorldPortalChunk) to the field, next to its deer.</summary>
+    private (Point At, MonsterSpawnMessage Deer, int Sequence) EnterField(Connection player, GameReadyMessage ready)
+    {
+        var at = new Point(ready.X, ready.Y);
+        var sequence = Walk(player, ref at, new Point(36, 20), 0);
+        Assert.Equal(new Point(36, 20), at);
+        var field = Drain(player, NetworkMessageId.GameReady, payload => GameReadyMessage.Read(payload));
+        player.Client.SetStage(ConnectionStage.GameLoading);
+        player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(field.LoadId).Write);
+        player.Client.SetStage(ConnectionStage.Game);
+        at = new Point(field.X, field.Y);
+        MonsterSpawnMessage deer;
+        do deer = Drain(player, NetworkMessageId.MonsterSpawn, payload => MonsterSpawnMessage.Read(payload));
+        while (deer.X < 20);
+        // Along the top first, clear of the hen and the mine wall.
+        sequence = Walk(player, ref at, new Point(22, at.Y), 0, sequence);
+        sequence = Walk(player, ref at, new Point(deer.X, deer.Y), 1, sequence);
+        return (at, deer, sequence);
+    }
+
+    /// <summary>Whether the hit's messages (none for a hit that did no damage) bring the monster's health to 0.</summary>
+    private static bool Killed(Connection player, long objectId)
+    {
+        var killed = false;
+        for (var quiet = Stopwatch.StartNew(); quiet.ElapsedMilliseconds < 300; Thread.Sleep(10))
+            if (player.Client.TryDequeue(out var next) && next is ServerFrameReceived { Frame: { MessageId: NetworkMessageId.MonsterHealth } frame })
+                killed |= MonsterHealthMessage.Read(frame.Payload) is { CurrentHealth: 0 } health && health.ObjectId == objectId;
+        return killed;
+    }
+
+    /// <summary>Steps toward the goal until within the distance of it; returns the last sequence used.</summary>
+    private static int Walk(Connection player, ref Point at, Point goal, int distance, int sequence = 0)
+    {
+        while (Math.Max(Math.Abs(goal.X - at.X), Math.Abs(goal.Y - at.Y)) > distance)
+        {
+            player.Send(NetworkMessageId.MovementRequest, new MovementRequestMessage(++sequence, MovementRules.GetDirection(goal.X - at.X, goal.Y - at.Y), 1).Write);
+            var result = Drain(player, NetworkMessageId.MovementResult, payload => MovementResultMessage.Read(payload));
+            Assert.Equal(MovementResult.Accepted, result.Result);
+            at = new Point(result.X, result.Y);
+            if (result.PortalTransitionExpected) break;
+        }
+        return sequence;
+    }
+
+    private static MapDirection Toward(Point at, MonsterSpawnMessage monster) => MovementRules.GetDirection(monster.X - at.X, monster.Y - at.Y);
 
     private static void Swing(Connection attacker, int sequence, MapDirection direction)
     {
