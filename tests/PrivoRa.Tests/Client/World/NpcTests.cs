@@ -43,17 +43,21 @@ public sealed class NpcTests : IDisposable
     }
 
     [Fact]
-    public void Dialogue_AClickOnTheNpcOpensItsFirstPage_AButtonTheNext_AndClosingIsAnswered()
+    public void Dialogue_AClickOnTheNpcOpensItsFirstPage_AButtonTheNext_TheGuideWalksThere_AndClosingIsAnswered()
     {
         EnterGame("dia@example.com");
         TalkTo("Merchant");
         Assert.Contains("Ask for directions", PageText());
 
         PressChoice("Ask for directions");
-        PumpUntil(() => PageText().Contains("Take me to the Smith"));
+        PumpUntil(() => PageText().Contains("Take me to the Merchant"));
+        var merchant = Objects().OfType<NpcObject>().Single(npc => npc.Name == "Merchant");
+        Assert.True(Distance(User().Location, merchant.Location) > 1);
+        PressChoice("Take me to the Merchant");
+        PumpUntil(() => Distance(User().Location, merchant.Location) <= 1);
+
         PressChoice("Back");
         PumpUntil(() => PageText().Contains("Buy goods"));
-
         // Esc closes the dialogue; the client tells the server, which answers NpcDialogueClosed.
         _scene.CloseWindows();
         PumpUntil(() => Received("NpcDialogueClosed"));
@@ -61,20 +65,23 @@ public sealed class NpcTests : IDisposable
     }
 
     [Fact]
-    public void GuideAndLeaving_TheCharacterWalksToTheNamedNpc_AndWalkingAwayClosesTheShopAndTheDialogue()
+    public void Leaving_WalkingOutOfTheNpcsRangeClosesTheOpenServiceAndTheDialogue()
     {
-        EnterGame("gui@example.com");
+        EnterGame("lea@example.com");
         TalkTo("Merchant");
+        PressChoice("Sell items");
+        PumpUntil(() => Window<NpcSellWindow>("_npcSellWindow").IsOpen);
+        // Opening another service closes the one open.
         PressChoice("Buy goods");
-        PumpUntil(() => Window<NpcShopWindow>("_npcShopWindow").IsOpen);
-        PressChoice("Ask for directions");
-        PumpUntil(() => PageText().Contains("Take me to the Smith"));
+        PumpUntil(() => Received("NpcSellClosed") && Window<NpcShopWindow>("_npcShopWindow").IsOpen);
+        Assert.False(Window<NpcSellWindow>("_npcSellWindow").IsOpen);
 
-        PressChoice("Take me to the Smith");
-        var smith = Objects().OfType<NpcObject>().Single(npc => npc.Name == "Smith");
-        PumpUntil(() => Distance(User().Location, smith.Location) <= 1);
-        // Out of the Merchant's range the server closed the shop, then the conversation.
-        Assert.True(Received("NpcShopClosed") && Received("NpcDialogueClosed"));
+        // The left button held at the viewport's left edge walks the character west.
+        var bounds = _scene.Viewport.Bounds;
+        _scene.PointerDown(MouseButtons.Left, Point.Round(_scene.Viewport.Scale.ToPhysical(new PointF(bounds.Left + 20, bounds.Top + bounds.Height / 2))), 1, false, false, false);
+        PumpUntil(() => Received("NpcDialogueClosed"), seconds: 30);
+        _scene.PointerUp(MouseButtons.Left);
+        Assert.True(Received("NpcShopClosed"));
         Assert.False(Window<NpcShopWindow>("_npcShopWindow").IsOpen);
         Assert.False(Window<NpcWindow>("_npcWindow").IsOpen);
     }
@@ -274,9 +281,9 @@ public sealed class NpcTests : IDisposable
         _scene.Draw(_graphics);
     }
 
-    private void PumpUntil(Func<bool> done)
+    private void PumpUntil(Func<bool> done, int seconds = 15)
     {
-        for (var wait = 0; wait < 1500 && !done(); wait++)
+        for (var wait = 0; wait < seconds * 100 && !done(); wait++)
         {
             if (_scene is null) Call("ProcessNetwork"); else Pump();
             Thread.Sleep(10);
