@@ -136,7 +136,7 @@ public sealed class NpcTests : IDisposable
     }
 
     [Fact]
-    public void Sell_AnItemPaysItsSalePrice_AndIsKeptForBuyBack()
+    public void Sell_AnItemPaysItsSalePrice_AndIsKeptForBuyBack_ALockedOneIsRefused()
     {
         EnterGame("sel@example.com");
         TalkTo("Merchant");
@@ -144,13 +144,24 @@ public sealed class NpcTests : IDisposable
         var sell = Window<NpcSellWindow>("_npcSellWindow");
         PumpUntil(() => sell.IsOpen);
         var gold = Inventory().Gold;
-        var ruby = Inventory().Items.Single(item => item.ItemDefinitionId == Definition("Ruby").Id);
+        var sword = Inventory().Items.Single(item => item.ItemDefinitionId == Definition("Wooden Sword").Id);
+        var armour = Inventory().Items.Single(item => Inventory().GetDefinition(item.ItemDefinitionId).Type is ItemType.MaleArmour or ItemType.FemaleArmour);
 
-        Press(sell, "AddItem", ruby.Id);
+        // The sword is locked (as a middle click in the bag asks), and so stays in the bag.
+        Call("ProcessGameAction", new ItemLockChangeGameActionRequest(new ItemLockChangeMessage(sword.Id, true)));
+        PumpUntil(() => Inventory().TryGetItem(sword.Id, out var locked) && locked.IsLocked);
+        Press(sell, "AddItem", sword.Id);
         Press(sell, "Sell");
-        PumpUntil(() => !Inventory().TryGetItem(ruby.Id, out _));
-        Assert.Equal(gold + ItemSaleRules.GetUnitPrice(Definition("Ruby"), ruby.CurrentDurability, new Stats()), Inventory().Gold);
-        PumpUntil(() => Get<NpcBuyBackStateMessage?>(Window<NpcBuyBackWindow>("_npcBuyBackWindow"), "_state")?.Items.Any(item => item.ItemId == ruby.Id) == true);
+        // The refusal comes with a new sell state, which ends the window's wait.
+        PumpUntil(() => ChatLines().Contains("Wooden Sword is locked and cannot be sold.") && !Get<bool>(sell, "_sellPending"));
+        Assert.True(Inventory().TryGetItem(sword.Id, out _));
+        Assert.Equal(gold, Inventory().Gold);
+
+        Press(sell, "AddItem", armour.Id);
+        Press(sell, "Sell");
+        PumpUntil(() => !Inventory().TryGetItem(armour.Id, out _));
+        Assert.Equal(gold + ItemSaleRules.GetUnitPrice(Inventory().GetDefinition(armour.ItemDefinitionId), armour.CurrentDurability, new Stats()), Inventory().Gold);
+        PumpUntil(() => Get<NpcBuyBackStateMessage?>(Window<NpcBuyBackWindow>("_npcBuyBackWindow"), "_state")?.Items.Any(item => item.ItemId == armour.Id) == true);
     }
 
     [Fact]
@@ -163,13 +174,13 @@ public sealed class NpcTests : IDisposable
         var buyBack = Window<NpcBuyBackWindow>("_npcBuyBackWindow");
         PumpUntil(() => sell.IsOpen);
         var gold = Inventory().Gold;
-        var ruby = Inventory().Items.Single(item => item.ItemDefinitionId == Definition("Ruby").Id);
-        Press(sell, "AddItem", ruby.Id);
+        var sword = Inventory().Items.Single(item => item.ItemDefinitionId == Definition("Wooden Sword").Id);
+        Press(sell, "AddItem", sword.Id);
         Press(sell, "Sell");
         PumpUntil(() => Get<NpcBuyBackStateMessage?>(buyBack, "_state")?.Items.Count == 1);
 
         Press(buyBack, "Purchase");
-        PumpUntil(() => Inventory().TryGetItem(ruby.Id, out _));
+        PumpUntil(() => Inventory().TryGetItem(sword.Id, out _));
         Assert.Equal(gold, Inventory().Gold);
         PumpUntil(() => Get<NpcBuyBackStateMessage?>(buyBack, "_state")?.Items.Count == 0);
     }
@@ -307,7 +318,7 @@ public sealed class NpcTests : IDisposable
         var areas = ((IEnumerable)Get<object>(window, "_hitAreas")).Cast<object>().ToArray();
         var area = areas.FirstOrDefault(value =>
             Property(value, "Action").ToString() == action && (itemId == 0 || (long)Property(value, "ItemId") == itemId));
-        Assert.True(area is not null, $"{action} {itemId} not among {string.Join(", ", areas)}");
+        Assert.True(area is not null, $"{action} {itemId} not among {string.Join(", ", areas.Select(value => Property(value, "Action") + "/" + Property(value, "ItemId")))} " + (window is NpcSellWindow ? $"tray {string.Join(",", Get<Dictionary<long, int>>(window, "_trayAmounts").Keys)} pending {Get<bool>(window, "_sellPending")}" : ""));
         var local = (RectangleF)Property(area!, "LocalBounds");
         Click(new PointF(window.Bounds.Left + local.Left + local.Width / 2, window.Bounds.Top + local.Top + local.Height / 2));
     }
