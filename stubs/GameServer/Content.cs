@@ -80,7 +80,6 @@ internal static class Content
     public static readonly NpcDefinition[] Npcs =
     [
         new(1, "Merchant", NpcService.Buy, "Welcome, traveller."),
-        new(2, "Smith", NpcService.Repair, "Mind the sparks."),
         new(3, "Trader", NpcService.Sell, "I buy what you bring."),
         new(4, "Tinker", NpcService.Repair, "Bring me what is worn."),
     ];
@@ -89,7 +88,6 @@ internal static class Content
     public static readonly NpcPlacementDefinition[] NpcPlacements =
     [
         new(1, true, 1, TownMapId, 20, 16, 0, "Merchant"),
-        new(2, true, 2, TownMapId, 32, 32, 0, "Smith"),
         // Town work visits the placements in the Town's safe zone: Trader (sell), Tinker (repair), Merchant (buy).
         new(3, true, 3, TownMapId, 24, 16, 0, "Trader"),
         new(4, true, 4, TownMapId, 16, 16, 0, "Tinker"),

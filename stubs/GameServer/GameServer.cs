@@ -334,7 +334,7 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
                 break;
             }
             default:
-                // Shops, guilds and the other services are not part of this stand-in.
+                // Guilds and the other services are not part of this stand-in.
                 session.Log($"{messageId} has no stand-in service; ignored");
                 break;
         }

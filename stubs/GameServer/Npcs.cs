@@ -1,5 +1,5 @@
 // Stand-in for the PrivoRa game server: talking to the NPCs (dialogue pages and their buttons, a
-// guide to another NPC's placement) and their services: the shop with Quick Buy, selling with
+// guide to an NPC's placement) and their services: the shop with Quick Buy, selling with
 // buy-back, and repairs, priced by Shared's rules (ItemSaleRules, ItemRepairRules, BuyBackRules).
 // For other jobs (town work): QuickBuyPreview, QuickBuy, SellItems, SellableItems, RepairItems and
 // RepairableItems do the work for a character and leave telling the client to the caller.
@@ -50,8 +50,8 @@ internal sealed partial class GameServer
         ? "Welcome to the town, traveller. What do you need?"
         : "Lost already? I can show you the way.";
 
-    /// <summary>The main page opens the services; the directions page guides to each other NPC.</summary>
-    private static NpcChoice[] NpcChoices(int page, Npc npc) => page == MainPage
+    /// <summary>The main page opens the services; the directions page guides to each NPC's placement.</summary>
+    private static NpcChoice[] NpcChoices(int page) => page == MainPage
         ?
         [
             new(1, "Buy goods", Service: NpcService.Buy),
@@ -61,7 +61,7 @@ internal sealed partial class GameServer
         ]
         :
         [
-            .. Content.NpcPlacements.Where(placement => placement.Enabled && placement.Id != npc.Placement.Id)
+            .. Content.NpcPlacements.Where(placement => placement.Enabled)
                 .Select(placement => new NpcChoice(10 + (int)placement.Id, $"Take me to the {placement.EnglishName}", GuidePlacementId: placement.Id)),
             new(5, "Back", Page: MainPage),
         ];
@@ -85,7 +85,7 @@ internal sealed partial class GameServer
     {
         // A click that crossed the end of the conversation, or a page change, is stale: nothing to do.
         if (CurrentNpcVisit(session) is not { } visit
-            || NpcChoices(visit.Page, visit.Npc).FirstOrDefault(value => value.ButtonId == request.ButtonId) is not { ButtonId: > 0 } choice)
+            || NpcChoices(visit.Page).FirstOrDefault(value => value.ButtonId == request.ButtonId) is not { ButtonId: > 0 } choice)
         {
             session.Log($"NPC button {request.ButtonId} is not on the page shown; ignored");
             return;
@@ -122,7 +122,7 @@ internal sealed partial class GameServer
         var visit = _npcVisits[session.Character!];
         visit.Page = page;
         var segments = new List<NpcPageSegment> { new(NpcPageText(page), 0) };
-        foreach (var choice in NpcChoices(page, visit.Npc))
+        foreach (var choice in NpcChoices(page))
         {
             segments.Add(new("\n", 0));
             segments.Add(new(choice.Text, choice.ButtonId));
@@ -138,6 +138,7 @@ internal sealed partial class GameServer
         switch (service)
         {
             case NpcService.Buy:
+                SendQuickBuyTargets(session);
                 SendShopState(session);
                 break;
             case NpcService.Sell:

@@ -57,7 +57,6 @@ internal sealed partial class GameServer
         if (message.LoadId != session.LoadId) throw new InvalidDataException("GameLoaded names another load.");
         session.Stage = ConnectionStage.Game;
         EnterCombat(session);
-        SendQuickBuyTargets(session);
         // The newcomer sees what is on its map, and everyone there sees the newcomer.
         Look(session);
         foreach (var (messageId, write) in View(session))

@@ -43,17 +43,21 @@ public sealed class NpcTests : IDisposable
     }
 
     [Fact]
-    public void Dialogue_AClickOnTheNpcOpensItsFirstPage_AButtonTheNext_AndClosingIsAnswered()
+    public void Dialogue_AClickOnTheNpcOpensItsFirstPage_AButtonTheNext_TheGuideWalksThere_AndClosingIsAnswered()
     {
         EnterGame("dia@example.com");
         TalkTo("Merchant");
         Assert.Contains("Ask for directions", PageText());
 
         PressChoice("Ask for directions");
-        PumpUntil(() => PageText().Contains("Take me to the Smith"));
+        PumpUntil(() => PageText().Contains("Take me to the Merchant"));
+        var merchant = Objects().OfType<NpcObject>().Single(npc => npc.Name == "Merchant");
+        Assert.True(Distance(User().Location, merchant.Location) > 1);
+        PressChoice("Take me to the Merchant");
+        PumpUntil(() => Distance(User().Location, merchant.Location) <= 1);
+
         PressChoice("Back");
         PumpUntil(() => PageText().Contains("Buy goods"));
-
         // Esc closes the dialogue; the client tells the server, which answers NpcDialogueClosed.
         _scene.CloseWindows();
         PumpUntil(() => Received("NpcDialogueClosed"));
@@ -61,20 +65,23 @@ public sealed class NpcTests : IDisposable
     }
 
     [Fact]
-    public void GuideAndLeaving_TheCharacterWalksToTheNamedNpc_AndWalkingAwayClosesTheShopAndTheDialogue()
+    public void Leaving_WalkingOutOfTheNpcsRangeClosesTheOpenServiceAndTheDialogue()
     {
-        EnterGame("gui@example.com");
+        EnterGame("lea@example.com");
         TalkTo("Merchant");
+        PressChoice("Sell items");
+        PumpUntil(() => Window<NpcSellWindow>("_npcSellWindow").IsOpen);
+        // Opening another service closes the one open.
         PressChoice("Buy goods");
-        PumpUntil(() => Window<NpcShopWindow>("_npcShopWindow").IsOpen);
-        PressChoice("Ask for directions");
-        PumpUntil(() => PageText().Contains("Take me to the Smith"));
+        PumpUntil(() => Received("NpcSellClosed") && Window<NpcShopWindow>("_npcShopWindow").IsOpen);
+        Assert.False(Window<NpcSellWindow>("_npcSellWindow").IsOpen);
 
-        PressChoice("Take me to the Smith");
-        var smith = Objects().OfType<NpcObject>().Single(npc => npc.Name == "Smith");
-        PumpUntil(() => Distance(User().Location, smith.Location) <= 1);
-        // Out of the Merchant's range the server closed the shop, then the conversation.
-        Assert.True(Received("NpcShopClosed") && Received("NpcDialogueClosed"));
+        // The left button held at the viewport's left edge walks the character west.
+        var bounds = _scene.Viewport.Bounds;
+        _scene.PointerDown(MouseButtons.Left, Point.Round(_scene.Viewport.Scale.ToPhysical(new PointF(bounds.Left + 20, bounds.Top + bounds.Height / 2))), 1, false, false, false);
+        PumpUntil(() => Received("NpcDialogueClosed"), seconds: 30);
+        _scene.PointerUp(MouseButtons.Left);
+        Assert.True(Received("NpcShopClosed"));
         Assert.False(Window<NpcShopWindow>("_npcShopWindow").IsOpen);
         Assert.False(Window<NpcWindow>("_npcWindow").IsOpen);
     }
@@ -129,7 +136,7 @@ public sealed class NpcTests : IDisposable
     }
 
     [Fact]
-    public void Sell_AnItemPaysItsSalePrice_AndIsKeptForBuyBack()
+    public void Sell_AnItemPaysItsSalePrice_AndIsKeptForBuyBack_ALockedOneIsRefused()
     {
         EnterGame("sel@example.com");
         TalkTo("Merchant");
@@ -137,13 +144,24 @@ public sealed class NpcTests : IDisposable
         var sell = Window<NpcSellWindow>("_npcSellWindow");
         PumpUntil(() => sell.IsOpen);
         var gold = Inventory().Gold;
-        var ruby = Inventory().Items.Single(item => item.ItemDefinitionId == Definition("Ruby").Id);
+        var sword = Inventory().Items.Single(item => item.ItemDefinitionId == Definition("Wooden Sword").Id);
+        var armour = Inventory().Items.Single(item => Inventory().GetDefinition(item.ItemDefinitionId).Type is ItemType.MaleArmour or ItemType.FemaleArmour);
 
-        Press(sell, "AddItem", ruby.Id);
+        // The sword is locked (as a middle click in the bag asks), and so stays in the bag.
+        Call("ProcessGameAction", new ItemLockChangeGameActionRequest(new ItemLockChangeMessage(sword.Id, true)));
+        PumpUntil(() => Inventory().TryGetItem(sword.Id, out var locked) && locked.IsLocked);
+        Press(sell, "AddItem", sword.Id);
         Press(sell, "Sell");
-        PumpUntil(() => !Inventory().TryGetItem(ruby.Id, out _));
-        Assert.Equal(gold + ItemSaleRules.GetUnitPrice(Definition("Ruby"), ruby.CurrentDurability, new Stats()), Inventory().Gold);
-        PumpUntil(() => Get<NpcBuyBackStateMessage?>(Window<NpcBuyBackWindow>("_npcBuyBackWindow"), "_state")?.Items.Any(item => item.ItemId == ruby.Id) == true);
+        // The refusal comes with a new sell state, which ends the window's wait.
+        PumpUntil(() => ChatLines().Contains("Wooden Sword is locked and cannot be sold.") && !Get<bool>(sell, "_sellPending"));
+        Assert.True(Inventory().TryGetItem(sword.Id, out _));
+        Assert.Equal(gold, Inventory().Gold);
+
+        Press(sell, "AddItem", armour.Id);
+        Press(sell, "Sell");
+        PumpUntil(() => !Inventory().TryGetItem(armour.Id, out _));
+        Assert.Equal(gold + ItemSaleRules.GetUnitPrice(Inventory().GetDefinition(armour.ItemDefinitionId), armour.CurrentDurability, new Stats()), Inventory().Gold);
+        PumpUntil(() => Get<NpcBuyBackStateMessage?>(Window<NpcBuyBackWindow>("_npcBuyBackWindow"), "_state")?.Items.Any(item => item.ItemId == armour.Id) == true);
     }
 
     [Fact]
@@ -156,13 +174,13 @@ public sealed class NpcTests : IDisposable
         var buyBack = Window<NpcBuyBackWindow>("_npcBuyBackWindow");
         PumpUntil(() => sell.IsOpen);
         var gold = Inventory().Gold;
-        var ruby = Inventory().Items.Single(item => item.ItemDefinitionId == Definition("Ruby").Id);
-        Press(sell, "AddItem", ruby.Id);
+        var sword = Inventory().Items.Single(item => item.ItemDefinitionId == Definition("Wooden Sword").Id);
+        Press(sell, "AddItem", sword.Id);
         Press(sell, "Sell");
         PumpUntil(() => Get<NpcBuyBackStateMessage?>(buyBack, "_state")?.Items.Count == 1);
 
         Press(buyBack, "Purchase");
-        PumpUntil(() => Inventory().TryGetItem(ruby.Id, out _));
+        PumpUntil(() => Inventory().TryGetItem(sword.Id, out _));
         Assert.Equal(gold, Inventory().Gold);
         PumpUntil(() => Get<NpcBuyBackStateMessage?>(buyBack, "_state")?.Items.Count == 0);
     }
@@ -274,9 +292,9 @@ public sealed class NpcTests : IDisposable
         _scene.Draw(_graphics);
     }
 
-    private void PumpUntil(Func<bool> done)
+    private void PumpUntil(Func<bool> done, int seconds = 15)
     {
-        for (var wait = 0; wait < 1500 && !done(); wait++)
+        for (var wait = 0; wait < seconds * 100 && !done(); wait++)
         {
             if (_scene is null) Call("ProcessNetwork"); else Pump();
             Thread.Sleep(10);
@@ -300,7 +318,7 @@ public sealed class NpcTests : IDisposable
         var areas = ((IEnumerable)Get<object>(window, "_hitAreas")).Cast<object>().ToArray();
         var area = areas.FirstOrDefault(value =>
             Property(value, "Action").ToString() == action && (itemId == 0 || (long)Property(value, "ItemId") == itemId));
-        Assert.True(area is not null, $"{action} {itemId} not among {string.Join(", ", areas)}");
+        Assert.True(area is not null, $"{action} {itemId} not among {string.Join(", ", areas.Select(value => Property(value, "Action") + "/" + Property(value, "ItemId")))} " + (window is NpcSellWindow ? $"tray {string.Join(",", Get<Dictionary<long, int>>(window, "_trayAmounts").Keys)} pending {Get<bool>(window, "_sellPending")}" : ""));
         var local = (RectangleF)Property(area!, "LocalBounds");
         Click(new PointF(window.Bounds.Left + local.Left + local.Width / 2, window.Bounds.Top + local.Top + local.Height / 2));
     }
