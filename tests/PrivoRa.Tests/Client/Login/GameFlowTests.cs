@@ -197,7 +197,8 @@ public sealed class GameFlowTests : IDisposable
         player.Expect(NetworkMessageId.AttackModeState);
         player.Expect(NetworkMessageId.PetModeState);
         player.Expect(NetworkMessageId.PlayerPvpState);
-        player.Expect(NetworkMessageId.NpcSpawn);
+        // The Merchant, the Trader and the Tinker.
+        for (var npc = 0; npc < 3; npc++) player.Expect(NetworkMessageId.NpcSpawn);
         player.Expect(NetworkMessageId.MonsterSpawn);
         return (player, ready);
     }
