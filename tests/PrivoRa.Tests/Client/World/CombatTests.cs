@@ -252,7 +252,8 @@ public sealed class CombatTests : IDisposable
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
         // The modes and the map's PvP state, then the town's NPC and its hen.
-        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState, NetworkMessageId.NpcSpawn })
+        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState,
+                     NetworkMessageId.NpcSpawn, NetworkMessageId.NpcSpawn, NetworkMessageId.NpcSpawn })
             player.Expect(messageId);
         return (player, ready, MonsterSpawnMessage.Read(player.Expect(NetworkMessageId.MonsterSpawn)));
     }

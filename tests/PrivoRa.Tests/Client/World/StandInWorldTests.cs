@@ -50,7 +50,7 @@ public sealed class StandInWorldTests : IDisposable
         Assert.All(maps, mapId => Assert.Contains(anna.World.MapMonsters, monster => monster.MapId == mapId));
 
         var npc = NpcSpawnMessage.Read(anna.Npc);
-        var placement = Assert.Single(anna.World.NpcPlacements);
+        var placement = anna.World.NpcPlacements.Single(value => value.PlacementId == npc.PlacementId);
         Assert.Equal((placement.PlacementId, placement.Name, placement.MapId), (npc.PlacementId, npc.Name, anna.Ready.MapId));
         Assert.NotEqual(0, placement.TownSafeZoneId);
         var monster = MonsterSpawnMessage.Read(anna.Monster);
@@ -152,7 +152,7 @@ public sealed class StandInWorldTests : IDisposable
         Assert.Equal("Pia", Assert.Single(GameMasterMapPlayersMessage.Read(Next(master, NetworkMessageId.GameMasterMapPlayers)).Players).Name);
 
         // A cell taken by the NPC is refused; an open one moves the master on its map, and another map loads.
-        var npc = Assert.Single(master.World.NpcPlacements);
+        var npc = master.World.NpcPlacements.Single(placement => placement.Name == "Merchant");
         Teleport(master, npc.MapId, npc.X, npc.Y);
         Assert.Equal($"You cannot teleport to ({npc.X}, {npc.Y}).", ChatReceivedMessage.Read(Next(master, NetworkMessageId.ChatReceived)).Text);
         Teleport(master, npc.MapId, npc.X + 2, npc.Y);
@@ -216,9 +216,15 @@ public sealed class StandInWorldTests : IDisposable
         var ready = GameReadyMessage.Read(frames[NetworkMessageId.GameReady]);
         connection.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         connection.Client.SetStage(ConnectionStage.Game);
+        // Combat's attack and pet modes and the map's PvP state come first.
+        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState })
+            connection.Expect(messageId);
+        var npc = connection.Expect(NetworkMessageId.NpcSpawn);
+        // The Trader and the Tinker, for town work.
+        connection.Expect(NetworkMessageId.NpcSpawn);
+        connection.Expect(NetworkMessageId.NpcSpawn);
         return new Player(connection, ready, world, monsters, SafeZoneGeometryMessage.Read(frames[NetworkMessageId.SafeZoneGeometry]),
-            SafeZoneAccessMessage.Read(frames[NetworkMessageId.SafeZoneAccess]), connection.Expect(NetworkMessageId.NpcSpawn),
-            connection.Expect(NetworkMessageId.MonsterSpawn));
+            SafeZoneAccessMessage.Read(frames[NetworkMessageId.SafeZoneAccess]), npc, connection.Expect(NetworkMessageId.MonsterSpawn));
     }
 
     /// <summary>Where the player stood when it entered.</summary>
@@ -253,7 +259,8 @@ public sealed class StandInWorldTests : IDisposable
         {
             var frame = Assert.IsType<ServerFrameReceived>(player.Connection.NextEvent()).Frame;
             if (frame.MessageId == messageId) return frame.Payload;
-            Assert.Contains(frame.MessageId, passing);
+            // Automatic play's town snapshot follows each step into or out of a zone, and each map.
+            if (frame.MessageId != NetworkMessageId.AutoTownSettingsSnapshot) Assert.Contains(frame.MessageId, passing);
         }
     }
 }
