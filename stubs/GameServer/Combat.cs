@@ -16,6 +16,8 @@ internal sealed class CombatState
     public AttackMode AttackMode { get; set; } = AttackMode.Peace;
     public PetMode PetMode { get; set; } = PetMode.Attack;
     public PlayerCriminality Criminality { get; set; }
+    /// <summary>Whether the modes were sent since StartGame.</summary>
+    public bool Entered { get; set; }
     /// <summary>Environment.TickCount64 before which a new attack or mining swing is refused.</summary>
     public long NextActionAt { get; set; }
     /// <summary>This run's fights, one row per opponent character id.</summary>
@@ -30,17 +32,22 @@ internal sealed partial class GameServer
     private const int HealthRevealMilliseconds = 5_000;
     private Timer? _combatTimer;
 
-    /// <summary>The character's own stats at its level (the worn items' join them in Stats): health and the physical attack, defence, accuracy and agility.</summary>
+    /// <summary>The character's own stats at its level: health and the physical attack, defence, accuracy and agility.</summary>
     private static Stats LevelStats(Character character) => new([
         new(StatType.Health, character.MaxHealth),
         new(StatType.MinDC, 2 + character.Level / 2), new(StatType.MaxDC, 5 + character.Level),
         new(StatType.MinAC, 1 + character.Level / 3), new(StatType.MaxAC, 2 + character.Level / 2),
         new(StatType.Accuracy, 8), new(StatType.Agility, 5)]);
 
-    /// <summary>The attack and pet modes and the map's PvP state, once the client is in the game.</summary>
+    /// <summary>What a character fights with: its own stats and those its worn items give.</summary>
+    private static Stats FightingStats(Character character) => PrivoRa.Shared.Stats.Combine(LevelStats(character), Stats(character).Stats);
+
+    /// <summary>The attack and pet modes and the map's PvP state, once the client has entered the game (not again after a map change).</summary>
     private void EnterCombat(Session session)
     {
         var state = session.Character!.Combat;
+        if (state.Entered) return;
+        state.Entered = true;
         session.Send(NetworkMessageId.AttackModeState, new AttackModeStateMessage(state.AttackMode).Write);
         session.Send(NetworkMessageId.PetModeState, new PetModeStateMessage(state.PetMode).Write);
         session.Send(NetworkMessageId.PlayerPvpState, new PlayerPvpStateMessage(session.Character.MapId, 0, false).Write);
@@ -85,7 +92,7 @@ internal sealed partial class GameServer
             accepted ? AttackResult.Accepted : AttackResult.Corrected, character.X, character.Y, character.Direction,
             CombatElement.None, MagicType.None, false).Write);
         if (!accepted) return;
-        var stats = Stats(character).Stats;
+        var stats = FightingStats(character);
         character.Combat.NextActionAt = now + CombatRules.GetPlayerAttackInterval(stats[StatType.AttackSpeed], 0);
         Broadcast(session, NetworkMessageId.ObjectCombatAction, new ObjectCombatActionMessage(session.ObjectId, character.Direction,
             ObjectCombatAction.Attack, CombatElement.None, new MovementPoint(character.X, character.Y)).Write);
@@ -145,7 +152,7 @@ internal sealed partial class GameServer
         // Nobody is in a group or guild in this stand-in; red and brown players may be hit in RedBrown mode.
         if (!CombatRules.CanAttackPlayerTarget(mode, false, false, victimCharacter.Combat.Criminality is PlayerCriminality.Brown or PlayerCriminality.Red))
             return;
-        var defence = Stats(victimCharacter).Stats;
+        var defence = FightingStats(victimCharacter);
         DamagePlayer(attacker, victim, Strike(stats, defence[StatType.MinAC], defence[StatType.MaxAC], defence[StatType.Agility]));
     }
 
@@ -243,7 +250,8 @@ internal sealed partial class GameServer
         Broadcast(session, messageId, write);
     }
 
-    private bool IsImmortal(Session session) => false;
+    /// <summary>A game master who has turned Immortal on (GameMaster.cs) takes no damage.</summary>
+    private bool IsImmortal(Session session) => IsAdmin(session) && session.Character!.GameMaster.Immortal;
 
     /// <summary>One thing that can be hit: a player (Player set) or a monster.</summary>
     private readonly record struct Combatant(long ObjectId, Point Location, Session? Player, Monster? Monster);
@@ -358,7 +366,7 @@ internal sealed partial class GameServer
         SendToMap(monster.MapId, null, NetworkMessageId.ObjectCombatAction, new ObjectCombatActionMessage(monster.ObjectId, monster.Direction,
             ObjectCombatAction.Attack, definition.AttackElement, new MovementPoint(monster.X, monster.Y)).Write);
         var defences = MonsterAttackRules.GetImplementedDefences(definition.Profile, definition.Image, definition.AI, definition.AttackElement);
-        var stats = Stats(character).Stats;
+        var stats = FightingStats(character);
         var (minimum, maximum) = defences.HasFlag(MonsterAttackDefences.AC) && (definition.AttackElement == CombatElement.None || !defences.HasFlag(MonsterAttackDefences.AMC))
             ? (stats[StatType.MinAC], stats[StatType.MaxAC])
             : defences.HasFlag(MonsterAttackDefences.AMC) ? (stats[StatType.MinAMC], stats[StatType.MaxAMC]) : (0, 0);

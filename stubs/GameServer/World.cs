@@ -11,7 +11,6 @@ namespace PrivoRa.GameServer;
 
 internal sealed partial class GameServer
 {
-
     private void StartGame(Session session, StartGameRequestMessage request)
     {
         var character = session.Account!.Characters.FirstOrDefault(value => value.Id == request.CharacterId);
@@ -34,9 +33,11 @@ internal sealed partial class GameServer
         (character!.X, character.Y) = (start!.Value.X, start.Value.Y);
         character.Session = session;
         session.Character = character;
+        character.Combat.Entered = false;
         session.ObjectId = ++_nextObjectId;
         session.LoadId = ++_nextLoadId;
         session.Stage = ConnectionStage.GameLoading;
+        session.SeenMonsters.Clear();
         if (!session.KnowledgeSent)
             foreach (var (messageId, write) in KnowledgeFrames())
                 session.Send(messageId, write);
@@ -57,11 +58,12 @@ internal sealed partial class GameServer
         session.Stage = ConnectionStage.Game;
         EnterCombat(session);
         // The newcomer sees what is on its map, and everyone there sees the newcomer.
-        foreach (var (messageId, write) in View(session.Character!.MapId, session))
+        Look(session);
+        foreach (var (messageId, write) in View(session))
             session.Send(messageId, write);
-        foreach (var other in OnMap(session.Character!.MapId, session).Where(other => SeesPlayer(other, session)))
-            other.Send(NetworkMessageId.PlayerSpawn, Spawn(session).Write);
-        SendFloorItems(session);
+        SendToOthers(session, NetworkMessageId.PlayerSpawn, Spawn(session).Write);
+        SendGameMasterStatus(session);
+        UpdateMapPlayers(session.Character!.MapId, session);
     }
 
     private void Move(Session session, MovementRequestMessage request)
@@ -94,7 +96,10 @@ internal sealed partial class GameServer
         }
         Broadcast(session, NetworkMessageId.ObjectMovement,
             new ObjectMovementMessage(session.ObjectId, character.X, character.Y, character.Direction, result.Distance, false).Write);
+        if (result.Distance == 0) return;
+        RefreshView(session);
         UpdateSafeZone(session);
+        UpdateMapPlayers(character.MapId, session);
     }
 
     private void CastMagic(Session session, MagicCastRequestMessage request)
@@ -142,6 +147,7 @@ internal sealed partial class GameServer
             Broadcast(session, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(session.ObjectId).Write);
         character.Session = null;
         session.Character = null;
+        UpdateMapPlayers(character.MapId);
     }
 
     private void ReceiveIncident(Session session, ClientIncident report)
@@ -153,18 +159,24 @@ internal sealed partial class GameServer
     /// <summary>What the sender does itself: sent to the others on its map who see it; its observers see it too.</summary>
     private void Broadcast(Session sender, NetworkMessageId messageId, Action<PacketWriter> write)
     {
-        foreach (var other in OnMap(sender.Character!.MapId, sender).Where(other => SeesPlayer(other, sender)))
-            other.Send(messageId, write);
+        SendToOthers(sender, messageId, write);
         SendToObservers(sender, messageId, write);
     }
 
+    /// <summary>To the others on the sender's map who see it (not its observers, who watch it from its own place).</summary>
+    private void SendToOthers(Session sender, NetworkMessageId messageId, Action<PacketWriter> write)
+    {
+        foreach (var other in OnMap(sender.Character!.MapId, sender).Where(other => SeesPlayer(other, sender)))
+            other.Send(messageId, write);
+    }
 
     private GameReadyMessage Ready(Session session, long loadId)
     {
         var character = session.Character!;
         var looks = Appearance(character);
         return new(loadId, session.ObjectId, character.Id, character.Name, character.Profile, character.Class, character.Gender,
-            character.Hair, 0, looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, looks.Light, character.Health, character.MaxHealth, character.Mana, character.MaxMana,
+            character.Hair, 0, looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, looks.Light,
+            character.Health, character.MaxHealth, character.Mana, character.MaxMana,
             character.Level, character.Experience, character.RequiredExperience, character.Direction, character.MapId, character.X, character.Y,
             IsTopRanked(character));
     }
@@ -174,7 +186,8 @@ internal sealed partial class GameServer
         var character = session.Character!;
         var looks = Appearance(character);
         return new(session.ObjectId, character.Name, character.Profile, character.Class, character.Gender, character.Hair, 0,
-            looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, -1, looks.Light, character.X, character.Y, character.Direction, false, character.Combat.Criminality,
+            looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, -1, looks.Light,
+            character.X, character.Y, character.Direction, false, character.Combat.Criminality,
             string.Empty, IsTopRanked(character));
     }
 }

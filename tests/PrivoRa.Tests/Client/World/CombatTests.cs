@@ -30,6 +30,7 @@ public sealed class CombatTests : IDisposable
     private readonly AudioDevice _audio = new();
     private readonly StandInServer _server = new();
     private readonly List<Connection> _connections = [];
+    private readonly List<MonsterSpawnMessage> _seen = [];
     private MainForm? _form;
 
     public void Dispose()
@@ -257,12 +258,15 @@ public sealed class CombatTests : IDisposable
         return (player, ready, MonsterSpawnMessage.Read(player.Expect(NetworkMessageId.MonsterSpawn)));
     }
 
-    /// <summary>Skips what else arrives until the message.</summary>
-    private static T Drain<T>(Connection player, NetworkMessageId messageId, Func<byte[], T> read)
+    /// <summary>Skips what else arrives until the message, keeping the monsters that came into view.</summary>
+    private T Drain<T>(Connection player, NetworkMessageId messageId, Func<byte[], T> read)
     {
         while (true)
-            if (player.NextEvent() is ServerFrameReceived { Frame: var frame } && frame.MessageId == messageId)
-                return read(frame.Payload);
+            if (player.NextEvent() is ServerFrameReceived { Frame: var frame })
+            {
+                if (frame.MessageId == NetworkMessageId.MonsterSpawn) _seen.Add(MonsterSpawnMessage.Read(frame.Payload));
+                if (frame.MessageId == messageId) return read(frame.Payload);
+            }
     }
 
     /// <summary>Through the town's portal (the cell in the WorldPortalChunk) to the field, next to its deer.</summary>
@@ -276,11 +280,9 @@ public sealed class CombatTests : IDisposable
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(field.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
         at = new Point(field.X, field.Y);
-        MonsterSpawnMessage deer;
-        do deer = Drain(player, NetworkMessageId.MonsterSpawn, payload => MonsterSpawnMessage.Read(payload));
-        while (deer.X < 20);
-        // Along the top first, clear of the hen and the mine wall.
+        // Along the top first, clear of the hen and the mine wall, until the deer is in view.
         sequence = Walk(player, ref at, new Point(22, at.Y), 0, sequence);
+        var deer = _seen.Last(monster => monster.X > 20);
         sequence = Walk(player, ref at, new Point(deer.X, deer.Y), 1, sequence);
         return (at, deer, sequence);
     }
@@ -296,7 +298,7 @@ public sealed class CombatTests : IDisposable
     }
 
     /// <summary>Steps toward the goal until within the distance of it; returns the last sequence used.</summary>
-    private static int Walk(Connection player, ref Point at, Point goal, int distance, int sequence = 0)
+    private int Walk(Connection player, ref Point at, Point goal, int distance, int sequence = 0)
     {
         while (Math.Max(Math.Abs(goal.X - at.X), Math.Abs(goal.Y - at.Y)) > distance)
         {
@@ -311,7 +313,7 @@ public sealed class CombatTests : IDisposable
 
     private static MapDirection Toward(Point at, MonsterSpawnMessage monster) => MovementRules.GetDirection(monster.X - at.X, monster.Y - at.Y);
 
-    private static void Swing(Connection attacker, int sequence, MapDirection direction)
+    private void Swing(Connection attacker, int sequence, MapDirection direction)
     {
         attacker.Send(NetworkMessageId.AttackRequest, new AttackRequestMessage(sequence, direction, MagicType.None, 0).Write);
         Assert.Equal(AttackResult.Accepted, Drain(attacker, NetworkMessageId.AttackResult, payload => AttackResultMessage.Read(payload)).Result);
