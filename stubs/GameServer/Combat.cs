@@ -322,9 +322,9 @@ internal sealed partial class GameServer
 
     private static bool IsMeat(long itemId) => Item(itemId).Type == ItemType.Meat;
 
-    /// <summary>The pickaxe in the weapon slot, unless it is broken.</summary>
+    /// <summary>The pickaxe in the Tool slot (where EquipmentRules put it), unless it is broken.</summary>
     private static ItemDefinition? EquippedPickaxe(Character character) =>
-        Worn(character, EquipmentSlot.Weapon) is { Definition.Type: ItemType.Pickaxe } tool && !EquipmentRules.IsBroken(tool.Definition, tool.Durability)
+        Worn(character, EquipmentSlot.Tool) is { Definition.Type: ItemType.Pickaxe } tool && !EquipmentRules.IsBroken(tool.Definition, tool.Durability)
             ? tool.Definition : null;
 
     /// <summary>
@@ -429,9 +429,9 @@ internal sealed partial class GameServer
             character.Combat.NextActionAt = now + MiningRules.SwingMilliseconds(tool.Value.Stats[StatType.MiningSpeed]);
             ore = table!.Drops.Where(drop => Random.Shared.Next(drop.Chance) == 0).ToList();
             if (ore.Any(drop => !TryAddToBag(character, Item(drop.ItemId), 1))) result = MiningResult.BagFull;
-            if (ore.Count > 0) SendInventory(session);
         }
         session.Send(NetworkMessageId.MiningResult, new MiningResultMessage(request.Sequence, result, character.X, character.Y, character.Direction).Write);
+        if (ore.Count > 0) SendInventory(session);
         if (result != MiningResult.Unavailable && result != MiningResult.Busy)
             Broadcast(session, NetworkMessageId.MiningSwing, new MiningSwingMessage(session.ObjectId, wallX, wallY, character.Direction, tool!.Value.Shape).Write);
     }

@@ -274,7 +274,7 @@ internal sealed partial class GameScene : IDisposable
     private bool TryGetMiningTool(out ItemDefinition definition)
     {
         definition = default;
-        return _inventory.TryGetEquipment(EquipmentSlot.Weapon, out EquipmentItemSnapshot tool)
+        return _inventory.TryGetEquipment(EquipmentSlot.Tool, out EquipmentItemSnapshot tool)
             && _inventory.TryGetDefinition(tool.ItemDefinitionId, out definition)
             && definition.Type == ItemType.Pickaxe
             && (definition.BaseDurability == 0 || tool.CurrentDurability > 0);

@@ -31,6 +31,7 @@ public sealed class CombatTests : IDisposable
     private readonly StandInServer _server = new();
     private readonly List<Connection> _connections = [];
     private readonly List<MonsterSpawnMessage> _seen = [];
+    private Dictionary<NetworkMessageId, byte[]> _entry = [];
     private MainForm? _form;
 
     public void Dispose()
@@ -166,6 +167,43 @@ public sealed class CombatTests : IDisposable
         }
     }
 
+    [Fact]
+    public void Mining_WithThePickaxeInTheToolSlotTheFieldsWallGivesOre_WhileWithoutItOrAtAnOpenCellItIsUnavailable()
+    {
+        var (player, ready, _) = Enter("max@example.com", "Max");
+        var pickaxe = ItemDefinitionBatchMessage.Read(_entry[NetworkMessageId.ItemDefinitionBatch]).Definitions.Single(item => item.Type == ItemType.Pickaxe);
+        var tool = InventorySnapshotMessage.Read(_entry[NetworkMessageId.InventorySnapshot]).Items.Single(item => item.ItemDefinitionId == pickaxe.Id);
+        var at = new Point(ready.X, ready.Y);
+        var sequence = Walk(player, ref at, new Point(36, 20), 0);
+        var field = Drain(player, NetworkMessageId.GameReady, payload => GameReadyMessage.Read(payload));
+        player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(field.LoadId).Write);
+        at = new Point(field.X, field.Y);
+        // The wall runs down x 20 from y 8 to 12: stand left of it.
+        sequence = Walk(player, ref at, new Point(19, 10), 0, sequence);
+
+        MiningResult Swing(MapDirection direction)
+        {
+            player.Send(NetworkMessageId.MiningRequest, new MiningRequestMessage(++sequence, direction).Write);
+            return Drain(player, NetworkMessageId.MiningResult, payload => MiningResultMessage.Read(payload)).Result;
+        }
+        Assert.Equal(MiningResult.Unavailable, Swing(MapDirection.Right));
+        player.Send(NetworkMessageId.ItemMoveRequest, new ItemMoveRequestMessage(tool.Id, ItemOwnerType.CharacterEquipment, (int)EquipmentSlot.Tool).Write);
+        Assert.Equal(ItemMoveResult.Success, Drain(player, NetworkMessageId.ItemMoveResult, payload => ItemMoveResultMessage.Read(payload)).Result);
+        Assert.Equal(MiningResult.Unavailable, Swing(MapDirection.Left));
+        // Each swing takes MiningRules' time and yields the map's ore by its chance.
+        var swing = MiningRules.SwingMilliseconds(pickaxe.Stats[StatType.MiningSpeed]);
+        var ores = ItemDefinitionBatchMessage.Read(_entry[NetworkMessageId.ItemDefinitionBatch]).Definitions.Where(item => item.Type == ItemType.Ore).Select(item => item.Id).ToList();
+        var mined = false;
+        for (var attempt = 0; attempt < 12 && !mined; attempt++)
+        {
+            Assert.Equal(MiningResult.Accepted, Swing(MapDirection.Right));
+            for (var quiet = Stopwatch.StartNew(); quiet.ElapsedMilliseconds < swing + 100; Thread.Sleep(10))
+                if (player.Client.TryDequeue(out var next) && next is ServerFrameReceived { Frame: { MessageId: NetworkMessageId.InventorySnapshot } frame })
+                    mined |= InventorySnapshotMessage.Read(frame.Payload).Items.Any(item => ores.Contains(item.ItemDefinitionId));
+        }
+        Assert.True(mined);
+    }
+
     /// <summary>A form on the stand-in, signed in with a new account and character, in the game scene.</summary>
     private GameScene EnterScene(string account, string name)
     {
@@ -248,8 +286,10 @@ public sealed class CombatTests : IDisposable
         player.Send(NetworkMessageId.StartGameRequest, new StartGameRequestMessage(character.Id, false).Write);
         player.Expect(NetworkMessageId.StartGameResponse);
         player.Client.SetStage(ConnectionStage.GameLoading);
-        var frames = GameFlowTests.EntryFrames.Select(messageId => (messageId, Payload: player.Expect(messageId))).ToArray();
-        var ready = GameReadyMessage.Read(frames.Single(frame => frame.messageId == NetworkMessageId.GameReady).Payload);
+        _entry = GameFlowTests.EntryFrames.Distinct().ToDictionary(messageId => messageId, _ => Array.Empty<byte>());
+        foreach (var messageId in GameFlowTests.EntryFrames)
+            _entry[messageId] = player.Expect(messageId);
+        var ready = GameReadyMessage.Read(_entry[NetworkMessageId.GameReady]);
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
         // The modes and the map's PvP state, then the town's NPC and its hen.
