@@ -149,8 +149,10 @@ internal sealed partial class GameServer
     {
         var mode = attacker.Character!.Combat.AttackMode;
         var victimCharacter = victim.Character!;
-        // Nobody is in a group or guild in this stand-in; red and brown players may be hit in RedBrown mode.
-        if (!CombatRules.CanAttackPlayerTarget(mode, false, false, victimCharacter.Combat.Criminality is PlayerCriminality.Brown or PlayerCriminality.Red))
+        var character = attacker.Character!;
+        var sharesGroup = _groups.GetValueOrDefault(character) is { } group && _groups.GetValueOrDefault(victimCharacter) == group;
+        var sharesGuild = GuildOf(character) is { } guild && GuildOf(victimCharacter)?.Guild == guild.Guild;
+        if (!CombatRules.CanAttackPlayerTarget(mode, sharesGroup, sharesGuild, victimCharacter.Combat.Criminality is PlayerCriminality.Brown or PlayerCriminality.Red))
             return;
         var defence = FightingStats(victimCharacter);
         DamagePlayer(attacker, victim, Strike(stats, defence[StatType.MinAC], defence[StatType.MaxAC], defence[StatType.Agility]));

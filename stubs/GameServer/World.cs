@@ -57,6 +57,7 @@ internal sealed partial class GameServer
         if (message.LoadId != session.LoadId) throw new InvalidDataException("GameLoaded names another load.");
         session.Stage = ConnectionStage.Game;
         EnterCombat(session);
+        EnterTogether(session);
         // The newcomer sees what is on its map, and everyone there sees the newcomer.
         Look(session);
         foreach (var (messageId, write) in View(session))
@@ -91,7 +92,10 @@ internal sealed partial class GameServer
         if (result.Result != MovementResult.Accepted) return;
         if (landing is { } cell)
         {
+            SendGroupLocation(character, true);
+            EndTradeOf(character, TradeCloseReason.OutOfRange);
             ChangeMap(session, portal!.Value.DestinationMapId, cell);
+            SendGroupLocation(character, false);
             return;
         }
         Broadcast(session, NetworkMessageId.ObjectMovement,
@@ -100,6 +104,7 @@ internal sealed partial class GameServer
         RefreshView(session);
         UpdateSafeZone(session);
         UpdateMapPlayers(character.MapId, session);
+        SendGroupLocation(character, false);
     }
 
     private void CastMagic(Session session, MagicCastRequestMessage request)
@@ -148,6 +153,7 @@ internal sealed partial class GameServer
         character.Session = null;
         session.Character = null;
         UpdateMapPlayers(character.MapId);
+        LeaveTogether(character);
     }
 
     private void ReceiveIncident(Session session, ClientIncident report)
@@ -188,6 +194,6 @@ internal sealed partial class GameServer
         return new(session.ObjectId, character.Name, character.Profile, character.Class, character.Gender, character.Hair, 0,
             looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, -1, looks.Light,
             character.X, character.Y, character.Direction, false, character.Combat.Criminality,
-            string.Empty, IsTopRanked(character));
+            GuildOf(character)?.Guild.Name ?? string.Empty, IsTopRanked(character));
     }
 }

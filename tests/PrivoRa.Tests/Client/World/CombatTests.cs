@@ -292,9 +292,10 @@ public sealed class CombatTests : IDisposable
         var ready = GameReadyMessage.Read(_entry[NetworkMessageId.GameReady]);
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
-        // The modes and the map's PvP state, then the town's NPC and its hen.
-        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState, NetworkMessageId.NpcSpawn })
+        // The modes and the map's PvP state first, then (past the other services' states) the town's NPC and its hen.
+        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState })
             player.Expect(messageId);
+        Drain(player, NetworkMessageId.NpcSpawn, payload => payload);
         return (player, ready, MonsterSpawnMessage.Read(player.Expect(NetworkMessageId.MonsterSpawn)));
     }
 
