@@ -33,6 +33,7 @@ internal sealed partial class GameServer
         (character!.X, character.Y) = (start!.Value.X, start.Value.Y);
         character.Session = session;
         session.Character = character;
+        character.Combat.Entered = false;
         session.ObjectId = ++_nextObjectId;
         session.LoadId = ++_nextLoadId;
         session.Stage = ConnectionStage.GameLoading;
@@ -57,6 +58,7 @@ internal sealed partial class GameServer
         if (message.LoadId != session.LoadId) throw new InvalidDataException("GameLoaded names another load.");
         session.Stage = ConnectionStage.Game;
         EnterCombat(session);
+        EnterTogether(session);
         // The newcomer sees what is on its map, and everyone there sees the newcomer.
         Look(session);
         foreach (var (messageId, write) in View(session))
@@ -92,7 +94,10 @@ internal sealed partial class GameServer
         CheckNpcRange(session);
         if (landing is { } cell)
         {
+            SendGroupLocation(character, true);
+            EndTradeOf(character, TradeCloseReason.OutOfRange);
             ChangeMap(session, portal!.Value.DestinationMapId, cell);
+            SendGroupLocation(character, false);
             return;
         }
         Broadcast(session, NetworkMessageId.ObjectMovement,
@@ -101,6 +106,7 @@ internal sealed partial class GameServer
         RefreshView(session);
         UpdateSafeZone(session);
         UpdateMapPlayers(character.MapId, session);
+        SendGroupLocation(character, false);
     }
 
     private void CastMagic(Session session, MagicCastRequestMessage request)
@@ -150,6 +156,7 @@ internal sealed partial class GameServer
         character.Session = null;
         session.Character = null;
         UpdateMapPlayers(character.MapId);
+        LeaveTogether(character);
     }
 
     private void ReceiveIncident(Session session, ClientIncident report)
@@ -190,6 +197,6 @@ internal sealed partial class GameServer
         return new(session.ObjectId, character.Name, character.Profile, character.Class, character.Gender, character.Hair, 0,
             looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, -1, looks.Light,
             character.X, character.Y, character.Direction, false, character.Combat.Criminality,
-            string.Empty, IsTopRanked(character));
+            GuildOf(character)?.Guild.Name ?? string.Empty, IsTopRanked(character));
     }
 }

@@ -193,10 +193,10 @@ public sealed class GameFlowTests : IDisposable
         Assert.Equal((character.Id, character.Id), (snapshot.CharacterId, ready.CharacterId));
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
-        // The attack and pet modes and the map's PvP state, then the start map's NPC and monster.
-        player.Expect(NetworkMessageId.AttackModeState);
-        player.Expect(NetworkMessageId.PetModeState);
-        player.Expect(NetworkMessageId.PlayerPvpState);
+        // The attack and pet modes and the map's PvP state, the trade, mail and guild states, then the start map's NPC and monster.
+        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState,
+                     NetworkMessageId.TradeAllowState, NetworkMessageId.MailboxSummary, NetworkMessageId.GuildSettingsState })
+            player.Expect(messageId);
         // The Merchant, the Trader and the Tinker.
         for (var npc = 0; npc < 3; npc++) player.Expect(NetworkMessageId.NpcSpawn);
         player.Expect(NetworkMessageId.MonsterSpawn);

@@ -30,6 +30,8 @@ public sealed class CombatTests : IDisposable
     private readonly AudioDevice _audio = new();
     private readonly StandInServer _server = new();
     private readonly List<Connection> _connections = [];
+    private readonly List<MonsterSpawnMessage> _seen = [];
+    private Dictionary<NetworkMessageId, byte[]> _entry = [];
     private MainForm? _form;
 
     public void Dispose()
@@ -165,6 +167,43 @@ public sealed class CombatTests : IDisposable
         }
     }
 
+    [Fact]
+    public void Mining_WithThePickaxeInTheToolSlotTheFieldsWallGivesOre_WhileWithoutItOrAtAnOpenCellItIsUnavailable()
+    {
+        var (player, ready, _) = Enter("max@example.com", "Max");
+        var pickaxe = ItemDefinitionBatchMessage.Read(_entry[NetworkMessageId.ItemDefinitionBatch]).Definitions.Single(item => item.Type == ItemType.Pickaxe);
+        var tool = InventorySnapshotMessage.Read(_entry[NetworkMessageId.InventorySnapshot]).Items.Single(item => item.ItemDefinitionId == pickaxe.Id);
+        var at = new Point(ready.X, ready.Y);
+        var sequence = Walk(player, ref at, new Point(36, 20), 0);
+        var field = Drain(player, NetworkMessageId.GameReady, payload => GameReadyMessage.Read(payload));
+        player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(field.LoadId).Write);
+        at = new Point(field.X, field.Y);
+        // The wall runs down x 20 from y 8 to 12: stand left of it.
+        sequence = Walk(player, ref at, new Point(19, 10), 0, sequence);
+
+        MiningResult Swing(MapDirection direction)
+        {
+            player.Send(NetworkMessageId.MiningRequest, new MiningRequestMessage(++sequence, direction).Write);
+            return Drain(player, NetworkMessageId.MiningResult, payload => MiningResultMessage.Read(payload)).Result;
+        }
+        Assert.Equal(MiningResult.Unavailable, Swing(MapDirection.Right));
+        player.Send(NetworkMessageId.ItemMoveRequest, new ItemMoveRequestMessage(tool.Id, ItemOwnerType.CharacterEquipment, (int)EquipmentSlot.Tool).Write);
+        Assert.Equal(ItemMoveResult.Success, Drain(player, NetworkMessageId.ItemMoveResult, payload => ItemMoveResultMessage.Read(payload)).Result);
+        Assert.Equal(MiningResult.Unavailable, Swing(MapDirection.Left));
+        // Each swing takes MiningRules' time and yields the map's ore by its chance.
+        var swing = MiningRules.SwingMilliseconds(pickaxe.Stats[StatType.MiningSpeed]);
+        var ores = ItemDefinitionBatchMessage.Read(_entry[NetworkMessageId.ItemDefinitionBatch]).Definitions.Where(item => item.Type == ItemType.Ore).Select(item => item.Id).ToList();
+        var mined = false;
+        for (var attempt = 0; attempt < 12 && !mined; attempt++)
+        {
+            Assert.Equal(MiningResult.Accepted, Swing(MapDirection.Right));
+            for (var quiet = Stopwatch.StartNew(); quiet.ElapsedMilliseconds < swing + 100; Thread.Sleep(10))
+                if (player.Client.TryDequeue(out var next) && next is ServerFrameReceived { Frame: { MessageId: NetworkMessageId.InventorySnapshot } frame })
+                    mined |= InventorySnapshotMessage.Read(frame.Payload).Items.Any(item => ores.Contains(item.ItemDefinitionId));
+        }
+        Assert.True(mined);
+    }
+
     /// <summary>A form on the stand-in, signed in with a new account and character, in the game scene.</summary>
     private GameScene EnterScene(string account, string name)
     {
@@ -247,23 +286,31 @@ public sealed class CombatTests : IDisposable
         player.Send(NetworkMessageId.StartGameRequest, new StartGameRequestMessage(character.Id, false).Write);
         player.Expect(NetworkMessageId.StartGameResponse);
         player.Client.SetStage(ConnectionStage.GameLoading);
-        var frames = GameFlowTests.EntryFrames.Select(messageId => (messageId, Payload: player.Expect(messageId))).ToArray();
-        var ready = GameReadyMessage.Read(frames.Single(frame => frame.messageId == NetworkMessageId.GameReady).Payload);
+        _entry = GameFlowTests.EntryFrames.Distinct().ToDictionary(messageId => messageId, _ => Array.Empty<byte>());
+        foreach (var messageId in GameFlowTests.EntryFrames)
+            _entry[messageId] = player.Expect(messageId);
+        var ready = GameReadyMessage.Read(_entry[NetworkMessageId.GameReady]);
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
-        // The modes and the map's PvP state, then the town's NPC and its hen.
-        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState,
-                     NetworkMessageId.NpcSpawn, NetworkMessageId.NpcSpawn, NetworkMessageId.NpcSpawn })
+        // The modes and the map's PvP state first, then (past the other services' states) the town's NPC and its hen.
+        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState })
             player.Expect(messageId);
+        Drain(player, NetworkMessageId.NpcSpawn, payload => payload);
+        // The Trader and the Tinker, for town work.
+        player.Expect(NetworkMessageId.NpcSpawn);
+        player.Expect(NetworkMessageId.NpcSpawn);
         return (player, ready, MonsterSpawnMessage.Read(player.Expect(NetworkMessageId.MonsterSpawn)));
     }
 
-    /// <summary>Skips what else arrives until the message.</summary>
-    private static T Drain<T>(Connection player, NetworkMessageId messageId, Func<byte[], T> read)
+    /// <summary>Skips what else arrives until the message, keeping the monsters that came into view.</summary>
+    private T Drain<T>(Connection player, NetworkMessageId messageId, Func<byte[], T> read)
     {
         while (true)
-            if (player.NextEvent() is ServerFrameReceived { Frame: var frame } && frame.MessageId == messageId)
-                return read(frame.Payload);
+            if (player.NextEvent() is ServerFrameReceived { Frame: var frame })
+            {
+                if (frame.MessageId == NetworkMessageId.MonsterSpawn) _seen.Add(MonsterSpawnMessage.Read(frame.Payload));
+                if (frame.MessageId == messageId) return read(frame.Payload);
+            }
     }
 
     /// <summary>Through the town's portal (the cell in the WorldPortalChunk) to the field, next to its deer.</summary>
@@ -277,11 +324,9 @@ public sealed class CombatTests : IDisposable
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(field.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
         at = new Point(field.X, field.Y);
-        MonsterSpawnMessage deer;
-        do deer = Drain(player, NetworkMessageId.MonsterSpawn, payload => MonsterSpawnMessage.Read(payload));
-        while (deer.X < 20);
-        // Along the top first, clear of the hen and the mine wall.
+        // Along the top first, clear of the hen and the mine wall, until the deer is in view.
         sequence = Walk(player, ref at, new Point(22, at.Y), 0, sequence);
+        var deer = _seen.Last(monster => monster.X > 20);
         sequence = Walk(player, ref at, new Point(deer.X, deer.Y), 1, sequence);
         return (at, deer, sequence);
     }
@@ -297,7 +342,7 @@ public sealed class CombatTests : IDisposable
     }
 
     /// <summary>Steps toward the goal until within the distance of it; returns the last sequence used.</summary>
-    private static int Walk(Connection player, ref Point at, Point goal, int distance, int sequence = 0)
+    private int Walk(Connection player, ref Point at, Point goal, int distance, int sequence = 0)
     {
         while (Math.Max(Math.Abs(goal.X - at.X), Math.Abs(goal.Y - at.Y)) > distance)
         {
@@ -312,7 +357,7 @@ public sealed class CombatTests : IDisposable
 
     private static MapDirection Toward(Point at, MonsterSpawnMessage monster) => MovementRules.GetDirection(monster.X - at.X, monster.Y - at.Y);
 
-    private static void Swing(Connection attacker, int sequence, MapDirection direction)
+    private void Swing(Connection attacker, int sequence, MapDirection direction)
     {
         attacker.Send(NetworkMessageId.AttackRequest, new AttackRequestMessage(sequence, direction, MagicType.None, 0).Write);
         Assert.Equal(AttackResult.Accepted, Drain(attacker, NetworkMessageId.AttackResult, payload => AttackResultMessage.Read(payload)).Result);

@@ -216,8 +216,8 @@ public sealed class StandInWorldTests : IDisposable
         var ready = GameReadyMessage.Read(frames[NetworkMessageId.GameReady]);
         connection.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         connection.Client.SetStage(ConnectionStage.Game);
-        // Combat's attack and pet modes and the map's PvP state come first.
-        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState })
+        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState,
+                     NetworkMessageId.TradeAllowState, NetworkMessageId.MailboxSummary, NetworkMessageId.GuildSettingsState })
             connection.Expect(messageId);
         var npc = connection.Expect(NetworkMessageId.NpcSpawn);
         // The Trader and the Tinker, for town work.
