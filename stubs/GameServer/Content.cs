@@ -21,6 +21,7 @@ internal static class Content
     public const long WoodenSwordId = 1, CottonTunicId = 2, CottonDressId = 3, HealthPotionId = 4, ManaPotionId = 5,
         PickaxeId = 6, IronOreId = 7, RubyId = 8, BenedictionOilId = 9, MeatId = 10;
     public const long GoldId = 11, IronSwordId = 12, ElixirId = 13;
+    public const long BlackIronOreId = 14, FragmentIId = 15, FragmentIIId = 16, CopperBraceletId = 17;
 
     /// <summary>Every item is usable by both profiles (BothProfiles) and, but for the armours' gender, every class.</summary>
     public static readonly ItemDefinition[] Items =
@@ -38,6 +39,10 @@ internal static class Content
         new(GoldId, MirProfile.Mir2, "Gold", ItemType.None, ItemSubType.Gold, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 10, 0, 1, 0, false, 0, CombatElement.None, new(), BothProfiles: true),
         new(IronSwordId, MirProfile.Mir2, "Iron Sword", ItemType.Weapon, ItemSubType.None, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.Warrior, 0, 11, 2, 1, 8000, false, 150, CombatElement.None, new([new(StatType.MinDC, 2), new(StatType.MaxDC, 5)]), BothProfiles: true),
         new(ElixirId, MirProfile.Mir2, "Elixir", ItemType.Consumable, ItemSubType.TemporaryStatBoost, ItemRarity.Uncommon, ItemRestrictions.None, CharacterClassFlags.All, 0, 12, 0, 10, 0, false, 50, CombatElement.None, new([new(StatType.MaxDC, 2), new(StatType.DurationMilliseconds, 60000)]), BothProfiles: true),
+        new(BlackIronOreId, MirProfile.Mir2, "Black Iron Ore", ItemType.Ore, ItemSubType.BlackIronOre, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 13, 0, 50, 0, false, 30, CombatElement.None, new(), BothProfiles: true),
+        new(FragmentIId, MirProfile.Mir2, "Fragment I", ItemType.Material, ItemSubType.RefineFragment1, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 14, 0, 100, 0, false, 10, CombatElement.None, new(), BothProfiles: true, FragmentValue: 1),
+        new(FragmentIIId, MirProfile.Mir2, "Fragment II", ItemType.Material, ItemSubType.RefineFragment2, ItemRarity.Uncommon, ItemRestrictions.None, CharacterClassFlags.All, 0, 15, 0, 100, 0, false, 50, CombatElement.None, new(), BothProfiles: true, FragmentValue: 1),
+        new(CopperBraceletId, MirProfile.Mir2, "Copper Bracelet", ItemType.Bracelet, ItemSubType.None, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 16, 0, 1, 3000, false, 40, CombatElement.None, new([new(StatType.MaxAC, 1)]), BothProfiles: true, FragmentValue: 1),
     ];
 
     public const long HenId = 1, DeerId = 2;
