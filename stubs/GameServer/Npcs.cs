@@ -70,7 +70,12 @@ internal sealed partial class GameServer
     {
         if (session.Stage != ConnectionStage.Game) return;
         var character = session.Character!;
-        if (_npcs.GetValueOrDefault(request.ObjectId) is not { } npc || !InNpcRange(character, npc))
+        if (_npcs.GetValueOrDefault(request.ObjectId) is not { } npc)
+        {
+            Notice(session, "There is no one there to talk to.");
+            return;
+        }
+        if (!InNpcRange(character, npc))
         {
             Notice(session, "You are too far away to talk to them.");
             return;
