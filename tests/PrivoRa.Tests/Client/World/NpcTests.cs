@@ -19,10 +19,10 @@ using Xunit;
 namespace PrivoRa.Tests.Client.World;
 
 /// <summary>
-/// Talking to the stand-in's NPC on map 0 and using its services, through MainForm and GameScene
-/// as the program joins them: a click on the NPC, presses on the windows' own buttons (found where
-/// the windows drew them), each request sent by ProcessGameAction and each reply taken by
-/// ProcessServerFrame.
+/// Talking to the stand-in's Merchant in the Town and using its services, through MainForm and
+/// GameScene as the program joins them: a click on the NPC, presses on the windows' own buttons
+/// (found where the windows drew them), each request sent by ProcessGameAction and each reply taken
+/// by ProcessServerFrame.
 /// </summary>
 [Collection(nameof(LoginProfile))]
 public sealed class NpcTests : IDisposable
