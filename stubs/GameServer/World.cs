@@ -55,6 +55,7 @@ internal sealed partial class GameServer
     {
         if (message.LoadId != session.LoadId) throw new InvalidDataException("GameLoaded names another load.");
         session.Stage = ConnectionStage.Game;
+        EnterTogether(session);
         // The newcomer sees what is on its map, and everyone there sees the newcomer.
         Look(session);
         foreach (var (messageId, write) in View(session))
@@ -90,7 +91,10 @@ internal sealed partial class GameServer
         CheckNpcRange(session);
         if (landing is { } cell)
         {
+            SendGroupLocation(character, true);
+            EndTradeOf(character, TradeCloseReason.OutOfRange);
             ChangeMap(session, portal!.Value.DestinationMapId, cell);
+            SendGroupLocation(character, false);
             return;
         }
         Broadcast(session, NetworkMessageId.ObjectMovement,
@@ -99,6 +103,7 @@ internal sealed partial class GameServer
         RefreshView(session);
         UpdateSafeZone(session);
         UpdateMapPlayers(character.MapId, session);
+        SendGroupLocation(character, false);
     }
 
     /// <summary>A swing at the air: no magic is learned.</summary>
@@ -180,6 +185,7 @@ internal sealed partial class GameServer
         character.Session = null;
         session.Character = null;
         UpdateMapPlayers(character.MapId);
+        LeaveTogether(character);
     }
 
     private void ReceiveIncident(Session session, ClientIncident report)
@@ -220,6 +226,6 @@ internal sealed partial class GameServer
         return new(session.ObjectId, character.Name, character.Profile, character.Class, character.Gender, character.Hair, 0,
             looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, -1, looks.Light,
             character.X, character.Y, character.Direction, false, PlayerCriminality.Innocent,
-            string.Empty, IsTopRanked(character));
+            GuildOf(character)?.Guild.Name ?? string.Empty, IsTopRanked(character));
     }
 }
