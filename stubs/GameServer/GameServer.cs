@@ -236,6 +236,18 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
             case NetworkMessageId.ObservationLoaded:
                 ObservationLoaded(session, ObservationLoadedMessage.Read(payload));
                 break;
+            case NetworkMessageId.UpgradeRequest:
+                Upgrade(session, UpgradeRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.GemUseRequest:
+                UseGem(session, GemUseRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.HermitRerollRequest:
+                RerollHermit(session, HermitRerollRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.HermitAllocationRequest:
+                AllocateHermit(session, HermitAllocationRequestMessage.Read(payload));
+                break;
             case NetworkMessageId.TicketsOpen:
                 TicketsOpenMessage.Read(payload);
                 SendTickets(session);
