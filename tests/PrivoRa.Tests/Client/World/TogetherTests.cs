@@ -458,7 +458,8 @@ public sealed class TogetherTests : IDisposable
         Assert.True(TradeAllowStateMessage.Read(player.Expect(NetworkMessageId.TradeAllowState)).Allow);
         Assert.Equal(0, MailboxSummaryMessage.Read(player.Expect(NetworkMessageId.MailboxSummary)).TotalMail);
         guildSettings = GuildSettingsStateMessage.Read(player.Expect(NetworkMessageId.GuildSettingsState));
-        player.Expect(NetworkMessageId.NpcSpawn);
+        // The Merchant, the Trader and the Tinker.
+        for (var npc = 0; npc < 3; npc++) player.Expect(NetworkMessageId.NpcSpawn);
         player.Expect(NetworkMessageId.MonsterSpawn);
         foreach (var (other, _) in _playing)
         {
