@@ -89,12 +89,17 @@ internal static class Content
     public static readonly NpcDefinition[] Npcs =
     [
         new(1, "Merchant", NpcService.Buy, "Welcome, traveller."),
+        new(3, "Trader", NpcService.Sell, "I buy what you bring."),
+        new(4, "Tinker", NpcService.Repair, "Bring me what is worn."),
     ];
 
     /// <summary>Image is the NPC library image (npc.maim).</summary>
     public static readonly NpcPlacementDefinition[] NpcPlacements =
     [
         new(1, true, 1, TownMapId, 20, 16, 0, "Merchant"),
+        // Town work visits the placements in the Town's safe zone: Trader (sell), Tinker (repair), Merchant (buy).
+        new(3, true, 3, TownMapId, 24, 16, 0, "Trader"),
+        new(4, true, 4, TownMapId, 16, 16, 0, "Tinker"),
     ];
 
     /// <summary>Count monsters stand within Range of (X, Y) from the start; IntervalMinutes is the wait before one killed returns.</summary>
@@ -117,5 +122,15 @@ internal static class Content
     [
         new(1, CompanionRules.StarterSkinProfile, "Lotus", "A quiet flower that follows its owner.", 0, 500, 0, CompanionRules.DefaultMoveDelayMilliseconds, CompanionRules.DefaultViewRange, new(), new(), new()),
         new(2, MirProfile.Mir2, "Sunflower", "A bright flower that turns to its owner.", 1, 300, 1, CompanionRules.DefaultMoveDelayMilliseconds, CompanionRules.DefaultViewRange, new(), new(), new()),
+    ];
+
+    /// <summary>The experience that takes a character from the level before to each level.</summary>
+    public static readonly LevelExperienceDefinition[] LevelExperience =
+    [
+        new(1, 2, 100),
+        new(2, 3, 200),
+        new(3, 4, 400),
+        new(4, 5, 800),
+        new(5, 6, 1600),
     ];
 }

@@ -50,7 +50,8 @@ internal sealed partial class GameServer
     {
         var npc = Content.Npcs.Single(definition => definition.Id == placement.NpcId);
         return new(placement.Id, placement.MapId, SafeZoneAt(placement.MapId, placement.X, placement.Y)?.Id ?? 0,
-            placement.X, placement.Y, npc.Service, placement.EnglishName, []);
+            placement.X, placement.Y, npc.Service, placement.EnglishName,
+            npc.Service == NpcService.Buy ? [.. ShopGoods.Where(good => good.CanQuickBuy).Select(good => good.ItemDefinitionId).Order()] : []);
     }
 
     /// <summary>Everything is public: the basics, where it stands and what it drops.</summary>

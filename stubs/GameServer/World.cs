@@ -33,6 +33,7 @@ internal sealed partial class GameServer
         (character!.X, character.Y) = (start!.Value.X, start.Value.Y);
         character.Session = session;
         session.Character = character;
+        character.Combat.Entered = false;
         session.ObjectId = ++_nextObjectId;
         session.LoadId = ++_nextLoadId;
         session.Stage = ConnectionStage.GameLoading;
@@ -49,12 +50,14 @@ internal sealed partial class GameServer
         session.Send(NetworkMessageId.GroupAllowState, new GroupAllowStateMessage(character.AllowGroup).Write);
         SendSafeZone(session);
         session.Send(NetworkMessageId.BeltShortcutSnapshot, Belt(character).Write);
+        SendAutoPlaySettings(session);
     }
 
     private void GameLoaded(Session session, GameLoadedMessage message)
     {
         if (message.LoadId != session.LoadId) throw new InvalidDataException("GameLoaded names another load.");
         session.Stage = ConnectionStage.Game;
+        EnterCombat(session);
         EnterTogether(session);
         // The newcomer sees what is on its map, and everyone there sees the newcomer.
         Look(session);
@@ -89,6 +92,7 @@ internal sealed partial class GameServer
         var landing = portal is { } found ? Landing(found) : null;
         session.Send(NetworkMessageId.MovementResult, (result with { PortalTransitionExpected = landing is not null }).Write);
         if (result.Result != MovementResult.Accepted) return;
+        CheckNpcRange(session);
         if (landing is { } cell)
         {
             SendGroupLocation(character, true);
@@ -107,23 +111,6 @@ internal sealed partial class GameServer
         FollowOwner(session);
     }
 
-    /// <summary>A swing at the air: no magic is learned.</summary>
-    private void Attack(Session session, AttackRequestMessage request)
-    {
-        if (session.Stage != ConnectionStage.Game) return;
-        var character = session.Character!;
-        var accepted = request.Magic == MagicType.None;
-        if (accepted && character.Direction != request.Direction)
-        {
-            character.Direction = request.Direction;
-            Broadcast(session, NetworkMessageId.ObjectMovement,
-                new ObjectMovementMessage(session.ObjectId, character.X, character.Y, character.Direction, 0, false).Write);
-        }
-        session.Send(NetworkMessageId.AttackResult, new AttackResultMessage(request.Sequence,
-            accepted ? AttackResult.Accepted : AttackResult.Corrected, character.X, character.Y, character.Direction,
-            CombatElement.None, MagicType.None, false).Write);
-    }
-
     private void CastMagic(Session session, MagicCastRequestMessage request)
     {
         if (session.Stage != ConnectionStage.Game) return;
@@ -136,21 +123,6 @@ internal sealed partial class GameServer
     {
         if (session.Stage == ConnectionStage.Game)
             session.Send(NetworkMessageId.MagicChargeResult, new MagicChargeResultMessage(request.RequestId, MagicChargeResult.Unavailable, request.Magic, 0).Write);
-    }
-
-    /// <summary>Nothing lies on the maps to harvest.</summary>
-    private void Harvest(Session session, HarvestRequestMessage request)
-    {
-        if (session.Stage == ConnectionStage.Game)
-            session.Send(NetworkMessageId.HarvestResult, new HarvestResultMessage(request.Sequence, HarvestResult.Corrected,
-                session.Character!.X, session.Character.Y, session.Character.Direction).Write);
-    }
-
-    private void Mine(Session session, MiningRequestMessage request)
-    {
-        if (session.Stage == ConnectionStage.Game)
-            session.Send(NetworkMessageId.MiningResult, new MiningResultMessage(request.Sequence, MiningResult.Unavailable,
-                session.Character!.X, session.Character.Y, session.Character.Direction).Write);
     }
 
     private void ChangeGroupAllow(Session session, GroupAllowChangeMessage request)
@@ -177,6 +149,7 @@ internal sealed partial class GameServer
         if (session.Stage == ConnectionStage.Game)
             Broadcast(session, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(session.ObjectId).Write);
         LeftWorld(session);
+        _npcVisits.Remove(character);
         character.Session = null;
         session.Character = null;
         UpdateMapPlayers(character.MapId);
@@ -220,7 +193,7 @@ internal sealed partial class GameServer
         var looks = Appearance(character);
         return new(session.ObjectId, character.Name, character.Profile, character.Class, character.Gender, character.Hair, character.HairColour,
             looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, MountShape(character), looks.Light,
-            character.X, character.Y, character.Direction, false, PlayerCriminality.Innocent,
+            character.X, character.Y, character.Direction, false, character.Combat.Criminality,
             GuildOf(character)?.Guild.Name ?? string.Empty, IsTopRanked(character));
     }
 }

@@ -34,7 +34,9 @@ public sealed class GameFlowTests : IDisposable
         NetworkMessageId.WorldKnowledgeReady, NetworkMessageId.MonsterKnowledgeBegin, NetworkMessageId.MonsterDefinitionBatch,
         NetworkMessageId.MonsterKnowledgeReady, NetworkMessageId.ItemDefinitionBatch, NetworkMessageId.InventorySnapshot,
         NetworkMessageId.GameReady, NetworkMessageId.PlayerStats, NetworkMessageId.ObservableState, NetworkMessageId.GroupAllowState,
-        NetworkMessageId.SafeZoneGeometry, NetworkMessageId.SafeZoneAccess, NetworkMessageId.BeltShortcutSnapshot
+        NetworkMessageId.SafeZoneGeometry, NetworkMessageId.SafeZoneAccess, NetworkMessageId.AutoTownSettingsSnapshot,
+        NetworkMessageId.BeltShortcutSnapshot, NetworkMessageId.AutoPotionSettingsSnapshot, NetworkMessageId.AutoReturnSettingsSnapshot,
+        NetworkMessageId.MonsterTargetPreferencesSnapshot
     ];
 
     public void Dispose()
@@ -191,10 +193,12 @@ public sealed class GameFlowTests : IDisposable
         Assert.Equal((character.Id, character.Id), (snapshot.CharacterId, ready.CharacterId));
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
-        foreach (var messageId in new[] { NetworkMessageId.TradeAllowState, NetworkMessageId.MailboxSummary, NetworkMessageId.GuildSettingsState })
+        // The attack and pet modes and the map's PvP state, the trade, mail and guild states, then the start map's NPC and monster.
+        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState,
+                     NetworkMessageId.TradeAllowState, NetworkMessageId.MailboxSummary, NetworkMessageId.GuildSettingsState })
             player.Expect(messageId);
-        // The start map's NPC and monster come first.
-        player.Expect(NetworkMessageId.NpcSpawn);
+        // The Merchant, the Trader and the Tinker.
+        for (var npc = 0; npc < 3; npc++) player.Expect(NetworkMessageId.NpcSpawn);
         player.Expect(NetworkMessageId.MonsterSpawn);
         return (player, ready);
     }

@@ -453,10 +453,13 @@ public sealed class TogetherTests : IDisposable
         inventory.Replace(InventorySnapshotMessage.Read(frames.Single(frame => frame.messageId == NetworkMessageId.InventorySnapshot).Payload));
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
+        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState })
+            player.Expect(messageId);
         Assert.True(TradeAllowStateMessage.Read(player.Expect(NetworkMessageId.TradeAllowState)).Allow);
         Assert.Equal(0, MailboxSummaryMessage.Read(player.Expect(NetworkMessageId.MailboxSummary)).TotalMail);
         guildSettings = GuildSettingsStateMessage.Read(player.Expect(NetworkMessageId.GuildSettingsState));
-        player.Expect(NetworkMessageId.NpcSpawn);
+        // The Merchant, the Trader and the Tinker.
+        for (var npc = 0; npc < 3; npc++) player.Expect(NetworkMessageId.NpcSpawn);
         player.Expect(NetworkMessageId.MonsterSpawn);
         foreach (var (other, _) in _playing)
         {
