@@ -286,27 +286,27 @@ internal sealed partial class GameServer
     {
         if (monster.Dead || damage <= 0) return;
         var definition = monster.Definition;
-        SendToMap(monster.MapId, null, NetworkMessageId.DamageEvent, new DamageEventMessage(monster.ObjectId, damage, magic, true,
+        ToViewers(monster, NetworkMessageId.DamageEvent, new DamageEventMessage(monster.ObjectId, damage, magic, true,
             DamageEventKind.Damage, attacker.ObjectId).Write);
         monster.Health = Math.Max(0, monster.Health - damage);
-        SendToMap(monster.MapId, null, NetworkMessageId.MonsterHealth, new MonsterHealthMessage(monster.ObjectId, monster.Health, definition.Health).Write);
+        ToViewers(monster, NetworkMessageId.MonsterHealth, new MonsterHealthMessage(monster.ObjectId, monster.Health, definition.Health).Write);
         attacker.Send(NetworkMessageId.ObjectHealthReveal, new ObjectHealthRevealMessage(monster.ObjectId, monster.Health, definition.Health, HealthRevealMilliseconds).Write);
         var location = new MovementPoint(monster.X, monster.Y);
         if (!monster.Dead)
         {
-            SendToMap(monster.MapId, null, NetworkMessageId.ObjectCombatAction, new ObjectCombatActionMessage(monster.ObjectId, monster.Direction,
+            ToViewers(monster, NetworkMessageId.ObjectCombatAction, new ObjectCombatActionMessage(monster.ObjectId, monster.Direction,
                 ObjectCombatAction.Struck, CombatElement.None, location).Write);
             if (monster.Target != attacker)
             {
                 monster.Target = attacker;
                 monster.NextAttackAt = Environment.TickCount64 + definition.AttackDelayMilliseconds;
-                SendToMap(monster.MapId, null, NetworkMessageId.MonsterTargetChanged, new MonsterTargetChangedMessage(monster.ObjectId, attacker.ObjectId).Write);
+                ToViewers(monster, NetworkMessageId.MonsterTargetChanged, new MonsterTargetChangedMessage(monster.ObjectId, attacker.ObjectId).Write);
             }
             return;
         }
         monster.Target = null;
         monster.DiedAt = Environment.TickCount64;
-        SendToMap(monster.MapId, null, NetworkMessageId.ObjectCombatAction, new ObjectCombatActionMessage(monster.ObjectId, monster.Direction,
+        ToViewers(monster, NetworkMessageId.ObjectCombatAction, new ObjectCombatActionMessage(monster.ObjectId, monster.Direction,
             ObjectCombatAction.Die, CombatElement.None, location).Write);
         attacker.Log($"killed {definition.Name} {monster.ObjectId}");
         var boss = definition.Flags.HasFlag(MonsterFlags.Boss);
@@ -351,7 +351,7 @@ internal sealed partial class GameServer
                 || Math.Max(Math.Abs(character.X - monster.X), Math.Abs(character.Y - monster.Y)) != 1)
             {
                 monster.Target = null;
-                SendToMap(monster.MapId, null, NetworkMessageId.MonsterTargetChanged, new MonsterTargetChangedMessage(monster.ObjectId, 0).Write);
+                ToViewers(monster, NetworkMessageId.MonsterTargetChanged, new MonsterTargetChangedMessage(monster.ObjectId, 0).Write);
                 continue;
             }
             if (now < monster.NextAttackAt) continue;
@@ -365,7 +365,7 @@ internal sealed partial class GameServer
         var definition = monster.Definition;
         var character = victim.Character!;
         monster.Direction = MovementRules.GetDirection(character.X - monster.X, character.Y - monster.Y);
-        SendToMap(monster.MapId, null, NetworkMessageId.ObjectCombatAction, new ObjectCombatActionMessage(monster.ObjectId, monster.Direction,
+        ToViewers(monster, NetworkMessageId.ObjectCombatAction, new ObjectCombatActionMessage(monster.ObjectId, monster.Direction,
             ObjectCombatAction.Attack, definition.AttackElement, new MovementPoint(monster.X, monster.Y)).Write);
         var defences = MonsterAttackRules.GetImplementedDefences(definition.Profile, definition.Image, definition.AI, definition.AttackElement);
         var stats = FightingStats(character);
@@ -375,12 +375,23 @@ internal sealed partial class GameServer
         DamagePlayer(victim, Strike(definition.CreateCombinedStats(), minimum, maximum, stats[StatType.Agility]), 0);
     }
 
-    /// <summary>The corpse goes and the monster stands again, whole, where its respawn puts it.</summary>
+    /// <summary>The corpse goes and the monster stands again, whole, where its respawn puts it, for those who see it there.</summary>
     private void Respawn(Monster monster)
     {
-        SendToMap(monster.MapId, null, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(monster.ObjectId).Write);
+        foreach (var viewer in Viewers(monster).ToArray())
+        {
+            viewer.SeenMonsters.Remove(monster.ObjectId);
+            viewer.Send(NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(monster.ObjectId).Write);
+        }
         (monster.X, monster.Y, monster.Health, monster.Harvest) = (monster.Respawn.X, monster.Respawn.Y, monster.Definition.Health, []);
-        SendToMap(monster.MapId, null, NetworkMessageId.MonsterSpawn, monster.Spawn().Write);
+        ShowMonster(monster);
+    }
+
+    /// <summary>Sends to the players who see the monster (Maps.cs).</summary>
+    private void ToViewers(Monster monster, NetworkMessageId messageId, Action<PacketWriter> write)
+    {
+        foreach (var viewer in Viewers(monster))
+            viewer.Send(messageId, write);
     }
 
     /// <summary>
