@@ -14,13 +14,15 @@ internal static class Content
 {
     /// <summary>Map 1: the field, with a blocked border, monsters, and a short wall (x 20, y 8-12) to mine.</summary>
     public const long FieldMapId = 1;
-    /// <summary>Map 2: the town, open, with the NPC and its safe zone; characters start here.</summary>
+    /// <summary>Map 2: the town, open, with the NPC and its safe zone; characters start here and may ride.</summary>
     public const long TownMapId = 2;
     public const int StartX = 20, StartY = 20;
 
     public const long WoodenSwordId = 1, CottonTunicId = 2, CottonDressId = 3, HealthPotionId = 4, ManaPotionId = 5,
         PickaxeId = 6, IronOreId = 7, RubyId = 8, BenedictionOilId = 9, MeatId = 10;
     public const long GoldId = 11, IronSwordId = 12, ElixirId = 13;
+    public const long BlackIronOreId = 14, FragmentIId = 15, FragmentIIId = 16, CopperBraceletId = 17;
+    public const long CompanionFoodId = 18, RerollElixirId = 19, HairVoucherId = 20;
 
     /// <summary>Every item is usable by both profiles (BothProfiles) and, but for the armours' gender, every class.</summary>
     public static readonly ItemDefinition[] Items =
@@ -38,6 +40,13 @@ internal static class Content
         new(GoldId, MirProfile.Mir2, "Gold", ItemType.None, ItemSubType.Gold, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 10, 0, 1, 0, false, 0, CombatElement.None, new(), BothProfiles: true),
         new(IronSwordId, MirProfile.Mir2, "Iron Sword", ItemType.Weapon, ItemSubType.None, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.Warrior, 0, 11, 2, 1, 8000, false, 150, CombatElement.None, new([new(StatType.MinDC, 2), new(StatType.MaxDC, 5)]), BothProfiles: true),
         new(ElixirId, MirProfile.Mir2, "Elixir", ItemType.Consumable, ItemSubType.TemporaryStatBoost, ItemRarity.Uncommon, ItemRestrictions.None, CharacterClassFlags.All, 0, 12, 0, 10, 0, false, 50, CombatElement.None, new([new(StatType.MaxDC, 2), new(StatType.DurationMilliseconds, 60000)]), BothProfiles: true),
+        new(BlackIronOreId, MirProfile.Mir2, "Black Iron Ore", ItemType.Ore, ItemSubType.BlackIronOre, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 13, 0, 50, 0, false, 30, CombatElement.None, new(), BothProfiles: true),
+        new(FragmentIId, MirProfile.Mir2, "Fragment I", ItemType.Material, ItemSubType.RefineFragment1, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 14, 0, 100, 0, false, 10, CombatElement.None, new(), BothProfiles: true, FragmentValue: 1),
+        new(FragmentIIId, MirProfile.Mir2, "Fragment II", ItemType.Material, ItemSubType.RefineFragment2, ItemRarity.Uncommon, ItemRestrictions.None, CharacterClassFlags.All, 0, 15, 0, 100, 0, false, 50, CombatElement.None, new(), BothProfiles: true, FragmentValue: 1),
+        new(CopperBraceletId, MirProfile.Mir2, "Copper Bracelet", ItemType.Bracelet, ItemSubType.None, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 16, 0, 1, 3000, false, 40, CombatElement.None, new([new(StatType.MaxAC, 1)]), BothProfiles: true, FragmentValue: 1),
+        new(CompanionFoodId, MirProfile.Mir2, "Companion Food", ItemType.Consumable, ItemSubType.CompanionFood, ItemRarity.Common, ItemRestrictions.None, CharacterClassFlags.All, 0, 17, 0, 10, 0, false, 10, CombatElement.None, new([new(StatType.CompanionHunger, 50)]), BothProfiles: true, GameStoreAvailable: true, GameGoldPrice: 10, HuntGoldPrice: 1, GameStoreCategory: "Companion"),
+        new(RerollElixirId, MirProfile.Mir2, "Companion Elixir", ItemType.Consumable, ItemSubType.CompanionRerollElixir, ItemRarity.Rare, ItemRestrictions.None, CharacterClassFlags.All, 0, 18, 0, 10, 0, false, 50, CombatElement.None, new(), BothProfiles: true, GameStoreAvailable: true, GameGoldPrice: 50, HuntGoldPrice: 1, GameStoreCategory: "Companion"),
+        new(HairVoucherId, MirProfile.Mir2, "Hair Change", ItemType.Consumable, ItemSubType.AppearanceChange, ItemRarity.Uncommon, ItemRestrictions.None, CharacterClassFlags.All, 0, 19, 0, 1, 0, false, 0, CombatElement.None, new(), BothProfiles: true, GameStoreAvailable: true, GameGoldPrice: 100, HuntGoldPrice: 1, GameStoreCategory: "Services"),
     ];
 
     public const long HenId = 1, DeerId = 2;
@@ -59,7 +68,7 @@ internal static class Content
     public static readonly MapDefinition[] Maps =
     [
         new(FieldMapId, MirProfile.Mir2, "Field", "Field", string.Empty, MapLightSetting.AlwaysLight, false) { Fight = true, Mining = new([new(IronOreId, 2)]) },
-        new(TownMapId, MirProfile.Mir2, "Town", "Town", string.Empty, MapLightSetting.AlwaysLight, false),
+        new(TownMapId, MirProfile.Mir2, "Town", "Town", string.Empty, MapLightSetting.AlwaysLight, true),
     ];
 
     /// <summary>
@@ -104,5 +113,19 @@ internal static class Content
         new(3, 4, 400),
         new(4, 5, 800),
         new(5, 6, 1600),
+    ];
+
+    /// <summary>The mount grade chain (MountDefinition): a brown horse and its upgrade.</summary>
+    public static readonly MountDefinition[] Mounts =
+    [
+        new(1, 0, 600, new([new(StatType.Health, 10)]), new("Brown Horse", "A steady horse.", 0, 0), new("Brown Horse", "A steady horse.", 0, 0)),
+        new(2, 1, 900, new([new(StatType.Health, 25)]), new("Black Horse", "A swift horse.", 1, 1), new("Black Horse", "A swift horse.", 1, 1)),
+    ];
+
+    /// <summary>Companion appearances: the starter (Mir3, no prerequisite; adopting costs its price) and one to unlock after it.</summary>
+    public static readonly CompanionDefinition[] Companions =
+    [
+        new(1, CompanionRules.StarterSkinProfile, "Lotus", "A quiet flower that follows its owner.", 0, 500, 0, CompanionRules.DefaultMoveDelayMilliseconds, CompanionRules.DefaultViewRange, new(), new(), new()),
+        new(2, MirProfile.Mir2, "Sunflower", "A bright flower that turns to its owner.", 1, 300, 1, CompanionRules.DefaultMoveDelayMilliseconds, CompanionRules.DefaultViewRange, new(), new(), new()),
     ];
 }

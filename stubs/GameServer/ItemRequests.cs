@@ -17,7 +17,9 @@ internal sealed partial class GameServer
         var item = FindItem(character, request.ItemId);
         var (owner, slot) = (request.DestinationOwnerType, request.DestinationSlot);
         var occupant = item is null ? null : ItemAt(character, owner, slot);
-        var result = item is null ? ItemMoveResult.ItemUnavailable : CheckMove(character, item, owner, slot, occupant);
+        var result = item is null ? ItemMoveResult.ItemUnavailable
+            : owner is ItemOwnerType.CompanionBag or ItemOwnerType.CompanionEquipment ? CheckCompanionMove(character, item, owner, slot)
+            : CheckMove(character, item, owner, slot, occupant);
         session.Log($"move item {request.ItemId} to {owner} {slot}: {result}");
         session.Send(NetworkMessageId.ItemMoveResult, new ItemMoveResultMessage(result).Write);
         if (result != ItemMoveResult.Success) return;
@@ -87,13 +89,16 @@ internal sealed partial class GameServer
         SendStats(session);
         var looks = Appearance(character);
         var appearance = new PlayerAppearanceMessage(session.ObjectId, looks.WeaponShape, looks.WeaponColour, looks.ArmourShape,
-            looks.ArmourColour, 0, looks.Light, character.Name, character.Hair, 0);
+            looks.ArmourColour, 0, looks.Light, character.Name, character.Hair, character.HairColour);
         session.Send(NetworkMessageId.PlayerAppearance, appearance.Write);
         Broadcast(session, NetworkMessageId.PlayerAppearance, appearance.Write);
     }
 
-    private void UseItem(Session session, ItemUseRequestMessage request) =>
+    private void UseItem(Session session, ItemUseRequestMessage request)
+    {
+        if (UseCompanionOrStoreItem(session, request)) return;
         UseItem(session, Bag(session.Character!).FirstOrDefault(item => item.Id == request.ItemId));
+    }
 
     /// <summary>A belt key uses the first carried item of the slot's definition.</summary>
     private void UseBelt(Session session, BeltUseRequestMessage request)
@@ -126,7 +131,7 @@ internal sealed partial class GameServer
             : cooldown > TimeSpan.Zero ? ItemUseResult.OnCooldown
             : subType is ItemSubType.HealthPotion or ItemSubType.ManaPotion
                 || TemporaryStatBoostRules.TryGetEffects(item.Definition, out effects, out duration) ? ItemUseResult.Success
-            : ItemUseResult.Unsupported;
+            : UseOil(character, item!) ?? ItemUseResult.Unsupported;
         session.Log($"use item {item?.Id}: {result}");
         if (result == ItemUseResult.Success)
         {

@@ -59,6 +59,7 @@ internal sealed partial class GameServer
             if (amount > 0) TryAddToBag(character, definition, amount);
         }
         character.Gold = StartingGold;
+        GiveUpgradingMaterials(character);
     }
 
     private static IEnumerable<ItemInstance> Bag(Character character) =>
@@ -144,7 +145,7 @@ internal sealed partial class GameServer
     }
 
     private static InventorySnapshotMessage Inventory(Character character) =>
-        new(character.Id, character.Gold, BagCapacity, StorageRules.Capacity, CompanionRules.BagCapacity,
+        new(character.Id, character.Gold, BagCapacity, StorageRules.Capacity, CompanionBagCapacity(character),
             [.. Bag(character).Select(item => new InventoryItemSnapshot(item.Id, item.DefinitionId, item.Slot, item.Amount,
                 item.Durability, item.Colour, item.AddedStats, item.EnhancementStats, item.IsLocked, item.Progress))],
             [.. character.Items.Where(item => item.Owner == ItemOwnerType.CharacterEquipment).Select(item => new EquipmentItemSnapshot(
@@ -152,7 +153,7 @@ internal sealed partial class GameServer
                 item.EnhancementStats, item.IsLocked, item.Progress))],
             [.. character.Account.Storage.Select(item => new StorageItemSnapshot(item.Id, item.DefinitionId, item.Slot, item.Amount,
                 item.Durability, item.Colour, item.AddedStats, item.EnhancementStats, item.IsLocked, item.Progress))],
-            []);
+            CompanionItems(character, ItemOwnerType.CompanionBag)) { CompanionEquipment = CompanionItems(character, ItemOwnerType.CompanionEquipment) };
 
     /// <summary>The stats the worn equipment gives: each unbroken item's own, added and enhancement stats, and completed set bonuses.</summary>
     private static PlayerStatsMessage Stats(Character character)
@@ -160,8 +161,8 @@ internal sealed partial class GameServer
         var worn = character.Items.Where(item => item.Owner == ItemOwnerType.CharacterEquipment
             && !EquipmentRules.IsBroken(item.Definition, item.Durability)).ToArray();
         var setBonus = ItemSetRules.GetCompletedBonus(worn.Select(item => item.Definition), ItemCatalog, []);
-        return new(PrivoRa.Shared.Stats.Combine([.. worn.SelectMany(item => new[] { item.Definition.Stats, item.AddedStats, item.EnhancementStats }), setBonus]),
-            new Stats());
+        return new(PrivoRa.Shared.Stats.Combine([.. worn.SelectMany(item => new[] { item.Definition.Stats, item.AddedStats, item.EnhancementStats }), setBonus, character.HermitStats]),
+            character.HermitStats);
     }
 
     /// <summary>What others see of the equipment: weapon and armour shapes and colours (-1 and 0 when none), and the light's radius.</summary>

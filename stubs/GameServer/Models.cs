@@ -29,7 +29,8 @@ internal sealed class Character
     public required MirProfile Profile { get; init; }
     public required CharacterClass Class { get; init; }
     public required CharacterGender Gender { get; init; }
-    public required int Hair { get; init; }
+    public required int Hair { get; set; }
+    public int HairColour { get; set; }
     public int Level { get; set; } = 1;
     public long Experience { get; set; }
     public long RequiredExperience { get; set; } = 100;
@@ -51,6 +52,10 @@ internal sealed class Character
     public Dictionary<ItemSubType, DateTime> ItemCooldowns { get; } = [];
     /// <summary>Running timed item effects, each with the time it ends.</summary>
     public List<(ActiveItemEffectEntry Effect, DateTime Ends)> ItemEffects { get; } = [];
+    /// <summary>The Hermit's points spent, the bonus they gave, and the reroll's progress (Hermit.cs).</summary>
+    public int HermitSpent { get; set; }
+    public Stats HermitStats { get; set; } = new();
+    public HermitRerollProgress Hermit { get; } = new();
     /// <summary>The game-master controls (IsAdmin is not kept: it comes from the --admin option).</summary>
     public GameMasterStatusMessage GameMaster { get; set; }
     /// <summary>The connection playing this character, from StartGame until it leaves the world.</summary>

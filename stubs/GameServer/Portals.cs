@@ -59,6 +59,7 @@ internal sealed partial class GameServer
         var character = session.Character!;
         var left = character.MapId;
         SendToOthers(session, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(session.ObjectId).Write);
+        Dismiss(session, toOwner: false);
         (character.MapId, character.X, character.Y) = (mapId, cell.X, cell.Y);
         session.SeenMonsters.Clear();
         session.LoadId = ++_nextLoadId;

@@ -65,6 +65,7 @@ internal sealed partial class GameServer
         SendToOthers(session, NetworkMessageId.PlayerSpawn, Spawn(session).Write);
         SendGameMasterStatus(session);
         UpdateMapPlayers(session.Character!.MapId, session);
+        EnteredWorld(session);
     }
 
     private void Move(Session session, MovementRequestMessage request)
@@ -78,7 +79,7 @@ internal sealed partial class GameServer
             result = new(request.Sequence, MovementResult.Accepted, character.X, character.Y, character.Direction, 0);
         }
         else if (MovementRules.TryResolvePlayerInput(MapCells[character.MapId], (x, y) => IsOccupied(character.MapId, x, y, session), character.X, character.Y,
-            request.Direction, request.Distance, out var direction, out var distance, out var destination))
+            request.Direction, AllowedDistance(character, request.Distance), out var direction, out var distance, out var destination))
         {
             (character.X, character.Y, character.Direction) = (destination.X, destination.Y, direction);
             result = new(request.Sequence, MovementResult.Accepted, character.X, character.Y, direction, distance);
@@ -105,6 +106,7 @@ internal sealed partial class GameServer
         UpdateSafeZone(session);
         UpdateMapPlayers(character.MapId, session);
         SendGroupLocation(character, false);
+        FollowOwner(session);
     }
 
     private void CastMagic(Session session, MagicCastRequestMessage request)
@@ -119,12 +121,6 @@ internal sealed partial class GameServer
     {
         if (session.Stage == ConnectionStage.Game)
             session.Send(NetworkMessageId.MagicChargeResult, new MagicChargeResultMessage(request.RequestId, MagicChargeResult.Unavailable, request.Magic, 0).Write);
-    }
-
-    private void ToggleMount(Session session, MountToggleMessage request)
-    {
-        if (session.Stage == ConnectionStage.Game)
-            session.Send(NetworkMessageId.MountToggleResult, new MountToggleResultMessage(request.Sequence, MountToggleResult.NoMountEquipped, false).Write);
     }
 
     private void ChangeGroupAllow(Session session, GroupAllowChangeMessage request)
@@ -150,6 +146,7 @@ internal sealed partial class GameServer
         EndObservations(session, ObservationEndReason.TargetOffline);
         if (session.Stage == ConnectionStage.Game)
             Broadcast(session, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(session.ObjectId).Write);
+        LeftWorld(session);
         character.Session = null;
         session.Character = null;
         UpdateMapPlayers(character.MapId);
@@ -181,7 +178,7 @@ internal sealed partial class GameServer
         var character = session.Character!;
         var looks = Appearance(character);
         return new(loadId, session.ObjectId, character.Id, character.Name, character.Profile, character.Class, character.Gender,
-            character.Hair, 0, looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, looks.Light,
+            character.Hair, character.HairColour, looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, looks.Light,
             character.Health, character.MaxHealth, character.Mana, character.MaxMana,
             character.Level, character.Experience, character.RequiredExperience, character.Direction, character.MapId, character.X, character.Y,
             IsTopRanked(character));
@@ -191,8 +188,8 @@ internal sealed partial class GameServer
     {
         var character = session.Character!;
         var looks = Appearance(character);
-        return new(session.ObjectId, character.Name, character.Profile, character.Class, character.Gender, character.Hair, 0,
-            looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, -1, looks.Light,
+        return new(session.ObjectId, character.Name, character.Profile, character.Class, character.Gender, character.Hair, character.HairColour,
+            looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, MountShape(character), looks.Light,
             character.X, character.Y, character.Direction, false, character.Combat.Criminality,
             GuildOf(character)?.Guild.Name ?? string.Empty, IsTopRanked(character));
     }
