@@ -1,6 +1,6 @@
 // Stand-in for the PrivoRa game server: the state kept in memory and the dispatch of each client
 // request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings, Tickets, ItemRequests,
-// Group, Guild, Trade, Mail, Mounts, Companions, GameStore, Marketplace).
+// Group, Guild, Trade, Mail, Mounts, Companions, GameStore, Marketplace, Combat).
 using PrivoRa.Shared.Networking;
 
 namespace PrivoRa.GameServer;
