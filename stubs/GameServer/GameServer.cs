@@ -1,6 +1,6 @@
 // Stand-in for the PrivoRa game server: the state kept in memory and the dispatch of each client
 // request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings, Tickets, ItemRequests, Npcs,
-// Group, Guild, Trade, Mail, Mounts, Companions, GameStore, Marketplace, AutoPlay, ItemFilters).
+// Group, Guild, Trade, Mail, Mounts, Companions, GameStore, Marketplace, AutoPlay, ItemFilters, Combat, Magic).
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 
