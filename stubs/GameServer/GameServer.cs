@@ -1,6 +1,6 @@
 // Stand-in for the PrivoRa game server: the state kept in memory and the dispatch of each client
 // request to its job (Login, ExternalLogin, Characters, World, Chat, Rankings, Tickets, ItemRequests,
-// Group, Guild, Trade, Mail, Npcs).
+// Group, Guild, Trade, Mail, Mounts, Companions, GameStore, Marketplace, Npcs).
 using PrivoRa.Shared.Networking;
 
 namespace PrivoRa.GameServer;
@@ -115,6 +115,60 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
                 break;
             case NetworkMessageId.MountToggle:
                 ToggleMount(session, MountToggleMessage.Read(payload));
+                break;
+            case NetworkMessageId.MountOpen:
+                MountOpenMessage.Read(payload);
+                SendMountState(session);
+                break;
+            case NetworkMessageId.MountPurchase:
+                PurchaseMount(session, MountPurchaseMessage.Read(payload));
+                break;
+            case NetworkMessageId.MountUpgrade:
+                UpgradeMount(session, MountUpgradeMessage.Read(payload));
+                break;
+            case NetworkMessageId.MountEquip:
+                EquipMount(session, MountEquipMessage.Read(payload));
+                break;
+            case NetworkMessageId.CompanionOpen:
+                CompanionOpenMessage.Read(payload);
+                SendCompanionState(session);
+                break;
+            case NetworkMessageId.CompanionUnlock:
+                UnlockCompanion(session, CompanionUnlockMessage.Read(payload));
+                break;
+            case NetworkMessageId.CompanionSelect:
+                SelectCompanion(session, CompanionSelectMessage.Read(payload));
+                break;
+            case NetworkMessageId.CompanionAdopt:
+                AdoptCompanion(session, CompanionAdoptMessage.Read(payload));
+                break;
+            case NetworkMessageId.CompanionAppearance:
+                ChangeCompanionAppearance(session, CompanionAppearanceMessage.Read(payload));
+                break;
+            case NetworkMessageId.CompanionRerollRequest:
+                RerollCompanion(session, CompanionRerollRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.GameStoreRequest:
+                GameStoreRequest(session, GameStoreRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.MarketplaceOpen:
+                MarketplaceOpenMessage.Read(payload);
+                SendMarketplaceAccount(session);
+                break;
+            case NetworkMessageId.MarketplaceSearch:
+                SearchMarketplace(session, MarketplaceSearchRequestMessage.Read(payload));
+                break;
+            case NetworkMessageId.MarketplaceCreateListing:
+                CreateListing(session, MarketplaceCreateListingMessage.Read(payload));
+                break;
+            case NetworkMessageId.MarketplaceBuy:
+                BuyListing(session, MarketplaceBuyMessage.Read(payload));
+                break;
+            case NetworkMessageId.MarketplaceCancelListing:
+                CancelListing(session, MarketplaceCancelListingMessage.Read(payload));
+                break;
+            case NetworkMessageId.MarketplaceHistory:
+                SendMarketplaceHistory(session, MarketplaceHistoryRequestMessage.Read(payload));
                 break;
             case NetworkMessageId.GameMasterControlChange:
                 ChangeGameMasterControl(session, GameMasterControlChangeMessage.Read(payload));

@@ -20,6 +20,7 @@ internal sealed partial class GameServer
         public string Body { get; } = body;
         public DateTime CreatedUtc { get; } = createdUtc;
         public bool IsRead { get; set; }
+        public MailOrigin Origin { get; init; } = MailOrigin.Player;
         /// <summary>When its gold and items were collected; an empty mail counts from then, or from its sending.</summary>
         public DateTime? CollectedUtc { get; set; }
         public long Gold { get; set; }
@@ -170,7 +171,7 @@ internal sealed partial class GameServer
 
     /// <summary>A mail with gold or items is kept; an empty one expires the policy's retention after it became empty.</summary>
     private MailSnapshot Snapshot(Mail mail) =>
-        new(mail.Id, MailOrigin.Player, mail.Sender, mail.Subject, mail.Body, mail.CreatedUtc,
+        new(mail.Id, mail.Origin, mail.Sender, mail.Subject, mail.Body, mail.CreatedUtc,
             mail.HasValue ? default : (mail.CollectedUtc ?? mail.CreatedUtc).AddDays(MailPolicy.EmptyRetentionDays), mail.IsRead, mail.Gold,
             [.. mail.Items.Select(item => new MailItemSnapshot(item.Id, item.DefinitionId, item.Slot, item.Amount, item.Durability,
                 item.Colour, item.AddedStats, item.EnhancementStats, item.Progress))]);

@@ -29,7 +29,8 @@ internal sealed class Character
     public required MirProfile Profile { get; init; }
     public required CharacterClass Class { get; init; }
     public required CharacterGender Gender { get; init; }
-    public required int Hair { get; init; }
+    public required int Hair { get; set; }
+    public int HairColour { get; set; }
     public int Level { get; set; } = 1;
     public long Experience { get; set; }
     public long RequiredExperience { get; set; } = 100;

@@ -63,6 +63,7 @@ internal sealed partial class GameServer
         SendToOthers(session, NetworkMessageId.PlayerSpawn, Spawn(session).Write);
         SendGameMasterStatus(session);
         UpdateMapPlayers(session.Character!.MapId, session);
+        EnteredWorld(session);
     }
 
     private void Move(Session session, MovementRequestMessage request)
@@ -76,7 +77,7 @@ internal sealed partial class GameServer
             result = new(request.Sequence, MovementResult.Accepted, character.X, character.Y, character.Direction, 0);
         }
         else if (MovementRules.TryResolvePlayerInput(MapCells[character.MapId], (x, y) => IsOccupied(character.MapId, x, y, session), character.X, character.Y,
-            request.Direction, request.Distance, out var direction, out var distance, out var destination))
+            request.Direction, AllowedDistance(character, request.Distance), out var direction, out var distance, out var destination))
         {
             (character.X, character.Y, character.Direction) = (destination.X, destination.Y, direction);
             result = new(request.Sequence, MovementResult.Accepted, character.X, character.Y, direction, distance);
@@ -104,6 +105,7 @@ internal sealed partial class GameServer
         UpdateSafeZone(session);
         UpdateMapPlayers(character.MapId, session);
         SendGroupLocation(character, false);
+        FollowOwner(session);
     }
 
     /// <summary>A swing at the air: no magic is learned.</summary>
@@ -152,12 +154,6 @@ internal sealed partial class GameServer
                 session.Character!.X, session.Character.Y, session.Character.Direction).Write);
     }
 
-    private void ToggleMount(Session session, MountToggleMessage request)
-    {
-        if (session.Stage == ConnectionStage.Game)
-            session.Send(NetworkMessageId.MountToggleResult, new MountToggleResultMessage(request.Sequence, MountToggleResult.NoMountEquipped, false).Write);
-    }
-
     private void ChangeGroupAllow(Session session, GroupAllowChangeMessage request)
     {
         session.Character!.AllowGroup = request.Allow;
@@ -182,6 +178,7 @@ internal sealed partial class GameServer
         if (session.Stage == ConnectionStage.Game)
             Broadcast(session, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(session.ObjectId).Write);
         _npcVisits.Remove(character);
+        LeftWorld(session);
         character.Session = null;
         session.Character = null;
         UpdateMapPlayers(character.MapId);
@@ -213,7 +210,7 @@ internal sealed partial class GameServer
         var character = session.Character!;
         var looks = Appearance(character);
         return new(loadId, session.ObjectId, character.Id, character.Name, character.Profile, character.Class, character.Gender,
-            character.Hair, 0, looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, looks.Light,
+            character.Hair, character.HairColour, looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, looks.Light,
             character.Health, character.MaxHealth, character.Mana, character.MaxMana,
             character.Level, character.Experience, character.RequiredExperience, character.Direction, character.MapId, character.X, character.Y,
             IsTopRanked(character));
@@ -223,8 +220,8 @@ internal sealed partial class GameServer
     {
         var character = session.Character!;
         var looks = Appearance(character);
-        return new(session.ObjectId, character.Name, character.Profile, character.Class, character.Gender, character.Hair, 0,
-            looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, -1, looks.Light,
+        return new(session.ObjectId, character.Name, character.Profile, character.Class, character.Gender, character.Hair, character.HairColour,
+            looks.WeaponShape, looks.WeaponColour, looks.ArmourShape, looks.ArmourColour, 0, MountShape(character), looks.Light,
             character.X, character.Y, character.Direction, false, PlayerCriminality.Innocent,
             GuildOf(character)?.Guild.Name ?? string.Empty, IsTopRanked(character));
     }
