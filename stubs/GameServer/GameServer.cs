@@ -391,7 +391,7 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
                 NpcRepairItems(session, NpcRepairItemsMessage.Read(payload));
                 break;
             default:
-                // Guilds and the other services are not part of this stand-in.
+                // The other services are not part of this stand-in.
                 session.Log($"{messageId} has no stand-in service; ignored");
                 break;
         }
