@@ -133,14 +133,4 @@ internal static class Content
         new(1, CompanionRules.StarterSkinProfile, "Lotus", "A quiet flower that follows its owner.", 0, 500, 0, CompanionRules.DefaultMoveDelayMilliseconds, CompanionRules.DefaultViewRange, new(), new(), new()),
         new(2, MirProfile.Mir2, "Sunflower", "A bright flower that turns to its owner.", 1, 300, 1, CompanionRules.DefaultMoveDelayMilliseconds, CompanionRules.DefaultViewRange, new(), new(), new()),
     ];
-
-    /// <summary>The experience that takes a character from the level before to each level.</summary>
-    public static readonly LevelExperienceDefinition[] LevelExperience =
-    [
-        new(1, 2, 100),
-        new(2, 3, 200),
-        new(3, 4, 400),
-        new(4, 5, 800),
-        new(5, 6, 1600),
-    ];
 }

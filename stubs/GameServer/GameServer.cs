@@ -486,7 +486,7 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
                 break;
             }
             default:
-                // Guilds and the other services are not part of this stand-in.
+                // The other services are not part of this stand-in.
                 session.Log($"{messageId} has no stand-in service; ignored");
                 break;
         }
