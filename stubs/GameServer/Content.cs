@@ -95,4 +95,14 @@ internal static class Content
         new(2, true, HenId, FieldMapId, 10, 26, 1, 1, 1, 10, 26),
         new(3, true, DeerId, FieldMapId, 28, 26, 1, 1, 1, 28, 26),
     ];
+
+    /// <summary>The experience that takes a character from the level before to each level.</summary>
+    public static readonly LevelExperienceDefinition[] LevelExperience =
+    [
+        new(1, 2, 100),
+        new(2, 3, 200),
+        new(3, 4, 400),
+        new(4, 5, 800),
+        new(5, 6, 1600),
+    ];
 }
