@@ -63,7 +63,7 @@ internal sealed partial class GameServer
 
     /// <summary>
     /// A swing at the facing cell, or at the target the client names, which must stand next to the
-    /// character in that direction. No magic is learned here, so an attack magic is corrected.
+    /// character in that direction. A swing carrying a magic (a charge or a toggle) needs it learned (Magic.cs).
     /// </summary>
     private void Attack(Session session, AttackRequestMessage request)
     {
@@ -73,7 +73,7 @@ internal sealed partial class GameServer
         var offset = MovementRules.GetOffset(request.Direction);
         var cell = new Point(character.X + offset.X, character.Y + offset.Y);
         var target = request.TargetObjectId != 0 ? FindCombatant(request.TargetObjectId, character.MapId) : FindCombatantAt(cell, session);
-        var accepted = request.Magic == MagicType.None && character.Health > 0 && now >= character.Combat.NextActionAt
+        var accepted = (request.Magic == MagicType.None || character.Magic.Learned.ContainsKey(request.Magic)) && character.Health > 0 && now >= character.Combat.NextActionAt
             && (request.TargetObjectId == 0 || target is not null && target.Value.Location == cell);
         if (accepted && character.Direction != request.Direction)
         {
@@ -83,7 +83,7 @@ internal sealed partial class GameServer
         }
         session.Send(NetworkMessageId.AttackResult, new AttackResultMessage(request.Sequence,
             accepted ? AttackResult.Accepted : AttackResult.Corrected, character.X, character.Y, character.Direction,
-            CombatElement.None, MagicType.None, false).Write);
+            CombatElement.None, accepted ? request.Magic : MagicType.None, false).Write);
         if (!accepted) return;
         var stats = Stats(character).Stats;
         character.Combat.NextActionAt = now + CombatRules.GetPlayerAttackInterval(stats[StatType.AttackSpeed], 0);
@@ -227,6 +227,7 @@ internal sealed partial class GameServer
         }
         session.Send(NetworkMessageId.PlayerProgression, new PlayerProgressionMessage(experience, levels, character.Level,
             character.Experience, character.RequiredExperience).Write);
+        if (levels > 0) LearnNewMagic(session);
     }
 
     /// <summary>The experience to go from the given level to the next, while the table has one.</summary>

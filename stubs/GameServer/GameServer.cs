@@ -106,6 +106,19 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
             case NetworkMessageId.MagicChargeRequest:
                 ChargeMagic(session, MagicChargeRequestMessage.Read(payload));
                 break;
+            case NetworkMessageId.MagicOpen:
+                MagicOpenMessage.Read(payload);
+                session.Send(NetworkMessageId.MagicState, MagicState(session.Character!).Write);
+                break;
+            case NetworkMessageId.MagicPreferenceChange:
+                ChangeMagicPreference(session, MagicPreferenceChangeMessage.Read(payload));
+                break;
+            case NetworkMessageId.MagicAttackToggle:
+                ToggleAttackMagic(session, MagicAttackToggleMessage.Read(payload));
+                break;
+            case NetworkMessageId.ReincarnationResponse:
+                AnswerReincarnation(session, ReincarnationResponseMessage.Read(payload));
+                break;
             case NetworkMessageId.HarvestRequest:
                 Harvest(session, HarvestRequestMessage.Read(payload));
                 break;

@@ -56,6 +56,7 @@ internal sealed class Character
     /// <summary>The connection playing this character, from StartGame until it leaves the world.</summary>
     public Session? Session { get; set; }
     public CombatState Combat { get; } = new();
+    public MagicBook Magic { get; } = new();
 }
 
 /// <summary>A monster standing on a map, made from a Content respawn; found by its object id.</summary>

@@ -56,6 +56,7 @@ internal sealed partial class GameServer
         if (message.LoadId != session.LoadId) throw new InvalidDataException("GameLoaded names another load.");
         session.Stage = ConnectionStage.Game;
         EnterCombat(session);
+        SendMagic(session);
         // The newcomer sees what is on its map, and everyone there sees the newcomer.
         Look(session);
         foreach (var (messageId, write) in View(session))
@@ -101,19 +102,9 @@ internal sealed partial class GameServer
         UpdateMapPlayers(character.MapId, session);
     }
 
-    private void CastMagic(Session session, MagicCastRequestMessage request)
-    {
-        if (session.Stage != ConnectionStage.Game) return;
-        var character = session.Character!;
-        session.Send(NetworkMessageId.MagicCastResult, new MagicCastResultMessage(request.Sequence, MagicCastResult.Unavailable,
-            request.Magic, character.X, character.Y, character.Direction, 0, 0).Write);
-    }
+    private void CastMagic(Session session, MagicCastRequestMessage request) => Cast(session, request);
 
-    private void ChargeMagic(Session session, MagicChargeRequestMessage request)
-    {
-        if (session.Stage == ConnectionStage.Game)
-            session.Send(NetworkMessageId.MagicChargeResult, new MagicChargeResultMessage(request.RequestId, MagicChargeResult.Unavailable, request.Magic, 0).Write);
-    }
+    private void ChargeMagic(Session session, MagicChargeRequestMessage request) => Charge(session, request);
 
     private void ToggleMount(Session session, MountToggleMessage request)
     {

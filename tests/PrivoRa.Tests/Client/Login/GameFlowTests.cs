@@ -191,10 +191,11 @@ public sealed class GameFlowTests : IDisposable
         Assert.Equal((character.Id, character.Id), (snapshot.CharacterId, ready.CharacterId));
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
-        // The attack and pet modes and the map's PvP state, then the start map's NPC and monster.
+        // The attack and pet modes, the map's PvP state and the magic, then the start map's NPC and monster.
         player.Expect(NetworkMessageId.AttackModeState);
         player.Expect(NetworkMessageId.PetModeState);
         player.Expect(NetworkMessageId.PlayerPvpState);
+        player.Expect(NetworkMessageId.MagicState);
         player.Expect(NetworkMessageId.NpcSpawn);
         player.Expect(NetworkMessageId.MonsterSpawn);
         return (player, ready);

@@ -108,7 +108,7 @@ public sealed class CombatTests : IDisposable
 
         player.Send(NetworkMessageId.AttackRequest, new AttackRequestMessage(2, MapDirection.Up, MagicType.None, hen.ObjectId).Write);
         Assert.Equal(AttackResult.Corrected, AttackResultMessage.Read(player.Expect(NetworkMessageId.AttackResult)).Result);
-        player.Send(NetworkMessageId.AttackRequest, new AttackRequestMessage(3, MapDirection.Up, MagicType.Mir2Slaying, 0).Write);
+        player.Send(NetworkMessageId.AttackRequest, new AttackRequestMessage(3, MapDirection.Up, MagicType.Mir2FireBall, 0).Write);
         Assert.Equal(AttackResult.Corrected, AttackResultMessage.Read(player.Expect(NetworkMessageId.AttackResult)).Result);
     }
 
@@ -198,8 +198,8 @@ public sealed class CombatTests : IDisposable
         var ready = GameReadyMessage.Read(frames.Single(frame => frame.messageId == NetworkMessageId.GameReady).Payload);
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
-        // The modes and the map's PvP state, then the town's NPC and its hen.
-        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState, NetworkMessageId.NpcSpawn })
+        // The modes, the map's PvP state and the magic, then the town's NPC and its hen.
+        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState, NetworkMessageId.MagicState, NetworkMessageId.NpcSpawn })
             player.Expect(messageId);
         return (player, ready, MonsterSpawnMessage.Read(player.Expect(NetworkMessageId.MonsterSpawn)));
     }
