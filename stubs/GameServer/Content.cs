@@ -41,11 +41,14 @@ internal static class Content
     ];
 
     public const long HenId = 1, DeerId = 2;
+    /// <summary>What a Taoist's summoning magic calls up (Magic.cs); it has no respawn.</summary>
+    public const long SkeletonId = 3;
 
     public static readonly MonsterDefinition[] Monsters =
     [
         new(HenId, MirProfile.Mir2, "Hen", (ushort)Mir2MonsterImage.Hen, (ushort)Mir2MonsterAI.None, 1, 5, 0, 10, 0, 0, 0, 0, 0, 1, 5, 5, 7, MonsterAttackDefences.None, CombatElement.None, 0, 1800, 2000, 1, MonsterFlags.None, new()),
         new(DeerId, MirProfile.Mir2, "Deer", (ushort)Mir2MonsterImage.Deer, (ushort)Mir2MonsterAI.None, 3, 15, 0, 25, 0, 1, 0, 0, 1, 3, 8, 8, 7, MonsterAttackDefences.None, CombatElement.None, 0, 1600, 2000, 1, MonsterFlags.None, new()),
+        new(SkeletonId, MirProfile.Mir2, "Skeleton", (ushort)Mir2MonsterImage.Skeleton, (ushort)Mir2MonsterAI.None, 2, 5, 0, 30, 0, 2, 0, 0, 2, 5, 8, 5, 7, MonsterAttackDefences.None, CombatElement.None, 0, 600, 1500, 1, MonsterFlags.None, new()),
     ];
 
     /// <summary>Chance is one in Chance (1 always drops).</summary>

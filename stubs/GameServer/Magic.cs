@@ -18,6 +18,9 @@ internal sealed class MagicBook
     public Dictionary<MagicType, long> ReadyAt { get; } = [];
     /// <summary>The open reincarnation offer to this character: its id and the caster's name.</summary>
     public (long OfferId, string Caster)? Offer { get; set; }
+    /// <summary>The creature its summoning magic called up, and the copy its mirroring magic made (with when it goes).</summary>
+    public Monster? Pet { get; set; }
+    public (long ObjectId, long EndsAt)? Copy { get; set; }
 }
 
 internal sealed partial class GameServer
@@ -27,6 +30,7 @@ internal sealed partial class GameServer
     /// <summary>How long a reincarnation offer stands.</summary>
     private const int ReincarnationOfferMilliseconds = 30_000;
     private long _nextReincarnationOfferId;
+    private Timer? _petTimer;
 
     /// <summary>
     /// Every magic of every profile and class that the client can load (it has a description), in
@@ -81,6 +85,7 @@ internal sealed partial class GameServer
         var character = session.Character!;
         LearnMagic(character);
         session.Send(NetworkMessageId.MagicState, MagicState(character).Write);
+        _petTimer ??= new Timer(_ => { lock (Sync) PetTick(Environment.TickCount64); }, null, 500, 500);
         var now = Environment.TickCount64;
         foreach (var (magic, readyAt) in character.Magic.ReadyAt.Where(entry => entry.Value > now))
             session.Send(NetworkMessageId.MagicCooldownState, new MagicCooldownStateMessage(magic, (int)(readyAt - now)).Write);
@@ -231,6 +236,10 @@ internal sealed partial class GameServer
         var power = Roll(minimum, maximum);
         if (IsReincarnation(request.Magic))
             OfferReincarnation(session, player!);
+        else if (IsSummoning(request.Magic))
+            Summon(session, request.Magic);
+        else if (request.Magic is MagicType.Mir2Mirroring or MagicType.Mir3MirrorImage)
+            Mirror(session, request.Magic, definition.GetDurationMilliseconds(learned.Level));
         else if (IsHealing(request.Magic))
         {
             var healed = player!.Character!;
@@ -278,5 +287,106 @@ internal sealed partial class GameServer
         if (!response.Accepted || character.Health > 0) return;
         (character.Health, character.Mana) = (character.MaxHealth, character.MaxMana);
         ChangeMap(session, character.MapId, new Point(character.X, character.Y));
+    }
+
+    private static bool IsSummoning(MagicType magic) => magic is MagicType.Mir2SummonSkeleton or MagicType.Mir2SummonShinsu or MagicType.Mir2SummonHolyDeva
+        or MagicType.Mir3SummonSkeleton or MagicType.Mir3SummonJinSkeleton or MagicType.Mir3SummonShinsu or MagicType.Mir3SummonDemonicCreature;
+
+    /// <summary>A skeleton (Content) stands up beside the caster, in place of the one it had; the caster is told its pets.</summary>
+    private void Summon(Session owner, MagicType magic)
+    {
+        var character = owner.Character!;
+        if (character.Magic.Pet is { } old)
+            HideMonster(old);
+        var pet = Place(new RespawnDefinition(0, false, Content.SkeletonId, character.MapId, character.X, character.Y, 1, 1, 60, character.X, character.Y));
+        character.Magic.Pet = pet;
+        if (pet is not null)
+        {
+            (pet.Owner, pet.SourceMagic) = (owner, magic);
+            ShowMonster(pet);
+        }
+        SendPets(owner);
+    }
+
+    private static void SendPets(Session owner)
+    {
+        var pets = owner.Character!.Magic.Pet is { Dead: false } pet
+            ? [new OwnedPetState(pet.ObjectId, pet.SourceMagic, pet.MapId, pet.X, pet.Y, pet.Health, pet.Definition.Health, pet.Definition.MinAC,
+                pet.Definition.MaxAC, pet.Definition.MinAMC, pet.Definition.MaxAMC, pet.Target?.ObjectId ?? 0, pet.Definition.MinDC, pet.Definition.MaxDC,
+                pet.Definition.Accuracy, 0, pet.Definition.AttackDelayMilliseconds, [])]
+            : Array.Empty<OwnedPetState>();
+        owner.Send(NetworkMessageId.OwnedPetState, new OwnedPetStateMessage(pets).Write);
+    }
+
+    /// <summary>A copy of the caster (TemporaryPlayerSpawn) stands beside it for the magic's duration.</summary>
+    private void Mirror(Session owner, MagicType magic, int duration)
+    {
+        var character = owner.Character!;
+        if (character.Magic.Copy is not null || FindFreeCell(character.MapId, character.X, character.Y) is not { } cell) return;
+        var looks = Appearance(character);
+        var objectId = ++_nextObjectId;
+        character.Magic.Copy = (objectId, Environment.TickCount64 + duration);
+        ToViewers(owner, NetworkMessageId.TemporaryPlayerSpawn, new TemporaryPlayerSpawnMessage(objectId, owner.ObjectId, magic, character.Name,
+            character.Profile, character.Class, character.Gender, character.Hair, 0, looks.WeaponShape, looks.WeaponColour, looks.ArmourShape,
+            looks.ArmourColour, 0, looks.Light, cell.X, cell.Y, character.Direction, false).Write);
+        owner.Send(NetworkMessageId.OwnedSummonState, new OwnedSummonStateMessage(true).Write);
+    }
+
+    /// <summary>
+    /// The summoned creatures' turn: each goes when its owner has left its map or a while after it
+    /// died; otherwise (unless the pet mode is Rest) it fights the nearest monster that fights its
+    /// owner, stepping up to it and striking it on its attack interval, else follows its owner.
+    /// A copy goes when its time is up.
+    /// </summary>
+    private void PetTick(long now)
+    {
+        foreach (var owner in _sessions.Where(session => session.Character?.Magic.Copy is { } copy && copy.EndsAt <= now).ToArray())
+        {
+            ToViewers(owner, NetworkMessageId.ObjectRemove, new ObjectRemoveMessage(owner.Character!.Magic.Copy!.Value.ObjectId).Write);
+            owner.Character.Magic.Copy = null;
+            owner.Send(NetworkMessageId.OwnedSummonState, new OwnedSummonStateMessage(false).Write);
+        }
+        foreach (var pet in _monsters.Values.Where(monster => monster.Owner is not null).ToArray())
+        {
+            var owner = pet.Owner!;
+            var character = owner.Character;
+            if (character?.Magic.Pet != pet || character.MapId != pet.MapId || pet.Dead && now - pet.DiedAt >= 3000)
+            {
+                HideMonster(pet);
+                if (character?.Magic.Pet == pet)
+                {
+                    character.Magic.Pet = null;
+                    SendPets(owner);
+                }
+                continue;
+            }
+            if (pet.Dead || owner.Stage != ConnectionStage.Game) continue;
+            var target = character.Combat.PetMode == PetMode.Rest ? null : _monsters.Values
+                .Where(monster => monster.Owner is null && !monster.Dead && monster.MapId == pet.MapId && monster.Target == owner)
+                .OrderBy(monster => Math.Max(Math.Abs(monster.X - pet.X), Math.Abs(monster.Y - pet.Y))).FirstOrDefault();
+            var goal = target is not null ? new Point(target.X, target.Y) : new Point(character.X, character.Y);
+            var distance = Math.Max(Math.Abs(goal.X - pet.X), Math.Abs(goal.Y - pet.Y));
+            var direction = MovementRules.GetDirection(goal.X - pet.X, goal.Y - pet.Y);
+            if (target is not null && distance == 1)
+            {
+                if (now < pet.NextAttackAt) continue;
+                (pet.Direction, pet.NextAttackAt) = (direction, now + pet.Definition.AttackDelayMilliseconds);
+                foreach (var viewer in Viewers(pet))
+                    viewer.Send(NetworkMessageId.ObjectCombatAction, new ObjectCombatActionMessage(pet.ObjectId, direction, ObjectCombatAction.Attack,
+                        CombatElement.None, new MovementPoint(pet.X, pet.Y)).Write);
+                DamageMonster(owner, target, Strike(pet.Definition.CreateCombinedStats(), target.Definition.MinAC, target.Definition.MaxAC, target.Definition.Agility));
+                SendPets(owner);
+                continue;
+            }
+            if (distance <= (target is null ? 2 : 1)) continue;
+            var offset = MovementRules.GetOffset(direction);
+            int x = pet.X + offset.X, y = pet.Y + offset.Y;
+            if (MapCells[pet.MapId].IsBlocked(x, y) || IsOccupied(pet.MapId, x, y, null)) continue;
+            (pet.X, pet.Y, pet.Direction) = (x, y, direction);
+            foreach (var viewer in Viewers(pet))
+                viewer.Send(NetworkMessageId.ObjectMovement, new ObjectMovementMessage(pet.ObjectId, x, y, direction, 1, false).Write);
+            ShowMonster(pet);
+            SendPets(owner);
+        }
     }
 }

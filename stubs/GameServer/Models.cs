@@ -78,9 +78,12 @@ internal sealed class Monster
     public long DiedAt { get; set; }
     public List<DropDefinition> Harvest { get; set; } = [];
     public int HarvestActions { get; set; }
+    /// <summary>The player whose summoning magic called it up (Magic.cs), and that magic.</summary>
+    public Session? Owner { get; set; }
+    public MagicType SourceMagic { get; set; }
 
     public MonsterSpawnMessage Spawn() =>
-        new(ObjectId, Definition.Id, X, Y, Direction, Dead, 0, string.Empty, 0, CurrentHealth: Health,
+        new(ObjectId, Definition.Id, X, Y, Direction, Dead, Owner?.ObjectId ?? 0, Owner?.Character?.Name ?? string.Empty, 0, CurrentHealth: Health,
             MaxHealth: Definition.Health, ViewRange: Definition.ViewRange, MoveDelayMilliseconds: Definition.MoveDelayMilliseconds);
 }
 

@@ -313,7 +313,7 @@ internal sealed partial class GameScene : IDisposable
     private long _automaticCloakUnavailableUntil;
     private readonly Queue<MagicChargeRequestMessage> _pendingMagicCharges = new();
     private readonly Dictionary<int, MagicType> _submittedMagicCharges = [];
-    private int _nextMagicChargeRequestId;
+    private int _nextMagicChargeRequestId = 1;
     private long _nextAutoWarriorBladeAvalancheEvaluationAt;
     private long _nextAutoWizardSelectionEvaluationAt;
     private readonly Dictionary<int, (WizardAutoPlaySelector Selector, long ValidUntil)> _autoWizardSelectors = [];
