@@ -20,6 +20,8 @@ internal sealed class MagicBook
     public (long OfferId, string Caster)? Offer { get; set; }
     /// <summary>The creature its summoning magic called up, and the copy its mirroring magic made (with when it goes).</summary>
     public Monster? Pet { get; set; }
+    /// <summary>The monster its last magic struck, which its pet goes for.</summary>
+    public Monster? Target { get; set; }
     public (long ObjectId, long EndsAt)? Copy { get; set; }
 }
 
@@ -138,6 +140,7 @@ internal sealed partial class GameServer
         if (book.FirstOrDefault(entry => entry.Value.Id == request.LearnedMagicId) is not { Value.Id: > 0 } found) return;
         var learned = MagicToggleRules.IsPersistent(found.Key) ? found.Value with { AttackEnabled = !found.Value.AttackEnabled } : found.Value;
         book[found.Key] = learned;
+        session.Log($"toggle {found.Key}: {(learned.AttackEnabled ? "on" : "off")}");
         session.Send(NetworkMessageId.LearnedMagicChanged, new LearnedMagicChangedMessage(learned).Write);
     }
 
@@ -179,7 +182,7 @@ internal sealed partial class GameServer
 
     /// <summary>
     /// A cast: the magic must be learned, off its cooldown and paid for with mana, and its target
-    /// (when it names one) within reach: a dead player for a reincarnation, a living player for a
+    /// (the one named, else what stands on the chosen cell, else that cell) within reach: a dead player for a reincarnation, a living player for a
     /// healing magic, else a monster or a player the attack mode allows. Accepted, the caster's
     /// viewers see it cast and its effect on the target; an attack magic strikes with the
     /// magic's power, a healing magic heals that much, a reincarnation offers the dead player a
@@ -196,8 +199,10 @@ internal sealed partial class GameServer
         Monster? monster = null;
         if (usable is not null)
         {
-            // The target the client names, else what stands on the chosen cell (the caster on its own).
-            if (request.TargetObjectId == session.ObjectId || request.TargetObjectId == 0 && cell == new Point(character.X, character.Y))
+            // The target the client names, else what stands on the chosen cell (the caster on its own,
+            // and for a summoning or mirroring magic, which calls its creature up beside the caster).
+            if (request.TargetObjectId == session.ObjectId || request.TargetObjectId == 0 && cell == new Point(character.X, character.Y)
+                || IsSummoning(request.Magic) || request.Magic is MagicType.Mir2Mirroring or MagicType.Mir3MirrorImage)
                 player = session;
             else if (request.TargetObjectId != 0)
             {
@@ -247,7 +252,10 @@ internal sealed partial class GameServer
             player.Send(NetworkMessageId.PlayerVitals, Vitals(healed).Write);
         }
         else if (monster is not null)
+        {
+            character.Magic.Target = monster;
             DamageMonster(session, monster, power, request.Magic);
+        }
         else if (player is not null && player != session)
             DamagePlayer(session, player, power, request.Magic);
     }
@@ -335,7 +343,7 @@ internal sealed partial class GameServer
     /// <summary>
     /// The summoned creatures' turn: each goes when its owner has left its map or a while after it
     /// died; otherwise (unless the pet mode is Rest) it fights the nearest monster that fights its
-    /// owner, stepping up to it and striking it on its attack interval, else follows its owner.
+    /// owner or that its owner's magic struck, stepping up to it and striking it on its attack interval, else follows its owner.
     /// A copy goes when its time is up.
     /// </summary>
     private void PetTick(long now)
@@ -362,7 +370,7 @@ internal sealed partial class GameServer
             }
             if (pet.Dead || owner.Stage != ConnectionStage.Game) continue;
             var target = character.Combat.PetMode == PetMode.Rest ? null : _monsters.Values
-                .Where(monster => monster.Owner is null && !monster.Dead && monster.MapId == pet.MapId && monster.Target == owner)
+                .Where(monster => monster.Owner is null && !monster.Dead && monster.MapId == pet.MapId && (monster.Target == owner || monster == character.Magic.Target))
                 .OrderBy(monster => Math.Max(Math.Abs(monster.X - pet.X), Math.Abs(monster.Y - pet.Y))).FirstOrDefault();
             var goal = target is not null ? new Point(target.X, target.Y) : new Point(character.X, character.Y);
             var distance = Math.Max(Math.Abs(goal.X - pet.X), Math.Abs(goal.Y - pet.Y));
@@ -374,17 +382,21 @@ internal sealed partial class GameServer
                 foreach (var viewer in Viewers(pet))
                     viewer.Send(NetworkMessageId.ObjectCombatAction, new ObjectCombatActionMessage(pet.ObjectId, direction, ObjectCombatAction.Attack,
                         CombatElement.None, new MovementPoint(pet.X, pet.Y)).Write);
+                owner.Log($"pet {pet.ObjectId} strikes {target.Definition.Name} {target.ObjectId}");
                 DamageMonster(owner, target, Strike(pet.Definition.CreateCombinedStats(), target.Definition.MinAC, target.Definition.MaxAC, target.Definition.Agility));
                 SendPets(owner);
                 continue;
             }
             if (distance <= (target is null ? 2 : 1)) continue;
-            var offset = MovementRules.GetOffset(direction);
-            int x = pet.X + offset.X, y = pet.Y + offset.Y;
-            if (MapCells[pet.MapId].IsBlocked(x, y) || IsOccupied(pet.MapId, x, y, null)) continue;
-            (pet.X, pet.Y, pet.Direction) = (x, y, direction);
+            // Straight on, else a step to either side of that (round the owner or another creature).
+            var step = new[] { 0, 1, 7 }.Select(turn => (MapDirection)(((int)direction + turn) % 8))
+                .Select(way => (Way: way, Cell: new Point(pet.X + MovementRules.GetOffset(way).X, pet.Y + MovementRules.GetOffset(way).Y)))
+                .FirstOrDefault(way => IsInside(MapCells[pet.MapId], way.Cell.X, way.Cell.Y) && !MapCells[pet.MapId].IsBlocked(way.Cell.X, way.Cell.Y) && !IsOccupied(pet.MapId, way.Cell.X, way.Cell.Y, null));
+            if (step.Cell.IsEmpty) continue;
+            int x = step.Cell.X, y = step.Cell.Y;
+            (pet.X, pet.Y, pet.Direction) = (x, y, step.Way);
             foreach (var viewer in Viewers(pet))
-                viewer.Send(NetworkMessageId.ObjectMovement, new ObjectMovementMessage(pet.ObjectId, x, y, direction, 1, false).Write);
+                viewer.Send(NetworkMessageId.ObjectMovement, new ObjectMovementMessage(pet.ObjectId, x, y, step.Way, 1, false).Write);
             ShowMonster(pet);
             SendPets(owner);
         }
