@@ -16,6 +16,8 @@ internal sealed class CombatState
     public AttackMode AttackMode { get; set; } = AttackMode.Peace;
     public PetMode PetMode { get; set; } = PetMode.Attack;
     public PlayerCriminality Criminality { get; set; }
+    /// <summary>Whether the modes were sent since StartGame.</summary>
+    public bool Entered { get; set; }
     /// <summary>Environment.TickCount64 before which a new attack or mining swing is refused.</summary>
     public long NextActionAt { get; set; }
     /// <summary>This run's fights, one row per opponent character id.</summary>
@@ -30,17 +32,22 @@ internal sealed partial class GameServer
     private const int HealthRevealMilliseconds = 5_000;
     private Timer? _combatTimer;
 
-    /// <summary>The character's own stats at its level (the worn items' join them in Stats): health and the physical attack, defence, accuracy and agility.</summary>
+    /// <summary>The character's own stats at its level: health and the physical attack, defence, accuracy and agility.</summary>
     private static Stats LevelStats(Character character) => new([
         new(StatType.Health, character.MaxHealth),
         new(StatType.MinDC, 2 + character.Level / 2), new(StatType.MaxDC, 5 + character.Level),
         new(StatType.MinAC, 1 + character.Level / 3), new(StatType.MaxAC, 2 + character.Level / 2),
         new(StatType.Accuracy, 8), new(StatType.Agility, 5)]);
 
-    /// <summary>The attack and pet modes and the map's PvP state, once the client is in the game.</summary>
+    /// <summary>What a character fights with: its own stats and those its worn items give.</summary>
+    private static Stats FightingStats(Character character) => PrivoRa.Shared.Stats.Combine(LevelStats(character), Stats(character).Stats);
+
+    /// <summary>The attack and pet modes and the map's PvP state, once the client has entered the game (not again after a map change).</summary>
     private void EnterCombat(Session session)
     {
         var state = session.Character!.Combat;
+        if (state.Entered) return;
+        state.Entered = true;
         session.Send(NetworkMessageId.AttackModeState, new AttackModeStateMessage(state.AttackMode).Write);
         session.Send(NetworkMessageId.PetModeState, new PetModeStateMessage(state.PetMode).Write);
         session.Send(NetworkMessageId.PlayerPvpState, new PlayerPvpStateMessage(session.Character.MapId, 0, false).Write);
@@ -85,7 +92,7 @@ internal sealed partial class GameServer
             accepted ? AttackResult.Accepted : AttackResult.Corrected, character.X, character.Y, character.Direction,
             CombatElement.None, accepted ? request.Magic : MagicType.None, false).Write);
         if (!accepted) return;
-        var stats = Stats(character).Stats;
+        var stats = FightingStats(character);
         character.Combat.NextActionAt = now + CombatRules.GetPlayerAttackInterval(stats[StatType.AttackSpeed], 0);
         Broadcast(session, NetworkMessageId.ObjectCombatAction, new ObjectCombatActionMessage(session.ObjectId, character.Direction,
             ObjectCombatAction.Attack, CombatElement.None, new MovementPoint(character.X, character.Y)).Write);
@@ -142,10 +149,12 @@ internal sealed partial class GameServer
     {
         var mode = attacker.Character!.Combat.AttackMode;
         var victimCharacter = victim.Character!;
-        // Nobody is in a group or guild in this stand-in; red and brown players may be hit in RedBrown mode.
-        if (!CombatRules.CanAttackPlayerTarget(mode, false, false, victimCharacter.Combat.Criminality is PlayerCriminality.Brown or PlayerCriminality.Red))
+        var character = attacker.Character!;
+        var sharesGroup = _groups.GetValueOrDefault(character) is { } group && _groups.GetValueOrDefault(victimCharacter) == group;
+        var sharesGuild = GuildOf(character) is { } guild && GuildOf(victimCharacter)?.Guild == guild.Guild;
+        if (!CombatRules.CanAttackPlayerTarget(mode, sharesGroup, sharesGuild, victimCharacter.Combat.Criminality is PlayerCriminality.Brown or PlayerCriminality.Red))
             return;
-        var defence = Stats(victimCharacter).Stats;
+        var defence = FightingStats(victimCharacter);
         DamagePlayer(attacker, victim, Strike(stats, defence[StatType.MinAC], defence[StatType.MaxAC], defence[StatType.Agility]));
     }
 
@@ -244,7 +253,8 @@ internal sealed partial class GameServer
         Broadcast(session, messageId, write);
     }
 
-    private bool IsImmortal(Session session) => false;
+    /// <summary>A game master who has turned Immortal on (GameMaster.cs) takes no damage.</summary>
+    private bool IsImmortal(Session session) => IsAdmin(session) && session.Character!.GameMaster.Immortal;
 
     /// <summary>One thing that can be hit: a player (Player set) or a monster.</summary>
     private readonly record struct Combatant(long ObjectId, Point Location, Session? Player, Monster? Monster);
@@ -315,9 +325,9 @@ internal sealed partial class GameServer
 
     private static bool IsMeat(long itemId) => Item(itemId).Type == ItemType.Meat;
 
-    /// <summary>The pickaxe in the weapon slot, unless it is broken.</summary>
+    /// <summary>The pickaxe in the Tool slot (where EquipmentRules put it), unless it is broken.</summary>
     private static ItemDefinition? EquippedPickaxe(Character character) =>
-        Worn(character, EquipmentSlot.Weapon) is { Definition.Type: ItemType.Pickaxe } tool && !EquipmentRules.IsBroken(tool.Definition, tool.Durability)
+        Worn(character, EquipmentSlot.Tool) is { Definition.Type: ItemType.Pickaxe } tool && !EquipmentRules.IsBroken(tool.Definition, tool.Durability)
             ? tool.Definition : null;
 
     /// <summary>
@@ -359,7 +369,7 @@ internal sealed partial class GameServer
         SendToMap(monster.MapId, null, NetworkMessageId.ObjectCombatAction, new ObjectCombatActionMessage(monster.ObjectId, monster.Direction,
             ObjectCombatAction.Attack, definition.AttackElement, new MovementPoint(monster.X, monster.Y)).Write);
         var defences = MonsterAttackRules.GetImplementedDefences(definition.Profile, definition.Image, definition.AI, definition.AttackElement);
-        var stats = Stats(character).Stats;
+        var stats = FightingStats(character);
         var (minimum, maximum) = defences.HasFlag(MonsterAttackDefences.AC) && (definition.AttackElement == CombatElement.None || !defences.HasFlag(MonsterAttackDefences.AMC))
             ? (stats[StatType.MinAC], stats[StatType.MaxAC])
             : defences.HasFlag(MonsterAttackDefences.AMC) ? (stats[StatType.MinAMC], stats[StatType.MaxAMC]) : (0, 0);
@@ -422,9 +432,9 @@ internal sealed partial class GameServer
             character.Combat.NextActionAt = now + MiningRules.SwingMilliseconds(tool.Value.Stats[StatType.MiningSpeed]);
             ore = table!.Drops.Where(drop => Random.Shared.Next(drop.Chance) == 0).ToList();
             if (ore.Any(drop => !TryAddToBag(character, Item(drop.ItemId), 1))) result = MiningResult.BagFull;
-            if (ore.Count > 0) SendInventory(session);
         }
         session.Send(NetworkMessageId.MiningResult, new MiningResultMessage(request.Sequence, result, character.X, character.Y, character.Direction).Write);
+        if (ore.Count > 0) SendInventory(session);
         if (result != MiningResult.Unavailable && result != MiningResult.Busy)
             Broadcast(session, NetworkMessageId.MiningSwing, new MiningSwingMessage(session.ObjectId, wallX, wallY, character.Direction, tool!.Value.Shape).Write);
     }

@@ -160,7 +160,7 @@ internal sealed partial class GameServer
         var worn = character.Items.Where(item => item.Owner == ItemOwnerType.CharacterEquipment
             && !EquipmentRules.IsBroken(item.Definition, item.Durability)).ToArray();
         var setBonus = ItemSetRules.GetCompletedBonus(worn.Select(item => item.Definition), ItemCatalog, []);
-        return new(PrivoRa.Shared.Stats.Combine([LevelStats(character), .. worn.SelectMany(item => new[] { item.Definition.Stats, item.AddedStats, item.EnhancementStats }), setBonus]),
+        return new(PrivoRa.Shared.Stats.Combine([.. worn.SelectMany(item => new[] { item.Definition.Stats, item.AddedStats, item.EnhancementStats }), setBonus]),
             new Stats());
     }
 

@@ -281,7 +281,7 @@ public sealed class MagicTests : IDisposable
         foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState })
             player.Expect(messageId);
         var state = MagicStateMessage.Read(player.Expect(NetworkMessageId.MagicState));
-        player.Expect(NetworkMessageId.NpcSpawn);
+        Drain(player, NetworkMessageId.NpcSpawn, payload => payload);
         return (player, ready, MonsterSpawnMessage.Read(player.Expect(NetworkMessageId.MonsterSpawn)), state);
     }
 

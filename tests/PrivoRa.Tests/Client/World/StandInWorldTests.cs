@@ -216,6 +216,9 @@ public sealed class StandInWorldTests : IDisposable
         var ready = GameReadyMessage.Read(frames[NetworkMessageId.GameReady]);
         connection.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         connection.Client.SetStage(ConnectionStage.Game);
+        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState, NetworkMessageId.MagicState,
+                     NetworkMessageId.TradeAllowState, NetworkMessageId.MailboxSummary, NetworkMessageId.GuildSettingsState })
+            connection.Expect(messageId);
         return new Player(connection, ready, world, monsters, SafeZoneGeometryMessage.Read(frames[NetworkMessageId.SafeZoneGeometry]),
             SafeZoneAccessMessage.Read(frames[NetworkMessageId.SafeZoneAccess]), connection.Expect(NetworkMessageId.NpcSpawn),
             connection.Expect(NetworkMessageId.MonsterSpawn));
