@@ -1,7 +1,8 @@
 // Stand-in for the PrivoRa game server: magic. A MagicDefinition for each magic of each profile and
 // class (MagicTypeRules.GetTypes) with plain numbers; each character knows those its level allows;
 // the magic window's state and key assignments, casts (mana, cooldown, range, damage through
-// Combat.cs, healing), charges, attack toggles, and the Taoist's reincarnation of a dead player.
+// Combat.cs, healing), charges, attack toggles, summoned pets (and the Wizard's mirror copy), and the
+// Taoist's reincarnation of a dead player.
 using System.Drawing;
 using System.Reflection;
 using PrivoRa.Shared;
@@ -18,10 +19,11 @@ internal sealed class MagicBook
     public Dictionary<MagicType, long> ReadyAt { get; } = [];
     /// <summary>The open reincarnation offer to this character: its id and the caster's name.</summary>
     public (long OfferId, string Caster)? Offer { get; set; }
-    /// <summary>The creature its summoning magic called up, and the copy its mirroring magic made (with when it goes).</summary>
+    /// <summary>The creature its summoning magic called up.</summary>
     public Monster? Pet { get; set; }
     /// <summary>The monster its last magic struck, which its pet goes for.</summary>
     public Monster? Target { get; set; }
+    /// <summary>The copy its mirroring magic made, and when it goes.</summary>
     public (long ObjectId, long EndsAt)? Copy { get; set; }
 }
 
@@ -81,7 +83,7 @@ internal sealed partial class GameServer
         new(character.Id, MagicsOf(character).Select(definition => new MagicWindowEntry(definition,
             character.Magic.Learned.TryGetValue(definition.Type, out var learned) ? learned : null)).ToArray());
 
-    /// <summary>On entering the game: the magic state and the cooldowns still running.</summary>
+    /// <summary>On entering the game (not on each map load): the magic state and the cooldowns still running.</summary>
     private void SendMagic(Session session)
     {
         var character = session.Character!;

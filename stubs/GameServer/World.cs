@@ -56,8 +56,9 @@ internal sealed partial class GameServer
     {
         if (message.LoadId != session.LoadId) throw new InvalidDataException("GameLoaded names another load.");
         session.Stage = ConnectionStage.Game;
+        var entering = !session.Character!.Combat.Entered;
         EnterCombat(session);
-        SendMagic(session);
+        if (entering) SendMagic(session);
         EnterTogether(session);
         // The newcomer sees what is on its map, and everyone there sees the newcomer.
         Look(session);
