@@ -193,8 +193,8 @@ public sealed class GameFlowTests : IDisposable
         Assert.Equal((character.Id, character.Id), (snapshot.CharacterId, ready.CharacterId));
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
-        // The attack and pet modes and the map's PvP state, the trade, mail and guild states, then the start map's NPC and monster.
-        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState,
+        // The attack and pet modes and the map's PvP state, the magic, the trade, mail and guild states, then the start map's NPC and monster.
+        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState, NetworkMessageId.MagicState,
                      NetworkMessageId.TradeAllowState, NetworkMessageId.MailboxSummary, NetworkMessageId.GuildSettingsState })
             player.Expect(messageId);
         // The Merchant, the Trader and the Tinker.

@@ -94,7 +94,9 @@ public sealed class CombatTests : IDisposable
         Assert.Equal((victim.MaxHealth, false), (victim.Health, Get<DeathWindow>(scene, "_deathWindow").IsOpen));
         attacker.Send(NetworkMessageId.PvpLogRequest, new PvpLogRequestMessage(0, 0, false).Write);
         var log = Drain<PvpLogPageMessage>(attacker, NetworkMessageId.PvpLogPage, payload => PvpLogPageMessage.Read(payload));
-        Assert.Equal(("Val", 1L, 0L, (long)victim.MaxHealth), (log.Rows.Single().Name, log.Totals.Kills, log.Totals.Deaths, log.Totals.DamageDealt));
+        // The victim's automatic potions may have healed it on the way down: at least its health was dealt.
+        Assert.Equal(("Val", 1L, 0L), (log.Rows.Single().Name, log.Totals.Kills, log.Totals.Deaths));
+        Assert.InRange(log.Totals.DamageDealt, victim.MaxHealth, long.MaxValue);
     }
 
     [Fact]
@@ -110,7 +112,7 @@ public sealed class CombatTests : IDisposable
 
         player.Send(NetworkMessageId.AttackRequest, new AttackRequestMessage(2, MapDirection.Up, MagicType.None, hen.ObjectId).Write);
         Assert.Equal(AttackResult.Corrected, AttackResultMessage.Read(player.Expect(NetworkMessageId.AttackResult)).Result);
-        player.Send(NetworkMessageId.AttackRequest, new AttackRequestMessage(3, MapDirection.Up, MagicType.Mir2Slaying, 0).Write);
+        player.Send(NetworkMessageId.AttackRequest, new AttackRequestMessage(3, MapDirection.Up, MagicType.Mir2FireBall, 0).Write);
         Assert.Equal(AttackResult.Corrected, AttackResultMessage.Read(player.Expect(NetworkMessageId.AttackResult)).Result);
     }
 

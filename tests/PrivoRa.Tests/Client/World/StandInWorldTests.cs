@@ -216,7 +216,7 @@ public sealed class StandInWorldTests : IDisposable
         var ready = GameReadyMessage.Read(frames[NetworkMessageId.GameReady]);
         connection.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         connection.Client.SetStage(ConnectionStage.Game);
-        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState,
+        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState, NetworkMessageId.MagicState,
                      NetworkMessageId.TradeAllowState, NetworkMessageId.MailboxSummary, NetworkMessageId.GuildSettingsState })
             connection.Expect(messageId);
         var npc = connection.Expect(NetworkMessageId.NpcSpawn);

@@ -453,7 +453,7 @@ public sealed class TogetherTests : IDisposable
         inventory.Replace(InventorySnapshotMessage.Read(frames.Single(frame => frame.messageId == NetworkMessageId.InventorySnapshot).Payload));
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
-        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState })
+        foreach (var messageId in new[] { NetworkMessageId.AttackModeState, NetworkMessageId.PetModeState, NetworkMessageId.PlayerPvpState, NetworkMessageId.MagicState })
             player.Expect(messageId);
         Assert.True(TradeAllowStateMessage.Read(player.Expect(NetworkMessageId.TradeAllowState)).Allow);
         Assert.Equal(0, MailboxSummaryMessage.Read(player.Expect(NetworkMessageId.MailboxSummary)).TotalMail);
