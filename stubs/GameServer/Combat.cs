@@ -443,11 +443,14 @@ internal sealed partial class GameServer
             MiningRules.ValidateTool(tool!.Value);
             character.Direction = request.Direction;
             character.Combat.NextActionAt = now + MiningRules.SwingMilliseconds(tool.Value.Stats[StatType.MiningSpeed]);
+            // Each swing wears the pickaxe down (the NPC's repair service mends it).
+            var pickaxe = Worn(character, EquipmentSlot.Tool)!;
+            pickaxe.Durability = Math.Max(0, pickaxe.Durability - MiningRules.DurabilityCost);
             ore = table!.Drops.Where(drop => Random.Shared.Next(drop.Chance) == 0).ToList();
             if (ore.Any(drop => !TryAddToBag(character, Item(drop.ItemId), 1))) result = MiningResult.BagFull;
         }
         session.Send(NetworkMessageId.MiningResult, new MiningResultMessage(request.Sequence, result, character.X, character.Y, character.Direction).Write);
-        if (ore.Count > 0) SendInventory(session);
+        if (result is MiningResult.Accepted or MiningResult.BagFull) SendInventory(session);
         if (result != MiningResult.Unavailable && result != MiningResult.Busy)
             Broadcast(session, NetworkMessageId.MiningSwing, new MiningSwingMessage(session.ObjectId, wallX, wallY, character.Direction, tool!.Value.Shape).Write);
     }

@@ -196,12 +196,18 @@ public sealed class CombatTests : IDisposable
         var swing = MiningRules.SwingMilliseconds(pickaxe.Stats[StatType.MiningSpeed]);
         var ores = ItemDefinitionBatchMessage.Read(_entry[NetworkMessageId.ItemDefinitionBatch]).Definitions.Where(item => item.Type == ItemType.Ore).Select(item => item.Id).ToList();
         var mined = false;
-        for (var attempt = 0; attempt < 12 && !mined; attempt++)
+        var swings = 0;
+        for (; swings < 12 && !mined; swings++)
         {
             Assert.Equal(MiningResult.Accepted, Swing(MapDirection.Right));
             for (var quiet = Stopwatch.StartNew(); quiet.ElapsedMilliseconds < swing + 100; Thread.Sleep(10))
                 if (player.Client.TryDequeue(out var next) && next is ServerFrameReceived { Frame: { MessageId: NetworkMessageId.InventorySnapshot } frame })
-                    mined |= InventorySnapshotMessage.Read(frame.Payload).Items.Any(item => ores.Contains(item.ItemDefinitionId));
+                {
+                    var snapshot = InventorySnapshotMessage.Read(frame.Payload);
+                    mined |= snapshot.Items.Any(item => ores.Contains(item.ItemDefinitionId));
+                    // Each swing wears the pickaxe down by MiningRules' cost, for the repair service to mend.
+                    Assert.Equal(pickaxe.BaseDurability - (swings + 1) * MiningRules.DurabilityCost, snapshot.Equipment.Single(item => item.Id == tool.Id).CurrentDurability);
+                }
         }
         Assert.True(mined);
     }
