@@ -13,6 +13,7 @@ using PrivoRa.Client.World;
 using PrivoRa.Client.World.Objects;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
+using PrivoRa.Shared.World;
 using PrivoRa.Tests.Client.Login;
 using Xunit;
 
@@ -185,6 +186,45 @@ public sealed class NpcTests : IDisposable
         PumpUntil(() => Get<NpcBuyBackStateMessage?>(buyBack, "_state")?.Items.Count == 0);
     }
 
+    [Fact]
+    public void Repair_ThePickaxeWornByMiningIsListedAtItsRepairCost_AndRepairingPaysIt_TheWindowBusyUntilTheNewState()
+    {
+        EnterGame("rep@example.com");
+        var pickaxe = Inventory().Items.Single(item => Inventory().GetDefinition(item.ItemDefinitionId).Type == ItemType.Pickaxe);
+        // Dropped on the Tool slot, as the bag's drag and drop queues it; the scene sends it.
+        typeof(GameScene).GetMethod("QueueItemMove", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(_scene, [new ItemMoveRequestMessage(pickaxe.Id, ItemOwnerType.CharacterEquipment, (int)EquipmentSlot.Tool)]);
+        PumpUntil(() => Inventory().TryGetEquipment(EquipmentSlot.Tool, out _));
+        var definition = Inventory().GetDefinition(pickaxe.ItemDefinitionId);
+
+        // Through the Town's portal to the Field, left of its wall (x 20, y 8-12); a click at the wall mines it.
+        WalkTo(new Point(36, 20), () => Get<long>(_scene, "_mapId") == 1);
+        WalkTo(new Point(19, 10));
+        _scene.PointerDown(MouseButtons.Left, Aim(3, 0), 1, false, false, false);
+        PumpUntil(() => Get<object?>(_scene, "_miningIntent") is not null);
+        _scene.PointerUp(MouseButtons.Left);
+        PumpUntil(() => Inventory().TryGetEquipment(EquipmentSlot.Tool, out var worn) && worn.CurrentDurability <= definition.BaseDurability - 2 * MiningRules.DurabilityCost, seconds: 20);
+        WalkTo(new Point(3, 20), () => Get<long>(_scene, "_mapId") == 2);
+        WalkTo(new Point(20, 20));
+
+        Inventory().TryGetEquipment(EquipmentSlot.Tool, out var tool);
+        var cost = ItemRepairRules.GetRepairCost(definition, tool.CurrentDurability, tool.AddedStats);
+        var gold = Inventory().Gold;
+        TalkTo("Merchant");
+        PressChoice("Repair gear");
+        var repair = Window<NpcRepairWindow>("_npcRepairWindow");
+        PumpUntil(() => repair.IsOpen);
+        Assert.Equal(new NpcRepairItemEntry(tool.Id, ItemOwnerType.CharacterEquipment, tool.CurrentDurability, cost), Get<NpcRepairStateMessage?>(repair, "_state")!.Value.Items.Single());
+
+        Press(repair, "AddItem", tool.Id);
+        Press(repair, "Repair");
+        PumpUntil(() => Get<bool>(repair, "_awaitingRepair"));
+        PumpUntil(() => !Get<bool>(repair, "_awaitingRepair"));
+        Assert.Empty(Get<NpcRepairStateMessage?>(repair, "_state")!.Value.Items);
+        Assert.Equal(gold - cost, Inventory().Gold);
+        Assert.True(Inventory().TryGetEquipment(EquipmentSlot.Tool, out var mended) && mended.CurrentDurability == definition.BaseDurability);
+    }
+
     /// <summary>A form connected to the stand-in, signed in, with a new character in the game on map 0.</summary>
     private void EnterGame(string account)
     {
@@ -225,6 +265,37 @@ public sealed class NpcTests : IDisposable
         PumpUntil(() => Get<object>("_activeScene").ToString() == "Game");
         _scene = Get<GameScene>("_gameScene");
         PumpUntil(() => Objects().OfType<NpcObject>().Any());
+    }
+
+    /// <summary>
+    /// Holds a mouse button toward the goal (three cells off the character, where the viewport is
+    /// centred) until there: the right button runs where two cells do not pass the goal.
+    /// </summary>
+    private void WalkTo(Point goal, Func<bool>? arrived = null)
+    {
+        arrived ??= () => User().Location == goal;
+        var held = MouseButtons.None;
+        PumpUntil(() =>
+        {
+            var (dx, dy) = (goal.X - User().Location.X, goal.Y - User().Location.Y);
+            var button = arrived() ? MouseButtons.None : Math.Abs(dx) != 1 && Math.Abs(dy) != 1 ? MouseButtons.Right : MouseButtons.Left;
+            var aim = Aim(Math.Sign(dx) * 3, Math.Sign(dy) * 3);
+            if (button == held) _scene.PointerMove(aim);
+            else
+            {
+                if (held != MouseButtons.None) _scene.PointerUp(held);
+                if (button != MouseButtons.None) _scene.PointerDown(button, aim, 1, false, false, false);
+                held = button;
+            }
+            return button == MouseButtons.None;
+        }, seconds: 40);
+    }
+
+    /// <summary>The physical point so many cells (48 by 32) off the viewport's centre.</summary>
+    private Point Aim(int dx, int dy)
+    {
+        var bounds = _scene.Viewport.Bounds;
+        return Point.Round(_scene.Viewport.Scale.ToPhysical(new PointF(bounds.Left + bounds.Width / 2 + dx * 48, bounds.Top + bounds.Height / 2 + dy * 32)));
     }
 
     /// <summary>A left click on the NPC's cell, as a player clicks it.</summary>
