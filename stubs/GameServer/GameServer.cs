@@ -103,10 +103,10 @@ internal sealed partial class GameServer(AdministrativeServerSettings settings, 
                 Attack(session, AttackRequestMessage.Read(payload));
                 break;
             case NetworkMessageId.MagicCastRequest:
-                CastMagic(session, MagicCastRequestMessage.Read(payload));
+                Cast(session, MagicCastRequestMessage.Read(payload));
                 break;
             case NetworkMessageId.MagicChargeRequest:
-                ChargeMagic(session, MagicChargeRequestMessage.Read(payload));
+                Charge(session, MagicChargeRequestMessage.Read(payload));
                 break;
             case NetworkMessageId.MagicOpen:
                 MagicOpenMessage.Read(payload);

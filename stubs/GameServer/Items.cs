@@ -129,6 +129,12 @@ internal sealed partial class GameServer
             item.Owner = ItemOwnerType.None;
             return item;
         }
+        return SplitOff(item, amount);
+    }
+
+    /// <summary>A new item of the amount, taken from a larger stack, with the stack's condition.</summary>
+    private ItemInstance SplitOff(ItemInstance item, int amount)
+    {
         item.Amount -= amount;
         var part = NewItem(item.Definition, amount);
         (part.Durability, part.Colour, part.AddedStats, part.EnhancementStats, part.Progress) =

@@ -112,11 +112,7 @@ internal sealed partial class GameServer
             character.Account.Storage.Remove(item);
             return item;
         }
-        item.Amount -= amount;
-        var part = NewItem(item.Definition, amount);
-        (part.Durability, part.Colour, part.AddedStats, part.EnhancementStats, part.Progress) =
-            (item.Durability, item.Colour, item.AddedStats, item.EnhancementStats, item.Progress);
-        return part;
+        return SplitOff(item, amount);
     }
 
     /// <summary>The buyer pays the whole price; the seller gets it less the policy's tax.</summary>
@@ -145,12 +141,7 @@ internal sealed partial class GameServer
             bought = listing.Item;
         }
         else
-        {
-            listing.Item.Amount -= request.Quantity;
-            bought = NewItem(listing.Item.Definition, request.Quantity);
-            (bought.Durability, bought.Colour, bought.AddedStats, bought.EnhancementStats, bought.Progress) =
-                (listing.Item.Durability, listing.Item.Colour, listing.Item.AddedStats, listing.Item.EnhancementStats, listing.Item.Progress);
-        }
+            bought = SplitOff(listing.Item, request.Quantity);
         _marketActivities.Add(new(++_nextActivityId, DateTime.UtcNow, listing.Id, bought, request.Quantity, listing.UnitPrice, tax, listing.Seller, buyer));
         SendInventory(session);
         if (listing.Seller.Session is { } seller)

@@ -419,12 +419,7 @@ internal sealed partial class GameServer
         if (!CanAddToBag(character, item.Definition, amount)) return "Your bag has no room for that.";
         var returned = item;
         if (amount < item.Amount)
-        {
-            item.Amount -= amount;
-            returned = NewItem(item.Definition, amount);
-            (returned.Durability, returned.Colour, returned.AddedStats, returned.EnhancementStats, returned.Progress) =
-                (item.Durability, item.Colour, item.AddedStats, item.EnhancementStats, item.Progress);
-        }
+            returned = SplitOff(item, amount);
         else
             buyBack.RemoveAt(index);
         TryAddToBag(character, returned);

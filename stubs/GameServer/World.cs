@@ -113,10 +113,6 @@ internal sealed partial class GameServer
         FollowOwner(session);
     }
 
-    private void CastMagic(Session session, MagicCastRequestMessage request) => Cast(session, request);
-
-    private void ChargeMagic(Session session, MagicChargeRequestMessage request) => Charge(session, request);
-
     private void ChangeGroupAllow(Session session, GroupAllowChangeMessage request)
     {
         session.Character!.AllowGroup = request.Allow;

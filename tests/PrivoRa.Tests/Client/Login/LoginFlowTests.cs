@@ -265,21 +265,7 @@ public sealed class LoginFlowTests : IDisposable
     private void Open()
     {
         _form = new MainForm();
-        var settings = Get<ClientSettings>("_settings") with { ServerAddress = "127.0.0.1", ServerPort = _server.Port, Language = ClientLanguage.English };
-        var language = InterfaceLanguage.English;
-        Set("_settings", settings);
-        Set("_networkClient", new LoginNetworkClient("127.0.0.1", _server.Port));
-        Set("_graphicsDevice", _graphics);
-        Set("_audioDevice", _audio);
-        Set("_mapTextureCache", new MapTextureCache(_graphics, ClientAssetPaths.DataDirectory));
-        Set("_loginScene", _scene = new LoginScene(_graphics, _audio, new Size(1280, 720), language, false));
-        Set("_settingsWindow", new SettingsWindow(_graphics.Ui, language, settings));
-        Set("_keyBindingsWindow", new KeyBindingsWindow(_graphics.Ui, language));
-        Set("_patchNotesWindow", new PatchNotesWindow(_graphics.Ui, language));
-        Set("_rankingWindow", new RankingWindow(_graphics.Ui, language));
-        Set("_observationControls", new ObservationControls(_graphics.Ui, language));
-        Set("_messageBox", new ApplicationMessageBox(_graphics.Ui, language));
-        Set("_downloadOverlay", new DownloadOverlay(_graphics.Ui, language));
+        _scene = StandInForm.Wire(_form, _graphics, _audio, _server.Port);
         Call("PrepareSavedAccounts");
         Call("BeginConnection");
         PumpUntil(() => Get<bool>("_networkReady"));
@@ -378,22 +364,11 @@ public sealed class LoginFlowTests : IDisposable
         return (string?)current?.GetType().GetProperty("Body")!.GetValue(current);
     }
 
-    private object? Call(string name, params object?[] arguments)
-    {
-        var method = typeof(MainForm).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
-            .Single(method => method.Name == name && method.GetParameters().Length == arguments.Length
-                && method.GetParameters().Zip(arguments, (parameter, argument) => argument is null
-                    || (Nullable.GetUnderlyingType(parameter.ParameterType) ?? parameter.ParameterType).IsInstanceOfType(argument)).All(match => match));
-        try { return method.Invoke(_form, arguments); }
-        catch (TargetInvocationException exception) { throw exception.InnerException!; }
-    }
+    private object? Call(string name, params object?[] arguments) => StandInForm.Call(_form, name, arguments);
 
     private T Get<T>(string name) => Get<T>(_form, name);
 
-    private void Set(string name, object value) => Field(_form.GetType(), name).SetValue(_form, value);
+    private void Set(string name, object value) => StandInForm.Set(_form, name, value);
 
-    private static T Get<T>(object owner, string name) => (T)Field(owner.GetType(), name).GetValue(owner)!;
-
-    private static FieldInfo Field(Type type, string name) =>
-        type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic) ?? Field(type.BaseType!, name);
+    private static T Get<T>(object owner, string name) => StandInForm.Get<T>(owner, name);
 }

@@ -50,7 +50,7 @@ public sealed class MagicTests : IDisposable
         Assert.DoesNotContain(State(scene).Entries, entry => entry.Definition.Type == MagicType.Mir2Reincarnation && entry.Learned is not null);
 
         // F1 captured for Healing in the magic window: the server keeps it and the state says so.
-        Field(typeof(MagicWindow), "_detailMagicDefinitionId").SetValue(Get<MagicWindow>(scene, "_magicWindow"), (long?)healing.Definition.Id);
+        StandInForm.Set(Get<MagicWindow>(scene, "_magicWindow"), "_detailMagicDefinitionId", (long?)healing.Definition.Id);
         scene.CaptureMagicShortcut((int)Keys.F1, false);
         var f1 = MagicShortcutRules.Create((int)Keys.F1, false);
         PumpScene(scene, () => State(scene).Entries.Single(entry => entry.Definition.Id == healing.Definition.Id).Learned!.Value.ShortcutId == f1);
@@ -211,22 +211,7 @@ public sealed class MagicTests : IDisposable
             other.Expect(NetworkMessageId.CreateCharacterResponse);
         }
         _form = new MainForm();
-        var language = InterfaceLanguage.English;
-        var settings = Get<ClientSettings>(_form, "_settings") with { ServerAddress = "127.0.0.1", ServerPort = _server.Port, Language = ClientLanguage.English };
-        Set("_settings", settings);
-        Set("_networkClient", new LoginNetworkClient("127.0.0.1", _server.Port));
-        Set("_graphicsDevice", _graphics);
-        Set("_audioDevice", _audio);
-        Set("_mapTextureCache", new MapTextureCache(_graphics, ClientAssetPaths.DataDirectory));
-        var login = new LoginScene(_graphics, _audio, new Size(1280, 720), language, false);
-        Set("_loginScene", login);
-        Set("_settingsWindow", new SettingsWindow(_graphics.Ui, language, settings));
-        Set("_keyBindingsWindow", new KeyBindingsWindow(_graphics.Ui, language));
-        Set("_patchNotesWindow", new PatchNotesWindow(_graphics.Ui, language));
-        Set("_rankingWindow", new RankingWindow(_graphics.Ui, language));
-        Set("_observationControls", new ObservationControls(_graphics.Ui, language));
-        Set("_messageBox", new ApplicationMessageBox(_graphics.Ui, language));
-        Set("_downloadOverlay", new DownloadOverlay(_graphics.Ui, language));
+        var login = StandInForm.Wire(_form, _graphics, _audio, _server.Port);
         Call("PrepareSavedAccounts");
         Call("BeginConnection");
         PumpUntil(() => Get<bool>(_form, "_networkReady"));
@@ -306,20 +291,9 @@ public sealed class MagicTests : IDisposable
         return sequence;
     }
 
-    private object? Call(string name, params object?[] arguments)
-    {
-        var method = typeof(MainForm).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
-            .Single(method => method.Name == name && method.GetParameters().Length == arguments.Length
-                && method.GetParameters().Zip(arguments, (parameter, argument) => argument is null
-                    || (Nullable.GetUnderlyingType(parameter.ParameterType) ?? parameter.ParameterType).IsInstanceOfType(argument)).All(match => match));
-        try { return method.Invoke(_form, arguments); }
-        catch (TargetInvocationException exception) { throw exception.InnerException!; }
-    }
+    private object? Call(string name, params object?[] arguments) => StandInForm.Call(_form, name, arguments);
 
-    private void Set(string name, object value) => Field(typeof(MainForm), name).SetValue(_form, value);
+    private void Set(string name, object value) => StandInForm.Set(_form, name, value);
 
-    private static T Get<T>(object owner, string name) => (T)Field(owner.GetType(), name).GetValue(owner)!;
-
-    private static FieldInfo Field(Type type, string name) =>
-        type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic) ?? Field(type.BaseType!, name);
+    private static T Get<T>(object owner, string name) => StandInForm.Get<T>(owner, name);
 }

@@ -228,25 +228,10 @@ public sealed class NpcTests : IDisposable
     /// <summary>A form connected to the stand-in, signed in, with a new character in the game on map 0.</summary>
     private void EnterGame(string account)
     {
-        var settings = Get<ClientSettings>("_settings") with { ServerAddress = "127.0.0.1", ServerPort = _server.Port, Language = ClientLanguage.English };
-        var language = InterfaceLanguage.English;
-        Set("_settings", settings);
-        Set("_networkClient", new LoginNetworkClient("127.0.0.1", _server.Port));
-        Set("_graphicsDevice", _graphics);
-        Set("_audioDevice", _audio);
+        var login = StandInForm.Wire(_form, _graphics, _audio, _server.Port);
         // The dialogue's button sound, read as InitializeClient reads it.
         using (var interfaceSounds = RuntimeAudioLibrary.Open(Path.Combine(ClientAssetPaths.SoundDirectory, "Shared", "Interface.maau")))
             Set("_npcButtonSound", interfaceSounds.Read("NpcButton"));
-        Set("_mapTextureCache", new MapTextureCache(_graphics, ClientAssetPaths.DataDirectory));
-        var login = new LoginScene(_graphics, _audio, new Size(1280, 720), language, false);
-        Set("_loginScene", login);
-        Set("_settingsWindow", new SettingsWindow(_graphics.Ui, language, settings));
-        Set("_keyBindingsWindow", new KeyBindingsWindow(_graphics.Ui, language));
-        Set("_patchNotesWindow", new PatchNotesWindow(_graphics.Ui, language));
-        Set("_rankingWindow", new RankingWindow(_graphics.Ui, language));
-        Set("_observationControls", new ObservationControls(_graphics.Ui, language));
-        Set("_messageBox", new ApplicationMessageBox(_graphics.Ui, language));
-        Set("_downloadOverlay", new DownloadOverlay(_graphics.Ui, language));
         Call("PrepareSavedAccounts");
         Call("BeginConnection");
         PumpUntil(() => Get<bool>("_networkReady"));
@@ -396,24 +381,13 @@ public sealed class NpcTests : IDisposable
 
     private static object Property(object owner, string name) => owner.GetType().GetProperty(name)!.GetValue(owner)!;
 
-    private object? Call(string name, params object?[] arguments)
-    {
-        var method = typeof(MainForm).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
-            .Single(method => method.Name == name && method.GetParameters().Length == arguments.Length
-                && method.GetParameters().Zip(arguments, (parameter, argument) => argument is null
-                    || (Nullable.GetUnderlyingType(parameter.ParameterType) ?? parameter.ParameterType).IsInstanceOfType(argument)).All(match => match));
-        try { return method.Invoke(_form, arguments); }
-        catch (TargetInvocationException exception) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(exception.InnerException!).Throw(); throw; }
-    }
+    private object? Call(string name, params object?[] arguments) => StandInForm.Call(_form, name, arguments);
 
     private T Get<T>(string name) => Get<T>(_form, name);
 
-    private void Set(string name, object value) => Field(_form.GetType(), name).SetValue(_form, value);
+    private void Set(string name, object value) => StandInForm.Set(_form, name, value);
 
-    private static T Get<T>(object owner, string name) => (T)Field(owner.GetType(), name).GetValue(owner)!;
-
-    private static FieldInfo Field(Type type, string name) =>
-        type.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic) ?? Field(type.BaseType!, name);
+    private static T Get<T>(object owner, string name) => StandInForm.Get<T>(owner, name);
 }
 
 /// <summary>The prices, limits and checks the NPC services rest on: Shared's rules and messages, and the client's windows.</summary>
