@@ -192,6 +192,7 @@ public sealed class AutoPlayStandInTests : IDisposable
         Until(player, NetworkMessageId.MonsterTargetPreferencesSnapshot);
         player.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(ready.LoadId).Write);
         player.Client.SetStage(ConnectionStage.Game);
+        Until(player, NetworkMessageId.AttackModeState);
         return player;
     }
 

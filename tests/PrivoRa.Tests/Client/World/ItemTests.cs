@@ -214,6 +214,7 @@ public sealed class ItemTests : IDisposable
         player.Next(NetworkMessageId.BeltShortcutSnapshot);
         connection.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(player.Ready.LoadId).Write);
         connection.Client.SetStage(ConnectionStage.Game);
+        player.Next(NetworkMessageId.AttackModeState);
         return player;
     }
 

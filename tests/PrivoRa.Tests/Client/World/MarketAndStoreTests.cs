@@ -285,6 +285,7 @@ public sealed class MarketAndStoreTests : IDisposable
         player.Next(NetworkMessageId.SafeZoneAccess);
         connection.Send(NetworkMessageId.GameLoaded, new GameLoadedMessage(player.Ready.LoadId).Write);
         connection.Client.SetStage(ConnectionStage.Game);
+        player.Next(NetworkMessageId.AttackModeState);
         return player;
     }
 
