@@ -32,15 +32,15 @@ internal sealed partial class GameServer
     private const int HealthRevealMilliseconds = 5_000;
     private Timer? _combatTimer;
 
-    /// <summary>The character's own stats at its level: health and the physical attack, defence, accuracy and agility.</summary>
+    /// <summary>The character's own stats at its level: health, mana and the physical attack, defence, accuracy and agility.</summary>
     private static Stats LevelStats(Character character) => new([
-        new(StatType.Health, character.MaxHealth),
+        new(StatType.Health, character.MaxHealth), new(StatType.Mana, character.MaxMana),
         new(StatType.MinDC, 2 + character.Level / 2), new(StatType.MaxDC, 5 + character.Level),
         new(StatType.MinAC, 1 + character.Level / 3), new(StatType.MaxAC, 2 + character.Level / 2),
         new(StatType.Accuracy, 8), new(StatType.Agility, 5)]);
 
-    /// <summary>What a character fights with: its own stats and those its worn items give.</summary>
-    private static Stats FightingStats(Character character) => PrivoRa.Shared.Stats.Combine(LevelStats(character), Stats(character).Stats);
+    /// <summary>What a character fights with: its whole stats (Items.cs).</summary>
+    private static Stats FightingStats(Character character) => Stats(character).Stats;
 
     /// <summary>The attack and pet modes and the map's PvP state, once the client has entered the game (not again after a map change).</summary>
     private void EnterCombat(Session session)
@@ -336,10 +336,11 @@ internal sealed partial class GameServer
     /// The monsters' turn: each strikes the player it has turned on while that player stands next
     /// to it and lives, on its attack interval (MonsterAttackRules decide the defence), and gives
     /// up once the player has gone or died; a corpse is removed after the respawn interval and the
-    /// monster stands again at its respawn point.
+    /// monster stands again at its respawn point. Timed item effects that have ended are taken off first.
     /// </summary>
     private void CombatTick(long now)
     {
+        EndItemEffects();
         foreach (var monster in _monsters.Values)
         {
             if (monster.Dead)

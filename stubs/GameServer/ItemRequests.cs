@@ -155,7 +155,18 @@ internal sealed partial class GameServer
         SendInventory(session);
         if (subType is ItemSubType.HealthPotion or ItemSubType.ManaPotion)
             session.Send(NetworkMessageId.PlayerVitals, new PlayerVitalsMessage(character.Health, character.MaxHealth, character.Mana, character.MaxMana).Write);
-        if (effects.Length > 0) SendItemEffects(session);
+        if (effects.Length == 0) return;
+        SendItemEffects(session);
+        SendStats(session);
+    }
+
+    /// <summary>The combat tick's watch on timed effects: those that have ended go, and their characters get their stats without them.</summary>
+    private void EndItemEffects()
+    {
+        var now = DateTime.UtcNow;
+        foreach (var session in Playing())
+            if (session.Character!.ItemEffects.RemoveAll(running => running.Ends <= now) > 0)
+                SendStats(session);
     }
 
     /// <summary>The running timed effects, with the time each has left (ActiveItemEffectsMessage has no Write of its own).</summary>

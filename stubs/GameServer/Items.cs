@@ -161,14 +161,21 @@ internal sealed partial class GameServer
                 item.Durability, item.Colour, item.AddedStats, item.EnhancementStats, item.IsLocked, item.Progress))],
             CompanionItems(character, ItemOwnerType.CompanionBag)) { CompanionEquipment = CompanionItems(character, ItemOwnerType.CompanionEquipment) };
 
-    /// <summary>The stats the worn equipment gives: each unbroken item's own, added and enhancement stats, and completed set bonuses.</summary>
+    /// <summary>
+    /// The character's whole stats, which it fights with and the client shows: its own at its level
+    /// (LevelStats, Combat.cs), each unbroken worn item's own, added and enhancement stats, completed
+    /// set bonuses, the Hermit's bonus and the running timed item effects.
+    /// </summary>
     private static PlayerStatsMessage Stats(Character character)
     {
         var worn = character.Items.Where(item => item.Owner == ItemOwnerType.CharacterEquipment
             && !EquipmentRules.IsBroken(item.Definition, item.Durability)).ToArray();
         var setBonus = ItemSetRules.GetCompletedBonus(worn.Select(item => item.Definition), ItemCatalog, []);
-        return new(PrivoRa.Shared.Stats.Combine([.. worn.SelectMany(item => new[] { item.Definition.Stats, item.AddedStats, item.EnhancementStats }), setBonus, character.HermitStats]),
-            character.HermitStats);
+        var now = DateTime.UtcNow;
+        var effects = new PrivoRa.Shared.Stats(character.ItemEffects.Where(running => running.Ends > now)
+            .Select(running => new ItemStat(running.Effect.Stat, running.Effect.Amount)));
+        return new(PrivoRa.Shared.Stats.Combine([LevelStats(character), .. worn.SelectMany(item => new[] { item.Definition.Stats, item.AddedStats, item.EnhancementStats }),
+            setBonus, character.HermitStats, effects]), character.HermitStats);
     }
 
     /// <summary>What others see of the equipment: weapon and armour shapes and colours (-1 and 0 when none), and the light's radius.</summary>

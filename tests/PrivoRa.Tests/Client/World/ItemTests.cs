@@ -25,13 +25,16 @@ public sealed class ItemTests : IDisposable
     }
 
     [Fact]
-    public void Equip_AWeaponFromTheBagIsWorn_GivingItsStatsAndALookOthersSee_WhileAnotherClasssWeaponIsRefused()
+    public void Equip_AWeaponFromTheBagIsWorn_AddingItsStatsToTheLevelsOwnAndALookOthersSee_WhileAnotherClasssWeaponIsRefused()
     {
         var wearer = Enter("eve@example.com", "Eve");
         var watcher = Enter("wat@example.com", "Wat");
         var weapons = wearer.Inventory.Items.Where(item => wearer.Definition(item).Type == ItemType.Weapon).ToArray();
         var sword = weapons.First(item => ItemUseRules.MeetsRequirements(wearer.Definition(item), CharacterClass.Wizard, 1));
         var warriors = weapons.First(item => !ItemUseRules.MeetsRequirements(wearer.Definition(item), CharacterClass.Wizard, 1));
+        // The whole stats from entering: the level's own health and mana among them.
+        var before = wearer.Stats;
+        Assert.Equal((wearer.Ready.MaxHealth, wearer.Ready.MaxMana), (before[StatType.Health], before[StatType.Mana]));
 
         // The inventory window's double-click: the first free slot the rules pick for the type.
         var slot = EquipmentRules.SelectDestination(MirProfile.Mir3, ItemType.Weapon, wearer.Inventory.Equipment.Select(item => item.Slot));
@@ -39,7 +42,8 @@ public sealed class ItemTests : IDisposable
         Assert.Equal(ItemMoveResult.Success, wearer.Move(sword.Id, ItemOwnerType.CharacterEquipment, (int)slot));
         wearer.Next(NetworkMessageId.InventorySnapshot);
         Assert.True(wearer.Inventory.TryGetEquipment(EquipmentSlot.Weapon, out var worn) && worn.Id == sword.Id);
-        Assert.Equal(wearer.Definition(sword).Stats[StatType.MaxDC], PlayerStatsMessage.Read(wearer.Next(NetworkMessageId.PlayerStats)).Stats[StatType.MaxDC]);
+        wearer.Next(NetworkMessageId.PlayerStats);
+        Assert.Equal(before[StatType.MaxDC] + wearer.Definition(sword).Stats[StatType.MaxDC], wearer.Stats[StatType.MaxDC]);
         var seen = PlayerAppearanceMessage.Read(watcher.Next(NetworkMessageId.PlayerAppearance));
         Assert.Equal((wearer.Ready.ObjectId, wearer.Definition(sword).Shape), (seen.ObjectId, seen.WeaponShape));
 
@@ -48,7 +52,7 @@ public sealed class ItemTests : IDisposable
     }
 
     [Fact]
-    public void Use_APotionIsDrunkAndCoolsDown_ThenIsRefusedUntilReady_AndATimedItemShowsItsEffect()
+    public void Use_APotionIsDrunkAndCoolsDown_ThenIsRefusedUntilReady_AndATimedItemShowsItsEffectAndAddsItToTheStats()
     {
         var player = Enter("pia@example.com", "Pia");
         var potion = player.Carried(ItemSubType.HealthPotion);
@@ -65,11 +69,14 @@ public sealed class ItemTests : IDisposable
 
         var elixir = player.Carried(ItemSubType.TemporaryStatBoost);
         Assert.True(TemporaryStatBoostRules.TryGetEffects(player.Definition(elixir), out var effects, out var duration));
+        var before = player.Stats;
         Assert.Equal((ItemUseResult.Success, ItemSubType.None), player.Use(elixir.Id) is var boosted ? (boosted.Result, boosted.CooldownType) : default);
         var running = ActiveItemEffectsMessage.Read(player.Next(NetworkMessageId.ActiveItemEffects)).Effects;
         Assert.Equal(effects.Select(effect => (elixir.ItemDefinitionId, effect.Type, effect.Amount)),
             running.Select(effect => (effect.ItemDefinitionId, effect.Stat, effect.Amount)));
         Assert.All(running, effect => Assert.InRange(effect.RemainingMilliseconds, 1, duration));
+        player.Next(NetworkMessageId.PlayerStats);
+        Assert.All(effects, effect => Assert.Equal(before[effect.Type] + effect.Amount, player.Stats[effect.Type]));
     }
 
     [Fact]
@@ -219,13 +226,14 @@ public sealed class ItemTests : IDisposable
 
     /// <summary>
     /// One player: the frames it is sent, read in order, with the item definitions, inventory and
-    /// belt snapshots and safe-zone access that pass applied as the game scene applies them.
+    /// belt snapshots, stats and safe-zone access that pass applied as the game scene applies them.
     /// </summary>
     private sealed class Player(Connection connection)
     {
         public Connection Connection { get; } = connection;
         public CharacterInventory Inventory { get; } = new();
         public GameReadyMessage Ready { get; set; }
+        public Stats Stats { get; private set; } = new();
         public bool CanUseServices { get; private set; }
 
         /// <summary>The next frame of this message, the frames before it applied and passed over.</summary>
@@ -289,6 +297,9 @@ public sealed class ItemTests : IDisposable
                     break;
                 case NetworkMessageId.BeltShortcutSnapshot:
                     Inventory.Apply(BeltShortcutSnapshotMessage.Read(frame.Payload));
+                    break;
+                case NetworkMessageId.PlayerStats:
+                    Stats = PlayerStatsMessage.Read(frame.Payload).Stats;
                     break;
                 case NetworkMessageId.SafeZoneAccess:
                     CanUseServices = SafeZoneAccessMessage.Read(frame.Payload).CanUseServices;
