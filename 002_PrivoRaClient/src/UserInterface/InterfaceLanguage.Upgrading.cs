@@ -11,7 +11,7 @@ internal sealed partial record InterfaceLanguage
     public string OilTab => Translate("Weapon Oil", "武器オイル", "武器油", "زيت السلاح", "Λάδι όπλου");
     public string UpgradeFragmentation => Translate("Fragments", "欠片", "碎片", "الشظايا", "Θραύσματα");
     public string UpgradeChooseWeapon => Translate("Choose Weapon", "武器を選択", "选择武器", "اختر سلاحًا", "Επιλογή όπλου");
-    public string UpgradeWeaponHint => Translate("Choose a weapon from your inventory or equipment to refine.", "精錬する武器を持ち物か装備から選んでください。", "从背包或装备中选择要精炼的武器。", "اختر سلاحًا من الحقيبة أو العتاد لتنقيته.", "Επιλέξτε όπλο από το σακίδιο ή τον εξοπλισμό για εξευγενισμό.");
+    public string UpgradeWeaponHint => Translate("Choose a weapon from your inventory to refine.", "精錬する武器を持ち物から選んでください。", "从背包中选择要精炼的武器。", "اختر سلاحًا من الحقيبة لتنقيته.", "Επιλέξτε όπλο από το σακίδιο για εξευγενισμό.");
     public string UpgradeNoWeapons => Translate("You have no weapons that can be refined.", "精錬できる武器がありません。", "没有可精炼的武器。", "ليس لديك أسلحة يمكن تنقيتها.", "Δεν έχετε όπλα που μπορούν να εξευγενιστούν.");
     public string UpgradePlaceWeapon => Translate("Place a weapon here to refine it.", "精錬する武器をここに置いてください。", "将要精炼的武器放在这里。", "ضع سلاحًا هنا لتنقيته.", "Τοποθετήστε εδώ ένα όπλο για εξευγενισμό.");
     public string UpgradeBonus => Translate("Bonus", "ボーナス", "加成", "المكافأة", "Μπόνους");

@@ -13,7 +13,7 @@ internal sealed partial class UpgradingWindow : GameFloatingWindow, IDisposable
     /// Keeps the weapon tab in step with the selection and the inventory: the picker stays on a
     /// page that holds items, owned ores follow the chosen weapon's profile (the belt profile
     /// without one) and the ore amount never exceeds them; the gem and oil controls follow too. A
-    /// new inventory revision also drops stale item-refine choices and redraws.
+    /// new inventory revision also drops stale item-refine choices and fragment items and redraws.
     /// </summary>
     private void RefreshInventory()
     {
@@ -33,6 +33,7 @@ internal sealed partial class UpgradingWindow : GameFloatingWindow, IDisposable
         if (_inventoryRevision == _inventory.Revision) return;
         _inventoryRevision = _inventory.Revision;
         RefreshItemRefine();
+        ReconcileFragmentItems();
         Invalidate();
     }
 

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Drawing;
+using System.Windows.Forms;
 using PrivoRa.AssetLibrary.Runtime;
 using PrivoRa.Client;
 using PrivoRa.Client.Audio;
@@ -37,7 +38,7 @@ public sealed class UpgradingTests : IDisposable
     }
 
     [Fact]
-    public void UpgradingWindow_ItsStateThenDismantling_AreChargedAsTheRulesSay_AndAConversionBeyondTheGoldIsRefused()
+    public void UpgradingWindow_ItsStateThenDismantling_AreChargedAsTheRulesSay_TheDismantledItemLeavesTheWindow_AndAConversionBeyondTheGoldIsRefused()
     {
         var (player, _) = Enter("uma@example.com");
         using var window = new UpgradingWindow(_graphics.Ui, InterfaceLanguage.English, _inventory,
@@ -51,10 +52,19 @@ public sealed class UpgradingTests : IDisposable
         var gold = _inventory.Gold;
         var bracelet = Carried(ItemType.Bracelet).Single();
         var fragments = Count(ItemSubType.RefineFragment1);
-        state = Upgrade(player, new UpgradeRequestMessage(UpgradeOperation.Fragment, 0, 0, WeaponRefineType.DC, 0, 0, false, 1, 1, [bracelet.Id]));
+        // Fragments, the bracelet placed, then Fragment items and Confirm, where the window draws them at 1280 by 720.
+        Click(window, "_tabs", 0.9f);
+        Assert.True(window.SelectFragmentItem(bracelet.Id));
+        Click(window, "_refine");
+        Click(window, "_refine");
+        state = Upgrade(player, window.TakeRequest()!.Value);
         Assert.StartsWith("Dismantled", state.Result);
         Assert.Equal((gold - WeaponRefineRules.FragmentGold, fragments + 1), (state.Gold, Count(ItemSubType.RefineFragment1)));
         Assert.Empty(Carried(ItemType.Bracelet));
+        // The window's next draw sees the bag without the bracelet: Items to fragment (0).
+        window.Apply(state);
+        window.Draw(_graphics, Viewport, InterfacePalette.Ametrine);
+        Assert.All(StandInForm.Get<long?[]>(window, "_fragmentItems"), Assert.Null);
 
         // Enough fragments for one Fragment II, but a new character's gold does not pay for it.
         state = Upgrade(player, new UpgradeRequestMessage(UpgradeOperation.Convert, 0, 0, WeaponRefineType.DC, 0, 0, false, 1, 1));
@@ -193,6 +203,17 @@ public sealed class UpgradingTests : IDisposable
         Assert.Equal(OilEnhancementRules.MinimumLuck + 1, OilEnhancementRules.RollBenediction(OilEnhancementRules.MinimumLuck, new Random(1)));
         Assert.Equal((0, 1, 0), (HermitRules.GetUnspentPoints(39, 0), HermitRules.GetUnspentPoints(40, 0), HermitRules.GetUnspentPoints(40, 1)));
         Assert.Equal((1, 10), HermitRules.Range(HermitAllocationType.Health, 0));
+    }
+
+    private static UiViewport Viewport => new(new UiScale(1), new RectangleF(0, 0, 1280, 720));
+
+    /// <summary>Clicks the window's control of this name, this far across it, where the window draws it.</summary>
+    private void Click(UpgradingWindow window, string control, float across = 0.5f)
+    {
+        window.Draw(_graphics, Viewport, InterfacePalette.Ametrine);
+        var bounds = StandInForm.Get<UiLayoutNode>(window, control).Bounds;
+        Assert.True(window.PointerDown(MouseButtons.Left, new PointF(bounds.Left + (bounds.Width * across), bounds.Top + (bounds.Height / 2)), 1, false));
+        window.PointerUp(MouseButtons.Left);
     }
 
     private static ItemDefinition Definition(ItemType type, int shape = 0, int stackSize = 1, int durability = 1000) =>
