@@ -20,13 +20,15 @@ internal sealed class CombatState
     public bool Entered { get; set; }
     /// <summary>Environment.TickCount64 before which a new attack or mining swing is refused.</summary>
     public long NextActionAt { get; set; }
+    /// <summary>Environment.TickCount64 at which a dead character's death window has counted down.</summary>
+    public long RespawnAt { get; set; }
     /// <summary>This run's fights, one row per opponent character id.</summary>
     public Dictionary<long, PvpLogRow> Fights { get; } = [];
 }
 
 internal sealed partial class GameServer
 {
-    /// <summary>A player's death window counts down this long before the client revives by itself.</summary>
+    /// <summary>A player's death window counts down this long; then the combat tick revives a player still dead.</summary>
     private const int AutoRespawnMilliseconds = 10_000;
     /// <summary>How long the attacker sees a monster's health after a hit.</summary>
     private const int HealthRevealMilliseconds = 5_000;
@@ -141,8 +143,9 @@ internal sealed partial class GameServer
         var death = character.Health == 0;
         ToViewers(victim, NetworkMessageId.ObjectCombatAction, new ObjectCombatActionMessage(victim.ObjectId, character.Direction,
             death ? ObjectCombatAction.Die : ObjectCombatAction.Struck, CombatElement.None, new MovementPoint(character.X, character.Y)).Write);
-        if (death)
-            victim.Send(NetworkMessageId.PlayerDeath, new PlayerDeathMessage(AutoRespawnMilliseconds).Write);
+        if (!death) return;
+        character.Combat.RespawnAt = Environment.TickCount64 + AutoRespawnMilliseconds;
+        victim.Send(NetworkMessageId.PlayerDeath, new PlayerDeathMessage(AutoRespawnMilliseconds).Write);
     }
 
     private void StrikePlayer(Session attacker, Session victim, Stats stats)
@@ -201,7 +204,7 @@ internal sealed partial class GameServer
     }
 
     /// <summary>
-    /// Respawn from the death window: the character comes back at the start (the town) with full
+    /// Respawn from the death window, or once its count is over (CombatTick): the character comes back at the start (the town) with full
     /// health through a new GameReady; the others see the body leave and, once it has loaded, the
     /// character appear again.
     /// </summary>
@@ -336,10 +339,13 @@ internal sealed partial class GameServer
     /// The monsters' turn: each strikes the player it has turned on while that player stands next
     /// to it and lives, on its attack interval (MonsterAttackRules decide the defence), and gives
     /// up once the player has gone or died; a corpse is removed after the respawn interval and the
-    /// monster stands again at its respawn point.
+    /// monster stands again at its respawn point. A player still dead when its death window's count
+    /// is over revives.
     /// </summary>
     private void CombatTick(long now)
     {
+        foreach (var dead in Playing().Where(player => player.Character!.Health == 0 && now >= player.Character.Combat.RespawnAt).ToArray())
+            Revive(dead);
         foreach (var monster in _monsters.Values)
         {
             if (monster.Dead)

@@ -1,9 +1,9 @@
 // Stand-in for the PrivoRa game server: the account's item filters and bestiary. Drop filters say
 // which items a character picks up (LootPreferenceRules.Accepts, checked on each pickup), quick-sell
-// filters which ones town work sells (LootPreferenceRules.QuickSells); each list has a default
-// filter and up to ItemFilterConstants.MaximumFilters, one of them active, and every change is
-// answered with the whole ItemFilterState. The bestiary counts this account's kills per monster
-// (AccountBestiaryBatch in a monster-knowledge update of its own).
+// filters which ones town work sells (LootPreferenceRules.QuickSells) and the NPC's sell window
+// marks; each list has a default filter and up to ItemFilterConstants.MaximumFilters, one of them
+// active, and every change is answered with the whole ItemFilterState. The bestiary counts this
+// account's kills per monster (AccountBestiaryBatch in a monster-knowledge update of its own).
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
 

@@ -16,8 +16,6 @@ internal sealed partial class GameServer
     private const int MaximumPurchaseStacks = 20;
     private const long ShopId = 1;
     private const string ShopName = "Town Goods";
-    /// <summary>The one quick-sell filter the sell window is given: the default, which marks nothing.</summary>
-    private static readonly ItemFilterSummary QuickSellFilter = new(1, "Default", true);
 
     /// <summary>The shop's goods (every NPC's shop is this one): item definition ids, and whether Quick Buy restocks them.</summary>
     internal static readonly (long ItemDefinitionId, bool CanQuickBuy)[] ShopGoods =
@@ -328,10 +326,11 @@ internal sealed partial class GameServer
     {
         var character = session.Character!;
         var targets = QuickBuyTargets(character);
+        var quickSell = Filters(character.Account).QuickSell;
         var items = SellableItems(character)
-            .Select(item => new NpcSellItemEntry(item.Id, SalePrice(item), QuickSellMode.Never, targets.GetValueOrDefault(item.DefinitionId)))
+            .Select(item => new NpcSellItemEntry(item.Id, SalePrice(item), QuickSellModeOf(character, item.DefinitionId), targets.GetValueOrDefault(item.DefinitionId)))
             .ToArray();
-        session.Send(NetworkMessageId.NpcSellState, new NpcSellStateMessage(character.Gold, QuickSellFilter.Id, [QuickSellFilter], items).Write);
+        session.Send(NetworkMessageId.NpcSellState, new NpcSellStateMessage(character.Gold, quickSell.ActiveId, quickSell.Summaries, items).Write);
     }
 
     /// <summary>The bag items a merchant buys: priced above zero and not restricted from sale (locked ones are listed, and refused).</summary>

@@ -100,6 +100,29 @@ public sealed class CombatTests : IDisposable
     }
 
     [Fact]
+    public void AutomaticRespawn_ADeadPlayerWhoNeverClicksRespawnRevivesWithFullHealth_WhenTheDeathWindowsCountIsOver()
+    {
+        var scene = EnterScene("ned@example.com", "Ned");
+        var victim = Get<UserObject>(scene, "_user");
+        var (attacker, ready, _) = Enter("ike@example.com", "Ike");
+        var spawn = PlayerSpawnMessage.Read(attacker.Expect(NetworkMessageId.PlayerSpawn));
+        attacker.Send(NetworkMessageId.AttackModeChange, new AttackModeChangeMessage(AttackMode.All).Write);
+        for (var sequence = 1; !victim.IsDead; sequence++)
+        {
+            Thread.Sleep(CombatRules.BaseAttackIntervalMilliseconds);
+            Swing(attacker, sequence, MovementRules.GetDirection(spawn.X - ready.X, spawn.Y - ready.Y));
+            PumpScene(scene, () => attacker.ReceivesNothingFor(100));
+        }
+        var died = Stopwatch.StartNew();
+        var deathWindow = Get<DeathWindow>(scene, "_deathWindow");
+
+        PumpScene(scene, () => Get<UserObject>(scene, "_user") is { IsDead: false } && !deathWindow.IsOpen);
+        // The stand-in's 10 s count, less what the death took to arrive.
+        Assert.InRange(died.ElapsedMilliseconds, 9_000, 40_000);
+        Assert.Equal(victim.MaxHealth, Get<UserObject>(scene, "_user").Health);
+    }
+
+    [Fact]
     public void AttackChecks_AnEmptyCellIsASwingAtTheAir_ATargetThatIsNotNextToTheCharacterIsCorrected_AndMagicIsNotLearned()
     {
         var (player, ready, hen) = Enter("amy@example.com", "Amy");

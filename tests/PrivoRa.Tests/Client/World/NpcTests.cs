@@ -137,16 +137,27 @@ public sealed class NpcTests : IDisposable
     }
 
     [Fact]
-    public void Sell_AnItemPaysItsSalePrice_AndIsKeptForBuyBack_ALockedOneIsRefused()
+    public void Sell_TheWindowShowsTheActiveQuickSellFilterAndItsModes_AnItemPaysItsSalePrice_AndIsKeptForBuyBack_ALockedOneIsRefused()
     {
         EnterGame("sel@example.com");
+        var gold = Inventory().Gold;
+        var sword = Inventory().Items.Single(item => item.ItemDefinitionId == Definition("Wooden Sword").Id);
+        var armour = Inventory().Items.Single(item => Inventory().GetDefinition(item.ItemDefinitionId).Type is ItemType.MaleArmour or ItemType.FemaleArmour);
+        // A quick-sell filter made as the Loot Filter window asks (it becomes the active one), the armour Normal only in it.
+        var lootFilter = Window<DropFilterWindow>("_dropFilterWindow");
+        Call("ProcessGameAction", new QuickSellFilterCreateGameActionRequest(new QuickSellFilterCreateMessage("Junk", 0)));
+        PumpUntil(() => Get<ItemFilterSummary[]>(lootFilter, "_quickSellFilters").Any(filter => filter.Name == "Junk"));
+        var junk = Get<long>(lootFilter, "_activeQuickSellFilterId");
+        Call("ProcessGameAction", new QuickSellFilterChangeGameActionRequest(new QuickSellFilterChangeMessage(junk, armour.ItemDefinitionId, QuickSellMode.NormalOnly)));
+        PumpUntil(() => Get<Dictionary<long, QuickSellMode>>(lootFilter, "_quickSellModes").ContainsKey(armour.ItemDefinitionId));
+
         TalkTo("Merchant");
         PressChoice("Sell items");
         var sell = Window<NpcSellWindow>("_npcSellWindow");
         PumpUntil(() => sell.IsOpen);
-        var gold = Inventory().Gold;
-        var sword = Inventory().Items.Single(item => item.ItemDefinitionId == Definition("Wooden Sword").Id);
-        var armour = Inventory().Items.Single(item => Inventory().GetDefinition(item.ItemDefinitionId).Type is ItemType.MaleArmour or ItemType.FemaleArmour);
+        var state = Get<NpcSellStateMessage?>(sell, "_state")!.Value;
+        Assert.Equal((junk, "Junk", QuickSellMode.NormalOnly), (state.QuickSellFilterId,
+            state.QuickSellFilters.Single(filter => filter.Id == state.QuickSellFilterId).Name, state.Items.Single(item => item.ItemId == armour.Id).QuickSellMode));
 
         // The sword is locked (as a middle click in the bag asks), and so stays in the bag.
         Call("ProcessGameAction", new ItemLockChangeGameActionRequest(new ItemLockChangeMessage(sword.Id, true)));
