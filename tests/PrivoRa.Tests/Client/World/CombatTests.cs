@@ -55,7 +55,7 @@ public sealed class CombatTests : IDisposable
         var settled = Stopwatch.StartNew();
         PumpScene(scene, () => settled.ElapsedMilliseconds > 1000);
         Hold(scene, hen.Location.X - user.Location.X, hen.Location.Y - user.Location.Y, () => Get<MonsterObject?>(scene, "_targetedMonster") is not null);
-        PumpScene(scene, () => hen.IsDead);
+        PumpScene(scene, () => hen.IsDead && user.Experience > 0);
 
         Assert.Equal(0, hen.CurrentHealth);
         var basic = hen.Definition.Basic!.Value;
@@ -278,14 +278,15 @@ public sealed class CombatTests : IDisposable
     private void PumpUntil(Func<bool> done)
     {
         var deadline = Stopwatch.StartNew();
-        while (!done() && deadline.Elapsed < TimeSpan.FromSeconds(40))
+        bool reached;
+        while (!(reached = done()) && deadline.Elapsed < TimeSpan.FromSeconds(40))
         {
             Call("ProcessNetwork");
             Call("SendPendingAuthentication");
             Call("TryCompleteSelectionEntry");
             Thread.Sleep(10);
         }
-        Assert.True(done(), "The client did not get there.");
+        Assert.True(reached, "The client did not get there.");
     }
 
     private static List<MapObject> Objects(GameScene scene) => Get<List<MapObject>>(scene, "_objects");

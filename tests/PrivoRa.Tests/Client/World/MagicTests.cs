@@ -235,14 +235,15 @@ public sealed class MagicTests : IDisposable
     private void PumpUntil(Func<bool> done)
     {
         var deadline = Stopwatch.StartNew();
-        while (!done() && deadline.Elapsed < TimeSpan.FromSeconds(40))
+        bool reached;
+        while (!(reached = done()) && deadline.Elapsed < TimeSpan.FromSeconds(40))
         {
             Call("ProcessNetwork");
             Call("SendPendingAuthentication");
             Call("TryCompleteSelectionEntry");
             Thread.Sleep(10);
         }
-        Assert.True(done(), "The client did not get there.");
+        Assert.True(reached, "The client did not get there.");
     }
 
     private static List<MapObject> Objects(GameScene scene) => Get<List<MapObject>>(scene, "_objects");
