@@ -125,7 +125,9 @@ public sealed class NpcTests : IDisposable
         Press(shop, "OpenSettings");
         Press(shop, "TargetUpTen");
         Press(shop, "SaveTarget", potion.Id);
-        PumpUntil(() => Get<Dictionary<long, int>?>(_scene, "_quickBuyTargets") is { } targets && targets.TryGetValue(potion.Id, out var target) && target == 10);
+        // The targets come first, then the shop's state, whose target offers the Quick Buy button.
+        PumpUntil(() => Get<Dictionary<long, int>?>(_scene, "_quickBuyTargets") is { } targets && targets.TryGetValue(potion.Id, out var target) && target == 10
+            && Get<NpcShopStateMessage?>(shop, "_state")?.Stock.Single(stock => stock.ItemId == potion.Id).QuickBuyTarget == 10);
         Press(shop, "CloseSettings");
 
         Press(shop, "QuickBuy");
