@@ -80,12 +80,7 @@ public sealed class CombatTests : IDisposable
         Assert.True(attacker.ReceivesNothingFor(300));
         attacker.Send(NetworkMessageId.AttackModeChange, new AttackModeChangeMessage(AttackMode.All).Write);
         Assert.Equal(AttackMode.All, AttackModeStateMessage.Read(attacker.Expect(NetworkMessageId.AttackModeState)).Mode);
-        while (victim.Health > 0)
-        {
-            Thread.Sleep(CombatRules.BaseAttackIntervalMilliseconds);
-            Swing(attacker, ++sequence, direction);
-            PumpScene(scene, () => attacker.ReceivesNothingFor(100));
-        }
+        SwingUntilDead(scene, victim, attacker, sequence, direction);
         var attackerObject = Objects(scene).OfType<RemotePlayerObject>().Single();
         PumpScene(scene, () => Get<DeathWindow>(scene, "_deathWindow").IsOpen && attackerObject.Criminality == PlayerCriminality.Red);
 
@@ -107,12 +102,7 @@ public sealed class CombatTests : IDisposable
         var (attacker, ready, _) = Enter("ike@example.com", "Ike");
         var spawn = PlayerSpawnMessage.Read(attacker.Expect(NetworkMessageId.PlayerSpawn));
         attacker.Send(NetworkMessageId.AttackModeChange, new AttackModeChangeMessage(AttackMode.All).Write);
-        for (var sequence = 1; !victim.IsDead; sequence++)
-        {
-            Thread.Sleep(CombatRules.BaseAttackIntervalMilliseconds);
-            Swing(attacker, sequence, MovementRules.GetDirection(spawn.X - ready.X, spawn.Y - ready.Y));
-            PumpScene(scene, () => attacker.ReceivesNothingFor(100));
-        }
+        SwingUntilDead(scene, victim, attacker, 0, MovementRules.GetDirection(spawn.X - ready.X, spawn.Y - ready.Y));
         var died = Stopwatch.StartNew();
         var deathWindow = Get<DeathWindow>(scene, "_deathWindow");
 
@@ -378,6 +368,17 @@ public sealed class CombatTests : IDisposable
     {
         attacker.Send(NetworkMessageId.AttackRequest, new AttackRequestMessage(sequence, direction, MagicType.None, 0).Write);
         Assert.Equal(AttackResult.Accepted, Drain(attacker, NetworkMessageId.AttackResult, payload => AttackResultMessage.Read(payload)).Result);
+    }
+
+    /// <summary>Swings at the scene's player on the attack interval, the scene running until the attacker hears nothing more, until its health is gone.</summary>
+    private void SwingUntilDead(GameScene scene, UserObject victim, Connection attacker, int sequence, MapDirection direction)
+    {
+        while (victim.Health > 0)
+        {
+            Thread.Sleep(CombatRules.BaseAttackIntervalMilliseconds);
+            Swing(attacker, ++sequence, direction);
+            PumpScene(scene, () => attacker.ReceivesNothingFor(100));
+        }
     }
 
     private static UserObject User(GameReadyMessage ready) =>
