@@ -20,9 +20,9 @@ internal sealed class MagicAudioSet(IReadOnlyDictionary<MagicType, RuntimeAudio>
     /// throw; the entrapment impact comes only from mir2.
     /// </summary>
     public static MagicAudioSet CombineProfiles(MagicAudioSet mir2, MagicAudioSet mir3) => new(
-        mir2._primary.Concat(mir3._primary).ToDictionary(pair => pair.Key, pair => pair.Value),
+        mir2._primary.Concat(mir3._primary).GroupBy(pair => pair.Key).ToDictionary(group => group.Key, group => group.Last().Value),
         mir2._entrapmentImpact,
-        mir2._cues.Concat(mir3._cues).ToDictionary(pair => pair.Key, pair => pair.Value),
+        mir2._cues.Concat(mir3._cues).GroupBy(pair => pair.Key).ToDictionary(group => group.Key, group => group.Last().Value),
         mir2.IsComplete && mir3.IsComplete,
         Math.Min(mir2.LoadRevision, mir3.LoadRevision));
     public bool TryGetPrimary(MagicType type, out RuntimeAudio? audio)
