@@ -430,10 +430,12 @@ internal sealed partial class GameScene : IDisposable
                 user.Location.Y + offset.Y * distance);
             if (!IsSafeAutomaticDashCell(cell))
                 return false;
-            // SingleOrDefault throws if two living monsters report the same cell, so this assumes
-            // at most one per cell.
-            MonsterObject blocker = _objects.OfType<MonsterObject>().SingleOrDefault(candidate =>
-                !candidate.IsDead && candidate.FinalLocation == cell);
+            // If two living monsters report the same cell, the lowest id is taken so repeated
+            // calls pick the same one.
+            MonsterObject blocker = _objects.OfType<MonsterObject>()
+                .Where(candidate => !candidate.IsDead && candidate.FinalLocation == cell)
+                .OrderBy(candidate => candidate.ObjectId)
+                .FirstOrDefault();
             if (blocker is not null)
                 blockers.Add(blocker);
             if (_objects.Any(worldObject =>
@@ -615,9 +617,12 @@ internal sealed partial class GameScene : IDisposable
             Point pushCell = new(
                 user.Location.X + offset.X,
                 user.Location.Y + offset.Y);
-            MonsterObject target = _objects.OfType<MonsterObject>().SingleOrDefault(monster =>
-                IsEligiblePhysicalAttackTarget(monster) &&
-                monster.FinalLocation == pushCell);
+            MonsterObject target = _objects.OfType<MonsterObject>()
+                .Where(monster =>
+                    IsEligiblePhysicalAttackTarget(monster) &&
+                    monster.FinalLocation == pushCell)
+                .OrderBy(monster => monster.ObjectId)
+                .FirstOrDefault();
             if (target is null ||
                 !CanAutomaticRepulsionPush(
                     user,
