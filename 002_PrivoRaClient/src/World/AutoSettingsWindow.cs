@@ -61,7 +61,7 @@ internal sealed class AutoSettingsWindow : GameFloatingWindow, IDisposable
     /// <summary>
     /// This count splits the town controls into the services column and the triggers column.
     /// </summary>
-    private const int TownServiceCount = 4;
+    private const int TownServiceCount = 3;
     private const double FlowCycleMilliseconds = 3500;
     private const float ManaFlowOffset = 0.42f;
     private static readonly Color4 HealthColour = new(0.611764705882353f, 0.227450980392157f, 0.211764705882353f, 0.886274509803922f);
