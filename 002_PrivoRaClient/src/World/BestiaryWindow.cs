@@ -1537,6 +1537,7 @@ internal sealed class BestiaryWindow : GameFloatingWindow, IDisposable
             var index = row * columns + logicalColumn;
             if (index >= drops.Length) break;
             var drop = drops[index];
+            if (drop.Item.SubType == ItemSubType.Gold) continue;
             var bounds = GetDropCardBounds(list, displayRow, logicalColumn);
             if (CanEditPreference(DropPreference.DropFilter) && GetDropPreferenceButtonBounds(bounds, DropPreference.DropFilter).Contains(point))
                 return new DropPreferenceHit(drop.Item.Id, DropPreference.DropFilter);
