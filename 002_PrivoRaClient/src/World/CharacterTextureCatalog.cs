@@ -515,6 +515,8 @@ internal sealed class CharacterTextureCatalog : IDisposable
                 genderPrefix + "WeaponADL1",
             122 when appearance.Class == CharacterClass.Assassin =>
                 genderPrefix + "WeaponADL2",
+            126 when appearance.Class == CharacterClass.Assassin =>
+                genderPrefix + "WeaponADL6",
             _ => null
         };
         // Only assassin dual-wield extensions have a second weapon library; every other shape
