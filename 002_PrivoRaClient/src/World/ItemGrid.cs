@@ -70,7 +70,8 @@ internal sealed class ItemGrid
     {
         if (_showScrollBar && _scrollBar.BeginInteraction(point, bounds, GetRowCount()))
         {
-            SetHoveredSlot(-1);
+            _hoveredSlot = -1;
+            _invalidate();
             return true;
         }
 
@@ -106,7 +107,8 @@ internal sealed class ItemGrid
         if (_showScrollBar && _scrollBar.IsDragging)
         {
             _scrollBar.MoveInteraction(point.Y, bounds, GetRowCount());
-            SetHoveredSlot(-1);
+            _hoveredSlot = -1;
+            _invalidate();
             return;
         }
 

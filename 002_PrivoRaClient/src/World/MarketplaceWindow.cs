@@ -598,6 +598,7 @@ internal sealed class MarketplaceWindow : GameFloatingWindow, IDisposable
         if (_listScrollBar.BeginInteraction(point, GetListScrollGridBounds(panel), GetListEntryCount()))
         {
             SetHoveredListSlot(-1);
+            Invalidate();
             return true;
         }
         var slot = GetListSlot(point);
