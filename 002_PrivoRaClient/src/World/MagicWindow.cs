@@ -661,7 +661,9 @@ internal sealed class MagicWindow : GameFloatingWindow, IDisposable
 
     private bool IsHealthThresholdVisible()
         => _state is { } state && _detailMagicDefinitionId is { } id
-           && state.Entries.Any(entry => entry.Definition.Id == id);
+           && state.Entries.Any(entry => entry.Definition.Id == id && entry.Learned is not null
+               && ShowsAutoUseControl(entry.Definition.Type)
+               && MagicAutoUseRules.SupportsTrigger(entry.Definition.Type));
 
     private void SynchronizeHealthThresholdSlider()
     {

@@ -61,6 +61,22 @@ public sealed class MagicTests : IDisposable
     }
 
     [Fact]
+    public void MagicWindow_AnUnlearnedMagicHasNoSlider_APressAndReleaseThereQueuesNothing()
+    {
+        var scene = EnterScene("uma@example.com", "Uma", MirProfile.Mir2, CharacterClass.Taoist);
+        var window = Get<MagicWindow>(scene, "_magicWindow");
+        window.Apply(State(scene));
+        window.Arrange(scene.Viewport);
+        StandInForm.Set(window, "_detailMagicDefinitionId", (long?)State(scene).Entries.First(entry => entry.Learned is null).Definition.Id);
+        window.PointerMove(window.Bounds.Location);
+        var slider = Get<UiSlider>(window, "_healthThresholdSlider").Bounds;
+
+        Assert.True(window.PointerDown(MouseButtons.Left, new PointF(slider.Left + slider.Width / 2, slider.Top + slider.Height / 2), 1, false));
+        window.PointerUp(MouseButtons.Left);
+        Assert.Null(window.TakePreferenceRequest());
+    }
+
+    [Fact]
     public void Cast_FireBallsKillTheHenForItsExperience_ACastOutOfReachDuringTheCooldownOrWithoutManaIsRefusedAsSuch()
     {
         var (player, ready, hen, state) = Enter("fay@example.com", "Fay", MirProfile.Mir2, CharacterClass.Taoist);
