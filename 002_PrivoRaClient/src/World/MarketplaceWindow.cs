@@ -721,8 +721,9 @@ internal sealed class MarketplaceWindow : GameFloatingWindow, IDisposable
                 _pendingBuy = new MarketplaceBuyMessage(listing.ListingId, ParseQuantity(listing.Item.Amount));
                 break;
             case Tab.Sell when SelectedSellItem() is { } item:
-                // Text that does not parse is sent as a price of 0.
-                var price = long.TryParse(_priceEditor.Text, out var parsed) ? parsed : 0;
+                // Text that does not parse, or a price below 1, is sent as 1, the price the detail
+                // panel shows; the server checks the upper bound.
+                var price = long.TryParse(_priceEditor.Text, out var parsed) ? Math.Max(parsed, 1) : 1;
                 _pendingCreate = new MarketplaceCreateListingMessage(
                     item.Id,
                     ParseQuantity(item.Amount),

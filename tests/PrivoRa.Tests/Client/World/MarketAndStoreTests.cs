@@ -225,6 +225,21 @@ public sealed class MarketAndStoreTests : IDisposable
     }
 
     [Fact]
+    public void Marketplace_APriceLeftEmptyIsListedAtTheOneGoldTheWindowShows_InARequestTheServerCanRead()
+    {
+        using var graphics = new GraphicsDevice(0, new Size(1280, 720));
+        var window = new MarketplaceWindow(graphics.Ui, InterfaceLanguage.English, World.Inventory([World.Item(1, ItemType.Consumable)], [World.Carried(9, 1, 0)]),
+            new ItemTextureCatalog(graphics, ClientAssetPaths.DataDirectory), new UiTextInputScope());
+        window.SetSafeZoneAccess(true);
+        Call(window, "SelectTab", Enum.Parse(typeof(MarketplaceWindow).GetNestedType("Tab", BindingFlags.NonPublic)!, "Sell"));
+        Call(window, "SelectEntry", 9L);
+        Field<TextEditor>(window, "_priceEditor").SetText("");
+        Call(window, "PerformPrimaryAction");
+        var request = window.TakeCreateRequest()!.Value;
+        Assert.Equal(new MarketplaceCreateListingMessage(9, 1, 1), MarketplaceCreateListingMessage.Read(Wire.Bytes(request.Write)));
+    }
+
+    [Fact]
     public void Rules_TaxFeesAndSafeZones_StorePricesPerCurrency_MountChainsAndCompanionRerolls()
     {
         Assert.True(MarketplacePolicy.Default.IsValid);
@@ -264,6 +279,9 @@ public sealed class MarketAndStoreTests : IDisposable
         Assert.True(window.PointerDown(MouseButtons.Left, point, 1, false));
         window.PointerUp(MouseButtons.Left);
     }
+
+    private static void Call(object owner, string name, params object[] arguments) =>
+        owner.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(owner, arguments);
 
     private static T Field<T>(object owner, string name) =>
         (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(owner)!;
