@@ -368,7 +368,14 @@ internal sealed class MiniMapRadar : GameFloatingWindow, IDisposable
     {
         if (_mapId == history.MapId)
         {
-            SetMapName(history.Name);
+            if (_textureHistory is null)
+            {
+                ShowMap(history, _mapId);
+            }
+            else
+            {
+                SetMapName(history.Name);
+            }
         }
     }
 
