@@ -146,9 +146,9 @@ internal sealed class PvpLogWindow : GameFloatingWindow, IDisposable
 
     private void ChangePage(int delta)
     {
-        // There are 16 rows per page, so 33 rows give a last page index of 2. With no data yet the
-        // maximum is 0, which keeps the page on 0.
-        var maximum = Math.Max(0, ((_data?.TotalRows ?? 0) - 1) / 16);
+        // There are 16 rows per page, so 33 rows give a last page index of 2. While a page is still
+        // loading the maximum is the current page, so the page never jumps back to 0.
+        var maximum = _data is { } data ? Math.Max(0, (data.TotalRows - 1) / 16) : _page;
         _page = Math.Clamp(_page + delta, 0, maximum);
         Refresh();
     }
