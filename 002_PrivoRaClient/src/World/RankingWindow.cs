@@ -377,7 +377,7 @@ internal sealed class RankingWindow : GameFloatingWindow, IDisposable
 
     protected override void OnPointerMove(PointF point)
     {
-        if (_scrollCaptured)
+        if (_scrollCaptured && MaximumScroll > 0)
         {
             ScrollToPoint(point);
         }

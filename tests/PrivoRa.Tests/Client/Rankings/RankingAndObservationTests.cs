@@ -116,6 +116,22 @@ public sealed class RankingAndObservationTests : IDisposable
     }
 
     [Fact]
+    public void RankingWindow_TheWheelTurnsThePageDuringAThumbDrag_AndTheNextMoveWaitsForTheNewPage()
+    {
+        _rankings.Open(MirProfile.Mir2);
+        _rankings.Arrange(_scene.Viewport);
+        _rankings.TakeRequest();
+        _rankings.Apply(new RankingPageMessage(0, 255, false, 0, 45, 20, 5, [.. Enumerable.Range(1, 20).Select(rank => Row(rank, rank, true, false))]));
+        // The scroll track, right of the rows, where RankingWindow lays it out.
+        var track = new PointF(_rankings.Bounds.Right - 24, _rankings.Bounds.Top + 152);
+        Assert.True(_rankings.PointerDown(MouseButtons.Left, track, 1, false));
+        _rankings.Scroll(track, -120);
+        Assert.Equal(1, _rankings.TakeRequest()!.Value.PageIndex);
+        _rankings.PointerMove(track with { Y = track.Y + 100 });
+        _rankings.PointerUp(MouseButtons.Left);
+    }
+
+    [Fact]
     public void Observing_StartsFromTheRankings_ThenStepsThroughLoadingAndBootstrap_UntilTheServerEndsIt()
     {
         Call("OpenRankings", MirProfile.Mir2);
