@@ -215,7 +215,8 @@ internal sealed partial class TicketsWindow : GameFloatingWindow, IDisposable
                 _supportLogStatus = null;
             }
         }
-        else
+        else if (_supportLogStatus != _language.TicketsSupportLogsResponseFailed
+            || message.SupportLogState != TicketSupportLogState.Requested)
         {
             _supportLogStatus = null;
         }
@@ -251,6 +252,8 @@ internal sealed partial class TicketsWindow : GameFloatingWindow, IDisposable
                     _view = TicketsView.Detail;
                     _selectedTicketId = message.TicketId;
                     _detail = null;
+                    _threadScrollOffset = 0;
+                    _replyEditor.SetText(string.Empty);
                     _pendingDetail = new TicketDetailRequestMessage(message.TicketId);
                 }
                 break;
