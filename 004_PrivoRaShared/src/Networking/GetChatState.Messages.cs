@@ -173,7 +173,7 @@ public readonly record struct ObservationFrameMessage(
             ChatReceivedMessage.Read(payload).Type;
         // Whisper-style and other private chat kinds fall through to false; only channels every
         // bystander could see are wrapped.
-        return kind is ChatMessageType.Local or ChatMessageType.Guild
+        return kind is ChatMessageType.Local
             or ChatMessageType.Announcement or ChatMessageType.Global;
     }
 
