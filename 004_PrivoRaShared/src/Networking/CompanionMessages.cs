@@ -99,7 +99,7 @@ public readonly record struct CompanionStateMessage(long Gold,
             // Write uses. Reordering the record's parameters would misread the payload.
             owned[i] = new CompanionInstanceEntry(reader.ReadInt64(),
                                                   reader.ReadInt64(),
-                                                  reader.ReadString(20),
+                                                  reader.ReadString(80),
                                                   reader.ReadString(32),
                                                   reader.ReadInt32(),
                                                   reader.ReadInt32(),

@@ -22,7 +22,7 @@ public readonly record struct PlayerAppearanceMessage(long ObjectId, int WeaponS
     public static PlayerAppearanceMessage Read(ReadOnlySpan<byte> payload)
     {
         var reader = new PacketReader(payload);
-        var message = new PlayerAppearanceMessage(reader.ReadInt64(), reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32(), reader.ReadString(20), reader.ReadInt32(), reader.ReadInt32());
+        var message = new PlayerAppearanceMessage(reader.ReadInt64(), reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32(), reader.ReadInt32(), reader.ReadString(80), reader.ReadInt32(), reader.ReadInt32());
         reader.Complete();
         // These checks run after Complete, so surplus bytes are rejected first. WeaponShape
         // accepts -1, but ArmourShape must be 0 or more. Light is limited to 0 through 30, and the

@@ -77,6 +77,17 @@ public sealed class ProtocolFrameTests
         await Assert.ThrowsAsync<TimeoutException>(() => ReadAll(new StalledStream(header), payload: shortWait));
     }
 
+    [Fact]
+    public void Messages_CarryTheLongestCharacterNameInTwoByteLetters()
+    {
+        var name = new string('Ж', NetworkProtocol.MaximumCharacterNameLength);
+        var appearance = new PlayerAppearanceMessage(7, 3, 0, 1, 0, 0, 0, name, 1, 0);
+        var companion = new CompanionInstanceEntry(1, 1, name, "Pip", 1, 0, 0, new Stats(), new Stats(), new Stats(), new Stats());
+
+        Assert.Equal(appearance, PlayerAppearanceMessage.Read(Wire.Bytes(appearance.Write)));
+        Assert.Equal(name, CompanionStateMessage.Read(Wire.Bytes(new CompanionStateMessage(0, 1, [], [companion]).Write)).OwnedCompanions.Single().AssignedCharacterName);
+    }
+
     /// <summary>Hands out its bytes, then never answers again, like a silent peer.</summary>
     private sealed class StalledStream(byte[] data) : MemoryStream(data)
     {
