@@ -1,5 +1,5 @@
 // Stand-in for the PrivoRa game server: the Hermit. Points earned from level 40 on (HermitRules)
-// are spent one at a time on a bonus; the reroll (HermitRerollFlow, HermitPedestal's progress)
+// are spent one at a time on a bonus; the reroll (HermitRerollFlow, HermitRerollProgress)
 // keeps the player's targets, rolls the spent points again for a potion, and keeps a roll that
 // meets them. The bonus joins the character's stats (Items.cs).
 using PrivoRa.Shared;
