@@ -10,13 +10,12 @@ public static class PatchNotes
 
     public static string GetFileName(ContentLanguage language)
     {
-        var file = language switch
+        return language switch
         {
             ContentLanguage.English => FileName,
             ContentLanguage.Japanese or ContentLanguage.SimplifiedChinese or ContentLanguage.Arabic or ContentLanguage.Greek => $"PATCH_NOTES.{language}.md",
             _ => throw new ArgumentOutOfRangeException(nameof(language))
         };
-        return file;
     }
 
     public static string TranslatePublished(PatchNotesDocument document, IReadOnlyDictionary<string, string> translations)
