@@ -260,7 +260,7 @@ namespace PrivoRa.AssetLibrary.Runtime
                 throw new InvalidDataException("The runtime audio sample rate is invalid.");
             // One frame holds one 16-bit sample per channel. Stereo therefore needs a payload that
             // is a multiple of 4 bytes, and an empty payload is rejected.
-            int frameLength = channels * (16 / 8);
+            int frameLength = channels * (RuntimeAudioFormat.BitsPerSample / 8);
             if (audio.PcmData.IsEmpty || audio.PcmData.Length % frameLength != 0)
                 throw new InvalidDataException("The runtime audio PCM payload is incomplete.");
             // The record length is an 8-byte header plus the PCM data. Checked arithmetic turns an
