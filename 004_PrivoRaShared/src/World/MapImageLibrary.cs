@@ -3,7 +3,7 @@ using System.IO;
 
 namespace PrivoRa.Shared.World;
 
-/// <summary>Canonical AMIM image libraries, independent of Mir2 and Mir3 source paths.</summary>
+/// <summary>Canonical MAIM image libraries, independent of Mir2 and Mir3 source paths.</summary>
 public static class MapImageLibrary
 {
     public const int WorldId = 0;
