@@ -193,7 +193,7 @@ public readonly record struct NpcBuyBackStateMessage(long Gold, IReadOnlyList<Np
         NpcBuyBackItemEntry[] items = new NpcBuyBackItemEntry[itemCount];
         HashSet<long> itemIds = [];
         HashSet<int> slots = [];
-        for (int ii = 0; ii < itemCount; ii++)
+        for (int i = 0; i < itemCount; i++)
         {
             long itemId = reader.ReadInt64();
             long itemDefinitionId = reader.ReadInt64();
@@ -229,7 +229,7 @@ public readonly record struct NpcBuyBackStateMessage(long Gold, IReadOnlyList<Np
             {
                 throw new InvalidDataException("The NPC buyback state contains an invalid item.");
             }
-            items[ii] = item;
+            items[i] = item;
         }
         // Slots must be exactly 0..Count-1 with no gaps; since duplicates were already rejected,
         // min 0 and max Count-1 prove contiguity. Example: three items in slots 0, 1, 2 pass,
