@@ -329,8 +329,8 @@ namespace PrivoRa.Client
                     _nextRankingRefresh = Stopwatch.GetTimestamp() + checked(rankings.RefreshSeconds * Stopwatch.Frequency);
                     break;
                 case NetworkMessageId.ObservableState:
-                    ObservableStateMessage pluginHubState = ObservableStateMessage.Read(frame.Payload);
-                    _rankingWindow.Apply(pluginHubState);
+                    ObservableStateMessage observableState = ObservableStateMessage.Read(frame.Payload);
+                    _rankingWindow.Apply(observableState);
                     break;
                 // World knowledge arrives as a Begin message, then any number of batches and
                 // chunks, then Ready. The scene receives it only at Ready, so it never sees a

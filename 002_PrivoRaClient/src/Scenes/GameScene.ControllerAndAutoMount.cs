@@ -39,12 +39,12 @@ internal sealed partial class GameScene : IDisposable
     {
         // Targets are ordered by Chebyshev distance from the player, then by object id, so cycling
         // order stays stable between calls.
-        var codeTargets = _objects.OfType<MonsterObject>().Where(monster => monster.OwnerObjectId == 0 && !IsGuardMonster(monster) && IsEligiblePhysicalAttackTarget(monster) && Viewport.Bounds.Contains(_renderer!.GetObjectOverlayAnchor(monster))).OrderBy(monster => Math.Max(Math.Abs(monster.FinalLocation.X - _user!.Location.X), Math.Abs(monster.FinalLocation.Y - _user.Location.Y))).ThenBy(monster => monster.ObjectId).ToArray();
-        var index = Array.IndexOf(codeTargets, _magicTargetedMonster);
+        var targets = _objects.OfType<MonsterObject>().Where(monster => monster.OwnerObjectId == 0 && !IsGuardMonster(monster) && IsEligiblePhysicalAttackTarget(monster) && Viewport.Bounds.Contains(_renderer!.GetObjectOverlayAnchor(monster))).OrderBy(monster => Math.Max(Math.Abs(monster.FinalLocation.X - _user!.Location.X), Math.Abs(monster.FinalLocation.Y - _user.Location.Y))).ThenBy(monster => monster.ObjectId).ToArray();
+        var index = Array.IndexOf(targets, _magicTargetedMonster);
         // With no current target, stepping forward starts at the nearest monster and stepping back
         // at the farthest; otherwise the index wraps around. For example, index 0 with step -1 in
         // 4 targets gives (0 - 1 + 4) % 4 = 3.
-        _magicTargetedMonster = codeTargets.Length == 0 ? null : codeTargets[index < 0 ? (step > 0 ? 0 : codeTargets.Length - 1) : (index + step + codeTargets.Length) % codeTargets.Length];
+        _magicTargetedMonster = targets.Length == 0 ? null : targets[index < 0 ? (step > 0 ? 0 : targets.Length - 1) : (index + step + targets.Length) % targets.Length];
         _targetedMonster = null; _targetedPlayer = null;
         _controllerTargetLock = _magicTargetedMonster is not null;
         UpdateHover();

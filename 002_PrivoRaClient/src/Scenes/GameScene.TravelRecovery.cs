@@ -404,8 +404,8 @@ internal sealed partial class GameScene : IDisposable
         int dashDistance;
         if (definition.Type == MagicType.Mir3ShoulderDash)
         {
-            (int, int) xPwrRange = definition.GetPowerRange(learned.Level);
-            int maximumPower = xPwrRange.Item2;
+            (int, int) powerRange = definition.GetPowerRange(learned.Level);
+            int maximumPower = powerRange.Item2;
             // The dash covers at least one cell even when the maximum power is zero or negative.
             dashDistance = Math.Max(1, maximumPower);
         }

@@ -151,10 +151,10 @@ internal sealed partial class GameScene : IDisposable
             : _dropFilterWindow?.TakeQuickSellCreateRequest() is { } quickSellCreateRequest ? new QuickSellFilterCreateGameActionRequest(quickSellCreateRequest)
             : _dropFilterWindow?.TakeQuickSellDeleteRequest() is { } quickSellDeleteRequest ? new QuickSellFilterDeleteGameActionRequest(quickSellDeleteRequest)
             : _dropFilterWindow?.TakeQuickSellRenameRequest() is { } quickSellRenameRequest ? new QuickSellFilterRenameGameActionRequest(quickSellRenameRequest)
-            : _bestiaryWindow?.TakeDropFilterChangeRequest() is { } githubDropRequest ? new DropFilterChangeGameActionRequest(githubDropRequest)
-            : _bestiaryWindow?.TakeDropFilterSelectRequest() is { } githubDropSelectRequest ? new DropFilterSelectGameActionRequest(githubDropSelectRequest)
-            : _bestiaryWindow?.TakeQuickSellChangeRequest() is { } githubQuickSellRequest ? new QuickSellFilterChangeGameActionRequest(githubQuickSellRequest)
-            : _bestiaryWindow?.TakeQuickSellSelectRequest() is { } githubQuickSellSelectRequest ? new QuickSellFilterSelectGameActionRequest(githubQuickSellSelectRequest)
+            : _bestiaryWindow?.TakeDropFilterChangeRequest() is { } bestiaryDropRequest ? new DropFilterChangeGameActionRequest(bestiaryDropRequest)
+            : _bestiaryWindow?.TakeDropFilterSelectRequest() is { } bestiaryDropSelectRequest ? new DropFilterSelectGameActionRequest(bestiaryDropSelectRequest)
+            : _bestiaryWindow?.TakeQuickSellChangeRequest() is { } bestiaryQuickSellRequest ? new QuickSellFilterChangeGameActionRequest(bestiaryQuickSellRequest)
+            : _bestiaryWindow?.TakeQuickSellSelectRequest() is { } bestiaryQuickSellSelectRequest ? new QuickSellFilterSelectGameActionRequest(bestiaryQuickSellSelectRequest)
             : _mountOpenRequested ? ((_mountOpenRequested, _mountOpenPending) = (false, true),
                 new MountOpenGameActionRequest(new MountOpenMessage())).Item2
             : _companionOpenRequested && !_companionOpenRequestSent ? ((_companionOpenRequestSent = true,
