@@ -121,7 +121,7 @@ internal sealed partial class GameScene
 
     private MagicType SelectAutoAttackMagic(MonsterObject target, MapDirection direction, long timestamp)
     {
-        // Assassins on either M2 profile go through the scoring selector; other classes or
+        // Assassins on either Mir2 or Mir3 go through the scoring selector; other classes or
         // profiles fall through to the warrior check below.
         if (_user.Appearance.Profile is MirProfile.Mir3 or MirProfile.Mir2 &&
             _user.Appearance.Class == CharacterClass.Assassin)
@@ -148,7 +148,7 @@ internal sealed partial class GameScene
             return assassinDecision.Magic;
         }
 
-        // Only warriors on M2 or M2e2 use the scoring selector; every other combination uses the
+        // Only warriors on Mir3 or Mir2 use the scoring selector; every other combination uses the
         // fixed priority in SelectAttackMagic.
         if (_user.Appearance.Class != CharacterClass.Warrior ||
             _user.Appearance.Profile is not (MirProfile.Mir3 or MirProfile.Mir2))
@@ -262,7 +262,7 @@ internal sealed partial class GameScene
             }
         }
 
-        // Only the M2 assassin uses this branch; an M2e2 assassin continues into the sword logic
+        // Only the Mir3 assassin uses this branch; a Mir2 assassin continues into the sword logic
         // below.
         if (_user.Appearance.Profile is MirProfile.Mir3 &&
             _user.Appearance.Class == CharacterClass.Assassin)
@@ -281,55 +281,55 @@ internal sealed partial class GameScene
             return _activeAttackMagics.Contains(MagicType.Mir3FlameSplash) ? MagicType.Mir3FlameSplash : MagicType.None;
         }
 
-        // The M2 profile swaps each sword magic for its own counterpart; the selection rules below
+        // The Mir3 profile swaps each sword magic for its own counterpart; the selection rules below
         // are the same for both.
-        var isM2 = _user.Appearance.Profile == MirProfile.Mir3;
-        var flamingSword = isM2 ? MagicType.Mir3Thrusting : MagicType.Mir2Thrusting;
-        var blackShield = isM2 ? MagicType.Mir3DestructiveSurge : MagicType.Mir2CrossHalfMoon;
-        var doubleFlamingSword = isM2 ? MagicType.Mir3HalfMoon : MagicType.Mir2HalfMoon;
+        var isMir3 = _user.Appearance.Profile == MirProfile.Mir3;
+        var thrusting = isMir3 ? MagicType.Mir3Thrusting : MagicType.Mir2Thrusting;
+        var crossHalfMoon = isMir3 ? MagicType.Mir3DestructiveSurge : MagicType.Mir2CrossHalfMoon;
+        var halfMoon = isMir3 ? MagicType.Mir3HalfMoon : MagicType.Mir2HalfMoon;
         var offset = MovementRules.GetOffset(direction);
         var hasFrontTarget = HasLivingMonsterAtOffset(offset);
-        var slayingMagic = isM2 ? MagicType.Mir3Slaying : MagicType.Mir2Slaying;
+        var slayingMagic = isMir3 ? MagicType.Mir3Slaying : MagicType.Mir2Slaying;
         // Readied slaying is considered only with a retained target and a monster directly ahead;
         // each later check may override it.
         var magic = CanSelectReadiedSlaying(
             slayingMagic,
             canSelectSlaying && hasRetainedTarget && hasFrontTarget) ? slayingMagic : MagicType.None;
-        // Twisting is not available on M2, so it is only preferred on the other profiles.
-        if (!isM2 && _activeAttackMagics.Contains(MagicType.Mir2DoubleSlash))
+        // Double Slash is not available on Mir3, so it is only preferred on the other profiles.
+        if (!isMir3 && _activeAttackMagics.Contains(MagicType.Mir2DoubleSlash))
         {
             magic = MagicType.Mir2DoubleSlash;
         }
-        // The flaming sword is chosen only when a monster stands two cells ahead, at double the
+        // Thrusting is chosen only when a monster stands two cells ahead, at double the
         // direction offset.
-        if (_activeAttackMagics.Contains(flamingSword) &&
+        if (_activeAttackMagics.Contains(thrusting) &&
             HasLivingMonsterAtOffset(new Point(offset.X * 2, offset.Y * 2)))
         {
-            magic = flamingSword;
+            magic = thrusting;
         }
 
         // Side targets are the cells rotated -1, +1 and +2 steps from the facing direction.
         var hasSideTarget = new[] { -1, 1, 2 }.Any(shift =>
             HasLivingMonsterAtOffset(MovementRules.GetOffset(Rotate(direction, shift))));
-        if (_activeAttackMagics.Contains(doubleFlamingSword))
+        if (_activeAttackMagics.Contains(halfMoon))
         {
-            // Double flaming sword replaces a flaming sword pick only when a front target also
+            // Half Moon replaces a Thrusting pick only when a front target also
             // exists, unless a target is retained.
-            if (hasRetainedTarget || (hasSideTarget && (hasFrontTarget || magic != flamingSword)))
+            if (hasRetainedTarget || (hasSideTarget && (hasFrontTarget || magic != thrusting)))
             {
-                magic = doubleFlamingSword;
+                magic = halfMoon;
             }
         }
         // Rotations 1 through 7 cover every neighbouring cell except the one faced, so this checks
         // for any other adjacent monster.
         var hasCompleteAreaTarget = Enumerable.Range(1, 7)
             .Any(shift => HasLivingMonsterAtOffset(MovementRules.GetOffset(Rotate(direction, shift))));
-        // The shield is checked last, so when allowed it overrides every earlier choice.
-        if (blackShield != MagicType.None && _activeAttackMagics.Contains(blackShield))
+        // Cross Half Moon is checked last, so when allowed it overrides every earlier choice.
+        if (crossHalfMoon != MagicType.None && _activeAttackMagics.Contains(crossHalfMoon))
         {
-            if (hasRetainedTarget || (hasCompleteAreaTarget && (hasFrontTarget || magic != flamingSword)))
+            if (hasRetainedTarget || (hasCompleteAreaTarget && (hasFrontTarget || magic != thrusting)))
             {
-                magic = blackShield;
+                magic = crossHalfMoon;
             }
         }
 
