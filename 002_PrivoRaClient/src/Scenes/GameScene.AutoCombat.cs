@@ -75,13 +75,13 @@ internal sealed partial class GameScene
 		}
 		var finalMagic = selected; var cell = target.FinalLocation; var objectId = target.ObjectId;
 
-		if (TryGetAutoUseMagic(MagicType.Mir3SummonPuppet, out var darklight) && CanAffordAndCast(darklight, timestamp)
+		if (TryGetAutoUseMagic(MagicType.Mir3SummonPuppet, out var summonPuppet) && CanAffordAndCast(summonPuppet, timestamp)
 			&& !_objects.OfType<TemporaryPlayerObject>().Any(value => value.OwnerObjectId == user.ObjectId
 				&& value.SourceMagic == MagicType.Mir3SummonPuppet && !value.IsDead))
 		{
-			var level = darklight.Learned!.Value.Level;
-			var puppetRadius = darklight.Definition.GetParameter(MagicParameterType.EffectRadius, level);
-			var spawnBudget = darklight.Definition.GetParameter(MagicParameterType.TargetCount, level);
+			var level = summonPuppet.Learned!.Value.Level;
+			var puppetRadius = summonPuppet.Definition.GetParameter(MagicParameterType.EffectRadius, level);
+			var spawnBudget = summonPuppet.Definition.GetParameter(MagicParameterType.TargetCount, level);
 			// Candidate spawn cells are the 3x3 block centred on the user, including the user's
 			// own cell, filtered by availability.
 			var spawns = Enumerable.Range(user.Location.Y - 1, 3)
@@ -90,7 +90,7 @@ internal sealed partial class GameScene
 			// A player inside the radius of several spawn cells is counted once per cell.
 			var coveredVictims = players.Sum(player =>
 				spawns.Count(spawn => GetCellDistance(spawn, player.FinalLocation) <= puppetRadius));
-			var power = darklight.Definition.GetPowerRange(level);
+			var power = summonPuppet.Definition.GetPowerRange(level);
 			var spellDamage = (user.Stats[StatType.MinMC] + user.Stats[StatType.MaxMC])
 				/ 2d * (power.Minimum + power.Maximum) / 200d;
 			var stoneElement = TryGetLearnedMagic(MagicType.Mir3ElementalPuppet, out _)
@@ -106,7 +106,7 @@ internal sealed partial class GameScene
 			if (expandedDps > selectedDps)
 			{
 				selectedDps = expandedDps;
-				finalMagic = darklight;
+				finalMagic = summonPuppet;
 				cell = user.Location; objectId = 0;
 			}
 		}
@@ -148,26 +148,26 @@ internal sealed partial class GameScene
 			}
 		}
 		if (user.Appearance.Class == CharacterClass.Assassin
-			&& TryGetAutoUseMagic(MagicType.Mir3DragonRepulse, out var lfsEntry)
-			&& !IsMagicEffectActive(MagicType.Mir3DragonRepulse, timestamp) && CanAffordAndCast(lfsEntry, timestamp)
-			&& user.Health - user.MaxHealth * lfsEntry.Definition.GetManaCost(lfsEntry.Learned!.Value.Level) / 1000L
+			&& TryGetAutoUseMagic(MagicType.Mir3DragonRepulse, out var dragonRepulse)
+			&& !IsMagicEffectActive(MagicType.Mir3DragonRepulse, timestamp) && CanAffordAndCast(dragonRepulse, timestamp)
+			&& user.Health - user.MaxHealth * dragonRepulse.Definition.GetManaCost(dragonRepulse.Learned!.Value.Level) / 1000L
 				> user.MaxHealth / 2)
 		{
-			var level = lfsEntry.Learned!.Value.Level;
+			var level = dragonRepulse.Learned!.Value.Level;
 			var nearby = players.Count(player =>
 				Math.Abs(player.FinalLocation.X - user.Location.X) + Math.Abs(player.FinalLocation.Y - user.Location.Y) <= 5);
-			var targets = lfsEntry.Definition.GetParameter(MagicParameterType.TickIntervalMilliseconds, level);
-			// For example, an interval of 7 with 2 targets gives (7-1)/2 = 3 retaliations under
+			var tickInterval = dragonRepulse.Definition.GetParameter(MagicParameterType.TickIntervalMilliseconds, level);
+			// For example, a duration of 7 with a tick interval of 2 gives (7-1)/2 = 3 retaliations under
 			// integer division.
-			var retaliations = (lfsEntry.Definition.GetParameter(MagicParameterType.StatusDurationMilliseconds, level) - 1) / targets;
-			var power = lfsEntry.Definition.GetPowerRange(level);
+			var retaliations = (dragonRepulse.Definition.GetParameter(MagicParameterType.StatusDurationMilliseconds, level) - 1) / tickInterval;
+			var power = dragonRepulse.Definition.GetPowerRange(level);
 			var spell = (user.Stats[StatType.MinMC] + user.Stats[StatType.MaxMC])
 				/ 2d * (power.Minimum + power.Maximum) / 200d + user.Level;
-			var estimate = AutoPlayElementalDamage.EstimateMagic(spell, 0, lfsEntry.Definition.Affinity,
+			var estimate = AutoPlayElementalDamage.EstimateMagic(spell, 0, dragonRepulse.Definition.Affinity,
 				GetAutoPlayStatsAffinity(), user.Stats) * nearby * retaliations
 				/ MagicTimingRules.GetActionMilliseconds(MagicType.Mir3DragonRepulse, level);
 			// selectedDps is not updated because this is the last candidate.
-			if (estimate > selectedDps) { finalMagic = lfsEntry; cell = user.Location; objectId = 0; }
+			if (estimate > selectedDps) { finalMagic = dragonRepulse; cell = user.Location; objectId = 0; }
 		}
 		if (finalMagic is not { } chosen)
 			return false;

@@ -51,19 +51,19 @@ internal sealed partial class GameScene : IDisposable
         }
         if (user.Appearance.Class == CharacterClass.Wizard
             && distance <= 10
-            && TryGetAutoUseMagic(MagicType.Mir2Vampirism, out MagicWindowEntry fireBang)
-            && user.Health * 100L <= user.MaxHealth * fireBang.Learned!.Value.AutoUseTriggerPercent
-            && CanAffordAndCast(fireBang, timestamp))
+            && TryGetAutoUseMagic(MagicType.Mir2Vampirism, out MagicWindowEntry vampirism)
+            && user.Health * 100L <= user.MaxHealth * vampirism.Learned!.Value.AutoUseTriggerPercent
+            && CanAffordAndCast(vampirism, timestamp))
         {
             ClearAutoCombatTravel();
             TryCreateAutoMagicCast(
-                fireBang,
+                vampirism,
                 target.ObjectId,
                 target.FinalLocation,
                 direction,
                 timestamp,
-                out GameActionRequest? fireBangAction);
-            return fireBangAction;
+                out GameActionRequest? vampirismAction);
+            return vampirismAction;
         }
         // The "or" pattern applies only to the class, so this requires melee, adjacency, and a
         // Warrior or Assassin.

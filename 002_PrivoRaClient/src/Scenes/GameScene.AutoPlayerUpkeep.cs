@@ -72,8 +72,8 @@ internal sealed partial class GameScene : IDisposable
             }
         }
 
-        if (TryGetAutoUseMagic(MagicType.Mir2EnergyShield, out MagicWindowEntry twinDrakeKick)
-            && user.Health * 100L <= user.MaxHealth * twinDrakeKick.Learned!.Value.AutoUseTriggerPercent
+        if (TryGetAutoUseMagic(MagicType.Mir2EnergyShield, out MagicWindowEntry energyShield)
+            && user.Health * 100L <= user.MaxHealth * energyShield.Learned!.Value.AutoUseTriggerPercent
             && TryCreateAutoWarriorUpkeep(MagicType.Mir2EnergyShield, timestamp, out request))
         {
             return true;
@@ -135,19 +135,19 @@ internal sealed partial class GameScene : IDisposable
         // The Dark Conversion mana reserve is the midpoint of the power range at the learned
         // level, never below 1. For example, a power range of 10 to 15 gives (10 + 15) / 2 = 12.
         int reserve = Math.Max(1, (minimumPower + maximumPower) / 2);
-        int showdownReserve = GetMir3AssassinFollowUpManaReserve(timestamp);
+        int followUpReserve = GetMir3AssassinFollowUpManaReserve(timestamp);
         bool active = IsMagicEffectActive(
             MagicType.Mir3DarkConversion, timestamp);
         // While the effect is active the cast toggles it off, so the stop check decides. Otherwise
         // every start condition must hold before it is cast.
         bool shouldUse = active
             ? ShouldStopDarkConversion(
-                user.Health, user.MaxHealth, user.Mana, reserve, showdownReserve)
+                user.Health, user.MaxHealth, user.Mana, reserve, followUpReserve)
             : learned.AutoUse
                 && CanAffordAndCast(entry, timestamp)
                 && CanStartDarkConversion(
                     user.Health, user.MaxHealth, learned.AutoUseTriggerPercent,
-                    user.Mana, reserve, showdownReserve);
+                    user.Mana, reserve, followUpReserve);
         return shouldUse
             && TryCreateAutoMagicCast(
                 entry, user.ObjectId, user.Location, user.Direction, timestamp, out request, active);
@@ -163,7 +163,7 @@ internal sealed partial class GameScene : IDisposable
             return false;
         }
 
-        MagicType poisonistMagic =
+        MagicType poisonMagic =
             user.Appearance.Profile == MirProfile.Mir2
                 ? MagicType.Mir2Poisoning
                 : MagicType.Mir3PoisonDust;
@@ -183,8 +183,8 @@ internal sealed partial class GameScene : IDisposable
             }
         }
         _pendingPlayerPoison = null;
-        if (TryGetAutoUseMagic(poisonistMagic, out MagicWindowEntry poisonous)
-            && !user.IsMagicOnCooldown(poisonistMagic, timestamp, targetsSelf: false)
+        if (TryGetAutoUseMagic(poisonMagic, out MagicWindowEntry poisonous)
+            && !user.IsMagicOnCooldown(poisonMagic, timestamp, targetsSelf: false)
             && user.Mana >= poisonous.Definition.GetManaCost(poisonous.Learned!.Value.Level))
         {
             // An amulet swap is already in flight. Returning true holds this tick without queuing
@@ -233,16 +233,16 @@ internal sealed partial class GameScene : IDisposable
 
         if (user.Appearance.Profile == MirProfile.Mir2)
         {
-            // The name reads inverted: true means Flint Stone was not queued, because the target
-            // is already stuck or the cast could not be built.
-            bool queuedFlint = target.GetStatuses(timestamp)
+            // True means Curse was not queued, because the target is already cursed or the cast
+            // could not be built.
+            bool curseSkipped = target.GetStatuses(timestamp)
                 .Any(status => status.Kind == MonsterStatusKind.Curse)
-                || !TryGetAutoUseMagic(MagicType.Mir2Curse, out MagicWindowEntry flintStone)
-                || !CanAffordAndCast(flintStone, timestamp)
+                || !TryGetAutoUseMagic(MagicType.Mir2Curse, out MagicWindowEntry curse)
+                || !CanAffordAndCast(curse, timestamp)
                 || !TryCreateAutoMagicCast(
-                    flintStone, target.ObjectId, target.FinalLocation,
+                    curse, target.ObjectId, target.FinalLocation,
                     GetTaoistDirection(user, target.FinalLocation), timestamp, out request);
-            if (!queuedFlint)
+            if (!curseSkipped)
             {
                 if (request is MagicCastGameActionRequest)
                 {
@@ -316,8 +316,8 @@ internal sealed partial class GameScene : IDisposable
             target.FinalLocation.Y - user.Location.Y);
         // Fei Yan is used only in melee mode and at a range of 2 to 10 cells.
         if (melee && distance > 1 && distance <= 10
-            && TryGetAutoUseMagic(MagicType.Mir3DanceOfSwallow, out MagicWindowEntry feiYan)
-            && CanAffordAndCast(feiYan, timestamp))
+            && TryGetAutoUseMagic(MagicType.Mir3DanceOfSwallow, out MagicWindowEntry danceOfSwallow)
+            && CanAffordAndCast(danceOfSwallow, timestamp))
         {
             // Only the first free cell around the target, starting from the approach direction and
             // turning clockwise, is considered. If that cell is a safe zone or portal, the loop
@@ -334,7 +334,7 @@ internal sealed partial class GameScene : IDisposable
                 }
                 if (!IsAutoCombatSafeZone(cell) && !IsPortalCell(cell.X, cell.Y)
                     && TryCreateAutoMagicCast(
-                        feiYan, target.ObjectId, target.FinalLocation, approachDirection,
+                        danceOfSwallow, target.ObjectId, target.FinalLocation, approachDirection,
                         timestamp, out request))
                 {
                     return true;

@@ -111,10 +111,10 @@ namespace PrivoRa.Client.Scenes
                 return false;
             }
 
-            if (!closeAreaOnly && distance <= 10 && TryGetAutoUseMagic(MagicType.Mir2Vampirism, out MagicWindowEntry dejaVu) && CanAffordAndCast(dejaVu, timestamp)
-                && user.Health * 100L <= (long)user.MaxHealth * dejaVu.Learned!.Value.AutoUseTriggerPercent)
+            if (!closeAreaOnly && distance <= 10 && TryGetAutoUseMagic(MagicType.Mir2Vampirism, out MagicWindowEntry vampirism) && CanAffordAndCast(vampirism, timestamp)
+                && user.Health * 100L <= (long)user.MaxHealth * vampirism.Learned!.Value.AutoUseTriggerPercent)
             {
-                return TryCreateAutoMagicCast(dejaVu, target.ObjectId, location, direction, timestamp, out request);
+                return TryCreateAutoMagicCast(vampirism, target.ObjectId, location, direction, timestamp, out request);
             }
 
             // Cold is used only on moving, non-trainer targets within 10 cells that are not
@@ -122,16 +122,16 @@ namespace PrivoRa.Client.Scenes
             if (!closeAreaOnly && !target.IsTrainer && distance <= 10
                 && target.Definition.Basic is { MoveDelayMilliseconds: > 0 and < 900 } basic
                 && !target.IsCold(timestamp)
-                && TryGetAutoUseMagic(MagicType.Mir2FrostCrunch, out MagicWindowEntry cold)
-                && basic.Level < cold.Definition.GetParameter(MagicParameterType.TargetLevelCap, cold.Learned!.Value.Level)
-                && CanAffordAndCast(cold, timestamp))
+                && TryGetAutoUseMagic(MagicType.Mir2FrostCrunch, out MagicWindowEntry frostCrunch)
+                && basic.Level < frostCrunch.Definition.GetParameter(MagicParameterType.TargetLevelCap, frostCrunch.Learned!.Value.Level)
+                && CanAffordAndCast(frostCrunch, timestamp))
             {
                 SelectBestDamage();
                 // Slowing is pointless when the best damage cast already kills the retained target
                 // for certain.
                 if (bestDamage is not { IncludesRetainedTarget: true, PrimaryOneCastKillChance: >= 1 })
                 {
-                    return TryCreateAutoMagicCast(cold, target.ObjectId, location, direction, timestamp, out request);
+                    return TryCreateAutoMagicCast(frostCrunch, target.ObjectId, location, direction, timestamp, out request);
                 }
             }
 

@@ -426,22 +426,22 @@ internal sealed partial class GameScene : IDisposable
 				trapCandidate.Target.FinalLocation, direction,
 				timestamp, out request);
 		}
-		// Shield is raised only when a monster that can use magic is already targeting the user.
+		// Light Body is cast only when a monster that can use magic is already targeting the user.
 		if (_objects.OfType<MonsterObject>().Any(monster =>
 			IsEligibleAutoCombatTarget(monster)
 				&& monster.TargetObjectId == user.ObjectId
 				&& (monster.AttackDefences
 					& MonsterAttackDefences.AMC) != 0)
-				&& TryGetAutoUseMagic(MagicType.Mir2LightBody, out var shield)
-				&& CanAffordAndCast(shield, timestamp)
+				&& TryGetAutoUseMagic(MagicType.Mir2LightBody, out var lightBody)
+				&& CanAffordAndCast(lightBody, timestamp)
 				&& !IsMagicEffectActive(MagicType.Mir2LightBody, timestamp))
-			return TryCreateAutoMagicCast(shield, user.ObjectId,
+			return TryCreateAutoMagicCast(lightBody, user.ObjectId,
 				user.Location, user.Direction, timestamp, out request);
 		if ((_autoReturnSettings?.AutoMeleeAttackEnabled ?? true)
-			&& TryGetAutoUseMagic(MagicType.Mir2Haste, out var armour)
-			&& CanAffordAndCast(armour, timestamp)
+			&& TryGetAutoUseMagic(MagicType.Mir2Haste, out var haste)
+			&& CanAffordAndCast(haste, timestamp)
 			&& !IsMagicEffectActive(MagicType.Mir2Haste, timestamp))
-			return TryCreateAutoMagicCast(armour, user.ObjectId,
+			return TryCreateAutoMagicCast(haste, user.ObjectId,
 				user.Location, user.Direction, timestamp, out request);
 		if ((_autoReturnSettings?.AutoMeleeAttackEnabled ?? true)
 			&& selector.CanUseFlashDash(target, cell =>

@@ -250,13 +250,13 @@ internal sealed partial class GameScene : IDisposable
         var user = _user;
         var combatThreats = GetTaoistUpkeepThreats(retainedTarget, timestamp);
         AddTaoistChannelUpkeepCandidates(combatThreats, available, timestamp, candidates, rejected, "combat-upkeep");
-        var shield = available.SingleOrDefault(candidate => candidate.Definition.Type == MagicType.Mir2UltimateEnchancer);
-        // The protection field is offered whenever it is inactive, with no health condition.
-        if (shield.Definition.Id != 0 && !IsMagicEffectActive(MagicType.Mir2UltimateEnchancer, timestamp))
-            candidates.Add(CreateTaoistCandidate(shield, user.ObjectId, user.Location, user.Direction, 0, 0, 0, 0, 1, 0, 0, "combat-upkeep"));
-        var guard = available.SingleOrDefault(candidate => candidate.Definition.Type == MagicType.Mir2EnergyShield);
-        if (guard.Definition.Id == 0 || IsMagicEffectActive(MagicType.Mir2EnergyShield, timestamp)) return;
-        var trigger = guard.Learned!.Value.AutoUseTriggerPercent;
+        var ultimateEnhancer = available.SingleOrDefault(candidate => candidate.Definition.Type == MagicType.Mir2UltimateEnchancer);
+        // Ultimate Enhancer is offered whenever it is inactive, with no health condition.
+        if (ultimateEnhancer.Definition.Id != 0 && !IsMagicEffectActive(MagicType.Mir2UltimateEnchancer, timestamp))
+            candidates.Add(CreateTaoistCandidate(ultimateEnhancer, user.ObjectId, user.Location, user.Direction, 0, 0, 0, 0, 1, 0, 0, "combat-upkeep"));
+        var energyShield = available.SingleOrDefault(candidate => candidate.Definition.Type == MagicType.Mir2EnergyShield);
+        if (energyShield.Definition.Id == 0 || IsMagicEffectActive(MagicType.Mir2EnergyShield, timestamp)) return;
+        var trigger = energyShield.Learned!.Value.AutoUseTriggerPercent;
         var attackers = combatThreats.Where(monster => IsEffectiveTaoistThreatTo(monster, user.ObjectId, user.Location, user.IsHidden, timestamp)).ToArray();
         // The energy shield needs health at or below the trigger percent and at least one monster
         // currently threatening the user.
@@ -267,7 +267,7 @@ internal sealed partial class GameScene : IDisposable
                           $"attackers=[{string.Join(',', attackers.Select(monster => monster.ObjectId))}]");
             return;
         }
-        candidates.Add(CreateTaoistCandidate(guard, user.ObjectId, user.Location, user.Direction, user.Health * 5 <= user.MaxHealth ? 1 : 0, 0,
+        candidates.Add(CreateTaoistCandidate(energyShield, user.ObjectId, user.Location, user.Direction, user.Health * 5 <= user.MaxHealth ? 1 : 0, 0,
             attackers.Length * (double)user.MaxHealth, 0, 1, 0, 0, $"danger-shield:health={user.Health}/{user.MaxHealth}:trigger={trigger}:" +
                                                                     $"attackers=[{string.Join(',', attackers.Select(monster => monster.ObjectId))}]"));
     }
