@@ -38,11 +38,11 @@ internal sealed partial class GameScene : IDisposable
         MonsterObject[] snapshot = [.. threats];
 
         CharacterAppearance appearance = user.Appearance;
-        bool account115Wizard =
+        bool isWizard =
             appearance.Profile is MirProfile.Mir2 or MirProfile.Mir3 &&
             appearance.Class == CharacterClass.Wizard;
         // Only Mir2/Mir3 wizards get the one-cast-kill filter and the wizard escape spells below.
-        if (account115Wizard && snapshot.Length > 0)
+        if (isWizard && snapshot.Length > 0)
         {
             MagicWindowEntry[] lethalCandidates = _magicState?.Entries.Where(
                 entry => entry.Learned is { AutoUse: true } && CanAffordAndCast(entry, timestamp)).ToArray()
@@ -106,7 +106,7 @@ internal sealed partial class GameScene : IDisposable
         // only at targets within 8 cells.
         bool adjacentThreat = closestDistance < 3;
         bool closeThreat = !adjacentThreat && closestDistance < 4;
-        if (account115Wizard &&
+        if (isWizard &&
             TryCreateAutoWizardMagic(
                 target,
                 timestamp,
