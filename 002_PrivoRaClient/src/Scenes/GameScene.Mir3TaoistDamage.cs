@@ -48,7 +48,7 @@ internal sealed partial class GameScene : IDisposable
         int currentHealth;
         Point centre;
         int summonCost;
-        MagicWindowEntry foundationEntry;
+        MagicWindowEntry firstEntry;
         string description;
         if (existing is not null)
         {
@@ -60,7 +60,7 @@ internal sealed partial class GameScene : IDisposable
             // attacks are given for comparison: one cast for an existing pet, two for summon then
             // explode.
             summonCost = 1;
-            foundationEntry = explosion;
+            firstEntry = explosion;
             description = "explosion";
         }
         else
@@ -91,7 +91,7 @@ internal sealed partial class GameScene : IDisposable
                 ? beside
                 : user.Location;
             summonCost = 2;
-            foundationEntry = summon;
+            firstEntry = summon;
             description = "summon->explosion";
         }
 
@@ -150,7 +150,7 @@ internal sealed partial class GameScene : IDisposable
             return;
         }
 
-        CombatElement pieceAffinity = GetEquippedAmuletAffinity();
+        CombatElement amuletAffinity = GetEquippedAmuletAffinity();
         (int minimum, int maximum) = demonExplosion.GetPowerRange(evaluation);
         // The pet's maximum health is scaled by the mean power percentage. For example, 1000
         // health with power 40..60 gives 1000*50/100 = 500 before the stat bonuses.
@@ -161,15 +161,15 @@ internal sealed partial class GameScene : IDisposable
         double power = summonedHits +
             authority * demonExplosion.GetParameter(MagicParameterType.DamageMultiplier, evaluation);
         // Phantom damage is added only with a Phantom amulet. A negative stat contributes nothing.
-        if (pieceAffinity == CombatElement.Phantom)
+        if (amuletAffinity == CombatElement.Phantom)
         {
             power += Math.Max(0, GetAutoPlayStats()[StatType.PhantomAttack]) *
                 demonExplosion.GetParameter(MagicParameterType.ElementStatMultiplier, evaluation);
         }
         // Red poison is considered only when it is the equipped poison, the target lacks it now
         // and Purple Cloud is available to apply it.
-        bool redPoison = TryGetEquippedPoisonStatusKind(out MonsterStatusKind purpose) &&
-                         purpose == MonsterStatusKind.RedPoison &&
+        bool redPoison = TryGetEquippedPoisonStatusKind(out MonsterStatusKind poisonKind) &&
+                         poisonKind == MonsterStatusKind.RedPoison &&
                          !retainedTarget.TryGetStatus(
                              MonsterStatusKind.RedPoison,
                              timestamp,
@@ -179,31 +179,31 @@ internal sealed partial class GameScene : IDisposable
         double explosionDamage = footprint.Sum(monster =>
             GetExpectedMir3MagicDamage(power, monster, demonExplosion.Affinity));
         // Red poison multiplies the blast by 1.5.
-        double explosionDpi = redPoison ? explosionDamage * 1.5 : explosionDamage;
+        double poisonedExplosionDamage = redPoison ? explosionDamage * 1.5 : explosionDamage;
         // The poison cast is added only if the extra half beats the best single ordinary hit it
         // displaces. Otherwise the flag is cleared so the sequence and costs leave it out.
-        if (redPoison && explosionDpi - explosionDamage >
+        if (redPoison && poisonedExplosionDamage - explosionDamage >
             GetBestMir3OrdinaryDamage(retainedTarget, available))
         {
-            foundationEntry = available.Single(entry =>
+            firstEntry = available.Single(entry =>
                 entry.Definition.Type == MagicType.Mir3PoisonDust);
             summonCost += 1;
             description = "red->" + description;
-            explosionDamage = explosionDpi;
+            explosionDamage = poisonedExplosionDamage;
         }
         else redPoison = false;
         // Each planned cast is allowed 1800 ms, plus 800 ms. For example, summon then explode is
         // 2*1800+800 = 4400 ms, and adding poison makes it 6200 ms.
-        long foundationSeconds = checked(summonCost * 1800L + 800L);
+        long elapsedMilliseconds = checked(summonCost * 1800L + 800L);
         // Cast order is poison, then summon, then explosion. Only the steps actually needed are
         // included.
         var sequence = new List<MagicWindowEntry>();
         if (redPoison)
-            sequence.Add(foundationEntry);
+            sequence.Add(firstEntry);
         if (!existing.HasValue)
             sequence.Add(summon);
         sequence.Add(explosion);
-        if (!CanAffordMir3Sequence(sequence, pieceAffinity, out int mana, out int mapAffinity, out int dark))
+        if (!CanAffordMir3Sequence(sequence, amuletAffinity, out int manaCost, out int materialCost, out int resourceCost))
         {
             rejected.Add("Mir3DemonExplosion:sequence-resources:" + description);
             return;
@@ -212,38 +212,38 @@ internal sealed partial class GameScene : IDisposable
         // The ordinary alternative is projected over the same time, limited to the mana and
         // material left after paying for the sequence. It uses the target's current poison state,
         // not the planned one.
-        GameScene.TaoistProjectedSequence foundation = ProjectMir3OrdinarySequence(
-            retainedTarget, available, foundationSeconds,
+        GameScene.TaoistProjectedSequence ordinary = ProjectMir3OrdinarySequence(
+            retainedTarget, available, elapsedMilliseconds,
             retainedTarget.TryGetStatus(MonsterStatusKind.RedPoison, timestamp, out _),
-            timestamp, mana, mapAffinity);
+            timestamp, manaCost, materialCost);
         // The rejection reason records the ratio needed, 1.5. A zero ordinary damage is floored at
         // 0.001 to avoid dividing by zero.
         if (!TaoistAutoPlaySelector.IsDemonExplosionSuperior(
-            explosionDamage, foundation.UsefulDamage))
+            explosionDamage, ordinary.UsefulDamage))
         {
             rejected.Add(
-                $"Mir3DemonExplosion:ratio={explosionDamage / Math.Max(0.001, foundation.UsefulDamage):F3}:" +
+                $"Mir3DemonExplosion:ratio={explosionDamage / Math.Max(0.001, ordinary.UsefulDamage):F3}:" +
                 $"requires={1.5:F2}:" +
-                $"ordinary={foundation.UsefulDamage:F1}");
+                $"ordinary={ordinary.UsefulDamage:F1}");
             return;
         }
         // Only Purple Cloud is aimed at the target. Other first steps use id 0 at the user's cell.
         // Every hostile in the footprint beyond the target counts as an extra hit.
         candidates.Add(CreateTaoistCandidate(
-            foundationEntry,
-            foundationEntry.Definition.Type == MagicType.Mir3PoisonDust
+            firstEntry,
+            firstEntry.Definition.Type == MagicType.Mir3PoisonDust
                 ? retainedTarget.ObjectId
                 : 0,
-            foundationEntry.Definition.Type == MagicType.Mir3PoisonDust
+            firstEntry.Definition.Type == MagicType.Mir3PoisonDust
                 ? retainedTarget.FinalLocation
                 : user.Location,
             GetTaoistDirection(user, retainedTarget.FinalLocation), 0, 0, 0, 0, 0,
             explosionDamage, Math.Max(0, footprint.Length - 1),
             "mir3-explosion:" + description +
-            $":damage={explosionDamage:F1}:ordinary={foundation.UsefulDamage:F1}:" +
-            $"ratio={explosionDamage / Math.Max(0.001, foundation.UsefulDamage):F3}:" +
-            $"elapsed={foundationSeconds}:footprint={footprint.Length}:postHealth={remainingAfterPayment}",
-            dark));
+            $":damage={explosionDamage:F1}:ordinary={ordinary.UsefulDamage:F1}:" +
+            $"ratio={explosionDamage / Math.Max(0.001, ordinary.UsefulDamage):F3}:" +
+            $"elapsed={elapsedMilliseconds}:footprint={footprint.Length}:postHealth={remainingAfterPayment}",
+            resourceCost));
     }
 
     /// <summary>
