@@ -82,7 +82,6 @@ internal sealed partial class GameScene : IDisposable
         appearance = user.Appearance;
         if (appearance.Class is CharacterClass.Wizard)
         {
-            appearance = user.Appearance;
             if (appearance.Profile is MirProfile.Mir2)
             {
                 return TryCreateAutoMagicBooster(timestamp, out request)
