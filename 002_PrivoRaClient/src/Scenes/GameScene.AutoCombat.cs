@@ -115,10 +115,10 @@ internal sealed partial class GameScene
 		{
 			// Ordering by ObjectId makes the chosen skeleton stable when several are owned on this
 			// map.
-			var puppet = _ownedPets.Values
+			var demonPet = _ownedPets.Values
 				.Where(pet => pet.SourceMagic == MagicType.Mir3SummonDemonicCreature && pet.MapId == _mapId)
 					.OrderBy(pet => pet.ObjectId).Cast<OwnedPetState?>().FirstOrDefault();
-			if (puppet is { } owned)
+			if (demonPet is { } owned)
 			{
 				var level = explosion.Learned!.Value.Level;
 				var trigger = explosion.Definition.GetParameter(MagicParameterType.SelfDamage, level);
@@ -201,10 +201,10 @@ internal sealed partial class GameScene
 	bool TryCreateAutoPlayerEscape(UserObject user, long timestamp, out GameActionRequest request)
 	{
 		request = null;
-		var method = user.Appearance.Class == CharacterClass.Wizard ? MagicType.Mir3GeoManipulation : MagicType.Mir3Transparency;
+		var escapeMagic = user.Appearance.Class == CharacterClass.Wizard ? MagicType.Mir3GeoManipulation : MagicType.Mir3Transparency;
 		if (user.Appearance.Profile != MirProfile.Mir3
 			|| user.Appearance.Class is not (CharacterClass.Wizard or CharacterClass.Taoist)
-			|| !TryGetAutoUseMagic(method, out var entry)
+			|| !TryGetAutoUseMagic(escapeMagic, out var entry)
 			|| user.Health * 100L > (long)user.MaxHealth * entry.Learned!.Value.AutoUseTriggerPercent
 			|| !CanAffordAndCast(entry, timestamp)) return false;
 		var threats = _objects.OfType<RemotePlayerObject>().Where(IsEligibleAutoCombatTarget)

@@ -477,8 +477,8 @@ internal sealed partial class GameScene : IDisposable
             int blinkHpCost = (int)((long)user.MaxHealth * decision.Entry.Definition.GetManaCost(decision.Entry.Learned!.Value.Level) / 1000L);
             // Blink is allowed only if the HP left after it still exceeds the two largest expected
             // hits from focused threats.
-            double retainedShield = selector.FocusedThreats.OrderByDescending(selector.GetExpectedIncomingDamagePerHit).Take(2).Sum(selector.GetExpectedIncomingDamagePerHit);
-            if (user.Health - blinkHpCost <= retainedShield)
+            double twoHitDamage = selector.FocusedThreats.OrderByDescending(selector.GetExpectedIncomingDamagePerHit).Take(2).Sum(selector.GetExpectedIncomingDamagePerHit);
+            if (user.Health - blinkHpCost <= twoHitDamage)
             {
                 SuppressAutoCombatTarget(target.ObjectId, timestamp);
                 ClearAutoCombatTargetIntent();

@@ -324,10 +324,10 @@ internal sealed partial class GameScene
         // PetLevel. A monster passes only when its level is below the user's level plus that
         // margin and it lacks the CanFreeze flag.
         var range = entry.Definition.GetParameter(MagicParameterType.EffectRadius, level);
-        var effectRange = entry.Definition.GetParameter(MagicParameterType.LevelTolerance, level);
+        var levelTolerance = entry.Definition.GetParameter(MagicParameterType.LevelTolerance, level);
         return IsEligibleHostileMagicTarget(monster) &&
                monster.Definition.Basic is { } basic &&
-               basic.Level < user.Level + effectRange &&
+               basic.Level < user.Level + levelTolerance &&
                (basic.Flags & MonsterFlags.CannotStun) == 0 &&
                GetCellDistance(user.Location, monster.FinalLocation) <= range;
     }
