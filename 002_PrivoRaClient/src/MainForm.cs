@@ -304,7 +304,7 @@ internal sealed partial class MainForm : Form
         var current = _controllerGate.Read(state, consumesInput);
         // Pressed holds only buttons that went from up to down since the previous poll, so a held
         // button counts once.
-        var pressed = (ControllerButtons)(current.Buttons & ~_previousController.Buttons);
+        var pressed = current.Buttons & ~_previousController.Buttons;
         // Holding the left stick click without either trigger turns vertical stick motion into
         // wheel scrolling instead of pointer motion.
         if (!current.Held(ControllerButtons.LeftTrigger | ControllerButtons.RightTrigger)

@@ -125,7 +125,7 @@ sealed partial class GameScene : IDisposable
                 // Adds a health-deficit tiebreak of at most 0.1, so status weight dominates.
                 // Example: 40/100 health gives (100 - 40) / 1000 = 0.06. The long cast keeps
                 // Health * 100 from overflowing int.
-                pressure += (100d - (long)recipients.Health * 100d / recipients.MaxHealth) / 1000;
+                pressure += (100d - recipients.Health * 100d / recipients.MaxHealth) / 1000;
                 candidates.Add(CreateTaoistCandidate(
                     purification, recipients.ObjectId, recipients.Location,
                     GetTaoistDirection(user, recipients.Location), recipients.IsPlayer &&

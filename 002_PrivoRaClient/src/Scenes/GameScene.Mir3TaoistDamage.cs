@@ -105,7 +105,7 @@ internal sealed partial class GameScene : IDisposable
         int expenditure = checked((int)((long)maximumHealth * payment / 100L));
         // The pet must hold strictly more than the payment. With 200 of 1000 at 20%, 200*100 <=
         // 1000*20, so the plan is rejected. The long arithmetic avoids overflow.
-        if ((long)currentHealth * 100L <= (long)maximumHealth * payment)
+        if (currentHealth * 100L <= (long)maximumHealth * payment)
         {
             rejected.Add(
                 $"Mir3DemonExplosion:unsafe-health={currentHealth}/{maximumHealth}:" +

@@ -286,7 +286,7 @@ internal sealed partial class GameScene : IDisposable
 
         // The local user is not looked up in _objects, so a spell aimed at the user is matched by
         // id here. Otherwise the target would come back null and the cast would miss the user.
-        var target = message.TargetObjectId == _user.ObjectId ? (MapObject?)_user : _objects.SingleOrDefault(value => value.ObjectId == message.TargetObjectId);
+        var target = message.TargetObjectId == _user.ObjectId ? _user : _objects.SingleOrDefault(value => value.ObjectId == message.TargetObjectId);
         var origin = player.FinalLocation;
         // Here the order is the reverse of the monster path: a known target's location wins over
         // the message location, and the caster's own tile is the last fallback.

@@ -89,7 +89,7 @@ internal sealed partial class GameScene : IDisposable
     {
         // Dead and full-health recipients never qualify. The long multiply avoids overflow, and
         // the trigger is inclusive: 30/100 with trigger 30 qualifies.
-        return recipient.Health > 0 && recipient.Health < recipient.MaxHealth && !((long)recipient.Health * 100L > (long)recipient.MaxHealth * trigger);
+        return recipient.Health > 0 && recipient.Health < recipient.MaxHealth && !(recipient.Health * 100L > (long)recipient.MaxHealth * trigger);
     }
 
     private bool HasLocalHealingRegeneration(long timestamp)

@@ -68,7 +68,7 @@ internal sealed partial class GameScene : IDisposable
                     $"elapsed={Stopwatch.GetElapsedTime(queuedAt).TotalMilliseconds:F1}ms");
                 // The task returns its failure instead of throwing, so a faulted task never
                 // surfaces unobserved; null means success or cancellation.
-                return (Exception?)null;
+                return null;
             }
             catch (OperationCanceledException)
             {
