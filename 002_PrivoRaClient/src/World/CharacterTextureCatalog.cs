@@ -166,12 +166,12 @@ internal sealed class CharacterTextureCatalog : IDisposable
                         ReadTexture(MirProfile.Mir2, secondaryWeaponLibrary, weaponOffset + sourceIndex);
                     // Mounted frames pass assassin as false so layering follows the shared
                     // non-assassin path, matching the non-assassin images read above.
-                    CharacterSpriteFrame frame2 = CreateMir2Frame(mounted ? false : assassin,
+                    CharacterSpriteFrame spriteFrame = CreateMir2Frame(mounted ? false : assassin,
                         (MapDirection)direction, body, hair, primaryWeapon, secondaryWeapon);
                     Mir2ArmourEffectPresentation? armourEffect = mounted
                         ? mountedArmourEffect : fixedArmourEffect;
                     if (armourEffect is { } effect)
-                        frame2.ArmourEffect = ReadTexture(
+                        spriteFrame.ArmourEffect = ReadTexture(
                             MirProfile.Mir2, effect.Library, effect.Offset + sourceIndex);
                     if (mounted && appearance.MountShape >= 0)
                     {
@@ -180,13 +180,13 @@ internal sealed class CharacterTextureCatalog : IDisposable
                         string mountLibrary = appearance.MountShape < 4 ? "Ride" : "Ride2";
                         int mountOrdinal = appearance.MountShape < 4 ? appearance.MountShape :
                             appearance.MountShape - 4;
-                        GraphicsTexture? motif = ReadTexture(
+                        GraphicsTexture? mountTexture = ReadTexture(
                             MirProfile.Mir2, mountLibrary, mountOrdinal * 640 +
                             GetMir2MountSourceIndex(action, direction, frame));
-                        frame2.Mount = motif is null ? null :
-                            new CharacterSpriteComponent(motif, null, 0, TextureEffect.DitheredShadowFill);
+                        spriteFrame.Mount = mountTexture is null ? null :
+                            new CharacterSpriteComponent(mountTexture, null, 0, TextureEffect.DitheredShadowFill);
                     }
-                    frames[index] = frame2;
+                    frames[index] = spriteFrame;
                 }
             }
         }
@@ -248,10 +248,10 @@ internal sealed class CharacterTextureCatalog : IDisposable
                         action is CharacterSpriteAction.MountedStanding or CharacterSpriteAction.MountedWalking or
                             CharacterSpriteAction.MountedRunning)
                     {
-                        int bodMotif = appearance.MountShape * 5000 + drawFrame;
-                        GraphicsTexture? motif = ReadTexture(MirProfile.Mir3, "Horse", bodMotif);
-                        spriteFrame.Mount = motif is null ? null : new CharacterSpriteComponent(
-                            motif, null, 0, TextureEffect.None);
+                        int mountIndex = appearance.MountShape * 5000 + drawFrame;
+                        GraphicsTexture? mountTexture = ReadTexture(MirProfile.Mir3, "Horse", mountIndex);
+                        spriteFrame.Mount = mountTexture is null ? null : new CharacterSpriteComponent(
+                            mountTexture, null, 0, TextureEffect.None);
                     }
                     frames[index] = spriteFrame;
                 }
@@ -609,9 +609,9 @@ internal sealed class CharacterTextureCatalog : IDisposable
     {
         // Dead holds the last of four death frames; Revive plays the death frames backwards, 3
         // down to 0.
-        int colunFrame = action == CharacterSpriteAction.Dead ? 3 :
+        int actionFrame = action == CharacterSpriteAction.Dead ? 3 :
             action == CharacterSpriteAction.Revive ? 3 - frame : frame;
-        int colunStyle = action switch
+        int actionStart = action switch
         {
             CharacterSpriteAction.Standing => 0,
             CharacterSpriteAction.CombatStance => 192,
@@ -640,7 +640,7 @@ internal sealed class CharacterTextureCatalog : IDisposable
             CharacterSpriteAction.Harvest => 2,
             _ => 8
         };
-        return colunStyle + direction * directionStride + colunFrame;
+        return actionStart + direction * directionStride + actionFrame;
     }
 
     private static int GetMir2MountSourceIndex(CharacterSpriteAction action,
@@ -659,13 +659,13 @@ internal sealed class CharacterTextureCatalog : IDisposable
             group, CharacterSpriteAction.Die);
         // Dead and Revive use the group's Die frame count, so the held and reversed frames follow
         // the group's own death length.
-        int colunFrame = action switch
+        int actionFrame = action switch
         {
             CharacterSpriteAction.Dead => dieFrames - 1,
             CharacterSpriteAction.Revive => dieFrames - 1 - frame,
             _ => frame
         };
-        int colunStyle = action switch
+        int actionStart = action switch
         {
             CharacterSpriteAction.Standing => 0,
             CharacterSpriteAction.CombatStance => 400,
@@ -688,7 +688,7 @@ internal sealed class CharacterTextureCatalog : IDisposable
             _ => throw new ArgumentOutOfRangeException(nameof(action))
         };
         // Example: Struck, direction 2, frame 4: 1840 + 20 + 4 = 1864.
-        return colunStyle + direction * 10 + colunFrame;
+        return actionStart + direction * 10 + actionFrame;
     }
 
     /// <summary>
