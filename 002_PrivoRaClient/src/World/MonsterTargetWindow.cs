@@ -321,7 +321,7 @@ internal sealed class MonsterTargetWindow : GameFloatingWindow, IDisposable
 
     private void DrawStats(UiRasterizer renderer, RectangleF bounds, Stats stats, InterfacePalette palette)
     {
-        (string Label, string Value)[] defuseRows =
+        (string Label, string Value)[] defenceRows =
         [
             ("AC", FormatRange(stats, StatType.MinAC, StatType.MaxAC)),
             ("AMC", FormatRange(stats, StatType.MinAMC, StatType.MaxAMC)),
@@ -330,14 +330,14 @@ internal sealed class MonsterTargetWindow : GameFloatingWindow, IDisposable
         // The three defence ranges share the inner width equally: (264 - 16) / 3 gives about 82.7
         // pixels each.
         float columnWidth = (bounds.Width - 2F * HeaderInset) / 3F;
-        for (int index = 0; index < defuseRows.Length; index++)
+        for (int index = 0; index < defenceRows.Length; index++)
         {
             var row = new RectangleF(
                 bounds.Left + HeaderInset + index * columnWidth,
                 bounds.Top + 65F,
                 columnWidth,
                 20F);
-            renderer.Text($"{defuseRows[index].Label}  {defuseRows[index].Value}", row, _defenceStyle, palette.Text);
+            renderer.Text($"{defenceRows[index].Label}  {defenceRows[index].Value}", row, _defenceStyle, palette.Text);
         }
 
         for (int index = 0; index < Elements.Length; index++)
