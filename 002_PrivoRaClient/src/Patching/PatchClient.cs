@@ -357,7 +357,7 @@ internal sealed class PatchClient : IDisposable
 
 				if (stageComplete)
 				{
-					using var finalation = InstallationUpdate.Enter(_root);
+					using var installationLock = InstallationUpdate.Enter(_root);
 					PublishReadyState(programManifest, PatchState.Load(_stagedStatePath));
 				}
 			}
@@ -657,7 +657,7 @@ internal sealed class PatchClient : IDisposable
 			throw new InvalidDataException($"Downloaded '{entry.FileName}' failed its checksum.");
 		}
 
-		using var finalation = InstallationUpdate.Enter(_root);
+		using var installationLock = InstallationUpdate.Enter(_root);
 		if (PatchState.Load(Path.Combine(_root, WorkDirectoryName, "ActiveManifest.bin")).Matches(entry)
 			&& (!entry.IsProgramFile || InstallationUpdate.Read(_root) is not { Completed: false }))
 		{
