@@ -7,7 +7,7 @@ namespace PrivoRa.Client.Audio;
 /// <summary>Lazily loaded native audio sets, one per exact monster presentation.</summary>
 internal sealed class MonsterAudioCatalog : IDisposable
 {
-    private string _sound;
+    private string _soundDirectory;
     private readonly Dictionary<MonsterAudioPresentationKey, MonsterAudioSet> _sets;
     private readonly Dictionary<string, RuntimeAudioLibrary> _libraries;
     private readonly HashSet<MonsterAudioPresentationKey> _failedSets;
@@ -15,7 +15,7 @@ internal sealed class MonsterAudioCatalog : IDisposable
 
     public MonsterAudioCatalog(string soundDirectory)
     {
-        _sound = soundDirectory;
+        _soundDirectory = soundDirectory;
         _sets = [];
         _libraries = new Dictionary<string, RuntimeAudioLibrary>(StringComparer.OrdinalIgnoreCase);
         _failedSets = [];
@@ -45,7 +45,7 @@ internal sealed class MonsterAudioCatalog : IDisposable
         }
         catch (Exception exception) when (PresentationAssetRecovery.IsRecoverable(exception))
         {
-            PresentationAssetRecovery.Log(exception, Path.Combine(_sound, presentation.LibraryPath));
+            PresentationAssetRecovery.Log(exception, Path.Combine(_soundDirectory, presentation.LibraryPath));
             cached = new MonsterAudioSet(new Dictionary<MonsterAudioAction, RuntimeAudio>());
             // Only the first failure per key counts; the recorded revision is the oldest one seen
             // across all failed sets, so any newer install triggers a retry.
@@ -89,7 +89,7 @@ internal sealed class MonsterAudioCatalog : IDisposable
     private RuntimeAudioLibrary GetLibrary(string libraryPath)
     {
         if (_libraries.TryGetValue(libraryPath, out RuntimeAudioLibrary? library)) return library;
-        string path = Path.Combine(_sound, libraryPath);
+        string path = Path.Combine(_soundDirectory, libraryPath);
         library = RuntimeAudioLibrary.Open(path);
         _libraries.Add(libraryPath, library);
         return library;
