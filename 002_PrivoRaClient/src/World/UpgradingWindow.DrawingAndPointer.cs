@@ -106,7 +106,7 @@ internal sealed partial class UpgradingWindow : GameFloatingWindow, IDisposable
     /// layout.
     /// </summary>
     private InventoryItemSnapshot[] VisibleWeapons() =>
-        Weapons().Skip(_page * 6).Take(6).ToArray();
+        Weapons().Skip(_page * WeaponsPerPage).Take(WeaponsPerPage).ToArray();
 
     /// <summary>
     /// Places a rectangle given in content coordinates. In left-to-right layout x is measured from
@@ -416,7 +416,7 @@ internal sealed partial class UpgradingWindow : GameFloatingWindow, IDisposable
         // Clamps the page to the last page that holds any eligible item: with 13 items, (13 - 1) /
         // 6 = 2, so pages 0 to 2. With no items the upper bound is 0. Scrolling up (positive
         // delta) moves to the previous page.
-        _page = Math.Clamp(_page - Math.Sign(delta), 0, Math.Max(0, Weapons().Count() - 1) / 6);
+        _page = Math.Clamp(_page - Math.Sign(delta), 0, Math.Max(0, Weapons().Count() - 1) / WeaponsPerPage);
         RefreshInventory();
         Invalidate();
         return true;

@@ -17,7 +17,7 @@ internal sealed partial class UpgradingWindow : GameFloatingWindow, IDisposable
     /// </summary>
     private void RefreshInventory()
     {
-        _page = Math.Clamp(_page, 0, Math.Max(0, Weapons().Count() - 1) / 6);
+        _page = Math.Clamp(_page, 0, Math.Max(0, Weapons().Count() - 1) / WeaponsPerPage);
         MirProfile profile = SelectedWeapon is { } selected ? _inventory.GetDefinition(selected.ItemDefinitionId).Profile : _inventory.BeltProfile;
         _oreOwned = OwnedMaterial(OreDefinition(profile));
         _refinerOwned = OwnedMaterial(RefinerOreDefinition(profile));

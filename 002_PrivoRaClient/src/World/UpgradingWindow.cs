@@ -112,7 +112,7 @@ internal sealed partial class UpgradingWindow : GameFloatingWindow, IDisposable
     /// Quantities are summed as long and capped at int.MaxValue so large stacks cannot overflow the
     /// count. A General profile on either side matches any profile.
     /// </summary>
-    private int Owned(ItemSubType type, MirProfile profile) => (int)Math.Min(2147483647L, _inventory.Items.Where(item => _inventory.GetDefinition(item.ItemDefinitionId) is var definition && definition.Type == ItemType.Material && definition.SubType == type && (profile == ItemProfile.Standard || definition.Profile == ItemProfile.Standard || definition.Profile == profile)).Sum(item => (long)item.Amount));
+    private int Owned(ItemSubType type, MirProfile profile) => (int)Math.Min(int.MaxValue, _inventory.Items.Where(item => _inventory.GetDefinition(item.ItemDefinitionId) is var definition && definition.Type == ItemType.Material && definition.SubType == type && (profile == ItemProfile.Standard || definition.Profile == ItemProfile.Standard || definition.Profile == profile)).Sum(item => (long)item.Amount));
     private void UpdateFragmentText() => _fragmentEditor.SetText(_fragmentSlider.Value.ToString(CultureInfo.InvariantCulture));
     private void RefreshUpgradeControls()
     {
