@@ -451,7 +451,7 @@ internal sealed class WizardAutoPlaySelector
                 .ThenBy(centre => GetDistance(_user.Location, centre))
                 .ThenBy(centre => centre.Y)
                 .ThenBy(centre => centre.X)
-                .Take(96)
+                .Take(MaximumDamageCentres)
                 .ToArray();
             foreach (var centre in centres)
             {
@@ -530,7 +530,7 @@ internal sealed class WizardAutoPlaySelector
                 .ThenBy(centre => GetDistance(_user.Location, centre))
                 .ThenBy(centre => centre.Y)
                 .ThenBy(centre => centre.X)
-                .Take(staged ? MaximumDistributionSupport / 3 : 96)
+                .Take(staged ? MaximumDistributionSupport / 3 : MaximumDamageCentres)
                 .ToArray();
 
             foreach (var centre in centres)
@@ -1720,7 +1720,7 @@ internal sealed class WizardAutoPlaySelector
     /// </summary>
     private static IReadOnlyDictionary<int, double> Compress(IReadOnlyDictionary<int, double> source)
     {
-        if (source.Count <= 96)
+        if (source.Count <= MaximumDistributionSupport)
             return source;
 
         var values = source.OrderBy(static entry => entry.Key).ToArray();
@@ -1730,7 +1730,7 @@ internal sealed class WizardAutoPlaySelector
             // Each chunk is sized from the entries still left and the output slots still free. For
             // example, 200 keys give chunks of ceil(200/96)=3 first, and the chunks shrink as
             // slots fill, so the output never exceeds 96 entries.
-            var end = Math.Min(values.Length, start + (int)Math.Ceiling((values.Length - start) / (double)(96 - output.Count)));
+            var end = Math.Min(values.Length, start + (int)Math.Ceiling((values.Length - start) / (double)(MaximumDistributionSupport - output.Count)));
             var probability = 0d;
             var weighted = 0d;
             for (var index = start; index < end; index++)
