@@ -132,7 +132,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         _monsterSelfEffects.Add(Mir3MonsterImage.BlackFoxman, LoadZirconMonsterEffect(graphicsDevice, monMagic, "MonMagic", 361, 9, 100, null,
             null, TextureBlend.ScaledAdditive, BlendOpacity));
         _monsterTargetEffects.Add(Mir3MonsterImage.Yob, LoadZirconMonsterEffect(graphicsDevice, monMagicEx, "MonMagicEx", 1890, 6, 100,
-            ElementLight(30, LeftGuardFireBallPerCellMilliseconds, CombatElement.Dark), null, TextureBlend.ScaledAdditive, BlendOpacity));
+            ElementLight(30, 50, CombatElement.Dark), null, TextureBlend.ScaledAdditive, BlendOpacity));
         _monsterTargetEffects.Add(Mir3MonsterImage.CarnivalBoss, LoadZirconMonsterEffect(graphicsDevice, monMagic, "MonMagic", 2230, 6, 100,
             null, null, TextureBlend.Alpha, 1f));
         LoadZirconMonsterSelfDirectional(graphicsDevice, monMagicEx, "MonMagicEx", Mir3MonsterImage.ZumaArcherFlag, 0, 6, 10, 100,
@@ -146,7 +146,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         LoadZirconMonsterSelfDirectional(graphicsDevice, monMagic, "MonMagic", Mir3MonsterImage.OmaMage, 520, 7, 10, 100,
             ElementLight(20, 40, CombatElement.Fire), null);
         LoadZirconMonsterSelfDirectional(graphicsDevice, monMagic, "MonMagic", Mir3MonsterImage.OmaFighter, 440, 6, 10, 100,
-            ElementLight(LeftGuardFireBallPerCellMilliseconds, 80, CombatElement.Lightning), null);
+            ElementLight(50, 80, CombatElement.Lightning), null);
         LoadZirconMonsterSelfDirectional(graphicsDevice, monMagicEx2, "MonMagicEx2", Mir3MonsterImage.OmaFighter2, 990, 9, 10, 70,
             ElementLight(10, 35, CombatElement.Wind), null);
         // OmaFighter2 is loaded a second time from a different image block, with the trailing flag
@@ -158,7 +158,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
         // light.
         _archLichRangeCasts = LoadZirconDirectionalEffect(graphicsDevice, monMagicEx, "MonMagicEx", 1470, 6, 8, 10, TextureBlend.Additive, BlendOpacity);
         _archLichRangeProjectiles = LoadZirconDirectionalEffect(graphicsDevice, libraries.Magic, "Magic", 420, 5, 16, 10, TextureBlend.Additive, BlendOpacity,
-            ElementLight(30, LeftGuardFireBallPerCellMilliseconds, CombatElement.Fire));
+            ElementLight(30, 50, CombatElement.Fire));
         _archLichSummons = LoadZirconDirectionalEffect(graphicsDevice, monMagicEx, "MonMagicEx", 1390, 6, 8, 10, TextureBlend.Additive, BlendOpacity);
         // The directional projectile goes into _projectiles16, and the Explosion-section image at
         // the same index 41 is its impact on the target.

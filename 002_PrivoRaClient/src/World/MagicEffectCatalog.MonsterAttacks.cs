@@ -415,7 +415,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                 int guardDistance = Math.Max(
                     Math.Abs(targetLocation.X - attackerLocation.X),
                     Math.Abs(targetLocation.Y - attackerLocation.Y));
-                long boltTimestamp = timestamp + ToStopwatchTicks(400);
+                long boltTimestamp = timestamp + ToStopwatchTicks(LeftGuardFireBallLaunchMilliseconds);
                 // Checked multiplication throws on overflow instead of producing a negative travel
                 // time. Distance 0 is treated as 1, so the travel time is at least one cell.
                 int guardTravel = checked(Math.Max(1, guardDistance) * LeftGuardFireBallPerCellMilliseconds);
@@ -525,7 +525,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                 if (targetObjectId <= 0)
                     return;
 
-                long strikeTimestamp = timestamp + ToStopwatchTicks(400);
+                long strikeTimestamp = timestamp + ToStopwatchTicks(RedThunderZumaStrikeMilliseconds);
                 // Picks one of the bolt variants at random for each strike; the list must not be
                 // empty, or Next(0) returns 0 and the indexer throws.
                 Add(
