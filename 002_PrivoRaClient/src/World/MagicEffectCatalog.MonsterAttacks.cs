@@ -237,7 +237,7 @@ internal sealed partial class MagicEffectCatalog : IDisposable
             // Travel time grows with Chebyshev distance, and the max below keeps it at least 1 ms
             // when attacker and target share a cell, so the impact never lands before the release.
             int travel = distance * LeftGuardFireBallPerCellMilliseconds;
-            int frame = Math.Max(1, travel);
+            int travelMilliseconds = Math.Max(1, travel);
             // Only FoxFireBall tracks the target object; other fox balls fly to the fixed target
             // cell. The flag after the travel time is set only for FoxIceBall.
             Add(
@@ -247,11 +247,11 @@ internal sealed partial class MagicEffectCatalog : IDisposable
                 targetLocation,
                 attackerLocation,
                 releaseTimestamp,
-                frame,
+                travelMilliseconds,
                 true,
                 attackMagic == MagicType.FoxIceBall,
                 true);
-            long impactTimestamp = releaseTimestamp + ToStopwatchTicks(frame);
+            long impactTimestamp = releaseTimestamp + ToStopwatchTicks(travelMilliseconds);
             // The impact follows the target only for FoxFireBall, matching the projectile's
             // tracking above.
             bool impactAtTarget = attackMagic == MagicType.FoxFireBall;
