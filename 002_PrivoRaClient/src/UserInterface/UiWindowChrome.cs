@@ -56,7 +56,7 @@ internal static class UiWindowChrome
         renderer.Fill(new(bounds.Left + 2f, bounds.Bottom - DialogFooterHeight, bounds.Width - 4f, 70f), opaque.Field);
         // The divider's width reuses DialogTitleHeight (48), which equals twice the 24 left
         // offset, so the line is centred with 24 on each side.
-        renderer.Fill(new(bounds.Left + 24f, bounds.Bottom - DialogFooterHeight, bounds.Width - DialogTitleHeight, 1f), opaque.FieldBorder);
+        renderer.Fill(new(bounds.Left + DialogPadding, bounds.Bottom - DialogFooterHeight, bounds.Width - DialogTitleHeight, 1f), opaque.FieldBorder);
     }
 
     public static RectangleF GetTitleBounds(RectangleF bounds, float titleHeight)

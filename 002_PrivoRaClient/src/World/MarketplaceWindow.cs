@@ -132,7 +132,7 @@ internal sealed class MarketplaceWindow : GameFloatingWindow, IDisposable
             _foregroundCache.Invalidate,
             cellSize: ListRowHeight);
         _quantityEditor.SetText("1");
-        _priceEditor.SetText(((long)1).ToString());
+        _priceEditor.SetText("1");
         _itemSearchInput = CreateTextBox(_itemSearchEditor, textInput, 80);
         _sellerSearchInput = CreateTextBox(_sellerSearchEditor, textInput, 20);
         _quantityInput = CreateTextBox(_quantityEditor, textInput, 10);
