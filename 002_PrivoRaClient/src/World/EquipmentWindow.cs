@@ -7,8 +7,6 @@ using PrivoRa.Shared.Networking;
 using Vortice.DirectWrite;
 using Vortice.Mathematics;
 using CombatElement = PrivoRa.Shared.World.CombatElement;
-using Point = System.Drawing.PointF;
-using Rectangle = System.Drawing.RectangleF;
 
 namespace PrivoRa.Client.World;
 
@@ -169,7 +167,7 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
         // Ametrine palette regardless of the interface theme passed in.
         palette = InterfacePalette.Ametrine;
         ArrangeWindow(viewport);
-        Rectangle bounds = Bounds;
+        RectangleF bounds = Bounds;
         // Controls are re-arranged every frame after ArrangeWindow, because tab and button
         // positions are absolute and go stale as soon as the window is moved.
         ArrangeControls(bounds);
@@ -220,7 +218,7 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
     protected override UiFlowDirection CloseButtonFlowDirection => _language.FlowDirection;
     protected override void InvalidateChrome() => _foreground.Invalidate();
 
-    protected override void OnLeftPointerDown(Point point)
+    protected override void OnLeftPointerDown(PointF point)
     {
         ArrangeControls(Bounds);
         if (_tabs.Contains(point))
@@ -257,7 +255,7 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
             BeginWindowInteraction(point);
     }
 
-    protected override void OnRightPointerDown(Point point)
+    protected override void OnRightPointerDown(PointF point)
     {
         if (_readOnly || (CharacterWindowTab)_tabs.Selected != CharacterWindowTab.Character)
             return;
@@ -272,7 +270,7 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
         }
     }
 
-    protected override void OnMiddlePointerDown(Point point)
+    protected override void OnMiddlePointerDown(PointF point)
     {
         if (_readOnly || (CharacterWindowTab)_tabs.Selected != CharacterWindowTab.Character)
             return;
@@ -284,7 +282,7 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
             PendingItemLockChange = new ItemLockChangeMessage(item.Id, !item.IsLocked);
     }
 
-    protected override void OnPointerMove(Point point)
+    protected override void OnPointerMove(PointF point)
     {
         ArrangeControls(Bounds);
         if (_tabs.PointerMove(point))
@@ -392,7 +390,7 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
         _background.Dispose();
     }
 
-    private void DrawBackground(UiRasterizer renderer, Rectangle bounds, InterfacePalette palette)
+    private void DrawBackground(UiRasterizer renderer, RectangleF bounds, InterfacePalette palette)
     {
         UiWindowChrome.DrawArtworkHeading(renderer, Bounds, palette);
         renderer.Text(
@@ -406,7 +404,7 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
 
         foreach (EquipmentSlotPlacement placement in _placements)
         {
-            Rectangle cell = GetCellBounds(bounds, placement);
+            RectangleF cell = GetCellBounds(bounds, placement);
             ItemPresentation.DrawCellBackground(renderer, cell, palette);
         }
     }
@@ -430,7 +428,7 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
                 continue;
             }
 
-            Rectangle icon = ItemPresentation.GetCellIconBounds(
+            RectangleF icon = ItemPresentation.GetCellIconBounds(
                 GetCellBounds(Bounds, placement), texture.Width, texture.Height);
             if (hasItem)
                 graphicsDevice.DrawTexture(texture, icon, viewport);
@@ -443,18 +441,18 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
     private void DrawElementIcons(
         GraphicsDevice graphicsDevice,
         UiViewport viewport,
-        Rectangle bounds,
+        RectangleF bounds,
         Stats stats,
         float tableTop,
         bool includeResistance)
     {
-        Rectangle content = GetPreviewBounds(bounds);
+        RectangleF content = GetPreviewBounds(bounds);
         for (int i = 0; i < Elements.Length; i++)
         {
             if (!_elementIcons.TryGet(Elements[i], out GraphicsTexture icon))
                 continue;
-            Rectangle row = GetElementRowBounds(content, tableTop, i);
-            Rectangle destination = new(row.Left + 3F,
+            RectangleF row = GetElementRowBounds(content, tableTop, i);
+            RectangleF destination = new(row.Left + 3F,
                 row.Top + (row.Height - icon.Height) / 2F, icon.Width, icon.Height);
             int attack = stats[ElementAttackStats[i]];
             int value = includeResistance ? stats[ElementResistanceStats[i]] : 0;
@@ -464,7 +462,7 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
         }
     }
 
-    private void DrawForeground(UiRasterizer renderer, Rectangle bounds, InterfacePalette palette)
+    private void DrawForeground(UiRasterizer renderer, RectangleF bounds, InterfacePalette palette)
     {
         DrawCloseButton(renderer, _language.FlowDirection, _titleStyle,
             palette, true);
@@ -481,7 +479,7 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
         }
         foreach (EquipmentSlotPlacement placement in _placements)
         {
-            Rectangle cell = GetCellBounds(bounds, placement);
+            RectangleF cell = GetCellBounds(bounds, placement);
             bool hasItem = _inventory.TryGetEquipment(placement.Slot,
                 out EquipmentItemSnapshot item);
             if (hasItem)
@@ -510,16 +508,16 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
         }
     }
 
-    private void DrawHermit(UiRasterizer renderer, Rectangle bounds, InterfacePalette palette)
+    private void DrawHermit(UiRasterizer renderer, RectangleF bounds, InterfacePalette palette)
     {
-        Rectangle content = GetPreviewBounds(bounds);
+        RectangleF content = GetPreviewBounds(bounds);
         renderer.Text(_language.HermitPointBalance(_user.HermitSpentPoints, _user.HermitUnspentPoints),
-            new Rectangle(content.Left, content.Top + 2F, content.Width, CompactStatRowHeight),
+            new RectangleF(content.Left, content.Top + 2F, content.Width, CompactStatRowHeight),
             _statLabelStyle, palette.Text);
         // Below level 40 the second line shows the unlock requirement in place of the bonus
         // heading.
         renderer.Text(_user.Level < 40 ? _language.HermitUnlocksAtLevel40 : _language.HermitBonusTitle,
-            new Rectangle(content.Left, content.Top + ElementTableRowHeight, content.Width, CompactStatRowHeight),
+            new RectangleF(content.Left, content.Top + ElementTableRowHeight, content.Width, CompactStatRowHeight),
             _statLabelStyle, palette.MutedText);
 
         Stats stats = _user.HermitStats;
@@ -543,11 +541,11 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
 
     private void DrawStats(
         UiRasterizer renderer,
-        Rectangle bounds,
+        RectangleF bounds,
         InterfacePalette palette)
     {
         Stats stats = _user.Stats;
-        Rectangle content = GetPreviewBounds(bounds);
+        RectangleF content = GetPreviewBounds(bounds);
 
         float top = content.Top + 6F;
         DrawTwoStatRow(renderer, palette, content, top,
@@ -578,7 +576,7 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
     private void DrawTwoStatRow(
         UiRasterizer renderer,
         InterfacePalette palette,
-        Rectangle content,
+        RectangleF content,
         float top,
         StatRow left,
         StatRow right)
@@ -586,25 +584,25 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
         // Each half loses 8 on its inner side, leaving a 16 gap between the left and right stat.
         float half = content.Width / 2F;
         DrawInlineStat(renderer, palette,
-            new Rectangle(content.Left, top, half - 8F, CompactStatRowHeight), left);
+            new RectangleF(content.Left, top, half - 8F, CompactStatRowHeight), left);
         DrawInlineStat(renderer, palette,
-            new Rectangle(content.Left + half + 8F, top, half - 8F, CompactStatRowHeight), right);
+            new RectangleF(content.Left + half + 8F, top, half - 8F, CompactStatRowHeight), right);
     }
 
     private void DrawRightStatRow(UiRasterizer renderer, InterfacePalette palette,
-        Rectangle content, float top, StatRow right)
+        RectangleF content, float top, StatRow right)
     {
         // Occupies only the right half, so a lone stat lines up under the right column of the
         // two-stat rows above it.
         float half = content.Width / 2F;
         DrawInlineStat(renderer, palette,
-            new Rectangle(content.Left + half + 8F, top, half - 8F, CompactStatRowHeight), right);
+            new RectangleF(content.Left + half + 8F, top, half - 8F, CompactStatRowHeight), right);
     }
 
     private void DrawInlineStat(
         UiRasterizer renderer,
         InterfacePalette palette,
-        Rectangle bounds,
+        RectangleF bounds,
         StatRow row)
     {
         renderer.Text(row.Label, bounds, _statLabelStyle, palette.MutedText);
@@ -616,7 +614,7 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
     private void DrawElementTable(
         UiRasterizer renderer,
         InterfacePalette palette,
-        Rectangle content,
+        RectangleF content,
         Stats stats,
         float tableTop,
         bool includeResistance)
@@ -625,7 +623,7 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
         // Name column plus one attack column on the Hermit page, or plus attack, advantage and
         // disadvantage columns on the Stats page.
         int valueColumns = includeResistance ? 3 : 1;
-        renderer.Fill(new Rectangle(content.Left, top, content.Width, 1F), palette.FieldBorder);
+        renderer.Fill(new RectangleF(content.Left, top, content.Width, 1F), palette.FieldBorder);
         renderer.Text(_language.ElementColumnTitle,
             GetElementColumnBounds(content, top, ElementTableHeaderHeight, 0, valueColumns),
             _tabStyle, palette.MutedText);
@@ -641,14 +639,14 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
                 GetElementColumnBounds(content, top, ElementTableHeaderHeight, 3, valueColumns),
                 _tabStyle, palette.MutedText);
         }
-        renderer.Fill(new Rectangle(content.Left, top + ElementTableHeaderHeight - 1F,
+        renderer.Fill(new RectangleF(content.Left, top + ElementTableHeaderHeight - 1F,
             content.Width, 1F), palette.FieldBorder);
 
         for (int i = 0; i < Elements.Length; i++)
         {
-            Rectangle row = GetElementRowBounds(content, tableTop, i);
+            RectangleF row = GetElementRowBounds(content, tableTop, i);
             renderer.Text(_language.ElementDisplayName(Elements[i]),
-                new Rectangle(row.Left + 29F, row.Top, 83F, row.Height),
+                new RectangleF(row.Left + 29F, row.Top, 83F, row.Height),
                 _statLabelStyle, palette.Text);
             int attack = stats[ElementAttackStats[i]];
             DrawElementValue(renderer, palette,
@@ -672,7 +670,7 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
     private void DrawElementValue(
         UiRasterizer renderer,
         InterfacePalette palette,
-        Rectangle bounds,
+        RectangleF bounds,
         int value,
         Color4 activeColour)
         => renderer.Text(FormatSigned(value), bounds, _tabStyle,
@@ -697,8 +695,8 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
     /// Row i starts below the 22-high header. For example, row 2 of the Stats table starts 168 + 22
     /// + 2 * 24 = 238 below the content top.
     /// </summary>
-    private static Rectangle GetElementRowBounds(
-        Rectangle content,
+    private static RectangleF GetElementRowBounds(
+        RectangleF content,
         float tableTop,
         int index)
         => new(content.Left,
@@ -708,40 +706,40 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
 
     private readonly record struct StatRow(string Label, string Value);
 
-    private static Rectangle GetElementColumnBounds(
-        Rectangle content,
+    private static RectangleF GetElementColumnBounds(
+        RectangleF content,
         float top,
         float height,
         int column,
         int valueColumns)
     {
         if (column == 0)
-            return new Rectangle(content.Left, top, ElementNameColumnWidth, height);
+            return new RectangleF(content.Left, top, ElementNameColumnWidth, height);
         // Value columns split what the 112-wide name column leaves. For instance, a 295-wide
         // content area with 3 value columns gives (295 - 112) / 3 = 61 per column.
         float width = (content.Width - ElementNameColumnWidth) / valueColumns;
-        return new Rectangle(content.Left + ElementNameColumnWidth
+        return new RectangleF(content.Left + ElementNameColumnWidth
             + (column - 1) * width, top, width, height);
     }
 
-    private void ArrangeControls(Rectangle bounds)
+    private void ArrangeControls(RectangleF bounds)
     {
-        _tabs.Arrange(new Rectangle(bounds.Left + ContentInset, bounds.Top + TabTop,
+        _tabs.Arrange(new RectangleF(bounds.Left + ContentInset, bounds.Top + TabTop,
             WindowWidth - ContentInset * 2F, _tabs.DesiredSize.Height), _language.FlowDirection);
         ArrangeHermitControls(GetPreviewBounds(bounds));
     }
 
-    private void ArrangeHermitControls(Rectangle content)
+    private void ArrangeHermitControls(RectangleF content)
     {
         _hermitRerollButton.Text = _language.HermitAutoReroll;
         // The reroll button is shown disabled in read-only mode, and PressHermitControl also
         // refuses presses, so a read-only window can never queue a reroll.
         _hermitRerollButton.IsEnabled = !_readOnly;
-        _hermitRerollButton.Arrange(new Rectangle(content.Left, content.Bottom - 28F,
+        _hermitRerollButton.Arrange(new RectangleF(content.Left, content.Bottom - 28F,
             content.Width, 28F), _language.FlowDirection);
     }
 
-    private bool PressHermitControl(Point point)
+    private bool PressHermitControl(PointF point)
     {
         if (_readOnly)
             return false;
@@ -756,7 +754,7 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
         return false;
     }
 
-    private void UpdateHermitHover(Point point)
+    private void UpdateHermitHover(PointF point)
     {
         if (SetHovered(_hermitRerollButton, _hermitRerollButton.Contains(point)))
             _foreground.Invalidate();
@@ -778,7 +776,7 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
         _hermitRerollButton.IsPressed = false;
     }
 
-    private EquipmentSlot GetSlot(Point point)
+    private EquipmentSlot GetSlot(PointF point)
     {
         // Slots exist only on the Character tab, so other tabs always report None even where cells
         // would lie.
@@ -797,11 +795,11 @@ internal sealed class EquipmentWindow : GameFloatingWindow, IDisposable
     /// The content area has the paper doll's fixed preview size at a fixed offset, so every tab's
     /// layout is independent of the window size.
     /// </summary>
-    private static Rectangle GetPreviewBounds(Rectangle bounds)
+    private static RectangleF GetPreviewBounds(RectangleF bounds)
         => new(bounds.Left + ContentInset, bounds.Top + PreviewTop,
             EquipmentPaperDoll.PreviewSize.Width, EquipmentPaperDoll.PreviewSize.Height);
 
-    private static Rectangle GetCellBounds(Rectangle bounds, EquipmentSlotPlacement placement)
+    private static RectangleF GetCellBounds(RectangleF bounds, EquipmentSlotPlacement placement)
         => EquipmentSlotLayout.GetCellBounds(GetPreviewBounds(bounds), placement);
 
     private void DisposeStyles()
