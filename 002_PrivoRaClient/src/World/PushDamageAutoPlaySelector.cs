@@ -1,5 +1,5 @@
 using System.Drawing;
-using ClientMap = PrivoRa.Client.World.Objects.UserObject;
+using ClientUser = PrivoRa.Client.World.Objects.UserObject;
 using ClientMonster = PrivoRa.Client.World.Objects.MonsterObject;
 using PrivoRa.Shared;
 using PrivoRa.Shared.Networking;
@@ -26,7 +26,7 @@ internal static class PushDamageAutoPlaySelector
     /// health and mana. With MaxHealth 5000 and cost 30, health must be at least 500 and above 150,
     /// and mana is checked the same way.
     /// </summary>
-    public static bool CanAfford(ClientMap user, MagicWindowEntry entry)
+    public static bool CanAfford(ClientUser user, MagicWindowEntry entry)
     {
         var cost = entry.Definition.GetManaCost(entry.Learned!.Value.Level);
         return entry.Definition.Type == MagicType.Mir3DragonRepulse
@@ -65,7 +65,7 @@ internal static class PushDamageAutoPlaySelector
     }
 
     public static PushDamageDecision? Select(
-        ClientMap user,
+        ClientUser user,
         ClientMonster target,
         MagicWindowEntry entry,
         IReadOnlyDictionary<Point, int> routeDistances,
