@@ -1035,7 +1035,7 @@ internal sealed class BestiaryWindow : GameFloatingWindow, IDisposable
             : _language.BestiaryMasterDropDetailsRequired;
         renderer.Text(quantity,
             new RectangleF(bounds.Left + 61f, bounds.Top + 31f, bounds.Width - cellSize - 29f, 19f), _smallStyle, palette.MutedText);
-        // Stackable items get no drop-filter or quick-sell buttons.
+        // Gold gets no drop-filter or quick-sell buttons.
         if (HasItemFilterState && drop.Item.SubType != ItemSubType.Gold)
         {
             var rule = GetDropRule(drop.Item.Id);
@@ -1366,7 +1366,7 @@ internal sealed class BestiaryWindow : GameFloatingWindow, IDisposable
     }
 
     /// <summary>
-    /// Stackables rank first. Equipment follows in the listed order, and any unlisted type goes
+    /// Gold ranks first. Equipment follows in the listed order, and any unlisted type goes
     /// last.
     /// </summary>
     private static int GetDropCategoryRank(ItemDefinition item)

@@ -125,8 +125,8 @@ public readonly record struct MailSnapshot(
         }
 
         bool hasAttachment = gold > 0 || items.Length > 0;
-        // An attachment (gold above zero or any item) requires a non-zero expiry, and a mail with
-        // no attachment requires the zero default; either mismatch is rejected.
+        // Only an empty mail (no gold and no items) expires: an attachment requires the zero
+        // default, and a mail with no attachment a non-zero expiry; either mismatch is rejected.
         if (hasAttachment != (expiryUtc == default))
         {
             throw new InvalidDataException("The mail expiry is inconsistent with its value.");
