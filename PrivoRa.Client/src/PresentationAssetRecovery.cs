@@ -18,8 +18,8 @@ internal static class PresentationAssetRecovery
     /// <summary>
     /// When the file that could not be found is named, that file is requested instead of the asset.
     /// </summary>
-    public static void Log(Exception exception, string asset) => PatchClient.Demand(
+    public static void Demand(Exception exception, string asset) => PatchClient.Demand(
         exception is FileNotFoundException { FileName: { } fileName } ? fileName : asset);
 
-    public static void LogMissing(string asset) => PatchClient.Demand(asset);
+    public static void DemandMissing(string asset) => PatchClient.Demand(asset);
 }

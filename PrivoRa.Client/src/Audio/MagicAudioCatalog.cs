@@ -37,7 +37,7 @@ internal static class MagicAudioCatalog
         {
             // The path is built the same way as in LoadCore, so the log names the file that failed
             // to load.
-            PresentationAssetRecovery.Log(ex, Path.Combine(soundDirectory, profile.ToString(), "Magic.maau"));
+            PresentationAssetRecovery.Demand(ex, Path.Combine(soundDirectory, profile.ToString(), "Magic.maau"));
             // The false flag marks this set as a fallback. The loaded paths in LoadCore pass true
             // instead.
             return new(new Dictionary<MagicType, RuntimeAudio>(), null, new Dictionary<(MagicType, MagicAudioCue), RuntimeAudio>(), false, loadRevision);
@@ -56,7 +56,7 @@ internal static class MagicAudioCatalog
         // false-flagged set as a failed load, without throwing.
         if (!File.Exists(path))
         {
-            PresentationAssetRecovery.LogMissing(path);
+            PresentationAssetRecovery.DemandMissing(path);
             return new(new Dictionary<MagicType, RuntimeAudio>(), null, new Dictionary<(MagicType, MagicAudioCue), RuntimeAudio>(), false, loadRevision);
         }
 

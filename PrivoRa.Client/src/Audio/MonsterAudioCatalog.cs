@@ -45,7 +45,7 @@ internal sealed class MonsterAudioCatalog : IDisposable
         }
         catch (Exception exception) when (PresentationAssetRecovery.IsRecoverable(exception))
         {
-            PresentationAssetRecovery.Log(exception, Path.Combine(_soundDirectory, presentation.LibraryPath));
+            PresentationAssetRecovery.Demand(exception, Path.Combine(_soundDirectory, presentation.LibraryPath));
             cached = new MonsterAudioSet(new Dictionary<MonsterAudioAction, RuntimeAudio>());
             // Only the first failure per key counts; the recorded revision is the oldest one seen
             // across all failed sets, so any newer install triggers a retry.

@@ -124,7 +124,7 @@ internal static class PlayerAudioCatalog
         }
         catch (Exception exception) when (PresentationAssetRecovery.IsRecoverable(exception))
         {
-            PresentationAssetRecovery.Log(exception, path);
+            PresentationAssetRecovery.Demand(exception, path);
         }
         return new PlayerAudioSet(audio, selectStep, selectAttack, struck, death, complete, observedInstalledRevision);
     }

@@ -56,7 +56,7 @@ internal sealed class InterfaceArtwork : IDisposable
         }
         catch (Exception exception) when (PresentationAssetRecovery.IsRecoverable(exception))
         {
-            PresentationAssetRecovery.Log(exception, _path);
+            PresentationAssetRecovery.Demand(exception, _path);
             // Stopwatch.Frequency is ticks per second, so this sets the next attempt five seconds
             // from now.
             _retries[index] = (PatchClient.InstalledRevision, System.Diagnostics.Stopwatch.GetTimestamp() + System.Diagnostics.Stopwatch.Frequency * 5);

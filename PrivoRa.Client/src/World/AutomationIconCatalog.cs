@@ -57,7 +57,7 @@ internal sealed class AutomationIconCatalog : IDisposable
 
                 if (!library.TryRead(index, out var image))
                 {
-                    PresentationAssetRecovery.LogMissing($"Automation.Icons/{index:D5} ({icon})");
+                    PresentationAssetRecovery.DemandMissing($"Automation.Icons/{index:D5} ({icon})");
                     complete = false;
                     continue;
                 }
@@ -67,7 +67,7 @@ internal sealed class AutomationIconCatalog : IDisposable
                 if (image.Width != IconSize || image.Height != IconSize)
                 {
                     complete = false;
-                    PresentationAssetRecovery.Log(
+                    PresentationAssetRecovery.Demand(
                         new InvalidDataException($"Automation icon Automation.Icons/{index:D5} ({icon}) must be {IconSize} by {IconSize} pixels."),
                         $"Automation.Icons/{index:D5} ({icon})");
                     continue;
@@ -81,7 +81,7 @@ internal sealed class AutomationIconCatalog : IDisposable
         }
         catch (Exception exception) when (PresentationAssetRecovery.IsRecoverable(exception))
         {
-            PresentationAssetRecovery.Log(exception, _path);
+            PresentationAssetRecovery.Demand(exception, _path);
         }
     }
 

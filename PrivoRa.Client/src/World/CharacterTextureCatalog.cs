@@ -342,7 +342,7 @@ internal sealed class CharacterTextureCatalog : IDisposable
         catch (Exception exception) when (
             PresentationAssetRecovery.IsRecoverable(exception))
         {
-            PresentationAssetRecovery.Log(
+            PresentationAssetRecovery.Demand(
                 exception, $"{profile} {libraryName}/{imageIndex:D5}");
             _missingTextures.Add(key);
             return null;
@@ -350,7 +350,7 @@ internal sealed class CharacterTextureCatalog : IDisposable
 
         if (!found)
         {
-            PresentationAssetRecovery.LogMissing(
+            PresentationAssetRecovery.DemandMissing(
                 $"{profile} {libraryName}/{imageIndex:D5}");
             _missingTextures.Add(key);
             return null;
@@ -391,7 +391,7 @@ internal sealed class CharacterTextureCatalog : IDisposable
         }
         catch (Exception exception) when (PresentationAssetRecovery.IsRecoverable(exception))
         {
-            PresentationAssetRecovery.Log(
+            PresentationAssetRecovery.Demand(
                 exception, $"{profile} {libraryName}/{imageIndex:D5} overlay");
             _missingOverlays.Add(key);
             return null;
@@ -421,7 +421,7 @@ internal sealed class CharacterTextureCatalog : IDisposable
         // the file again; the per-image miss set is what stops repeated checks.
         if (!File.Exists(path))
         {
-            PresentationAssetRecovery.LogMissing(path);
+            PresentationAssetRecovery.DemandMissing(path);
             library = null;
             return false;
         }
@@ -432,7 +432,7 @@ internal sealed class CharacterTextureCatalog : IDisposable
         catch (Exception exception) when (
             PresentationAssetRecovery.IsRecoverable(exception))
         {
-            PresentationAssetRecovery.Log(exception, path);
+            PresentationAssetRecovery.Demand(exception, path);
             library = null;
             return false;
         }

@@ -53,7 +53,7 @@ internal sealed class CombatEffectCatalog : IDisposable
             // Frees any textures already loaded for earlier elements or directions, so no partial
             // set of animations stays behind.
             Dispose();
-            PresentationAssetRecovery.Log(exception, library);
+            PresentationAssetRecovery.Demand(exception, library);
         }
         catch { Dispose(); throw; }
     }

@@ -62,7 +62,7 @@ internal sealed class ElementStatIconCatalog : IDisposable
                     : FirstElementIconIndex + (byte)element - 1;
                 if (!library.TryRead(index, out RuntimeImage image))
                 {
-                    PresentationAssetRecovery.LogMissing(
+                    PresentationAssetRecovery.DemandMissing(
                         $"{element} stat icon GameInter/{index:D5}");
                     complete = false;
                     continue;
@@ -77,7 +77,7 @@ internal sealed class ElementStatIconCatalog : IDisposable
         }
         catch (Exception ex) when (PresentationAssetRecovery.IsRecoverable(ex))
         {
-            PresentationAssetRecovery.Log(ex, _path);
+            PresentationAssetRecovery.Demand(ex, _path);
         }
     }
 

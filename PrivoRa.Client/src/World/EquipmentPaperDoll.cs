@@ -132,7 +132,7 @@ internal sealed class EquipmentPaperDoll : IDisposable
             // PatchClient.InstalledRevision moves past it; a patch installed during the attempt
             // still counts as newer.
             _failureRevision = loadRevision;
-            PresentationAssetRecovery.Log(exception,
+            PresentationAssetRecovery.Demand(exception,
                 $"{_appearance.Profile} equipment display libraries");
         }
         catch
@@ -191,7 +191,7 @@ internal sealed class EquipmentPaperDoll : IDisposable
             // Any recoverable image fault drops every library and cached texture, so the whole
             // doll is reloaded together on the next patch rather than drawn partially.
             _failureRevision = drawRevision;
-            PresentationAssetRecovery.Log(exception,
+            PresentationAssetRecovery.Demand(exception,
                 $"{_appearance.Profile} equipment display image");
         }
     }

@@ -44,7 +44,7 @@ internal sealed class LevelUpAnimation : IDisposable
                 if (!images.TryRead(imageIndex, out RuntimeImage? image))
                 {
                     HasRecoverableFailure = true;
-                    PresentationAssetRecovery.LogMissing($"{profile} level-up image {libraryName}/{imageIndex:D5}");
+                    PresentationAssetRecovery.DemandMissing($"{profile} level-up image {libraryName}/{imageIndex:D5}");
                     // The slot stays null; Draw skips it while the timeline still advances through
                     // that frame's 100 ms.
                     continue;
@@ -60,7 +60,7 @@ internal sealed class LevelUpAnimation : IDisposable
             foreach (GraphicsTexture? frame in _frames)
                 frame?.Dispose();
             Array.Clear(_frames);
-            PresentationAssetRecovery.Log(exception, libraryPath);
+            PresentationAssetRecovery.Demand(exception, libraryPath);
         }
         catch
         {

@@ -52,7 +52,7 @@ internal sealed class MagicIconCatalog : IDisposable
                 image.Width <= 0 || image.Height <= 0)
             {
                 _missing.Add(key);
-                PresentationAssetRecovery.LogMissing($"{profile} magic icon {(int)type}");
+                PresentationAssetRecovery.DemandMissing($"{profile} magic icon {(int)type}");
                 texture = null;
                 return false;
             }
@@ -64,7 +64,7 @@ internal sealed class MagicIconCatalog : IDisposable
         catch (Exception exception) when (PresentationAssetRecovery.IsRecoverable(exception))
         {
             _unavailableLibraries.Add(profile);
-            PresentationAssetRecovery.Log(exception, $"{profile} magic-icon library");
+            PresentationAssetRecovery.Demand(exception, $"{profile} magic-icon library");
             texture = null;
             return false;
         }
@@ -121,7 +121,7 @@ internal sealed class MagicIconCatalog : IDisposable
         if (!File.Exists(path))
         {
             _unavailableLibraries.Add(profile);
-            PresentationAssetRecovery.LogMissing(path);
+            PresentationAssetRecovery.DemandMissing(path);
             library = null;
             return false;
         }

@@ -82,7 +82,7 @@ internal sealed class MapIconCatalog : IDisposable
 				var index = (int)icon;
 				if (!library.TryRead(index, out var image))
 				{
-					PresentationAssetRecovery.LogMissing($"Map.Icons/{index:D5} ({icon})");
+					PresentationAssetRecovery.DemandMissing($"Map.Icons/{index:D5} ({icon})");
 					complete = false;
 					continue;
 				}
@@ -91,7 +91,7 @@ internal sealed class MapIconCatalog : IDisposable
 				if (image.Width != IconSize || image.Height != IconSize)
 				{
 					complete = false;
-					PresentationAssetRecovery.Log(new InvalidDataException(
+					PresentationAssetRecovery.Demand(new InvalidDataException(
 						$"Map icon Map.Icons/{index:D5} ({icon}) must be {IconSize} by {IconSize} pixels."),
 						$"Map.Icons/{index:D5} ({icon})");
 					continue;
@@ -104,7 +104,7 @@ internal sealed class MapIconCatalog : IDisposable
 		}
 		catch (Exception ex) when (PresentationAssetRecovery.IsRecoverable(ex))
 		{
-			PresentationAssetRecovery.Log(ex, _path);
+			PresentationAssetRecovery.Demand(ex, _path);
 		}
 	}
 

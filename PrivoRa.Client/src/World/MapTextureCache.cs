@@ -54,7 +54,7 @@ internal sealed class MapTextureCache : IDisposable
             ((ICollection<KeyValuePair<MapTextureKey, Lazy<RuntimeImage?>>>)_images).Remove(new(key, loader));
             _imageLastUsed.TryRemove(key, out _);
             _libraries.TryRemove((key.Profile, key.LibraryId), out _);
-            PresentationAssetRecovery.Log(exception, $"map image {key.LibraryId}:{key.ImageIndex}");
+            PresentationAssetRecovery.Demand(exception, $"map image {key.LibraryId}:{key.ImageIndex}");
             return null;
         }
         catch
@@ -147,14 +147,14 @@ internal sealed class MapTextureCache : IDisposable
         // The unsigned compare also rejects negative indexes, such as -1.
         if ((uint)key.ImageIndex >= (uint)library.Count)
         {
-            PresentationAssetRecovery.LogMissing($"map image {key.LibraryId}:{key.ImageIndex}");
+            PresentationAssetRecovery.DemandMissing($"map image {key.LibraryId}:{key.ImageIndex}");
             return null;
         }
 
         if (library.TryRead(key.ImageIndex, out RuntimeImage image))
             return image;
 
-        PresentationAssetRecovery.LogMissing($"map image {key.LibraryId}:{key.ImageIndex}");
+        PresentationAssetRecovery.DemandMissing($"map image {key.LibraryId}:{key.ImageIndex}");
         return null;
     }
 

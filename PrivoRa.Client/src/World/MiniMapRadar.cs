@@ -594,7 +594,7 @@ internal sealed class MiniMapRadar : GameFloatingWindow, IDisposable
         string path = MapAssetPaths.GetMiniMapLibraryPath(dataDirectory, history.Profile);
         if (!File.Exists(path))
         {
-            PresentationAssetRecovery.LogMissing(path);
+            PresentationAssetRecovery.DemandMissing(path);
             return null;
         }
         try
@@ -611,11 +611,11 @@ internal sealed class MiniMapRadar : GameFloatingWindow, IDisposable
             {
                 return graphicsDevice.CreateTexture(image);
             }
-            PresentationAssetRecovery.LogMissing($"{history.Profile} minimap image '{history.FileName}'");
+            PresentationAssetRecovery.DemandMissing($"{history.Profile} minimap image '{history.FileName}'");
         }
         catch (Exception exception) when (PresentationAssetRecovery.IsRecoverable(exception))
         {
-            PresentationAssetRecovery.Log(exception, $"{history.Profile} minimap image '{history.FileName}'");
+            PresentationAssetRecovery.Demand(exception, $"{history.Profile} minimap image '{history.FileName}'");
         }
 
         return null;

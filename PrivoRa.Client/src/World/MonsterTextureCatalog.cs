@@ -777,7 +777,7 @@ internal sealed class MonsterTextureCatalog : IDisposable
                 // The catalog is notified before logging, so the library is already marked faulted
                 // when the log entry is written.
                 _onLoadFailed(this);
-                PresentationAssetRecovery.Log(
+                PresentationAssetRecovery.Demand(
                     exception,
                     $"monster image {preparation.ImageIndex} from '{_path}'");
             }

@@ -76,7 +76,7 @@ internal sealed class NpcTextureCatalog : IDisposable
                     // Once at least one frame has loaded, a missing frame just ends a shorter
                     // animation. Only a missing first frame marks the image as failed.
                     if(frames.Count!=0)break;
-                    PresentationAssetRecovery.LogMissing($"{_profile} NPC image {first + frame}");
+                    PresentationAssetRecovery.DemandMissing($"{_profile} NPC image {first + frame}");
                     _failedImages[image]=revision;
                     set=null;return false;
                 }
@@ -91,7 +91,7 @@ internal sealed class NpcTextureCatalog : IDisposable
             // A recoverable error blames the whole library, not the image. It records the library
             // failure against the revision and discards the handle.
             _library?.Dispose();_library=null;_libraryFailureRevision=revision;
-            PresentationAssetRecovery.Log(ex,_libraryPath);set=null;return false;
+            PresentationAssetRecovery.Demand(ex,_libraryPath);set=null;return false;
         }
         catch
         {
