@@ -296,13 +296,13 @@ internal sealed class CharacterCompositeTexture : IDisposable
             texture.Y - _sprites.Bounds.Y,
             texture.Width,
             texture.Height);
-        // Components are drawn opaquely in mount, back, body, hair, front order. Later components
-        // overwrite earlier ones where they overlap.
+        // Components are drawn in mount, back, body, hair, front order. Later components cover
+        // earlier ones where their pixels are visible.
         graphicsDevice.DrawWorldTexture(
             texture,
             destination,
             _textureViewport,
-            blend: TextureBlend.Opaque,
+            blend: TextureBlend.Alpha,
             effect: sprite.Effect);
         if (sprite.Colour == 0 || sprite.Overlay is not { } overlay)
         {
