@@ -130,7 +130,7 @@ internal sealed partial record InterfaceLanguage
         StatType.Carry => Translate("Carry", "積載量", "负重", "الحمولة", "Φορτίο"),
         StatType.Weight => Translate("Weight", "重量", "重量", "الوزن", "Βάρος"),
         StatType.Bless => Translate("Bless", "祝福", "祝福", "البركة", "Ευλογία"),
-        StatType.Light => EquipmentSlotName(EquipmentSlot.Boots),
+        StatType.Light => EquipmentSlotName(EquipmentSlot.Light),
         StatType.RFChargeRate => Translate("Cooldown", "再使用時間", "冷却时间", "وقت الانتظار", "Χρόνος αναμονής"),
         StatType.PickupRadius => Translate("Pickup radius", "取得範囲", "拾取范围", "نطاق الالتقاط", "Ακτίνα συλλογής"),
         StatType.DurationMilliseconds => Translate("Duration", "持続時間", "持续时间", "المدة", "Διάρκεια"),
