@@ -373,7 +373,7 @@ internal sealed class WarriorAutoPlaySelector
                         AddProbability(doublePhysical, checked(firstRoll.Key + secondRoll.Key), firstRoll.Value * secondRoll.Value);
                 basePower = Compress(doublePhysical);
             }
-            else if (magic == MagicType.Mir2FlamingSword || magic == MagicType.Mir3FlamingSword || magic == MagicType.Mir3DragonRise || !primary)
+            else if (magic == MagicType.Mir2FlamingSword || magic == MagicType.Mir3FlamingSword || magic == MagicType.Mir3DragonRise || (!primary && magic != MagicType.Mir3FlameSplash))
             {
                 (int minimum, int maximum) = learned.Definition.GetPowerRange(evaluationLevel);
                 basePower = CombinePercentage(basePower, CreateRollDistribution(minimum, maximum, 0));

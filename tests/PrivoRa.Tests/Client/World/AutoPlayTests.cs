@@ -54,6 +54,21 @@ public sealed class WarriorAutoPlayTests
         Assert.Equal(10, plain.PrimaryMinimumOnHitDamage);
         Assert.Equal(0, plain.PrimaryOneAttackKillChance);
     }
+
+    [Fact]
+    public void SelectMir3Assassin_ScalesFlameSplashOnASideTargetByItsPowerOnce()
+    {
+        var user = User(CharacterClass.Assassin, stats: "MinDC=10;MaxDC=10;Accuracy=1", profile: MirProfile.Mir3);
+        var front = Monster(10, 5, 4);
+        // Flame Splash at 50% hits the side target for 5, exactly its health.
+        var side = Monster(11, 6, 5, health: 5);
+        var selector = new WarriorAutoPlaySelector(user, CombatElement.None, T0, [front, side], _ => true,
+            [Magic(MagicType.Mir3FlameSplash, 4, 50, 50, mana: 3)], new HashSet<MagicType>());
+
+        selector.SelectMir3Assassin(MapDirection.Up, front);
+
+        Assert.Equal(1, selector.EvaluatedCandidates.Single(candidate => candidate.Magic == MagicType.Mir3FlameSplash).ExpectedKills, 6);
+    }
 }
 
 public sealed class AssassinAutoPlayTests
