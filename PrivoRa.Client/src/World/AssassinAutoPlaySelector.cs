@@ -1189,7 +1189,7 @@ internal sealed class AssassinAutoPlaySelector
                 var offset = MovementRules.GetOffset(direction);
                 return new Point(offset.X * distance, offset.Y * distance);
             }),
-            MagicType.Mir2PoisonSword => Enumerable.Range(-1, 5).Select(shift => MovementRules.GetOffset(Rotate(direction, shift))),
+            MagicType.Mir2PoisonSword => Enumerable.Range(-2, 5).Select(shift => MovementRules.GetOffset(Rotate(direction, shift))),
             MagicType.Mir2CresentSlash => GetCresentSlashOffsets(direction),
             _ => throw new ArgumentOutOfRangeException(nameof(type)),
         };

@@ -90,6 +90,15 @@ public sealed class AssassinAutoPlayTests
         Assert.Equal(MagicType.Mir2DoubleSlash, Select(15).Magic);
         Assert.Equal(MagicType.None, Select(10).Magic);
     }
+
+    [Fact]
+    public void GetFootprint_PoisonSwordCoversTheFiveCellArcInFront()
+    {
+        var arc = AssassinAutoPlaySelector.GetFootprint(new Point(5, 5), MapDirection.Up, MagicType.Mir2PoisonSword);
+
+        Assert.Contains(new Point(4, 5), arc);
+        Assert.DoesNotContain(new Point(6, 6), arc);
+    }
 }
 
 public sealed class WizardAutoPlayTests
