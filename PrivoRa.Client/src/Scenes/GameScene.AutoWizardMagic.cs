@@ -37,7 +37,7 @@ namespace PrivoRa.Client.Scenes
             // At distance 0 there is no offset to derive a direction from, so the current facing
             // is kept.
             var direction = distance == 0 ? user.Direction : MovementRules.GetDirection(location.X - user.Location.X, location.Y - user.Location.Y);
-            MagicWindowEntry[] availableDamage = [];
+            MagicWindowEntry[] availableDamage = _magicState?.Entries.Where(entry => entry.Learned is { AutoUse: true } && CanAffordAndCast(entry, timestamp)).ToArray() ?? [];
             WizardAutoPlaySelector? selector = null;
             WizardCastDecision? bestDamage = null;
             WizardCastDecision? bestImmediateDamage = null;

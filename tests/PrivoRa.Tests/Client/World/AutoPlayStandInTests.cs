@@ -61,6 +61,19 @@ public sealed class AutoPlayStandInTests : IDisposable
     }
 
     [Fact]
+    public void AutoHunting_AWizardCastsTheFireBallItAutoUses_AtTheTownHen()
+    {
+        EnterGame("mage@example.com", CharacterClass.Wizard);
+        var user = Get<UserObject>(_scene, "_user");
+        Assert.True(Get<MagicWindow>(_scene, "_magicWindow").QueueAutoUseToggle(MagicType.Mir3FireBall));
+        PumpUntil(() => Get<MagicStateMessage?>(_scene, "_magicState")!.Value.Entries.Any(entry => entry.Learned is { AutoUse: true }));
+
+        // The hunt takes the hen ten cells off, within the Fire Ball's reach, and casts it there.
+        _scene.ActivateShortcut(ClientShortcutAction.AutoHunting);
+        PumpUntil(() => Get<MagicType>(user, "_outstandingMagic") == MagicType.Mir3FireBall);
+    }
+
+    [Fact]
     public void Settings_EachChangeIsAnsweredWithItsSnapshot_AndKeptForTheNextEntry()
     {
         var player = Enter("set@example.com", out var characterId);
@@ -206,7 +219,7 @@ public sealed class AutoPlayStandInTests : IDisposable
         }
     }
 
-    private void EnterGame(string account)
+    private void EnterGame(string account, CharacterClass characterClass = CharacterClass.Warrior)
     {
         _graphics = new(0, new Size(1280, 720));
         _audio = new();
@@ -222,6 +235,9 @@ public sealed class AutoPlayStandInTests : IDisposable
         var select = Get<SelectScene>(_form, "_selectScene");
         select.OpenCharacterCreation();
         select.Input("Hunter");
+        select.FocusNext(false);
+        select.FocusNext(false);
+        select.MoveCreationSelection((int)characterClass);
         Call("Perform", (SelectionAction?)SelectionAction.ConfirmCreateCharacter);
         PumpUntil(() => Get<IReadOnlyList<SelectionCharacter>>(select, "_characters").Count == 1);
         Call("Perform", (SelectionAction?)SelectionAction.StartGame);
