@@ -30,7 +30,7 @@ internal sealed class MagicBook
 internal sealed partial class GameServer
 {
     /// <summary>Cells (in each direction) within which a magic reaches its target.</summary>
-    private const int MagicRange = 8;
+    private const int MagicRange = 10;
     /// <summary>How long a reincarnation offer stands.</summary>
     private const int ReincarnationOfferMilliseconds = 30_000;
     private long _nextReincarnationOfferId;

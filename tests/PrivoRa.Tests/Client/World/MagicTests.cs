@@ -81,7 +81,8 @@ public sealed class MagicTests : IDisposable
     {
         var (player, ready, hen, state) = Enter("fay@example.com", "Fay", MirProfile.Mir2, CharacterClass.Taoist);
         var at = new Point(ready.X, ready.Y);
-        var sequence = 0;
+        // Two steps back from the start, the hen is more than 10 cells off.
+        var sequence = Walk(player, ref at, new Point(at.X - 2, at.Y - 2), 0, 0);
         Assert.Equal(MagicCastResult.InvalidTarget, Cast(player, ++sequence, MagicType.Mir2SoulFireBall, hen.ObjectId, new Point(hen.X, hen.Y)).Result);
         Assert.Equal(MagicCastResult.Unavailable, Cast(player, ++sequence, MagicType.Mir2FireBall, hen.ObjectId, new Point(hen.X, hen.Y)).Result);
         sequence = Walk(player, ref at, new Point(hen.X, hen.Y), 5, sequence);
